@@ -1,0 +1,35 @@
+using System;
+using welvanix.core.framework.attributes;
+
+namespace welvanix.core.framework.data.tasks
+{
+
+  /// <summary>
+  /// Only the fields selected by DayOfMonthMode apply. DayOfMonth is used for a specific day;
+  /// DayOfWeek and WeekOfMonth are used for a weekday in a given week.
+  /// </summary>
+  [PocoClass]
+  public sealed class TaskMonthlyFrequencyData
+  {
+    /// <summary>
+    /// Represents the mode for specifying day of the month. Refer to DayOfMonthMode enum for possible values.
+    /// </summary>
+    public Int32 DayOfMonthMode { get; set; }
+
+    /// <summary>
+    /// Represents the day of month used when DayOfMonthMode is <see cref="DayOfMonthMode.SpecificDayOfMonth"/>.
+    /// </summary>
+    public Int32 DayOfMonth { get; set; }
+
+    /// <summary>
+    /// Represents the day of week used when DayOfMonthMode is <see cref="DayOfMonthMode.SpecificDayOfWeek"/>.
+    /// </summary>
+    public Int32 DayOfWeek { get; set; } = 0;
+
+    /// <summary>
+    /// Represents the week of month used when DayOfMonthMode is <see cref="DayOfMonthMode.SpecificDayOfWeek"/>.
+    /// </summary>
+    public Int32 WeekOfMonth { get; set; } = 0;
+  }
+
+} // end of namespace

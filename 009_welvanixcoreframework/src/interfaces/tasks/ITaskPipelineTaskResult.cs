@@ -1,0 +1,10 @@
+namespace welvanix.core.framework.interfaces.tasks
+{
+   /// <summary>
+   /// Execution state of a finished pipeline task.
+   /// </summary>
+   public interface ITaskPipelineTaskResult
+   {
+      int TaskResultExecutionState { get; }
+   }
+}

@@ -1,0 +1,13 @@
+namespace welvanix.suite.core.data.tools.clean
+{
+    /// <summary>
+    /// Defines a DUKE tool configuration data.
+    /// </summary>
+    public sealed class DukeToolConfigurationData : CleanToolConfigurationData
+    {
+        /// <summary>
+        /// Gets or sets the direct user account references to exclude (account:&lt;id&gt;|&lt;name&gt;).
+        /// </summary>
+        public string[] UnwantedAccountReferences { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace welvanix.suite.webApi.constants
+{
+  public enum WebApiHostingModes
+  {
+    Undefined,
+    InternetInformationService,
+    OwinSelfHost
+  }
+}

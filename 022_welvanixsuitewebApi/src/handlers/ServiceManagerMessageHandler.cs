@@ -1,0 +1,45 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using welvanix.core.framework.services;
+using welvanix.suite.webApi.controllers;
+using welvanix.suite.webApi.interfaces;
+
+namespace welvanix.suite.webApi.handlers
+{
+    public sealed class ServiceManagerMessageHandler : DelegatingHandler
+    {
+        /// <summary>
+        /// Not async: the inner task is returned without being awaited, so EndCall in the finally
+        /// runs once the pipeline has been started, not when the response is complete.
+        /// </summary>
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            try
+            {
+                BaseApiController.serviceManager = WebApiApplication.GetServiceManager();
+                var apiCalls = BaseApiController.serviceManager?.GetFeature<IWebApiCalls>();
+                // -1 marks a call that was never started because IWebApiCalls is unavailable.
+                var requestId = apiCalls?.StartCall() ?? -1;
+                try
+                {
+                    var result = base.SendAsync(request, cancellationToken);
+                    return result;
+                }
+                finally
+                {
+                    apiCalls?.EndCall(requestId);
+                }
+            }
+            catch(Exception ex)
+            {
+                // Only exceptions thrown while starting the pipeline land here; the exception text
+                // becomes the body of a 500 response.
+                var errorTask = Task.FromResult(new HttpResponseMessage { StatusCode = HttpStatusCode.InternalServerError, Content = new StringContent(ex.ToString()) });
+                return errorTask;
+            }
+        }
+    }
+}

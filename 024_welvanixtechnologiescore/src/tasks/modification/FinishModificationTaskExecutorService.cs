@@ -1,0 +1,93 @@
+using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
+using welvanix.core.framework.data.tasks;
+using welvanix.core.framework.extensions;
+using welvanix.core.framework.interfaces.tasks;
+using welvanix.core.framework.localization;
+using welvanix.core.framework.services.tasks.taskEngine;
+using welvanix.technologies.core.data.modification;
+using welvanix.technologies.core.interfaces.analysis;
+using welvanix.technologies.core.interfaces.documentation;
+using welvanix.technologies.core.interfaces.modification;
+using System.Threading;
+
+namespace welvanix.technologies.core.tasks.modification
+{
+    /// <summary>
+    /// Finishes a modification task.
+    /// </summary>
+    public sealed class FinishModificationTaskExecutorService : TaskExecutorService<ModifyTaskParameter, ModifyTaskResult>
+    {
+        /// <summary>
+        /// The injected modification storage service.
+        /// </summary>
+        [InjectedService(RunLevel.WELVANIX_CORE)]
+        private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
+
+        /// <summary>
+        /// The injected documentation storage service.
+        /// </summary>
+        [InjectedService(RunLevel.WELVANIX_CORE)]
+        private welvanix.technologies.core.interfaces.documentation.IDocumentationWriteStorage documentationWriteStorage = default;
+
+        /// <summary>
+        /// The injected documentation storage service.
+        /// </summary>
+        [InjectedService(RunLevel.WELVANIX_CORE)]
+        private welvanix.technologies.core.interfaces.documentation.IDocumentationReadStorage documentationReadStorage = default;
+
+        /// <summary>
+        /// The injected task pipeline storage service.
+        /// </summary>
+        [InjectedService(RunLevel.WELVANIX_CORE)]
+        private welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage taskPipelineStorage = default;
+
+        /// <summary>
+        /// The injected analysis result storage service.
+        /// </summary>
+        [InjectedService(RunLevel.WELVANIX_CORE)]
+        private welvanix.technologies.core.interfaces.analysis.IAnalysisResultWriteStorage analysisResultStorage = default;
+
+        /// <inheritdoc/>
+        public override string TaskTypeId { get => "welvanix.modification.finish"; }
+
+        /// <inheritdoc/>
+        protected override void ExecuteTask(TaskConfigurationData taskConfiguration, ModifyTaskParameter parameter, ModifyTaskResult previousValue, TaskResultData result, ModifyTaskResult resultValue, ManualResetEvent cancelContextEvent, ManualResetEvent notLongerAliveTaskEvent, ManualResetEvent terminateTaskEngineEvent)
+        {
+            /* remove finished modify actions */
+            foreach (var analysisId in parameter.AnalysisIds)
+            {
+                // Finished actions are removed before the statistics are recalculated, so the
+                // statistics show the remaining state of each analysis.
+                analysisResultStorage.RemoveFinishedModifyActions(analysisId, parameter.SaveModificationDetails);
+                analysisResultStorage.CalculateAnalysisStatistics(analysisId);
+            }
+
+            /* update results to document errors / warnings */
+            {
+                var taskPipelineExecutionStatus = taskPipelineStorage.GetTaskPipelineExecutionStatus(parameter.PipelineId);
+                // The state is ERROR when the error count is at least the total action count,
+                // which includes a total of zero with no errors. Otherwise any error gives ERRORS,
+                // then any warning gives WARNINGS, and only a clean run gives SUCCESS. For
+                // example, 2 errors in 10 actions gives ERRORS.
+                taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, taskPipelineExecutionStatus.TotalErrorCount >= parameter.TotalModifyActionCount ? TaskPipelineExecutionStates.ERROR : taskPipelineExecutionStatus.TotalErrorCount > 0 ? TaskPipelineExecutionStates.ERRORS : taskPipelineExecutionStatus.TotalWarningCount > 0 ? TaskPipelineExecutionStates.WARNINGS : TaskPipelineExecutionStates.SUCCESS);
+            }
+
+            /* update results to document errors / warnings */
+            {
+                // The result statistics are updated before they are read back below, so the final
+                // state reflects this run.
+                documentationWriteStorage.UpdateModifyResultStatistics(parameter.ModificationId);
+            }
+
+            /* calculate statistic */
+            var statistic = documentationReadStorage.GetModificationExecutionStatistic(parameter.ModificationId);
+
+            /* mark modification as finish */
+            modificationStorage.FinishModification(parameter.ModificationId, statistic.ErrorActionCount > 0 ? ModificationStates.CHECKED : ModificationStates.SUCCESSFUL);
+
+            /* mark task as successful */
+            result.TaskState = TaskStates.COMPLETED;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using Microsoft.Graph.Beta.Models;
+
+using welvanix.technologies.m365.extensions;
+
+namespace welvanix.technologies.m365.converter;
+
+public sealed class DirectoryObjectsPropertyHandler : EntityPropertyHandler
+{
+    public DirectoryObjectsPropertyHandler()
+    {
+        IsSingleValue = false;
+        DataType = PropertyDataType.Position;
+
+        // Only the object ids are stored, as references.
+        ConvertToPropertyDataValues =
+            value => value is not List<DirectoryObject> owners ? null : owners.GetIds();
+
+        // Back-conversion builds DirectoryObjects carrying only the Id, with all other fields
+        // unset.
+        ConvertToPropertyObjectValue = values => values?.Select(value => new DirectoryObject { Id = value }).ToList();
+    }
+}

@@ -1,0 +1,21 @@
+using System.Linq;
+using Microsoft.Graph.Beta.Models;
+using welvanix.technologies.m365.extensions;
+
+namespace welvanix.technologies.m365.converter
+{
+    /// <summary>
+    /// Single-value division taken from the employee org data.
+    /// </summary>
+    public sealed class DivisionPropertyHandler : EntityPropertyHandler
+    {
+        public DivisionPropertyHandler()
+        {
+            IsSingleValue = true;
+            DataType = 3; // string
+            ConvertToPropertyDataValues = value => (value as EmployeeOrgData)?.Division.GetArray();
+            // Setting returns a bare string, not an EmployeeOrgData.
+            ConvertToPropertyObjectValue = values => values?.FirstOrDefault();
+        }
+    }
+}

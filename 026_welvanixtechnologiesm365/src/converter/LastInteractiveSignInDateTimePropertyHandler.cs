@@ -1,0 +1,20 @@
+using Microsoft.Graph.Beta.Models;
+using welvanix.technologies.m365.extensions;
+
+namespace welvanix.technologies.m365.converter
+{
+    /// <summary>
+    /// Uses LastSignInDateTime, which is read-only with no parser.
+    /// </summary>
+    public sealed class LastInteractiveSignInDateTimePropertyHandler : DateTimePropertyHandler
+    {
+        public LastInteractiveSignInDateTimePropertyHandler()
+        {
+            IsReadOnly = true;
+            
+            ConvertToPropertyDataValues = value => (value as SignInActivity)?.LastSignInDateTime?.ToString().GetArray();
+
+            ConvertToPropertyObjectValue = null;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using Microsoft.Graph.Beta.Models;
+
+using welvanix.technologies.m365.extensions;
+
+namespace welvanix.technologies.m365.converter;
+
+public sealed class ScopedMembersPropertyHandler : EntityPropertyHandler
+{
+    public ScopedMembersPropertyHandler()
+    {
+        IsSingleValue = false;
+        DataType = PropertyDataType.Position;
+
+        // Only membership ids are stored.
+        ConvertToPropertyDataValues =
+            value => value is not List<ScopedRoleMembership> members ? null : members.GetIds();
+
+        // Back-conversion builds memberships carrying only the Id.
+        ConvertToPropertyObjectValue = values => values?.Select(value => new ScopedRoleMembership { Id = value })
+            .ToList();
+    }
+}

@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
+using welvanix.core.framework.data.security;
+using welvanix.core.framework.exceptions;
+using welvanix.core.framework.extensions.strings;
+using welvanix.technologies.core.data;
+using welvanix.technologies.core.data.configuration;
+using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.enums;
+using welvanix.technologies.core.services.claims;
+using welvanix.technologies.m365.interfaces;
+
+namespace welvanix.technologies.m365.services.entraId;
+
+public sealed class EntraIdResourceConfigClaimService : TechnologyResourceConfigService
+{
+    public override object[][] RoutingParameterSets { get; set; }
+
+    [InjectedService(RunLevel.ScanService)]
+    private IMicrosoft365 m365Service;
+
+    public override int TechnologyId => (int)TechnologyResourceIdentifier.AzureEntraId;
+
+    /// <summary>
+    /// The tenant directory is the only root: one entry whose name and Uri are both the tenant
+    /// name, for example "contoso" for each.
+    /// </summary>
+    public override ResourceData[] GetRootResources(int credentialId, string? filter)
+    {
+        var graphService = m365Service.Authorize(credentialId);
+        string tenant = graphService.GetTenantName();
+        return new ResourceData[]
+        {
+            new ResourceData()
+            {
+                // Negative ids mark values with no stored record yet; only ResourceId starts at
+                // zero.
+                TechnologyId = (int)TechnologyResourceIdentifier.AzureEntraId,
+                ObjectType = (int)ResourceType.Directory,
+                Name = tenant,
+                Acl = null,
+                AclFlags = (long)AccessControlType.None,
+                AclId = -1,
+                ChildrenAclFlags = (long)AccessControlType.None,
+                Depth = 0,
+                Description = $"Microsoft Entra ID root entry for {tenant}",
+                Uri = tenant,
+                ResourceReferenceId = -1,
+                SystemEntryPointId = -1,
+                ScanId = -1,
+                ParentResourceId = -1,
+                ResourceId = 0,
+                Warnings = null,
+                Errors = null,
+                HasContainerChildren = true,
+                HasDocumentChildren = false,
+                Properties = null,
+            },
+        };
+    }
+
+    public override ResourceData[] GetChildrenResources(int credentialId, ResourceData parentResource)
+    {
+        return Array.Empty<ResourceData>();
+    }
+
+    protected override void UpdateRoutingParameters(LoginCredentialData[] loginCredentials)
+    {
+        // One routing set per credential, in input order: the claim id of its account reference,
+        // then the Entra ID technology id.
+        RoutingParameterSets = loginCredentials.Select(loginCredential => new object[]
+        {
+            base.GetClaimId(loginCredential.AccountReferenceClaim),
+            (int)TechnologyResourceIdentifier.AzureEntraId,
+        }).ToArray();
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using welvanix.technologies.core.data;
+using welvanix.technologies.storages.data;
+
+namespace welvanix.technologies.storages.mssql.data
+{
+    /// <summary>
+    /// Message of a modify action, ordered by ItemOrder.
+    /// </summary>
+    public sealed class InputModifyActionMessageData
+    {
+        public Guid ModifyActionId { get; set; }
+        public int ItemOrder { get; set; }
+        public int MessageId { get; set; }
+        public string MessageParameters { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using welvanix.technologies.core.data;
+using welvanix.technologies.storages.data;
+
+namespace welvanix.technologies.storages.mssql.data
+{
+    /// <summary>
+    /// Maps an action to the action it was derived from.
+    /// </summary>
+    public sealed class InputModifyActionSourceData
+    {
+        public Guid ActionId { get; set; }
+        public Guid SourceActionId { get; set; }
+    }
+}
