@@ -40,7 +40,7 @@ namespace welvanix.core.framework.extensions
             }
 
             // Content failing signature verification yields null instead of a library.
-            var isVerified = iCertificates.VerifySignedDocumentContent(libraryContent);
+            var isVerified = iCertificates.VerifySignedDocumentContent(libraryContent, 8);
             if (!isVerified)
                 return null;
 

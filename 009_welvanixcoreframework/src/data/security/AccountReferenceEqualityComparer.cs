@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using welvanix.core.framework.constants;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.core.framework.data.security
 {
@@ -22,11 +22,11 @@ namespace welvanix.core.framework.data.security
 				return false;
 
 			// For this type the claim id is ignored.
-			if (x.Type == (int)AccountReferenceTypes.NonLocal)
+			if (x.Type == (int)AccountReferenceTypes.GuidType)
 				return true;
 
 			// Token ids longer than 20 characters match regardless of claim id.
-			if (x.Type == (int)AccountReferenceTypes.Token && (x.Id?.Length > 20))
+			if (x.Type == (int)AccountReferenceTypes.SidType && (x.Id?.Length > 20))
 				return true;
 
 			// A claim id of 0 acts as a wildcard that matches any claim.
@@ -38,10 +38,10 @@ namespace welvanix.core.framework.data.security
 			// The hash uses the same fields Equals always compares. Ids that differ only in case
 			// can still hash differently.
 			int result = (accountReference.Id == null ? 1799999977 : accountReference.Id.GetHashCode() ^ 199999957) ^ accountReference.Type ^ 400000043;
-			if (accountReference.Type == (int)AccountReferenceTypes.NonLocal)
+			if (accountReference.Type == (int)AccountReferenceTypes.GuidType)
 				return result;
 
-			if (accountReference.Type == (int)AccountReferenceTypes.Token && (accountReference.Id?.Length > 20))
+			if (accountReference.Type == (int)AccountReferenceTypes.SidType && (accountReference.Id?.Length > 20))
 				return result;
 
 			// The claim id enters the hash only for the types where Equals compares it.

@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants;
 using welvanix.core.framework.data.claim;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.interfaces.services;
@@ -19,7 +20,7 @@ namespace welvanix.core.framework.interfaces.claim
         /// Returns the claim id whether the claim was newly added or already existed and was
         /// updated.
         /// </summary>
-        int AddOrUpdateClaim(AccountReferenceData accountReference, int siteId);
+        int AddOrUpdateClaim(AccountReferenceData accountReference, int siteId = WellKnownSites.DefaultSiteId);
         void AddClaimAccountReference(int claimId, AccountReferenceData accountReference);
         ClaimData GetClaim(int claimId);
     }

@@ -8,6 +8,6 @@ namespace welvanix.core.framework.interfaces.security
    /// </summary>
    public interface IThreadCredentialImpersonation : IFeature
    {
-      IDisposable Impersonate(int credentialId, int loginType, bool withAdministrativePrivileges, bool useLoginCache);
+      IDisposable Impersonate(int credentialId, int loginType, bool withAdministrativePrivileges = false, bool useLoginCache = true);
    }
 }

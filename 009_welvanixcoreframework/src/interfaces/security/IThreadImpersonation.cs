@@ -13,6 +13,6 @@ namespace welvanix.core.framework.interfaces.security
       /// invalidateWrongCredential lets a failed login mark the credential as wrong.
       /// </summary>
       IDisposable Impersonate(LoginCredentialData credential, int loginType, bool withAdministrativePrivileges, bool invalidateWrongCredential, bool useLoginCache);
-      IDisposable Impersonate(string userName, string password, int loginType, bool withAdministrativePrivileges, bool invalidateWrongCredential, bool useLoginCache);
+      IDisposable Impersonate(string userName, string password, int loginType, bool withAdministrativePrivileges = false, bool invalidateWrongCredential = false, bool useLoginCache = true);
    }
 }

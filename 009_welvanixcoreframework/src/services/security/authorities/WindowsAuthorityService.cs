@@ -160,14 +160,14 @@ namespace welvanix.core.framework.services.security.authorities
             
             // A missing notification feature leaves the id at 0, and Exit then has nothing to
             // unregister.
-            credentialInvalidatedHandlerId = ServiceManager.GetFeature<INotification>(throwException: false)?.RegisterNotifyHandler<string>("welvanix.credential.invalidated", removeTokenCacheEntry) ?? 0;
-            credentialChangedHandlerId = ServiceManager.GetFeature<INotification>(throwException: false)?.RegisterNotifyHandler<string>("welvanix.credential.changed", removeTokenCacheEntry) ?? 0;
+            credentialInvalidatedHandlerId = ServiceManager.GetFeature<INotification>(false)?.RegisterNotifyHandler<string>("welvanix.credential.invalidated", removeTokenCacheEntry) ?? 0;
+            credentialChangedHandlerId = ServiceManager.GetFeature<INotification>(false)?.RegisterNotifyHandler<string>("welvanix.credential.changed", removeTokenCacheEntry) ?? 0;
         }
 
         protected override void Exit()
         {
-            ServiceManager.GetFeature<INotification>(throwException: false)?.UnregisterNotifyHandler(credentialChangedHandlerId);
-            ServiceManager.GetFeature<INotification>(throwException: false)?.UnregisterNotifyHandler(credentialInvalidatedHandlerId);
+            ServiceManager.GetFeature<INotification>(false)?.UnregisterNotifyHandler(credentialChangedHandlerId);
+            ServiceManager.GetFeature<INotification>(false)?.UnregisterNotifyHandler(credentialInvalidatedHandlerId);
 
             base.Exit();
         }
@@ -239,7 +239,7 @@ namespace welvanix.core.framework.services.security.authorities
 
             try
             {
-                diagnosticLog = (applicationConfiguration as IConfigurationHandler)?.GetValue<bool>("diagnostics.classes.WindowsAuthorityService.createUserToken.logDetails") ?? false;
+                diagnosticLog = (applicationConfiguration as IConfigurationHandler)?.GetValue<bool>("diagnostics.classes.WindowsAuthorityService.createUserToken.logDetails", false) ?? false;
                 if (diagnosticLog)
                 {
                     LogDiagnostic("WindowsAuthorityService.createUserToken: Try login for user " + domainName + "\\" + userName + " ...");
@@ -290,14 +290,14 @@ namespace welvanix.core.framework.services.security.authorities
                 {
                     // Invalidation is broadcast only for callers that request it and only up to
                     // the standard run level.
-                    if (invalidateWrongCredential && ServiceManager.CurrentRunLevel <= RunLevel.Standard)
+                    if (invalidateWrongCredential && ServiceManager.CurrentRunLevel <= RunLevel.Run)
                     {
                         //wrong credential-format (87) doesn't need invalidation events
                         if (lastErrorNumber != 87)
                         {
                             // The user name is sent without a separator when the domain is empty,
                             // for example "alice" instead of "\alice".
-                            ServiceManager.GetFeature<INotification>(throwException: false)?.BroadcastNotify("welvanix.credential.invalidated", string.IsNullOrEmpty(domainName) ? userName : domainName + "\\" + userName);
+                            ServiceManager.GetFeature<INotification>(false)?.BroadcastNotify("welvanix.credential.invalidated", string.IsNullOrEmpty(domainName) ? userName : domainName + "\\" + userName);
                         }
                     }
                 }

@@ -219,7 +219,7 @@ namespace welvanix.core.framework.services.security.certificates
             X509Certificate2 certificate =
                 certificates.GetOrAdd(certificateId, id => certificateLoaders[certificateId](certificateId));
             using (RSA key = certificate.GetRSAPublicKey())
-                return key.Encrypt(data, RSAEncryptionPadding.OaepSHA384);
+                return MonoOaepSha384.IsNeeded ? MonoOaepSha384.Encrypt(key, data) : key.Encrypt(data, RSAEncryptionPadding.OaepSHA384);
         }
 
         public string Decrypt(string data, int certificateId)
@@ -240,7 +240,7 @@ namespace welvanix.core.framework.services.security.certificates
             X509Certificate2 certificate =
                 certificates.GetOrAdd(certificateId, id => certificateLoaders[certificateId](certificateId));
             using (RSA key = certificate.GetRSAPrivateKey())
-                return key.Decrypt(data, RSAEncryptionPadding.OaepSHA384);
+                return MonoOaepSha384.IsNeeded ? MonoOaepSha384.Decrypt(key, data) : key.Decrypt(data, RSAEncryptionPadding.OaepSHA384);
         }
 
         protected override void Load()

@@ -103,7 +103,7 @@ namespace welvanix.core.framework.services.security.credentials.windows
                     CredentialBlobSize = byteArray.Length,
                     Comment = null,
                     Type = (int)CredentialType.Generic,
-                    Persist = (int)CredentialPersist.LocalMachine
+                    Persist = (int)PersistanceType.LocalComputer
                 };
                 if (!Win32.CredWrite(ref cred, 0))
                 {
