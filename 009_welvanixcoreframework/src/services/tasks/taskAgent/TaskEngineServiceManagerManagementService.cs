@@ -8,6 +8,7 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.threads;
 
 using welvanix.core.framework.data.tasks;
+using welvanix.core.framework.services.tasks.taskEngine;
 
 namespace welvanix.core.framework.services.tasks.taskAgent
 {

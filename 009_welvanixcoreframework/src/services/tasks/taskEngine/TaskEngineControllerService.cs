@@ -6,6 +6,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.configuration;
@@ -588,7 +589,7 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 					TaskId = taskConfiguration.Id,
 					TaskTypeId = taskConfiguration.TaskTypeId,
 					Value = taskConfiguration.PreviousResult?.Value,
-					TaskState = TaskState.Idle
+					TaskState = TaskStates.Unknown
 				};
 
 				var taskExecutor = this.ServiceManager?
@@ -610,8 +611,8 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 
 						// If the executor leaves the state Idle, that counts as Finished. Any
 						// other state the executor set is kept.
-						restoreState.TaskState = restoreState.TaskState == TaskState.Idle
-							? TaskState.Finished
+						restoreState.TaskState = restoreState.TaskState == TaskStates.Unknown
+							? TaskStates.Succeeded
 							: restoreState.TaskState;
 
 						// Execute store only if task engine was not terminated.

@@ -1,5 +1,6 @@
 using System;
 
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.tasks;
 
 using welvanix.core.framework.interfaces.logging;
@@ -18,7 +19,7 @@ namespace welvanix.core.framework.services.tasks.taskPipeline
         {
             // The pipeline task is spawned only when the root task finished. Any other state
             // yields no children, so the pipeline never starts.
-            if (taskResult.TaskState == TaskState.Finished)
+            if (taskResult.TaskState == TaskStates.Succeeded)
             {
                 // Start task pipeline
                 serviceManager.GetFeature<ILogger>().Debug("TaskPipelineTaskWorkflow", "Starting task pipeline: " + serviceManager.GetFeature<ILanguageStrings>().GetLanguageString(configurationParameter.Definition.Name, System.Globalization.CultureInfo.CurrentCulture));

@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.environment;
@@ -37,7 +38,7 @@ namespace welvanix.core.framework.services.tasks.taskScheduler
 			this.convert(taskConfiguration, out TConfigurationParameter configurationParameter);
 			this.convert(taskResult, out TResultValue resultValue);
 
-			var nextTasks = taskResult.TaskState == TaskState.Finished
+			var nextTasks = taskResult.TaskState == TaskStates.Succeeded
 				? this.GetNextTasks(
 					serviceManager, taskConfiguration, configurationParameter, taskResult, resultValue)
 				: Array.Empty<TaskConfigurationData>();
