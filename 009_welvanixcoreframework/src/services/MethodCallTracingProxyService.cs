@@ -1,8 +1,7 @@
-using welvanix.core.framework.Diagnostic;
+using static welvanix.core.framework.Diagnostic;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.serialization;
 using welvanix.core.framework.interfaces.threads;
-using welvanix.core.framework.reflection;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -9,7 +9,6 @@ using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.data.logging;
-using welvanix.core.framework.reflection;
 using Newtonsoft.Json;
 
 namespace welvanix.core.framework.services

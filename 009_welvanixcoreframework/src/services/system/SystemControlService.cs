@@ -9,7 +9,7 @@ using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.interfaces.system;
 
 using constants_services = welvanix.core.framework.constants.services;
-using SystemControlCode = welvanix.core.framework.constants.system.SystemControlCode;
+using SystemControlCode = welvanix.core.framework.constants.system.ControlCodes;
 
 namespace welvanix.core.framework.services.system
 {
@@ -63,7 +63,7 @@ namespace welvanix.core.framework.services.system
                 SenderDnsHostName = dnsHostName!,
                 SenderProcessId = processId,
 
-                ControlCode = SystemControlCode.HostDatabaseChanged,
+                ControlCode = SystemControlCode.DatabaseChanged,
             }, "control");
         }
 
@@ -75,7 +75,7 @@ namespace welvanix.core.framework.services.system
                 SenderDnsHostName = dnsHostName!,
                 SenderProcessId = processId,
 
-                ControlCode = SystemControlCode.TerminateHostProcess,
+                ControlCode = SystemControlCode.Terminate,
                 DnsHostName = hostName,
                 ProcessId = pid,
             }, "control");
@@ -91,7 +91,7 @@ namespace welvanix.core.framework.services.system
                 SenderDnsHostName = dnsHostName!,
                 SenderProcessId = processId,
 
-                ControlCode = SystemControlCode.TerminateHostProcess,
+                ControlCode = SystemControlCode.Terminate,
                 DnsHostName = hostName,
                 ComponentType = componentType,
             }, "control");
@@ -106,7 +106,7 @@ namespace welvanix.core.framework.services.system
                 SenderDnsHostName = dnsHostName!,
                 SenderProcessId = processId,
 
-                ControlCode = SystemControlCode.TerminateHostProcess,
+                ControlCode = SystemControlCode.Terminate,
                 ComponentType = componentType,
             }, "control");
         }
@@ -142,7 +142,7 @@ namespace welvanix.core.framework.services.system
 
             switch (notificationMessage.ControlCode)
             {
-                case SystemControlCode.TerminateHostProcess:
+                case SystemControlCode.Terminate:
                     // With a host name, the host must match exactly and either the pid or all of
                     // this process's component bits must match. Without one, only the component
                     // bits count. Example: a request for 0b0110 matches component 0b0010, since
@@ -156,7 +156,7 @@ namespace welvanix.core.framework.services.system
                     }
                     break;
 
-                case SystemControlCode.HostDatabaseChanged:
+                case SystemControlCode.DatabaseChanged:
                     // The reload callback is optional; without one, database change messages are
                     // ignored.
                     if (onDatabaseChanged is not null)

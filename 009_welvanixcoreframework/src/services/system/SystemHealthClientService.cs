@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.system;
-using welvanix.core.framework.data.text;
 using welvanix.core.framework.exceptions;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;

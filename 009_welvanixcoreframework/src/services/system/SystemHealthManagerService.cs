@@ -4,7 +4,6 @@ using welvanix.core.framework.data.system;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.system;
 using welvanix.core.framework.interfaces.timer;
-using welvanix.core.framework.text;
 using welvanix.core.framework.attributes;
 using Newtonsoft.Json;
 using System;

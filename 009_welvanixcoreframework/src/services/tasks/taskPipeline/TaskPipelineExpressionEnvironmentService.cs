@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 
-using welvanix.core.framework.helpers.expressions;
 
 using welvanix.core.framework.data.configuration;
 
