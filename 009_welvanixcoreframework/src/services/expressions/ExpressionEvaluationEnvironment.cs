@@ -9,7 +9,6 @@ using System.Numerics;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using welvanix.core.api.object_data_model;
 using welvanix.core.framework.data.expressions;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.configuration;

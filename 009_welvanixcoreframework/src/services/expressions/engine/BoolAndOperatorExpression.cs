@@ -1,0 +1,21 @@
+using welvanix.core.framework.interfaces.expressions;
+
+namespace welvanix.core.framework.services.expressions.engine
+{
+    /// <summary>
+    /// Logical '&amp;&amp;' (keyword 'and'). The second operand is evaluated only when the first is
+    /// true.
+    /// </summary>
+    internal sealed class BoolAndOperatorExpression : BoolBinaryOperatorExpression
+    {
+        public BoolAndOperatorExpression(int startPosition, int endPosition, Expression firstOperand, Expression secondOperand)
+            : base(startPosition, endPosition, firstOperand, secondOperand)
+        {
+        }
+
+        public override object EvaluateValue(IExpressionEvaluationEnvironment expressionEvaluationEnvironment)
+        {
+            return expressionEvaluationEnvironment.ReturnEvaluationResult(this, FirstOperand.EvaluateBoolValue(expressionEvaluationEnvironment) && SecondOperand.EvaluateBoolValue(expressionEvaluationEnvironment));
+        }
+    }
+}
