@@ -16,7 +16,7 @@ namespace welvanix.core.framework.extensions
         /// Returns false without sending anything on empty input; otherwise streaming runs on the
         /// thread pool and true means only that work was queued.
         /// </summary>
-        public static bool SendStorageQueryResults<T>(ServiceManager serviceManager, Guid queryId, T[] queryResults, int blockSize = 100)
+        public static bool SendStorageQueryResults<T>(this ServiceManager serviceManager, Guid queryId, T[] queryResults, int blockSize = 100)
         {
             if (queryResults.Length == 0)
                 return false;
@@ -46,7 +46,7 @@ namespace welvanix.core.framework.extensions
             return true;
         }
 
-        public static int SendPagedStorageQueryResults<T>(ServiceManager serviceManager, Guid queryId, T[] queryResults, int totalQueryResultCount, int blockSize = 100)
+        public static int SendPagedStorageQueryResults<T>(this ServiceManager serviceManager, Guid queryId, T[] queryResults, int totalQueryResultCount, int blockSize = 100)
         {
             if (queryResults.Length == 0)
             {
@@ -59,7 +59,7 @@ namespace welvanix.core.framework.extensions
             return totalQueryResultCount;
         }
 
-        public static T[] ReceiveQueryStorageData<T>(ServiceManager serviceManager, Func<Guid, bool> queryStorage)
+        public static T[] ReceiveQueryStorageData<T>(this ServiceManager serviceManager, Func<Guid, bool> queryStorage)
         {
             var queryId = Guid.NewGuid();
             var queryResultItems = new List<T>();
@@ -82,7 +82,7 @@ namespace welvanix.core.framework.extensions
             return queryResultItems.ToArray();
         }
 
-        public static QueryResultData<T> ReceiveQueryStorageData<T>(ServiceManager serviceManager, Func<Guid, int> queryStorage)
+        public static QueryResultData<T> ReceiveQueryStorageData<T>(this ServiceManager serviceManager, Func<Guid, int> queryStorage)
         {
             var queryId = Guid.NewGuid();
             var queryResultItems = new List<T>();
@@ -110,7 +110,7 @@ namespace welvanix.core.framework.extensions
             };
         }
 
-        public static void ProcessQueryStorageData<T>(ServiceManager serviceManager, Func<Guid, bool> queryStorage, Action<T> processItem)
+        public static void ProcessQueryStorageData<T>(this ServiceManager serviceManager, Func<Guid, bool> queryStorage, Action<T> processItem)
         {
             var queryId = Guid.NewGuid();
             using (var streamReceiver = new QueueReceiverStream<T>(serviceManager, queryId.ToString(), 120))

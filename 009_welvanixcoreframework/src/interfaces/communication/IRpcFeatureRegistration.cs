@@ -8,6 +8,6 @@ namespace welvanix.core.framework.interfaces.communication
         /// <summary>
         /// Returns this instance so that several registrations can be chained.
         /// </summary>
-        IRpcFeatureRegistration RegisterRpcFeature(string serviceName, Func<object> rpcServiceFactory, bool isLocalSingleton, bool isGlobalSingleton);
+        IRpcFeatureRegistration RegisterRpcFeature(string serviceName, Func<object> rpcServiceFactory, bool isLocalSingleton = true, bool isGlobalSingleton = false);
     }
 }

@@ -27,6 +27,7 @@ using welvanix.core.framework.services.netMQ.broker;
 using welvanix.core.framework.services.netMQ.broker.clients;
 using welvanix.core.framework.services.netMQ.broker.interfaces;
 using welvanix.core.framework.services.netMQ.procedureCalls;
+using welvanix.core.framework.services.security.certificates;
 
 namespace welvanix.core.framework.services.netMQ;
 
@@ -588,7 +589,7 @@ public sealed class NetMQBrokerService
 
                     sslStream.AuthenticateAsServer(
                         certificates.GetCertificate(
-                            CertificateTypes.PrimaryFunctions));
+                            CertificatesService.NetMqSslPrivateCertificateId));
 
                     infoBuilder
                         .AppendLine()
@@ -631,7 +632,7 @@ public sealed class NetMQBrokerService
                         .Append("  + Broker-Stub created");                   
                 }
             }
-            else if (ServiceManager.CurrentRunLevel < RunLevel.Tests)
+            else if (ServiceManager.CurrentRunLevel < RunLevel.Deactivate)
             {
                 LogWarning(
                     "No client connection accepted!");

@@ -118,7 +118,7 @@ namespace welvanix.core.framework.services.system
 
             // Subscribe before reading host details, but until the environment values are set, the
             // self-check compares against a null host name.
-            consumerId = messageBus.Subscribe<SystemControlNotificationData>("system", onProcessControlNotification, false, true, "control");
+            consumerId = messageBus.Subscribe<SystemControlNotificationData>("system", onProcessControlNotification, false, true, new[] { "control" });
 
             dnsHostName = environment!.DnsHostName;
             processId = environment.ProcessId;
@@ -127,7 +127,7 @@ namespace welvanix.core.framework.services.system
         ///<inheritdoc/>
         protected override void Exit()
         {
-            messageBus.Unsubscribe(consumerId, "system", "control");
+            messageBus.Unsubscribe(consumerId, "system", new[] { "control" });
 
             base.Exit();
         }

@@ -165,7 +165,7 @@ public sealed class RpcService : Service, IRpc, IFeature
         // own responses.
         responseExchangeKey = $"{environment.HostName}_{environment.ProcessId}_{Guid.NewGuid().ToString().Replace("-", string.Empty)}";
         responseConsumerId =
-            messageBus.Subscribe(responseExchangeName, (RpcResponseData response) => onResponseReceived(response), false, false, responseExchangeKey);
+            messageBus.Subscribe(responseExchangeName, (RpcResponseData response) => onResponseReceived(response), false, false, new[] { responseExchangeKey });
         // Configuration overrides the constructor values here, before the keep-alive thread starts
         // using them.
         retrySeconds = applicationConfiguration.GetValue("rpc.retrySeconds", retrySeconds);
@@ -191,10 +191,10 @@ public sealed class RpcService : Service, IRpc, IFeature
         stopKeepAliveThread.Set();
         keepAliveThread?.Join(1000);
 
-        messageBus.Unsubscribe(responseConsumerId, responseExchangeName, responseExchangeKey);
+        messageBus.Unsubscribe(responseConsumerId, responseExchangeName, new[] { responseExchangeKey });
         foreach (var kvp in requestConsumerIds)
         {
-            messageBus.Unsubscribe(kvp.Value, "rpc.request", kvp.Key);
+            messageBus.Unsubscribe(kvp.Value, "rpc.request", new[] { kvp.Key });
         }
 
         if (applicationConfiguration.GetValue("rpc.log.statistics", false) && services.Count > 0)
@@ -209,14 +209,14 @@ public sealed class RpcService : Service, IRpc, IFeature
     private void attachFeature(string serviceName, bool isGlobalSingleton)
     {
         requestConsumerIds[serviceName] = messageBus.Subscribe("rpc.request",
-            (RpcRequestData request) => onRequestReceived(request), isGlobalSingleton, false, serviceName);
+            (RpcRequestData request) => onRequestReceived(request), isGlobalSingleton, false, new[] { serviceName });
     }
 
     private void detachFeature(string serviceName)
     {
         if (requestConsumerIds.TryRemove(serviceName, out var consumerId))
         {
-            messageBus.Unsubscribe(consumerId, "rpc.request", serviceName);
+            messageBus.Unsubscribe(consumerId, "rpc.request", new[] { serviceName });
         }
     }
 
@@ -271,7 +271,7 @@ public sealed class RpcService : Service, IRpc, IFeature
 
     private void onResponseReceived(RpcResponseData response)
     {
-        if (response.ResponseType == RpcResponseType.KeepAlive)
+        if (response.ResponseType == RpcResponseData.ResponseTypeKeepAlive)
         {
             if (pendingRpcs.TryGetValue(response.RequestId, out var pendingRpcRequest))
             {

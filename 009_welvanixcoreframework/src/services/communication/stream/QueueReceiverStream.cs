@@ -32,14 +32,14 @@ namespace welvanix.core.framework.services.communication.stream
             this.streamId = streamId;
             this.readTimeOutSeconds = serviceManager.GetFeature<IApplicationConfiguration>(true).GetValue("communication.queueStream.receiver.readTimeOutSeconds", readTimeOutSeconds);
 
-            this.consumerId = messageBus.Subscribe<StreamData<T>>(DataQueueName, receiveData, false, exclusive: true, routingConditions: this.streamId);
+            this.consumerId = messageBus.Subscribe<StreamData<T>>(DataQueueName, receiveData, receiveExclusive: true, receiveAllMessages: false, keys: new[] { this.streamId });
         }
 
         public void Dispose()
         {
             streamClosed?.Dispose();
             dataReceived?.Dispose();
-            this.messageBus.Unsubscribe(this.consumerId, DataQueueName, streamId);
+            this.messageBus.Unsubscribe(this.consumerId, DataQueueName, new[] { streamId });
         }
 
         private void receiveData(StreamData<T> streamData)

@@ -56,7 +56,7 @@ namespace welvanix.core.framework.services.communication.stream
             // Acknowledgments share one queue, so the stream id is used as the consistent hash key
             // to route them back to this sender.
             consumerId = messageBus.Subscribe<int>(AcknowledgmentQueueName, ReceiveAcknowledgment,
-                exclusiveConsumer: false, consistentHashExchangeKeys: streamId);
+                receiveExclusive: false, keys: new[] { streamId });
         }
 
         public void Dispose()
@@ -71,7 +71,7 @@ namespace welvanix.core.framework.services.communication.stream
             };
             // Published before unsubscribing, so no acknowledgment is awaited for it.
             WriteStreamData(streamData);
-            messageBus.Unsubscribe(consumerId, AcknowledgmentQueueName, consistentHashExchangeKeys: streamId);
+            messageBus.Unsubscribe(consumerId, AcknowledgmentQueueName, new[] { streamId });
         }
 
         private void ReceiveAcknowledgment(int transactionId)

@@ -63,7 +63,7 @@ namespace welvanix.core.framework.services.communication.sync
 
             lock (this.access)
             {
-                this.responseConsumerId = this.messageBus.Subscribe<SynchronizationData<T>>(SyncResponseExchangeName, this.onSynchronizationResponseReceived, false, true, typeof(T).Name);
+                this.responseConsumerId = this.messageBus.Subscribe<SynchronizationData<T>>(SyncResponseExchangeName, this.onSynchronizationResponseReceived, false, true, new[] { typeof(T).Name });
 
                 try
                 {
@@ -98,8 +98,8 @@ namespace welvanix.core.framework.services.communication.sync
 
         protected override void Exit()
         {
-            this.messageBus.Unsubscribe(this.responseConsumerId, SyncResponseExchangeName, typeof(T).Name);
-            this.messageBus.Unsubscribe(this.requestConsumerId, SyncRequestExchangeName, typeof(T).Name);
+            this.messageBus.Unsubscribe(this.responseConsumerId, SyncResponseExchangeName, new[] { typeof(T).Name });
+            this.messageBus.Unsubscribe(this.requestConsumerId, SyncRequestExchangeName, new[] { typeof(T).Name });
 
             base.Exit();
         }
@@ -141,7 +141,7 @@ namespace welvanix.core.framework.services.communication.sync
         {
             lock (this.access)
             {
-                this.requestConsumerId = this.messageBus.Subscribe<object>(SyncRequestExchangeName, this.onDataSynchronizationRequestReceived, false, false, typeof(T).Name);
+                this.requestConsumerId = this.messageBus.Subscribe<object>(SyncRequestExchangeName, this.onDataSynchronizationRequestReceived, false, false, new[] { typeof(T).Name });
             }
         }
 

@@ -5,13 +5,11 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using welvanix.core.utilities.logging;
-using welvanix.core.utilities.netMQ;
 using welvanix.core.framework.data.netMQ;
 using welvanix.core.framework.services.netMQ.broker.interfaces;
 using welvanix.core.framework.services.netMQ.broker.messaging;
 using welvanix.core.framework.services.netMQ.broker.statistics;
-using welvanix.core.framework.services.netMQ.broker.types;
+using welvanix.core.framework.constants.netMQ;
 using welvanix.core.framework.services.netMQ.broker.status;
 
 namespace welvanix.core.framework.services.netMQ.broker;
@@ -69,7 +67,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(tenantName, out var tenantBroker))
     {
-      client.TenantPermissionsNotRead(methodCallId, tenantName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.TenantPermissionsNotRead(methodCallId, tenantName, BrokerErrorCodes.TenantNotExist);
       return null;
     }
 
@@ -80,13 +78,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!users.ContainsKey(userId))
     {
-      client.TenantPermissionNotAdded(methodCallId, tenantName, (uint) ReplyParameterErrorCode.UserNotFound);
+      client.TenantPermissionNotAdded(methodCallId, tenantName, BrokerErrorCodes.UserIdInvalid);
       return;
     }
 
     if (!tenantBrokers.TryGetValue(tenantName, out var tenantBroker))
     {
-      client.TenantPermissionNotAdded(methodCallId, tenantName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.TenantPermissionNotAdded(methodCallId, tenantName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -97,13 +95,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!users.ContainsKey(userId))
     {
-      client.TenantPermissionNotDeleted(methodCallId, tenantName, (uint) ReplyParameterErrorCode.UserNotFound);
+      client.TenantPermissionNotDeleted(methodCallId, tenantName, BrokerErrorCodes.UserIdInvalid);
       return;
     }
 
     if (!tenantBrokers.TryGetValue(tenantName, out var tenantBroker))
     {
-      client.TenantPermissionNotDeleted(methodCallId, tenantName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.TenantPermissionNotDeleted(methodCallId, tenantName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -118,7 +116,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(tenantName, out var tenantBroker))
     {
-      client.ConnectionRejected(methodCallId, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.ConnectionRejected(methodCallId, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -129,7 +127,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (client.Tenant == null || !tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.ConnectionClosed(methodCallId, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.ConnectionClosed(methodCallId, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -145,7 +143,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.ConnectionNotKeptAlive(methodCallId, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.ConnectionNotKeptAlive(methodCallId, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -160,7 +158,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.ExchangeNotCreated(methodCallId, exchangeName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.ExchangeNotCreated(methodCallId, exchangeName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -172,7 +170,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.ExchangeNotDeleted(methodCallId, exchangeName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.ExchangeNotDeleted(methodCallId, exchangeName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -184,7 +182,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.QueueNotCreated(methodCallId, queueName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.QueueNotCreated(methodCallId, queueName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -196,7 +194,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.QueueNotBound(methodCallId, exchangeName, queueName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -207,7 +205,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.QueueNotUnbound(methodCallId, exchangeName, queueName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.QueueNotUnbound(methodCallId, exchangeName, queueName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -218,7 +216,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.QueueNotSubscribed(methodCallId, queueName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.QueueNotSubscribed(methodCallId, queueName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -229,7 +227,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.QueueNotUnsubscribed(methodCallId, queueName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.QueueNotUnsubscribed(methodCallId, queueName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -241,7 +239,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.ReceiverIsNotAvailable(methodCallId, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.ReceiverIsNotAvailable(methodCallId, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -252,7 +250,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(client.Tenant, out var tenantBroker))
     {
-      client.QueueNotDeleted(methodCallId, queueName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.QueueNotDeleted(methodCallId, queueName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -268,7 +266,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!tenantBrokers.TryGetValue(message.SendingClient.Tenant, out var tenantBroker))
     {
-      if ((message.NotifyFlags & NotifyType.MessageDelivered) != 0) client.MessageNotDelivered(methodCallId, (uint) ReplyParameterErrorCode.TenantNotFound);
+      if ((message.NotifyFlags & NotifyFlags.Delivered) != 0) client.MessageNotDelivered(methodCallId, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -295,13 +293,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.UserNotCreated(methodCallId, userName, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.UserNotCreated(methodCallId, userName, BrokerErrorCodes.AccessDenied);
       return;
     }
 
     if (users.Values.Any(u => u.User.Name.Equals(userName, StringComparison.OrdinalIgnoreCase)))
     {
-      client.UserNotCreated(methodCallId, userName, (uint) ReplyParameterErrorCode.UserAlreadyExists);
+      client.UserNotCreated(methodCallId, userName, BrokerErrorCodes.UserNameStillExist);
       return;
     }
 
@@ -314,19 +312,19 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.UserNotChanged(methodCallId, userId, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.UserNotChanged(methodCallId, userId, BrokerErrorCodes.AccessDenied);
       return;
     }
 
     if (!users.TryGetValue(userId, out var brokerUserData))
     {
-      client.UserNotChanged(methodCallId, userId, (uint) ReplyParameterErrorCode.UserNotFound);
+      client.UserNotChanged(methodCallId, userId, BrokerErrorCodes.UserIdInvalid);
       return;
     }
 
     if (users.Values.Any(u => u.User.Id != userId && u.User.Name.Equals(userName, StringComparison.OrdinalIgnoreCase)))
     {
-      client.UserNotChanged(methodCallId, userId, (uint) ReplyParameterErrorCode.UserAlreadyExists);
+      client.UserNotChanged(methodCallId, userId, BrokerErrorCodes.UserNameStillExist);
       return;
     }
 
@@ -351,13 +349,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
     {
       if (!users.TryGetValue(userId, out var brokerUserData))
       {
-        client.UserPasswordNotChanged(methodCallId, userId, (uint) ReplyParameterErrorCode.UserNotFound);
+        client.UserPasswordNotChanged(methodCallId, userId, BrokerErrorCodes.UserIdInvalid);
         return;
       }
 
       if (!verifyPasswordHash(oldPassword, brokerUserData.PasswordHash))
       {
-        client.UserPasswordNotChanged(methodCallId, userId, (uint) ReplyParameterErrorCode.InvalidPassword);
+        client.UserPasswordNotChanged(methodCallId, userId, BrokerErrorCodes.UserOrPasswordWrong);
         return;
       }
 
@@ -366,13 +364,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
     }
     else if (!hasPermissions)
     {
-      client.UserPasswordNotChanged(methodCallId, userId, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.UserPasswordNotChanged(methodCallId, userId, BrokerErrorCodes.AccessDenied);
     }
     else
     {
       if (!users.TryGetValue(userId, out var brokerUserData))
       {
-        client.UserPasswordNotChanged(methodCallId, userId, (uint) ReplyParameterErrorCode.UserNotFound);
+        client.UserPasswordNotChanged(methodCallId, userId, BrokerErrorCodes.UserIdInvalid);
         return;
       }
 
@@ -385,13 +383,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.UserNotDeleted(methodCallId, userId, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.UserNotDeleted(methodCallId, userId, BrokerErrorCodes.AccessDenied);
       return;
     }
 
     if (!users.TryRemove(userId, out _))
     {
-      client.UserNotDeleted(methodCallId, userId, (uint) ReplyParameterErrorCode.UserNotFound);
+      client.UserNotDeleted(methodCallId, userId, BrokerErrorCodes.UserIdInvalid);
       return;
     }
 
@@ -407,13 +405,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.UserNotRead(methodCallId, userId, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.UserNotRead(methodCallId, userId, BrokerErrorCodes.AccessDenied);
       return null;
     }
 
     if (!users.TryGetValue(userId, out var brokerUserData))
     {
-      client.UserNotRead(methodCallId, userId, (uint) ReplyParameterErrorCode.UserNotFound);
+      client.UserNotRead(methodCallId, userId, BrokerErrorCodes.UserIdInvalid);
       return null;
     }
 
@@ -425,7 +423,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.UserPermissionsNotRead(methodCallId, userId, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.UserPermissionsNotRead(methodCallId, userId, BrokerErrorCodes.AccessDenied);
       return null;
     }
 
@@ -435,7 +433,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
     {
       // check whether the user is a broker admin
       if (brokerAdminUserIds.Contains(userId))
-        result.Add(new PermissionData {TenantName = null, UserId = userId, AccessMask = AccessRight.Administrate});
+        result.Add(new PermissionData {TenantName = null, UserId = userId, AccessMask = AccessMasks.AdministrateBroker});
     }
 
     // search all tenants
@@ -461,7 +459,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.UsersNotRead(methodCallId, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.UsersNotRead(methodCallId, BrokerErrorCodes.AccessDenied);
       return null;
     }
 
@@ -476,13 +474,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.TenantNotCreated(methodCallId, tenantName, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.TenantNotCreated(methodCallId, tenantName, BrokerErrorCodes.AccessDenied);
       return;
     }
 
     if (tenantBrokers.ContainsKey(tenantName))
     {
-      client.TenantNotCreated(methodCallId, tenantName, (uint) ReplyParameterErrorCode.TenantAlreadyExists);
+      client.TenantNotCreated(methodCallId, tenantName, BrokerErrorCodes.TenantStillExist);
       return;
     }
 
@@ -495,13 +493,13 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.TenantNotDeleted(methodCallId, tenantName, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.TenantNotDeleted(methodCallId, tenantName, BrokerErrorCodes.AccessDenied);
       return;
     }
 
     if (!tenantBrokers.TryRemove(tenantName, out var tenantBroker))
     {
-      client.TenantNotDeleted(methodCallId, tenantName, (uint) ReplyParameterErrorCode.TenantNotFound);
+      client.TenantNotDeleted(methodCallId, tenantName, BrokerErrorCodes.TenantNotExist);
       return;
     }
 
@@ -514,7 +512,7 @@ public sealed class NetMQBroker : INetMQBroker, ITenantBroker, IDisposable, IUse
   {
     if (!checkPermissions(client.UserId))
     {
-      client.TenantsNotRead(methodCallId, (uint) ReplyParameterErrorCode.InsufficientPermissions);
+      client.TenantsNotRead(methodCallId, BrokerErrorCodes.AccessDenied);
       return null;
     }
 

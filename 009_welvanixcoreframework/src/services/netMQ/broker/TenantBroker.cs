@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using welvanix.core.framework.constants.netMQ;
 using welvanix.core.framework.data.netMQ;
 using welvanix.core.framework.services.netMQ.broker.interfaces;
 using welvanix.core.framework.services.netMQ.broker.messaging;
@@ -46,7 +47,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 TenantName = this.name,
                 UserId = initialTenantAdminUserId,
-                AccessMask = BrokerRights.AdministrateTenant
+                AccessMask = AccessMasks.AdministrateTenant
             });
 
             // Initialize connection keep alives
@@ -108,7 +109,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             if (!name.Equals(tenantName))
             {
                 if (client != null)
-                    client.TenantPermissionsNotRead(methodCallId, tenantName, BrokerErrorCode.WrongTenantName);
+                    client.TenantPermissionsNotRead(methodCallId, tenantName, BrokerErrorCodes.TenantNotExist);
                 throw new Exception("Wrong tenant name");
             }
 
@@ -132,7 +133,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             if (!name.Equals(tenantName))
             {
                 if (client != null)
-                    client.TenantPermissionNotAdded(methodCallId, tenantName, BrokerErrorCode.WrongTenantName);
+                    client.TenantPermissionNotAdded(methodCallId, tenantName, BrokerErrorCodes.TenantNotExist);
                 return;
             }
 
@@ -152,7 +153,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             if (!name.Equals(tenantName))
             {
                 if (client != null)
-                    client.TenantPermissionNotDeleted(methodCallId, tenantName, BrokerErrorCode.WrongTenantName);
+                    client.TenantPermissionNotDeleted(methodCallId, tenantName, BrokerErrorCodes.TenantNotExist);
                 return;
             }
 
@@ -417,10 +418,10 @@ namespace welvanix.core.framework.services.netMQ.broker
         private void tenantPermissionAdd(INetMQBrokerClient client, long methodCallId, int userId, long accessMask)
         {
             if (!permissions.Any(p =>
-                    p.UserId == client.UserId && (p.AccessMask & BrokerRights.AdministrateTenant) ==
-                    BrokerRights.AdministrateTenant))
+                    p.UserId == client.UserId && (p.AccessMask & AccessMasks.AdministrateTenant) ==
+                    AccessMasks.AdministrateTenant))
             {
-                client?.TenantPermissionNotAdded(methodCallId, name, BrokerErrorCode.AccessDenied);
+                client?.TenantPermissionNotAdded(methodCallId, name, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -437,19 +438,19 @@ namespace welvanix.core.framework.services.netMQ.broker
         private void tenantPermissionDelete(INetMQBrokerClient client, long methodCallId, int userId, long accessMask)
         {
             if (!permissions.Any(p =>
-                    p.UserId == client.UserId && (p.AccessMask & BrokerRights.AdministrateTenant) ==
-                    BrokerRights.AdministrateTenant))
+                    p.UserId == client.UserId && (p.AccessMask & AccessMasks.AdministrateTenant) ==
+                    AccessMasks.AdministrateTenant))
             {
-                client?.TenantPermissionNotDeleted(methodCallId, name, BrokerErrorCode.AccessDenied);
+                client?.TenantPermissionNotDeleted(methodCallId, name, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
             // never delete last admin right
             if (permissions.Count(p =>
                     (p.UserId != userId || p.AccessMask != accessMask) &&
-                    (p.AccessMask & BrokerRights.AdministrateTenant) == BrokerRights.AdministrateTenant) == 0)
+                    (p.AccessMask & AccessMasks.AdministrateTenant) == AccessMasks.AdministrateTenant) == 0)
             {
-                client?.TenantPermissionNotDeleted(methodCallId, name, BrokerErrorCode.CanNotDeleteLastPermission);
+                client?.TenantPermissionNotDeleted(methodCallId, name, BrokerErrorCodes.CanNotRemoveLastTenantAdmin);
                 return;
             }
 
@@ -463,7 +464,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             var userId = userManagement.GetUserId(userName, password);
             if (userId < 0)
             {
-                client.ConnectionRejected(methodCallId, BrokerErrorCode.UserOrPasswordWrong);
+                client.ConnectionRejected(methodCallId, BrokerErrorCodes.UserOrPasswordWrong);
                 netMQDiagnostic?.LogError(
                     $"Connection from client {client.ClientName} to tenant {name} with user {userName} failed: UserOrPasswordWrong");
                 return;
@@ -477,7 +478,7 @@ namespace welvanix.core.framework.services.netMQ.broker
 
             if (accessMask == 0)
             {
-                client.ConnectionRejected(methodCallId, BrokerErrorCode.AccessDenied);
+                client.ConnectionRejected(methodCallId, BrokerErrorCodes.AccessDenied);
                 netMQDiagnostic?.LogError(
                     $"Connection from client {client.ClientName} to tenant {name} with user {userName} failed: AccessDenied");
                 return;
@@ -501,11 +502,11 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 if (client == null || !connections.Remove(client))
                 {
-                    client?.ConnectionClosed(methodCallId, BrokerErrorCode.ConnectionNotEstablished);
+                    client?.ConnectionClosed(methodCallId, BrokerErrorCodes.NotConnected);
                 }
                 else
                 {
-                    client.ConnectionClosed(methodCallId, BrokerErrorCode.Success);
+                    client.ConnectionClosed(methodCallId, BrokerErrorCodes.Success);
                     performanceCounter.RemoveConnection();
                 }
 
@@ -552,22 +553,22 @@ namespace welvanix.core.framework.services.netMQ.broker
                 return;
             }
 
-            client.ConnectionNotKeptAlive(methodCallId, BrokerErrorCode.ConnectionNotEstablished);
+            client.ConnectionNotKeptAlive(methodCallId, BrokerErrorCodes.NotConnected);
         }
 
         private void exchangeCreate(INetMQBrokerClient client, long methodCallId, string exchangeName, bool autoDelete)
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.ExchangeNotCreated(methodCallId, exchangeName, BrokerErrorCode.ConnectionNotEstablished);
+                client?.ExchangeNotCreated(methodCallId, exchangeName, BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.CreatePublishTopic)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.ManageExchange)) != 0))
             {
-                client.ExchangeNotCreated(methodCallId, exchangeName, BrokerErrorCode.AccessDenied);
+                client.ExchangeNotCreated(methodCallId, exchangeName, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -585,15 +586,15 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.ExchangeNotDeleted(methodCallId, exchangeName, BrokerErrorCode.ConnectionNotEstablished);
+                client?.ExchangeNotDeleted(methodCallId, exchangeName, BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.CreatePublishTopic)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.ManageExchange)) != 0))
             {
-                client.ExchangeNotDeleted(methodCallId, exchangeName, BrokerErrorCode.AccessDenied);
+                client.ExchangeNotDeleted(methodCallId, exchangeName, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -601,7 +602,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to delete exchange {exchangeName} from client {client.ClientName}: ExchangeNotExist");
-                client.ExchangeNotDeleted(methodCallId, exchangeName, BrokerErrorCode.ExchangeNotExist);
+                client.ExchangeNotDeleted(methodCallId, exchangeName, BrokerErrorCodes.ExchangeNotExist);
                 return;
             }
 
@@ -623,15 +624,15 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.QueueNotCreated(methodCallId, queueName, BrokerErrorCode.ConnectionNotEstablished);
+                client?.QueueNotCreated(methodCallId, queueName, BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.CreatePublishQueue)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.ManageQueue)) != 0))
             {
-                client.QueueNotCreated(methodCallId, queueName, BrokerErrorCode.AccessDenied);
+                client.QueueNotCreated(methodCallId, queueName, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -650,15 +651,15 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.QueueNotDeleted(methodCallId, queueName, BrokerErrorCode.ConnectionNotEstablished);
+                client?.QueueNotDeleted(methodCallId, queueName, BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.CreatePublishQueue)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.ManageQueue)) != 0))
             {
-                client.QueueNotDeleted(methodCallId, queueName, BrokerErrorCode.AccessDenied);
+                client.QueueNotDeleted(methodCallId, queueName, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -666,7 +667,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to delete queue {queueName} from client {client.ClientName}: QueueNotExist");
-                client.QueueNotDeleted(methodCallId, queueName, BrokerErrorCode.QueueNotExist);
+                client.QueueNotDeleted(methodCallId, queueName, BrokerErrorCodes.QueueNotExist);
                 return;
             }
 
@@ -686,16 +687,16 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCode.ConnectionNotEstablished);
+                client?.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.CreatePublishTopic |
-                                     BrokerRights.CreatePublishQueue)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.ManageExchange |
+                                     AccessMasks.ManageQueue)) != 0))
             {
-                client.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCode.AccessDenied);
+                client.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -703,7 +704,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to bind queue {queueName} to exchange {exchangeName} from client {client.ClientName}: ExchangeNotExist");
-                client.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCode.ExchangeNotExist);
+                client.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCodes.ExchangeNotExist);
                 return;
             }
 
@@ -711,7 +712,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to bind queue {queueName} to exchange {exchangeName} from client {client.ClientName}: QueueNotExist");
-                client.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCode.QueueNotExist);
+                client.QueueNotBound(methodCallId, exchangeName, queueName, BrokerErrorCodes.QueueNotExist);
                 return;
             }
 
@@ -724,16 +725,16 @@ namespace welvanix.core.framework.services.netMQ.broker
             if (client == null || !connections.ContainsKey(client))
             {
                 client?.QueueNotUnbound(methodCallId, exchangeName, queueName,
-                    BrokerErrorCode.ConnectionNotEstablished);
+                    BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.CreatePublishTopic |
-                                     BrokerRights.CreatePublishQueue)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.ManageExchange |
+                                     AccessMasks.ManageQueue)) != 0))
             {
-                client.QueueNotUnbound(methodCallId, exchangeName, queueName, BrokerErrorCode.AccessDenied);
+                client.QueueNotUnbound(methodCallId, exchangeName, queueName, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -741,7 +742,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to unbind queue {queueName} from {exchangeName} from client {client.ClientName}: ExchangeNotExist");
-                client.QueueNotUnbound(methodCallId, exchangeName, queueName, BrokerErrorCode.ExchangeNotExist);
+                client.QueueNotUnbound(methodCallId, exchangeName, queueName, BrokerErrorCodes.ExchangeNotExist);
                 return;
             }
 
@@ -749,7 +750,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to unbind queue {queueName} from {exchangeName} from client {client.ClientName}: QueueNotExist");
-                client.QueueNotUnbound(methodCallId, exchangeName, queueName, BrokerErrorCode.QueueNotExist);
+                client.QueueNotUnbound(methodCallId, exchangeName, queueName, BrokerErrorCodes.QueueNotExist);
                 return;
             }
 
@@ -763,15 +764,15 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.QueueNotSubscribed(methodCallId, queueName, BrokerErrorCode.ConnectionNotEstablished);
+                client?.QueueNotSubscribed(methodCallId, queueName, BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.SubscribeQueue)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.Subscribe)) != 0))
             {
-                client.QueueNotSubscribed(methodCallId, queueName, BrokerErrorCode.AccessDenied);
+                client.QueueNotSubscribed(methodCallId, queueName, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -784,7 +785,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to subscribe queue {queueName} from client {client.ClientName}: QueueNotExist");
-                client.QueueNotSubscribed(methodCallId, queueName, BrokerErrorCode.QueueNotExist);
+                client.QueueNotSubscribed(methodCallId, queueName, BrokerErrorCodes.QueueNotExist);
             }
         }
 
@@ -793,7 +794,7 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.QueueNotUnsubscribed(methodCallId, queueName, BrokerErrorCode.ConnectionNotEstablished);
+                client?.QueueNotUnsubscribed(methodCallId, queueName, BrokerErrorCodes.NotConnected);
                 return;
             }
 
@@ -822,7 +823,7 @@ namespace welvanix.core.framework.services.netMQ.broker
             {
                 netMQDiagnostic?.LogDebug(
                     $"Failed to unsubscribe queue {queueName} from client {client.ClientName}: QueueNotExist");
-                client.QueueNotUnsubscribed(methodCallId, queueName, BrokerErrorCode.QueueNotExist);
+                client.QueueNotUnsubscribed(methodCallId, queueName, BrokerErrorCodes.QueueNotExist);
             }
         }
 
@@ -831,7 +832,7 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                client?.ReceiverIsNotAvailable(methodCallId, BrokerErrorCode.ConnectionNotEstablished);
+                client?.ReceiverIsNotAvailable(methodCallId, BrokerErrorCodes.NotConnected);
                 return;
             }
 
@@ -839,11 +840,11 @@ namespace welvanix.core.framework.services.netMQ.broker
                     ? exchange.IsReceiverAvailable(key)
                     : queues.TryGetValue(exchangeOrQueueName, out Queue queue) && queue.IsReceiverAvailable())
             {
-                client.ReceiverIsAvailable(methodCallId, BrokerErrorCode.Success);
+                client.ReceiverIsAvailable(methodCallId, BrokerErrorCodes.Success);
             }
             else
             {
-                client.ReceiverIsNotAvailable(methodCallId, BrokerErrorCode.Success);
+                client.ReceiverIsNotAvailable(methodCallId, BrokerErrorCodes.Success);
             }
         }
 
@@ -851,18 +852,18 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             if (client == null || !connections.ContainsKey(client))
             {
-                if ((message.NotifyFlags & MessageNotifyFlags.SendingClientNotification) != 0)
+                if ((message.NotifyFlags & NotifyFlags.Delivered) != 0)
                     client?.MessageNotDelivered(message.SendingClientMessageId,
-                        BrokerErrorCode.ConnectionNotEstablished);
+                        BrokerErrorCodes.NotConnected);
                 return;
             }
 
             if (!permissions.Any(p =>
                     p.UserId == client.UserId &&
-                    (p.AccessMask & (BrokerRights.AdministrateTenant | BrokerRights.PublishMessage)) != 0))
+                    (p.AccessMask & (AccessMasks.AdministrateTenant | AccessMasks.Publish)) != 0))
             {
-                if ((message.NotifyFlags & MessageNotifyFlags.SendingClientNotification) != 0)
-                    client.MessageNotDelivered(message.SendingClientMessageId, BrokerErrorCode.AccessDenied);
+                if ((message.NotifyFlags & NotifyFlags.Delivered) != 0)
+                    client.MessageNotDelivered(message.SendingClientMessageId, BrokerErrorCodes.AccessDenied);
                 return;
             }
 
@@ -881,9 +882,9 @@ namespace welvanix.core.framework.services.netMQ.broker
                 return;
             }
 
-            if ((message.NotifyFlags & MessageNotifyFlags.SendingClientNotification) != 0)
+            if ((message.NotifyFlags & NotifyFlags.Delivered) != 0)
                 client.MessageNotDelivered(message.SendingClientMessageId,
-                    BrokerErrorCode.ExchangeAndQueueNotExist);
+                    BrokerErrorCodes.ExchangeOrQueueDoesNotExist);
         }
 
         private void messageFinished(string queueName, long clientMessageId)

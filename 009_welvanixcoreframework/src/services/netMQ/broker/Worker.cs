@@ -57,7 +57,7 @@ namespace welvanix.core.framework.services.netMQ.broker
         /// Called on the worker thread itself, the action runs inline by default, so a queued
         /// action that waits for another queued action does not deadlock.
         /// </summary>
-        public void AddWorkItem(Action<object[]> action, object[] parameters, bool continueWithCurrentThread = true)
+        public void AddWorkItem(Action<object[]> action, object[] parameters = null, bool continueWithCurrentThread = true)
         {
             Interlocked.Increment(ref addedItemCount);
             // id stays -1 until the thread starts, so early calls always queue.

@@ -7,6 +7,7 @@ using System.Timers;
 using welvanix.core.framework.constants.netMQ;
 using welvanix.core.framework.data.netMQ;
 using welvanix.core.framework.interfaces.netMQ;
+using welvanix.core.framework.services.netMQ.broker.clients;
 using welvanix.core.framework.services.netMQ.broker.messaging;
 using welvanix.core.framework.services.netMQ.procedureCalls;
 using Newtonsoft.Json.Linq;
@@ -68,37 +69,37 @@ namespace welvanix.core.framework.services.netMQ.clients
             procedureCallManager = procedureCallManagerFactory.CreateProcedureCallManager(procedureCallStreamReader, procedureCallStreamWriter, new Dictionary<int, Action<object[]>>
             {
                 // Key / Reply
-                {(int)ProcedureCalls.CreateUserReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.ChangeUserReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.ChangeUserPasswordReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.DeleteUserReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.ReadUserReply, parameters => { handleRemoteMethodCall<UserData>(parameters, 3, 2); }},
-                {(int)ProcedureCalls.ReadUserPermissionsReply, parameters => { handleRemoteMethodCall<PermissionData[]>(parameters, 3, 2); }},
-                {(int)ProcedureCalls.ReadUsersReply, parameters => { handleRemoteMethodCall<UserData[]>(parameters, 2, 1); }},
-                {(int)ProcedureCalls.CreateTenantReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.DeleteTenantReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.ReadTenantsReply, parameters => { handleRemoteMethodCall<string[]>(parameters, 2, 1); }},
-                {(int)ProcedureCalls.ReadTenantPermissionsReply, parameters => { handleRemoteMethodCall<PermissionData[]>(parameters, 3, 2); }},
-                {(int)ProcedureCalls.AddTenantPermissionReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.DeleteTenantPermissionReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.ConnectReply, handleConnect},
-                {(int)ProcedureCalls.PingReply, parameters => { handleRemoteMethodCall(parameters, 1); }},
-                {(int)ProcedureCalls.DisconnectReply, parameters => { handleRemoteMethodCall(parameters, 1); }},
-                {(int)ProcedureCalls.CreateExchangeReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.DeleteExchangeReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.CreateQueueReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.DeleteQueueReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.BindReply, parameters => { handleRemoteMethodCall(parameters, 3); }},
-                {(int)ProcedureCalls.UnbindReply, parameters => { handleRemoteMethodCall(parameters, 3); }},
-                {(int)ProcedureCalls.SubscribeReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.UnsubscribeReply, parameters => { handleRemoteMethodCall(parameters, 2); }},
-                {(int)ProcedureCalls.MessagePublished, handleMessagePublished},
-                {(int)ProcedureCalls.MessageProcessing, handleMessageProcessing},
-                {(int)ProcedureCalls.MessageDelivered, handleMessageDelivered},
-                {(int)ProcedureCalls.MessageProcessed, handleMessageProcessed},
-                {(int)ProcedureCalls.ReadTenantStatisticReply, parameters => { handleRemoteMethodCall<IntervalCounterData[]>(parameters, 3, 2); }},
-                {(int)ProcedureCalls.ReadQueueStatisticReply, parameters => { handleRemoteMethodCall<IntervalCounterData[]>(parameters, 4, 3); }},
-                {(int)ProcedureCalls.HasConsumerReply, parameters => { handleRemoteMethodCall<bool>(parameters, 2, 1); }}
+                {(int)NetworkStreamProcedureIds.CreateUser, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.ChangeUser, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.ChangeUserPassword, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.DeleteUser, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.ReadUser, parameters => { handleRemoteMethodCall<UserData>(parameters, 3, 2); }},
+                {(int)NetworkStreamProcedureIds.ReadUserPermissions, parameters => { handleRemoteMethodCall<PermissionData[]>(parameters, 3, 2); }},
+                {(int)NetworkStreamProcedureIds.ReadUsers, parameters => { handleRemoteMethodCall<UserData[]>(parameters, 2, 1); }},
+                {(int)NetworkStreamProcedureIds.CreateTenant, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.DeleteTenant, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.ReadTenants, parameters => { handleRemoteMethodCall<string[]>(parameters, 2, 1); }},
+                {(int)NetworkStreamProcedureIds.ReadTenantPermissions, parameters => { handleRemoteMethodCall<PermissionData[]>(parameters, 3, 2); }},
+                {(int)NetworkStreamProcedureIds.AddTenantPermission, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.DeleteTenantPermission, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.Connect, handleConnect},
+                {(int)NetworkStreamProcedureIds.KeepAliveConnection, parameters => { handleRemoteMethodCall(parameters, 1); }},
+                {(int)NetworkStreamProcedureIds.Close, parameters => { handleRemoteMethodCall(parameters, 1); }},
+                {(int)NetworkStreamProcedureIds.CreateExchange, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.DeleteExchange, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.CreateQueue, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.DeleteQueue, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.Bind, parameters => { handleRemoteMethodCall(parameters, 3); }},
+                {(int)NetworkStreamProcedureIds.Unbind, parameters => { handleRemoteMethodCall(parameters, 3); }},
+                {(int)NetworkStreamProcedureIds.Subscribe, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.Unsubscribe, parameters => { handleRemoteMethodCall(parameters, 2); }},
+                {(int)NetworkStreamProcedureIds.Publish, handleMessagePublished},
+                {(int)NetworkStreamProcedureIds.Process, handleMessageProcessing},
+                {(int)NetworkStreamProcedureIds.Delivered, handleMessageDelivered},
+                {(int)NetworkStreamProcedureIds.Processed, handleMessageProcessed},
+                {(int)NetworkStreamProcedureIds.TenantStatistic, parameters => { handleRemoteMethodCall<IntervalCounterData[]>(parameters, 3, 2); }},
+                {(int)NetworkStreamProcedureIds.QueueStatistic, parameters => { handleRemoteMethodCall<IntervalCounterData[]>(parameters, 4, 3); }},
+                {(int)NetworkStreamProcedureIds.HasConsumer, parameters => { handleRemoteMethodCall<bool>(parameters, 2, 1); }}
             }, () =>
             {
                 // Any stream failure clears isConnected, so later calls fail fast in
@@ -120,7 +121,7 @@ namespace welvanix.core.framework.services.netMQ.clients
                 {
                     // The ping skips checkConnection, so it also runs before Connect and after
                     // Close, until Close stops the timer.
-                    executeMethodCall((int)ProcedureCalls.Ping, 5000);
+                    executeMethodCall((int)NetworkStreamProcedureIds.KeepAliveConnection, 5000);
                 }
                 catch (Exception e)
                 {
@@ -138,112 +139,112 @@ namespace welvanix.core.framework.services.netMQ.clients
 
             // A timeout of -1 waits without limit, so these calls block until a reply arrives or
             // Close cancels them.
-            executeMethodCall((int)ProcedureCalls.CreateUser, -1, userName, password);
+            executeMethodCall((int)NetworkStreamProcedureIds.CreateUser, -1, userName, password);
         }
 
         public void ChangeUser(int userId, string userName, bool canAdministrateBroker)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.ChangeUser, -1, userId, userName, canAdministrateBroker);
+            executeMethodCall((int)NetworkStreamProcedureIds.ChangeUser, -1, userId, userName, canAdministrateBroker);
         }
 
         public void ChangeUserPassword(int userId, string oldPassword, string newPassword)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.ChangeUserPassword, -1, userId, oldPassword, newPassword);
+            executeMethodCall((int)NetworkStreamProcedureIds.ChangeUserPassword, -1, userId, oldPassword, newPassword);
         }
 
         public void DeleteUser(int userId)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.DeleteUser, -1, userId);
+            executeMethodCall((int)NetworkStreamProcedureIds.DeleteUser, -1, userId);
         }
 
         public UserData ReadUser(int userId)
         {
             checkConnection();
 
-            return executeMethodCall<UserData>((int)ProcedureCalls.ReadUser, -1, userId);
+            return executeMethodCall<UserData>((int)NetworkStreamProcedureIds.ReadUser, -1, userId);
         }
 
         public PermissionData[] ReadUserPermissions(int userId)
         {
             checkConnection();
 
-            return executeMethodCall<PermissionData[]>((int)ProcedureCalls.ReadUserPermissions, -1, userId);
+            return executeMethodCall<PermissionData[]>((int)NetworkStreamProcedureIds.ReadUserPermissions, -1, userId);
         }
 
         public UserData[] ReadUsers()
         {
             checkConnection();
 
-            return executeMethodCall<UserData[]>((int)ProcedureCalls.ReadUsers, -1);
+            return executeMethodCall<UserData[]>((int)NetworkStreamProcedureIds.ReadUsers, -1);
         }
 
         public void CreateTenant(string tenantName)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.CreateTenant, -1, tenantName);
+            executeMethodCall((int)NetworkStreamProcedureIds.CreateTenant, -1, tenantName);
         }
 
         public void DeleteTenant(string tenantName)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.DeleteTenant, -1, tenantName);
+            executeMethodCall((int)NetworkStreamProcedureIds.DeleteTenant, -1, tenantName);
         }
 
         public string[] ReadTenants()
         {
             checkConnection();
 
-            return executeMethodCall<string[]>((int)ProcedureCalls.ReadTenants, -1);
+            return executeMethodCall<string[]>((int)NetworkStreamProcedureIds.ReadTenants, -1);
         }
 
         public PermissionData[] ReadTenantPermissions(string tenantName)
         {
             checkConnection();
 
-            return executeMethodCall<PermissionData[]>((int)ProcedureCalls.ReadTenantPermissions, -1, tenantName);
+            return executeMethodCall<PermissionData[]>((int)NetworkStreamProcedureIds.ReadTenantPermissions, -1, tenantName);
         }
 
         public void AddTenantPermission(string tenantName, int userId, long accessMask)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.AddTenantPermission, -1, tenantName, userId, accessMask);
+            executeMethodCall((int)NetworkStreamProcedureIds.AddTenantPermission, -1, tenantName, userId, accessMask);
         }
 
         public void DeleteTenantPermission(string tenantName, int userId, long accessMask)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.DeleteTenantPermission, -1, tenantName, userId, accessMask);
+            executeMethodCall((int)NetworkStreamProcedureIds.DeleteTenantPermission, -1, tenantName, userId, accessMask);
         }
 
         public IntervalCounterData[] ReadTenantStatistic(string tenantName)
         {
             checkConnection();
 
-            return executeMethodCall<IntervalCounterData[]>((int)ProcedureCalls.ReadTenantStatistic, -1, tenantName);
+            return executeMethodCall<IntervalCounterData[]>((int)NetworkStreamProcedureIds.TenantStatistic, -1, tenantName);
         }
 
         public IntervalCounterData[] ReadQueueStatistic(string tenantName, string queueName)
         {
             checkConnection();
 
-            return executeMethodCall<IntervalCounterData[]>((int)ProcedureCalls.ReadQueueStatistic, -1, tenantName, queueName);
+            return executeMethodCall<IntervalCounterData[]>((int)NetworkStreamProcedureIds.QueueStatistic, -1, tenantName, queueName);
         }
 
         public void Connect(NetMQConnectionConfigurationData connectionConfiguration)
         {
             // Connect skips checkConnection because only the ConnectReply handler sets
             // isConnected.
-            executeMethodCall((int)ProcedureCalls.Connect, 10000, connectionConfiguration.Tenant, connectionConfiguration.UserName, connectionConfiguration.Password, connectionConfiguration.ClientName);
+            executeMethodCall((int)NetworkStreamProcedureIds.Connect, 10000, connectionConfiguration.Tenant, connectionConfiguration.UserName, connectionConfiguration.Password, connectionConfiguration.ClientName);
         }
 
         public void Close()
@@ -268,7 +269,7 @@ namespace welvanix.core.framework.services.netMQ.clients
                     {
                         // The disconnect waits at most 1 s so that Close cannot hang on an
                         // unresponsive broker.
-                        executeMethodCall((int)ProcedureCalls.Disconnect, 1000);
+                        executeMethodCall((int)NetworkStreamProcedureIds.Close, 1000);
                     }
                     catch (Exception e)
                     {
@@ -305,7 +306,7 @@ namespace welvanix.core.framework.services.netMQ.clients
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.CreateExchange, -1, exchangeName, autoDelete);
+            executeMethodCall((int)NetworkStreamProcedureIds.CreateExchange, -1, exchangeName, autoDelete);
         }
 
         public void DeleteExchange(string exchangeName)
@@ -313,35 +314,35 @@ namespace welvanix.core.framework.services.netMQ.clients
             checkConnection();
 
             // Deletion is bounded to 5 s while creation waits without limit.
-            executeMethodCall((int)ProcedureCalls.DeleteExchange, 5000, exchangeName);
+            executeMethodCall((int)NetworkStreamProcedureIds.DeleteExchange, 5000, exchangeName);
         }
 
         public void CreateQueue(string queueName, int messageTimeToLive)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.CreateQueue, -1, queueName, messageTimeToLive);
+            executeMethodCall((int)NetworkStreamProcedureIds.CreateQueue, -1, queueName, messageTimeToLive);
         }
 
         public void DeleteQueue(string queueName)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.DeleteQueue, 5000, queueName);
+            executeMethodCall((int)NetworkStreamProcedureIds.DeleteQueue, 5000, queueName);
         }
 
         public void Bind(string exchangeName, string queueName, string[] keys)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.Bind, -1, exchangeName, queueName, keys);
+            executeMethodCall((int)NetworkStreamProcedureIds.Bind, -1, exchangeName, queueName, keys);
         }
 
         public void Unbind(string exchangeName, string queueName, string[] keys)
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.Unbind, 1000, exchangeName, queueName, keys);
+            executeMethodCall((int)NetworkStreamProcedureIds.Unbind, 1000, exchangeName, queueName, keys);
         }
 
         public IQueueSubscriber Subscribe(string queueName, Action<string, byte[]> messageProcessor, bool exclusive)
@@ -355,7 +356,7 @@ namespace welvanix.core.framework.services.netMQ.clients
             // the processor stays registered.
             queueMessageProcessors[queueName] = messageProcessor;
 
-            executeMethodCall((int)ProcedureCalls.Subscribe, -1, queueName, clientSubscriberId, exclusive);
+            executeMethodCall((int)NetworkStreamProcedureIds.Subscribe, -1, queueName, clientSubscriberId, exclusive);
 
             // Dispose on the returned subscriber unsubscribes only once, because
             // ClientSubscriberId becomes -1 afterwards.
@@ -366,7 +367,7 @@ namespace welvanix.core.framework.services.netMQ.clients
         {
             checkConnection();
 
-            executeMethodCall((int)ProcedureCalls.Unsubscribe, 1000, queueSubscriber.QueueName, queueSubscriber.ClientSubscriberId);
+            executeMethodCall((int)NetworkStreamProcedureIds.Unsubscribe, 1000, queueSubscriber.QueueName, queueSubscriber.ClientSubscriberId);
         }
 
         public long Publish(string exchangeOrQueueName, string key, byte[] data, int notifyFlags = 0,
@@ -391,7 +392,7 @@ namespace welvanix.core.framework.services.netMQ.clients
             // wait, and its outcome is reported only through the notify handlers.
             var rpcId = Interlocked.Increment(ref nextId);
 
-            procedureCallManager.StartRpc((int)ProcedureCalls.PublishMessage, rpcId, exchangeOrQueueName, messageId, key, data, notifyFlags);
+            procedureCallManager.StartRpc((int)NetworkStreamProcedureIds.Publish, rpcId, exchangeOrQueueName, messageId, key, data, notifyFlags);
 
             return messageId;
         }
@@ -402,7 +403,7 @@ namespace welvanix.core.framework.services.netMQ.clients
 
 
             // 1000000 ms is roughly 16.7 minutes.
-            return executeMethodCall<bool>((int)ProcedureCalls.HasConsumer, 1000000, exchangeOrQueueName, key);
+            return executeMethodCall<bool>((int)NetworkStreamProcedureIds.HasConsumer, 1000000, exchangeOrQueueName, key);
         }
 
         public void Dispose()
@@ -434,7 +435,7 @@ namespace welvanix.core.framework.services.netMQ.clients
                     return;
                 }
 
-                if (errorCode == BrokerErrorCodes.OK)
+                if (errorCode == BrokerErrorCodes.Success)
                 {
                     // successfull
                     isConnected = true;
@@ -476,7 +477,7 @@ namespace welvanix.core.framework.services.netMQ.clients
                     return;
                 }
 
-                if (errorCode != BrokerErrorCodes.OK)
+                if (errorCode != BrokerErrorCodes.Success)
                 {
                     // failed
                     var errorText = $"RPC failed (remote procedure): {(BrokerErrorCodes.Names.TryGetValue(errorCode, out var errorCodeName) ? errorCodeName : errorCode.ToString())}";
@@ -516,7 +517,7 @@ namespace welvanix.core.framework.services.netMQ.clients
                     return;
                 }
 
-                if (errorCode != BrokerErrorCodes.OK)
+                if (errorCode != BrokerErrorCodes.Success)
                 {
                     // failed
                     var errorText = $"RPC failed (remote function): {(BrokerErrorCodes.Names.TryGetValue(errorCode, out var errorCodeName) ? errorCodeName : errorCode.ToString())}";
@@ -574,7 +575,7 @@ namespace welvanix.core.framework.services.netMQ.clients
 
             // With neither delivered nor processed notices requested, this is the last notice for
             // the message, so its context is dropped.
-            if ((messageNotifyContext.notifyFlags & (NotifyFlags.NotifyProcessed | NotifyFlags.NotifyDelivered)) == 0)
+            if ((messageNotifyContext.notifyFlags & (NotifyFlags.Processed | NotifyFlags.Delivered)) == 0)
                 messageNotifyContexts.TryRemove(messageId, out _);
         }
 
@@ -594,7 +595,7 @@ namespace welvanix.core.framework.services.netMQ.clients
                 return;
             }
 
-            procedureCallManager.StartRpc((int)ProcedureCalls.MessageDelivered, messageData.SendingClientMessageId, messageData.QueueReceiverCount);
+            procedureCallManager.StartRpc((int)NetworkStreamProcedureIds.Delivered, messageData.SendingClientMessageId, messageData.QueueReceiverCount);
 
             if (queueMessageProcessors.TryGetValue(queueName, out var messageProcessor))
             {
@@ -607,13 +608,13 @@ namespace welvanix.core.framework.services.netMQ.clients
                     {
                         messageProcessor(data.Key, data.Data);
 
-                        procedureCallManager.StartRpc((int)ProcedureCalls.MessageProcessed, data.SendingClientMessageId, data.QueueReceiverCount, queueName, null);
+                        procedureCallManager.StartRpc((int)NetworkStreamProcedureIds.Processed, data.SendingClientMessageId, data.QueueReceiverCount, queueName, null);
                     }
                     catch (Exception closureEx)
                     {
                         // The exception message is sent as the last parameter. A null there means
                         // success.
-                        procedureCallManager.StartRpc((int)ProcedureCalls.MessageProcessed, data.SendingClientMessageId, data.QueueReceiverCount, queueName, closureEx.Message);
+                        procedureCallManager.StartRpc((int)NetworkStreamProcedureIds.Processed, data.SendingClientMessageId, data.QueueReceiverCount, queueName, closureEx.Message);
 
                         logDiagnostic?.Invoke($"MessageProcess: processor failed for queue {queueName} with error: {closureEx}");
                         Console.WriteLine($"MessageProcess: processor failed for queue {queueName} with error: {closureEx}");
@@ -642,10 +643,10 @@ namespace welvanix.core.framework.services.netMQ.clients
                     // Uses == rather than >=, so the delivered callback fires once, when the count
                     // reaches queueReceiverCount exactly.
                     if (Interlocked.Increment(ref messageNotifyContext.deliveredCount) == queueReceiverCount)
-                        messageNotifyContext.notifyAction(messageId, BrokerErrorCodes.OK);
+                        messageNotifyContext.notifyAction(messageId, BrokerErrorCodes.Success);
 
                     // The context is kept only while a processed notice is still expected.
-                    if ((messageNotifyContext.notifyFlags & NotifyFlags.NotifyProcessed) == 0)
+                    if ((messageNotifyContext.notifyFlags & NotifyFlags.Processed) == 0)
                         messageNotifyContexts.TryRemove(messageId, out _);
                 }
             }
@@ -665,7 +666,7 @@ namespace welvanix.core.framework.services.netMQ.clients
                 // This shares deliveredCount with delivery notices, so with N receivers the OK
                 // callback fires once for the Nth notice of either kind.
                 if (Interlocked.Increment(ref messageNotifyContext.deliveredCount) == queueReceiverCount)
-                    messageNotifyContext.notifyAction(messageId, BrokerErrorCodes.OK);
+                    messageNotifyContext.notifyAction(messageId, BrokerErrorCodes.Success);
 
                 // A non-empty queue name finishes the message on the first processed notice.
                 // Otherwise it finishes after queueReceiverCount notices, and then notifyAction

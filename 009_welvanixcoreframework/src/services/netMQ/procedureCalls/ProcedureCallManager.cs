@@ -64,7 +64,7 @@ public abstract class ProcedureCallManager<TProcedureId>
     /// </summary>
     /// <param name="procedureId">ID of procedure.</param>
     /// <param name="parameterValues">Array of parameters for the remote procedure.</param>
-    public void StartRpc(TProcedureId procedureId, object[] parameterValues)
+    public void StartRpc(TProcedureId procedureId, params object[] parameterValues)
     {
         try
         {

@@ -7,8 +7,6 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.objects.message;
-using welvanix.core.framework.serialization.converters;
 
 using Newtonsoft.Json.Linq;
 
@@ -22,7 +20,7 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
 	using constants.configuration;
 	using interfaces.configuration;
 	using interfaces.security;
-	using objects.logging;
+	using constants.communication;
     
     public sealed class RabbitMqMessageBusService: MessageBusService<IModel, RabbitMQConfigurationData, string>
     {
@@ -281,11 +279,11 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
                 case 313: //No Consumers
                 case 404: //Not Found
                     // No route, no consumers and not found are all reported as a missing consumer.
-                    return (int) DeliveryFailedReason.NoConsumers;
+                    return (int) RpcErrorCodes.NoConsumer;
 
                 case 403: //Access Refused
                 case 530: //Not Allowed
-                    return (int) DeliveryFailedReason.Unauthorized;
+                    return (int) RpcErrorCodes.AccessDenied;
 
                 case 311: //Content Too Large
                 case 402: //Invalid Path
@@ -299,12 +297,12 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
                 case 506: //Resource Error
                 case 540: //Not Implemented
                 case 541: //Internal Error
-                    return (int) DeliveryFailedReason.TransientFailure;
+                    return (int) RpcErrorCodes.NotConnected;
 
                 // Any unlisted code is also treated as transient, so an unknown failure may be
                 // retried.
                 default:
-                    return (int) DeliveryFailedReason.TransientFailure;
+                    return (int) RpcErrorCodes.NotConnected;
             }
         }
     }

@@ -1,6 +1,6 @@
-using welvanix.core.framework.data;
 using welvanix.core.framework.services.netMQ.broker.interfaces;
 using welvanix.core.framework.services.netMQ.broker.messaging;
+using welvanix.core.framework.constants.netMQ;
 using welvanix.core.framework.data.netMQ;
 using welvanix.core.framework.services.netMQ.clients;
 using System;
@@ -512,7 +512,7 @@ namespace welvanix.core.framework.services.netMQ.broker.clients
             // The delivered notice is sent to the sending client synchronously, before the handler
             // task is scheduled. This means the sender can learn about delivery before processing
             // starts.
-            if ((message.NotifyFlags & NotifyFlags.OnDelivering) != 0)
+            if ((message.NotifyFlags & NotifyFlags.Delivered) != 0)
                 message.SendingClient.MessageDelivered(message.SendingClientMessageId, message.QueueReceiverCount);
 
             if (queueMessageProcessors.TryGetValue(queueName, out var messageProcessor))
@@ -526,7 +526,7 @@ namespace welvanix.core.framework.services.netMQ.broker.clients
                     {
                         messageProcessor(message.Key, message.Data);
 
-                        if ((message.NotifyFlags & NotifyFlags.OnProcessing) != 0)
+                        if ((message.NotifyFlags & NotifyFlags.Processed) != 0)
                             message.SendingClient.MessageProcessed(message.SendingClientMessageId, message.QueueReceiverCount, null);
                     }
                     catch (Exception e)
@@ -534,7 +534,7 @@ namespace welvanix.core.framework.services.netMQ.broker.clients
                         // A failing handler is reported to the sender as processed, carrying the
                         // exception message as its error. The receiving side then treats that
                         // non-empty error as final.
-                        if ((message.NotifyFlags & NotifyFlags.OnProcessing) != 0)
+                        if ((message.NotifyFlags & NotifyFlags.Processed) != 0)
                             message.SendingClient.MessageProcessed(
                                 message.SendingClientMessageId,
                                 message.QueueReceiverCount, e.Message);
@@ -543,7 +543,7 @@ namespace welvanix.core.framework.services.netMQ.broker.clients
                     }
                     finally
                     {
-                            if (processingContext is object && (message.NotifyFlags & NotifyFlags.OnProcessing) != 0)
+                            if (processingContext is object && (message.NotifyFlags & NotifyFlags.Processed) != 0)
                                 broker.Statistics?.NextNotified(Tenant + "/" + processingContext.queueName);
 
                         // The broker is told the message finished in every case, success or

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using welvanix.core.framework.constants.netMQ;
 using welvanix.core.framework.services.netMQ.broker.interfaces;
 using welvanix.core.framework.services.netMQ.broker.status;
 
@@ -79,7 +80,7 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 							{
 								// A failure to notify one sender must not stop the others from
 								// being told, so each call is wrapped on its own.
-								message.SendingClient.MessageNotDelivered(message.SendingClientMessageId, (int)MessageNotDeliveredReason.QueueDeleted);
+								message.SendingClient.MessageNotDelivered(message.SendingClientMessageId, PublishNotifyCodes.MessageNotDeliveredExchangeOrQueueDoesNotExist);
 							}
 							catch
 							{
@@ -191,7 +192,7 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 			// exists; a non-exclusive subscribe is not checked against an earlier exclusive one.
 			if (exclusive && (waitingSubscribers.Count + processingSubscribers.Count) > 0)
 			{
-				client.QueueNotSubscribed(methodCallId, Name, (int)QueueNotSubscribedReason.QueueAlreadyExclusivelySubscribed);
+				client.QueueNotSubscribed(methodCallId, Name, BrokerErrorCodes.QueueAlreadySubscribed);
 				return;
 			}
 
@@ -342,8 +343,8 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 				{
 					waitingMessages.Dequeue();
 					// The sender is told about a timeout only if it asked for that notification.
-					if ((message.NotifyFlags & MessageNotifyFlags.NotifySentHandled) != 0)
-						message.SendingClient.MessageNotDelivered(message.SendingClientMessageId, (int)MessageNotDeliveredReason.Timeout);
+					if ((message.NotifyFlags & NotifyFlags.Delivered) != 0)
+						message.SendingClient.MessageNotDelivered(message.SendingClientMessageId, PublishNotifyCodes.MessageNotDeliveredTimeout);
 
 					// Expiry is a further point at which an unsubscribed queue becomes removable.
 					canBeRemoved |= (waitingSubscribers.Count + processingSubscribers.Count == 0);
