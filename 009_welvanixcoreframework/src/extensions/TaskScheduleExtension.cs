@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.tasks;
 
 namespace welvanix.core.framework.extensions
@@ -35,31 +36,31 @@ namespace welvanix.core.framework.extensions
             {
                 switch (taskSchedule.ScheduleFrequency)
                 {
-                    case ScheduleFrequency.Minutes:
+                    case TaskScheduleFrequencies.EveryMinute:
                         result = lastScheduledTime.AddMinutes(Math.Max(taskSchedule.RepeatEvery, 1));
                         break;
 
-                    case ScheduleFrequency.Hours:
+                    case TaskScheduleFrequencies.Hourly:
                         result = lastScheduledTime.AddHours(Math.Max(taskSchedule.RepeatEvery, 1));
                         break;
 
-                    case ScheduleFrequency.Daily:
+                    case TaskScheduleFrequencies.Daily:
                         result = getDailyResult(taskSchedule, lastScheduledTime);
                         break;
 
-                    case ScheduleFrequency.Weekly:
+                    case TaskScheduleFrequencies.Weekly:
                         result = getWeeklyResult(taskSchedule, lastScheduledTime);
                         break;
 
-                    case ScheduleFrequency.Monthly:
+                    case TaskScheduleFrequencies.Monthly:
                         result = getMonthlyResult(taskSchedule, lastScheduledTime);
                         break;
 
-                    case ScheduleFrequency.Yearly:
+                    case TaskScheduleFrequencies.Yearly:
                         result = getYearlyResult(taskSchedule, lastScheduledTime);
                         break;
 
-                    case ScheduleFrequency.Once:
+                    case TaskScheduleFrequencies.Never:
                         result = now;
                         break;
 
@@ -137,7 +138,7 @@ namespace welvanix.core.framework.extensions
             var result = DateTime.MinValue;
             if (taskSchedule.MonthlyFrequency != null)
             {
-                if (taskSchedule.MonthlyFrequency.DayOfMonthMode == DayOfMonthMode.DayN)
+                if (taskSchedule.MonthlyFrequency.DayOfMonthMode == TaskScheduleDayOfMonthModes.DayOfMonth)
                 {
                     if (taskSchedule.StartUtcTime > lastScheduledTime)
                         result = taskSchedule.StartUtcTime;
@@ -182,7 +183,7 @@ namespace welvanix.core.framework.extensions
             var result = DateTime.MinValue;
             if (taskSchedule.YearlyFrequency != null)
             {
-                if (taskSchedule.YearlyFrequency.DayOfMonthMode == DayOfMonthMode.DayN)
+                if (taskSchedule.YearlyFrequency.DayOfMonthMode == TaskScheduleDayOfMonthModes.DayOfMonth)
                 {
                     if (taskSchedule.StartUtcTime > lastScheduledTime)
                         result = taskSchedule.StartUtcTime;

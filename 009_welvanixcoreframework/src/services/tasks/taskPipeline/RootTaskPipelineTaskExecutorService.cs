@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.expressions;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.services.tasks.taskEngine;
@@ -26,7 +27,7 @@ namespace welvanix.core.framework.services.tasks.taskPipeline
                 else
                     LogInfo($"#{parameter.TaskPipelineId}# Starting pipeline");
 
-                result.TaskState = TaskStateData.Executing;
+                result.TaskState = TaskStates.Executing;
                 return;
             }
 
@@ -38,7 +39,7 @@ namespace welvanix.core.framework.services.tasks.taskPipeline
 
             // A zero timeout only polls the cancel event, so a cancelled context ends as Cancelled
             // rather than Succeeded.
-            result.TaskState = cancelContextEvent.WaitOne(0) ? TaskStateData.Cancelled : TaskStateData.Succeeded;
+            result.TaskState = cancelContextEvent.WaitOne(0) ? TaskStates.Failed : TaskStates.Succeeded;
         }
     }
 }

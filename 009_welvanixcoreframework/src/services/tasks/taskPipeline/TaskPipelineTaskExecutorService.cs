@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.expressions;
@@ -46,7 +47,7 @@ namespace welvanix.core.framework.services.tasks.taskPipeline
                 else if (!String.IsNullOrEmpty(parameter.NextPipelineTaskId))
                     LogInfo($"#{parameter.TaskPipelineId}# Starting task pipeline task {parameter.NextPipelineTaskId}");
 
-                result.TaskState = TaskStateData.Executing;
+                result.TaskState = TaskStates.Executing;
                 return;
             }
 
@@ -82,7 +83,7 @@ namespace welvanix.core.framework.services.tasks.taskPipeline
                 notification.BroadcastNotify("welvanix.taskPipelines.taskPipelineStatusChanged", parameter.TaskPipelineId);
             }
 
-            result.TaskState = cancelContextEvent.WaitOne(0) ? TaskStateData.Cancelled : TaskStateData.Succeeded;
+            result.TaskState = cancelContextEvent.WaitOne(0) ? TaskStates.Failed : TaskStates.Succeeded;
             // Finished pipeline tasks are removed once their result is set.
             result.RemoveThisTasks = true;
         }

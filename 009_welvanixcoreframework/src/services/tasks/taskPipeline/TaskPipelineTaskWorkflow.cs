@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.expressions;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
@@ -29,7 +30,7 @@ namespace welvanix.core.framework.services.tasks.taskPipeline
         {
             // The Executing state is set on the first pass of the executor, so the single
             // configured child task starts then, inside the pipeline's context.
-            if (taskResult.TaskState == TaskStateData.Executing && configurationParameter.NextPipelineTask != null)
+            if (taskResult.TaskState == TaskStates.Executing && configurationParameter.NextPipelineTask != null)
             {
                 serviceManager.GetFeature<ILogger>(true).Debug(nameof(TaskPipelineTaskWorkflow), "Starting task pipeline child task: " + configurationParameter.NextPipelineTaskId);
 
