@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.io;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using System;
@@ -46,8 +47,8 @@ namespace welvanix.core.framework.extensions
             }
             var condensedAces = new List<AccessControlListEntryData>();
             // Entries whose access type is neither Allow nor Deny are dropped from the result.
-            foreach (var aces in accountReferenceAces.Values) condensedAces.AddRange(aces.Where(ace => ace.AccessType == (int)AccessControlListEntryAccessType.Allow)); // Ensure all allow entries are first (order is important in windows)
-            foreach (var aces in accountReferenceAces.Values) condensedAces.AddRange(aces.Where(ace => ace.AccessType == (int)AccessControlListEntryAccessType.Deny));  // followed by deny entries
+            foreach (var aces in accountReferenceAces.Values) condensedAces.AddRange(aces.Where(ace => ace.AccessType == AccessControlListEntryTypes.AllowType)); // Ensure all allow entries are first (order is important in windows)
+            foreach (var aces in accountReferenceAces.Values) condensedAces.AddRange(aces.Where(ace => ace.AccessType == AccessControlListEntryTypes.DenyType));  // followed by deny entries
             return new AccessControlListData { TechnologyId = acl.TechnologyId, OwnerAccountReference = acl.OwnerAccountReference, IsProtected = acl.IsProtected, ExtendedProperties = acl.ExtendedProperties, Aces = condensedAces.ToArray() };
         }
     }

@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.claim;
 using welvanix.core.framework.data.security;
 using System;
@@ -14,7 +15,7 @@ namespace welvanix.core.framework.extensions
         {
             // Only unique-name references count; the shortest name wins unless another comparison
             // is given, and without names the result is an empty string.
-            var names = claim.AccountReferences.Where(ar => ar.Type == (int)AccountReferenceType.UniqueName).Select(ar => ar.Id).ToArray();
+            var names = claim.AccountReferences.Where(ar => ar.Type == AccountReferenceTypes.NameType).Select(ar => ar.Id).ToArray();
             Array.Sort(names, comparison ?? ShortestName);
             if (names.Length == 0) return string.Empty;
             return names[0];

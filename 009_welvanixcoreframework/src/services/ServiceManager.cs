@@ -1043,7 +1043,7 @@ namespace welvanix.core.framework.services
             {
                 // Probably a service was added through the constructor
                 if (!featureImplementations.TryGetValue(dependentInterfaceType, out var mapping)
-                 || (dependingService = mapping as IFeature) == null)
+                 || (dependingService = mapping as IService) == null)
                 {
                     var error = $"{service.GetType()} required service {dependentInterfaceType} for runlevel {CurrentRunLevel} not found.";
                     logError(error);

@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.configuration;
 using System;
 using System.Linq;
 using System.Runtime.Remoting;
@@ -44,7 +45,7 @@ namespace welvanix.core.framework.services.configuration
                 // a nested call during the remote request gets local names only.
                 if (callCount == 1)
                 {
-                    storageValue = configurationStorage?.GetValuePathChildrenNames((int)ConfigurationSourceTypes.Storages, 1, 0, valuePath) ?? storageValue;
+                    storageValue = configurationStorage?.GetValuePathChildrenNames(ConfigurationScopes.Global, 1, 0, valuePath) ?? storageValue;
                 }
             }
             catch (RpcFailedException)
@@ -102,7 +103,7 @@ namespace welvanix.core.framework.services.configuration
                 try
                 {
                     callCount++;
-                    return (T)Convert.ChangeType(configurationStorage.GetValue((int)ConfigurationSourceTypes.Storages, 1, 0, applicationConfigurationValue.Path, defaultValue), typeof(T));
+                    return (T)Convert.ChangeType(configurationStorage.GetValue(ConfigurationScopes.Global, 1, 0, applicationConfigurationValue.Path, defaultValue), typeof(T));
                 }
                 catch (RpcFailedException)
                 {
@@ -114,7 +115,7 @@ namespace welvanix.core.framework.services.configuration
                 }
                 catch (Exception exception)
                 {
-                    LogError($"Error while requesting config value ({(int)ConfigurationSourceTypes.Storages}, 1, 0, {applicationConfigurationValue.Path}) {configurationStorage}: {exception}");
+                    LogError($"Error while requesting config value ({ConfigurationScopes.Global}, 1, 0, {applicationConfigurationValue.Path}) {configurationStorage}: {exception}");
                     configurationStorage = null;
                 }
                 finally
@@ -143,7 +144,7 @@ namespace welvanix.core.framework.services.configuration
                 try
                 {
                     callCount++;
-                    return configurationStorage.GetValues((int)ConfigurationSourceTypes.Storages, 1, 0, applicationConfigurationValue.Path, defaultValue?.Cast<object>().ToArray())?.Select(v => Convert.ChangeType(v, typeof(T))).Cast<T>().ToArray();
+                    return configurationStorage.GetValues(ConfigurationScopes.Global, 1, 0, applicationConfigurationValue.Path, defaultValue?.Cast<object>().ToArray())?.Select(v => Convert.ChangeType(v, typeof(T))).Cast<T>().ToArray();
                 }
                 catch (RpcFailedException)
                 {
@@ -155,7 +156,7 @@ namespace welvanix.core.framework.services.configuration
                 }
                 catch (Exception exception)
                 {
-                    LogError($"Error while requesting config value ({(int)ConfigurationSourceTypes.Storages}, 1, 0, {applicationConfigurationValue.Path}) {configurationStorage}: {exception}");
+                    LogError($"Error while requesting config value ({ConfigurationScopes.Global}, 1, 0, {applicationConfigurationValue.Path}) {configurationStorage}: {exception}");
                     configurationStorage = null;
                 }
                 finally
@@ -242,14 +243,14 @@ namespace welvanix.core.framework.services.configuration
             // store existed are not served.
             if (configurationStorage == null)
             {
-                configurationStorage = this.ServiceManager.GetFeature<IConfigurationStorage>(throwExceptionIfFeatureNotAvailable: false, resolveWaitingDependencies: false);
+                configurationStorage = this.ServiceManager.GetFeature<IConfigurationStorage>(false);
                 if (configurationStorage != null)
                 {
                     configurationCache.Clear();
                 }
             }
 
-            notification = notification ?? this.ServiceManager.GetFeature<INotification>(throwExceptionIfFeatureNotAvailable: false, resolveWaitingDependencies: false);
+            notification = notification ?? this.ServiceManager.GetFeature<INotification>(false);
 
             if (notification != null && availableHandlerId == 0)
             {

@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.system;
 using System;
 using System.IO;
 using welvanix.core.framework.attributes;
@@ -123,7 +124,7 @@ namespace welvanix.core.framework.services.configuration
                 var installationConfigFileName = Path.Combine(applicationPathService.InstallationConfigurationPath, BaseConfigurationFileName);
                 var machineConfigFileName = Path.Combine(applicationPathService.MachineConfigurationPath, BaseConfigurationFileName);
 
-                fileSystem.CreateDirectory(baseConfigDirectory, createParentsIfNotExist: true);
+                fileSystem.CreateDirectory(baseConfigDirectory);
                 // A machine file is moved, not copied, and takes precedence over the installation
                 // file; both apply only when there is no user file yet.
                 if (fileSystem.FileExists(machineConfigFileName) && !fileSystem.FileExists(baseConfigFileName))
@@ -139,7 +140,7 @@ namespace welvanix.core.framework.services.configuration
                 if (fileSystem.FileExists(baseConfigFileName))
                 {
                     var serialized = fileSystem.ReadAllText(baseConfigFileName);
-                    var baseConfiguration = objectSerializer.Deserialize<T>(serialized, ignoreUnknownProperties: true);
+                    var baseConfiguration = objectSerializer.Deserialize<T>(serialized);
                     if (baseConfiguration != null)
                     {
                         try
@@ -170,7 +171,7 @@ namespace welvanix.core.framework.services.configuration
             catch (Exception exception)
             {
                 // Load errors are shown in system health before they are rethrown.
-                systemHealthClient.SetComponentHealthMessage(SystemHealthEntryTypes.ServiceLoad, exception.Message.ToLanguageString());
+                systemHealthClient.SetComponentHealthMessage(HealthSeverities.Error, exception.Message.ToLanguageString());
                 throw;
             }
         }
@@ -225,7 +226,7 @@ namespace welvanix.core.framework.services.configuration
 
                     if (!fileSystem.DirectoryExists(baseConfigDirectory))
                     {
-                        fileSystem.CreateDirectory(baseConfigDirectory, createParentsIfNotExist: true);
+                        fileSystem.CreateDirectory(baseConfigDirectory);
                     }
 
                     fileSystem.WriteAllText(baseConfigFileName, objectSerializer.Serialize(data, true));

@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.system;
 using welvanix.core.framework.constants.security;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.attributes;
@@ -790,7 +791,7 @@ namespace welvanix.core.framework.services.database
       base.Startup();
 
       // Waiting
-      this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Ok, LanguageStringExtension.ToLanguageString( 10201 ) );
+      this.systemHealthClient.SetComponentHealthMessage( HealthStates.Ok, LanguageStringExtension.ToLanguageString( 10201 ) );
 
       // Base-Configuration-Service
       IBaseConfiguration<TDataBaseConfiguration> dataBaseConfigurationService = this.GetDataBaseConfigurationService( this.rpc );
@@ -817,14 +818,14 @@ namespace welvanix.core.framework.services.database
       if ( dataBaseConfiguration == null )
       {
         // Error
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Error, LanguageStringExtension.ToLanguageString( 10202 ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Error, LanguageStringExtension.ToLanguageString( 10202 ) );
 
         // Error
         throw new Exception( "no database configuration available!" );
       }
 
       // Validate connection
-      this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Ok, LanguageStringExtension.ToLanguageString( 10203 ) );
+      this.systemHealthClient.SetComponentHealthMessage( HealthStates.Ok, LanguageStringExtension.ToLanguageString( 10203 ) );
       // Filled by ApplyDataBaseConfiguration; the DataBaseName property is set before this so it
       // is known even if applying fails.
       TConnectionStringBuilder connectionStringBuilder = new TConnectionStringBuilder();
@@ -841,7 +842,7 @@ namespace welvanix.core.framework.services.database
       {
         // Error
         this.LogError( "Error while validating or applying database configuration: " + exception.Message );
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Error, LanguageStringExtension.ToLanguageString( 10204, exception.Message ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Error, LanguageStringExtension.ToLanguageString( 10204, exception.Message ) );
 
         // Error
         throw;
@@ -1249,7 +1250,7 @@ namespace welvanix.core.framework.services.database
       if ( errorResult.HasFlag( ErrorResult.Shutdown ) )
       {
         // Health
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Error, LanguageStringExtension.ToLanguageString( 10216 ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Error, LanguageStringExtension.ToLanguageString( 10216 ) );
 
         // Shutdown
         this.program.InitiateShutdown();
@@ -1391,11 +1392,11 @@ namespace welvanix.core.framework.services.database
       if ( databaseSizeError || databaseSizeWarning )
       {
         // Both error and warning below the thresholds report only a Warning health state.
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Warning, LanguageStringExtension.ToLanguageString( 10217, this.databaseFreeDiskSpacePercentage ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Warning, LanguageStringExtension.ToLanguageString( 10217, this.databaseFreeDiskSpacePercentage ) );
       }
       else
       {
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Ok, LanguageStringExtension.ToLanguageString( 10205 ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Ok, LanguageStringExtension.ToLanguageString( 10205 ) );
       }
 
       // Update counter
@@ -1462,7 +1463,7 @@ namespace welvanix.core.framework.services.database
       try
       {
         // Working
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Ok, LanguageStringExtension.ToLanguageString( 10207 ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Ok, LanguageStringExtension.ToLanguageString( 10207 ) );
 
         // Test connection
         using ( TConnection connection = this.CreateConnection( connectionStringBuilder.ConnectionString ) )
@@ -1477,7 +1478,7 @@ namespace welvanix.core.framework.services.database
           connection.Close();
 
           // Success
-          this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Ok, LanguageStringExtension.ToLanguageString( 10208 ) );
+          this.systemHealthClient.SetComponentHealthMessage( HealthStates.Ok, LanguageStringExtension.ToLanguageString( 10208 ) );
         }
       }
       catch ( LogonUserException exception )
@@ -1492,7 +1493,7 @@ namespace welvanix.core.framework.services.database
         connectionStringBuilder = null;
 
         // Health
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Error, LanguageStringExtension.ToLanguageString( 10218, exception.UserName, exception.Message ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Error, LanguageStringExtension.ToLanguageString( 10218, exception.UserName, exception.Message ) );
         // Returns null after starting shutdown, which callers take as a failed test.
         this.LogDiagnostic( "The configured database user is invalid: " + exception.Message );
 
@@ -1506,7 +1507,7 @@ namespace welvanix.core.framework.services.database
         {
           // Error
           this.LogError( "Database connection failed: " + exception.Message );
-          this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Error, LanguageStringExtension.ToLanguageString( 10209, exception.Message ) );
+          this.systemHealthClient.SetComponentHealthMessage( HealthStates.Error, LanguageStringExtension.ToLanguageString( 10209, exception.Message ) );
 
           // Error
           throw;
@@ -1514,7 +1515,7 @@ namespace welvanix.core.framework.services.database
 
         // Warning
         this.LogWarning( $"Database connection failed: {exception}" );
-        this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Warning, LanguageStringExtension.ToLanguageString( 10210, exception.Message ) );
+        this.systemHealthClient.SetComponentHealthMessage( HealthStates.Warning, LanguageStringExtension.ToLanguageString( 10210, exception.Message ) );
 
         // Check database
         try
@@ -1536,7 +1537,7 @@ namespace welvanix.core.framework.services.database
           }
 
           // Working for patching
-          this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Ok, LanguageStringExtension.ToLanguageString( 10211 ) );
+          this.systemHealthClient.SetComponentHealthMessage( HealthStates.Ok, LanguageStringExtension.ToLanguageString( 10211 ) );
         }
         catch ( Exception exception2 )
         {
@@ -1550,7 +1551,7 @@ namespace welvanix.core.framework.services.database
           connectionStringBuilder = null;
 
           // Health
-          this.systemHealthClient.SetComponentHealthMessage( ServiceHealths.Error, LanguageStringExtension.ToLanguageString( 10212 ) );
+          this.systemHealthClient.SetComponentHealthMessage( HealthStates.Error, LanguageStringExtension.ToLanguageString( 10212 ) );
           // Both fallback paths return null after initiating shutdown rather than throwing.
           this.LogDiagnostic( "DB-Configuration invalid!" );
 

@@ -49,7 +49,7 @@ namespace welvanix.core.framework.services.database
         {
             // Registration is only accepted before run level Initialized, because Initialize
             // derives required versions from the registered schemas and converters.
-            if (ServiceManager != null && ServiceManager.CurrentRunLevel >= RunLevel.Initialized)
+            if (ServiceManager != null && ServiceManager.CurrentRunLevel >= RunLevel.Initialize)
                 throw new Exception("database schemas must be registered until run level Register!");
 
             foreach (DataBaseSchemaData dataBaseSchema in dataBaseSchemas)
@@ -68,7 +68,7 @@ namespace welvanix.core.framework.services.database
 
         public void RegisterSchemaConverter(DataBaseSchemaConverter dataBaseSchemaConverter)
         {
-            if (ServiceManager != null && ServiceManager.CurrentRunLevel >= RunLevel.Initialized)
+            if (ServiceManager != null && ServiceManager.CurrentRunLevel >= RunLevel.Initialize)
                 throw new Exception("database schema converter must be registered until run level Register!");
 
             // Several converters may share one schema id; they are kept in registration order.
@@ -192,7 +192,7 @@ namespace welvanix.core.framework.services.database
             if (!dataBaseCommandExecution.IsConfiguredDataBaseAvailable)
             {
                 // Auto create data base
-                systemHealthClient.SetComponentHealthMessage(SystemHealth.Blocked, 10213.ToLanguageString());
+                systemHealthClient.SetComponentHealthMessage(HealthSeverities.Error, 10213.ToLanguageString());
 
                 try
                 {
@@ -209,7 +209,7 @@ namespace welvanix.core.framework.services.database
                     if (!dataBaseCommandExecution.Reconnect())
                     {
                         LogWarning("Reconnect to new database failed. Restarting storage service and retry ...");
-                        systemHealthClient.SetComponentHealthMessage(SystemHealth.Failing, 10214.ToLanguageString());
+                        systemHealthClient.SetComponentHealthMessage(HealthSeverities.Error, 10214.ToLanguageString());
                         LogDiagnostic("DB-Reconnect failed!");
                         // Returning after shutdown skips the upgrade; the next start retries
                         // against the created database.
@@ -220,7 +220,7 @@ namespace welvanix.core.framework.services.database
                 catch (Exception exc)
                 {
                     LogError($"Create or reconnect to new database failed: {exc}");
-                    systemHealthClient.SetComponentHealthMessage(SystemHealth.Malfunction, 10215.ToLanguageString(exc.Message));
+                    systemHealthClient.SetComponentHealthMessage(HealthSeverities.Error, 10215.ToLanguageString(exc.Message));
                     // Rethrown so startup fails instead of upgrading a database that does not
                     // exist.
                     throw;
@@ -253,7 +253,7 @@ namespace welvanix.core.framework.services.database
 
                     for (var version = currentSchemaVersions[schemaId] + 1; version <= requiredSchemaVersions[schemaId]; version++)
                     {
-                        systemHealthClient.SetComponentHealthMessage(SystemHealth.Recovering, 10219.ToLanguageString(dataBaseSchemaUpdateProgress.SchemaProcessingStep, dataBaseSchemaUpdateProgress.TotalSchemaStepCount));
+                        systemHealthClient.SetComponentHealthMessage(HealthSeverities.Warning, 10219.ToLanguageString(dataBaseSchemaUpdateProgress.SchemaProcessingStep, dataBaseSchemaUpdateProgress.TotalSchemaStepCount));
 
                         // The prepare hook runs even when no command files exist for this version.
                         schemaConverters?.FirstOrDefault(sc => sc.TargetSchemaVersion == version)?.PrepareSchema?.Invoke(ServiceManager, dataBaseCommandExecution);

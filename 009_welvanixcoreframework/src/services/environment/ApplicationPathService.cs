@@ -2,6 +2,9 @@ using System.IO;
 using System.Security.Principal;
 using System.Text;
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants;
+using welvanix.core.framework.constants.io;
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.security;
@@ -115,9 +118,9 @@ public sealed class ApplicationPathService : Service, IApplicationPath, IFeature
 				var everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null).ToString();
 				var acl = fileSystem.GetDirectorySecurity(path);
 				
-				if (acl?.Aces == null || acl.Aces.Any((ace) => ace.AccountReference.Type == AccountReferenceType.Sid && ace.AccountReference.Id.Equals(everyoneSid, StringComparison.OrdinalIgnoreCase) && ace.IsAllow && int.TryParse(ace.AccessMask, out var accessMask) && (accessMask & FileSystemFullAccess) == FileSystemFullAccess && ace.IsObjectInherit && ace.IsContainerInherit) == false)
+				if (acl?.Aces == null || acl.Aces.Any((ace) => ace.AccountReference.Type == AccountReferenceTypes.SidType && ace.AccountReference.Id.Equals(everyoneSid, StringComparison.OrdinalIgnoreCase) && ace.IsAllow && int.TryParse(ace.AccessMask, out var accessMask) && (accessMask & FileSystemFullAccess) == FileSystemFullAccess && ace.IsObjectInherit && ace.IsContainerInherit) == false)
 				{
-					fileSystem.ChangeDirectorySecurity(path, null, null, new []{new AccessControlListEntryData{AccountReference = everyoneSid.ToAccountReference(AccountReferenceType.Sid), Rights = FileSystemFullAccess.ToString(), AccessType = AccessControlType.AccessAllowed, HierarchyFlags = HierarchyFlags.All}}, null);
+					fileSystem.ChangeDirectorySecurity(path, null, null, new []{new AccessControlListEntryData{AccountReference = everyoneSid.ToAccountReference(AccountReferenceTypes.SidType), Rights = FileSystemFullAccess.ToString(), AccessType = AccessControlListEntryTypes.AllowType, HierarchyFlags = ((byte)(SimpleHierarchyFlags.ThisFolder | SimpleHierarchyFlags.SubFolders | SimpleHierarchyFlags.Files)).ToHierarchyFlags()}}, null);
 				}
 			}
 			catch

@@ -29,6 +29,7 @@ namespace welvanix.core.framework.services.localization
             }
             try
             {
+                LanguageStringData data;
                 // A JObject is what a LanguageStringData becomes after a JSON round trip, so it is
                 // mapped back and resolved rather than printed as JSON.
                 if (parameter is Newtonsoft.Json.Linq.JObject jObject)

@@ -3,6 +3,7 @@ using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.maintenance;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.services.maintenance;
 
@@ -31,7 +32,7 @@ namespace welvanix.core.framework.services.maintenance
             // The end time is start plus run duration, so a long pipeline is kept until maxAgeDays
             // after it finished. With 10 days, one ending 11 days ago is removed, one ending 9
             // days ago is kept.
-            var pipelinesToDelete = taskPipelineStorage.GetTaskPipelineExecutionStatusList().Where(pipeline => (pipeline.ExecutionState == ExecutionState.Failed || pipeline.ExecutionState == ExecutionState.Killed) &&
+            var pipelinesToDelete = taskPipelineStorage.GetTaskPipelineExecutionStatusList().Where(pipeline => pipeline.ExecutionState == ExecutionStates.Failed &&
                 pipeline.StartTime.AddSeconds(pipeline.ExecutionSeconds) < oldestAllowedTime).ToArray();
             ExecuteMaintenanceTasks(pipelinesToDelete, "maintenance.storage.taskPipeline",
                 (count) => $"Deleting {count} task pipeline(s) ...",

@@ -211,7 +211,7 @@ public sealed class MailNotificationDestinationService
                         // new MailAddress throws on a malformed entry, which aborts the whole send
                         // through the outer catch.
                         collection.Add(
-                            new(address));
+                            new System.Net.Mail.MailAddress(address));
 
                         return collection;
                     });

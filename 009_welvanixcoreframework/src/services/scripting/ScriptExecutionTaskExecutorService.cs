@@ -1,5 +1,6 @@
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.scripting;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.interfaces.licenses;
@@ -72,7 +73,7 @@ namespace welvanix.core.framework.services.scripting
                 }
             }
 
-            result.TaskState = TaskState.Completed;
+            result.TaskState = TaskStates.Succeeded;
         }
     }
 }

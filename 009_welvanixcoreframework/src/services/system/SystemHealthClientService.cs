@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.system;
 using Newtonsoft.Json;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.localization;
@@ -131,7 +132,7 @@ namespace welvanix.core.framework.services.system
 
             // This report goes out before the host name and version are read further down, so it
             // carries neither of them.
-            SetComponentHealth(CommonHealthState.Ok, 10300.ToLanguageString(), null);
+            SetComponentHealth(HealthStates.Ok, 10300.ToLanguageString(), null);
 
             // Every 5 interval units the last reported state is published again, so the manager
             // keeps receiving messages even when nothing changes.
@@ -148,7 +149,7 @@ namespace welvanix.core.framework.services.system
 
             base.Run();
 
-            SetComponentHealth(CommonHealthState.Ok, 10301.ToLanguageString(), null);
+            SetComponentHealth(HealthStates.Ok, 10301.ToLanguageString(), null);
         }
 
         protected override void Deactivate()
@@ -163,7 +164,7 @@ namespace welvanix.core.framework.services.system
         {
             LogInfo(ServiceManager.Name + " stopped");
 
-            SetComponentHealth(CommonHealthState.Ok, 10302.ToLanguageString(), null);
+            SetComponentHealth(HealthStates.Ok, 10302.ToLanguageString(), null);
 
             base.Exit();
         }

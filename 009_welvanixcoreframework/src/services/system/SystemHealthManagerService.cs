@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.system;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.system;
@@ -28,7 +29,7 @@ namespace welvanix.core.framework.services.system
         private readonly Dictionary<int, Dictionary<int, int>> minActiveComponentServiceCount = new Dictionary<int, Dictionary<int, int>>
         {
             {
-                CommonHealthState.Ok, new Dictionary<int, int>
+                HealthStates.Ok, new Dictionary<int, int>
                 {
                     { 1, 1 },
                     { 2, 1 },
@@ -43,7 +44,7 @@ namespace welvanix.core.framework.services.system
                 }
             },
             {
-                CommonHealthState.Warning, new Dictionary<int, int>
+                HealthStates.Warning, new Dictionary<int, int>
                 {
                     { 1, 1 },
                     { 2, 1 },
@@ -94,8 +95,8 @@ namespace welvanix.core.framework.services.system
         {
             // The row keyed 3 is not updated, so a registered type falls back to a minimum of 0
             // there.
-            minActiveComponentServiceCount[CommonHealthState.Ok][componentType] = okMinMicroServiceCount;
-            minActiveComponentServiceCount[CommonHealthState.Warning][componentType] = warningMinMicroServiceCount;
+            minActiveComponentServiceCount[HealthStates.Ok][componentType] = okMinMicroServiceCount;
+            minActiveComponentServiceCount[HealthStates.Warning][componentType] = warningMinMicroServiceCount;
         }
 
         public SystemHealthData GetSystemHealth()
@@ -116,9 +117,9 @@ namespace welvanix.core.framework.services.system
 
                         // A process that reports Ok but has not yet reached the run level is
                         // counted as an error.
-                        if (lastMessage.RunLevel < (int)RunLevel.Run && minSeverity == CommonHealthState.Ok)
+                        if (lastMessage.RunLevel < (int)RunLevel.Run && minSeverity == HealthStates.Ok)
                         {
-                            minSeverity = CommonHealthState.Error;
+                            minSeverity = HealthStates.Error;
                         }
 
                         microServiceGroup.Add(new MicroServiceHealthData
@@ -148,7 +149,7 @@ namespace welvanix.core.framework.services.system
             {
                 // Only services above Error count as active; this array drives both the component
                 // state and the active count.
-                var serviceHealthStates = component.Value.Where(msh => msh.ServiceHealthState > CommonHealthState.Error).Select(msh => msh.ServiceHealthState).ToArray();
+                var serviceHealthStates = component.Value.Where(msh => msh.ServiceHealthState > HealthStates.Error).Select(msh => msh.ServiceHealthState).ToArray();
 
                 components.Add(new ComponentHealthData
                 {
@@ -161,7 +162,7 @@ namespace welvanix.core.framework.services.system
 
             // Every type in the Ok row appears in the result; a type with no reports is added as
             // Error with no services.
-            foreach (var componentType in minActiveComponentServiceCount[CommonHealthState.Ok].Keys)
+            foreach (var componentType in minActiveComponentServiceCount[HealthStates.Ok].Keys)
             {
                 addMissingComponentState(components, componentType);
             }
@@ -171,8 +172,8 @@ namespace welvanix.core.framework.services.system
             return new SystemHealthData
             {
                 SystemHealthState = calculateSystemHealthState(components),
-                ActiveComponentTypes = components.Where(c => c.ComponentHealthState >= CommonHealthState.Warning).Aggregate(0, (r, c) => r | c.ComponentType),
-                ErrorComponentTypes = components.Where(c => c.ComponentHealthState == CommonHealthState.Error).Aggregate(0, (r, c) => r | c.ComponentType),
+                ActiveComponentTypes = components.Where(c => c.ComponentHealthState >= HealthStates.Warning).Aggregate(0, (r, c) => r | c.ComponentType),
+                ErrorComponentTypes = components.Where(c => c.ComponentHealthState == HealthStates.Error).Aggregate(0, (r, c) => r | c.ComponentType),
                 Components = components.ToArray()
             };
         }
@@ -184,7 +185,7 @@ namespace welvanix.core.framework.services.system
                 components.Add(new ComponentHealthData
                 {
                     ComponentType = componentType,
-                    ComponentHealthState = CommonHealthState.Error,
+                    ComponentHealthState = HealthStates.Error,
                     ActiveMicroServiceCount = 0,
                     MicroServices = new MicroServiceHealthData[] { }
                 });
@@ -215,7 +216,7 @@ namespace welvanix.core.framework.services.system
                     }
                 }
 
-                if (healthState > CommonHealthState.Error)
+                if (healthState > HealthStates.Error)
                 {
                     return healthState;
                 }
@@ -245,7 +246,7 @@ namespace welvanix.core.framework.services.system
             }
 
             // With no active services the component state is always Error.
-            return CommonHealthState.Error;
+            return HealthStates.Error;
         }
 
         protected override void Load()
@@ -316,7 +317,7 @@ namespace welvanix.core.framework.services.system
                         // A process that has reached the ready level is counted as finished; all
                         // of them are removed except that, while the incoming message is below the
                         // run level, the newest is kept.
-                        if (process.Value.Any(msg => msg.RunLevel >= (int)RunLevel.Ready))
+                        if (process.Value.Any(msg => msg.RunLevel >= (int)RunLevel.Run))
                         {
                             finishedProcesses.Add(process);
                         }
@@ -402,12 +403,12 @@ namespace welvanix.core.framework.services.system
 
                         LogDebug("##################################################" + Environment.NewLine +
                             "# System health state changed: " + getHealthStateName(lastSystemHealth.SystemHealthState) + " --> " + getHealthStateName(currentSystemHealth.SystemHealthState) + Environment.NewLine +
-                                 (currentSystemHealth.SystemHealthState != CommonHealthState.Ok ? "# ------------------------------------------------" + Environment.NewLine +
+                                 (currentSystemHealth.SystemHealthState != HealthStates.Ok ? "# ------------------------------------------------" + Environment.NewLine +
                             "# Details:" + Environment.NewLine +
                             "# " + string.Join(Environment.NewLine + "# ", JsonConvert.SerializeObject(currentSystemHealth, Formatting.Indented).Split(new[] { Environment.NewLine }, StringSplitOptions.None)) + Environment.NewLine : string.Empty) +
                             "##################################################");
 
-                        if (Diagnostic.IsDiagnosticEnabled && currentSystemHealth.SystemHealthState == CommonHealthState.Error)
+                        if (Diagnostic.IsDiagnosticEnabled && currentSystemHealth.SystemHealthState == HealthStates.Error)
                         {
                             LogDiagnostic("System Health state is ERROR" + Environment.NewLine + JsonConvert.SerializeObject(systemMessages, Formatting.Indented));
                         }
@@ -423,9 +424,9 @@ namespace welvanix.core.framework.services.system
         {
             switch (healthState)
             {
-                case CommonHealthState.Error: return "ERROR";
-                case CommonHealthState.Warning: return "WARNING";
-                case CommonHealthState.Ok: return "OK";
+                case HealthStates.Error: return "ERROR";
+                case HealthStates.Warning: return "WARNING";
+                case HealthStates.Ok: return "OK";
             }
 
             return "UNKNOWN";

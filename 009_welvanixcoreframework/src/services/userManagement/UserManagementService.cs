@@ -7,6 +7,7 @@ using System.Security.Principal;
 using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.data.userManagement;
+using welvanix.core.framework.constants.userManagement;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.configuration;
@@ -47,7 +48,7 @@ namespace welvanix.core.framework.services.userManagement
         {
             return this.userManagementStorage
                 .AddAccount(userName, string.Empty, roleIds, this.currentTime.GetCurrentUtcTime(),
-                    true, AccountTypes.Internal,
+                    true, AccountType.InternalUser,
                     password.GetHash(this.hashing, this.certificates)).AccountInformation.Id;
         }
 
@@ -100,7 +101,7 @@ namespace welvanix.core.framework.services.userManagement
             var account = this.userManagementStorage.GetAccount(accountId);
             if (account == null)
                 throw new ArgumentException("accountId");
-            if (account.AccountInformation.Type != AccountTypes.Internal)
+            if (account.AccountInformation.Type != AccountType.InternalUser)
                 throw new ArgumentException("Password changes are only allowed on internal user accounts");
             if (account.AccountInformation.IsDeleted)
                 throw new UnauthorizedAccessException("Account deleted");
@@ -124,7 +125,7 @@ namespace welvanix.core.framework.services.userManagement
                 throw new UnauthorizedAccessException("User deleted");
             if (!account.AccountInformation.IsActive)
                 throw new UnauthorizedAccessException("User not active");
-            if (account.AccountInformation.Type != AccountTypes.Internal)
+            if (account.AccountInformation.Type != AccountType.InternalUser)
                 throw new ArgumentException("Login with password are only allowed with internal user accounts");
             if (!password.GetHash(this.hashing, this.certificates)
                     .Equals(account.PasswordHash))
@@ -148,7 +149,7 @@ namespace welvanix.core.framework.services.userManagement
                 {
                     var groupAccountReferences = WindowsIdentity.GetCurrent()
                         .Groups?.OfType<SecurityIdentifier>().Select(sid => new AccountReferenceData
-                            { Id = sid.ToString(), Type = AccountReferenceTypes.Sid })
+                            { Id = sid.ToString(), Type = AccountReferenceTypes.SidType })
                         .ToArray() ?? Array.Empty<AccountReferenceData>();
                     return this.LoginSso(userName, groupAccountReferences, hostName);
                 }
@@ -167,10 +168,10 @@ namespace welvanix.core.framework.services.userManagement
             {
                 switch (groupReference.Type)
                 {
-                    case AccountReferenceTypes.Name:
+                    case AccountReferenceTypes.NameType:
                         allGroups.Add(new AccountInformationData(groupReference.Id, this.environment.HostName));
                         break;
-                    case AccountReferenceTypes.Sid:
+                    case AccountReferenceTypes.SidType:
                         try
                         {
                             var ntAccount =
@@ -190,7 +191,7 @@ namespace welvanix.core.framework.services.userManagement
                 }
             }
             var localAdministratorsGroupReferences = this.userManagementStorage.GetAllAccounts()
-                .Where(account => (account.AccountInformation.Type == AccountTypes.LocalUser || account.AccountInformation.Type == AccountTypes.LocalGroup || account.AccountInformation.Type == AccountTypes.LocalWindowsGroup))
+                .Where(account => (account.AccountInformation.Type == AccountType.ExplicitExternalUser || account.AccountInformation.Type == AccountType.ExternalServerGroup || account.AccountInformation.Type == AccountType.ExternalGroup))
                 .Select(account => new AccountInformationData(account.AccountInformation.Name, this.environment.HostName)).Where(account => account.IsLocalAccount)
                 .ToArray();
             var loggedOnUserInformation = new AccountInformationData(userName, this.environment.HostName);
@@ -218,7 +219,7 @@ namespace welvanix.core.framework.services.userManagement
                                     groupAccountReferences =
                                         groupAccountReferences.Add(
                                             localAdministratorsGroupReference.Name
-                                                .ToAccountReference(AccountReferenceTypes.Name));
+                                                .ToAccountReference(AccountReferenceTypes.NameType));
                                     break;
                                 }
                             }
@@ -240,7 +241,7 @@ namespace welvanix.core.framework.services.userManagement
             {
                 WelvanixAccountData anAccount1;
                 welvanixRoleIds.AddRange(getAccountRoleIds(groupAccountReference.Id, out anAccount1));
-                if (groupAccountReference.Type != AccountReferenceTypes.Sid) continue;
+                if (groupAccountReference.Type != AccountReferenceTypes.SidType) continue;
                 try
                 {
                     var ntAccount =
@@ -260,7 +261,7 @@ namespace welvanix.core.framework.services.userManagement
                 anAccount = this.userManagementStorage.AddAccount(userName,
                     string.Empty,
                     welvanixRoleIds.ToArray(), this.currentTime.GetCurrentUtcTime(), true,
-                    AccountTypes.ActiveDirectory,
+                    AccountType.ImplicitExternalUser,
                     new PasswordData(this.certificates, string.Empty.ToSecureString()).GetHash(this.hashing,
                         this.certificates));
             else
@@ -338,13 +339,13 @@ namespace welvanix.core.framework.services.userManagement
             var accounts = this.userManagementStorage.GetAccounts(accountName);
             account = accounts.FirstOrDefault(u =>
                 !u.AccountInformation.IsDeleted && u.AccountInformation.IsActive &&
-                (u.AccountInformation.Type == AccountTypes.ActiveDirectory ||
-                 u.AccountInformation.Type == AccountTypes.Domain ||
-                 u.AccountInformation.Type == AccountTypes.LocalUser ||
-                 u.AccountInformation.Type == AccountTypes.LocalGroup ||
-                 u.AccountInformation.Type == AccountTypes.LocalWindowsGroup ||
-                 u.AccountInformation.Type == AccountTypes.Group));
-            return account != null && account.AccountInformation.Type != AccountTypes.ActiveDirectory
+                (u.AccountInformation.Type == AccountType.ImplicitExternalUser ||
+                 u.AccountInformation.Type == AccountType.ExplicitExternalUser ||
+                 u.AccountInformation.Type == AccountType.ExplicitExternalUser ||
+                 u.AccountInformation.Type == AccountType.ExternalServerGroup ||
+                 u.AccountInformation.Type == AccountType.ExternalGroup ||
+                 u.AccountInformation.Type == AccountType.ExternalDomainGroup));
+            return account != null && account.AccountInformation.Type != AccountType.ImplicitExternalUser
                 ? account.AccountInformation.Roles.Select(r => r.Id).ToArray()
                 : Array.Empty<int>();
         }

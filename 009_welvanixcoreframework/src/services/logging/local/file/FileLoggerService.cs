@@ -36,6 +36,7 @@ namespace welvanix.core.framework.services.logging.local.file
 
         [InjectedService(RunLevel.Load)] private readonly IEnvironment environment;
         [InjectedService(RunLevel.Load)] private readonly IApplicationPath applicationPathService;
+        [InjectedService(RunLevel.Load)] private IApplicationInfo applicationInfo;
 
         public FileLoggerService(bool appendPid = false, string nameExtension = null)
         {
@@ -58,7 +59,7 @@ namespace welvanix.core.framework.services.logging.local.file
 
             var fileExtension = applicationConfiguration.GetValue("logging.fileSystem.fileName", string.Empty);
             if (string.IsNullOrEmpty(fileExtension))
-                fileExtension = qu.ApplicationId;
+                fileExtension = applicationInfo.ApplicationId;
             if (!string.IsNullOrEmpty(nameExtension))
                 fileExtension += nameExtension;
 
