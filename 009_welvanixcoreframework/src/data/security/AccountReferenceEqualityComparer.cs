@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using welvanix.core.framework.constants;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.core.framework.data.security
 {

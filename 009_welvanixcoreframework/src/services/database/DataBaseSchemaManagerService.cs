@@ -1,6 +1,7 @@
 namespace welvanix.core.framework.services.database
 {
     using System;
+    using welvanix.core.framework.constants.system;
     using System.Collections.Generic;
     using System.Data;
     using System.Linq;
