@@ -18,7 +18,7 @@ namespace welvanix.core.framework.services.communication.rpc
         {
             // Once Configure is reached the Register replay has passed or is due, so a late
             // registration would never run. With no service manager the check passes.
-            if (ServiceManager?.CurrentRunLevel >= RunLevel.Configure)
+            if (ServiceManager?.CurrentRunLevel >= RunLevel.Register)
                 throw new InvalidOperationException(
                     $"Registrations of rpc services must be done in run level {RunLevel.Load} or {RunLevel.Instantiate}");
 
