@@ -16,7 +16,7 @@ namespace welvanix.core.framework.services.communication.rpc
 
         public IRpcFeatureRegistration RegisterRpcFeature(string serviceName, Func<object> rpcServiceFactory, bool isLocalSingleton, bool isGlobalSingleton)
         {
-            // Once Configure is reached the Register replay has passed or is due, so a late
+            // Once Register is reached the Register replay has passed or is due, so a late
             // registration would never run. With no service manager the check passes.
             if (ServiceManager?.CurrentRunLevel >= RunLevel.Register)
                 throw new InvalidOperationException(
