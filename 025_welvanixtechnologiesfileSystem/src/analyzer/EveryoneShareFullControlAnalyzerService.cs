@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
+using welvanix.technologies.core.services.localization;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.core.analyzers;
@@ -77,7 +78,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                         {
                             SourceAnalyzer = AnalyzerId,
                             HintId = FileSystemAnalyzerHintIds.EveryoneShareFullAccess,
-                            Explanations = new[] { LocalizationIds.AnalyzerEveryoneShareFullControl.HintEveryoneShareFullAccess.ToLanguageString() },
+                            Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareEveryoneFullControlShare.ToLanguageString() },
                             HintParameters = new Dictionary<string, object>
                             {
                                 { "ACE", ace },
@@ -93,7 +94,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                 {
                     new AnalyzerResultData()
                     {
-                        Description = LocalizationIds.AnalyzerEveryoneShareFullControl.HintEveryoneShareFullAccessDescription.ToLanguageString(),
+                        Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareEveryoneFullControlShareDescription.ToLanguageString(),
                         Hints = hints.ToArray()
                     }
                 };

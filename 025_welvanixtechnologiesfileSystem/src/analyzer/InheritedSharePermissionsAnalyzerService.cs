@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
+using welvanix.technologies.core.services.localization;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.core.analyzers.acl;
 using welvanix.technologies.core.data;
@@ -46,14 +47,14 @@ namespace welvanix.technologies.fileSystem.analyzer
                 {
                     new AnalyzerResultData()
                     {
-                        Description = LocalizationIds.AnalyzerInheritedSharePermissions.HintInheritedSharePermissionsDescription.ToLanguageString(),
+                        Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAclDescription.ToLanguageString(),
                         Hints = new AnalyzerHintData[]
                         {
                             new AnalyzerHintData()
                             {
                                 SourceAnalyzer = AnalyzerId,
                                 HintId = FileSystemAnalyzerHintIds.InheritedSharePermissions,
-                                Explanations = new[] { LocalizationIds.AnalyzerInheritedSharePermissions.HintInheritedSharePermissions.ToLanguageString() }
+                                Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAcl.ToLanguageString() }
                             }
                         }
                     }

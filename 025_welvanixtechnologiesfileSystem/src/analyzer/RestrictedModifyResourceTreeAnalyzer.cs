@@ -13,7 +13,7 @@ using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.services.analysis;
 using welvanix.technologies.fileSystem.data.analyzer;
-using static welvanix.core.framework.data.localization.LocalizationIds;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.fileSystem.analyzer
 {
@@ -46,18 +46,18 @@ namespace welvanix.technologies.fileSystem.analyzer
             {
                 return new AnalyzerResultData()
                 {
-                    Description = AnalyzerRestrictedModify.RestrictedModifyDescription.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyDescription.ToLanguageString(),
                     Hints = modifyAces.Select(modifyAce => new AnalyzerHintData()
                     {
                         SystemEntryPointId = resource.SystemEntryPointId,
                         TechnologyId = resource.TechnologyId,
                         SourceAnalyzer = Id,
                         ObjectUri = resource.Uri,
-                        Explanations = new[] { AnalyzerRestrictedModify.RestrictedModifyShareIsInherited.ToLanguageString(), AnalyzerRestrictedModify.RestrictedModifyWillBeModified.ToLanguageString() },
+                        Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAcl.ToLanguageString(), TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyExplanation.ToLanguageString() },
                         HintId = FileSystemAnalyzerHintIds.RestrictedModify,
                         HintParameters = new Dictionary<string, object>()
                         {
-                            { "ShareIsInherited", AnalyzerRestrictedModify.RestrictedModifyShareIsInherited.ToLanguageString() },
+                            { "ShareIsInherited", TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAcl.ToLanguageString() },
                             { "AclRemoveAces", modifyAce },
                             {
                                 "AclAddAces", new AccessControlListEntryData()
@@ -81,17 +81,17 @@ namespace welvanix.technologies.fileSystem.analyzer
             // rejected separately.
             return new AnalyzerResultData()
             {
-                Description = AnalyzerRestrictedModify.RestrictedModifyDescription.ToLanguageString(),
+                Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyDescription.ToLanguageString(),
                 Actions = modifyAces.Select(modifyAce => new ModifyActionData()
                 {
                     ModifyActionId = Guid.NewGuid(),
                     SystemEntryPointId = resource.SystemEntryPointId,
                     ClaimId = resource.ClaimId,
                     TechnologyId = resource.TechnologyId,
-                    ActionId = FileSystemScanner.ModifyActionId.RestrictedModifyPermission,
+                    ActionId = ModifyActionIds.ChangeObjectAcl,
                     ChangedObjectUri = resource.Uri,
                     SourceAnalyzer = Id,
-                    Explanations = new[] { AnalyzerRestrictedModify.RestrictedModifyWillBeModified.ToLanguageString() },
+                    Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyExplanation.ToLanguageString() },
                     ActionParameters = new[]
                     {
                         new ModifyActionParameterData()

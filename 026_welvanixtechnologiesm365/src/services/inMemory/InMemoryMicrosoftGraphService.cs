@@ -317,6 +317,17 @@ public sealed class InMemoryMicrosoftGraphService : IMicrosoftGraph
     }
     #endregion
 
+    #region Teams
+    public Team[]? GetTeams()
+        => Data.Teams?.Values.ToArray() ?? [];
+
+    public Team? GetTeam(string id)
+        => Data.Teams[id];
+
+    public Channel[]? GetTeamChannels(string teamId)
+        => GetTeam(teamId).Channels?.ToArray() ?? [];
+    #endregion
+
     #region IDisposable
     public void Dispose()
         => Data.Dispose();
