@@ -32,6 +32,27 @@ public static partial class SkuServicePlanInfos
         );
 
     /// <summary>
+    /// Loads Microsoft's licensing CSV (one line per product and service plan: Product_Display_Name,
+    /// String_Id, GUID, Service_Plan_Name, Service_Plan_Id, Service_Plans_Included_Friendly_Names).
+    /// </summary>
+    static SkuServicePlanInfos()
+    {
+        using var stream = typeof(SkuServicePlanInfos).Assembly.GetManifestResourceStream("welvanix.technologies.m365.resources.SkuServicePlanInfos.csv");
+        if (stream == null) return;
+        using var reader = new StreamReader(stream);
+        reader.ReadLine();
+        for (var line = reader.ReadLine(); line != null; line = reader.ReadLine())
+        {
+            var fields = splitCsvLine(line);
+            if (fields.Length < 6) continue;
+            var sku = new SkuInfoData { DisplayName = fields[0], StringId = fields[1], Guid = fields[2] };
+            skuGuidDictionary[sku.Guid] = skuStringIdDictionary[sku.StringId] = sku;
+            var plan = new PlanInfoData { Name = fields[3], Id = fields[4], FriendlyName = fields[5] };
+            planIdDictionary[plan.Id] = planNameDictionary[plan.Name] = plan;
+        }
+    }
+
+    /// <summary>
     /// Splits one CSV line into field values. Quoted fields are returned without their quotes, and
     /// parsing stops silently at the first field the pattern cannot match.
     /// </summary>
