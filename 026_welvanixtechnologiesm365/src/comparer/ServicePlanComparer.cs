@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.comparer
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.m365.extensions;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using welvanix.technologies.core.data.scanner;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter;
 

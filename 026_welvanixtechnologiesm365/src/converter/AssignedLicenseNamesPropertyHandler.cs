@@ -3,7 +3,7 @@ using System.Linq;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.m365.extensions;
 using welvanix.technologies.m365.resources;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter;
 

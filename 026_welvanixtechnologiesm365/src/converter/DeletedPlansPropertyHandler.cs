@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using welvanix.technologies.m365.resources;
 
 namespace welvanix.technologies.m365.converter

@@ -1,5 +1,5 @@
 using System.Linq;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using welvanix.technologies.m365.extensions;
 
 namespace welvanix.technologies.m365.converter

@@ -3,7 +3,7 @@ using System.Net.Http;
 using welvanix.technologies.core.data.resource;
 using welvanix.technologies.core.exception;
 using welvanix.technologies.m365.extensions;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter
 {

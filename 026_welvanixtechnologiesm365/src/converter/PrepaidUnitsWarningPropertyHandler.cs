@@ -1,4 +1,4 @@
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 using welvanix.technologies.m365.extensions;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 using welvanix.technologies.m365.resources;
 

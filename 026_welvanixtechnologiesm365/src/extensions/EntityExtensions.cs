@@ -1,6 +1,6 @@
 using welvanix.technologies.core.data;
 using welvanix.technologies.m365.resources;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions.Serialization;
 using Microsoft.Kiota.Abstractions.Store;
 
@@ -56,7 +56,7 @@ public static class EntityExtensions
         return propertyDataList.ToArray();
     }
 
-    public static PropertyData[] GetAdditionalPropertyData(this Microsoft.Graph.Beta.Models.Entity entity)
+    public static PropertyData[] GetAdditionalPropertyData(this Microsoft.Graph.Models.Entity entity)
     {
         return entity.AdditionalData?.Select((pair) => pair.ToPropertyData())
                                     .ToArray()

@@ -2,7 +2,7 @@ using welvanix.core.framework.data;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
-using Microsoft.Graph.Beta.Models.ODataErrors;
+using Microsoft.Graph.Models.ODataErrors;
 using MessageData = welvanix.technologies.core.data.MessageData;
 
 namespace welvanix.technologies.m365.extensions;

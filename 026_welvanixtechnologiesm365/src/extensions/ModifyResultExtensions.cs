@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using welvanix.technologies.core.data.modification;
-using Microsoft.Graph.Beta.Models.ODataErrors;
+using Microsoft.Graph.Models.ODataErrors;
 using Microsoft.Kiota.Abstractions;
 
 namespace welvanix.technologies.m365.extensions;

@@ -4,7 +4,7 @@ using System.Reflection;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.m365.data;
 using welvanix.technologies.m365.resources;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 using Newtonsoft.Json;
 
 namespace welvanix.technologies.m365.extensions;

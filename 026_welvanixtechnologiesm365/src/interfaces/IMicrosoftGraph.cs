@@ -1,5 +1,6 @@
+using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
-using Microsoft.Graph.Beta.Users;
+using Microsoft.Graph.Users;
 using Microsoft.Kiota.Abstractions;
 
 namespace welvanix.technologies.m365.interfaces

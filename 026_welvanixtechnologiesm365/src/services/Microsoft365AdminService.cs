@@ -107,14 +107,14 @@ public sealed class Microsoft365AdminService : Service, IMicrosoft365Admin
 
         // Its Id is the resourceId for every app role assignment below.
         var graphAppData =
-            get<Microsoft.Graph.Beta.Models.ServicePrincipal>(
+            get<Microsoft.Graph.Models.ServicePrincipal>(
                 "https://graph.microsoft.com/v1.0/servicePrincipals(appId='00000003-0000-0000-c000-000000000000')",
                 accessToken);
 
         var graphAppObjectId = graphAppData.Id;
 
         var regUrl = "https://graph.microsoft.com/v1.0/applications";
-        var response = postJson<Microsoft.Graph.Beta.Models.Application>(regUrl, new
+        var response = postJson<Microsoft.Graph.Models.Application>(regUrl, new
         {
             displayName = applicationName
         }, accessToken);
@@ -130,10 +130,10 @@ public sealed class Microsoft365AdminService : Service, IMicrosoft365Admin
         // The secret text is only in this response, so it must be kept here and returned to the
         // caller.
         var clientSecretToken =
-            postJson<Microsoft.Graph.Beta.Models.PasswordCredential>(pwdUrl, secretMessage, accessToken).SecretText;
+            postJson<Microsoft.Graph.Models.PasswordCredential>(pwdUrl, secretMessage, accessToken).SecretText;
 
         // The service principal is the principalId that receives the app role assignments.
-        var servicePrincipalResponse = postJson<Microsoft.Graph.Beta.Models.ServicePrincipal>(
+        var servicePrincipalResponse = postJson<Microsoft.Graph.Models.ServicePrincipal>(
             "https://graph.microsoft.com/v1.0/servicePrincipals",
             new
             {

@@ -7,7 +7,7 @@ using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.m365.extensions;
 using welvanix.technologies.m365.services.entraId;
-using Microsoft.Graph.Beta.Models.ODataErrors;
+using Microsoft.Graph.Models.ODataErrors;
 using System;
 using System.Collections.Generic;
 using System.Linq;

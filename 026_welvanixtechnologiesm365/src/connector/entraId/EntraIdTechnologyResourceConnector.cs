@@ -10,7 +10,7 @@ using welvanix.technologies.m365.constants;
 using welvanix.technologies.m365.extensions;
 using welvanix.technologies.m365.interfaces;
 using welvanix.technologies.m365.services.entraId;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.connector.entraId
 {

@@ -9,7 +9,7 @@ using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.m365.extensions;
 using welvanix.technologies.m365.interfaces;
 using welvanix.technologies.m365.services.teams;
-using Microsoft.Graph.Beta;
+using Microsoft.Graph;
 using System;
 
 namespace welvanix.technologies.m365.connector.teams

@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.io;
 using welvanix.technologies.core;
@@ -6,6 +7,7 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.m365.interfaces;
 using welvanix.technologies.m365.converter;
 using welvanix.technologies.m365.extensions;
+using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
 using System;
 using System.Collections.Generic;
@@ -13,11 +15,11 @@ using System.Linq;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.m365.constants;
-using Microsoft.Graph.Beta.Models.Security;
+using Microsoft.Graph.Models.Security;
 using welvanix.technologies.m365.connector.entraId;
 using welvanix.technologies.core.data.modification;
 using System.Reflection;
-using Microsoft.Graph.Beta.Users;
+using Microsoft.Graph.Users;
 using Microsoft.Kiota.Abstractions;
 
 namespace welvanix.technologies.m365.services.entraId
@@ -750,7 +752,7 @@ namespace welvanix.technologies.m365.services.entraId
                 permissionType: "applications",
                 getNativeObjects: (service) => service.GetApplications(),
                 getNativeObject: (service,id) => service.GetApplication(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateApplication(id,updateEntity as Microsoft.Graph.Beta.Models.Application),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateApplication(id,updateEntity as Microsoft.Graph.Models.Application),
                 fillResource: (service, data, entity) => service.FillApplicationResource(ref data, entity as Application),
                 FolderObjectType: ResourceTypes.EntraIdApplicationDirectory
             ),
@@ -760,7 +762,7 @@ namespace welvanix.technologies.m365.services.entraId
                 permissionType: "devices",
                 getNativeObjects: (service) => service.GetDevices(),
                 getNativeObject: (service, id) => service.GetDevice(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateDevice(id,updateEntity as Microsoft.Graph.Beta.Models.Device),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateDevice(id,updateEntity as Microsoft.Graph.Models.Device),
                 fillResource: (service, data, entity) => service.FillDeviceResource(ref data, entity as Device),
                 FolderObjectType: ResourceTypes.EntraIdDeviceDirectory
                 ),
@@ -770,7 +772,7 @@ namespace welvanix.technologies.m365.services.entraId
                 permissionType: "servicePrincipals",
                 getNativeObjects: (service) => service.GetServicePrincipals().ToArray(),
                 getNativeObject: (service, id) => service.GetServicePrincipal(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateServicePrincipal(id,updateEntity as Microsoft.Graph.Beta.Models.ServicePrincipal),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateServicePrincipal(id,updateEntity as Microsoft.Graph.Models.ServicePrincipal),
                 fillResource: (service, data, entity) => service.FillServicePrincipalResource(ref data, entity as ServicePrincipal),
                 FolderObjectType: ResourceTypes.EntraIdEnterpriseApplicationDirectory
                 ),
@@ -780,7 +782,7 @@ namespace welvanix.technologies.m365.services.entraId
                 permissionType: "groups",
                 getNativeObjects: (service) => service.GetGroups(),
                 getNativeObject: (service, id) => service.GetGroup(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateGroup(id,updateEntity as Microsoft.Graph.Beta.Models.Group),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateGroup(id,updateEntity as Microsoft.Graph.Models.Group),
                 fillResource: (service, data, entity) => service.FillGroupResource(ref data, entity as Group),
                 FolderObjectType: ResourceTypes.EntraIdSecurityGroupsDirectory
                 ),
@@ -790,7 +792,7 @@ namespace welvanix.technologies.m365.services.entraId
                 permissionType: "subscribedSkus",
                 getNativeObjects: (M365Tenant) => M365Tenant.GetSubscribedSkus().Where(sku => sku.AppliesTo.Equals("User")).ToArray(),
                 getNativeObject: (M365Tenant, id) => M365Tenant.GetSubscribedSku(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateSubscribedSku(id,updateEntity as Microsoft.Graph.Beta.Models.SubscribedSku),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateSubscribedSku(id,updateEntity as Microsoft.Graph.Models.SubscribedSku),
                 fillResource: (service, data, entity) => service.FillSubscribedSkuResource(ref data, entity as SubscribedSku),
                 FolderObjectType: ResourceTypes.EntraIdLicensesDirectory
                 ),
@@ -820,7 +822,7 @@ namespace welvanix.technologies.m365.services.entraId
                 permissionType: "orgContacts",
                 getNativeObjects: (service) => service.GetOrgContacts(),
                 getNativeObject: (service,id) => service.GetOrgContact(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateOrgContact(id,updateEntity as Microsoft.Graph.Beta.Models.OrgContact),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateOrgContact(id,updateEntity as Microsoft.Graph.Models.OrgContact),
                 fillResource: (service, data, entity) => service.FillOrgContactResource(ref data, entity as OrgContact),
                 FolderObjectType: ResourceTypes.EntraIdUsersDirectory
                 ),
@@ -837,7 +839,7 @@ namespace welvanix.technologies.m365.services.entraId
                     configuration.QueryParameters.Select = new string[] {"id"};
                 }),
                 getNativeObject: (service, id) => service.GetUser(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateUser(id,updateEntity as Microsoft.Graph.Beta.Models.User),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateUser(id,updateEntity as Microsoft.Graph.Models.User),
                 fillResource: (service, data, entity) => service.FillUserResource(ref data, entity as User),
                 FolderObjectType: ResourceTypes.EntraIdUsersDirectory
                 ),
@@ -853,7 +855,7 @@ namespace welvanix.technologies.m365.services.entraId
                     configuration.QueryParameters.Select = new string[] {"id"};
                 }),
                 getNativeObject: (service, id) => service.GetUser(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateUser(id,updateEntity as Microsoft.Graph.Beta.Models.User),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateUser(id,updateEntity as Microsoft.Graph.Models.User),
                 fillResource: (service, data, entity) => service.FillUserResource(ref data, entity as User),
                 FolderObjectType: ResourceTypes.EntraIdUsersDirectory
                 ),
@@ -863,7 +865,7 @@ namespace welvanix.technologies.m365.services.entraId
                 permissionType: "directoryRoles",
                 getNativeObjects: (service) => service.GetDirectoryRoles(),
                 getNativeObject: (service, id) => service.GetDirectoryRole(id),
-                updateNativeObject:(service,id,updateEntity) => service.UpdateRole(id,updateEntity as Microsoft.Graph.Beta.Models.DirectoryRole),
+                updateNativeObject:(service,id,updateEntity) => service.UpdateRole(id,updateEntity as Microsoft.Graph.Models.DirectoryRole),
                 fillResource: (service, data, entity) => service.FillDirectoryRoleResource(ref data, entity as DirectoryRole),
                 FolderObjectType: ResourceTypes.EntraIdSecurityGroupsDirectory,
                 fillRootContainerResource: (service,data,nativeObject) => service.FillRolesContainerResource(ref data, nativeObject)
@@ -1496,7 +1498,7 @@ namespace welvanix.technologies.m365.services.entraId
 
             // The group reference must carry a system id that equals the object id from the URI,
             // ignoring case. Otherwise nothing is changed.
-            var containerObjectId = groupAccountReferences.FirstOrDefault(data => data.Type == Models.GraphConstants.SystemIds)?.Id;
+            var containerObjectId = groupAccountReferences.FirstOrDefault(data => data.Type == AccountReferenceTypes.GuidType)?.Id;
             if (containerObjectId == null || !containerObjectId.Equals(objectId, StringComparison.OrdinalIgnoreCase))
             {
                 return results.AddUnspecificError($"IDs not matching\r\nfrom account reference: '{containerObjectId}'\r\nfrom objectUri: '{objectId}");
@@ -1506,8 +1508,8 @@ namespace welvanix.technologies.m365.services.entraId
             // changes already made stay in effect.
             foreach (var memberGroupReferenceData in removeMembers ?? Array.Empty<AccountReferenceData[]>())
             {
-                var memberObjectId = memberGroupReferenceData.FirstOrDefault(reference => reference.Type == Models.GraphConstants.SystemIds)?.Id;
-                var memberPrincipalName = memberGroupReferenceData.FirstOrDefault(reference => reference.Type == Models.GraphConstants.PrincipalNames)?.Id;
+                var memberObjectId = memberGroupReferenceData.FirstOrDefault(reference => reference.Type == AccountReferenceTypes.GuidType)?.Id;
+                var memberPrincipalName = memberGroupReferenceData.FirstOrDefault(reference => reference.Type == AccountReferenceTypes.NameType)?.Id;
                 // Without a system id, the member is looked up among all users by an exact mail or
                 // user principal name match.
                 if (memberObjectId == null)
@@ -1536,7 +1538,7 @@ namespace welvanix.technologies.m365.services.entraId
             }
             foreach (var addMemberGroupReferenceData in addMembers ?? Array.Empty<AccountReferenceData[]>())
             {
-                var memberObjectId = addMemberGroupReferenceData.FirstOrDefault(reference => reference.Type == Models.GraphConstants.SystemIds)?.Id;
+                var memberObjectId = addMemberGroupReferenceData.FirstOrDefault(reference => reference.Type == AccountReferenceTypes.GuidType)?.Id;
                 // Additions require a system id; principal names are not resolved here.
                 if (memberObjectId == null)
                 {
@@ -1811,7 +1813,7 @@ namespace welvanix.technologies.m365.services.entraId
                 AccountReference = new AccountReferenceData
                 {
                     Id = accountId,
-                    Type = Models.GraphConstants.SystemIds
+                    Type = AccountReferenceTypes.GuidType
                 },
                 IsInherited = ace.IsInherited,
                 HierarchyFlags = ace.HierarchyFlags,
@@ -1873,7 +1875,7 @@ namespace welvanix.technologies.m365.services.entraId
                             AccountReference = new AccountReferenceData
                             {
                                 Id = owner.Id,
-                                Type = Models.GraphConstants.SystemIds
+                                Type = AccountReferenceTypes.GuidType
                             },
                             Purpose = 2
                         }).ToArray());
@@ -1923,7 +1925,7 @@ namespace welvanix.technologies.m365.services.entraId
                 return new AccessControlListData
                 {
                     Aces = acls.ToArray(),
-                    OwnerAccountReference = owners?.FirstOrDefault() == null ? null : new AccountReferenceData { Id = owners.First().Id, Type = Models.GraphConstants.SystemIds },
+                    OwnerAccountReference = owners?.FirstOrDefault() == null ? null : new AccountReferenceData { Id = owners.First().Id, Type = AccountReferenceTypes.GuidType },
                     TechnologyId = Technologies.M365,
                 };
             }

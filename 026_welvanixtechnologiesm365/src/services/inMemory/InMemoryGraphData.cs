@@ -6,6 +6,7 @@ using System.Linq;
 using welvanix.technologies.core.simulators;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.m365.extensions;
+using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
 using Newtonsoft.Json;
 using static welvanix.technologies.m365.extensions.ExceptionExtensions;

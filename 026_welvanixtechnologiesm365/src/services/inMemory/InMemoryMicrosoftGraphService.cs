@@ -6,8 +6,9 @@ using welvanix.technologies.core;
 using welvanix.technologies.m365.comparer;
 using welvanix.technologies.m365.interfaces;
 using welvanix.technologies.m365.services.entraId;
+using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
-using Microsoft.Graph.Beta.Users;
+using Microsoft.Graph.Users;
 using Microsoft.Kiota.Abstractions;
 using System;
 using System.Collections;
@@ -253,12 +254,12 @@ public sealed class InMemoryMicrosoftGraphService : IMicrosoftGraph
     #endregion
 
     #region Applications
-    public Microsoft.Graph.Beta.Models.Application[]? GetApplications()
+    public Microsoft.Graph.Models.Application[]? GetApplications()
     {
         return Data.Applications.Values.ToArray();
     }
 
-    public Microsoft.Graph.Beta.Models.Application? GetApplication(string id)
+    public Microsoft.Graph.Models.Application? GetApplication(string id)
         => Data.Applications[id];
 
     public string? GetApplicationIdOfSelf()
@@ -270,7 +271,7 @@ public sealed class InMemoryMicrosoftGraphService : IMicrosoftGraph
     public DirectoryObject? GetApplicationCreatedOnBehalfOf(string applicationId)
         => GetApplication(applicationId).CreatedOnBehalfOf;
 
-    public void UpdateApplication(string id, Microsoft.Graph.Beta.Models.Application updateApplication)
+    public void UpdateApplication(string id, Microsoft.Graph.Models.Application updateApplication)
         => updateEntity(Data.Applications[id], updateApplication);
     #endregion
 
@@ -288,30 +289,30 @@ public sealed class InMemoryMicrosoftGraphService : IMicrosoftGraph
     #endregion
 
     #region SubscribedSkus
-    public Microsoft.Graph.Beta.Models.SubscribedSku[]? GetSubscribedSkus()
+    public Microsoft.Graph.Models.SubscribedSku[]? GetSubscribedSkus()
     {
         return Data.SubscribedSkus.Values.ToArray();
     }
 
-    public Microsoft.Graph.Beta.Models.SubscribedSku? GetSubscribedSku(string id)
+    public Microsoft.Graph.Models.SubscribedSku? GetSubscribedSku(string id)
         => Data.SubscribedSkus[id];
 
-    public void UpdateSubscribedSku(string id, Microsoft.Graph.Beta.Models.SubscribedSku updateSubscribedSku)
+    public void UpdateSubscribedSku(string id, Microsoft.Graph.Models.SubscribedSku updateSubscribedSku)
         => updateEntity(Data.SubscribedSkus[id], updateSubscribedSku);
     #endregion
 
     #region CompanySubscriptionss
-    public Microsoft.Graph.Beta.Models.CompanySubscription[]? GetCompanySubscriptions() 
+    public Microsoft.Graph.Models.CompanySubscription[]? GetCompanySubscriptions() 
         => Data.CompanySubscriptions?.Values.ToArray() ?? [];
     #endregion
 
     #region ServicePlans
-    public Microsoft.Graph.Beta.Models.ServicePlanInfo[]? GetServicePlans()
+    public Microsoft.Graph.Models.ServicePlanInfo[]? GetServicePlans()
         => Data.SubscribedSkus.SelectMany(sku => sku.Value.ServicePlans).Distinct(new ServicePlanComparer()).ToArray();
     #endregion
 
     #region Organizations
-    public Microsoft.Graph.Beta.Models.Organization[]? GetOrganizations()
+    public Microsoft.Graph.Models.Organization[]? GetOrganizations()
     {
         return Data.Organizations.Values.ToArray();
     }

@@ -107,7 +107,7 @@ namespace welvanix.technologies.m365.services.teams
 			{
 				// Falls back to the URI when the native object is a channel or a stored lookup
 				// exception.
-				resource.Name = (scanResource.NativeObject as Microsoft.Graph.Beta.Models.Team)?.DisplayName ?? scanResource.Uri;
+				resource.Name = (scanResource.NativeObject as Microsoft.Graph.Models.Team)?.DisplayName ?? scanResource.Uri;
 			}
 
 			resource.RemoveEmptyPropertyData();
