@@ -10,7 +10,7 @@ namespace welvanix.technologies.core.data.analyzer
 	/// so a new instance also counts rights that are contained in the configured rights unless the
 	/// flag is cleared.
 	/// </summary>
-	public sealed class MinimumAccountAccessRightAnalyzerConfigurationData
+	public sealed class MinimumAccountAccessRightAnalyzerConfigurationData : AnalyzerConfigurationData
 	{
 
 		/// <summary>
@@ -45,7 +45,7 @@ namespace welvanix.technologies.core.data.analyzer
 	/// as configured strings and once as AccountReferenceData, and nothing here keeps the two in
 	/// step.
 	/// </summary>
-	public sealed class DirectUserAccessRightAnalyzerConfigurationData
+	public sealed class DirectUserAccessRightAnalyzerConfigurationData : AnalyzerConfigurationData
 	{
 		/// <summary>
 		/// Gets or sets whether the access rights with value 'Deny' are non conform.
@@ -173,7 +173,7 @@ namespace welvanix.technologies.core.data.analyzer
 	/// Settings for the redundant access right check. The ignored accounts are kept both as
 	/// resolved references and as configured strings.
 	/// </summary>
-	public sealed class RedundantAccountAccessRightAnalyzerConfigurationData
+	public sealed class RedundantAccountAccessRightAnalyzerConfigurationData : AnalyzerConfigurationData
 	{
 
 		/// <summary>
@@ -190,7 +190,7 @@ namespace welvanix.technologies.core.data.analyzer
 	/// Settings for the unwanted accounts check. The references are kept both resolved and as
 	/// configured strings.
 	/// </summary>
-	public sealed class UnwantedAccountsAnalyzerConfigurationData
+	public sealed class UnwantedAccountsAnalyzerConfigurationData : AnalyzerConfigurationData
 	{
 
 		/// <summary>

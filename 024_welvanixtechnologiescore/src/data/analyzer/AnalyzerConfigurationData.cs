@@ -1,5 +1,8 @@
 namespace welvanix.technologies.core.data.analyzer
 {
+	public abstract class AnalyzerConfigurationData
+	{
+	}
 	/// <summary>
 	/// Marker settings type; no options are carried.
 	/// </summary>
@@ -13,7 +16,7 @@ namespace welvanix.technologies.core.data.analyzer
 	/// Settings for the owner check. The allowed owners are kept both as configured strings and as
 	/// resolved references.
 	/// </summary>
-	public sealed class OwnerAnalyzerConfigurationData
+	public sealed class OwnerAnalyzerConfigurationData : AnalyzerConfigurationData
 	{
 
 		/// <summary>
@@ -30,7 +33,7 @@ namespace welvanix.technologies.core.data.analyzer
 	/// Settings for repairing unresolved account references. RemoveAces defaults to true, while the
 	/// other switches default to false.
 	/// </summary>
-	public sealed class UnresolvedAccountReferenceAnalyzerConfigurationData
+	public sealed class UnresolvedAccountReferenceAnalyzerConfigurationData : AnalyzerConfigurationData
 	{
 
 		/// <summary>

@@ -1,0 +1,8 @@
+namespace welvanix.technologies.core.constants
+{
+    public enum ResourceConnectionScope
+    {
+        Resources,
+        ClaimAccountReferences
+    }
+}

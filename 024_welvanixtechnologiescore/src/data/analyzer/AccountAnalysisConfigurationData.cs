@@ -1,0 +1,6 @@
+namespace welvanix.technologies.core.data.analyzer
+{
+    public sealed class AccountAnalysisConfigurationData
+    {
+    }
+}

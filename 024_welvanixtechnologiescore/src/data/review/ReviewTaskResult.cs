@@ -1,0 +1,7 @@
+namespace welvanix.technologies.core.data.review
+{
+    public sealed class ReviewTaskResult
+    {
+        public int ModificationId { get; set; }
+    }
+}

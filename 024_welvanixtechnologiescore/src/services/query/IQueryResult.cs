@@ -1,0 +1,6 @@
+namespace welvanix.technologies.core.services.query
+{
+    public interface IQueryResult
+    {
+    }
+}
