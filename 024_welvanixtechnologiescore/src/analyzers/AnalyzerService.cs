@@ -14,13 +14,13 @@ namespace welvanix.technologies.core.analyzers
         object lastConvertedAnalyzerConfiguration;
         object lastInputAnalyzerConfiguration;
 
-        [InjectedService(RunLevel.THIRD)]
+        [InjectedService(RunLevel.Register)]
         IAnalyzerRegistry analyzerRegistry;
 
-        [InjectedService(RunLevel.SIXTH)]
+        [InjectedService(RunLevel.Load)]
         protected IObjectSerializer objectSerializer;
 
-        [InjectedService(RunLevel.SIXTH)]
+        [InjectedService(RunLevel.Load)]
         protected ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         public abstract string AnalyzerId { get; }

@@ -12,7 +12,7 @@ namespace welvanix.technologies.core.analyzers
    {
       #region Fields
 
-      [InjectedService(RunLevel.Preload)] protected IAnalyzerInformationRegistry analyzerInformationRegistry = default!;
+      [InjectedService(RunLevel.Register)] protected IAnalyzerInformationRegistry analyzerInformationRegistry = default!;
 
       #endregion
 

@@ -28,9 +28,9 @@ namespace welvanix.technologies.core.analyzers
 
       #region Fields
 
-      [InjectedService(RunLevel.Preload)] protected IApplicationPath applicationPath = default!;
-      [InjectedService(RunLevel.Preload)] protected IFileSystem fileSystem = default!;
-      [InjectedService(RunLevel.Preload)] protected IObjectSerializer objectSerializer = default!;
+      [InjectedService(RunLevel.Load)] protected IApplicationPath applicationPath = default!;
+      [InjectedService(RunLevel.Load)] protected IFileSystem fileSystem = default!;
+      [InjectedService(RunLevel.Load)] protected IObjectSerializer objectSerializer = default!;
 
       #endregion
 

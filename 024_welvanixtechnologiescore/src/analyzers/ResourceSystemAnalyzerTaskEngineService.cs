@@ -3,7 +3,6 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.expressions;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.query;
-using welvanix.core.framework.interfaces.communication.state;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.expressions;
 using welvanix.core.framework.interfaces.tasks;
@@ -37,11 +36,11 @@ namespace welvanix.technologies.core.analyzers
       #region Fields
 
 
-      [InjectedService(RunLevel.Preload)] protected ICurrentTime currentTime = default!;
-      [InjectedService(RunLevel.Preload)] protected ITaskPipelineStorage taskPipelineStorage = default!;
-      [InjectedService(RunLevel.Preload)] protected IExpressionEvaluator expressionEvaluator = default!;
+      [InjectedService(RunLevel.Load)] protected ICurrentTime currentTime = default!;
+      [InjectedService(RunLevel.Load)] protected ITaskPipelineStorage taskPipelineStorage = default!;
+      [InjectedService(RunLevel.Load)] protected IExpressionEvaluator expressionEvaluator = default!;
 
-      [InjectedService(RunLevel.Preload)] protected IResourceStorage resourceStorage = default!;
+      [InjectedService(RunLevel.Load)] protected IResourceStorage resourceStorage = default!;
 
       #endregion
 

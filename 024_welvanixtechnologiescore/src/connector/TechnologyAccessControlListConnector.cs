@@ -5,7 +5,6 @@ using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.data.simulation;
 using welvanix.technologies.core.interfaces.connector;
-using welvanix.technologies.core.simulators.scanner;
 
 using System.Collections.Generic;
 

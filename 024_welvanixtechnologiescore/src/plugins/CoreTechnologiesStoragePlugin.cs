@@ -21,7 +21,6 @@ using welvanix.technologies.core.tasks.analyzer;
 using welvanix.technologies.core.tasks.review;
 using welvanix.technologies.core.analyzers.acl;
 using welvanix.technologies.core.tasks.modification;
-using welvanix.core.framework.interfaces.data;
 using welvanix.technologies.core.tasks.scanner;
 using welvanix.technologies.core.services.maintenance;
 

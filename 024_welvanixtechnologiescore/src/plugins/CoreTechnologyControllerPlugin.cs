@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.plugins;
@@ -26,7 +27,7 @@ namespace welvanix.technologies.core.plugins
 		/// a different instance from the local registry created in GetPluginServices, which shadows
 		/// this field by name.
 		/// </summary>
-		[InjectedService]
+		[InjectedService(RunLevel.Load)]
 		private IAnalyzerInformationRegistry analyzerInformationRegistry = null;
 
 		#endregion

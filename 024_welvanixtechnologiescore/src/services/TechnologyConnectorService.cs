@@ -18,7 +18,7 @@ namespace welvanix.technologies.core.services
         /// <summary>
         /// Gets or sets the technology connector registry.
         /// </summary>
-        [InjectedService(RunLevel.Early)]
+        [InjectedService(RunLevel.Register)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace welvanix.technologies.core.services
         /// <value>
         /// The application configuration.
         /// </value>
-        [InjectedService(RunLevel.Immediately)]
+        [InjectedService(RunLevel.Load)]
         protected IApplicationConfiguration applicationConfiguration;
         #endregion
 

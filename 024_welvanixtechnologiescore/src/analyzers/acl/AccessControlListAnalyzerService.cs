@@ -24,7 +24,7 @@ namespace welvanix.technologies.core.analyzers.acl
     public abstract class AccessControlListAnalyzerService<TAnalyzerConfigurationData> : AnalyzerService, IAccessControlListAnalyzer
     {
         #region Private fields
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         protected IAccessRightCategoryStorage accessRightCategoryStorage;
         #endregion
 

@@ -4,7 +4,6 @@ using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.serialization;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.analyzer;
@@ -29,7 +28,7 @@ namespace welvanix.technologies.core.analyzers.acl
 		/// </summary>
 		protected AccountReferenceEqualityComparer AccountReferenceComparer { get; } = new AccountReferenceEqualityComparer();
 
-		[InjectedService(RunLevel.Platform)]
+		[InjectedService(RunLevel.Load)]
 		protected IAccountCache accountCache;
 
 		protected override AnalyzerResultData[] AnalyzeAccessControlList(DateTime scanStartTime, TAnalyzerConfigurationData analyzerConfiguration, int parentId, AccessControlListData parentAcl, AccessControlListData acl, List<AnalyzerResultData> existingAnalyzerResults)

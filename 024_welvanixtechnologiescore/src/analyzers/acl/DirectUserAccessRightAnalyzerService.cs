@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.constants.services;
-using welvanix.core.framework.data.analyzer;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;

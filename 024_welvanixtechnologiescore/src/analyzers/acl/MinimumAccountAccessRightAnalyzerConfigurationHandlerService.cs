@@ -21,10 +21,10 @@ namespace welvanix.technologies.core.analyzers.acl
     {
         protected override string AnalyzerId => MinimumAccountAccessRightAnalyzerService.Id;
 
-        [InjectedService(RunLevel.MapperContainers)]
+        [InjectedService(RunLevel.Load)]
         private IAccessRightCategoryStorage accessRightCategoryStorage;
 
-        [InjectedService(RunLevel.MapperContainers)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         protected override MinimumAccountAccessRightAnalyzerConfigurationData PrepareAnalyzerConfiguration(MinimumAccountAccessRightAnalyzerConfigurationData analyzerConfiguration)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
-using welvanix.core.framework.data.analyzer;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
@@ -30,7 +29,7 @@ namespace welvanix.technologies.core.analyzers.acl
 
         public override bool RequireParentAcl => false;
 
-        [InjectedService(RunLevel.MapperContainers)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage resourceStorage;
 
         protected override AnalyzerResultData[] AnalyzeAccessControlList(DateTime scanStartTime, MinimumAccountAccessRightAnalyzerConfigurationData analyzerConfiguration, int parentId, AccessControlListData parentAcl, AccessControlListData acl, List<AnalyzerResultData> existingAnalyzerResults)

@@ -32,10 +32,10 @@ namespace welvanix.technologies.core.analyzers.acl
 
         private DateTime enableDocumentOwnerTime = DateTime.MinValue;
 
-        [InjectedService(RunLevel.Application)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null!;
 
-        [InjectedService(RunLevel.Application)]
+        [InjectedService(RunLevel.Load)]
         private ILicenseStorage licenseStorage = null!;
 
         public override string AnalyzerId => Id;

@@ -34,19 +34,19 @@ namespace welvanix.technologies.core.analyzers.resource
         #endregion
 
         #region Private fields
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime;
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage resourceStorage;
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         private IAccountStorage accountStorage;
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         private IExpressionEvaluator expressionEvaluator;
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         private IAccountReferenceResolver accountReferenceResolver;
-        [InjectedService(RunLevel.SERVICES_INITIALIZED)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
         #endregion
 

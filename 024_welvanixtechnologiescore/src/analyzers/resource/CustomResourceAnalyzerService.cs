@@ -19,7 +19,7 @@ namespace welvanix.technologies.core.analyzers.resource
     [MultipleServiceInstances]
     public sealed class CustomResourceAnalyzerService : ResourceAnalyzerService<CustomResourceAnalyzerConfigurationData, CustomResourceAnalyzerContextData>
     {
-        [InjectedService(RunLevel.RESOURCE_ANALYSIS)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
 
 

@@ -5,7 +5,6 @@ using welvanix.technologies.core.interfaces.analysis;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.query;
-using welvanix.core.framework.data.script;
 using welvanix.core.framework.services;
 using welvanix.core.framework.constants.services;
 using System;

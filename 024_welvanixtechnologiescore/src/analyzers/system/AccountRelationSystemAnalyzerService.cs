@@ -13,7 +13,6 @@ using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.graphRelationCalculation;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.tasks;
-using welvanix.core.framework.interfaces.tasks.streaming;
 using welvanix.core.framework.services.communication.stream;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data;
@@ -23,7 +22,6 @@ using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.services.analysis;
-using welvanix.core.framework.data.query.sorting;
 
 namespace welvanix.technologies.core.analyzers.system;
 

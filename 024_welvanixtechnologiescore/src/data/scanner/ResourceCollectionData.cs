@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using welvanix.core.framework.data;
-using welvanix.core.framework.data.identity;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using Newtonsoft.Json;

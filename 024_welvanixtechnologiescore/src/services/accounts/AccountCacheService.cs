@@ -25,10 +25,10 @@ public sealed class AccountCacheService : Service, IAccountCache
 { 
 	private readonly Semaphore instanceAccess; 
 	
-	[InjectedService(RunLevel.INITIALIZATION)]
+	[InjectedService(RunLevel.Register)]
 	private INotification notification; 
 	
-	[InjectedService(RunLevel.IMPLEMENTATION)]
+	[InjectedService(RunLevel.Load)]
 	private IAccountStorage accountStorage; 
 	
 	private readonly ConcurrentDictionary<string, int> accountReferenceIds = new(); 

@@ -3,10 +3,8 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.interfaces.calendar;
 using welvanix.core.framework.interfaces.expressions;
 using welvanix.core.framework.interfaces.services;
-using welvanix.core.framework.interfaces.state;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.expressions;
 using welvanix.technologies.core.data;
@@ -28,19 +26,19 @@ namespace welvanix.technologies.core.services.accounts
 {
 	public sealed class AccountReferenceUtilityService : Service, IAccountReferenceUtility, IFeature
 	{
-		[InjectedService(RunLevel.IndependentService)]
+		[InjectedService(RunLevel.Load)]
 		private IExpressionEvaluator expressionEvaluator;
-		[InjectedService(RunLevel.IndependentService)]
+		[InjectedService(RunLevel.Load)]
 		private IResourceStorage resourceStorage;
-		[InjectedService(RunLevel.IndependentService)]
+		[InjectedService(RunLevel.Load)]
 		private IAccountReferenceResolver accountReferenceResolver;
-		[InjectedService(RunLevel.IndependentService)]
+		[InjectedService(RunLevel.Load)]
 		private IWellKnownAccountDetector wellKnownAccountDetector;
-		[InjectedService(RunLevel.IndependentService)]
+		[InjectedService(RunLevel.Load)]
 		private IAccountStorage accountStorage;
-		[InjectedService(RunLevel.IndependentService)]
+		[InjectedService(RunLevel.Load)]
 		private IAccountCache accountCache;
-		[InjectedService(RunLevel.IndependentService)]
+		[InjectedService(RunLevel.Load)]
 		private IClaimCache claimCache;
 
 		private readonly AccountReferenceEqualityComparer comparer =

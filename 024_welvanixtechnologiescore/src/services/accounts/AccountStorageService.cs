@@ -29,7 +29,7 @@ namespace welvanix.technologies.core.services.accounts
         /// </summary>
         private readonly bool isGlobalSingleton;
 
-        [InjectedService(RunLevel.Loading)]
+        [InjectedService(RunLevel.Load)]
         private IRpcFeatureRegistration rpcFeatureRegistration;
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace welvanix.technologies.core.services.accounts
         /// </summary>
         private readonly Dictionary<string, Func<IExpressionEvaluationEnvironment, object[], object>> functions;
 
-        [InjectedService(RunLevel.Loading)]
+        [InjectedService(RunLevel.Load)]
         private IAccountReferenceUtility accountReferenceUtility;
 
         public AccountTaskPipelineExpressionEnvironmentService()

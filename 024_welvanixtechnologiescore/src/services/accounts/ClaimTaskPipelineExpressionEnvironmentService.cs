@@ -26,7 +26,7 @@ namespace welvanix.technologies.core.services.accounts
         /// Service injected upon instantiation.
         /// Used to retrieve claims from cache.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache = null;
 
         /// <summary>

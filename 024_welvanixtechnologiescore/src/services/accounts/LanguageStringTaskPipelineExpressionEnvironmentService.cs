@@ -7,7 +7,6 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.expressions;
 using welvanix.core.framework.data.localization;
-using welvanix.core.framework.data.mapping;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.interfaces.expressions;
 using welvanix.core.framework.interfaces.localization;
@@ -32,7 +31,7 @@ namespace welvanix.technologies.core.services.accounts
         /// Service injected upon instantiation.
         /// Used to externalize language strings.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private ILanguageStrings languageStrings = null;
 
         /// <summary>

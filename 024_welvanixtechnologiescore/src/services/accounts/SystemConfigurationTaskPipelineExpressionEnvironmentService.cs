@@ -37,28 +37,28 @@ namespace welvanix.technologies.core.services.accounts
         /// Service injected upon instantiation.
         /// Used to set the current time.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null;
 
         /// <summary>
         /// Service injected upon instantiation.
         /// Used to interact with the system configuration storage.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage = null;
 
         /// <summary>
         /// Service injected upon instantiation.
         /// Used to access claims in cache.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache = null;
 
         /// <summary>
         /// Service injected upon instantiation.
         /// Gets TechnologyConnectors.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry registry = null;
 
         /// <summary>

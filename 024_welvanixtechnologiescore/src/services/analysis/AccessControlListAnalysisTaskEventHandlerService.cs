@@ -20,7 +20,7 @@ namespace welvanix.technologies.core.services.analysis
     {
         #region Private & Protected Fields
 
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultWriteStorage analysisResultStorage;
 
         #endregion

@@ -16,7 +16,7 @@ namespace welvanix.technologies.core.services.analysis
 {
     public abstract class AccountReferenceTypeResolverService : Service, IAccountReferenceTypeResolver
     {
-        [InjectedService(RunLevel.TRANSPORT)]
+        [InjectedService(RunLevel.Register)]
         private IAccountReferenceResolver accountReferenceResolver;
 
         public abstract int SourceAccountReferenceType { get; }

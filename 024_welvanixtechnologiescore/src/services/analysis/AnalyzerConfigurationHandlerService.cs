@@ -24,10 +24,10 @@ namespace welvanix.technologies.core.services.analysis
     {
         #region protected fields
 
-        [InjectedService(RunLevel.DATA)]
+        [InjectedService(RunLevel.Load)]
         protected IAccountReferenceUtility accountReferenceUtility;
 
-        [InjectedService(RunLevel.TRANSPORT)]
+        [InjectedService(RunLevel.Register)]
         protected IAnalyzerConfigurationHandlerRegistry analyzerConfigurationHandlerRegistry;
 
         #endregion

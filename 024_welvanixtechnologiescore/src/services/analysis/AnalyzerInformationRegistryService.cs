@@ -27,7 +27,7 @@ namespace welvanix.technologies.core.services.analysis
 
 		private readonly System.Collections.Concurrent.ConcurrentDictionary<string, AnalyzerInformationData> information = new System.Collections.Concurrent.ConcurrentDictionary<string, welvanix.technologies.core.data.analyzer.AnalyzerInformationData>();
 
-		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Read)]
+		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		private welvanix.technologies.core.interfaces.analysis.IAnalyzerStorage analyzerStorage;
 
 		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Initialize)]

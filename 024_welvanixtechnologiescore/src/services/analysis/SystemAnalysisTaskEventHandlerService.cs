@@ -22,10 +22,10 @@ namespace welvanix.technologies.core.services.analysis
     {
         #region Private & Protected Fields
 
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultWriteStorage analysisResultStorage;
 
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerConfigurationHandlerRegistry analyzerConfigurationHandlerRegistry;
 
         #endregion

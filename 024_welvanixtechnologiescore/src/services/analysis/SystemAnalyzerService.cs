@@ -1,7 +1,6 @@
 using System;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
-using welvanix.core.framework.data.mapping;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.technologies.core.analyzers;
 using welvanix.technologies.core.data.analyzer;
@@ -18,7 +17,7 @@ namespace welvanix.technologies.core.services.analysis
         /// <summary>
         /// The service instance for accessing task pipeline storage.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         protected ITaskPipelineStorage taskPipelineStorage = null;
 
         /// <summary>

@@ -192,10 +192,10 @@ namespace welvanix.technologies.core.services.analysis
 
 		private readonly Dictionary<string, string> languageStopWordPatterns = new Dictionary<string, string>();
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Load)]
 		private IApplicationPath applicationPath;
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Load)]
 		private IFileSystem fileSystem;
 
 		public string EstimateLanguage(string text)

@@ -37,22 +37,22 @@ namespace welvanix.technologies.core.services.claims
     {
         #region Private & Protected Fields
 
-        [InjectedService(RunLevel.TRANSPORT)]
+        [InjectedService(RunLevel.Register)]
         private IClaimsResourceConfigRegistry claimsResourceConfigRegistry;
 
-        [InjectedService(RunLevel.DATA)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
-        [InjectedService(RunLevel.DATA)]
+        [InjectedService(RunLevel.Initialize)]
         private ITaskAgentStorage taskAgentStorage;
-        [InjectedService(RunLevel.DATA)]
+        [InjectedService(RunLevel.Initialize)]
         private IEnvironment environment;
-        [InjectedService(RunLevel.DATA)]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage;
-        [InjectedService(RunLevel.CORE)]
+        [InjectedService(RunLevel.Load)]
         private INotification notification;
-        [InjectedService(RunLevel.CORE)]
+        [InjectedService(RunLevel.Initialize)]
         private IThreadPool threadPool;
-        [InjectedService(RunLevel.CORE)]
+        [InjectedService(RunLevel.Load)]
         private IDomainCollection domainCollection;
 
         private long credentialChangedHandlerId;

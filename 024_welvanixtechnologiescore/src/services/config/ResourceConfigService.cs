@@ -27,15 +27,15 @@ namespace welvanix.technologies.core.services.config
     {
         #region Private & Protected Fields
 
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage;
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage;
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private IClaimsResourceConfig claimsResourceConfig;
-        [InjectedService(RunLevel.MIN)]
+        [InjectedService(RunLevel.Load)]
         private IEnvironment environment;
 
         private readonly ConcurrentDictionary<int, int> credentialClaimIds = new ConcurrentDictionary<int, int>();

@@ -563,7 +563,7 @@ namespace welvanix.technologies.core.services.localization
         /// dereferences it without a check, so it must be injected before Load runs, or
         /// registration throws a NullReferenceException.
         /// </summary>
-        [InjectedService(RunLevel.RESOURCE)]
+        [InjectedService(RunLevel.Load)]
         private ILanguageStrings languageStrings;
 
         /// <summary>

@@ -24,10 +24,10 @@ namespace welvanix.technologies.core.services.modification;
 
 public sealed class ModificationManagerService : Service, IModificationManager, IFeature
 {
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IRpcFeatureRegistration rpcFeatureRegistration;
 
     [InjectedService(RunLevel.None)]

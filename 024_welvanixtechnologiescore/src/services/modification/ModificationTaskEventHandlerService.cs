@@ -19,32 +19,32 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 	/// <recommendation name="Modification Manager">
 	/// This service should be included to be able to call functions that manage modifications in the CL / CU backend.
 	/// </recommendation>
-	[InjectedService(RunLevel.BEFORE_STARTUP)] private IModificationManager modificationManager;
+	[InjectedService(RunLevel.Load)] private IModificationManager modificationManager;
 
 	/// <recommendation name="Modification Storage">
 	/// This service should be included to perform all modification handling tasks that require storage access.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IModificationStorage modificationStorage;
+	[InjectedService(RunLevel.Load)] private IModificationStorage modificationStorage;
 
 	/// <recommendation name="Documentation Write storage">
 	/// This service should be included to be able to call functions that write documentation objects to the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IDocumentationWriteStorage documentationWriteStorage;
+	[InjectedService(RunLevel.Load)] private IDocumentationWriteStorage documentationWriteStorage;
 
 	/// <recommendation name="Documentation Read storage">
 	/// This service should be included to be able to call functions that read documentation objects from the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IDocumentationReadStorage documentationReadStorage;
+	[InjectedService(RunLevel.Load)] private IDocumentationReadStorage documentationReadStorage;
 	
 	/// <recommendation name="Task Pipeline storage">
 	/// This service should be included to be able to call functions that read and update task pipelines in the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private ITaskPipelineStorage taskPipelineStorage;
+	[InjectedService(RunLevel.Load)] private ITaskPipelineStorage taskPipelineStorage;
 
 	/// <recommendation name="Analysis Result Write Storage">
 	/// This service should be included to be able to call functions that write analysis objects to the storage - e.g.: delete a analysis result object from the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IAnalysisResultWriteStorage analysisResultStorage;
+	[InjectedService(RunLevel.Load)] private IAnalysisResultWriteStorage analysisResultStorage;
 	
 	/// <inheritdoc cref="ITaskEventHandlerService.TaskTypeId"/>
 	public override string TaskTypeId => "welvanix.taskPipeline";

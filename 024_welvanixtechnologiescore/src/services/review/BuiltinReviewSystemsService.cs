@@ -20,7 +20,7 @@ namespace welvanix.technologies.core.services.review
         /// <value>
         /// The review system storage.
         /// </value>
-        [InjectedService(RunLevel.VeryLate)]
+        [InjectedService(RunLevel.Activate)]
         private IReviewSystemStorage reviewSystemStorage;
         #endregion
 

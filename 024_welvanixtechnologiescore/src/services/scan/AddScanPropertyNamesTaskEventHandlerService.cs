@@ -22,7 +22,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The analyzer information registry.
         /// </value>
-        [InjectedService(RunLevel.VeryLate)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
         #endregion
 

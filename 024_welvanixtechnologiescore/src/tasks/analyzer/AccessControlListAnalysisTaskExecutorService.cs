@@ -10,14 +10,11 @@ using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.interfaces.clone;
 using welvanix.core.framework.interfaces.configuration;
-using welvanix.core.framework.interfaces.directoryLooker;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.interfaces.uniqueIds;
-using welvanix.core.framework.interfaces.ldap;
 using welvanix.core.framework.services.communication.stream;
 using welvanix.core.framework.services.tasks.taskEngine;
 using welvanix.technologies.core.data.analyzer;
-using welvanix.technologies.core.tasks.creator;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
@@ -36,22 +33,22 @@ namespace welvanix.technologies.core.tasks.analyzer
     /// </summary>
     public sealed class AccessControlListAnalysisTaskExecutorService : TaskExecutorService<AccessControlListAnalysisTaskParameter, AccessControlListAnalysisTaskResult>
     {
-        [InjectedService(RunLevel.NORMAL)]
+        [InjectedService(RunLevel.Load)]
         private IClone clone = null;
 
-        [InjectedService(RunLevel.NORMAL)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null;
 
-        [InjectedService(RunLevel.NORMAL)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage pipelineStorage;
 
-        [InjectedService(RunLevel.NORMAL)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage scanStorage;
 
-        [InjectedService(RunLevel.NORMAL)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultWriteStorage analysisStorage;
 
-        [InjectedService(RunLevel.NORMAL)]
+        [InjectedService(RunLevel.Load)]
         private IUniqueIdProvider uniqueIdProvider = null;
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace welvanix.technologies.core.tasks.analyzer
 {
     public sealed class ObjectTreeAnalysisTaskExecutorService : TaskExecutorService<ObjectTreeAnalysisTaskParameter, ObjectTreeAnalysisTaskResult>
     {
-        [InjectedService(RunLevel.ContextLifecycle)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage scanStorage;
 
         public override string TaskTypeId

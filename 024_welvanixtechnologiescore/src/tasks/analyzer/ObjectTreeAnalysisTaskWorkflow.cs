@@ -6,12 +6,8 @@ using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.tasks.taskScheduler;
-using welvanix.core.framework.services.tasks.taskScheduler.jobManager;
-using welvanix.core.framework.tasks;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.interfaces.analyzer;
-using welvanix.technologies.core.interfaces.export;
 using welvanix.technologies.core.interfaces.scan;
 
 namespace welvanix.technologies.core.tasks.analyzer

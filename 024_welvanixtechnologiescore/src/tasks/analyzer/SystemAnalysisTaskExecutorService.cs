@@ -34,55 +34,55 @@ namespace welvanix.technologies.core.tasks.analyzer
         /// <summary>
         /// The injected account storage.
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IAccountStorage accountStorage;
 
         /// <summary>
         /// The injected resource storage.
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage resourceStorage;
 
         /// <summary>
         /// The injected analysis result write storage.
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultWriteStorage analysisWriteStorage;
 
         /// <summary>
         /// The injected analyzer registry
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerRegistry analyzerRegistry;
 
         /// <summary>
         /// The injected analyzer information registry
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
 
         /// <summary>
         /// The injected unique id provider.
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IUniqueIdProvider uniqueIdProvider;
 
         /// <summary>
         /// The injected analysis result write storage.
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultWriteStorage analysisResultWriteStorage;
 
         /// <summary>
         /// The injected task pipeline storage.
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
         /// <summary>
         /// The injected object serializer.
         /// </summary>
-        [InjectedService(RunLevel.Bootstrap)]
+        [InjectedService(RunLevel.Load)]
         private IObjectSerializer objectSerializer;
 
         #endregion

@@ -36,40 +36,40 @@ namespace welvanix.technologies.core.tasks.modification
     {
         private readonly Dictionary<Int32, Func<ITechnologyModificationConnector, IDisposable, ModifyActionData, ModifyActionVariablesData, SystemEntryPointData, ModificationInformationData, ModifyResultData[]>> modifyActionExecutors;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private IModificationStorage modificationStorage = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry = null;
 
-        [InjectedService(RunLevel.Middleware)]
+        [InjectedService(RunLevel.Load)]
         private IThreadCredentialImpersonation threadImpersonation = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private IDocumentationWriteStorage documentationWriteStorage = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private IDocumentationReadStorage documentationReadStorage = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private IEnvironment environment = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private IScriptStorage scriptStorage = null;
 
-        [InjectedService(RunLevel.Core)]
+        [InjectedService(RunLevel.Load)]
         private IScriptExecution scriptExecution = null;
 
         private readonly Int32[] connectorIndependentActionIds = new int[] { ModifyActionIds.RunCreationScript, ModifyActionIds.RunModificationScript };

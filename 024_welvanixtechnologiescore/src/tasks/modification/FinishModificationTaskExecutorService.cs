@@ -3,7 +3,6 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.tasks;
-using welvanix.core.framework.localization;
 using welvanix.core.framework.services.tasks.taskEngine;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.analysis;
@@ -21,31 +20,31 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationWriteStorage documentationWriteStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationReadStorage documentationReadStorage = default;
 
         /// <summary>
         /// The injected task pipeline storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage taskPipelineStorage = default;
 
         /// <summary>
         /// The injected analysis result storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.analysis.IAnalysisResultWriteStorage analysisResultStorage = default;
 
         /// <inheritdoc/>

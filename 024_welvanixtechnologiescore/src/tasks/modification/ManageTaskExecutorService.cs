@@ -16,13 +16,13 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected current service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.environment.ICurrentTime currentTime = default;
 
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <inheritdoc/>

@@ -5,7 +5,6 @@ using welvanix.core.framework.exceptions;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.tasks;
-using welvanix.core.framework.localization;
 using welvanix.core.framework.services.tasks.taskEngine;
 using welvanix.technologies.core.interfaces.modification;
 using System;
@@ -22,25 +21,25 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected current service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.environment.ICurrentTime currentTime = default;
 
         /// <summary>
         /// The injected task pipeline storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage taskPipelineStorage = default;
 
         /// <summary>
         /// The injected modification manager service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationManager modificationManager = default;
 
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <inheritdoc/>

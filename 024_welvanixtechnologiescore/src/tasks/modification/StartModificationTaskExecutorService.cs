@@ -2,10 +2,8 @@ using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.localization;
 using welvanix.core.framework.services.tasks.taskEngine;
 using welvanix.technologies.core.data.modification;
-using welvanix.technologies.core.data.rule;
 using welvanix.technologies.core.interfaces.modification;
 using System.Threading;
 
@@ -19,19 +17,19 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationWriteStorage documentationWriteStorage = default;
 
         /// <summary>
         /// The injected current time service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.environment.ICurrentTime currentTime = default;
 
         /// <inheritdoc/>

@@ -1,5 +1,6 @@
 using welvanix.core.framework;
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.data.tasks;
@@ -26,28 +27,28 @@ public sealed class AccountScanTaskExecutorService
     : TaskExecutorService<AccountScanTaskParameter, AccountScanTaskResult>
 {
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IClaimCache claimCache;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private ISystemStorage systemStorage;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IAccountStorage accountStorage;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private ITaskPipelineStorage pipelineStorage;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IAccountReferenceResolver accountReferenceResolver;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IWellKnownAccountDetector wellKnownAccountDetector;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IThreadCredentialImpersonation threadCredentialImpersonation;
 
     public override string TaskTypeId

@@ -24,19 +24,19 @@ namespace welvanix.technologies.core.tasks.scanner
     /// </summary>
     public sealed class QueryScanTaskExecutorService : TaskExecutorService<QueryScanTaskParameter, QueryScanTaskResult>
     {
-        [InjectedService]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
-        [InjectedService]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage;
 
-        [InjectedService]
+        [InjectedService(RunLevel.Load)]
         private IResourceScanStorage resourceScanStorage;
 
-        [InjectedService]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
         /// <summary>

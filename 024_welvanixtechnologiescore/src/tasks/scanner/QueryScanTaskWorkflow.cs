@@ -1,13 +1,10 @@
 using welvanix.core.framework.attributes;
-using welvanix.core.framework.data.services;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.tasks.taskScheduler;
 using welvanix.technologies.core.data.configuration;
-using welvanix.technologies.core.data.notification;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.interfaces.notification;
 using welvanix.technologies.core.interfaces.scan;
 using System;
 using System.Collections.Generic;

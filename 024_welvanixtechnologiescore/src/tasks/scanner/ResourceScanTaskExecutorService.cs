@@ -12,10 +12,8 @@ using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.interfaces.uniqueIds;
-using welvanix.core.framework.security.principals;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.tasks.taskEngine;
-using welvanix.core.framework.tasks;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
@@ -23,7 +21,6 @@ using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
-using welvanix.technologies.core.interfaces.resources;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.interfaces.technology;
 using Newtonsoft.Json;
@@ -162,40 +159,40 @@ namespace welvanix.technologies.core.tasks.scanner
             }
         }
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.threads.IThreadCreator threadCreator;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IResourceScanStorage resourceScanStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IUniqueIdProvider uniqueIdProvider;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyStorage technologyStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IGarbageCollector garbageCollector;
 
         private void enqueueScanResource(ResourceScanContext resourceScanContext, ResourceScanTaskParameter parameter, ScanResourceData scanResource)

@@ -20,7 +20,6 @@ using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
-using welvanix.technologies.core.loc.interfaces;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -33,40 +32,40 @@ namespace welvanix.technologies.core.tasks.scanner
     {
         #region private data members
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IResourceScanStorage resourceScanStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultWriteStorage analysisStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage resourceStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IScriptStorage scriptStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IScriptExecution scriptExecution;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IThreadCredentialImpersonation threadCredentialImpersonation;
 
         #endregion
