@@ -4,6 +4,7 @@ using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.io;
+using welvanix.technologies.core.data.scanner;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.licenses;
 using welvanix.technologies.core.data.analyzer;

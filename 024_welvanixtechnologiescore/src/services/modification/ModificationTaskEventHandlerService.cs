@@ -93,11 +93,11 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 	/// <param name="taskConfiguration">Details about the task.</param>
 	/// <param name="parameter">Details about the pipeline task.</param>
 	/// <param name="taskState">The state of the task before the cancellation.</param>
-	protected override void OnTaskDeleted(TaskConfigurationData taskConfiguration, TaskPipelineTaskParameter parameter, TaskState taskState)
+	protected override void OnTaskDeleted(TaskConfigurationData taskConfiguration, TaskPipelineTaskParameter parameter, int taskState)
 	{
 		// Only deletions of tasks that ended FAILED or FINISHED_WITH_ERRORS are handled. Deleting
 		// a task in any other state does nothing here.
-		if (taskState is TaskState.FAILED or TaskState.FINISHED_WITH_ERRORS)
+		if (taskState == TaskStates.Failed)
 		{
 			// check: was a modification in execution
 			if (parameter.NextPipelineTaskId.IsModificationMainTask(out var modificationId))
