@@ -63,7 +63,7 @@ namespace welvanix.technologies.core.tasks.scanner
         // PRIVATE
         //
 
-        private sealed class ResourceScanContext : IDisposable
+        private sealed partial class ResourceScanContext : IDisposable
         {
             public readonly ServiceManager serviceManager;
             public readonly ITechnologyConnector technologyConnector;
