@@ -2,6 +2,8 @@ using welvanix.core.framework.extensions;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.interfaces;
+using static welvanix.technologies.core.services.localization.TechnologyLanguageStringResourceService;
+using welvanix.technologies.core.constants;
 
 
 namespace welvanix.technologies.core.services
@@ -51,7 +53,7 @@ namespace welvanix.technologies.core.services
                     DisplayOrder = 1,
                     GroupIndex = 1,
                     Code = "FC".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_FULL_CONTROL.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryFullControlName.ToLanguageString(),
                     Color = 0x00FE5722
                 },
 
@@ -64,7 +66,7 @@ namespace welvanix.technologies.core.services
                     DisplayOrder = 2,
                     GroupIndex = 1,
                     Code = "MD".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_MODIFY.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryModifyName.ToLanguageString(),
                     Color = 0x00FF9800
                 },
 
@@ -77,7 +79,7 @@ namespace welvanix.technologies.core.services
                     DisplayOrder = 3,
                     GroupIndex = 1,
                     Code = "RX".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_READ_EXECUTE.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryReadAndExecuteName.ToLanguageString(),
                     Color = 0x00FFC107
                 },
 
@@ -90,7 +92,7 @@ namespace welvanix.technologies.core.services
                     DisplayOrder = 4,
                     GroupIndex = 2,
                     Code = "R ".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_READ_ONLY.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryReadOnlyName.ToLanguageString(),
                     Color = 0x00009688
                 },
 
@@ -103,7 +105,7 @@ namespace welvanix.technologies.core.services
                     DisplayOrder = 5,
                     GroupIndex = 2,
                     Code = "W ".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_WRITE_ONLY.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryWriteOnlyName.ToLanguageString(),
                     Color = 0x004CAF50
                 },
 
@@ -116,7 +118,7 @@ namespace welvanix.technologies.core.services
                     DisplayOrder = 6,
                     GroupIndex = 2,
                     Code = "L ".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_LIST.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryListName.ToLanguageString(),
                     Color = 0x008BC34A
                 },
 
@@ -129,7 +131,7 @@ namespace welvanix.technologies.core.services
                     DisplayOrder = 16,
                     GroupIndex = 3,
                     Code = "SP".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_SPECIAL.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategorySpecialName.ToLanguageString(),
                     Color = 0x002196F3
                 },
 
@@ -138,12 +140,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "fileSystem.restrictedModify",
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.FileSystem],
+                    TechnologyIds = [(int)TechnologyIds.FileSystem],
                     AnalysisOrder = 8,
                     DisplayOrder = 8,
                     GroupIndex = 3,
                     Code = "M-".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_RESTRICTED_MODIFY.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryRestrictedModifyName.ToLanguageString(),
                     Color = 0x004FC3F7
                 },
 
@@ -152,12 +154,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "fileSystem.restrictedList",
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.FileSystem],
+                    TechnologyIds = [(int)TechnologyIds.FileSystem],
                     AnalysisOrder = 9,
                     DisplayOrder = 9,
                     GroupIndex = 3,
                     Code = "L-".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_RESTRICTED_LIST.ToLanguageString(),
+                    DisplayName = TechnologyAllAccessRightCategoryRestrictedListName.ToLanguageString(),
                     Color = 0x0080DEEA
                 },
 
@@ -168,12 +170,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "activeDirectory.readWriteProperty",
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.ActiveDirectory],
+                    TechnologyIds = [(int)TechnologyIds.ActiveDirectory],
                     AnalysisOrder = 9,
                     DisplayOrder = 10,
                     GroupIndex = 3,
                     Code = "RWP".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_READ_WRITE_PROPERTY.ToLanguageString(),
+                    DisplayName = TechnologyAdAccessRightCategoryReadWritePropertyName.ToLanguageString(),
                     Color = 0x00C8BA29
                 },
 
@@ -182,12 +184,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "activeDirectory.readWritePropertyExtended",
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.ActiveDirectory],
+                    TechnologyIds = [(int)TechnologyIds.ActiveDirectory],
                     AnalysisOrder = 9,
                     DisplayOrder = 11,
                     GroupIndex = 3,
                     Code = "RWP-E".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_READ_WRITE_PROPERTY_EXTENDED.ToLanguageString(),
+                    DisplayName = TechnologyAdAccessRightCategoryReadWritePropertyExtentedName.ToLanguageString(),
                     Color = 0x009ABD76
                 },
 
@@ -196,12 +198,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "activeDirectory.createDeleteChildElements",
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.ActiveDirectory],
+                    TechnologyIds = [(int)TechnologyIds.ActiveDirectory],
                     AnalysisOrder = 9,
                     DisplayOrder = 12,
                     GroupIndex = 3,
                     Code = "CDC".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_CREATE_DELETE_CHILD_ELEMENTS.ToLanguageString(),
+                    DisplayName = TechnologyAdAccessRightCategoryCreateDeleteChildElementsName.ToLanguageString(),
                     Color = 0x0055C4CF
                 },
 
@@ -210,12 +212,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "activeDirectory.createDeleteListChildElements",
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.ActiveDirectory],
+                    TechnologyIds = [(int)TechnologyIds.ActiveDirectory],
                     AnalysisOrder = 9,
                     DisplayOrder = 13,
                     GroupIndex = 3,
                     Code = "CDLC".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_CREATE_DELETE_LIST_CHILD_ELEMENTS.ToLanguageString(),
+                    DisplayName = TechnologyAdAccessRightCategoryCreateDeleteListChildElementsName.ToLanguageString(),
                     Color = 0x0029A4B0
                 },
 
@@ -224,12 +226,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "activeDirectory.readControlAndProperty",
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.ActiveDirectory],
+                    TechnologyIds = [(int)TechnologyIds.ActiveDirectory],
                     AnalysisOrder = 9,
                     DisplayOrder = 14,
                     GroupIndex = 3,
                     Code = "RCP".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_READ_CONTROL_AND_PROPERTY.ToLanguageString(),
+                    DisplayName = TechnologyAdAccessRightCategoryReadControlAndPropertyName.ToLanguageString(),
                     Color = 0x00752DC2
                 },
 
@@ -240,12 +242,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.denyServiceLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 1,
                     GroupIndex = 1,
                     Code = "DSLO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SERVICE_DENY_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryDenyServiceLogonRight.ToLanguageString(),
                     Color = 0x00AD0A0A
                 },
 
@@ -254,12 +256,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.serviceLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 2,
                     GroupIndex = 2,
                     Code = "SVLO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SERVICE_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryServiceLogonRight.ToLanguageString(),
                     Color = 0x000A40AD
                 },
 
@@ -268,12 +270,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.denyInteractiveLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 3,
                     GroupIndex = 1,
                     Code = "DILO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_INTERACTIVE_DENY_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryDenyInteractiveLogonRight.ToLanguageString(),
                     Color = 0x00B91111
                 },
 
@@ -282,12 +284,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.interactiveLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 4,
                     GroupIndex = 2,
                     Code = "INLO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_INTERACTIVE_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryInteractiveLogonRight.ToLanguageString(),
                     Color = 0X001152B9
                 },
 
@@ -296,12 +298,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.denyRemoteInteractiveLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 5,
                     GroupIndex = 1,
                     Code = "DRIL".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_REMOTE_INTERACTIVE_DENY_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryDenyRemoteInteractiveLogonRight.ToLanguageString(),
                     Color = 0X00C71A1A
                 },
 
@@ -310,12 +312,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.remoteInteractiveLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 6,
                     GroupIndex = 2,
                     Code = "RILO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_REMOTE_INTERACTIVE_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryRemoteInteractiveLogonRight.ToLanguageString(),
                     Color = 0X001A67C7
                 },
 
@@ -324,12 +326,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.denyNetworkLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 7,
                     GroupIndex = 1,
                     Code = "DNLO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_DENY_NETWORK_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryDenyNetworkLogonRight.ToLanguageString(),
                     Color = 0X00D43F3F
                 },
 
@@ -338,12 +340,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.networkLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 8,
                     GroupIndex = 2,
                     Code = "NTLO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_NETWORK_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryNetworkLogonRight.ToLanguageString(),
                     Color = 0X003F85D4
                 },
 
@@ -352,12 +354,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.denyBatchLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 9,
                     GroupIndex = 1,
                     Code = "DBLO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_DENY_BATCH_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryDenyBatchLogonRight.ToLanguageString(),
                     Color = 0X00E68E8E
                 },
 
@@ -366,12 +368,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.batchLogonRight",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 10,
                     GroupIndex = 2,
                     Code = "BALO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_BATCH_LOGON.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryBatchLogonRight.ToLanguageString(),
                     Color = 0X008EB7E6
                 },
 
@@ -380,12 +382,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.assignPrimaryTokenPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 11,
                     GroupIndex = 3,
                     Code = "APT".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_ASSIGN_PRIMARY_TOKEN.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryAssignPrimaryTokenPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -393,12 +395,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.auditPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 12,
                     GroupIndex = 3,
                     Code = "AUDT".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_AUDIT.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryAuditPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -406,12 +408,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.backupPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 13,
                     GroupIndex = 3,
                     Code = "BKUP".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_BACKUP.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryBackupPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -419,12 +421,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.changeNotifyPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 14,
                     GroupIndex = 3,
                     Code = "CHNT".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_CHANGE_NOTIFY.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryChangeNotifyPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -432,12 +434,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.createGlobalPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 15,
                     GroupIndex = 3,
                     Code = "CRGL".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_CREATE_GLOBAL.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryCreateGlobalPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -445,12 +447,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.createPagefilePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 16,
                     GroupIndex = 3,
                     Code = "CRPF".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_CREATE_PAGE_FILE.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryCreatePagefilePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -458,12 +460,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.createPermanentPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 17,
                     GroupIndex = 3,
                     Code = "CRPM".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_CREATE_PERMANENT.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryCreatePermanentPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -471,12 +473,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.createSymbolicLinkPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 18,
                     GroupIndex = 3,
                     Code = "CRSY".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_CREATE_SYMBOLIC_LINK.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryCreateSymbolicLinkPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -484,12 +486,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.createTokenPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 19,
                     GroupIndex = 3,
                     Code = "CRTO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_CREATE_TOKEN.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryCreateTokenPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -497,12 +499,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.debugPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 20,
                     GroupIndex = 3,
                     Code = "DEBG".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_DEBUG.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryDebugPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -510,12 +512,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.delegateSessionUserImpersonatePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 21,
                     GroupIndex = 3,
                     Code = "UIMP".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_DELEGATE_SESSION_USER_IMPERSONATE.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryDelegateSessionUserImpersonatePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -523,12 +525,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.enableDelegationPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 22,
                     GroupIndex = 3,
                     Code = "ENDG".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_ENABLE_DELEGATION.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryEnableDelegationPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -536,12 +538,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.impersonatePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 23,
                     GroupIndex = 3,
                     Code = "IMPE".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_IMPERSONATE.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryImpersonatePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -549,12 +551,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.increaseBasePriorityPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 24,
                     GroupIndex = 3,
                     Code = "PRIO".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_INC_BASE_PRIORITY.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryIncreaseBasePriorityPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -562,12 +564,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.increaseQuotaPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 25,
                     GroupIndex = 3,
                     Code = "QOTA".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_INC_QUOTA.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryIncreaseQuotaPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -575,12 +577,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.increaseWorkingSetPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 26,
                     GroupIndex = 3,
                     Code = "WRKS".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_INC_WORKING_SET.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryIncreaseWorkingSetPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -588,12 +590,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.loadDriverPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 27,
                     GroupIndex = 3,
                     Code = "LDDR".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_LOAD_DRIVER.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryLoadDriverPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -601,12 +603,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.lockMemoryPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 28,
                     GroupIndex = 3,
                     Code = "LMEM".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_LOCK_MEMORY.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryLockMemoryPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -614,12 +616,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.machineAccountPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 29,
                     GroupIndex = 3,
                     Code = "MAAC".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_MACHINE_ACCOUNT.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryMachineAccountPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -627,12 +629,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.manageVolumePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 30,
                     GroupIndex = 3,
                     Code = "MGVL".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_MANAGE_VOLUME.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryManageVolumePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -640,12 +642,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.profileSingleProcessPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 31,
                     GroupIndex = 3,
                     Code = "PRSP".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_PROFILE_SINGLE_PROCESS.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryProfileSingleProcessPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -653,12 +655,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.relabelPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 32,
                     GroupIndex = 3,
                     Code = "RELA".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_RELABEL.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryRelabelPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -666,12 +668,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.remoteShutdownPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 33,
                     GroupIndex = 3,
                     Code = "RMSD".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_REMOTE_SHUTDOWN.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryRemoteShutdownPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -679,12 +681,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.restorePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 34,
                     GroupIndex = 3,
                     Code = "RSTR".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_RESTORE.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryRestorePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -692,12 +694,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.securityPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 35,
                     GroupIndex = 3,
                     Code = "SECU".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SECURITY.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategorySecurityPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -705,12 +707,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.shutdownPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 36,
                     GroupIndex = 3,
                     Code = "SHDW".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SHUTDOWN.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryShutdownPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -718,12 +720,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.syncAgentPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 37,
                     GroupIndex = 3,
                     Code = "SYNC".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SYNC_AGENT.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategorySyncAgentPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -731,12 +733,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.systemEnvironmentPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 38,
                     GroupIndex = 3,
                     Code = "SYEV".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SYSTEM_ENVIRONMENT.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategorySystemEnvironmentPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -744,12 +746,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.systemProfilePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 39,
                     GroupIndex = 3,
                     Code = "SYPF".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SYSTEM_PROFILE.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategorySystemProfilePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -757,12 +759,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.systemtimePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 40,
                     GroupIndex = 3,
                     Code = "TIME".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_SYSTEM_TIME.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategorySystemtimePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -770,12 +772,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.takeOwnershipPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 41,
                     GroupIndex = 3,
                     Code = "TKOW".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_TAKE_OWNERSHIP.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryTakeOwnershipPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -783,12 +785,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.tcbPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 42,
                     GroupIndex = 3,
                     Code = "APSY".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_TCB.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryTcbPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -796,12 +798,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.timeZonePrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 43,
                     GroupIndex = 3,
                     Code = "TMZN".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_TIME_ZONE.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryTimeZonePrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -809,12 +811,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.trustedCredManAccessPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 44,
                     GroupIndex = 3,
                     Code = "TCMA".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_TRUSTED_CREDMAN_ACCESS.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryTrustedCredManAccessPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
                 new AccessRightCategoryData
@@ -822,12 +824,12 @@ namespace welvanix.technologies.core.services
                     IsBuiltin = true,
                     Name = "windowsServer.undockPrivilege",
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.WindowsServer],
+                    TechnologyIds = [(int)TechnologyIds.WindowsLocalUserManager],
                     AnalysisOrder = 1,
                     DisplayOrder = 45,
                     GroupIndex = 3,
                     Code = "UNDOC".ToLanguageString(),
-                    DisplayName = LABEL.AUDIT_UNDOCK.ToLanguageString(),
+                    DisplayName = TechnologyWindowsServerAccessCategoryUndockPrivilege.ToLanguageString(),
                     Color = 0X00FFF75A
                 },
 
@@ -838,10 +840,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.assignLicense",
                     DisplayOrder = 46,
                     Code = "ASNLC".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_ASSIGN_LICENSE.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdAssignLicense.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0042A5F4
@@ -851,10 +853,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.create",
                     DisplayOrder = 47,
                     Code = "CRT".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_CREATE.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdCreate.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0048B1BB
@@ -864,10 +866,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.delete",
                     DisplayOrder = 48,
                     Code = "DLT".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_DELETE.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdDelete.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0048B1BB
@@ -877,10 +879,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.restore",
                     DisplayOrder = 49,
                     Code = "RSTR".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_RESTORE.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdRestore.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0048B1BB
@@ -890,10 +892,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.enable",
                     DisplayOrder = 50,
                     Code = "ENBL".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_ENABLE.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdEnable.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0048B1BB
@@ -903,10 +905,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.disable",
                     DisplayOrder = 51,
                     Code = "DSBL".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_DISABLE.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdDisable.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0048B1BB
@@ -916,10 +918,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.inviteGuest",
                     DisplayOrder = 52,
                     Code = "INVGST".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_INVITE_GUEST.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdInviteGuest.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00FF9800
@@ -929,10 +931,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.createAsOwner",
                     DisplayOrder = 53,
                     Code = "OCRT".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_CREATE_AS_OWNER.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdCreateAsOwner.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0048B1BB
@@ -942,10 +944,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.convertExternalToInternalMemberUser",
                     DisplayOrder = 54,
                     Code = "EXINT".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_CONVERT_EXTERNAL_TO_INTERNAL.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdConvertExternalToInternalMemberUser.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00FF9800
@@ -955,10 +957,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.invalidateAllRefreshTokens",
                     DisplayOrder = 55,
                     Code = "INVART".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_INVALIDATE_ALL_REFRESH_TOKENS.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdInvalidateAllRefreshTokens.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00894CCB
@@ -968,10 +970,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.reprocessLicenseAssignment",
                     DisplayOrder = 56,
                     Code = "RPLA".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_REPROCESS_LICENSE_ASSIGNMENT.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdReprocessLicenseAssignment.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0042A5F4
@@ -981,10 +983,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.getPasswordSingleSignOnCredentials",
                     DisplayOrder = 57,
                     Code = "GPWS".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_GET_PASSWORD_SSO_CREDENTIALS.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdGetPasswordSingleSignOnCredentials.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00894CCB
@@ -994,10 +996,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.manage",
                     DisplayOrder = 58,
                     Code = "MANG".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_MANAGE.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdManage.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00FF9800
@@ -1007,10 +1009,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.activateServicePlan",
                     DisplayOrder = 59,
                     Code = "ACTPL".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_ACTIVATE_SERVICE_PLAN.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdActivateServicePlan.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x0042A5F4
@@ -1020,10 +1022,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.custom",
                     DisplayOrder = 60,
                     Code = "CSTM".ToLanguageString(),
-                    DisplayName = LABEL.ACR_CATEGORY_CUSTOM.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdCustom.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = true,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00FF9800
@@ -1033,10 +1035,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.managePasswordSingleSignOnCredentials",
                     DisplayOrder = 61,
                     Code = "MPWS".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_MANAGE_PASSWORD_SSO_CREDENTIALS.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdManagePasswordSingleSignOnCredentials.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00894CCB
@@ -1046,10 +1048,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.managePermissionGrantsForAll.microsoft-application-admin",
                     DisplayOrder = 62,
                     Code = "MPGA".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_MANAGE_PERMISSION_GRANTS_APP_ADMIN.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdManagePermissionGrantsForAllMicrosoftApplicationAdmin.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00894CCB
@@ -1059,10 +1061,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.managePermissionGrantsForAll.microsoft-company-admin",
                     DisplayOrder = 63,
                     Code = "MPGC".ToLanguageString(),
-                    DisplayName = AUDIT.ENTRAID_MANAGE_PERMISSION_GRANTS_COMPANY_ADMIN.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdManagePermissionGrantsForAllMicrosoftCompanyAdmin.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00894CCB
@@ -1072,10 +1074,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.changePassword",
                     DisplayOrder = 64,
                     Code = "CHPW".ToLanguageString(),
-                    DisplayName = LABEL.ENTRAID_CHANGE_PASSWORD.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdChangePassword.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00894CCB
@@ -1085,10 +1087,10 @@ namespace welvanix.technologies.core.services
                     Name = "entraId.owner",
                     DisplayOrder = 65,
                     Code = "OWNR".ToLanguageString(),
-                    DisplayName = LABEL.ENTRAID_OWNER.ToLanguageString(),
+                    DisplayName = TechnologyEntraIdOwner.ToLanguageString(),
                     IsBuiltin = true,
                     IsSpecial = false,
-                    TechnologyIds = [(int)Technology.EntraId],
+                    TechnologyIds = [(int)TechnologyIds.EntraId],
                     AnalysisOrder = 1,
                     GroupIndex = 1,
                     Color = 0x00FE5722

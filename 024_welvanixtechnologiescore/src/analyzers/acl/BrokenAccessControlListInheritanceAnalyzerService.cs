@@ -5,6 +5,7 @@ using welvanix.core.framework.extensions;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.constants;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -98,7 +99,7 @@ namespace welvanix.technologies.core.analyzers.acl
 				analyzerHints.Add(new AnalyzerHintData
 				{
 					SourceAnalyzer = Id,
-					TechnologyId = AccessControlListTechnologyIdentifiers.NtfsShare,
+					TechnologyId = TechnologyIds.FileSystem,
 					SystemEntryPointId = resource.SystemEntryPointId,
 					ObjectUri = resource.Uri,
 					Explanations = new[] { 116.ToLanguageString(), 6032.ToLanguageString() },

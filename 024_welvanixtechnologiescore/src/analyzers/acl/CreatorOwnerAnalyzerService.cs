@@ -6,6 +6,7 @@ using welvanix.technologies.core.analyzers;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.constants;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,7 +35,7 @@ namespace welvanix.technologies.core.analyzers.acl
 
 			// Only share permission lists are checked; file-system ACLs never produce actions
 			// here.
-			if (acl.TechnologyId == AccessControlListTechnologyIdentifiers.NtfsShare)
+			if (acl.TechnologyId == TechnologyIds.FileSystem)
 			{
 				foreach (var ace in acl?.Aces ?? Array.Empty<AccessControlListEntryData>())
 				{
@@ -83,7 +84,7 @@ namespace welvanix.technologies.core.analyzers.acl
 				analyzerHints.Add(new AnalyzerHintData
 				{
 					SourceAnalyzer = Id,
-					TechnologyId = AccessControlListTechnologyIdentifiers.NtfsShare,
+					TechnologyId = TechnologyIds.FileSystem,
 					SystemEntryPointId = resource.SystemEntryPointId,
 					ObjectUri = resource.Uri,
 					Explanations = new[] { 116.ToLanguageString(), 117.ToLanguageString() },

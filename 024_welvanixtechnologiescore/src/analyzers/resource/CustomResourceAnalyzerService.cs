@@ -97,7 +97,7 @@ namespace welvanix.technologies.core.analyzers.resource
                 // Builds a plain LIST query over the configured object types, so the definition
                 // needs either a query or object types to select anything.
                 query = new welvanix.core.framework.data.query.QueryData();
-                query.Operation = welvanix.core.framework.constants.query.QueryOperation.LIST;
+                query.Operation = welvanix.core.framework.data.query.QueryData.ObjectTypeOperation;
                 query.ObjectTypes = ResourceAnalyzer.ObjectTypes;
             }
 

@@ -200,16 +200,16 @@ public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService
                         
           var claimQuery = new QueryData
                            {
-                             Operation = QueryOperationType.And,
+                             Operation = QueryData.AndOperation,
                              FirstOperand = new QueryData
                                             {
-                                              Operation = QueryOperationType.PropertyCondition,
+                                              Operation = QueryData.ValueEqualOperation,
                                               Name = "ResourceClaimId",
                                               Value = claimId.ToString()
                                             },
                              SecondOperand = new QueryData
                                              {
-                                               Operation = QueryOperationType.PropertyCondition,
+                                               Operation = QueryData.ValueEqualOperation,
                                                Name = "ResourceTechnologyId",
                                                Value = technologyId.ToString()
                                              }
@@ -223,7 +223,7 @@ public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService
           {
             claimsQuery = new QueryData
                           {
-                            Operation = QueryOperationType.Or,
+                            Operation = QueryData.OrOperation,
                             FirstOperand = claimsQuery,
                             SecondOperand = claimQuery
                           };
@@ -244,11 +244,11 @@ public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService
                                                                  },
                                                        Query = new QueryData
                                                                {
-                                                                 Operation = QueryOperationType.And,
+                                                                 Operation = QueryData.AndOperation,
                                                                  FirstOperand = claimsQuery,
                                                                  SecondOperand = new QueryData
                                                                                  {
-                                                                                   Operation = QueryOperationType.TypeCondition,
+                                                                                   Operation = QueryData.ObjectTypeOperation,
                                                                                    ObjectTypes = objectTypes.ToArray()
                                                                                  }
                                                                }

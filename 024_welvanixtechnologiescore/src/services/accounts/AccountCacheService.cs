@@ -221,7 +221,7 @@ public sealed class AccountCacheService : Service, IAccountCache
 					{ 
 						Query = new QueryData 
 						{ 
-							Operation = QueryOperation.EQUALITY, 
+							Operation = QueryData.ValueEqualOperation, 
 							Name = "AccountId", 
 							Value = $"{id}" 
 						} 
@@ -260,7 +260,7 @@ public sealed class AccountCacheService : Service, IAccountCache
 					{ 
 						Query = new QueryData 
 						{ 
-							Operation = QueryOperation.EQUALITY, 
+							Operation = QueryData.ValueEqualOperation, 
 							Name = "AccountReferenceObject", 
 							Value = this.ServiceManager.GetFeature<IObjectSerializer>().Serialize(accountReference) 
 						} 
@@ -298,7 +298,7 @@ public sealed class AccountCacheService : Service, IAccountCache
 				{ 
 					Query = new QueryData 
 					{ 
-						Operation = QueryOperation.ORed_EQUALITY, 
+						Operation = QueryData.ValueInListOperation, 
 						Name = "AccountId", 
 						Values = accountIdsMissing.Select(id => $"{id}").ToArray() 
 					} 
@@ -360,7 +360,7 @@ public sealed class AccountCacheService : Service, IAccountCache
 					{ 
 						Query = new QueryData 
 						{ 
-							Operation = QueryOperation.ORed_EQUALITY, 
+							Operation = QueryData.ValueInListOperation, 
 							Name = "AccountReferenceObject", 
 							Values = arsChunk.Select(ar => this.ServiceManager.GetFeature<IObjectSerializer>().Serialize(ar)).ToArray() 
 						} 
@@ -433,7 +433,7 @@ public sealed class AccountCacheService : Service, IAccountCache
 			{ 
 				Query = new QueryData 
 				{ 
-					Operation = QueryOperation.ORed_EQUALITY, 
+					Operation = QueryData.ValueInListOperation, 
 					Name = "AccountResourceReferenceId", 
 					Values = resourceReferenceIds.Select(id => $"{id}").ToArray() 
 				} 

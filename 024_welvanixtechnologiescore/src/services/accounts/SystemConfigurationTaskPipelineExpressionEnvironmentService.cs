@@ -217,7 +217,7 @@ namespace welvanix.technologies.core.services.accounts
                             {
                                 Query = new QueryData
                                 {
-                                    Operation = welvanix.core.framework.constants.QueryOperation.Constant,
+                                    Operation = QueryData.ConstantOperation,
                                     ConstantValue = true
                                 }
                             }, queryId));

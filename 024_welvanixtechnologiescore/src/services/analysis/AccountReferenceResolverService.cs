@@ -72,7 +72,7 @@ namespace welvanix.technologies.core.services.analysis
 					// is the SID up to its last "-".
 					if (wellKnownSid.Pattern.IndexOf('+') >= 0)
 					{
-						this.claimCache = this.claimCache ?? this.ServiceManager.GetFeature<IClaimCache>(throwIfNotExists: false);
+						this.claimCache = this.claimCache ?? this.ServiceManager.GetFeature<IClaimCache>(logWarningOnNotExisting: false);
 						var domainSid = accountReference.Id.Substring(0, accountReference.Id.LastIndexOf('-'));
 						// claimCache may be null here since the feature is fetched without
 						// throwing.

@@ -145,7 +145,7 @@ namespace welvanix.technologies.core.services.analysis
 			if (result == null)
 			{
 				// Throws if no claim cache is registered.
-				this.claimCache = this.claimCache ?? this.ServiceManager.GetFeature<IClaimCache>(throwIfNotExists: true);
+				this.claimCache = this.claimCache ?? this.ServiceManager.GetFeature<IClaimCache>(logWarningOnNotExisting: true);
 				var group = accountReference.Type == NameAccountReferenceType ? this.claimCache.GetClaim(accountReference.ClaimId)?.AccountReferences.FirstOrDefault(ar => ar.Type == NameAccountReferenceType)?.Id : null;
 				// Lookups use claim id 0; a group name, when present, is inserted between the
 				// claim id and the account id.

@@ -238,22 +238,22 @@ namespace welvanix.technologies.core.services.query
     {
       switch (query.Operation)
       {
-        case QueryOperations.EqualsTo:
+        case QueryData.ValueEqualOperation:
           return new InMemoryQueryResult() { Result = CompareValues(query.Name, value, valueConverter(query.Value)) == 0 };
 
-        case QueryOperations.NotEqualsTo:
+        case QueryData.ValueNotEqualOperation:
           return new InMemoryQueryResult() { Result = CompareValues(query.Name, value, valueConverter(query.Value)) != 0 };
 
-        case QueryOperations.EndsWith:
+        case QueryData.ValueEndsWithOperation:
           return new InMemoryQueryResult() { Result = value != null && value.ToString().EndsWith(query.Value, StringComparison.OrdinalIgnoreCase) };
 
-        case QueryOperations.StartsWith:
+        case QueryData.ValueStartsWithOperation:
           return new InMemoryQueryResult() { Result = value != null && value.ToString().StartsWith(query.Value, StringComparison.OrdinalIgnoreCase) };
 
-        case QueryOperations.Contains:
+        case QueryData.ValueContainsOperation:
           return new InMemoryQueryResult() { Result = value != null && value.ToString().Contains(query.Value, StringComparison.OrdinalIgnoreCase) };
 
-        case QueryOperations.LessThan:
+        case QueryData.ValueNumberLessOperation:
           if (value is IComparable valueComparable)
           {
               // The operands are reversed: the query value is compared to the field value, so
@@ -266,7 +266,7 @@ namespace welvanix.technologies.core.services.query
           // false.
           throw new NotImplementedException();
 
-        case QueryOperations.LessThanOrEqualsTo:
+        case QueryData.ValueNumberLessOrEqualOperation:
           if (value is IComparable valueComparable2)
           {
             return new InMemoryQueryResult() { Result = ((IComparable)valueConverter(query.Value)).CompareTo(valueComparable2) <= 0 };
@@ -274,7 +274,7 @@ namespace welvanix.technologies.core.services.query
 
           throw new NotImplementedException();
 
-        case QueryOperations.GreaterThan:
+        case QueryData.ValueNumberGreaterOperation:
           if (value is IComparable valueComparable3)
           {
             return new InMemoryQueryResult() { Result = ((IComparable)valueConverter(query.Value)).CompareTo(valueComparable3) > 0 };
@@ -282,7 +282,7 @@ namespace welvanix.technologies.core.services.query
 
           throw new NotImplementedException();
 
-        case QueryOperations.GreaterThanOrEqualsTo:
+        case QueryData.ValueNumberGreaterOrEqualOperation:
           if (value is IComparable valueComparable4)
           {
             return new InMemoryQueryResult() { Result = ((IComparable)valueConverter(query.Value)).CompareTo(valueComparable4) >= 0 };
@@ -290,12 +290,12 @@ namespace welvanix.technologies.core.services.query
 
           throw new NotImplementedException();
 
-        case QueryOperations.OneBitsSet:
+        case QueryData.ValueNumberAnyBitPresentOperation:
           // Both sides are converted with Convert.ToInt64, so non-numeric text throws; true when
           // any bit is shared, e.g. 6 & 3 = 2.
           return new InMemoryQueryResult() { Result = ((Convert.ToInt64(valueConverter(query.Value))) & (Convert.ToInt64(value))) != 0 };
 
-        case QueryOperations.AllBitsSet:
+        case QueryData.ValueNumberAllBitsPresentOperation:
           // True only when every bit of the query mask is set in the field, e.g. mask 6 against 7
           // gives 6, a match.
           return new InMemoryQueryResult() { Result = ((Convert.ToInt64(valueConverter(query.Value))) & (Convert.ToInt64(value))) == Convert.ToInt64(valueConverter(query.Value)) };

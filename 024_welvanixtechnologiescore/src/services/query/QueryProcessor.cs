@@ -85,21 +85,21 @@ namespace welvanix.technologies.core.services.query
     {
       switch (query.Operation)
       {
-        case QueryOperations.Constant:
+        case QueryData.ConstantOperation:
           return this.processConstantQuery(query);
-        case QueryOperations.And:
+        case QueryData.AndOperation:
           return this.processAndQuery(query);
-        case QueryOperations.Or:
+        case QueryData.OrOperation:
           return this.processOrQuery(query);
-        case QueryOperations.Not:
+        case QueryData.NotOperation:
           return this.processNotQuery(query);
-        case QueryOperations.ValueInList:
+        case QueryData.ValueInListOperation:
           return this.processValueInListQuery(query);
-        case QueryOperations.ObjectType:
+        case QueryData.ObjectTypeOperation:
           return this.processObjectTypeQuery(query);
         // Any operation sharing a bit with ValueFilters is a value comparison; the explicit cases
         // above are checked first, so their order matters.
-        case var qo when (QueryOperations.ValueFilters & qo) != 0:
+        case var qo when (QueryData.ValueOperation & qo) != 0:
           return this.processValueQuery(query);
         default:
           // Unknown operations return null, which an enclosing And, Or or Not would hit when

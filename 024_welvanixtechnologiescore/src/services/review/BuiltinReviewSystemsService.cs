@@ -46,7 +46,7 @@ namespace welvanix.technologies.core.services.review
                     {
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -63,7 +63,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 1000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -80,7 +80,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 5000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -97,7 +97,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 10000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -114,7 +114,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 20000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -131,7 +131,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 50000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -149,7 +149,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 100000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -164,7 +164,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 200000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -181,7 +181,7 @@ namespace welvanix.technologies.core.services.review
                         Paging = new QueryResultPagingData() { Count = 500000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }

@@ -205,7 +205,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     requireParentAcl,
                     new QueryData
                     {
-                        Operation = QueryData.QueryOperation.ALL_CONDITIONS,
+                        Operation = QueryData.ValueInListOperation,
                         Name = $"{nameof(ResourceData.ResourceAclId)}",
                         Values = aclIds.Select(aclId => $"{aclId}").ToArray()
                     },
@@ -356,7 +356,7 @@ namespace welvanix.technologies.core.tasks.analyzer
 
                         Query = new QueryData
                         {
-                            Operation = QueryData.QueryOperation.ALL_CONDITIONS,
+                            Operation = QueryData.ValueInListOperation,
                             Name = $"{nameof(ResourceData.ResourceAclId)}",
                             Values = aclIdTreeAclDataAclArray
                         },

@@ -39,7 +39,7 @@ namespace welvanix.technologies.core.tasks.analyzer
             {
                 // setup default variable values
                 welvanix.technologies.core.interfaces.scan.IResourceStorage resourceStorage =
-                    serviceManager.GetFeature<welvanix.technologies.core.interfaces.scan.IResourceStorage>(neededFeature:true);
+                    serviceManager.GetFeature<welvanix.technologies.core.interfaces.scan.IResourceStorage>(logWarningOnNotExisting: true);
                 long resourceCount = resourceStorage.GetResourceCount(configurationParameter.ScanId);
                 long topDownResourceCount = 0;
                 long aclCount = 0;
@@ -48,7 +48,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                 // Subtasks are scheduled one second before the current UTC time, so the scheduler
                 // sees them as already due when it picks them up.
                 System.DateTime timestamp
-                    = serviceManager.GetFeature<welvanix.core.framework.interfaces.environment.ICurrentTime>(neededFeature:true).GetCurrentUtcTime().Subtract(System.TimeSpan.FromSeconds(1));
+                    = serviceManager.GetFeature<welvanix.core.framework.interfaces.environment.ICurrentTime>(logWarningOnNotExisting: true).GetCurrentUtcTime().Subtract(System.TimeSpan.FromSeconds(1));
                 // The variable name joins the scan id and the analysis id, so two analyses of the
                 // same scan keep separate progress counters within the pipeline.
                 resultValue.AnalysisProgressVariableName = $"varAnalysis_{configurationParameter.ScanId}_{resultValue.AnalysisId}";
@@ -69,7 +69,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     // and carries both analyzer id lists, so a single tree walk serves both
                     // directions. If no root resources are found, no tree subtask is added,
                     // although the tree object count stays nonzero.
-                    tasks.AddRange(serviceManager.GetFeature<welvanix.technologies.core.interfaces.scan.IResourceStorage>(neededFeature:true)
+                    tasks.AddRange(serviceManager.GetFeature<welvanix.technologies.core.interfaces.scan.IResourceStorage>(logWarningOnNotExisting: true)
                                                  .ReadRootResources(configurationParameter.ScanId)
                                                  .Select(rootResource => new welvanix.core.framework.data.tasks.TaskConfigurationData
                                                                          {
@@ -101,14 +101,14 @@ namespace welvanix.technologies.core.tasks.analyzer
                 if (configurationParameter.AclAnalyzerIds is { Length: > 0 })
                 {
                     aclCount = resourceStorage.GetResourceScanAclIdCount(configurationParameter.ScanId);
-                    serviceManager.GetFeature<welvanix.core.framework.interfaces.logging.ILogger>(neededFeature:true)
+                    serviceManager.GetFeature<welvanix.core.framework.interfaces.logging.ILogger>(logWarningOnNotExisting: true)
                                   .Debug(this.GetType().Name, $"Starting ACL analysis: {aclCount} ACLs found.");
                     
                     // The block size comes from the application configuration and defaults to 2500
                     // ACL ids when the setting is absent. The feature is cast to the configuration
                     // handler interface to reach the typed value lookup.
                     int aclBlockSize = ((welvanix.core.framework.interfaces.configuration.IConfigurationHandler)
-                        serviceManager.GetFeature<welvanix.core.framework.interfaces.configuration.IApplicationConfiguration>(neededFeature:true))
+                        serviceManager.GetFeature<welvanix.core.framework.interfaces.configuration.IApplicationConfiguration>(logWarningOnNotExisting: true))
                         .GetValue<int>("analyzer.acl.aclBlockSize", 2500);
 
                     tasks.Add(new welvanix.core.framework.data.tasks.TaskConfigurationData
@@ -143,7 +143,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     // and the status update below reads these field names, so the field names must
                     // match on every side. The step is skipped when no pipeline task id is set, so
                     // no progress is tracked in that case.
-                    serviceManager.GetFeature<welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage>(neededFeature:true)
+                    serviceManager.GetFeature<welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage>(logWarningOnNotExisting: true)
                                   .CalculatePipelineVariable(configurationParameter.PipelineId, 
                                                              resultValue.AnalysisProgressVariableName,
                                                              "new('TreeAnalysisObjectCount', " + topDownResourceCount + ", " +
@@ -165,7 +165,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                 // The status update needs both a pipeline task and a progress variable name. The
                 // name is only set once the executed branch has run.
                 welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage pipelineStorage =
-                    serviceManager.GetFeature<welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage>(neededFeature:true);
+                    serviceManager.GetFeature<welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage>(logWarningOnNotExisting: true);
                 // Rebuilding the variable from its own fields reads the current counters as one
                 // object without changing them. The result is dynamic, so the field accesses below
                 // are resolved at runtime through Microsoft.CSharp.
@@ -202,7 +202,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                                                                                                          (int)analysisProgress.TreeAnalysisObjectCount
                                                                                                        + (int)analysisProgress.AclAnalysisObjectCount,
                                                                                                          analysisProgress.TotalAnalysisResultCount,
-                                                                                                         serviceManager.GetFeature<welvanix.core.framework.interfaces.environment.ICurrentTime>(neededFeature:true)
+                                                                                                         serviceManager.GetFeature<welvanix.core.framework.interfaces.environment.ICurrentTime>(logWarningOnNotExisting: true)
                                                                                                                        .GetCurrentUtcTime()
                                                                                                      }));
                 }

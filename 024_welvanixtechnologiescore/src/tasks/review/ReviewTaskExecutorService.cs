@@ -136,14 +136,14 @@ namespace welvanix.technologies.core.tasks.review
                     // visited, though, so in a later slice the progress starts at zero against the
                     // full total. If the total is zero, no callback runs, so the division below is
                     // never reached.
-                    var totalAnalysisResultCount = analysisStorage.GetQueryCounters(parameter.AnalysisIds, new StorageQueryData() { Query = new QueryData() { Operation = QueryOperation.CONSTANT, ConstantValue = true } }).TotalObjectCount;
+                    var totalAnalysisResultCount = analysisStorage.GetQueryCounters(parameter.AnalysisIds, new StorageQueryData() { Query = new QueryData() { Operation = QueryData.ConstantOperation, ConstantValue = true } }).TotalObjectCount;
                     ServiceManager.ProcessQueryStorageData<ResourceAnalysisResultData>(queryId =>
                     {
                         // The results are sorted by resource URI so that paging with StartIndex
                         // and Count gives slices that do not overlap from one task to the next.
                         return analysisStorage.QueryAnalysisResults(parameter.AnalysisIds, new StorageQueryData()
                         {
-                            Query = new QueryData() { Operation = QueryOperation.CONSTANT, ConstantValue = true },
+                            Query = new QueryData() { Operation = QueryData.ConstantOperation, ConstantValue = true },
                             Paging = new QueryResultPagingData()
                             {
                                 StartIndex = parameter.FirstAnalysisResultIndex,

@@ -87,7 +87,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 resources.Select(ro => ro.SystemEntryPointId).Distinct().ToArray()).Where(SystemIsNotM365)
                 .ToDictionary(sep => sep.Id, sep => sep);
             bool SystemIsNotM365(SystemEntryPointData entryPoint)
-                => entryPoint.TechnologyId != (int)TechnologyId.Microsoft365 && entryPoint.TechnologyId != (int)TechnologyId.Azure;
+                => entryPoint.TechnologyId != (int)TechnologyIds.Teams && entryPoint.TechnologyId != (int)TechnologyIds.EntraId;
 
             //  NOTE: Here we build up hash sets of account references in order to deduplicate redundands per claim cluster...
             var accountReferenceGraph = new Dictionary<int, Dictionary<int, HashSet<AccountReferenceData>>>();

@@ -115,16 +115,16 @@ namespace welvanix.technologies.core.tasks.scanner
 
             public ResourceScanContext(ServiceManager serviceManager, ITechnologyConnector technologyConnector, long taskId, ResourceScanTaskParameter parameter, ManualResetEvent cancelEvent, ManualResetEvent notLongerAliveTaskEvent, ManualResetEvent terminateTaskEngineEvent)
             {
-                var configuration = serviceManager.GetFeature<IApplicationConfiguration>(throwExceptionIfNotFound: false);
+                var configuration = serviceManager.GetFeature<IApplicationConfiguration>(logWarningOnNotExisting: false);
 
                 this.serviceManager = serviceManager;
                 this.technologyConnector = technologyConnector;
                 this.taskId = taskId;
                 this.parameter = parameter;
-                this.claimCache = serviceManager.GetFeature<IClaimCache>(throwExceptionIfNotFound: false);
-                this.accountReferenceResolver = serviceManager.GetFeature<IAccountReferenceResolver>(throwExceptionIfNotFound: false);
-                this.wellKnownAccountDetector = serviceManager.GetFeature<IWellKnownAccountDetector>(throwExceptionIfNotFound: false);
-                this.currentTime = serviceManager.GetFeature<ICurrentTime>(throwExceptionIfNotFound: false);
+                this.claimCache = serviceManager.GetFeature<IClaimCache>(logWarningOnNotExisting: false);
+                this.accountReferenceResolver = serviceManager.GetFeature<IAccountReferenceResolver>(logWarningOnNotExisting: false);
+                this.wellKnownAccountDetector = serviceManager.GetFeature<IWellKnownAccountDetector>(logWarningOnNotExisting: false);
+                this.currentTime = serviceManager.GetFeature<ICurrentTime>(logWarningOnNotExisting: false);
 
                 // The order of this array is relied on by index. CanSaveScanResults reads index 2
                 // as the cancel event and index 3 as the not-alive event. scanResources treats
@@ -265,7 +265,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 while (Interlocked.Read(ref resourceScanContext.activeThreadCount) < maxThreadCount)
                 {
                     Interlocked.Increment(ref resourceScanContext.activeThreadCount);
-                    threadCreator.StartThread(() => scanResources(resourceScanContext, parameter), useBackgroundThread: true, ThreadPriority.Normal, false, "Resource-Scanner");
+                    threadCreator.StartThread(() => scanResources(resourceScanContext, parameter), background: true, ThreadPriority.Normal, false, "Resource-Scanner");
                 }
             }
         }

@@ -20,6 +20,7 @@ using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
+using welvanix.technologies.core.constants;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -205,25 +206,25 @@ namespace welvanix.technologies.core.tasks.scanner
                         // which passes a 75 minimum. Requiring a failure first keeps a minimum of
                         // 100 from failing a clean run. Only the first technology that misses its
                         // minimum is logged.
-                        if (countersByTechnology.TryGetValue((int)TechnologyEntryType.ActiveDirectory, out var adCounterData) && adCounterData.FailureCounter > 0 && 
+                        if (countersByTechnology.TryGetValue((int)TechnologyIds.ActiveDirectory, out var adCounterData) && adCounterData.FailureCounter > 0 && 
                             ((adCounterData.SuccessCounter * 100) / (adCounterData.SuccessCounter + adCounterData.FailureCounter)) < activeDirectoryMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for Active Directory entry points was not reached. Counters: Success = {adCounterData.SuccessCounter}, Failure = {adCounterData.FailureCounter}");
                             resultState = 400;
                         }
-                        else if (countersByTechnology.TryGetValue((int)TechnologyEntryType.FileSystem, out var fsCounterData) && fsCounterData.FailureCounter > 0 &&
+                        else if (countersByTechnology.TryGetValue((int)TechnologyIds.FileSystem, out var fsCounterData) && fsCounterData.FailureCounter > 0 &&
                             ((fsCounterData.SuccessCounter * 100) / (fsCounterData.SuccessCounter + fsCounterData.FailureCounter)) < fileSystemMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for File System entry points was not reached. Counters: Success = {fsCounterData.SuccessCounter}, Failure = {fsCounterData.FailureCounter}");
                             resultState = 400;
                         }
-                        else if (countersByTechnology.TryGetValue((int)TechnologyEntryType.WindowsServer, out var wsCounterData) && wsCounterData.FailureCounter > 0 &&
+                        else if (countersByTechnology.TryGetValue((int)TechnologyIds.WindowsLocalUserManager, out var wsCounterData) && wsCounterData.FailureCounter > 0 &&
                             ((wsCounterData.SuccessCounter * 100) / (wsCounterData.SuccessCounter + wsCounterData.FailureCounter)) < windowsServerMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for Windows Server entry points was not reached. Counters: Success = {wsCounterData.SuccessCounter}, Failure = {wsCounterData.FailureCounter}");
                             resultState = 400;
                         }
-                        else if (countersByTechnology.TryGetValue((int)TechnologyEntryType.M365EntraId, out var m365CounterData) && m365CounterData.FailureCounter > 0 &&
+                        else if (countersByTechnology.TryGetValue((int)TechnologyIds.EntraId, out var m365CounterData) && m365CounterData.FailureCounter > 0 &&
                             ((m365CounterData.SuccessCounter * 100) / (m365CounterData.SuccessCounter + m365CounterData.FailureCounter)) < m365EntraIDMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for M365 EntraID entry points was not reached. Counters: Success = {m365CounterData.SuccessCounter}, Failure = {m365CounterData.FailureCounter}");

@@ -12,6 +12,7 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
+using welvanix.technologies.core.constants;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -32,7 +33,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 // Entry points are loaded once per distinct id, keyed by id for the loop below.
                 var systemEntryPoints = systemStorage.GetSystemEntryPoints(configurationParameter.RelativeSystemEntryPoints.Distinct(new RelativeSystemEntryPointEqualityComparer()).Select(rsep => rsep.SystemEntryPointId).Distinct().ToArray()).Select(sep => 
                 {
-                    if (configurationParameter.OverwriteFileSystemScanDepth && sep.TechnologyId == (int)TechnologyEntryType.FileSystem)
+                    if (configurationParameter.OverwriteFileSystemScanDepth && sep.TechnologyId == (int)TechnologyIds.FileSystem)
                     {
                         // clone to really ensure not changing the cache version
                         sep = serviceManager.GetFeature<IClone>(true).CloneObject(sep);
