@@ -488,7 +488,7 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         var modificationInformation = modificationStorage.GetModificationInformation(modificationId);
         // Only a running modification can be cancelled; anything else, including an unknown id,
         // returns false.
-        if (modificationInformation == null || modificationInformation.State != ModificationState.Running)
+        if (modificationInformation == null || modificationInformation.State != ModificationState.Executing)
         {
             return false;
         }
@@ -496,7 +496,7 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         // Active tasks are removed before the state is set to canceled.
         taskConfigurationStorage.DeleteActiveContextTasks(modificationInformation.ExecutionContextId);
 
-        modificationStorage.FinishModification(modificationId, ModificationState.Canceled);
+        modificationStorage.FinishModification(modificationId, ModificationResult.Canceled);
 
         return true;
     }

@@ -8,6 +8,7 @@ using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.data.tasks;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.documentation;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.services.modification;
 
@@ -72,7 +73,7 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 		    }
 		    // The pipeline is flagged WARNING on every failure of a modification main task,
 		    // whatever the error count turns out to be.
-		    this.taskPipelineStorage.SetResultExecutionState(parameter.TaskPipelineId, ResultExecutionState.WARNING);
+		    this.taskPipelineStorage.SetResultExecutionState(parameter.TaskPipelineId, ResultExecutionStates.SucceededWithWarnings);
 			
 		    // Modify result statistics are refreshed before they are read below. If this ran after
 		    // the read, the error count deciding the final state could be out of date.
@@ -82,7 +83,7 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 		    // The final state depends only on the error action count. Any count above zero gives
 		    // FINISHED_WITH_ERROR, and zero gives FINISHED. This happens even though the task
 		    // itself failed.
-		    this.modificationStorage.FinishModification(modificationId, modificationExecutionStatistic.ErrorActionCount > 0 ? ModificationExecutionState.FINISHED_WITH_ERROR : ModificationExecutionState.FINISHED);
+		    this.modificationStorage.FinishModification(modificationId, modificationExecutionStatistic.ErrorActionCount > 0 ? ModificationResult.SucceededWithErrors : ModificationResult.Succeeded);
 		}
 	}
 

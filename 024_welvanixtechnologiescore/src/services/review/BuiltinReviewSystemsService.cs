@@ -4,6 +4,7 @@ using welvanix.core.framework.data.query;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data.review;
+using welvanix.technologies.core.services.localization;
 using welvanix.technologies.core.interfaces.review;
 
 namespace welvanix.technologies.core.services.review
@@ -38,9 +39,9 @@ namespace welvanix.technologies.core.services.review
                 // count.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemAll.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemAllDescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpAll.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpAllDescription.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -54,9 +55,9 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 1000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop1000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop1000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -71,9 +72,9 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 5000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop5000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop5000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -88,9 +89,9 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 10000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop10000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop10000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -105,9 +106,9 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 20000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop20000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop20000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -122,9 +123,9 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 50000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop50000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop50000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -140,9 +141,9 @@ namespace welvanix.technologies.core.services.review
                 // line.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop100000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop100000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -155,9 +156,9 @@ namespace welvanix.technologies.core.services.review
                     }
                 }); this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop200000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop200000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
@@ -172,9 +173,9 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 500000 items, the largest of the set.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop500000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop500000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {

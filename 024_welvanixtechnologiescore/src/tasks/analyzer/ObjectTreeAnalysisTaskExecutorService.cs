@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.analyzer
 {
@@ -43,7 +44,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                 var maxTreeDepth = Math.Min(resourceDepth, analyzerDepth) - parameter.AnalysisResource.Depth;
                 if (maxTreeDepth <= 0 || isApplicable)
                 {
-                    result.TaskState = TaskState.Completed;
+                    result.TaskState = TaskStates.Succeeded;
                     return;
                 }
                 List<NextAnalysisObjectData>? nextParentAnalysisObjects = null;
@@ -55,9 +56,9 @@ namespace welvanix.technologies.core.tasks.analyzer
                     objectTree = buildObjectTree(scanStorage, parameter.AnalysisResource, nextParentAnalysisObjects, maxTreeDepth);
                     resultValue.AnalyzedTopDownObjectCount = traverseObjectTree(analyzerContext, parameter, null, resultValue, true, objectTree);
                     resultValue.NextAnalysisObjects = nextParentAnalysisObjects.ToArray();
-                    resultValue.State = ObjectTreeAnalysisTaskResultState.AnalyzedTopDown;
+                    resultValue.State = 1; // analyzed top-down
                     resultValue.AnalysisResultCount = analyzerContext.AnalysisResultCount;
-                    result.TaskState = (parameter.BottomUpAnalyzerIds?.Length > 0) ? TaskState.Incomplete : TaskState.Completed;
+                    result.TaskState = (parameter.BottomUpAnalyzerIds?.Length > 0) ? TaskStates.Paused : TaskStates.Succeeded;
                     // When any branch was cut off and queued for a later run, the bottom-up pass
                     // is left for a later execution, because parents need complete child results.
                     if (!isIncompleteTree(objectTree))
@@ -79,8 +80,8 @@ namespace welvanix.technologies.core.tasks.analyzer
                         resultValue.AnalyzedBottomUpObjectCount = traverseObjectTree(analyzerContext, parameter, previousValue, resultValue, false, objectTree);
                     }
                     resultValue.AnalysisResultCount = analyzerContext.AnalysisResultCount;
-                    resultValue.State = ObjectTreeAnalysisTaskResultState.AnalyzedBottomUp;
-                    result.TaskState = TaskState.Completed;
+                    resultValue.State = 2; // analyzed bottom-up
+                    result.TaskState = TaskStates.Succeeded;
                 }
             }
         }

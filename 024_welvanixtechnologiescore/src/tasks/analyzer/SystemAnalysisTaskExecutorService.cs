@@ -22,6 +22,7 @@ using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.services.query;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.analyzer
 {
@@ -150,7 +151,7 @@ namespace welvanix.technologies.core.tasks.analyzer
 
                 // Executing, not Completed, so the engine calls the task again. That later call
                 // takes the previousValue branch and runs the finish phase.
-                result.TaskState = TaskState.Executing;
+                result.TaskState = TaskStates.Executing;
             }
 
             // This also runs on the first execution whenever an earlier value exists but was not
@@ -170,8 +171,8 @@ namespace welvanix.technologies.core.tasks.analyzer
 
                 // The analysis is closed as successful only if the finish phase did not throw, for
                 // example through cancellation.
-                analysisWriteStorage.CloseAnalysis(resultValue.AnalysisId, AnalysisSuccessfulMode.Successful);
-                result.TaskState = TaskState.Completed;
+                analysisWriteStorage.CloseAnalysis(resultValue.AnalysisId, 1);
+                result.TaskState = TaskStates.Succeeded;
             }
         }
 

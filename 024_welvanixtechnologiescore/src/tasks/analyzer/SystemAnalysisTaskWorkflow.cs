@@ -1,4 +1,5 @@
 using System.Linq;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.analyzer
 {
@@ -35,7 +36,7 @@ namespace welvanix.technologies.core.tasks.analyzer
             // Only the first call, after the task reaches the executed state, schedules subtasks
             // and initializes the progress variable. Every later call only refreshes the status
             // message and returns no new subtasks.
-            if (taskResult.TaskState == welvanix.core.data.general.TaskState.Executed)
+            if (taskResult.TaskState == TaskStates.Executing)
             {
                 // setup default variable values
                 welvanix.technologies.core.interfaces.scan.IResourceStorage resourceStorage =

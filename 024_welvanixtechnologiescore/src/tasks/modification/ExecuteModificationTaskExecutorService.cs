@@ -2,6 +2,7 @@ namespace welvanix.technologies.core.tasks.modification
 {
     using welvanix.core.framework.attributes;
     using welvanix.core.framework.constants.services;
+    using welvanix.core.framework.constants.tasks;
     using welvanix.core.framework.data;
     using welvanix.core.framework.data.io;
     using welvanix.core.framework.data.localization;
@@ -108,7 +109,7 @@ namespace welvanix.technologies.core.tasks.modification
                 ? null
                 : this.modificationStorage.GetModifyActionSequence(parameter.ModificationId, parameter.ModifyActionSequenceId);
 
-            result.TaskState = TaskStateIds.Executing;
+            result.TaskState = TaskStates.Executing;
 
             if (modifyActionSequence != null)
             {
@@ -312,7 +313,7 @@ namespace welvanix.technologies.core.tasks.modification
                                         if (ModifyResultCodes.FatalErrorCodes.Contains(modifyResult.ResultCode))
                                         {
                                             LogDebug(String.Format("Modify action result code {0} -> Task FAILED!", modifyResult.ResultCode));
-                                            result.TaskState = TaskStateIds.Failed;
+                                            result.TaskState = TaskStates.Failed;
                                         }
                                     }
                                 }
@@ -342,7 +343,7 @@ namespace welvanix.technologies.core.tasks.modification
                                 documentationStopwatch.Restart();
                             }
 
-                            if (result.TaskState == TaskStateIds.Failed)
+                            if (result.TaskState == TaskStates.Failed)
                             {
                                 LogWarning("Failed task result -> Abort modify task execution!");
 
@@ -379,7 +380,7 @@ namespace welvanix.technologies.core.tasks.modification
 
                 // The modification is marked finished at 100 only when the task failed. On success
                 // it is left as it is.
-                if (result.TaskState == TaskStateIds.Failed)
+                if (result.TaskState == TaskStates.Failed)
                 {
                     this.modificationStorage.FinishModification(parameter.ModificationId, 100);
                 }

@@ -9,6 +9,7 @@ using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.documentation;
 using welvanix.technologies.core.interfaces.modification;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.modification
 {
@@ -69,7 +70,7 @@ namespace welvanix.technologies.core.tasks.modification
                 // which includes a total of zero with no errors. Otherwise any error gives ERRORS,
                 // then any warning gives WARNINGS, and only a clean run gives SUCCESS. For
                 // example, 2 errors in 10 actions gives ERRORS.
-                taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, taskPipelineExecutionStatus.TotalErrorCount >= parameter.TotalModifyActionCount ? TaskPipelineExecutionStates.ERROR : taskPipelineExecutionStatus.TotalErrorCount > 0 ? TaskPipelineExecutionStates.ERRORS : taskPipelineExecutionStatus.TotalWarningCount > 0 ? TaskPipelineExecutionStates.WARNINGS : TaskPipelineExecutionStates.SUCCESS);
+                taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, taskPipelineExecutionStatus.TotalErrorCount >= parameter.TotalModifyActionCount ? ResultExecutionStates.SucceededWithFatalErrors : taskPipelineExecutionStatus.TotalErrorCount > 0 ? ResultExecutionStates.SucceededWithErrors : taskPipelineExecutionStatus.TotalWarningCount > 0 ? ResultExecutionStates.SucceededWithWarnings : ResultExecutionStates.Succeeded);
             }
 
             /* update results to document errors / warnings */
@@ -83,10 +84,10 @@ namespace welvanix.technologies.core.tasks.modification
             var statistic = documentationReadStorage.GetModificationExecutionStatistic(parameter.ModificationId);
 
             /* mark modification as finish */
-            modificationStorage.FinishModification(parameter.ModificationId, statistic.ErrorActionCount > 0 ? ModificationStates.CHECKED : ModificationStates.SUCCESSFUL);
+            modificationStorage.FinishModification(parameter.ModificationId, statistic.ErrorActionCount > 0 ? ModificationResult.SucceededWithErrors : ModificationResult.Succeeded);
 
             /* mark task as successful */
-            result.TaskState = TaskStates.COMPLETED;
+            result.TaskState = TaskStates.Succeeded;
         }
     }
 }

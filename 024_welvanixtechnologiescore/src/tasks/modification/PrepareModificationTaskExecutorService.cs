@@ -10,6 +10,7 @@ using welvanix.technologies.core.interfaces.modification;
 using System;
 using System.Linq;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.modification
 {
@@ -72,7 +73,7 @@ namespace welvanix.technologies.core.tasks.modification
                     // This path does not return a false state.
                     modificationStorage.DeleteModification(parameter.ModificationId);
 
-                    result.TaskState = TaskStates.ERROR;
+                    result.TaskState = TaskStates.Failed;
                     
                     return;
                 }
@@ -106,7 +107,7 @@ namespace welvanix.technologies.core.tasks.modification
                     taskPipelineStorage.AddOrUpdateTaskPipelineTasks(parameter.PipelineId, newPipelineTasks.Union(postPipelineTasks).ToArray());
 
                     taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, LanguageStrings.PREPARATION_SUCCEEDED.ToLanguageString());
-                    result.TaskState = TaskStates.COMPLETED;
+                    result.TaskState = TaskStates.Succeeded;
                 }
                 else
                 {
@@ -116,7 +117,7 @@ namespace welvanix.technologies.core.tasks.modification
                     // modification itself is kept.
                     result.Errors = new[] { LanguageStrings.PREPARATION_FAILED.ToLanguageString() };
 
-                    result.TaskState = TaskStates.ERROR;
+                    result.TaskState = TaskStates.Failed;
                 }
             }
             else

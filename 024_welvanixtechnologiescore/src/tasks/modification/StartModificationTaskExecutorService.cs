@@ -6,6 +6,7 @@ using welvanix.core.framework.services.tasks.taskEngine;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.modification;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.modification
 {
@@ -48,7 +49,7 @@ namespace welvanix.technologies.core.tasks.modification
             // the actions to finish.
             modificationStorage.ExecuteModification(parameter.ModificationId, resultValue.UserCommentId);
 
-            result.TaskState = TaskStates.COMPLETED;
+            result.TaskState = TaskStates.Succeeded;
         }
     }
 }

@@ -17,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.review
 {
@@ -185,7 +186,7 @@ namespace welvanix.technologies.core.tasks.review
             {
                 LogError($"Failed to apply review system: " + ex.Message);
 
-                result.TaskState = welvanix.core.framework.constants.tasks.TaskStates.ERROR;
+                result.TaskState = welvanix.core.framework.constants.tasks.TaskStates.Failed;
             }
         }
 

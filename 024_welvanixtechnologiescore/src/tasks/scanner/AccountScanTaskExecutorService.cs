@@ -20,6 +20,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.scanner;
 
@@ -76,11 +77,11 @@ public sealed class AccountScanTaskExecutorService
         {
             if (previousValue == null)
             {
-                result.TaskState = TaskState.Failed;
+                result.TaskState = TaskStates.Failed;
             }
             else
             {
-                result.TaskState = TaskState.Success;
+                result.TaskState = TaskStates.Succeeded;
                 accountStorage.FinalizeReadTime(
                     parameter.ScanTime);
             }
@@ -308,7 +309,7 @@ public sealed class AccountScanTaskExecutorService
             resultValue.NotProcessedAccountReferences = Array.Empty<AccountReferenceData>();
             resultValue.ProgressVariableName = parameter.ProgressVariableName;
             resultValue.ProcessedAccountReferenceCount = parameter.AccountReferences.Length;
-            result.TaskState = TaskState.Success;
+            result.TaskState = TaskStates.Succeeded;
         }
         catch (Exception exception)
         {
@@ -316,7 +317,7 @@ public sealed class AccountScanTaskExecutorService
                 string.Format(
                     "Error while scanning accounts: {0}",
                     exception));
-            result.TaskState = TaskState.Error;
+            result.TaskState = TaskStates.Failed;
         }
     }
 

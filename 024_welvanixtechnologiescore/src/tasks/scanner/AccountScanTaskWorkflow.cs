@@ -16,6 +16,7 @@ using welvanix.core.framework.extensions;
 using welvanix.technologies.core.constants;
 using welvanix.core.framework.services.logging;
 using welvanix.core.framework.interfaces.logging;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -49,7 +50,7 @@ namespace welvanix.technologies.core.tasks.scanner
             TaskResultData taskResult, AccountScanTaskResult resultValue)
         {
             //  NOTE: Wait for the resource scan children to finish, before actually evaluating accounts...
-            if (taskResult.TaskState != (int)TaskState.Finished) return Array.Empty<TaskConfigurationData>();
+            if (taskResult.TaskState != TaskStates.Succeeded) return Array.Empty<TaskConfigurationData>();
 
             //  NOTE: We must not generate chunk tasks again, if we get called a second time with "taskResult.TaskState" being set to Finished...
             if (configurationParameter.AccountReferences != null) return Array.Empty<TaskConfigurationData>();

@@ -15,6 +15,7 @@ using welvanix.core.framework.interfaces.tasks;
 using System.Diagnostics;
 using welvanix.technologies.core.constants;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -58,7 +59,7 @@ namespace welvanix.technologies.core.tasks.scanner
             {
                 // A previous result means the query already ran; a second run would enqueue the
                 // same computers again.
-                result.TaskState = (int)TaskState.Canceled;
+                result.TaskState = TaskStates.Failed;
                 return;
             }
 
@@ -144,7 +145,7 @@ namespace welvanix.technologies.core.tasks.scanner
                                     159.ToLanguageString(totalResultCount));
                             }
                         }
-                        result.TaskState = (int)TaskState.Finished;
+                        result.TaskState = TaskStates.Succeeded;
                     }
                     catch (Exception ex)
                     {
@@ -153,7 +154,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, 400);
                         taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId,
                             136.ToLanguageString(ex.Message));
-                        result.TaskState = (int)TaskState.Failed;
+                        result.TaskState = TaskStates.Failed;
                         result.RemoveThisTasks = true;
                     }
                 }
@@ -167,7 +168,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId,
                     credential == null ? 135.ToLanguageString()
                         : 134.ToLanguageString(credential.AccountReferenceId + " (" + credential.AccountReferenceClaim + ")", ex.Message));
-                result.TaskState = (int)TaskState.Failed;
+                result.TaskState = TaskStates.Failed;
                 result.RemoveThisTasks = true;
             }
         }

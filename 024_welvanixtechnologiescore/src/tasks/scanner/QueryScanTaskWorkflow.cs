@@ -8,6 +8,7 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.scan;
 using System;
 using System.Collections.Generic;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -26,7 +27,7 @@ namespace welvanix.technologies.core.tasks.scanner
         {
             var subTasks = new List<TaskConfigurationData>();
             // Failed or canceled queries produce no children.
-            if (taskResult.TaskState == (int)TaskState.Finished)
+            if (taskResult.TaskState == TaskStates.Succeeded)
             {
                 //  NOTE: We must make sure that it is longer ago and not current time, because otherwise we could not
                 //        discern between the current resource set and the old ones being processed just now...

@@ -21,6 +21,7 @@ using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.constants;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -91,7 +92,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         {
                             // no scan
                             resultValue.IsCreated = false;
-                            result.TaskState = WelvanixTaskState.Failed;
+                            result.TaskState = TaskStates.Failed;
                             return;
                         }
                     }
@@ -117,7 +118,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         resultValue.AnalysisId = analysisStorage.CreateAnalysis(parameter.UserId, parameter.ScanMode == 4 /* = NewResources*/ ? 1 /* = Modifications */ : parameter.ScanMode, new ScanInformationData[] { new ScanInformationData { ScanId = resultValue.ScanId } });
 
                         // more work to do
-                        result.TaskState = WelvanixTaskState.Paused;
+                        result.TaskState = TaskStates.Paused;
                     }
                     else
                     {
@@ -125,7 +126,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         resultValue.IsCreated = false;
 
                         // finished
-                        result.TaskState = WelvanixTaskState.Failed;
+                        result.TaskState = TaskStates.Failed;
                     }
                 }
                 else
@@ -244,7 +245,7 @@ namespace welvanix.technologies.core.tasks.scanner
                     }
 
                     // finished
-                    result.TaskState = WelvanixTaskState.Done;
+                    result.TaskState = TaskStates.Succeeded;
                 }
             }
             catch (Exception e)
@@ -255,7 +256,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 resultValue.TaskResultExecutionState = 400;
 
                 // finished
-                result.TaskState = WelvanixTaskState.Done;
+                result.TaskState = TaskStates.Succeeded;
             }
         }
 

@@ -13,6 +13,7 @@ using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.constants;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -24,7 +25,7 @@ namespace welvanix.technologies.core.tasks.scanner
 
             // Child tasks are created only after the creating run paused; the closing run returns
             // none.
-            if (taskResult.TaskState == WelvanixTaskState.Paused)
+            if (taskResult.TaskState == TaskStates.Paused)
             {
                 var technologyConnectorService = serviceManager.GetFeature<ITechnologyConnectorRegistry>(true);
                 var systemStorage = serviceManager.GetFeature<ISystemStorage>(true);
