@@ -7,6 +7,7 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.services.analysis;
 using System.Security.AccessControl;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.analyzers
 {
@@ -37,7 +38,7 @@ namespace welvanix.technologies.core.analyzers
         /// </summary>
         protected bool IsListContentGroupAce(AccessControlListEntryData ace)
         {
-            return ace.Rights == readAndExecuteRight && !ace.IsInherited && ace.HierarchyFlags == (byte)ContainerInheritanceFlags.ObjectInherit;
+            return ace.Rights == readAndExecuteRight && !ace.IsInherited && ace.HierarchyFlags == (byte)InheritanceFlags.ObjectInherit;
         }
 
         /// <summary>
@@ -45,7 +46,7 @@ namespace welvanix.technologies.core.analyzers
         /// </summary>
         protected bool IsModifyAce(AccessControlListEntryData ace)
         {
-            return ace.Rights == modifyRight && !ace.IsInherited && ace.HierarchyFlags == ((byte)ContainerInheritanceFlags.ObjectInherit | (byte)ContainerInheritanceFlags.ContainerInherit);
+            return ace.Rights == modifyRight && !ace.IsInherited && ace.HierarchyFlags == ((byte)InheritanceFlags.ObjectInherit | (byte)InheritanceFlags.ContainerInherit);
         }
 
         protected bool IsDenyListGroupAce(AccessControlListEntryData ace)
@@ -58,7 +59,7 @@ namespace welvanix.technologies.core.analyzers
         /// </summary>
         protected bool IsListGroupWellKnowSid(string listGroupSid)
         {
-            return ServiceManager.GetFeature<IWellKnownAccountDetector>().IsWellKnownAccount(listGroupSid.ToAccountReference());
+            return ServiceManager.GetFeature<IWellKnownAccountDetector>().IsWellKnownAccount(listGroupSid.ToAccountReference(AccountReferenceTypes.SidType));
         }
     }
 }

@@ -101,7 +101,7 @@ namespace welvanix.technologies.core.analyzers
          // it have a listener.
          using (var queueReceiverStream = new QueueReceiverStream<ResourceData>(ServiceManager, queueName.ToString(), 120))
          {
-            if (!resourceStorage.QueryResources(parameter.ScanId, StorageQueryType.RealScan, CreateStorageQuery(), queueName))
+            if (!resourceStorage.QueryResources(parameter.ScanId, 255 /* all resource parts */, CreateStorageQuery(), queueName))
             {
                // If the query is rejected, the method returns early without setting a final result
                // status message.

@@ -7,6 +7,9 @@ using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.simulators;
 using System;
 using System.Collections.Generic;
+using System.Security.AccessControl;
+using welvanix.core.framework.constants.io;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.connector
 {
@@ -62,11 +65,11 @@ namespace welvanix.technologies.core.connector
 
                     AccessControlListEntryData simulatedAce = new AccessControlListEntryData()
                     {
-                        AccountReference = string.Format("{0}-{1}", domainSimulationConfiguration.DomainSid, 2000 + accountRidOffset).ToAccountReference(),
+                        AccountReference = string.Format("{0}-{1}", domainSimulationConfiguration.DomainSid, 2000 + accountRidOffset).ToAccountReference(AccountReferenceTypes.SidType),
                         IsInherited = false,
-                        AccessType = (byte)AccessControlEntryType.Allow,
-                        Purpose = ContainerTypes.Container,
-                        HierarchyFlags = (byte)ContainerInheritanceFlags.ContainerInherit | (byte)ContainerInheritanceFlags.ObjectInherit,
+                        AccessType = (byte)AccessControlListEntryTypes.AllowType,
+                        Purpose = AccessControlListEntryPurpose.DirectAccessControlListEntry,
+                        HierarchyFlags = (byte)InheritanceFlags.ContainerInherit | (byte)InheritanceFlags.ObjectInherit,
                         Rights = commonRights[random.Next(commonRights.Length)]
                     };
 
@@ -102,7 +105,7 @@ namespace welvanix.technologies.core.connector
             AccessControlListData simulatedAcl = new AccessControlListData()
             {
                 IsProtected = inheritanceDisabled,
-                OwnerAccountReference = parentResource?.Acl?.OwnerAccountReference == null || aclSimulationConfiguration.RandomOwnerPercentage > random.Next(100) ? string.Format("{0}-{1}", domainSimulationConfiguration.DomainSid, 2000 + random.Next(domainSimulationConfiguration.UserCount + domainSimulationConfiguration.GroupCount)).ToAccountReference() : parentResource.Acl.OwnerAccountReference,
+                OwnerAccountReference = parentResource?.Acl?.OwnerAccountReference == null || aclSimulationConfiguration.RandomOwnerPercentage > random.Next(100) ? string.Format("{0}-{1}", domainSimulationConfiguration.DomainSid, 2000 + random.Next(domainSimulationConfiguration.UserCount + domainSimulationConfiguration.GroupCount)).ToAccountReference(AccountReferenceTypes.SidType) : parentResource.Acl.OwnerAccountReference,
                 Aces = simulatedAces.ToArray()
             };
 

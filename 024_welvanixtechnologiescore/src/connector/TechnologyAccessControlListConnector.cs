@@ -32,10 +32,10 @@ namespace welvanix.technologies.core.connector
             if (parentAcl is null && childAcl is null)
                 return 0;
 
-            return (AreAcesDifferent(parentObjectType, parentAcl, childObjectType, childAcl, isRoot, ignoredAccountReferences) ? AccessControlListFlags.AceDifferent : 0) |
-			(AreOwnerDifferent(parentAcl, childAcl) ? AccessControlListFlags.OwnerDifferent : 0) |
-        (!isRoot && IsInheritanceBroken(childAcl) ? AccessControlListFlags.InheritanceBroken : 0) |
-        (HasAcesWrongOrder(childAcl) ? AccessControlListFlags.AcesWrongOrder : 0);
+            return (AreAcesDifferent(parentObjectType, parentAcl, childObjectType, childAcl, isRoot, ignoredAccountReferences) ? 1L /* ACEs differ */ : 0) |
+			(AreOwnerDifferent(parentAcl, childAcl) ? 2L /* owner differs */ : 0) |
+        (!isRoot && IsInheritanceBroken(childAcl) ? 4L /* inheritance broken */ : 0) |
+        (HasAcesWrongOrder(childAcl) ? 8L /* ACEs in wrong order */ : 0);
         }
 
         protected virtual bool AreOwnerDifferent(AccessControlListData parentAcl, AccessControlListData childAcl)

@@ -5,6 +5,7 @@ using welvanix.core.framework.services;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.interfaces.accounts;
 using System.Linq;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.extensions
 {
@@ -26,9 +27,9 @@ namespace welvanix.technologies.core.extensions
 			// since ?? only checks for null.
 			return account?.WellKnownName ??
 				   (string.IsNullOrEmpty(account?.Name)
-						? (account?.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceType.Sid)?.Id.ToLanguageString() ??
-						   account?.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceType.FullQualifiedSamName)?.Id.ToLanguageString() ??
-						   account?.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceType.SamName)?.Id.ToLanguageString() ??
+						? (account?.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceTypes.SidType)?.Id.ToLanguageString() ??
+						   account?.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceTypes.NameType)?.Id.ToLanguageString() ??
+						   account?.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceTypes.NameType)?.Id.ToLanguageString() ??
 						   account?.AccountReferences?.FirstOrDefault()?.Id.ToLanguageString() ??
 						   "Unknown".ToLanguageString()) : account.Name.ToLanguageString());
 		}

@@ -3,6 +3,7 @@ using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.services; 
 using welvanix.core.framework.services; 
 using welvanix.technologies.core.services.claims; 
+using welvanix.technologies.core.services;
 using welvanix.technologies.core.services.scan; 
 
 namespace welvanix.technologies.core.plugins; 

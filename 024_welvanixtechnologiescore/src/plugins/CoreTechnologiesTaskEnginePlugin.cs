@@ -5,6 +5,7 @@ using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.interfaces.uniqueIds;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.uniqueIds;
+using welvanix.technologies.core.services;
 using welvanix.technologies.core.services.analysis;
 using welvanix.technologies.core.services.localization;
 using welvanix.technologies.core.services.scan;

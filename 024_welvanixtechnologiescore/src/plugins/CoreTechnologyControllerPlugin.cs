@@ -62,10 +62,10 @@ namespace welvanix.technologies.core.plugins
 
 			// These ids are registered without metadata. Two of them match analyzers built by the
 			// task engine plugin, so keep the strings identical in both places.
-			analyzerInformationRegistry.RegisterAnalyzer("welvanix.analyzer.all.account");
-			analyzerInformationRegistry.RegisterAnalyzer("ad.accountRelation");
-			analyzerInformationRegistry.RegisterAnalyzer("all.exportSystem.scan");
-			analyzerInformationRegistry.RegisterAnalyzer("all.exportObject.scan");
+			analyzerInformationRegistry.RegisterAnalyzer("welvanix.analyzer.all.account", null);
+			analyzerInformationRegistry.RegisterAnalyzer("ad.accountRelation", null);
+			analyzerInformationRegistry.RegisterAnalyzer("all.exportSystem.scan", null);
+			analyzerInformationRegistry.RegisterAnalyzer("all.exportObject.scan", null);
 
 			// Returning this plugin as one of the services lets the host inject its fields and
 			// call Load on it.

@@ -7,6 +7,8 @@ using welvanix.core.framework.data.security;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.modification;
+using System.Security.AccessControl;
+using welvanix.core.framework.constants.io;
 
 #pragma warning disable 1591
 
@@ -21,6 +23,12 @@ namespace welvanix.technologies.core.simulators
         private readonly int scanId;
         private int hintId;
         private int nextId;
+
+        public AnalysisResourceSimulator(Func<string, string, string> combineUri, int analysisId, int scanId) : base(combineUri)
+        {
+            this.analysisId = analysisId;
+            this.scanId = scanId;
+        }
 
         /// <summary>
         /// Warning ids are drawn from 2000..2999 and error ids from 3000..3999, unique within each
@@ -171,8 +179,8 @@ namespace welvanix.technologies.core.simulators
                                         IsInherited = false,
                                         AccessMask = 197055.ToString(),
                                         Rights = 197055.ToString(),
-                                        HierarchyFlags = (byte)HierarchyAccessRights.ThisObjectAndChildrenObject,
-                                        AccessType = (byte)AceType.AccessAllowed
+                                        HierarchyFlags = (byte)(InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit),
+                                        AccessType = (byte)AccessControlListEntryTypes.AllowType
                                     }
                                 }
                             }

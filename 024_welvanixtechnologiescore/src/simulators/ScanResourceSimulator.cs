@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.AccessControl;
 
 namespace welvanix.technologies.core.simulators
 {
@@ -48,6 +49,11 @@ namespace welvanix.technologies.core.simulators
     public sealed class ScanResourceSimulator : ResourceSimulator<ScanResourceOptions, ResourceData>
     {
         private readonly int scanId;
+
+        public ScanResourceSimulator(Func<string, string, string> combineUri, int scanId) : base(combineUri)
+        {
+            this.scanId = scanId;
+        }
 
         /// <summary>
         /// Nine times out of ten a node becomes inherited when a protected ACL was seen earlier. It
@@ -91,7 +97,7 @@ namespace welvanix.technologies.core.simulators
                 Rights = rights,
                 AccessMask = rights,
                 IsInherited = isInherited,
-                HierarchyFlags = (byte) HierarchyAccessRights.ThisObjectAndChildrenObject,
+                HierarchyFlags = (byte)(InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit),
                 ExtendedProperties = new Dictionary<string, string>()
             };
         }

@@ -13,6 +13,7 @@ using welvanix.technologies.core.interfaces;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.scan;
 using Newtonsoft.Json;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -48,11 +49,11 @@ namespace welvanix.technologies.core.analyzers.acl
                 analyzerResult.Actions.Where(action => action.SourceAnalyzer.Equals(AnalyzerId)).Select(action => new AnalyzerHintData
                 {
                     SourceAnalyzer = AnalyzerId,
-                    Explanations = new[] { AnalyzerLocalizableString.ResourcePropagatesSecurityDescriptor.ToLanguageString() }.AddRange(action.Explanations),
+                    Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyAllAnalyzerHintInheritedShareExplanation.ToLanguageString() }.AddRange(action.Explanations),
                     HintId = 500,
                     HintParameters = new Dictionary<string, object>
                     {
-                        ["ShareIsInherited"] = AnalyzerLocalizableString.ResourcePropagatesSecurityDescriptor.ToLanguageString()
+                        ["ShareIsInherited"] = TechnologyLanguageStringResourceService.TechnologyAllAnalyzerHintInheritedShareExplanation.ToLanguageString()
                     }
                 }).ToArray());
             // This must run after the hints are built, because the hint query reads the same

@@ -49,15 +49,15 @@ namespace welvanix.technologies.core.analyzers.acl
 					foreach (var parentAce in parentAcl.Aces)
 					{
 						// These parent ACEs are skipped for matching and counted, so the length
-						// check below can subtract them.
-						if (parentAce.HierarchyFlags == AccessControlListHierachyFlag.None
-							|| parentAce.HierarchyFlags == AccessControlListHierachyFlag.ObjectInherit
-							|| parentAce.HierarchyFlags == AccessControlListHierachyFlag.ContainerInherit
-							|| parentAce.HierarchyFlags == (AccessControlListHierachyFlag.ObjectInherit | AccessControlListHierachyFlag.ContainerInherit)
-							|| parentAce.HierarchyFlags == (AccessControlListHierachyFlag.NoPropagateInherit)
-							|| parentAce.HierarchyFlags == (AccessControlListHierachyFlag.NoPropagateInherit | AccessControlListHierachyFlag.ContainerInherit)
-							|| parentAce.HierarchyFlags == (AccessControlListHierachyFlag.NoPropagateInherit | AccessControlListHierachyFlag.ObjectInherit)
-							|| parentAce.HierarchyFlags == (AccessControlListHierachyFlag.NoPropagateInherit | AccessControlListHierachyFlag.ObjectInherit | AccessControlListHierachyFlag.ContainerInherit))
+						// check below can subtract them (hierarchy flags: 1 container, 2 object inherit, 4 no propagate).
+						if (parentAce.HierarchyFlags == 0
+							|| parentAce.HierarchyFlags == 2
+							|| parentAce.HierarchyFlags == 1
+							|| parentAce.HierarchyFlags == (2 | 1)
+							|| parentAce.HierarchyFlags == (4)
+							|| parentAce.HierarchyFlags == (4 | 1)
+							|| parentAce.HierarchyFlags == (4 | 2)
+							|| parentAce.HierarchyFlags == (4 | 2 | 1))
 						{
 							// Only ACE of parent must be counted that are directly inherited by the underlying childs
 							countIgnorableParentAces++;
@@ -139,7 +139,7 @@ namespace welvanix.technologies.core.analyzers.acl
 					{
 						new ModifyActionData
 						{
-							ActionId = ModifyActionIdentifier.SetAclInheritanceFromParentCommand,
+							ActionId = ModifyActionIds.ChangeObjectAclInheritance,
 							SourceAnalyzer = Id,
 							Explanations = new[] { 6032.ToLanguageString() },
 							ActionParameters = new[]

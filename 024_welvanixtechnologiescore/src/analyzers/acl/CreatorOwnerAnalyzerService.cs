@@ -10,6 +10,7 @@ using welvanix.technologies.core.constants;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -41,12 +42,12 @@ namespace welvanix.technologies.core.analyzers.acl
 				{
 					// Only direct entries are flagged; inherited ones come from the parent and
 					// cannot be removed here.
-					if (ace.IsInherited == false && ace.AccountReference.Type == AccountReferenceType.SID && "S-1-3-0".Equals(ace.AccountReference.Id))
+					if (ace.IsInherited == false && ace.AccountReference.Type == AccountReferenceTypes.SidType && "S-1-3-0".Equals(ace.AccountReference.Id))
 					{
 						// One action per matching ACE, each removing only that entry.
 						actions.Add(new ModifyActionData
 						{
-							ActionId = ModifyActionIdentifier.RemoveAces,
+							ActionId = ModifyActionIds.ChangeObjectAcl,
 							SourceAnalyzer = Id,
 							Explanations = new[] { 102.ToLanguageString() },
 							ActionParameters = new[] { new ModifyActionParameterData

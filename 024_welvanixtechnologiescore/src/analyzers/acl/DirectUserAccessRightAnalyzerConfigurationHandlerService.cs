@@ -5,6 +5,7 @@ using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.services.analysis;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -25,7 +26,7 @@ namespace welvanix.technologies.core.analyzers.acl
 			if(analyzerConfiguration.IgnoredAccountReferences == null && analyzerConfiguration.ConfiguredIgnoredAccountReferences != null)
 			{
 				// The configured entries are resolved as SID references.
-				analyzerConfiguration.IgnoredAccountReferences = this.BuildAccountReferences(analyzerConfiguration.ConfiguredIgnoredAccountReferences, AccountReferenceType.SID);
+				analyzerConfiguration.IgnoredAccountReferences = this.BuildAccountReferences(analyzerConfiguration.ConfiguredIgnoredAccountReferences, new[] { AccountReferenceTypes.SidType });
 			}
 			return analyzerConfiguration;
 		}

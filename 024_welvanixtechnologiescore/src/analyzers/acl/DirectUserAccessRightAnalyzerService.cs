@@ -11,6 +11,8 @@ using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.extensions;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.core.framework.constants.io;
+using welvanix.technologies.core.constants;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -78,13 +80,13 @@ namespace welvanix.technologies.core.analyzers.acl
                     // Inherited entries cannot be removed here; deny entries are skipped only when
                     // the configuration asks for it.
                     if (primaryAce.IsInherited ||
-                        (primaryAce.AccessType == AccessTypes.Deny && analyzerConfiguration.IgnoreDenyAccessRights))
+                        (primaryAce.AccessType == AccessControlListEntryTypes.DenyType && analyzerConfiguration.IgnoreDenyAccessRights))
                     {
                         continue;
                     }
 
                     if (!aclAccounts.TryGetValue(primaryAce.AccountReference, out AccountData userAccount) ||
-                        userAccount.Type != AccountTypes.User)
+                        userAccount.Type != ObjectTypes.DirectoryUser)
                     {
                         continue;
                     }
@@ -121,7 +123,7 @@ namespace welvanix.technologies.core.analyzers.acl
                             if (!AccountReferenceComparer.Equals(primaryAce.AccountReference, secondaryAce.AccountReference))
                             {
                                 if (!aclAccounts.TryGetValue(secondaryAce.AccountReference, out groupAccount) ||
-                                    groupAccount.Type != AccountTypes.AttributeValueGroup)
+                                    groupAccount.Type != ObjectTypes.Group)
                                 {
                                     continue;
                                 }
@@ -137,9 +139,9 @@ namespace welvanix.technologies.core.analyzers.acl
                             // group.
                             modifyActions.Add(new ModifyActionData
                             {
-                                ActionId = ModifyActions.AddAcls,
+                                ActionId = ModifyActionIds.ChangeObjectAcl,
                                 SourceAnalyzer = AnalyzerId,
-                                Explanations = groupAccount == null ? new[] { (primaryAce.AccessType == AccessTypes.Allow ? 6053 : 6054).ToLanguageString(idCategories.TryGetValue(primaryAce.AccessRightCategoryId, out category) ? category.DisplayName : primaryAce.Rights.ToLanguageString(), userAccount.GetDisplayName(ServiceManager)) } : new[] { (primaryAce.AccessType == AccessTypes.Allow ? 6055 : 6056).ToLanguageString(idCategories.TryGetValue(primaryAce.AccessRightCategoryId, out category) ? category.DisplayName : primaryAce.Rights.ToLanguageString(), userAccount.GetDisplayName(ServiceManager), groupAccount.GetDisplayName(ServiceManager)) },
+                                Explanations = groupAccount == null ? new[] { (primaryAce.AccessType == AccessControlListEntryTypes.AllowType ? 6053 : 6054).ToLanguageString(idCategories.TryGetValue(primaryAce.AccessRightCategoryId, out category) ? category.DisplayName : primaryAce.Rights.ToLanguageString(), userAccount.GetDisplayName(ServiceManager)) } : new[] { (primaryAce.AccessType == AccessControlListEntryTypes.AllowType ? 6055 : 6056).ToLanguageString(idCategories.TryGetValue(primaryAce.AccessRightCategoryId, out category) ? category.DisplayName : primaryAce.Rights.ToLanguageString(), userAccount.GetDisplayName(ServiceManager), groupAccount.GetDisplayName(ServiceManager)) },
                                 ActionParameters = new[]
                                 {
                                     new ModifyActionParameterData
@@ -170,7 +172,7 @@ namespace welvanix.technologies.core.analyzers.acl
                         {
                             SourceAnalyzer = AnalyzerId,
                             TechnologyId = acl.TechnologyId,
-                            Explanations = new[] { (primaryAce.AccessType == AccessTypes.Allow ? 6057 : 6058).ToLanguageString(idCategories.TryGetValue(primaryAce.AccessRightCategoryId, out category) ? category.DisplayName : primaryAce.Rights.ToLanguageString(), userAccount.GetDisplayName(ServiceManager)) },
+                            Explanations = new[] { (primaryAce.AccessType == AccessControlListEntryTypes.AllowType ? 6057 : 6058).ToLanguageString(idCategories.TryGetValue(primaryAce.AccessRightCategoryId, out category) ? category.DisplayName : primaryAce.Rights.ToLanguageString(), userAccount.GetDisplayName(ServiceManager)) },
                             HintId = 5000,
                             HintParameters = new Dictionary<string, object>
                             {

@@ -10,6 +10,7 @@ using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.interfaces;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.services.analysis;
+using welvanix.core.framework.constants.io;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -68,7 +69,7 @@ namespace welvanix.technologies.core.analyzers.acl
                                     {
                                         Rights = accessRightCategoryRights,
                                         AccessMask = accessRightCategoryRights,
-                                        AccessType = AccessTypes.Allow,
+                                        AccessType = AccessControlListEntryTypes.AllowType,
                                         HierarchyFlags = ((byte)7).ToHierarchyFlags(),
                                         IsInherited = false,
                                         Purpose = 0,

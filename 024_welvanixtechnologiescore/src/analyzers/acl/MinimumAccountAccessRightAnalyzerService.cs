@@ -12,6 +12,7 @@ using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
+using welvanix.technologies.core.constants;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -128,7 +129,7 @@ namespace welvanix.technologies.core.analyzers.acl
                     {
                         // Entries of other accounts count only when indirect rights are enabled
                         // and the account is a group that has the minimum account as a member.
-                        if (!includeIndirectAccessRights || !aclAccounts.TryGetValue(ace.AccountReference, out AccountData account) || account.Type != AccountTypes.AttributeValueGroup)
+                        if (!includeIndirectAccessRights || !aclAccounts.TryGetValue(ace.AccountReference, out AccountData account) || account.Type != ObjectTypes.Group)
                         {
                             continue;
                         }
@@ -193,7 +194,7 @@ namespace welvanix.technologies.core.analyzers.acl
                 // A containing group whose single entry already encloses the minimum rights also
                 // satisfies the requirement, even for technologies that skip the bit-level check
                 // above.
-                if (includeIndirectAccessRights && aclAccounts.TryGetValue(ace.AccountReference, out AccountData account) && account.Type == AccountTypes.AttributeValueGroup)
+                if (includeIndirectAccessRights && aclAccounts.TryGetValue(ace.AccountReference, out AccountData account) && account.Type == ObjectTypes.Group)
                 {
                     if (account.MemberRelations.Any(relation => relation.RelatedAccountId == minimumAccount.Id) && accessRightConnector.IsAccessRightEnclosed(ace, minimumAce))
                     {
@@ -268,9 +269,9 @@ namespace welvanix.technologies.core.analyzers.acl
 
             return new ModifyActionData
             {
-                ActionId = ModifyActions.AddAcls,
+                ActionId = ModifyActionIds.ChangeObjectAcl,
                 SourceAnalyzer = AnalyzerId,
-                Explanations = new[] { 6042.ToLanguageString(minimumAccount.Name ?? minimumAccount.WellKnownName) },
+                Explanations = new[] { 6042.ToLanguageString(minimumAccount.Name ?? (object)minimumAccount.WellKnownName) },
                 ActionParameters = actionParameters.ToArray()
             };
         }
@@ -287,7 +288,7 @@ namespace welvanix.technologies.core.analyzers.acl
                 {
                     if (resource.Depth == 2 || resource.Depth == 3)
                     {
-                        ResourceData parentResource = resourceStorage.ReadResources(resource.ScanId, resource.ParentResourceId).FirstOrDefault();
+                        ResourceData parentResource = resourceStorage.ReadResources(resource.ScanId, new[] { resource.ParentResourceId }).FirstOrDefault();
 
                         if (parentResource != null && ObjectTypes.IsTypeOf(parentResource.ObjectType, ObjectTypes.File))
                         {

@@ -11,6 +11,7 @@ using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.extensions;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.core.framework.constants.io;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -102,7 +103,7 @@ namespace welvanix.technologies.core.analyzers.acl
                                         // belongs to a group that lists ace1's account as a direct
                                         // member; nested membership is not followed.
                                         if (!aclAccounts.TryGetValue(ace2.AccountReference, out memberOfAccount) ||
-                                            (memberOfAccount.Type != AccountType.Group) ||
+                                            (memberOfAccount.Type != ObjectTypes.Group) ||
                                             !memberOfAccount.MemberRelations.Any(relation => relation.RelatedAccountId == aceAccount.Id))
                                         {
                                             continue;
@@ -117,9 +118,9 @@ namespace welvanix.technologies.core.analyzers.acl
                                         Explanations = new LanguageStringData[]
                                         {
                                             memberOfAccount == null ?
-                                                (ace1.AccessType == AccessControlType.Allow ? 6070.ToLanguageString(idCategories.TryGetValue(technologyAccessRightConnector.CalculateCategory(nameCategories, ace1), out AccessRightCategoryData accessRightCategory) ? accessRightCategory.DisplayName : ace1.Rights.ToLanguageString(), aceAccount.GetDisplayName(ServiceManager)) :
+                                                (ace1.AccessType == AccessControlListEntryTypes.AllowType ? 6070.ToLanguageString(idCategories.TryGetValue(technologyAccessRightConnector.CalculateCategory(nameCategories, ace1), out AccessRightCategoryData accessRightCategory) ? accessRightCategory.DisplayName : ace1.Rights.ToLanguageString(), aceAccount.GetDisplayName(ServiceManager)) :
                                                 6071.ToLanguageString(idCategories.TryGetValue(technologyAccessRightConnector.CalculateCategory(nameCategories, ace1), out accessRightCategory) ? accessRightCategory.DisplayName : ace1.Rights.ToLanguageString(), aceAccount.GetDisplayName(ServiceManager))) :
-                                                (ace1.AccessType == AccessControlType.Allow ? 6072.ToLanguageString(idCategories.TryGetValue(technologyAccessRightConnector.CalculateCategory(nameCategories, ace1), out accessRightCategory) ? accessRightCategory.DisplayName : ace1.Rights.ToLanguageString(), aceAccount.GetDisplayName(ServiceManager), memberOfAccount.GetDisplayName(ServiceManager)) :
+                                                (ace1.AccessType == AccessControlListEntryTypes.AllowType ? 6072.ToLanguageString(idCategories.TryGetValue(technologyAccessRightConnector.CalculateCategory(nameCategories, ace1), out accessRightCategory) ? accessRightCategory.DisplayName : ace1.Rights.ToLanguageString(), aceAccount.GetDisplayName(ServiceManager), memberOfAccount.GetDisplayName(ServiceManager)) :
                                                 6073.ToLanguageString(idCategories.TryGetValue(technologyAccessRightConnector.CalculateCategory(nameCategories, ace1), out accessRightCategory) ? accessRightCategory.DisplayName : ace1.Rights.ToLanguageString(), aceAccount.GetDisplayName(ServiceManager), memberOfAccount.GetDisplayName(ServiceManager)))
                                         },
                                         ActionParameters =

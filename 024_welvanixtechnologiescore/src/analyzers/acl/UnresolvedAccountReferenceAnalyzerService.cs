@@ -8,6 +8,9 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.licenses;
 using welvanix.technologies.core.data.analyzer;
+using welvanix.technologies.core.data.modification;
+using welvanix.core.framework.data.security;
+using welvanix.core.framework.extensions;
 
 namespace welvanix.technologies.core.analyzers.acl
 {

@@ -20,6 +20,7 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.extensions;
 using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.scan;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.analyzers.resource
 {
@@ -117,7 +118,7 @@ namespace welvanix.technologies.core.analyzers.resource
             {
                 // A reference property holding a null or empty value is skipped. The reference
                 // type defaults to 0 when it is not configured.
-                foreach (string accountReferencePropertyName in analysisContext.AccountReferencePropertyNames.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValuePathChildrenNames($"analyzer.account.resourceAnalysis.{tid}." + nameof(AccountAnalyzerConfigurationData.PropertyNameAccountReferenceTypes))))
+                foreach (string accountReferencePropertyName in analysisContext.AccountReferencePropertyNames.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValuePathChildrenNames($"analyzer.account.resourceAnalysis.{tid}." + "PropertyNameAccountReferenceTypes")))
                 {
                     string accountReferenceId = resource.Properties.GetValue(accountReferencePropertyName);
                     if (!string.IsNullOrEmpty(accountReferenceId))
@@ -125,7 +126,7 @@ namespace welvanix.technologies.core.analyzers.resource
                         AccountReferenceData accountReference = new AccountReferenceData
                         {
                             Id = accountReferenceId,
-                            Type = applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{resource.TechnologyId}." + nameof(AccountAnalyzerConfigurationData.PropertyNameAccountReferenceTypes) + "." + accountReferencePropertyName, 0),
+                            Type = applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{resource.TechnologyId}." + "PropertyNameAccountReferenceTypes" + "." + accountReferencePropertyName, 0),
                             ClaimId = resource.ClaimId
                         };
                         accountReferences.Add(accountReference);
@@ -144,11 +145,11 @@ namespace welvanix.technologies.core.analyzers.resource
                 // The default name puts the claim name and a backslash in front when a claim name
                 // exists. It then uses the first non-null of cn, displayName, name,
                 // userPrincipalName, sAMAccountName and objectSid.
-                string accountNameExpression = analysisContext.AccountNameExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + nameof(AccountAnalyzerConfigurationData.AccountNameExpression), "(set('claimName', (getClaimName(resource.ClaimId) ?? '')).Length > 0 ? claimName + '\\\\' : '') + (getPropertyString(resource, 'cn', false) ?? getPropertyString(resource, 'displayName', false) ?? getPropertyString(resource, 'name', false) ?? getPropertyString(resource, 'userPrincipalName', false) ?? getPropertyString(resource, 'sAMAccountName', false) ?? getPropertyString(resource, 'objectSid', false))"));
-                string groupAccountFlagsExpression = analysisContext.GroupAccountFlagsExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + nameof(AccountAnalyzerConfigurationData.GroupAccountFlagsExpression), "getPropertyInt(resource, 'groupType') ?? 0"));
-                string userAccountFlagsExpression = analysisContext.UserAccountFlagsExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + nameof(AccountAnalyzerConfigurationData.UserAccountFlagsExpression), "getPropertyInt(resource, 'userAccountControl') ?? 0"));
-                string groupIsActiveExpression = analysisContext.GroupIsActiveExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + nameof(AccountAnalyzerConfigurationData.GroupIsActiveExpression), "true"));
-                string userIsActiveExpression = analysisContext.UserIsActiveExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + nameof(AccountAnalyzerConfigurationData.UserIsActiveExpression), "((getPropertyInt(resource, 'accountFlags') ?? 0) & 18) = 0"));
+                string accountNameExpression = analysisContext.AccountNameExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + "AccountNameExpression", "(set('claimName', (getClaimName(resource.ClaimId) ?? '')).Length > 0 ? claimName + '\\\\' : '') + (getPropertyString(resource, 'cn', false) ?? getPropertyString(resource, 'displayName', false) ?? getPropertyString(resource, 'name', false) ?? getPropertyString(resource, 'userPrincipalName', false) ?? getPropertyString(resource, 'sAMAccountName', false) ?? getPropertyString(resource, 'objectSid', false))"));
+                string groupAccountFlagsExpression = analysisContext.GroupAccountFlagsExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + "GroupAccountFlagsExpression", "getPropertyInt(resource, 'groupType') ?? 0"));
+                string userAccountFlagsExpression = analysisContext.UserAccountFlagsExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + "UserAccountFlagsExpression", "getPropertyInt(resource, 'userAccountControl') ?? 0"));
+                string groupIsActiveExpression = analysisContext.GroupIsActiveExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + "GroupIsActiveExpression", "true"));
+                string userIsActiveExpression = analysisContext.UserIsActiveExpressions.GetOrAdd(resource.TechnologyId, tid => applicationConfiguration.GetValue($"analyzer.account.resourceAnalysis.{tid}." + "UserIsActiveExpression", "((getPropertyInt(resource, 'accountFlags') ?? 0) & 18) = 0"));
 
                 // Must be set before evaluation, because every expression reads the "resource"
                 // variable.
@@ -225,7 +226,7 @@ namespace welvanix.technologies.core.analyzers.resource
         /// </summary>
         private void addRemovedAccounts(AccountCalculationAnalysisContextData analysisContext)
         {
-            taskPipelineStorage.SetExecutingTaskStatusMessage(analysisContext.PipelineId, analysisContext.PipelineTaskId, LocalizableString.RetrievingRemovedAccounts.ToLanguageString());
+            taskPipelineStorage.SetExecutingTaskStatusMessage(analysisContext.PipelineId, analysisContext.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllAnalyzerAccountsDetectingRemovedAccountsStart.ToLanguageString());
 
             List<AccountData> removedAccounts = new List<AccountData>();
             Stopwatch sw = Stopwatch.StartNew();
@@ -235,7 +236,7 @@ namespace welvanix.technologies.core.analyzers.resource
                 // Progress messages are throttled to at most one every 5 seconds.
                 if (sw.ElapsedMilliseconds >= 5000)
                 {
-                    taskPipelineStorage.SetExecutingTaskStatusMessage(analysisContext.PipelineId, analysisContext.PipelineTaskId, LocalizableString.RetrievedNRemovedAccounts.ToLanguageString(removedAccounts.Count));
+                    taskPipelineStorage.SetExecutingTaskStatusMessage(analysisContext.PipelineId, analysisContext.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllAnalyzerAccountsDetectingRemovedAccountsResult.ToLanguageString(removedAccounts.Count));
                     sw.Restart();
                 }
             });
@@ -301,7 +302,7 @@ namespace welvanix.technologies.core.analyzers.resource
                 {
                     // This is a percentage, so 250 out of 1000 reports 25. The loop only runs when
                     // there are removed accounts, so the division never sees zero.
-                    taskPipelineStorage.SetExecutingTaskStatusMessage(analysisContext.PipelineId, analysisContext.PipelineTaskId, LocalizableString.ResolvedNDidNotResolveM.ToLanguageString((processedCount * 100) / removedAccounts.Count, didNotResolveCount));
+                    taskPipelineStorage.SetExecutingTaskStatusMessage(analysisContext.PipelineId, analysisContext.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllAnalyzerAccountsAnalyzingRemovedAccountsProgress.ToLanguageString((processedCount * 100) / removedAccounts.Count, didNotResolveCount));
                     sw.Restart();
                 }
             }

@@ -240,7 +240,7 @@ public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService
                                                        Sorting = new SortQueryResultData
                                                                  {
                                                                    Name = "ResourceUri",
-                                                                   Direction = QueryResultSortingOrder.Ascending
+                                                                   Direction = 0 /* ascending */
                                                                  },
                                                        Query = new QueryData
                                                                {

@@ -498,7 +498,7 @@ namespace welvanix.technologies.core.services.accounts
 				claimQuery =
 						new QueryData {
 								Operation = 32,
-								Name = nameof(ResourceData.ResourceClaimId),
+								Name = "ResourceClaimId",
 								Values = resourceClaimIds.Select(
 										claimId => claimId.ToString())
 										.ToArray()
@@ -508,7 +508,7 @@ namespace welvanix.technologies.core.services.accounts
 			var technologyQuery =
 					new QueryData {
 							Operation = 256,
-							Name = nameof(ResourceData.ResourceTechnologyId),
+							Name = "ResourceTechnologyId",
 							Value = 1.ToString()
 					};
 			var result =

@@ -14,6 +14,7 @@ using welvanix.core.framework.services.tasks.taskPipeline;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.services.accounts
 {
@@ -152,7 +153,7 @@ namespace welvanix.technologies.core.services.accounts
             if (systemEntryPoint == null)
             {
                 // Try get claim id and system entry point from claims.
-                var claimId = claimCache.GetClaimId(uri.ToAccountReference());
+                var claimId = claimCache.GetClaimId(uri.ToAccountReference(AccountReferenceTypes.NameType));
                 // Only positive claim ids lead to a lookup in the claim mapping.
                 if (claimId > 0)
                 {

@@ -62,7 +62,7 @@ namespace welvanix.technologies.core.services.analysis
 			this.information[analyzerId] = analyzerInformation;
 			this.configurations[analyzerId] = new ResourceAnalyzerConfigurationData
 			{
-				InputDataType = welvanix.technologies.core.data.analyzer.ResourceInputDataType.FilesystemResource,
+				InputDataType = welvanix.technologies.core.constants.AnalyzerInputDataTypes.Resources,
 				TechnologyIds = System.Array.Empty<int>(),
 				ObjectTypes = System.Array.Empty<int>(),
 				ResourcePropertyNames = System.Array.Empty<string>(),

@@ -317,7 +317,7 @@ namespace welvanix.technologies.core.services.analysis
 			try
 			{
 				// Any failure here is logged and turns into running without impersonation.
-				return threadCredentialImpersonation.Impersonate(entryPoint.CredentialId, welvanix.core.framework.data.security.ImpersonationLevel.Impersonation, false, true);
+				return threadCredentialImpersonation.Impersonate(entryPoint.CredentialId, welvanix.core.framework.constants.security.LoginTypes.Interactive, false, true);
 			}
 			catch (System.Exception exception)
 			{

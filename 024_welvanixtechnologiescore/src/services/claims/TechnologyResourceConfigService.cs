@@ -23,6 +23,7 @@ using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.config;
 using welvanix.technologies.core.interfaces.configuration;
+using welvanix.core.framework.constants.security;
 
 #endregion
 
@@ -152,7 +153,7 @@ namespace welvanix.technologies.core.services.claims
             foreach (var claimName in claimNames)
             {
                 // Try to find an existing claim.
-                claimId = claimCache.GetClaimId(claimName.ToAccountReference());
+                claimId = claimCache.GetClaimId(claimName.ToAccountReference(AccountReferenceTypes.NameType));
                 if (claimId > 0)
                 {
                     // Claim found.
@@ -175,24 +176,24 @@ namespace welvanix.technologies.core.services.claims
             // The domain check overrides any claim already found by name.
             if (isFileServerInDomain)
             {
-                claimId = claimCache.GetClaimId(environment.UserDomainName.ToAccountReference());
+                claimId = claimCache.GetClaimId(environment.UserDomainName.ToAccountReference(AccountReferenceTypes.NameType));
 
                 if (claimId < 1)
                 {
                     // Claim does not exist, create a new one.
-                    claimId = claimCache.AddOrUpdateClaim(environment.UserDomainName.ToAccountReference(), siteId);
+                    claimId = claimCache.AddOrUpdateClaim(environment.UserDomainName.ToAccountReference(AccountReferenceTypes.NameType), siteId);
                 }
             }
             else if (claimId < 1)
             {
                 // Claim does not exist, create a new one.
-                claimId = claimCache.AddOrUpdateClaim(claimNames[0].ToAccountReference(), siteId);
+                claimId = claimCache.AddOrUpdateClaim(claimNames[0].ToAccountReference(AccountReferenceTypes.NameType), siteId);
             }                     
             
             // Register alternative claim names if there are any.
             foreach (
                 var accountReference in
-                    claimNames.Select(claimName => claimName.ToAccountReference()))
+                    claimNames.Select(claimName => claimName.ToAccountReference(AccountReferenceTypes.NameType)))
             {
                 claimCache.AddClaimAccountReference(claimId, accountReference);
             }

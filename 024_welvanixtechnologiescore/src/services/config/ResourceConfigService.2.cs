@@ -2,6 +2,7 @@ using System.Linq;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.services.config
 {
@@ -37,7 +38,7 @@ namespace welvanix.technologies.core.services.config
             var claimId = getCredentialClaimId(resourcesUpdate.CredentialId);
             if (claimId <= 0)
             {
-                claimId = claimCache.GetClaimId(environment.HostName.ToAccountReference());
+                claimId = claimCache.GetClaimId(environment.HostName.ToAccountReference(AccountReferenceTypes.NameType));
             }
             return (resourcesUpdate.Resources ?? new ResourceData[0])
                 .Select(resource => claimsResourceConfig.GetUpdatedResource(claimId, resource.TechnologyId, resourcesUpdate.CredentialId, resource, systemStorage.GetSystemEntryPoint(resource.SystemEntryPointId)))

@@ -18,6 +18,7 @@ using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.config;
 using welvanix.technologies.core.interfaces.configuration;
+using welvanix.core.framework.constants.security;
 
 #endregion
 
@@ -55,7 +56,7 @@ namespace welvanix.technologies.core.services.config
             // Cached per credential id, so a claim assigned after the first lookup is not seen
             // until the service restarts.
             var credentialClaimId = getCredentialClaimId(query.CredentialId);
-            var hostClaimId = claimCache.GetClaimId(environment.HostName.ToAccountReference());
+            var hostClaimId = claimCache.GetClaimId(environment.HostName.ToAccountReference(AccountReferenceTypes.NameType));
             if (credentialClaimId <= 0)
             {
                 credentialClaimId = hostClaimId;
@@ -96,7 +97,7 @@ namespace welvanix.technologies.core.services.config
         public ResourceData[] GetChildrenResources(LiveChildrenResourcesQueryData query)
         {
             var credentialClaimId = getCredentialClaimId(query.CredentialId);
-            var hostClaimId = claimCache.GetClaimId(environment.HostName.ToAccountReference());
+            var hostClaimId = claimCache.GetClaimId(environment.HostName.ToAccountReference(AccountReferenceTypes.NameType));
 
 
             if (credentialClaimId <= 0)
@@ -128,7 +129,7 @@ namespace welvanix.technologies.core.services.config
         {
             return credentialClaimIds.GetOrAdd(credentialId, cid =>
             {
-                var ar = credentialStorage.GetCredential(cid).AccountReferenceClaim.ToAccountReference();
+                var ar = credentialStorage.GetCredential(cid).AccountReferenceClaim.ToAccountReference(AccountReferenceTypes.NameType);
                 var claimId = claimCache.GetClaimId(ar);
                 LogDebug($"ClaimId for {ar} = {claimId}");
                 return claimId;

@@ -556,7 +556,7 @@ namespace welvanix.technologies.core.services.localization
         /// runs and before Load.
         /// </summary>
         private readonly Dictionary<int, Dictionary<string, string>>
-                moduleLanguageStrings = LanguageStrings.INITIALIZE_TECHNOLOGY_LANGUAGE_STRINGS;
+                moduleLanguageStrings;
 
         /// <summary>
         /// The service framework fills this field at the RESOURCE run level, not this class. Load

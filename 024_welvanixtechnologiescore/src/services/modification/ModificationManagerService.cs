@@ -322,14 +322,14 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         var modificationTaskGroupId = Guid.NewGuid();
 
         // schedule modification tasks
-        var taskPriority = startTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5d ? TaskPriority.High : TaskPriority.Normal;
+        var taskPriority = startTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5d ? 300 /* high */ : 1300 /* normal */;
         // Pipeline tasks are built from the stored plan, so PrepareModification must have run and
         // stored one first.
         var modificationPipelineTaskConfigurations = CalculateModificationPipelineTasks(modificationId, (short)taskPriority, modificationTaskGroupId, true);
         var modificationInformation = modificationStorage.GetModificationInformation(modificationId);
         var modificationPipeline = new TaskPipelineDefinitionData
         {
-            PipelineType = TaskPipelineType.Modification,
+            PipelineType = 2, // modification pipeline
             Name = modificationName ?? "cos_modificationPipeline_modify_name".ToLanguageString(),
             Description = modificationDescription ?? "cos_modificationPipeline_modify_description".ToLanguageString(),
             Tasks = modificationPipelineTaskConfigurations.ToArray()
@@ -356,7 +356,7 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
             ScheduledTime = startTime
         };
 
-        taskConfigurationStorage.SaveNewTasks(modificationTaskConfiguration);
+        taskConfigurationStorage.SaveNewTasks(new[] { modificationTaskConfiguration });
 
         return modificationTaskGroupId;
     }

@@ -111,7 +111,7 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 				// Analyses are deleted only when the pipeline carries the MODIFICATION_PIPELINE
 				// flag. Other pipeline types keep their analyses, and the modification is only
 				// cancelled.
-				if (this.taskPipelineStorage.GetPipelineType(parameter.TaskPipelineId).HasFlag(TaskPipelineType.MODIFICATION_PIPELINE))
+				if ((this.taskPipelineStorage.GetPipelineType(parameter.TaskPipelineId) & 2 /* modification pipeline */) != 0)
 				{
 					var modificationInformationData = this.modificationStorage.GetModificationInformation(modificationId);
 					// If no modification information is stored, there are no analysis ids to

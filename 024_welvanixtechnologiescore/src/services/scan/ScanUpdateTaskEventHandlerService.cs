@@ -70,7 +70,7 @@ namespace welvanix.technologies.core.services.scan
             base.OnTaskExecuting(taskConfiguration, parameter);
             // A rescan is limited only when OnlyIfModified is set and an earlier scan id is given.
             // Otherwise the entry points are left as they are.
-            if ((parameter.ScanMode & SystemScanMode.OnlyIfModified) == SystemScanMode.OnlyIfModified && parameter.OriginalScanId > 0)
+            if ((parameter.ScanMode & 2 /* only if modified */) == 2 && parameter.OriginalScanId > 0)
             {
                 parameter.RelativeSystemEntryPoints = this.calculateRescanRelativeSystemEntryPoints(parameter.OriginalScanId);
                 taskConfiguration.Parameter = parameter;

@@ -206,7 +206,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     new QueryData
                     {
                         Operation = QueryData.ValueInListOperation,
-                        Name = $"{nameof(ResourceData.ResourceAclId)}",
+                        Name = "ResourceAclId",
                         Values = aclIds.Select(aclId => $"{aclId}").ToArray()
                     },
                     storeQueryId))
@@ -357,7 +357,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                         Query = new QueryData
                         {
                             Operation = QueryData.ValueInListOperation,
-                            Name = $"{nameof(ResourceData.ResourceAclId)}",
+                            Name = "ResourceAclId",
                             Values = aclIdTreeAclDataAclArray
                         },
                     }, storeQueryId))

@@ -23,6 +23,7 @@ using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.services.query;
 using welvanix.core.framework.constants.tasks;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.tasks.analyzer
 {
@@ -123,7 +124,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     // When no analysis id is given, a new analysis is created. The id is written
                     // back into the parameter because later steps, and the saved records, read
                     // parameter.AnalysisId.
-                    resultValue.AnalysisId = parameter.AnalysisId = analysisWriteStorage.CreateAnalysis(0, 0);
+                    resultValue.AnalysisId = parameter.AnalysisId = analysisWriteStorage.CreateAnalysis(0, 0, new[] { new ScanInformationData { ScanId = parameter.ScanId } });
                 }
 
                 // Records which analyzers took part in the analysis. Internal analyzers, and ids
@@ -272,11 +273,11 @@ namespace welvanix.technologies.core.tasks.analyzer
                     // The per-analyzer queries are ORed into one query so storage returns each
                     // matching resource once. Each analyzer's own query is checked again in memory
                     // below. Example: for queries A, B and C the result is Or(Or(A, B), C).
-                    combinedQuery = combinedQuery != null ? new QueryData() { Operation = LogicOperationType.Or, FirstOperand = combinedQuery, SecondOperand = resourceAnalyzerQuery } : resourceAnalyzerQuery;
+                    combinedQuery = combinedQuery != null ? new QueryData() { Operation = QueryData.OrOperation, FirstOperand = combinedQuery, SecondOperand = resourceAnalyzerQuery } : resourceAnalyzerQuery;
                 }
 
                 // Resources are sorted by URI so a paged query returns them in a stable order.
-                StorageQueryData storageQuery = new StorageQueryData() { Sorting = new SortQueryResultData() { Name = "ResourceUri", Direction = ListSortDirection.Ascending }, Query = combinedQuery };
+                StorageQueryData storageQuery = new StorageQueryData() { Sorting = new SortQueryResultData() { Name = "ResourceUri", Direction = 0 /* ascending */ }, Query = combinedQuery };
 
                 int queryResourceCount = this.resourceStorage.GetQueryResourceCount(parameter.ScanId, storageQuery);
 
@@ -380,7 +381,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                                 if(summarizedAnalyzerStatus == null) {
                                     summarizedAnalyzerStatus = analyzerStatus;
                                 } else {
-                                    summarizedAnalyzerStatus = LanguageStringIdentifier.Concatenation.ToLanguageString(summarizedAnalyzerStatus, ", ", analyzerStatus);
+                                    summarizedAnalyzerStatus = summarizedAnalyzerStatus.Join(", ", analyzerStatus);
                                 }
                             }
 
@@ -389,13 +390,13 @@ namespace welvanix.technologies.core.tasks.analyzer
                             // with 7 results and no status uses SummarizedAnalysisCount(40, 100,
                             // 7).
                             if(summarizedAnalyzerStatus != null && currentResultCount > 0) {
-                                summarizedAnalyzerStatus = LanguageStringIdentifier.SummarizedAnalysisCountWithError.ToLanguageString(currentResourceCount, queryResourceCount, currentResultCount, summarizedAnalyzerStatus);
+                                summarizedAnalyzerStatus = TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisProgressWithAnalyzerStatusWithResults.ToLanguageString(currentResourceCount, queryResourceCount, currentResultCount, summarizedAnalyzerStatus);
                             } else if(currentResultCount > 0) {
-                                summarizedAnalyzerStatus = LanguageStringIdentifier.SummarizedAnalysisCount.ToLanguageString(currentResourceCount, queryResourceCount, currentResultCount);
+                                summarizedAnalyzerStatus = TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisProgressNoAnalyzerStatusWithResults.ToLanguageString(currentResourceCount, queryResourceCount, currentResultCount);
                             } else if(summarizedAnalyzerStatus != null) {
-                                summarizedAnalyzerStatus = LanguageStringIdentifier.SummarizedAnalysisWithError.ToLanguageString(currentResourceCount, queryResourceCount, summarizedAnalyzerStatus);
+                                summarizedAnalyzerStatus = TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisProgressWithAnalyzerStatusNoResults.ToLanguageString(currentResourceCount, queryResourceCount, summarizedAnalyzerStatus);
                             } else {
-                                summarizedAnalyzerStatus = LanguageStringIdentifier.SummarizedAnalysis.ToLanguageString(currentResourceCount, queryResourceCount);
+                                summarizedAnalyzerStatus = TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisProgressNoAnalyzerStatusNoResults.ToLanguageString(currentResourceCount, queryResourceCount);
                             }
 
                             this.taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, summarizedAnalyzerStatus);
@@ -418,7 +419,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                         if(summarizedAnalyzerStatus == null) {
                             summarizedAnalyzerStatus = analyzerStatus;
                         } else {
-                            summarizedAnalyzerStatus = LanguageStringIdentifier.Concatenation.ToLanguageString(summarizedAnalyzerStatus, ", ", analyzerStatus);
+                            summarizedAnalyzerStatus = summarizedAnalyzerStatus.Join(", ", analyzerStatus);
                         }
                     }
 
@@ -446,7 +447,7 @@ namespace welvanix.technologies.core.tasks.analyzer
 
                 // The final message uses the same four-way choice as the progress text, with the
                 // total resource count only.
-                this.taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, (summarizedAnalyzerStatus != null && currentResultCount > 0) ? LanguageStringIdentifier.AnalysisCountWithError.ToLanguageString(queryResourceCount, currentResultCount, summarizedAnalyzerStatus) : (currentResultCount > 0 ? LanguageStringIdentifier.AnalysisCount.ToLanguageString(queryResourceCount, currentResultCount) : (summarizedAnalyzerStatus != null ? LanguageStringIdentifier.AnalysisWithError.ToLanguageString(queryResourceCount, summarizedAnalyzerStatus) : LanguageStringIdentifier.Analysis.ToLanguageString(queryResourceCount))));
+                this.taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, (summarizedAnalyzerStatus != null && currentResultCount > 0) ? TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisResultWithAnalyzerStatusWithResults.ToLanguageString(queryResourceCount, currentResultCount, summarizedAnalyzerStatus) : (currentResultCount > 0 ? TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisResultNoAnalyzerStatusWithResults.ToLanguageString(queryResourceCount, currentResultCount) : (summarizedAnalyzerStatus != null ? TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisResultWithAnalyzerStatusNoResults.ToLanguageString(queryResourceCount, summarizedAnalyzerStatus) : TechnologyLanguageStringResourceService.TechnologySystemResourceAnalysisResultNoAnalyzerStatusNoResults.ToLanguageString(queryResourceCount))));
             }
         }
 
@@ -480,7 +481,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     QueryData accountAnalyzerQuery = accountAnalyzer.GetAccountQuery(accountAnalyzerConfiguration, accountAnalyzerContext);
                     accountAnalyzerQueries[accountAnalyzer.AnalyzerId] = accountAnalyzerQuery;
 
-                    combinedQuery = combinedQuery != null ? new QueryData() { Operation = LogicOperationType.Or, FirstOperand = combinedQuery, SecondOperand = accountAnalyzerQuery } : accountAnalyzerQuery;
+                    combinedQuery = combinedQuery != null ? new QueryData() { Operation = QueryData.OrOperation, FirstOperand = combinedQuery, SecondOperand = accountAnalyzerQuery } : accountAnalyzerQuery;
                 }
 
                 Guid accountQueryId = Guid.NewGuid();
@@ -490,12 +491,12 @@ namespace welvanix.technologies.core.tasks.analyzer
                 using(QueueReceiverStream<AccountData> accountQueryStream = new QueueReceiverStream<AccountData>(this.ServiceManager, accountQueryId.ToString(), 120)) {
                     // DateTime.MaxValue is passed as the time argument. The stream is read only
                     // when the query reports more than zero accounts.
-                    if(this.accountStorage.QueryAccounts(DateTime.MaxValue, new StorageQueryData() { Sorting = new SortQueryResultData() { Name = "AccountName", Direction = ListSortDirection.Ascending }, Query = combinedQuery }, accountQueryId) > 0) {
+                    if(this.accountStorage.QueryAccounts(DateTime.MaxValue, new StorageQueryData() { Sorting = new SortQueryResultData() { Name = "AccountName", Direction = 0 /* ascending */ }, Query = combinedQuery }, accountQueryId) > 0) {
                         while(accountQueryStream.Read(out AccountData account)) {
                             if(isCanceled())
                                 throw new OperationCanceledException();
 
-                            InMemoryAccountQueryProcessor accountQueryProcessor = new InMemoryAccountQueryProcessor(this.objectSerializer, AccountOriginType.Scan, null, account);
+                            InMemoryAccountQueryProcessor accountQueryProcessor = new InMemoryAccountQueryProcessor(this.objectSerializer, 1 /* scanned accounts, no relation */, null, account);
                             // One record is built per account and shared by every analyzer that
                             // matches it. It is saved once after the analyzer loop.
                             ResourceAnalysisResultData? analysisResult = null;

@@ -32,6 +32,7 @@ namespace welvanix.technologies.core.tasks.modification
     using System.Linq;
     using System.Runtime.InteropServices;
     using System.Threading;
+    using welvanix.technologies.core.services.localization;
 
     public sealed class ExecuteModificationTaskExecutorService : TaskExecutorService<ModifyTaskParameter, ModifyTaskResult>
     {
@@ -73,7 +74,7 @@ namespace welvanix.technologies.core.tasks.modification
         [InjectedService(RunLevel.Load)]
         private IScriptExecution scriptExecution = null;
 
-        private readonly Int32[] connectorIndependentActionIds = new int[] { ModifyActionIds.RunCreationScript, ModifyActionIds.RunModificationScript };
+        private readonly Int32[] connectorIndependentActionIds = new int[] { ModifyActionIds.ExecuteScriptCode, ModifyActionIds.ExecuteScript };
 
         public ExecuteModificationTaskExecutorService()
         {
@@ -86,8 +87,8 @@ namespace welvanix.technologies.core.tasks.modification
                 { ModifyActionIds.ChangeObjectProperties, this.executeChangeObjectProperties },
                 { ModifyActionIds.ChangeObjectAcl, this.executeChangeObjectAcl },
                 { ModifyActionIds.ChangeObjectAclInheritance, this.executeChangeObjectAclInheritance },
-                { ModifyActionIds.RunCreationScript, this.executeExecuteScript },
-                { ModifyActionIds.RunModificationScript, this.executeExecuteScript },
+                { ModifyActionIds.ExecuteScriptCode, this.executeExecuteScript },
+                { ModifyActionIds.ExecuteScript, this.executeExecuteScript },
             };
         }
 
@@ -273,7 +274,7 @@ namespace welvanix.technologies.core.tasks.modification
                                             lssa = Array.Empty<LanguageStringData>();
                                         }
 
-                                        var message = LanguageResourceIds.OperationWarning_Message.ToLanguageString(
+                                        var message = TechnologyLanguageStringResourceService.TechnologyAllModifyWarningFailed.ToLanguageString(
                                                 ModifyActionIds.ActionLanguageResourceIds[modifyAction.ActionId].ToLanguageString(),
                                                 modifyResult.ObjectUri,
                                                 modifyResult.NativeErrorMessage,
@@ -289,7 +290,7 @@ namespace welvanix.technologies.core.tasks.modification
                                             lssa = Array.Empty<LanguageStringData>();
                                         }
 
-                                        var message = LanguageResourceIds.OperationError_Message.ToLanguageString(
+                                        var message = TechnologyLanguageStringResourceService.TechnologyAllModifyErrorFailed.ToLanguageString(
                                                 ModifyActionIds.ActionLanguageResourceIds[modifyAction.ActionId].ToLanguageString(),
                                                 modifyResult.ObjectUri,
                                                 modifyResult.NativeErrorMessage,
@@ -399,7 +400,7 @@ namespace welvanix.technologies.core.tasks.modification
                     {
                         RelatedObjectReference = kvp.Key,
                         RelatedObjectTechnologyId = technologyId,
-                        RelatedObjectType = TaskPipelineTaskMessageRelatedObjectTypeIds.ModificationMessage,
+                        RelatedObjectType = 2 /* modification message */,
                         Message = new MessageData()
                         {
                             Message = msg,
@@ -435,7 +436,7 @@ namespace welvanix.technologies.core.tasks.modification
                     var optimizedPercentage = totalProblemCount > 0 ? 100 * currentProblemCount / totalProblemCount : 0;
                     var executedPercentage = totalModifyActionCount > 0 ? 100 * currentModifyActionCount / totalModifyActionCount : 0;
 
-                    var modificationStatus = LanguageResourceIds.ModificationStatus_Text.ToLanguageString(
+                    var modificationStatus = TechnologyLanguageStringResourceService.TechnologyAllStatusModificationExecution.ToLanguageString(
                         optimizedPercentage, currentProblemCount, totalProblemCount,
                         executedPercentage, currentModifyActionCount, totalModifyActionCount,
                         stat.ErrorActionCount,
@@ -528,7 +529,7 @@ namespace welvanix.technologies.core.tasks.modification
             {
                 // Inline code is stored as a temporary script named after the action. It is
                 // deleted again in the finally block below, together with its execution result.
-                case ModifyActionIds.RunCreationScript:
+                case ModifyActionIds.ExecuteScriptCode:
                     if (modifyAction.ActionParameters.TryGetValue<String>("ScriptCode", out var scriptCode))
                     {
                         script = new ScriptData()
@@ -548,7 +549,7 @@ namespace welvanix.technologies.core.tasks.modification
                     }
                     break;
 
-                case ModifyActionIds.RunModificationScript:
+                case ModifyActionIds.ExecuteScript:
                     if (modifyAction.ActionParameters.TryGetValue<String>("ScriptId", out var scriptId))
                     {
                         script = this.scriptStorage.GetScript(scriptId);
@@ -661,14 +662,14 @@ namespace welvanix.technologies.core.tasks.modification
                         {
                             CredentialId = credentialId == 0 ? systemEntryPoint.CredentialId : credentialId,
                             Host = modifyAction.ActionParameters.TryGetValue<String>("ScriptHost", out var host) ? host : "localhost",
-                            LoginType = ScriptLoginTypeIds.AccountCredential,
+                            LoginType = welvanix.core.framework.constants.security.LoginTypes.Interactive,
                             ScriptId = script?.Id,
                             ScriptExecutionEnvironment = executionEnvironment
                         },
                         true);
                     // The execution result of a temporary script is deleted right away, because
                     // the script itself is removed in finally.
-                    if (modifyAction.ActionId == ModifyActionIds.RunCreationScript)
+                    if (modifyAction.ActionId == ModifyActionIds.ExecuteScriptCode)
                     {
                         this.scriptStorage.DeleteScriptExecutionResults(script?.Id, new Guid[] { result.Id });
                     }
@@ -708,7 +709,7 @@ namespace welvanix.technologies.core.tasks.modification
                 {
                     // This runs whether execution succeeded or threw, so a temporary script is
                     // never left behind once it has been executed.
-                    if (modifyAction.ActionId == ModifyActionIds.RunCreationScript)
+                    if (modifyAction.ActionId == ModifyActionIds.ExecuteScriptCode)
                     {
                         this.scriptStorage.DeleteScript(script?.Id);
                     }

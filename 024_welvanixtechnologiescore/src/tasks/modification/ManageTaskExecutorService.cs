@@ -34,7 +34,7 @@ namespace welvanix.technologies.core.tasks.modification
             // A modification from the previous result is reused, so repeated runs append to the
             // same modification. It is created only on the first run, with no scans or analyses
             // attached.
-            resultValue.ModificationId = previousValue?.ModificationId ?? modificationStorage.CreateModification(parameter.UserId, welvanix.technologies.core.data.modification.ModificationTypes.ACTIONS, parameter.PipelineId, Array.Empty<int>(), Array.Empty<int>(), currentTime.GetCurrentUtcTime());
+            resultValue.ModificationId = previousValue?.ModificationId ?? modificationStorage.CreateModification(parameter.UserId, 258 /* manual modification */, parameter.PipelineId, Array.Empty<int>(), Array.Empty<int>(), currentTime.GetCurrentUtcTime());
 
             foreach (var action in parameter.Actions)
             {

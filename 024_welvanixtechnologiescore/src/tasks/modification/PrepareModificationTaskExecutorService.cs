@@ -11,6 +11,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using welvanix.core.framework.constants.tasks;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.tasks.modification
 {
@@ -57,7 +58,7 @@ namespace welvanix.technologies.core.tasks.modification
 
             if (executableModifyActionCount > 0)
             {
-                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, welvanix.core.framework.localization.LanguageStrings.PREPARING_MODIFICATION.ToLanguageString());
+                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusPrepareModificationExecution.ToLanguageString());
 
                 bool preparationState;
                 try
@@ -81,7 +82,7 @@ namespace welvanix.technologies.core.tasks.modification
                 if (preparationState)
                 {
                     /* add new modify tasks to exiting pipeline */
-                    var newPipelineTasks = modificationManager.CalculateModificationPipelineTasks(parameter.ModificationId, TaskPipelineConfigurationTypes.APPLY_MODIFICATION, parameter.PipelineId, parameter.SaveModificationDetails);
+                    var newPipelineTasks = modificationManager.CalculateModificationPipelineTasks(parameter.ModificationId, 1300 /* normal priority */, parameter.PipelineId, parameter.SaveModificationDetails);
                     {
                         // The first calculated task is made to wait for this prepare task, so that
                         // the applying steps start only after it.
@@ -90,7 +91,7 @@ namespace welvanix.technologies.core.tasks.modification
                     }
 
                     /* prepare post pipeline start task */
-                    taskPipelineStorage.AddTaskPipelineType(parameter.PipelineId, welvanix.core.framework.data.tasks.TaskPipelineTypes.MODIFY);
+                    taskPipelineStorage.AddTaskPipelineType(parameter.PipelineId, 2 /* modification pipeline */);
                     // Tasks that depended on this prepare task are made to also wait for the first
                     // new task. They are saved together with the new tasks below.
                     var postPipelineTasks = taskPipelineStorage.GetPipelineDefinition(parameter.PipelineId).Tasks.Where(t => t.FinishedTaskIds.Contains(parameter.PipelineTaskId, StringComparer.Ordinal)).ToArray();
@@ -106,16 +107,16 @@ namespace welvanix.technologies.core.tasks.modification
                     // pipeline never holds only half of the new dependencies.
                     taskPipelineStorage.AddOrUpdateTaskPipelineTasks(parameter.PipelineId, newPipelineTasks.Union(postPipelineTasks).ToArray());
 
-                    taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, LanguageStrings.PREPARATION_SUCCEEDED.ToLanguageString());
+                    taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusPrepareModificationFinished.ToLanguageString());
                     result.TaskState = TaskStates.Succeeded;
                 }
                 else
                 {
-                    taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, LanguageStrings.PREPARATION_FAILED.ToLanguageString());
+                    taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusPrepareModificationFailed.ToLanguageString());
 
                     // A false result from PrepareModification sets an explicit error, while the
                     // modification itself is kept.
-                    result.Errors = new[] { LanguageStrings.PREPARATION_FAILED.ToLanguageString() };
+                    result.Errors = new[] { TechnologyLanguageStringResourceService.TechnologyAllStatusPrepareModificationFailed.ToLanguageString() };
 
                     result.TaskState = TaskStates.Failed;
                 }
@@ -126,7 +127,7 @@ namespace welvanix.technologies.core.tasks.modification
                 // success, because having no actions is not a failure.
                 modificationStorage.DeleteModification(parameter.ModificationId);
 
-                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, LanguageStrings.PREPARATION_SUCCEEDED.ToLanguageString());
+                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusPrepareModificationFinished.ToLanguageString());
             }
         }
     }

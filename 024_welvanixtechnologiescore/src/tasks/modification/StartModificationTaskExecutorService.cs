@@ -43,7 +43,7 @@ namespace welvanix.technologies.core.tasks.modification
             var modificationInformation = modificationStorage.GetModificationInformation(parameter.ModificationId);
             // The modification comment is stored as a user comment first, and its id is what the
             // execution is linked to.
-            resultValue.UserCommentId = documentationWriteStorage.WriteUserComment(modificationInformation.UserId, UserCommentObjectTypes.NONE, modificationInformation.UserComment, currentTime.GetCurrentUtcTime());
+            resultValue.UserCommentId = documentationWriteStorage.WriteUserComment(modificationInformation.UserId, 0 /* plain text comment */, modificationInformation.UserComment, currentTime.GetCurrentUtcTime());
 
             // Execution is started here, and this task completes right away without waiting for
             // the actions to finish.

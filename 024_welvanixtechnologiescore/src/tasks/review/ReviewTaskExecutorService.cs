@@ -18,6 +18,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using welvanix.core.framework.constants.tasks;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.tasks.review
 {
@@ -81,7 +82,7 @@ namespace welvanix.technologies.core.tasks.review
 
                 /* ensure task pipeline has all required information */
                 {
-                    taskPipelineStorage.AddTaskPipelineType(parameter.PipelineId, TaskPipelineTypes.ANALYZE);
+                    taskPipelineStorage.AddTaskPipelineType(parameter.PipelineId, 1 /* analysis pipeline */);
                 }
 
                 /* ensure a modification exists for the review tasks */
@@ -89,7 +90,7 @@ namespace welvanix.technologies.core.tasks.review
                 {
                     // A modification id of zero means none was passed in. The new id goes into the
                     // result so later steps work on the same modification.
-                    resultValue.ModificationId = modificationStorage.CreateModification(parameter.UserId, ModificationTypes.AUTOMATED_REVIEW, parameter.PipelineId, parameter.ScanIds, parameter.AnalysisIds, currentTime.GetCurrentUtcTime());
+                    resultValue.ModificationId = modificationStorage.CreateModification(parameter.UserId, 2050 /* automatic modification */, parameter.PipelineId, parameter.ScanIds, parameter.AnalysisIds, currentTime.GetCurrentUtcTime());
                     LogInfo($"Modification {resultValue.ModificationId} created by automated review");
                 }
                 else
@@ -114,7 +115,7 @@ namespace welvanix.technologies.core.tasks.review
                             // For example, at i = 1 of 3 it shows 33. The message is set before
                             // the increment, so it reports the systems already finished and never
                             // reaches 100.
-                            taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, welvanix.core.framework.localization.LanguageStrings.PROCESSING_ANALYZER_RESULTS_PROGRESS.ToLanguageString(i, reviewSystemsWithType1.Length, i * 100 / reviewSystemsWithType1.Length));
+                            taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusReviewExecution.ToLanguageString(i, reviewSystemsWithType1.Length, i * 100 / reviewSystemsWithType1.Length));
                             ++i;
 
                             LogDebug($"Applying review system {reviewSystem.Id} on analysis ids {string.Join(", ", parameter.AnalysisIds)} and modification id {resultValue.ModificationId}: {JsonConvert.SerializeObject(reviewSystem.StorageQuery, Formatting.Indented)}");
@@ -152,13 +153,13 @@ namespace welvanix.technologies.core.tasks.review
                             },
                             Sorting = new SortQueryResultData()
                             {
-                                Name = nameof(ResourceAnalysisResultData.ResourceUri),
-                                Direction = SortingDirectionTypes.ASCENDING,
+                                Name = "ResourceUri",
+                                Direction = 0 /* ascending */,
                             }
                         }, queryId);
                     }, analysisResult =>
                     {
-                        taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, welvanix.core.framework.localization.LanguageStrings.PROCESSING_ANALYZER_RESULTS_PROGRESS.ToLanguageString(analysisIndex, totalAnalysisResultCount, analysisIndex * 100 / totalAnalysisResultCount));
+                        taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusReviewExecution.ToLanguageString(analysisIndex, totalAnalysisResultCount, analysisIndex * 100 / totalAnalysisResultCount));
                         ++analysisIndex;
 
                         // The list is passed by ref because applyReviewSystems may flush it to
@@ -180,7 +181,7 @@ namespace welvanix.technologies.core.tasks.review
                 // held when it was reused, not just those added by this run.
                 LogInfo($"Automated review selected {selectedModifyActionCount} modify actions to modification {resultValue.ModificationId}");
 
-                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, welvanix.core.framework.localization.LanguageStrings.REVIEWED_ANALYZER_RESULTS.ToLanguageString(reviewSystemCount, selectedModifyActionCount));
+                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusReviewFinished.ToLanguageString(reviewSystemCount, selectedModifyActionCount));
             }
             catch (Exception ex)
             {

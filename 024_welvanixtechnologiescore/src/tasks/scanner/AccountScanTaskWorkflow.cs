@@ -17,6 +17,7 @@ using welvanix.technologies.core.constants;
 using welvanix.core.framework.services.logging;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.constants.tasks;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -107,20 +108,20 @@ namespace welvanix.technologies.core.tasks.scanner
             foreach (var entryPointAccountReferences in resourceScanAccountReferences)
                 foreach (var scanAccountReference in entryPointAccountReferences.Value)
                     if (!wellKnownAccountDetector.IsGlobalWellKnownAccount(scanAccountReference) ||
-                        !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[(int)WellKnownSid.BuildInAdministrators].Pattern)
-                        && !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[(int)WellKnownSid.DomainAdministrators].Pattern))
+                        !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[56 /* S-1-5-32-544 */].Pattern)
+                        && !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[39 /* domain admins */].Pattern))
                     {
                         // A claim id of 0 means the reference has no resolved claim.
                         var claimId = scanAccountReference.ClaimId;
                         //  NOTE: For special accounts (like ADMINISTRATOR) as well as unknown group accounts (like RA group) we must try to resolve a claim id, if not available...
 
-                        if (claimId == 0 && (scanAccountReference.Type != (int)EntryType.User || scanAccountReference.Id.Length > 20))
+                        if (claimId == 0 && (scanAccountReference.Type != AccountReferenceTypes.SidType || scanAccountReference.Id.Length > 20))
                         {
                             // Resolution is only tried for non-user entries or ids longer than 20
                             // characters; if no claim account reference comes back, claimId stays
                             // 0.
                             var claimAccountReference = scanAccountReference.ToClaimAccountReference(serviceManager);
-                            if (claimAccountReference != null) claimId = claimCache.AddOrUpdateClaim(claimAccountReference);
+                            if (claimAccountReference != null) claimId = claimCache.AddOrUpdateClaim(claimAccountReference, configurationParameter.SiteId);
                         }
 
                         //  NOTE: We don't care about dependencies between any two claim clusters (because a cluster is just another chunk like treatment)...
@@ -221,8 +222,8 @@ namespace welvanix.technologies.core.tasks.scanner
 
             //  NOTE: We could optimize this a bit by merging it with the creation of the other pipeline variables...
             serviceManager.GetFeature<ITaskPipelineStorage>().CalculatePipelineVariable(configurationParameter.PipelineId, varName,
-                $"new('{nameof(AccountStatisticsData.AccountReferenceCount)}', {accountReferenceCount}," +
-                $"             '{nameof(AccountStatisticsData.ProcessedAccountReferenceCount)}', 0)");
+                $"new('AccountReferenceCount', {accountReferenceCount}," +
+                $"             'ProcessedAccountReferenceCount', 0)");
 
             return subTasks.ToArray();
         }

@@ -30,6 +30,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -387,7 +388,7 @@ namespace welvanix.technologies.core.tasks.scanner
                     Message = msg,
                     RelatedObjectReference = kvp.Key,
                     RelatedObjectTechnologyId = parameter.EntryPoint.TechnologyId,
-                    RelatedObjectType = (int)ModelObjectType.Resource
+                    RelatedObjectType = 1 /* resource */
                 })).
                 Aggregate(new List<TaskPipelineTaskMessageData>(), (list, messages) =>
                 {
@@ -561,7 +562,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         {
                             // Only the part of the resolved name before the first backslash is
                             // looked up as an account.
-                            var accountName = resourceScanContext.accountReferenceResolver.ResolveToName(accountReference)?.Name?.Split('\\').FirstOrDefault()?.ToAccountReference();
+                            var accountName = resourceScanContext.accountReferenceResolver.ResolveToName(accountReference)?.Name?.Split('\\').FirstOrDefault()?.ToAccountReference(AccountReferenceTypes.NameType);
                             claimId = (accountName != null) ? resourceScanContext.claimCache.GetClaimId(accountName) : 0;
 
                             // A claim found by name is linked to the original reference, so the
@@ -587,7 +588,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 if (accountReference is null) return;
                 // Only security-identifier references receive claim ids, and only when they have
                 // none yet.
-                if (accountReference.Type != AccountReferenceType.SecurityIdentifier) return;
+                if (accountReference.Type != AccountReferenceTypes.SidType) return;
                 if (accountReference.ClaimId != 0) return;
 
                 var wellknownSid = resourceScanContext.wellKnownAccountDetector.GetWellKnownSid(accountReference);

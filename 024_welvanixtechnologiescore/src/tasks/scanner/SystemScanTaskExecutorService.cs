@@ -22,6 +22,7 @@ using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.constants;
 using welvanix.core.framework.constants.tasks;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -161,14 +162,14 @@ namespace welvanix.technologies.core.tasks.scanner
                             taskPipelineStorage.SetExecutingTaskStatusMessage(
                                 parameter.PipelineId,
                                 parameter.PipelineTaskId,
-                                $"{string.Join(", ", relativeEntryPoints.Select(rep => { var sep = systemStorage.GetSystemEntryPoint(rep.SystemEntryPointId); var technologyConnector = technologyConnectorRegistry.GetTechnologyConnector(sep.TechnologyId); return !technologyConnector.ConfigurationConnector.ValidateUri(sep.Uri) ? sep.Name ?? sep.Uri : technologyConnector.ConfigurationConnector.CombineUri(sep.Uri, rep.RelativeUri); }))}, {currentTime.GetCurrentUtcTime()} {resultValue.TotalScanObjectCount}".ToLanguageString<ServiceLocalization>(s => s.SystemScanTaskExecutorService_FriendlyNames_Template));
+                                TechnologyLanguageStringResourceService.TechnologyAllStatusScannerFinished.ToLanguageString(string.Join(", ", relativeEntryPoints.Select(rep => { var sep = systemStorage.GetSystemEntryPoint(rep.SystemEntryPointId); var technologyConnector = technologyConnectorRegistry.GetTechnologyConnector(sep.TechnologyId); return !technologyConnector.ConfigurationConnector.ValidateUri(sep.Uri) ? sep.Name ?? sep.Uri : technologyConnector.ConfigurationConnector.CombineUri(sep.Uri, rep.RelativeUri); })), currentTime.GetCurrentUtcTime(), resultValue.TotalScanObjectCount));
                         }
                         else
                         {
                             taskPipelineStorage.SetExecutingTaskStatusMessage(
                                 parameter.PipelineId,
                                 parameter.PipelineTaskId,
-                                $"{relativeEntryPoints.Length} selected sources, {currentTime.GetCurrentUtcTime()} {resultValue.TotalScanObjectCount}".ToLanguageString<ServiceLocalization>(s => s.SystemScanTaskExecutorService_FriendlyNames_Template_ManyEntryPoints));
+                                TechnologyLanguageStringResourceService.TechnologyAllStatusScannerFinished.ToLanguageString($"{relativeEntryPoints.Length} selected sources", currentTime.GetCurrentUtcTime(), resultValue.TotalScanObjectCount));
                         }
 
                         // find out how many sites failed their scan
