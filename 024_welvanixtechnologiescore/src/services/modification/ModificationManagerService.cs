@@ -30,19 +30,19 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
     [InjectedService(RunLevel.Load)]
     private IRpcFeatureRegistration rpcFeatureRegistration;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private IModificationStorage modificationStorage;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ISystemStorage systemStorage;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ITaskConfigurationStorage taskConfigurationStorage;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ICurrentTime currentTime;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
     /// <summary>
