@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.clone;
 using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.services;
@@ -14,11 +15,11 @@ namespace welvanix.core.framework.report.services;
 
 public sealed class ReportGeneratorManagerService: Service, IReportGeneratorManager
 {
-    [InjectedService]
+    [InjectedService(RunLevel.Activate)]
     private IClone clone;
-    [InjectedService]
+    [InjectedService(RunLevel.Activate)]
     private ILogger logger;
-    [InjectedService]
+    [InjectedService(RunLevel.Activate)]
     private IApplicationConfiguration applicationConfiguration;
 
     /// <summary>

@@ -29,7 +29,7 @@ namespace welvanix.core.framework.report.services.reportGenerator.scriptEngine
         /// Returns null instead of throwing when compilation fails; the error and the token reached
         /// are logged.
         /// </summary>
-        public IDocumentScript Compile(ServiceManager serviceManager, string scriptName, string document, IConfigurationHandler globalConfigurationHandler, IConfigurationHandler reportConfigurationHandler, ILogger logger, Action<data.localization.LanguageStringData> setStatus, Func<string, string> expressionConverter, Func<string, string> valueConverter, Dictionary<string, ScriptProcedureData> scriptProcedures, Func<string, int, string> setColor, SetBackgroundColor setBackground, Func<string, string> cleanupResultPart, bool emptyEndToken)
+        public IDocumentScript Compile(ServiceManager serviceManager, string scriptName, string document, IConfigurationHandler globalConfigurationHandler, IConfigurationHandler reportConfigurationHandler, ILogger logger, Action<framework.data.localization.LanguageStringData> setStatus, Func<string, string> expressionConverter, Func<string, string> valueConverter, Dictionary<string, ScriptProcedureData> scriptProcedures, Func<string, int, string> setColor, SetBackgroundColor setBackground, Func<string, string> cleanupResultPart, bool emptyEndToken)
         {
             var tokens = parseDocument(document);
 

@@ -78,7 +78,7 @@ namespace welvanix.core.framework.report.services.reportGenerator.scriptEngine
 				{
 					// A bad status expression only logs a warning and never aborts report
 					// generation.
-					scriptEnvironment.LogMessage(constants.logging.LogLevel.Warn, GetType().Name, "Error while setting report generating status: " + exception);
+					scriptEnvironment.LogMessage(framework.constants.logging.LogLevel.Warning, GetType().Name, "Error while setting report generating status: " + exception);
 				}
 
 				// Skips the statement text so it never appears in the output, even when the status
