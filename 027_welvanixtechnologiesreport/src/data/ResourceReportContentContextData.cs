@@ -1,5 +1,4 @@
 using welvanix.core.framework.data.io;
-using welvanix.core.framework.data.journaling;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.security;

@@ -1,4 +1,3 @@
-using welvanix.core.framework.data.ftp;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.services;
 using welvanix.technologies.report.constants;

@@ -190,12 +190,12 @@ public sealed class AccountAccessibleResourcesReportDataProviderService : Report
 
     #region injected services
 
-    [InjectedService(RunLevel.RequiredLevel)] private IUserManagementStorage userManagementStorage;
-    [InjectedService(RunLevel.RequiredLevel)] private IResourceStorage resourceStorage;
-    [InjectedService(RunLevel.RequiredLevel)] private IAccountCache accountCache;
-    [InjectedService(RunLevel.RequiredLevel)] private ICurrentTime currentTime;
-    [InjectedService(RunLevel.RequiredLevel)] private IAccessRightCategoryStorage accessRightCategoryStorage;
-    [InjectedService(RunLevel.RequiredLevel)] private IApplicationConfiguration applicationConfiguration;
+    [InjectedService(RunLevel.Activate)] private IUserManagementStorage userManagementStorage;
+    [InjectedService(RunLevel.Activate)] private IResourceStorage resourceStorage;
+    [InjectedService(RunLevel.Activate)] private IAccountCache accountCache;
+    [InjectedService(RunLevel.Activate)] private ICurrentTime currentTime;
+    [InjectedService(RunLevel.Activate)] private IAccessRightCategoryStorage accessRightCategoryStorage;
+    [InjectedService(RunLevel.Activate)] private IApplicationConfiguration applicationConfiguration;
 
     #endregion
 }

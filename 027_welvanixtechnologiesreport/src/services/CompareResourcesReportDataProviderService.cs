@@ -29,17 +29,17 @@ namespace welvanix.technologies.report.services
     /// </summary>
     public sealed class CompareResourcesReportDataProviderService : ReportDataProviderService
     {
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private ILanguageStrings languageStrings;
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private IUserManagementStorage userManagementStorage;
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private IResourceStorage resourceStorage;
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private IAccountCache accountCache;
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private ICurrentTime currentTime;
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private IAccessRightCategoryStorage accessRightCategoryStorage;
 
         public override string ReportType => "compareResources";

@@ -25,14 +25,14 @@ namespace welvanix.technologies.report.services;
 
 public sealed class ModificationActionsReportDataProviderService : ReportDataProviderService
 {
-    [InjectedService(RunLevel.At200Modules)] private IUserManagementStorage? userManagementStorage;
-    [InjectedService(RunLevel.At200Modules)] private IDocumentationReadStorage? documentationReadStorage;
-    [InjectedService(RunLevel.At200Modules)] private ISystemStorage? systemStorage;
-    [InjectedService(RunLevel.At200Modules)] private IAnalyzerInformationRegistry? analyzerInformationRegistry;
-    [InjectedService(RunLevel.At200Modules)] private ILanguageStrings? languageStrings;
-    [InjectedService(RunLevel.At200Modules)] private ICurrentTime? currentTime;
-    [InjectedService(RunLevel.At200Modules)] private IAccessRightCategoryStorage? accessRightCategoryStorage;
-    [InjectedService(RunLevel.At200Modules)] private IApplicationConfiguration? applicationConfiguration;
+    [InjectedService(RunLevel.Activate)] private IUserManagementStorage? userManagementStorage;
+    [InjectedService(RunLevel.Activate)] private IDocumentationReadStorage? documentationReadStorage;
+    [InjectedService(RunLevel.Activate)] private ISystemStorage? systemStorage;
+    [InjectedService(RunLevel.Activate)] private IAnalyzerInformationRegistry? analyzerInformationRegistry;
+    [InjectedService(RunLevel.Activate)] private ILanguageStrings? languageStrings;
+    [InjectedService(RunLevel.Activate)] private ICurrentTime? currentTime;
+    [InjectedService(RunLevel.Activate)] private IAccessRightCategoryStorage? accessRightCategoryStorage;
+    [InjectedService(RunLevel.Activate)] private IApplicationConfiguration? applicationConfiguration;
 
     public override string ReportType => "modificationActions";
     public override ReportContentData GetContentData(ReportConfigurationData reportConfiguration)

@@ -26,9 +26,9 @@ namespace welvanix.technologies.report.services
     /// </summary>
     public sealed class ReportConfigurationTaskHandlerService : TaskEventHandlerBaseService<ReportTaskConfigurationData>
     {
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private IResourceStorage resourceStorage;
-        [InjectedService(RunLevel.COMMUNICATION)]
+        [InjectedService(RunLevel.Activate)]
         private IAccountReferenceUtility accountReferenceUtility;
 
         public override string TaskTypeId => "welvanix.tasks.report.creation";

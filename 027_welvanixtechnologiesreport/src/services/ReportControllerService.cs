@@ -19,16 +19,16 @@ namespace welvanix.technologies.report.services
   /// </summary>
   public sealed class ReportControllerService : Service, IReportController
   {
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ITaskConfigurationStorage taskConfigurationStorage;
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ITaskPipelineStorage taskPipelineStorage;
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ICurrentTime currentTime;
 
-    [ InjectedService(RunLevel.RpcServices) ]
+    [ InjectedService(RunLevel.Load) ]
     private IRpcFeatureRegistration rpcFeatureRegistration;
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace welvanix.technologies.report.services
   /// </summary>
   public abstract class ReportDataProviderService : welvanix.core.framework.services.Service, IReportDataProvider
   {
-    [ InjectedService(RunLevel.Configuring) ]
+    [ InjectedService(RunLevel.Initialize) ]
     private IReportDataProviderRegistry reportDataProviderRegistry;
 
     public abstract string ReportType { get; }

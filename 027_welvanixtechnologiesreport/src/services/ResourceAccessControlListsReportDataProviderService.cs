@@ -20,10 +20,10 @@ namespace welvanix.technologies.report.services
   /// </summary>
   public sealed class ResourceAccessControlListsReportDataProviderService : ReportDataProviderService
   {
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ICurrentTime currentTime;
 
     public override string ReportType => "resourcesAccessControlLists";

@@ -35,10 +35,10 @@ namespace welvanix.technologies.report.services
 
     private readonly AccountReferenceEqualityComparer accountReferenceComparer = new AccountReferenceEqualityComparer();
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ICurrentTime currentTime;
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private IAccountCache accountCache;
 
     public override string ReportType => "resourcesAccountsAccessRights";

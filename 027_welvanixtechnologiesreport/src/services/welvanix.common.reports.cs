@@ -38,31 +38,31 @@ namespace welvanix.technologies.report.services
     {
         private ConfigurationHandler reportConfiguration;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private IFileSystem fileSystem;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private IFileWatcher fileWatcher;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private ICurrentTime currentTime;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private IApplicationPath applicationPath;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private IObjectSerializer objectSerializer;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private IReportGeneratorManager reportGeneratorManager;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private IAccountStorage accountStorage;
 
-        [InjectedServiceAttribute( RunLevel.BeforeStartup )]
+        [InjectedServiceAttribute( RunLevel.Initialize )]
         private IAccountCache accountCache;
 
-        [InjectedServiceAttribute( RunLevel.ServiceStartup )]
+        [InjectedServiceAttribute( RunLevel.Activate )]
         private ILanguageStrings languageStrings;
 
         private readonly object accountCacheAccess = new object();

@@ -166,12 +166,12 @@ public sealed class ReportCreationTaskExecutorService : TaskExecutorService<Repo
 
     #region injected services
 
-    [InjectedService(RunLevel.RequiredLevel)] private IUserManagementStorage userManagementStorage;
-    [InjectedService(RunLevel.RequiredLevel)] private IReportDataProviderRegistry reportDataProviderRegistry;
-    [InjectedService(RunLevel.RequiredLevel)] private IReportRenderer reportRenderer;
-    [InjectedService(RunLevel.RequiredLevel)] private IReportStorage reportStorage;
-    [InjectedService(RunLevel.RequiredLevel)] private ICurrentTime currentTime;
-    [InjectedService(RunLevel.RequiredLevel)] private ILanguageStrings languageStrings;
+    [InjectedService(RunLevel.Activate)] private IUserManagementStorage userManagementStorage;
+    [InjectedService(RunLevel.Activate)] private IReportDataProviderRegistry reportDataProviderRegistry;
+    [InjectedService(RunLevel.Activate)] private IReportRenderer reportRenderer;
+    [InjectedService(RunLevel.Activate)] private IReportStorage reportStorage;
+    [InjectedService(RunLevel.Activate)] private ICurrentTime currentTime;
+    [InjectedService(RunLevel.Activate)] private ILanguageStrings languageStrings;
 
     #endregion
 }
