@@ -50,5 +50,13 @@ namespace welvanix.technologies.report.extensions
             
             return defaultValue;
         }
+
+        /// <summary>
+        /// Reads an enum parameter given by name or number; a missing or unknown value gives the default.
+        /// </summary>
+        public static TEnum GetParameterValue<TEnum>(this ReportConfigurationData configuration, string parameterName, TEnum defaultValue) where TEnum : struct, Enum
+        {
+            return Enum.TryParse(configuration.Properties.GetValue(parameterName), true, out TEnum value) ? value : defaultValue;
+        }
     }
 }

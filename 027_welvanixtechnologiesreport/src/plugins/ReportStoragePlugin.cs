@@ -26,7 +26,7 @@ namespace welvanix.technologies.report.plugins
         {
             // The workflow must be registered before tasks of this type run, so it happens while
             // services are gathered.
-            GetService<welvanix.core.framework.interfaces.tasks.ITaskWorkflowRegistry>(services).RegisterTaskWorkflow(ReportTaskTypes.ReportCreationTaskTypeId, new ReportCreationTaskWorkflow());
+            services.GetService<welvanix.core.framework.interfaces.tasks.ITaskWorkflowRegistry>().RegisterTaskWorkflow(ReportTaskTypes.ReportCreationTaskTypeId, new ReportCreationTaskWorkflow());
 
             return
             [

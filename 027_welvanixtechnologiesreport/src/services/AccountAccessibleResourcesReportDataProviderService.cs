@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.configuration;
@@ -14,6 +15,7 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces;
 using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.scan;
+using welvanix.technologies.report.constants;
 using welvanix.technologies.report.data;
 using welvanix.technologies.report.extensions;
 using welvanix.technologies.report.interfaces;
@@ -62,12 +64,12 @@ public sealed class AccountAccessibleResourcesReportDataProviderService : Report
         var loggedOnUsers = commonAccountReferencesValue.HasFlag(AccountAccessibleResourcesReportCommonAccountReferencesMode.LoggedOnUsers);
         if (loggedOnUsers)
         {
-            commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[3].Pattern.ToAccountReference());
+            commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[3].Pattern.ToAccountReference(AccountReferenceTypes.SidType));
         }
         var authenticatedUsers = commonAccountReferencesValue.HasFlag(AccountAccessibleResourcesReportCommonAccountReferencesMode.AuthenticatedUsers);
         if (authenticatedUsers)
         {
-            commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[25].Pattern.ToAccountReference());
+            commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[25].Pattern.ToAccountReference(AccountReferenceTypes.SidType));
         }
 
         var useDomainUsers = commonAccountReferencesValue.HasFlag(AccountAccessibleResourcesReportCommonAccountReferencesMode.DomainUsers);

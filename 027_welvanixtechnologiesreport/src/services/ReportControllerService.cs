@@ -48,7 +48,7 @@ namespace welvanix.technologies.report.services
         VariableCalculationExpressions = new System.Collections.Generic.Dictionary<string, string>(),
         Name = global::welvanix.technologies.report.constants.LanguageString.taskpipeline_item_report_name.ToLanguageString(),
         Description = global::welvanix.technologies.report.constants.LanguageString.taskpipeline_item_report_description.ToLanguageString(),
-        Ratio = 1.0,
+        Ratio = 1,
         Configuration = new TaskConfigurationData
         {
           ParentTaskId = 0,

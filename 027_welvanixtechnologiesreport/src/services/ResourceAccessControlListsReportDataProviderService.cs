@@ -10,6 +10,7 @@ using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.extensions;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.technologies.report.constants;
 using welvanix.technologies.report.data;
 
 namespace welvanix.technologies.report.services
