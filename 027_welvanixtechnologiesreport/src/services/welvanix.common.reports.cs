@@ -88,6 +88,10 @@ namespace welvanix.technologies.report.services
         /// </summary>
         private string getAbsoluteFileName( string fileName )
         {
+            // Paths are written with '\' (Windows); on Unix that is no separator.
+            if ( Path.DirectorySeparatorChar == '/' )
+                fileName = fileName.Replace( '\\', '/' );
+
             if ( Path.IsPathRooted( fileName ) )
                 return fileName;
 
@@ -102,7 +106,7 @@ namespace welvanix.technologies.report.services
             // combination of type, culture and format needs its own entry.
             string configurationPath = "templates." + reportConfiguration.ReportType + "." + reportConfiguration.CultureName + "." + reportConfiguration.ReportFormat;
 
-            string documentTemplateFileName = getAbsoluteFileName( this.reportConfiguration.GetValue<string>( configurationPath + ".main" ).Replace( '/', '\\' ) );
+            string documentTemplateFileName = getAbsoluteFileName( this.reportConfiguration.GetValue<string>( configurationPath + ".main", null ).Replace( '/', '\\' ) );
             // Throws for an unknown culture name or time zone id before any template is read.
             CultureInfo cultureInfo = CultureInfo.GetCultureInfo( reportConfiguration.CultureName );
             TimeZoneInfo timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById( reportConfiguration.TimeZoneId );
@@ -111,7 +115,7 @@ namespace welvanix.technologies.report.services
             int reportDocumentFormat = reportGeneratorManager.GetReportDocumentFormat( documentTemplateFileName );
             IReportGenerator reportGenerator = reportGeneratorManager.CreateReportGenerator( reportDocumentFormat, setStatus );
 
-            string replacementsFileName = this.reportConfiguration.GetValue<string>( configurationPath + ".replacements" );
+            string replacementsFileName = this.reportConfiguration.GetValue<string>( configurationPath + ".replacements", null );
             // A missing or unset replacements file gives an empty map instead of an error. The
             // path is used as configured, not resolved against the installation folder.
             Dictionary<string, string> textReplacements = !string.IsNullOrEmpty( replacementsFileName ) && fileSystem.FileExists( replacementsFileName ) ? objectSerializer.Deserialize<Dictionary<string, string>>( fileSystem.ReadAllText( replacementsFileName ), true ) : new Dictionary<string, string>();
@@ -300,7 +304,7 @@ namespace welvanix.technologies.report.services
             // returned keys are plain file names.
             Dictionary<string, byte[]> resultDocumentFiles = new Dictionary<string, byte[]> { { Path.GetFileName( mainResultFileName ), resultDocumentData } };
 
-            string[] additionalResultFileGeneratorPaths = this.reportConfiguration.GetValues<string>( configurationPath + ".additional" );
+            string[] additionalResultFileGeneratorPaths = this.reportConfiguration.GetValues<string>( configurationPath + ".additional", null );
             // Additional files are added only for non-PDF output. A configured file that is
             // missing is skipped silently, and a file whose name matches an existing key replaces
             // that entry.
