@@ -70,7 +70,7 @@ namespace welvanix.technologies.report.services
       {
         ContextId = pipelineId,
         TaskTypeId = "welvanix.taskPipeline",
-        Priority = (reportTaskConfiguration.TaskSchedule.StartUtcTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5 ? TaskPriorityGroups.TaskPipelineSystem : TaskPriorityGroups.TaskPipelineUrgent),
+        Priority = (short)(reportTaskConfiguration.TaskSchedule.StartUtcTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5 ? 0 : 1), // normal priority when scheduled for later, high when it is to run now
         SiteId = 0,
         Parameter = new TaskPipelineTaskParameter
         {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Threading;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.data.userManagement;
@@ -92,7 +93,7 @@ public sealed class ReportCreationTaskExecutorService : TaskExecutorService<Repo
                 resultValue.ReportId = report.Information.Id;
                 // report created
                 taskPipelineStorage?.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.TaskId, "SID_Report_Message_ReportCreated".ToLanguageString());
-                taskPipelineStorage?.SetResultExecutionState(parameter.PipelineId, TaskResultExecutionStateData.Success);
+                taskPipelineStorage?.SetResultExecutionState(parameter.PipelineId, ResultExecutionStates.Succeeded);
             }
             else
             {
@@ -101,11 +102,11 @@ public sealed class ReportCreationTaskExecutorService : TaskExecutorService<Repo
                 resultValue.ReportId = Guid.Empty;
                 resultValue.ErrorMessage = contentData?.ErrorMessage ?? "SID_Report_Error_UnknownReportType".ToLanguageString();
                 taskPipelineStorage?.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.TaskId, resultValue.ErrorMessage);
-                taskPipelineStorage?.SetResultExecutionState(parameter.PipelineId, TaskResultExecutionStateData.Error);
+                taskPipelineStorage?.SetResultExecutionState(parameter.PipelineId, ResultExecutionStates.SucceededWithErrors);
             }
 
             // report job ended
-            result.TaskState = TaskStateData.Ended;
+            result.TaskState = TaskStates.Succeeded;
         }
         catch (Exception e)
         {
@@ -126,8 +127,8 @@ public sealed class ReportCreationTaskExecutorService : TaskExecutorService<Repo
 
             // Exceptions are marked Failed, which differs from the Error state used for provider
             // errors.
-            taskPipelineStorage?.SetResultExecutionState(parameter.PipelineId, TaskResultExecutionStateData.Failed);
-            result.TaskState = TaskStateData.Failed;
+            taskPipelineStorage?.SetResultExecutionState(parameter.PipelineId, ResultExecutionStates.SucceededWithFatalErrors);
+            result.TaskState = TaskStates.Failed;
         }
     }
 
