@@ -1,3 +1,4 @@
+using System.Linq;
 using welvanix.core.framework.data.localization;
 
 namespace welvanix.core.framework.extensions
@@ -40,12 +41,14 @@ namespace welvanix.core.framework.extensions
         ///     The created <see cref="LanguageStringData"/> instance.
         /// </returns>
         public static LanguageStringData ToLanguageString(
-            this string text)
+            this string text,
+            params object[] parameters)
         {
             return new LanguageStringData
             {
                 Id = 1,
-                Parameters = new object[]{text}
+                // Parameters follow the text, one space apart: "Resource uri:".ToLanguageString(uri) gives "Resource uri: <uri>".
+                Parameters = new object[]{parameters.Length == 0 ? text : string.Join(" ", new object[]{text.TrimEnd()}.Concat(parameters))}
             };
         }
 
