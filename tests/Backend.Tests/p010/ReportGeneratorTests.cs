@@ -17,6 +17,7 @@ using welvanix.core.framework.report.plugins;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.clone;
 using welvanix.core.framework.services.configuration;
+using welvanix.core.framework.services.serialization;
 using Xunit;
 
 namespace Backend.Tests.p010
@@ -28,7 +29,7 @@ namespace Backend.Tests.p010
         private const string Head = "Items{#loop x, items}";
         private const string Body = "{#if x > 1}{#val x}{#else}small{#endif}{#endloop}";
         private const string Call = "{#call r = twice(21)}{#val r}";
-        private const string Procedure = "{#proc twice(v)}{#result v * 2}{#endproc}";
+        private const string Procedure = "{#proc twice(value)}{#result value * 2}{#endproc}";
         private static readonly string[] Expected = { "Items", "small", "2", "3", "42" };
         private const string W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
         private const string A = "http://schemas.openxmlformats.org/drawingml/2006/main";
@@ -47,7 +48,7 @@ namespace Backend.Tests.p010
 
         private static IReportGenerator generator(int format, RecordingLogger logger = null)
         {
-            var features = new List<IFeature> { logger ?? new RecordingLogger(), new ApplicationConfigurationService(), new CloneService() };
+            var features = new List<IFeature> { logger ?? new RecordingLogger(), new ApplicationConfigurationService(), new JsonObjectSerializerService(), new CloneService() };
             features.AddRange(new ReportTaskEnginePlugin().GetPluginServices(features));
             var serviceManager = new ServiceManager(features.ToArray());
             Assert.True(serviceManager.RunServices(RunLevel.Run));
@@ -100,7 +101,7 @@ namespace Backend.Tests.p010
         [Fact]
         public void TextGeneratorRunsTheScript()
         {
-            var report = render(ReportDocumentFormats.Text, Head + ";" + Body.Replace("{#endloop}", ";{#endloop}") + Call, Procedure);
+            var report = render(ReportDocumentFormats.Text, Head + Body.Replace("{#if", ";{#if") + ";" + Call, Procedure);
 
             Assert.Equal(string.Join(";", Expected), Encoding.UTF8.GetString(report).TrimStart('\uFEFF'));
         }
@@ -155,7 +156,8 @@ namespace Backend.Tests.p010
             Assert.ThrowsAny<Exception>(() => render(ReportDocumentFormats.Text, "a{#val 1}{#call r = twice 21)}b", Procedure, logger));
 
             var error = Assert.Single(logger.Errors, e => e.StartsWith("Failed to compile script test"));
-            Assert.Contains("^^^ '(' expected at position 10.", error);
+            // The failing tag is marked in the token listing, with the position inside the tag.
+            Assert.Matches(@"\(  1\) +Call: \{#call r = twice 21\)\}\r?\n +\^\^\^ '\(' expected at position 2\.", error);
         }
     }
 }
