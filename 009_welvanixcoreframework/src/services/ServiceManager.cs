@@ -1036,14 +1036,14 @@ namespace welvanix.core.framework.services
             // Registered services are matched by the interfaces of their runtime type first. The
             // mapping is used only as a fallback, for example for external services. If neither
             // yields a provider, the run at this level fails with an exception.
-            var dependingService =
+            IFeature dependingService =
                 registeredServices.FirstOrDefault(s => s.GetType().GetInterfaces().Contains(dependentInterfaceType));
 
             if (dependingService == null)
             {
                 // Probably a service was added through the constructor
                 if (!featureImplementations.TryGetValue(dependentInterfaceType, out var mapping)
-                 || (dependingService = mapping as IService) == null)
+                 || (dependingService = mapping as IFeature) == null)
                 {
                     var error = $"{service.GetType()} required service {dependentInterfaceType} for runlevel {CurrentRunLevel} not found.";
                     logError(error);

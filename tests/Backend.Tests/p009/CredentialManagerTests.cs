@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using welvanix.core.framework.constants.services;
-using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.configuration;
@@ -24,18 +23,6 @@ namespace Backend.Tests.p009
             public override string GetUserPassword(string userName) => passwords.TryGetValue(userName, out var password) ? password : throw new Exception("No credential found for user " + userName + "!");
             public override void SetUserPassword(string userName, string password) => passwords[userName] = password;
             public override void DeleteUserPassword(string userName) => passwords.TryRemove(userName, out _);
-        }
-
-        private sealed class FolderApplicationPath(string folder) : Service, IApplicationPath
-        {
-            public string InstallationBinaryPath => folder;
-            public string InstallationConfigurationPath => folder;
-            public string MachineDataRootPath => folder;
-            public string MachineConfigurationPath => folder;
-            public string MachineLogPath => folder;
-            public string MachineTempPath => folder;
-            public string GetUserConfigurationPath(string userName) => folder;
-            public string GetCurrentUserConfigurationPath() => folder;
         }
 
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cm-" + Guid.NewGuid().ToString("N"))).FullName;

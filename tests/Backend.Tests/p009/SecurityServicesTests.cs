@@ -10,7 +10,6 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
-using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.licenses;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.services;
@@ -32,18 +31,6 @@ namespace Backend.Tests.p009
 {
     public class SecurityServicesTests : IDisposable
     {
-        private sealed class FolderApplicationPath(string folder) : Service, IApplicationPath
-        {
-            public string InstallationBinaryPath => folder;
-            public string InstallationConfigurationPath => folder;
-            public string MachineDataRootPath => folder;
-            public string MachineConfigurationPath => folder;
-            public string MachineLogPath => folder;
-            public string MachineTempPath => folder;
-            public string GetUserConfigurationPath(string userName) => folder;
-            public string GetCurrentUserConfigurationPath() => folder;
-        }
-
         private sealed class LocalRpcFeatureRegistration : Service, IRpcFeatureRegistration
         {
             public IRpcFeatureRegistration RegisterRpcFeature(string serviceName, Func<object> rpcServiceFactory, bool isLocalSingleton, bool isGlobalSingleton) => this;

@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using welvanix.core.framework.constants.services;
+using welvanix.core.framework.data.expressions;
+using welvanix.core.framework.interfaces.expressions;
+using welvanix.core.framework.services;
+using welvanix.core.framework.services.environment;
+using welvanix.core.framework.services.expressions;
+using welvanix.core.framework.services.expressions.engine;
+using Xunit;
+
+namespace Backend.Tests.p009
+{
+    public class ExpressionEvaluatorTests
+    {
+        [Fact]
+        public void ExpressionsAreEvaluatedAndSyntaxErrorsReported()
+        {
+            var serviceManager = new ServiceManager(new CommandLineService(), new ExpressionEvaluator());
+            serviceManager.RunServices(RunLevel.Run);
+            var evaluator = serviceManager.GetFeature<IExpressionEvaluator>();
+            var variables = new[] { new ExpressionVariableData("count", 5), new ExpressionVariableData("name", "caro"), new ExpressionVariableData("nothing", null) };
+            var functions = new Dictionary<string, Func<IExpressionEvaluationEnvironment, object[], object>> { { "twice", (environment, values) => (int)values[0] * 2 } };
+
+            Assert.Equal(7, evaluator.Evaluate<object>("1 + 2 * 3"));
+            Assert.Equal(9, evaluator.Evaluate<object>("(1 + 2) * 3"));
+            Assert.Equal("big", evaluator.Evaluate<string>("count > 2 && name = \"caro\" ? \"big\" : \"small\"", variables));
+            Assert.Equal(10, evaluator.Evaluate<object>("twice(count)", variables, functions));
+            Assert.Equal("caro", evaluator.Evaluate<string>("nothing ?? name", variables));
+            var exception = Assert.Throws<ExpressionCompilerException>(() => evaluator.Evaluate<object>("1 + * 2"));
+            Assert.Equal(4, exception.ErrorStartPosition);
+            serviceManager.RunServices(RunLevel.Terminate);
+        }
+    }
+}
