@@ -1,5 +1,4 @@
 using welvanix.core.framework.data.io;
-using welvanix.core.framework.data.journaling;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.security;
@@ -50,6 +49,14 @@ namespace welvanix.technologies.report.extensions
             }
             
             return defaultValue;
+        }
+
+        /// <summary>
+        /// Reads an enum parameter given by name or number; a missing or unknown value gives the default.
+        /// </summary>
+        public static TEnum GetParameterValue<TEnum>(this ReportConfigurationData configuration, string parameterName, TEnum defaultValue) where TEnum : struct, Enum
+        {
+            return Enum.TryParse(configuration.Properties.GetValue(parameterName), true, out TEnum value) ? value : defaultValue;
         }
     }
 }
