@@ -1,6 +1,7 @@
 namespace welvanix.technologies.activeDirectory.connector;
 
 using System;
+using welvanix.core.framework.constants.security;
 using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.data.security;
@@ -38,19 +39,19 @@ public sealed class ActiveDirectorySimulationTechnologyConfigurationConnector : 
         var result = new List<AccountReferenceData>();
 
         var domainName = scanResource.Uri!.GetFullQualifiedDomainNameFromLdapPath();
-        result.Add(new AccountReferenceData { Id = domainName, Type = AccountReferenceType.Name });
+        result.Add(new AccountReferenceData { Id = domainName, Type = AccountReferenceTypes.NameType });
 
         // The LDAP path is derived from the fully qualified name rather than taken from the scan
         // URI.
         var ldapPath = domainName.GetLdapPathFromFullQualifiedDomainName();
-        result.Add(new AccountReferenceData { Id = ldapPath, Type = AccountReferenceType.Ldap });
+        result.Add(new AccountReferenceData { Id = ldapPath, Type = AccountReferenceTypes.PathType });
 
         // Each read of the configuration is guarded on its own, so one failure loses only that
         // reference and the rest are still returned.
         try
         {
             var domainSid = domainSimulationConfiguration.DomainSid;
-            result.Add(new AccountReferenceData { Id = domainSid, Type = AccountReferenceType.Sid });
+            result.Add(new AccountReferenceData { Id = domainSid, Type = AccountReferenceTypes.SidType });
         }
         catch (Exception ex)
         {
@@ -60,7 +61,7 @@ public sealed class ActiveDirectorySimulationTechnologyConfigurationConnector : 
         try
         {
             var netBiosDomainName = domainSimulationConfiguration.NetBiosName;
-            result.Add(new AccountReferenceData { Id = netBiosDomainName, Type = AccountReferenceType.Name });
+            result.Add(new AccountReferenceData { Id = netBiosDomainName, Type = AccountReferenceTypes.NameType });
         }
         catch (Exception ex)
         {

@@ -1,4 +1,3 @@
-using welvanix.core.framework.constants.file;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data;
 using welvanix.core.framework.extensions;
@@ -11,7 +10,6 @@ using welvanix.technologies.core.connector;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.data.security;
 using welvanix.technologies.core.data.simulation;
 using welvanix.technologies.core.data.technology;
 using welvanix.technologies.core.data;
@@ -265,8 +263,8 @@ namespace welvanix.technologies.activeDirectory.connector
 
                         // A null ACL is reported as SystemAclInaccessible. An ACL with no entries
                         // is reported as DaclInaccessible. Otherwise no flag is set.
-                        resource.AclFlags = (long)(resource.Acl == null ? FileAttributes.SystemAclInaccessible :
-                            resource.Acl.Aces == null || resource.Acl.Aces.Length == 0 ? FileAttributes.DaclInaccessible : 0);
+                        resource.AclFlags = (long)(resource.Acl == null ? 32L :
+                            resource.Acl.Aces == null || resource.Acl.Aces.Length == 0 ? 16L : 0);
                     }
                 }
                 catch (Exception e)
@@ -277,7 +275,7 @@ namespace welvanix.technologies.activeDirectory.connector
                     int nativeCode = (e as Win32Exception)?.NativeErrorCode ?? 0;
                     resource.Errors = resource.Errors.Add(new MessageData
                     {
-                        Message = LanguageString.Exception_0.ToLanguageString(e.Message),
+                        Message = 130.ToLanguageString(e.Message),
                         NativeMessage = e.Message,
                         NativeCode = nativeCode,
                         TechnologyId = resource.TechnologyId
@@ -297,7 +295,7 @@ namespace welvanix.technologies.activeDirectory.connector
                     int nativeCode = (e as Win32Exception)?.NativeErrorCode ?? 0;
                     resource.Errors = resource.Errors.Add(new MessageData
                     {
-                        Message = LanguageString.Exception_0.ToLanguageString(e.Message),
+                        Message = 130.ToLanguageString(e.Message),
                         NativeMessage = e.Message,
                         NativeCode = nativeCode,
                         TechnologyId = resource.TechnologyId
@@ -333,26 +331,26 @@ namespace welvanix.technologies.activeDirectory.connector
                 "contact".Equals(objectClass, StringComparison.OrdinalIgnoreCase) ||
                 "contact".Equals(objectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ContainerTypes.DOMAIN | ADObjectFlags.STATE | ADObjectFlags.USER;
+                return ObjectTypes.DirectoryUser;
             }
             else if ("group".Equals(objectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ContainerTypes.DOMAIN | ADObjectFlags.STATE | ADObjectFlags.GROUP;
+                return ObjectTypes.DirectoryGroup;
             }
             else if ("computer".Equals(objectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ContainerTypes.DOMAIN | ADObjectFlags.STATE | ADObjectFlags.COMPUTER;
+                return ObjectTypes.DirectoryComputer;
             }
             else if ("container".Equals(objectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ContainerTypes.DOMAIN | ADObjectFlags.CONTAINER;
+                return 1073745920;
             }
             else if ("organizationalUnit".Equals(objectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ContainerTypes.DOMAIN | ADObjectFlags.OU;
+                return 1073743872;
             }
 
-            return ContainerTypes.DOMAIN | (int) ADObjectFlags.UNKNOWN;
+            return 536871040;
         }
 
         #endregion

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
@@ -35,6 +36,11 @@ namespace welvanix.technologies.activeDirectory.connector
                         ace1.Rights = (long.Parse(ace1.Rights) | long.Parse(ace2.Rights)).ToString();
                     }
                 );
+        }
+
+        public override AccessControlListDifferencesData CalculateAclDifferences(int parentObjectType, AccessControlListData parentAcl, int childObjectType, AccessControlListData childAcl, bool isRoot, AccountReferenceData[] ignoredAccountReferences, ITechnologyAccessRightConnector accessRightConnector, Dictionary<string, AccessRightCategoryData> categories)
+        {
+            return new AccessControlListDifferencesData();
         }
 
         protected override bool AreAcesDifferent(int parentObjectType, AccessControlListData parentAcl, int childObjectType, AccessControlListData childAcl, bool isRoot, AccountReferenceData[] ignoredAccountReferences)

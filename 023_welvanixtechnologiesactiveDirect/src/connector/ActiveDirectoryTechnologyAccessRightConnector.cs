@@ -42,7 +42,7 @@ public sealed class ActiveDirectoryTechnologyAccessRightConnector : Service, ITe
 																														{
 																															(categories, ace) => ace.Rights.Equals("983551")                                    &&
 																																				categories.TryGetValue("common.fullControl", out var category) ? category.Id : 0,
-																															(categories, ace) => ace.Rights.Equals("131092") && ace.HierarchyFlags == InheritedObjectAceTypes.Descendents &&
+																															(categories, ace) => ace.Rights.Equals("131092") && ace.HierarchyFlags == 9 &&
 																																				categories.TryGetValue("common.readOnly", out var category) ? category.Id    : 0,
 																															(categories, ace) => ace.Rights.Equals("40")                         &&
 																																				categories.TryGetValue("common.writeOnly", out var category) ? category.Id : 0,
@@ -81,7 +81,7 @@ public sealed class ActiveDirectoryTechnologyAccessRightConnector : Service, ITe
 																																					 : 0,
 																														};
 
-	[InjectedService(RunLevel.Normal)] private ILogger logService;
+	[InjectedService(RunLevel.Load)] private ILogger logService;
 
 	private ITechnologyStorage technologyStorage;
 
@@ -322,29 +322,29 @@ public sealed class ActiveDirectoryTechnologyAccessRightConnector : Service, ITe
 			{
 				switch (configurationValue.ScopeId)
 				{
-					case (int)ActiveDirectoryConfigurationScopeIds.Properties:
+					case (int)ActiveDirectoryConfigurationScopeIds.PropertyNames:
 						// A repeated identifier overwrites the earlier value, so the last one
 						// loaded wins.
 						this.properties[configurationValue.ValueId] = configurationValue.Value;
 
 						break;
 
-					case (int)ActiveDirectoryConfigurationScopeIds.ObjectClasses:
+					case (int)ActiveDirectoryConfigurationScopeIds.ObjectClassNames:
 						this.objectClasses[configurationValue.ValueId] = configurationValue.Value;
 
 						break;
 
-					case (int)ActiveDirectoryConfigurationScopeIds.ExtendedRights:
+					case (int)ActiveDirectoryConfigurationScopeIds.ExtendedRightNames:
 						this.extendedRights[configurationValue.ValueId] = configurationValue.Value;
 
 						break;
 
-					case (int)ActiveDirectoryConfigurationScopeIds.PropertySets:
+					case (int)ActiveDirectoryConfigurationScopeIds.PropertySetNames:
 						this.propertySets[configurationValue.ValueId] = configurationValue.Value;
 
 						break;
 
-					case (int)ActiveDirectoryConfigurationScopeIds.ValidatedRights:
+					case (int)ActiveDirectoryConfigurationScopeIds.ValidatedRightNames:
 						this.validatedRights[configurationValue.ValueId] = configurationValue.Value;
 
 						break;

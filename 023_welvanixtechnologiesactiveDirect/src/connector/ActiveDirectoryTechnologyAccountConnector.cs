@@ -1,6 +1,7 @@
 namespace welvanix.technologies.activeDirectory.connector;
 
 using System;
+using welvanix.core.framework.constants.security;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,7 +35,7 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
     /// <inheritdoc />
     public AccountReferenceData? GetPreferredAccountReference(PropertyData[] accountProperties, int claimId)
     {
-        return new AccountReferenceData { Id = accountProperties!.GetMandatoryValue("objectSid"), Type = AccountReferenceType.Sid, ClaimId = claimId };
+        return new AccountReferenceData { Id = accountProperties!.GetMandatoryValue("objectSid"), Type = AccountReferenceTypes.SidType, ClaimId = claimId };
     }
 
     /// <inheritdoc />
@@ -51,7 +52,7 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
                 // The domain SID is the account SID with its last part removed, so the primary
                 // group SID is that prefix plus the group RID, e.g. S-1-5-21-1-2-3-1105 with 513
                 // gives S-1-5-21-1-2-3-513.
-                result.Add(new AccountReferenceData { Id = domainSid.Substring(0, domainSid.LastIndexOf('-') + 1) + primaryGroupID, Type = AccountReferenceType.Sid, ClaimId = claimId });
+                result.Add(new AccountReferenceData { Id = domainSid.Substring(0, domainSid.LastIndexOf('-') + 1) + primaryGroupID, Type = AccountReferenceTypes.SidType, ClaimId = claimId });
             }
         }
 
@@ -76,18 +77,18 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
                 // an LDAP path, and its claim comes from that lower-cased domain.
                 if (domainName.Length < member.Length)
                 {
-                    return new AccountReferenceData { Id = member, Type = AccountReferenceType.Ldap, ClaimId = getClaimId.Invoke(serviceManager, domainName.ToLower().ToAccountReference()) };
+                    return new AccountReferenceData { Id = member, Type = AccountReferenceTypes.PathType, ClaimId = getClaimId.Invoke(serviceManager, domainName.ToLower().ToAccountReference(AccountReferenceTypes.NameType)) };
                 }
 
                 // SID and GUID members carry no domain part, so they get claim 0.
                 if (this.sidRegex.IsMatch(member))
                 {
-                    return new AccountReferenceData { Id = member, Type = AccountReferenceType.Sid, ClaimId = 0 };
+                    return new AccountReferenceData { Id = member, Type = AccountReferenceTypes.SidType, ClaimId = 0 };
                 }
 
                 if (this.guidRegex.IsMatch(member))
                 {
-                    return new AccountReferenceData { Id = member, Type = AccountReferenceType.Guid, ClaimId = 0 };
+                    return new AccountReferenceData { Id = member, Type = AccountReferenceTypes.GuidType, ClaimId = 0 };
                 }
 
                 serviceManager.GetFeature<ILogger>()?.Warning(this.GetType().Name, $"Unknown member format: {member}");
@@ -118,7 +119,7 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
                 {
                     // The claim cache is fetched lazily on the first lookup and then reused.
                     this.claimCache = this.claimCache ?? serviceManager.GetFeature<IClaimCache>();
-                    var claimId = this.claimCache.GetClaimId(domainSid.ToAccountReference(AccountReferenceType.Sid));
+                    var claimId = this.claimCache.GetClaimId(domainSid.ToAccountReference(AccountReferenceTypes.SidType));
                     if (claimId > 0)
                     {
                         var claim = this.claimCache.GetClaim(claimId);
@@ -128,7 +129,7 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
 
                             for (var index = 0; index < claim.AccountReferences.Length; index++)
                             {
-                                if (claim.AccountReferences[index].Type == AccountReferenceType.Name)
+                                if (claim.AccountReferences[index].Type == AccountReferenceTypes.NameType)
                                 {
                                     // Of all the Name references on the domain claim, the shortest
                                     // is kept, which is usually the short domain name rather than
@@ -156,9 +157,9 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
 
             // The name is added only if no Name reference already matches it case-insensitively,
             // so preparing an account twice adds no duplicate.
-            if (account.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceType.Name && string.Equals(ar.Id, domainSamAccountName, StringComparison.OrdinalIgnoreCase)) == null)
+            if (account.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceTypes.NameType && string.Equals(ar.Id, domainSamAccountName, StringComparison.OrdinalIgnoreCase)) == null)
             {
-                account.AccountReferences = (account.AccountReferences ?? []).Add(domainSamAccountName.ToAccountReference());
+                account.AccountReferences = (account.AccountReferences ?? []).Add(domainSamAccountName.ToAccountReference(AccountReferenceTypes.NameType));
             }
         }
 

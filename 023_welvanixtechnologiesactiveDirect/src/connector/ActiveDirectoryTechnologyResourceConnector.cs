@@ -136,9 +136,9 @@ namespace welvanix.technologies.activeDirectory.connector
                     // null or zero-length entry list is flagged Empty. Any other ACL gets 0,
                     // meaning no flag.
                     resource.AclFlags = resource.Acl == null
-                        ? AccessControlListFlags.Inaccessible
+                        ? 32L
                         : resource.Acl.Aces == null || resource.Acl.Aces.Length == 0
-                            ? AccessControlListFlags.Empty
+                            ? 16L
                             : 0;
                 }
             }
@@ -255,32 +255,32 @@ namespace welvanix.technologies.activeDirectory.connector
             {
                 // Service accounts, contacts and foreign security principals are all classified as
                 // users.
-                return ScanResourceFlags.Free | ObjectTypeFlags.Account | ObjectTypeFlags.User;
+                return ObjectTypes.DirectoryUser;
             }
             
             if ("group".Equals(scanObjectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ScanResourceFlags.Free | ObjectTypeFlags.Account | ObjectTypeFlags.Group;
+                return ObjectTypes.DirectoryGroup;
             }
 
             if ("computer".Equals(scanObjectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ScanResourceFlags.Free | ObjectTypeFlags.Account | ObjectTypeFlags.Computer;
+                return ObjectTypes.DirectoryComputer;
             }
 
             if ("container".Equals(scanObjectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ScanResourceFlags.Free | ObjectTypeFlags.File | ObjectTypeFlags.Folder;
+                return 1073745920;
             }
 
             if ("organizationalUnit".Equals(scanObjectClass, StringComparison.OrdinalIgnoreCase))
             {
-                return ScanResourceFlags.Free | ObjectTypeFlags.Organizational | ObjectTypeFlags.OrganizationalUnit;
+                return 1073743872;
             }
 
             // Any other class, including a missing objectClass, becomes a generic information
             // object.
-            return ScanResourceFlags.Free | ObjectTypeFlags.Information | ObjectTypeFlags.Object;
+            return 536871040;
         }
 
         #endregion

@@ -25,21 +25,21 @@ namespace welvanix.technologies.activeDirectory.services
     /// </summary>
     public sealed class ActiveDirectoryClaimService : ParameterRoutedFeatureService, IClaimsCredentialCheck
     {
-        [InjectedService(RunLevel.BASIC_REQUIREMENTS)]
+        [InjectedService(RunLevel.Load)]
         IApplicationConfiguration applicationConfiguration;
-        [InjectedService(RunLevel.BASIC_REQUIREMENTS)]
+        [InjectedService(RunLevel.Load)]
         IClaimCache claimCache;
-        [InjectedService(RunLevel.BASIC_REQUIREMENTS)]
+        [InjectedService(RunLevel.Load)]
         ITaskAgentStorage taskAgentStorage;
-        [InjectedService(RunLevel.BASIC_REQUIREMENTS)]
+        [InjectedService(RunLevel.Load)]
         IEnvironment environment;
-        [InjectedService(RunLevel.BASIC_REQUIREMENTS)]
+        [InjectedService(RunLevel.Load)]
         IDomainNameTranslation domainNameTranslation;
-        [InjectedService(RunLevel.BASIC_REQUIREMENTS)]
+        [InjectedService(RunLevel.Load)]
         IActiveDirectory activeDirectory;        
-        [InjectedService(RunLevel.MASSIVE_CONCURRENT)]
+        [InjectedService(RunLevel.Load)]
         IThreadImpersonation threadImpersonation;        
-        [InjectedService(RunLevel.SIMPLE_FUNCTIONS)]
+        [InjectedService(RunLevel.Load)]
         IDomainCollection domainCollection;
 
         protected override string ServiceName { get; } = "welvanix.services.credentialCheck";

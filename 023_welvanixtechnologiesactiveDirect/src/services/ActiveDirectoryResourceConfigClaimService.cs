@@ -17,6 +17,7 @@ using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.attributes;
 
+using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
@@ -36,15 +37,15 @@ namespace welvanix.technologies.activeDirectory.services
         private int loginType;
         private int nextResourceId;
 
-        [InjectedService(RunLevel.SIMPLE_FUNCTIONS)]
+        [InjectedService(RunLevel.Load)]
         IDomainCollection domainCollection;
-        [InjectedService(RunLevel.BASIC_REQUIREMENTS)]
+        [InjectedService(RunLevel.Load)]
         IDomainNameTranslation domainNameTranslation;
-        [InjectedService(RunLevel.SIMPLE_FUNCTIONS)]
+        [InjectedService(RunLevel.Load)]
         IApplicationConfiguration applicationConfiguration;
-        [InjectedService(RunLevel.SIMPLE_FUNCTIONS)]
+        [InjectedService(RunLevel.Load)]
         IThreadCredentialImpersonation threadCredentialImpersonation;
-        [InjectedService(RunLevel.SIMPLE_FUNCTIONS)]
+        [InjectedService(RunLevel.Load)]
         IThreadImpersonation threadImpersonation;
         
         public override int TechnologyId { get { return 1; } }
@@ -148,6 +149,23 @@ namespace welvanix.technologies.activeDirectory.services
                 // result.
                 return new ResourceData[0];
             }
+        }
+
+        /// <summary>
+        /// Reads the resource again through the connector, under the credential.
+        /// </summary>
+        public override ResourceData GetUpdatedResource(int credentialId, ResourceData resource, SystemEntryPointData systemEntryPoint)
+        {
+            var resourceConnector = ServiceManager.GetFeature<ITechnologyConnectorRegistry>(true, false).GetTechnologyConnector(1).ResourceConnector;
+            var scanResource = new ScanResourceData { Uri = resource.Uri, ScanUri = resource.Uri, ClaimId = resource.ClaimId, SiteId = systemEntryPoint.SiteId, ResourceId = 1, IsFolder = true };
+            using (var resourceConnection = resourceConnector.OpenResourceConnection(ServiceManager, ResourceConnectionScope.Resources, resource.Uri, credentialId))
+            {
+                resourceConnector.InitializeScanResource(ServiceManager, resourceConnection, scanResource);
+                resourceConnector.FillResource(ServiceManager, resourceConnection, new ResourceScanTaskParameter { EntryPoint = systemEntryPoint }, scanResource, ref resource);
+            }
+
+            (scanResource.NativeObject as IDisposable)?.Dispose();
+            return resource;
         }
 
         private ResourceData[] convertScanResourceData(ScanResourceData[] scanResData, ResourceData parentData)

@@ -149,7 +149,7 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
 
     #region INJECTED
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
     #endregion

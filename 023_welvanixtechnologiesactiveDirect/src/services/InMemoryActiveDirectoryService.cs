@@ -4,7 +4,6 @@ using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.constants.io;
-using welvanix.core.framework.extensions.io;
 using welvanix.core.framework.interfaces.clone;
 using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.logging;
@@ -13,10 +12,8 @@ using welvanix.core.framework.services.io;
 using welvanix.technologies.activeDirectory.data;
 using welvanix.technologies.activeDirectory.data.scanner;
 using welvanix.technologies.activeDirectory.extensions;
-using welvanix.technologies.activeDirectory.services.io;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.data.security;
 using welvanix.technologies.core.data.technology;
 using welvanix.technologies.core.extensions;
 using Newtonsoft.Json;
@@ -27,6 +24,7 @@ using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
 
 namespace welvanix.technologies.activeDirectory.services
 {
@@ -34,10 +32,10 @@ namespace welvanix.technologies.activeDirectory.services
     {
         ILogger logger;
         
-        [InjectedService(RunLevel.SystemInitialize)]
+        [InjectedService(RunLevel.Load)]
         readonly IClone clone;
 
-        [InjectedService(RunLevel.SystemInitialize)]
+        [InjectedService(RunLevel.Load)]
         readonly IApplicationConfiguration applicationConfiguration;
 
         readonly AccessControlListEntryEqualityComparer aceComparer = new AccessControlListEntryEqualityComparer();
@@ -283,9 +281,9 @@ namespace welvanix.technologies.activeDirectory.services
                         // An ACE that carries container-inherit or object-inherit is reported as
                         // simply Inherited. Its original flag bits are dropped in what is
                         // returned.
-                        if ((ace.HierarchyFlags & (byte)HierarchyFlags.ContainerInherit) != 0 || (ace.HierarchyFlags & (byte)HierarchyFlags.ObjectInherit) != 0)
+                        if ((ace.HierarchyFlags & (byte)InheritanceFlags.ContainerInherit) != 0 || (ace.HierarchyFlags & (byte)InheritanceFlags.ObjectInherit) != 0)
                         {
-                            ace.HierarchyFlags = (byte)HierarchyFlags.Inherited;
+                            ace.HierarchyFlags = (byte)(InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit);
                         }
                     }
                 }
@@ -961,7 +959,7 @@ namespace welvanix.technologies.activeDirectory.services
         protected override void Load()
         {
             base.Load();
-            this.logger = base.ServiceManager.GetFeature<ILogger>(deep: true, optional: false);
+            this.logger = base.ServiceManager.GetFeature<ILogger>(true, false);
         }
 
 

@@ -45,7 +45,7 @@ namespace welvanix.technologies.fileSystem.services
         /// <item>loginTypes.activeDirectoryCredentialCheck: Login type for the credential check</item>
         /// </list>
         /// </remarks>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace welvanix.technologies.fileSystem.services
         /// <item>Account references</item>
         /// </list>
         /// </remarks>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace welvanix.technologies.fileSystem.services
         /// <item>Agent site identification by domain or host name</item>
         /// </list>
         /// </remarks>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private ITaskAgentStorage taskAgentStorage;
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace welvanix.technologies.fileSystem.services
         /// <item>Host names</item>
         /// </list>
         /// </remarks>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IEnvironment environment;
 
         /// <summary>
@@ -110,14 +110,14 @@ namespace welvanix.technologies.fileSystem.services
         /// <item>User context switching</item>
         /// </list>
         /// </remarks>
-        [InjectedService(RunLevel.LevelSix)]
+        [InjectedService(RunLevel.Load)]
         private IThreadImpersonation threadImpersonation;
 
         /// <summary>
         /// Gets or sets the provider of the domains to query for domain controllers.
         /// </summary>
         /// <value>The domain collection instance.</value>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IDomainCollection domainCollection;
 
         /// <summary>

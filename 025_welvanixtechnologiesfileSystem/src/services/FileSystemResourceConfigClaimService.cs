@@ -61,49 +61,49 @@ namespace welvanix.technologies.fileSystem.services
         /// <summary>
         /// Translates domain names into their FQDN and NetBIOS forms.
         /// </summary>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IDomainNameTranslation domainNameTranslation;
 
         /// <summary>
         /// Configuration handler for accessing system settings.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
         /// <summary>
         /// Environment information provider.
         /// </summary>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IEnvironment environment;
 
         /// <summary>
         /// Impersonation by stored credential identifier.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IThreadCredentialImpersonation threadCredentialImpersonation;
 
         /// <summary>
         /// Impersonation by login credential.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IThreadImpersonation threadImpersonation;
 
         /// <summary>
         /// Common file system provider.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IFileSystem fileSystem;
 
         /// <summary>
         /// Registry of the technology connectors.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>
         /// Object cloning service.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IClone clone;
 
         #region Overrides of TechnologyResourceConfigService

@@ -28,22 +28,22 @@ namespace welvanix.technologies.fileSystem.services
         /// <summary>
         /// The current time
         /// </summary>
-        [InjectedService(RunLevel.AT_STARTUP)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime;
         /// <summary>
         /// The claim cache object
         /// </summary>
-        [InjectedService(RunLevel.LAZY_BACKGROUND)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
         /// <summary>
         /// The well-known account detection object
         /// </summary>
-        [InjectedService(RunLevel.LAZY_BACKGROUND)]
+        [InjectedService(RunLevel.Load)]
         private IWellKnownAccountDetector wellKnownAccountDetector;
         /// <summary>
         /// The domain collection
         /// </summary>
-        [InjectedService(RunLevel.AT_STARTUP)]
+        [InjectedService(RunLevel.Load)]
         private IDomainCollection domainCollection;
         /// <summary>
         /// The domain controller names

@@ -12,10 +12,10 @@ namespace welvanix.technologies.m365.services;
 
 public sealed class Microsoft365ClaimService : ParameterRoutedFeatureService, IClaimsCredentialCheck
 {
-    [InjectedService(RunLevel.ConnectionServices)]
+    [InjectedService(RunLevel.Load)]
     private ICertificates certificates;
 
-    [InjectedService(RunLevel.ConnectionServices)]
+    [InjectedService(RunLevel.Load)]
     private IMicrosoft365 microsoft365;
 
     //the service routing config sets

@@ -16,9 +16,9 @@ namespace welvanix.technologies.m365.services;
 public sealed class Microsoft365Service : Service, IMicrosoft365
 {
     public const string ServiceName = "welvanix.m365.service";
-    [InjectedService(RunLevel.CoreCapabilitiesProxy)]
+    [InjectedService(RunLevel.Load)]
     private ICertificates certificates;
-    [InjectedService(RunLevel.CoreCapabilitiesProxy)]
+    [InjectedService(RunLevel.Load)]
     private ICredentialStorage credentialStorage;
 
     private readonly Dictionary<string, EntraIdResourceService> resourceServices = new();

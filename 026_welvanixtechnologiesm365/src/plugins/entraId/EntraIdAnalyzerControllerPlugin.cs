@@ -1,4 +1,5 @@
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.services;
@@ -16,7 +17,7 @@ namespace welvanix.technologies.m365.plugins.entraId;
 public sealed class EntraIdAnalyzerControllerPlugin : Service,
                                            IControllerPlugin
 {
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private ITechnologyConnectorRegistry technologyConnectorRegistry;
     public int InitializationRank => 10001;
 

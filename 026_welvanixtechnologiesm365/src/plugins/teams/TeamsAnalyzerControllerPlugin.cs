@@ -1,4 +1,5 @@
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.services;
@@ -16,7 +17,7 @@ namespace welvanix.technologies.m365.plugins.teams;
 public sealed class TeamsAnalyzerControllerPlugin : Service,
                                            IControllerPlugin
 {
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private ITechnologyConnectorRegistry technologyConnectorRegistry;
     /// <summary>
     /// One above 10000, so this plugin initializes after the rank-10000 plugins.

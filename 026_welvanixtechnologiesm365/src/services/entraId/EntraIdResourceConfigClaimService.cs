@@ -18,7 +18,7 @@ public sealed class EntraIdResourceConfigClaimService : TechnologyResourceConfig
 {
     public override object[][] RoutingParameterSets { get; set; }
 
-    [InjectedService(RunLevel.ScanService)]
+    [InjectedService(RunLevel.Load)]
     private IMicrosoft365 m365Service;
 
     public override int TechnologyId => (int)TechnologyResourceIdentifier.AzureEntraId;

@@ -25,11 +25,11 @@ namespace welvanix.technologies.m365.services.resolver
 	public abstract class EntraIdAccountReferenceTypeResolverServiceBase : AccountReferenceTypeResolverService
 	{
 		/** fields ******************************************************/
-		[InjectedService(types: RunLevel.Low)]
+		[InjectedService(RunLevel.Load)]
 		ICertificates certificates;
-		[InjectedService(types: RunLevel.Low)]
+		[InjectedService(RunLevel.Load)]
 		ICredentialStorage credentialStorage;
-		[InjectedService(types: RunLevel.Low)]
+		[InjectedService(RunLevel.Load)]
 		ISystemStorage systemStorage;
 
 		protected IMicrosoft365 m365Service;

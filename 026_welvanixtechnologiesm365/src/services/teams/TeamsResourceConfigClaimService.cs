@@ -22,7 +22,7 @@ public sealed class TeamsResourceConfigClaimService : TechnologyResourceConfigSe
 	/// </summary>
 	public override int TechnologyId { get; } = 5;
     
-	[InjectedService(RunLevel.BeforeRunLevel5)]
+	[InjectedService(RunLevel.Load)]
 	private IMicrosoft365? m365Service;
 
     public override object[][]? RoutingParameterSets { get; set; }
