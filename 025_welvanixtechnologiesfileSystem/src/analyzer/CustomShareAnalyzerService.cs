@@ -3,7 +3,6 @@ using welvanix.core.framework.data.localization;
 using welvanix.technologies.core.analyzers.acl;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.analyzer;
-using welvanix.technologies.core.data.attributes;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.fileSystem.constants;
 using welvanix.technologies.fileSystem.data.analyzer;
@@ -45,7 +44,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                    {
                        new AnalyzerResultData
                        {
-                           Description = ToLanguageString(6242),
+                           Description = 6242.ToLanguageString(),
                            Hints = new[]
                                    {
                                        new AnalyzerHintData
@@ -55,7 +54,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                                            HintId = 1103,
                                            Explanations = new[]
                                                           {
-                                                              ToLanguageString(6244)
+                                                              6244.ToLanguageString()
                                                           }
                                        }
                                    }

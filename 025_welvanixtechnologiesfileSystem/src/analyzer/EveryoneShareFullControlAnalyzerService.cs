@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.security;
+using welvanix.core.framework.constants.io;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
 using welvanix.technologies.core.services.localization;
@@ -43,7 +45,7 @@ namespace welvanix.technologies.fileSystem.analyzer
 
             // A missing ACL, an empty one or one with no Access-purpose entries cannot grant share
             // access, so there is nothing to report.
-            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryData.AccessControlPurpose.Access))
+            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryPurpose.ShareAccessControlListEntry))
             {
                 return null;
             }
@@ -64,7 +66,7 @@ namespace welvanix.technologies.fileSystem.analyzer
             {
                 // Only allow entries referenced by SID are checked, since the well-known patterns
                 // below match SID strings.
-                if (ace.AccountReference.Type == AccountReferenceData.ReferenceType.Sid && ace.AccessType == AccessControlListEntryData.AccessControl.Allow)
+                if (ace.AccountReference.Type == AccountReferenceTypes.SidType && ace.AccessType == AccessControlListEntryTypes.AllowType)
                 {
                     // Each account check runs only when its configuration switch is on; the first
                     // match adds the hint, so an ACE yields at most one hint even if it matches
@@ -120,7 +122,7 @@ namespace welvanix.technologies.fileSystem.analyzer
             {
                 // Only one level of member relations is followed; relations of the related
                 // accounts are not expanded further.
-                return accountCache.GetAccountsById(scanStartTime, account.MemberRelations.Select(mr => mr.RelatedAccountId).ToArray(), false).Any(memberAccount => memberAccount.AccountReferences.Any(memberAccountReference => memberAccountReference.Type == AccountReferenceData.ReferenceType.Sid && wellKnown.Regex.IsMatch(memberAccountReference.Id)));
+                return accountCache.GetAccountsById(scanStartTime, account.MemberRelations.Select(mr => mr.RelatedAccountId).ToArray(), false).Any(memberAccount => memberAccount.AccountReferences.Any(memberAccountReference => memberAccountReference.Type == AccountReferenceTypes.SidType && wellKnown.Regex.IsMatch(memberAccountReference.Id)));
             }
 
             return false;
@@ -129,14 +131,14 @@ namespace welvanix.technologies.fileSystem.analyzer
         protected override bool IsResultApplicableToResource(AnalyzerResultData analyzerResult, EveryoneShareFullControlAnalyzerConfigurationData analyzerConfiguration, ResourceData resource)
         {
             // Results apply only to share objects of the file system technology.
-            return resource.TechnologyId == SupportedTechnologies.FileSystemTechnology.Id && resource.ObjectType == ObjectTypeFlagData.FileSystem.Share.Value;
+            return resource.TechnologyId == TechnologyIds.FileSystem && resource.ObjectType == 1073741840;
         }
 
         private int fullAccessCategoryId = 0;
 
         private bool isFullAccessAce(AccessControlListEntryData ace)
         {
-            return ace.AccessRightCategoryId == fullAccessCategoryId && ace.Purpose == AccessControlListEntryData.AccessControlPurpose.Access;
+            return ace.AccessRightCategoryId == fullAccessCategoryId && ace.Purpose == AccessControlListEntryPurpose.ShareAccessControlListEntry;
         }
     }
 }

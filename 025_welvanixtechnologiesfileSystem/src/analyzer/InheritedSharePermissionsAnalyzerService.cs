@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.io;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
 using welvanix.technologies.core.services.localization;
@@ -35,7 +36,7 @@ namespace welvanix.technologies.fileSystem.analyzer
 
             // Without any Access-purpose entry there are no share permissions to judge, so no
             // result is produced even for an unprotected ACL.
-            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryData.AccessControlPurpose.Access))
+            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryPurpose.ShareAccessControlListEntry))
             {
                 return null;
             }
@@ -68,7 +69,7 @@ namespace welvanix.technologies.fileSystem.analyzer
         {
             // Unlike the full-control analyzer, this does not check the technology id, so any
             // resource with the share object type qualifies.
-            return resource.ObjectType == ObjectTypeFlagData.FileSystem.Share.Value;
+            return resource.ObjectType == 1073741840;
         }
     }
 }

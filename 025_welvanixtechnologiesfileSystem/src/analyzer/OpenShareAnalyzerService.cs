@@ -1,3 +1,4 @@
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
@@ -99,7 +100,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                         HintId = 1102,
                         Explanations = new[]
                                        {
-                                           ToLanguageString(6232,
+                                           6232.ToLanguageString(
                                                             (object)account?.WellKnownName ?? account?.Name ?? (object)ntfsAce.AccountReference,
                                                             idCategories?.ContainsKey(ntfsAce.AccessRightCategoryId) == true ? idCategories[ntfsAce.AccessRightCategoryId].DisplayName : ntfsAce.Rights.ToLanguageString())
                                        },
@@ -119,7 +120,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                         HintId = 1102,
                         Explanations = new[]
                                        {
-                                           ToLanguageString(6233,
+                                           6233.ToLanguageString(
                                                             (object)account?.WellKnownName ?? account?.Name ?? (object)ntfsAce.AccountReference,
                                                             idCategories?.ContainsKey(ntfsAce.AccessRightCategoryId) == true ? idCategories[ntfsAce.AccessRightCategoryId].DisplayName : ntfsAce.Rights.ToLanguageString())
                                        },
@@ -139,7 +140,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                         HintId = 1102,
                         Explanations = new[]
                                        {
-                                           ToLanguageString(6234,
+                                           6234.ToLanguageString(
                                                             (object)account?.WellKnownName ?? account?.Name ?? (object)ntfsAce.AccountReference,
                                                             idCategories?.ContainsKey(ntfsAce.AccessRightCategoryId) == true ? idCategories[ntfsAce.AccessRightCategoryId].DisplayName : ntfsAce.Rights.ToLanguageString())
                                        },
@@ -154,7 +155,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                     // Each removable entry gets its own result carrying a single action.
                     analyzerResults.Add(new AnalyzerResultData
                                         {
-                                            Description = ToLanguageString(6230),
+                                            Description = 6230.ToLanguageString(),
                                             Actions = new []
                                                       {
                                                           new ModifyActionData
@@ -168,7 +169,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                                                               ActionId = 52,
                                                               Explanations = new []
                                                                              {
-                                                                                 ToLanguageString(6235,
+                                                                                 6235.ToLanguageString(
                                                                                                   (object)account?.WellKnownName ?? account?.Name ?? (object)ntfsAce.AccountReference,
                                                                                                   idCategories?.ContainsKey(ntfsAce.AccessRightCategoryId) == true ? idCategories[ntfsAce.AccessRightCategoryId].DisplayName : ntfsAce.Rights.ToLanguageString())
                                                                              },
@@ -194,7 +195,7 @@ namespace welvanix.technologies.fileSystem.analyzer
             {
                 analyzerResults.Add(new AnalyzerResultData
                                     {
-                                        Description = ToLanguageString(6230),
+                                        Description = 6230.ToLanguageString(),
                                         Hints = analyzerHints.ToArray()
                                     });
             }
@@ -221,7 +222,7 @@ namespace welvanix.technologies.fileSystem.analyzer
             if (aclAccounts.TryGetValue(ace.AccountReference, out var account) == false)
                 return false;
 
-            return accountCache.GetAccountsById(scanStartTime, account.MemberRelations.Select(mr => mr.RelatedAccountId).ToArray(), false).Any(memberAccount => memberAccount.AccountReferences.Any(memberAccountReference => memberAccountReference.Type == AccountReferenceType.Sid && wellKnown.Regex.IsMatch(memberAccountReference.Id)));
+            return accountCache.GetAccountsById(scanStartTime, account.MemberRelations.Select(mr => mr.RelatedAccountId).ToArray(), false).Any(memberAccount => memberAccount.AccountReferences.Any(memberAccountReference => memberAccountReference.Type == AccountReferenceTypes.SidType && wellKnown.Regex.IsMatch(memberAccountReference.Id)));
         }
 
         /// <summary>

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.io;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
@@ -153,7 +154,7 @@ namespace welvanix.technologies.fileSystem.analyzer
         /// </summary>
         private bool isModifyAce(AccessControlListEntryData ace)
         {
-            return ace.AccessType == AccessControlListEntryData.AccessControl.Allow && ace.Rights == modifyRight && !ace.IsInherited && ace.HierarchyFlags == AccessControlListEntryData.HierarchyFlag.ThisFolderSubfoldesAndFiles;
+            return ace.AccessType == AccessControlListEntryTypes.AllowType && ace.Rights == modifyRight && !ace.IsInherited && ace.HierarchyFlags == 3;
         }
 
         private readonly AccountReferenceEqualityComparer accountReferenceComparer = new AccountReferenceEqualityComparer();

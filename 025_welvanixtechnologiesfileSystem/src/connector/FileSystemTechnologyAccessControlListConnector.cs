@@ -1,4 +1,5 @@
 using welvanix.core.framework.data.io;
+using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.core.connector;
 using welvanix.technologies.core.data;

@@ -1,8 +1,8 @@
+using welvanix.technologies.core.constants;
 using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.configuration;
 using welvanix.technologies.core.data;
-using welvanix.technologies.core.enumerations;
 using welvanix.technologies.core.services;
 
 namespace welvanix.technologies.fileSystem.connector
@@ -12,7 +12,7 @@ namespace welvanix.technologies.fileSystem.connector
 	/// </summary>
 	public sealed class FileSystemTechnologyConnectorService : TechnologyConnectorService
 	{
-		protected override int TechnologyId => (int)TechnologyType.FileSystem;
+		protected override int TechnologyId => (int)TechnologyIds.FileSystem;
 
 		protected override void Load()
 		{

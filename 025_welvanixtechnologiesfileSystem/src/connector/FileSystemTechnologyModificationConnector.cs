@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using Newtonsoft.Json.Linq;
+using welvanix.core.framework.constants.security;
+using welvanix.technologies.core.constants;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
@@ -14,20 +16,14 @@ using welvanix.core.framework.data.security;
 using welvanix.core.framework.exceptions;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.configuration;
-using welvanix.core.framework.interfaces.dataPersistence;
 using welvanix.core.framework.interfaces.io;
-using welvanix.core.framework.logging;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.configuration;
-using welvanix.core.framework.util;
 using welvanix.technologies.core.data;
-using welvanix.technologies.core.data.analysis;
 using welvanix.technologies.core.data.modification;
-using welvanix.technologies.core.enumerations;
 using welvanix.technologies.core.exceptions;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.services;
-using welvanix.technologies.core.util.connector;
 
 namespace welvanix.technologies.fileSystem.connector
 {
@@ -157,7 +153,7 @@ namespace welvanix.technologies.fileSystem.connector
 
 				// Actions already folded into a merge are in removedModifyActionIds, so every
 				// later member of the same group is skipped and each group is merged only once.
-				if (modifyActionData.TechnologyId == (int)TechnologyType.FileSystem
+				if (modifyActionData.TechnologyId == (int)TechnologyIds.FileSystem
 					&& !removedModifyActionIds.Contains(modifyActionData.ModifyActionId))
 				{
 					// A duplicate must match the URI, the action and the entry point. The URI
@@ -369,7 +365,7 @@ namespace welvanix.technologies.fileSystem.connector
 							ObjectUri = newUri,
 							ClaimId = modifyAction.ClaimId,
 							ModifyActionId = modifyAction.ModifyActionId,
-							TechnologyId = (int)TechnologyType.FileSystem,
+							TechnologyId = (int)TechnologyIds.FileSystem,
 							IsFinished = true, // This flag is set since in directory modifyAction is not executed and so results are received immediately...
 							NativeErrorCode = 0,
 							ResultCode = 0,
@@ -573,8 +569,8 @@ namespace welvanix.technologies.fileSystem.connector
 			// The security is changed when no owner change is requested, or when the current owner
 			// matches the expected owner at index 0 by account-name id. Otherwise the directory is
 			// left as it is, but its files and subfolders are still visited.
-			if (ownerAccountReferences == null || (acl.OwnerAccountReference.Type == (int)AccountReferenceTypes.AccountName &&
-				ownerAccountReferences[0].Type == (int)AccountReferenceTypes.AccountName &&
+			if (ownerAccountReferences == null || (acl.OwnerAccountReference.Type == (int)AccountReferenceTypes.NameType &&
+				ownerAccountReferences[0].Type == (int)AccountReferenceTypes.NameType &&
 				acl.OwnerAccountReference.Id.Equals(ownerAccountReferences[0].Id)))
 			{
 				try
@@ -614,8 +610,8 @@ namespace welvanix.technologies.fileSystem.connector
 						var documentAcl = fileSystem.GetFileSecurity(documentOnDacl);
 						// Only files whose current owner matches the expected owner are changed.
 						// Files with a different owner are skipped without adding a result.
-						if (documentAcl.OwnerAccountReference.Type == (int)AccountReferenceTypes.AccountName &&
-							ownerAccountReferences[0].Type == (int)AccountReferenceTypes.AccountName &&
+						if (documentAcl.OwnerAccountReference.Type == (int)AccountReferenceTypes.NameType &&
+							ownerAccountReferences[0].Type == (int)AccountReferenceTypes.NameType &&
 							documentAcl.OwnerAccountReference.Id.Equals(ownerAccountReferences[0].Id))
 						{
 							try

@@ -53,10 +53,10 @@ namespace welvanix.technologies.fileSystem.connector {
 		{
 			// The configured login type is read only on the first call and then reused for every
 			// later connection made by this instance.
-			loginType = loginType < 0 ? LoginTypes.ToLoginType(((IConfigurationHandler) serviceManager.GetFeature<IApplicationConfiguration>(throwExceptionOnFeatureMissing: true)).GetValue("loginTypes.resourceScan", "Interactive")) : loginType;
+			loginType = loginType < 0 ? LoginTypes.ToLoginType(((IConfigurationHandler) serviceManager.GetFeature<IApplicationConfiguration>(true)).GetValue("loginTypes.resourceScan", "Interactive")) : loginType;
 			// The returned disposable is the impersonation scope, and disposing it ends the
 			// impersonation; the credential is deleted once it has been retrieved.
-			return serviceManager.GetFeature<IThreadCredentialImpersonation>(throwExceptionOnFeatureMissing: true).Impersonate(loginCredentialId, loginType, throwExceptionOnMissingCredential: true, deleteAfterRetrieval: true);
+			return serviceManager.GetFeature<IThreadCredentialImpersonation>(true).Impersonate(loginCredentialId, loginType, true, true);
 		}
 
 		public void InitializeScanResource(ServiceManager serviceManager, IDisposable resourceConnection, ScanResourceData scanResource)
@@ -72,7 +72,7 @@ namespace welvanix.technologies.fileSystem.connector {
 
 		public ScanResourceData[] GetChildrenObjects(ServiceManager serviceManager, IDisposable resourceConnection, ResourceScanTaskParameter parameter, ScanResourceData scanResource)
 		{
-			IFileSystem fileSystem = serviceManager.GetFeature<IFileSystem>(throwExceptionOnFeatureMissing: true);
+			IFileSystem fileSystem = serviceManager.GetFeature<IFileSystem>(true);
 			List<ScanResourceData> childrenObjects = new List<ScanResourceData>();
 
 			// If this is a file server we need to return all shares ...
@@ -116,7 +116,7 @@ namespace welvanix.technologies.fileSystem.connector {
 
 		public void FillResource(ServiceManager serviceManager, IDisposable resourceConnection, ResourceScanTaskParameter parameter, ScanResourceData scanResource, ref ResourceData resource)
 		{
-			IFileSystem fileSystem = serviceManager.GetFeature<IFileSystem>(throwExceptionOnFeatureMissing: true);
+			IFileSystem fileSystem = serviceManager.GetFeature<IFileSystem>(true);
 
 			// retrieve share specific informations
 			FileSystemShareInformationData shareInfo = scanResource.NativeObject as FileSystemShareInformationData;

@@ -6,7 +6,6 @@ using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.claim;
 using welvanix.core.framework.interfaces.security;
-using welvanix.core.framework.logging;
 using welvanix.core.framework.services;
 using welvanix.technologies.core;
 using welvanix.technologies.core.constants;
@@ -17,6 +16,8 @@ using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.data.technology;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
+using welvanix.technologies.fileSystem.constants;
+using welvanix.core.framework.interfaces.configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -105,7 +106,7 @@ namespace welvanix.technologies.fileSystem.connector
                         // The server name is turned into an account reference so the server's own
                         // claim can be looked up.
                         var claimCache = serviceManager.GetFeature<IClaimCache>() as IClaimCache;
-                        var claimId = claimCache.GetClaimId(scanUriParts[0].ToAccountReference());
+                        var claimId = claimCache.GetClaimId(scanUriParts[0].ToAccountReference(AccountReferenceTypes.NameType));
                         var serverClaim = claimCache.GetClaim(claimId);
                         // A server with no cached claim is queried with an empty reference list
                         // rather than null.
@@ -409,9 +410,9 @@ namespace welvanix.technologies.fileSystem.connector
                     // Member and ObjectSid are typed as account references, so their SID values
                     // can be resolved to accounts.
                     TechnologyId = TechnologyIds.WindowsLocalUserManager,
-                    Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationCn.ToLower(),
-                    DisplayName = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationCn,
-                    DataType = (int)ValueDataTypes.String,
+                    Name = LocalAccountPropertyNames.Name.ToLower(),
+                    DisplayName = LocalAccountPropertyNames.Name,
+                    DataType = 3,
                     IsHidden = false,
                     IsReadOnly = true,
                     IsSingleValue = true,
@@ -419,9 +420,9 @@ namespace welvanix.technologies.fileSystem.connector
                 new PropertyConfigurationData()
                 {
                     TechnologyId = TechnologyIds.WindowsLocalUserManager,
-                    Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationDescription.ToLower(),
-                    DisplayName = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationDescription,
-                    DataType = (int)ValueDataTypes.String,
+                    Name = LocalAccountPropertyNames.Description.ToLower(),
+                    DisplayName = LocalAccountPropertyNames.Description,
+                    DataType = 3,
                     IsHidden = false,
                     IsReadOnly = false,
                     IsSingleValue = true,
@@ -429,9 +430,9 @@ namespace welvanix.technologies.fileSystem.connector
                 new PropertyConfigurationData()
                 {
                     TechnologyId = TechnologyIds.WindowsLocalUserManager,
-                    Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationMember.ToLower(),
-                    DisplayName = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationMember,
-                    DataType = (int)ValueDataTypes.AccountReference,
+                    Name = LocalAccountPropertyNames.Member.ToLower(),
+                    DisplayName = LocalAccountPropertyNames.Member,
+                    DataType = 101,
                     IsHidden = false,
                     IsReadOnly = false,
                     IsSingleValue = false,
@@ -439,9 +440,9 @@ namespace welvanix.technologies.fileSystem.connector
                 new PropertyConfigurationData()
                 {
                     TechnologyId = TechnologyIds.WindowsLocalUserManager,
-                    Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationObjectSid.ToLower(),
-                    DisplayName = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationObjectSid,
-                    DataType = (int)ValueDataTypes.AccountReference,
+                    Name = LocalAccountPropertyNames.ObjectSid.ToLower(),
+                    DisplayName = LocalAccountPropertyNames.ObjectSid,
+                    DataType = 101,
                     IsHidden = false,
                     IsReadOnly = false,
                     IsSingleValue = true,
@@ -449,9 +450,9 @@ namespace welvanix.technologies.fileSystem.connector
                 new PropertyConfigurationData()
                 {
                     TechnologyId = TechnologyIds.WindowsLocalUserManager,
-                    Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationSchemaVersion.ToLower(),
-                    DisplayName = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationSchemaVersion,
-                    DataType = (int)ValueDataTypes.Integer,
+                    Name = LocalAccountPropertyNames.SchemaVersion.ToLower(),
+                    DisplayName = LocalAccountPropertyNames.SchemaVersion,
+                    DataType = 1,
                     IsHidden = true,
                     IsReadOnly = true,
                     IsSingleValue = true,
@@ -488,11 +489,11 @@ namespace welvanix.technologies.fileSystem.connector
                 TechnologyId = TechnologyIds.WindowsLocalUserManager,
                 Properties = new PropertyData[]
                 {
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationSchemaVersion, Values = new[] { "1" }, },
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationObjectSid, Values = new[] { sid }, },
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationCn, Values = new[] { groupName }, },
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationDescription, Values = new[] { description }, },
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationMember, Values = memberSids },
+                    new PropertyData() { Name = LocalAccountPropertyNames.SchemaVersion, Values = new[] { "1" }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.ObjectSid, Values = new[] { sid }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.Name, Values = new[] { groupName }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.Description, Values = new[] { description }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.Member, Values = memberSids },
                 },
             });
 
@@ -514,10 +515,10 @@ namespace welvanix.technologies.fileSystem.connector
                 TechnologyId = TechnologyIds.WindowsLocalUserManager,
                 Properties = new PropertyData[]
                 {
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationSchemaVersion, Values = new[] { "1", }, },
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationObjectSid, Values = new[] { sid, }, },
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationCn, Values = new[] { userName, }, },
-                    new PropertyData() { Name = WindowsLocalAccountConstants.WindowsLocalAccountTechnologyPropertyConfigurationDescription, Values = new[] { comment, }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.SchemaVersion, Values = new[] { "1", }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.ObjectSid, Values = new[] { sid, }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.Name, Values = new[] { userName, }, },
+                    new PropertyData() { Name = LocalAccountPropertyNames.Description, Values = new[] { comment, }, },
                 },
             });
 

@@ -28,7 +28,7 @@ public sealed class FileSystemControllerPlugin : Service, IControllerPlugin
 		var analyzerInformationRegistry = services.GetService<IAnalyzerInformationRegistry>(true);
 		foreach (var analyzerId in new[] { CustomShareAnalyzerService.Id, EveryoneShareFullControlAnalyzerService.Id, InheritedSharePermissionsAnalyzerService.Id, OpenShareAnalyzerService.Id, RestrictedModifyResourceTreeAnalyzer.Id })
 		{
-			analyzerInformationRegistry.RegisterAnalyzer(analyzerId);
+			analyzerInformationRegistry.RegisterAnalyzer(analyzerId, null);
 		}
 
 		return new Service[] { this, new FileSystemTechnologyConnectorService() };

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using welvanix.core.framework.attributes;
-using welvanix.core.framework.clone;
 using welvanix.core.framework.constants.io;
 using welvanix.core.framework.constants.security;
 using welvanix.core.framework.constants.services;
@@ -19,8 +18,6 @@ using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.io;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.services;
-using welvanix.core.framework.text.matching.pattern;
-using welvanix.technologies.core.constants.domain;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
@@ -605,7 +602,7 @@ namespace welvanix.technologies.fileSystem.services
             }
 
             // Try to get a claim for the current computer, too
-            int comClaimID = GetClaimId(environment.DnsHostName,environment.HostName);
+            int comClaimID = GetClaimId(new[] { environment.DnsHostName, environment.HostName });
             // The computer claim is always added, even if it repeats a domain claim id.
             routingParameters.Add(new object[]{comClaimID,2});
 

@@ -42,7 +42,8 @@ namespace welvanix.technologies.fileSystem.services
             var parent = parentOf(path);
             if (parent != null && !entries.ContainsKey(parent))
                 CreateDirectory(parent);
-            var parentAces = parent != null && entries.TryGetValue(parent, out var parentEntry) ? parentEntry.Acl?.Aces : null;
+            InMemoryFileSystemEntryData parentEntry = null;
+            var parentAces = parent != null && entries.TryGetValue(parent, out parentEntry) ? parentEntry.Acl?.Aces : null;
             entries[path] = new InMemoryFileSystemEntryData
             {
                 Path = path,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.services;
-using welvanix.technologies.core.constants.domain;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.delegates;
 using welvanix.technologies.core.extensions;
