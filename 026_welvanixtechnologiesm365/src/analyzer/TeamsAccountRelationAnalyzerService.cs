@@ -1,14 +1,14 @@
 using welvanix.core.framework.attributes;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.analyzer;
-using welvanix.technologies.core.services.analysis;
+using welvanix.technologies.core.analyzers.system;
 
 namespace welvanix.technologies.m365.analyzer
 {
     /// <summary>
     /// All behaviour comes from the base class. Only the identifier below is added.
     /// </summary>
-    public sealed class TeamsAccountRelationAnalyzerService : SystemAnalyzerService<AccountRelationAnalyzerConfigurationData>
+    public sealed class TeamsAccountRelationAnalyzerService : AccountRelationSystemAnalyzerService
     {
         /// <summary>
         /// Must stay unique among analyzer ids and stable, since it is a const compiled into

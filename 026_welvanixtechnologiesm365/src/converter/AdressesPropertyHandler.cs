@@ -11,7 +11,7 @@ public class AdressesPropertyHandler : EntityPropertyHandler
     public AdressesPropertyHandler()
     {
         IsSingleValue               = false;
-        DataType                    = FormAttributeDataType.ValueArray;
+        DataType                    = 3; // string
         ConvertToPropertyDataValues = value =>
         {
             // The type test rejects null and any collection other than

@@ -22,7 +22,7 @@ public sealed class AppRoleAssignmentsPropertyHandler : EntityPropertyHandler
         DisplayName                 = "AppRole Assignments";
         IsReadOnly                  = true;
         IsSingleValue               = false;
-        DataType                    = FormAttributeDataType.ValueArray;
+        DataType                    = 3; // string
         ConvertToPropertyDataValues = value =>
                                       {
                                           // Only a List<AppRoleAssignment> is accepted; other

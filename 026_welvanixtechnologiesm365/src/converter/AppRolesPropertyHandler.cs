@@ -14,7 +14,7 @@ public sealed class AppRolesPropertyHandler : EntityPropertyHandler
     {
         IsReadOnly                  = true;
         IsSingleValue               = false;
-        DataType                    = FormAttributeDataType.ValueArray;
+        DataType                    = 3; // string
         ConvertToPropertyDataValues = value =>
                                       {
                                           // Only a List<AppRole> is accepted; other types return

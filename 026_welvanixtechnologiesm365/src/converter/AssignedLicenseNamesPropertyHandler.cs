@@ -18,7 +18,7 @@ public sealed class AssignedLicenseNamesPropertyHandler : EntityPropertyHandler
         IsReadOnly                  = true;
         IsSingleValue               = true;
         EntityPropertyName          = nameof(User.AssignedLicenses);
-        DataType                    = FormAttributeDataType.ValueArray;
+        DataType                    = 3; // string
         ConvertToPropertyDataValues = value =>
                                       {
                                           // Only a List<AssignedLicense> is accepted; other types

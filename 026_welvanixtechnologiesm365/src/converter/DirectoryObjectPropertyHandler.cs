@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net.Http;
 using Microsoft.Graph.Models;
-using welvanix.technologies.core.exception;
 using welvanix.technologies.m365.extensions;
 
 namespace welvanix.technologies.m365.converter

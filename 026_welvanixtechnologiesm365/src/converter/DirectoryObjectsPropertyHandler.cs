@@ -12,7 +12,7 @@ public sealed class DirectoryObjectsPropertyHandler : EntityPropertyHandler
     public DirectoryObjectsPropertyHandler()
     {
         IsSingleValue = false;
-        DataType = PropertyDataType.Position;
+        DataType = 101; // directory object ids
 
         // Only the object ids are stored, as references.
         ConvertToPropertyDataValues =

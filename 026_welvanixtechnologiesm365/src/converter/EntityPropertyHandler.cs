@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using welvanix.technologies.core.data.resource;
-using welvanix.technologies.core.exception;
 using welvanix.technologies.m365.extensions;
 using Microsoft.Graph.Models;
 

@@ -10,7 +10,7 @@ public sealed class PhonesPropertyHandler : EntityPropertyHandler
     public PhonesPropertyHandler()
     {
         IsSingleValue = false;
-        DataType = PropertyDataType.String;
+        DataType = 3; // string
 
         // Only a List<Phone> is converted; any other input yields null, and each phone's Number
         // becomes one stored value.

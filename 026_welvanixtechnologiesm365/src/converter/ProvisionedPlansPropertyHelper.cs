@@ -15,7 +15,7 @@ public sealed class ProvisionedPlansPropertyHelper: UriEntityPropertyHandler
         DisplayName = "Provisioned Plans";
         IsReadOnly = true;
         IsSingleValue = false;
-        DataType = PropertyDataType.EntityUriReference;
+        DataType = 22; // Tenant-URI + entity reference
 
         // Each plan maps to "<TenantUri>/Service-Plans/<service plan id>", looked up from its
         // Service name; Distinct drops repeats when several plans share one service.

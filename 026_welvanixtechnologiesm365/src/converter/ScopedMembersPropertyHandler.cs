@@ -12,7 +12,7 @@ public sealed class ScopedMembersPropertyHandler : EntityPropertyHandler
     public ScopedMembersPropertyHandler()
     {
         IsSingleValue = false;
-        DataType = PropertyDataType.Position;
+        DataType = 101; // directory object ids
 
         // Only membership ids are stored.
         ConvertToPropertyDataValues =

@@ -8,7 +8,7 @@ public sealed class ServicePlanNamePropertyHandler : EntityPropertyHandler
     public ServicePlanNamePropertyHandler()
     {
         IsSingleValue = true;
-        DataType = PropertyDataType.String;
+        DataType = 3; // string
         IsReadOnly = true;
 
         // The input is treated as a service plan key and replaced by its display name; a

@@ -17,7 +17,7 @@ public sealed class ServicePlansPropertyHandler : EntityPropertyHandler
 
         TenantUri = tenantUri;
         IsSingleValue = false;
-        DataType = PropertyDataType.EntityUriReference;
+        DataType = 22; // Tenant-URI + entity reference
         // Each plan becomes "<tenantUri>/Service-Plans/<ServicePlanId>", with duplicates removed;
         // this uses the constructor argument, which is the same value as TenantUri.
         ConvertToPropertyDataValues = value => value is not List<ServicePlanInfo> servicePlans ? null

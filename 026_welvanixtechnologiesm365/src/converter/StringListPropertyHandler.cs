@@ -10,7 +10,7 @@ public sealed class StringListPropertyHandler : EntityPropertyHandler
     public StringListPropertyHandler()
     {
         IsSingleValue = false;
-        DataType = PropertyDataType.String;
+        DataType = 3; // string
 
         // A list is stored as an array of strings; any other input type yields null.
         ConvertToPropertyDataValues = value => value is not List<string> list ? null

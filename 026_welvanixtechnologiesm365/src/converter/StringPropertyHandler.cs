@@ -10,7 +10,7 @@ public sealed class StringPropertyHandler : EntityPropertyHandler
     public StringPropertyHandler()
     {
         IsSingleValue = true;
-        DataType = PropertyDataType.String;
+        DataType = 3; // string
 
         // A non-string input is passed on as null before conversion.
         ConvertToPropertyDataValues = value => (value as string).GetArray<string>();

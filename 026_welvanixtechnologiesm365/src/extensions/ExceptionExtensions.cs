@@ -3,7 +3,7 @@ using welvanix.core.framework.extensions;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
 using Microsoft.Graph.Models.ODataErrors;
-using MessageData = welvanix.technologies.core.data.MessageData;
+using MessageData = welvanix.core.framework.data.MessageData;
 
 namespace welvanix.technologies.m365.extensions;
 
@@ -95,14 +95,14 @@ public static class ExceptionExtensions
     public static void AddToResourceErrors(this Exception exception, ResourceData resource)
     {
         // Appends to the existing errors and creates the list when it is null.
-        resource.Errors = (resource.Errors ?? Array.Empty<core.data.MessageData>()).Concat(
+        resource.Errors = (resource.Errors ?? Array.Empty<MessageData>()).Concat(
             new[]
             {
                 new MessageData
                 {
                     // Every error is tagged with technology 4, whatever resource produced it.
                     TechnologyId  = 4, //EntraId
-                    NativeCode    = exception.HResult.ToString(),
+                    NativeCode    = exception.HResult,
                     NativeMessage = exception.GetODataError()?.Error?.ToJsonString() ?? exception.Message,
                     Message       = "Resource failed to scan. Resource uri: ".ToLanguageString(resource.Uri),
                 },

@@ -7,7 +7,7 @@ namespace welvanix.technologies.m365.interfaces
     /// <summary>
     /// Resolved through a remote service under this name rather than in-process.
     /// </summary>
-    [RemoteFeature("welvanix.m365.admin.service")]
+    [RemoteFeature("welvanix.m365.admin.service", true, false)]
     public interface IMicrosoft365Admin : IFeature
     {
         AppRegistrationDeviceCodeResultData GetDeviceCodeForAppRegistration(

@@ -1,5 +1,6 @@
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
+using UnifiedRoleDefinition = Microsoft.Graph.Beta.Models.UnifiedRoleDefinition;
 using Microsoft.Graph.Users;
 using Microsoft.Kiota.Abstractions;
 

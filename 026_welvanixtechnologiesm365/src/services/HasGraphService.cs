@@ -1,6 +1,4 @@
 using System;
-using welvanix.core.framework.logging;
-using welvanix.core.framework.logging.extensions;
 using welvanix.technologies.m365.interfaces;
 
 namespace welvanix.technologies.m365.services;

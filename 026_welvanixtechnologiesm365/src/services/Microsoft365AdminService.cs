@@ -1,3 +1,4 @@
+using System.Net.Http;
 using welvanix.technologies.m365.data;
 using welvanix.technologies.m365.interfaces;
 using welvanix.core.framework.services;

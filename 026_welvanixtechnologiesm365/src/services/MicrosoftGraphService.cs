@@ -2,6 +2,7 @@ using System.Reflection;
 using Azure.Identity;
 using Microsoft.Graph;
 using Microsoft.Graph.Beta.Models;
+using UnifiedRoleDefinition = Microsoft.Graph.Beta.Models.UnifiedRoleDefinition;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Users;
 using Microsoft.Kiota.Abstractions;
@@ -209,7 +210,7 @@ public sealed class MicrosoftGraphService : IMicrosoftGraph
 
     [RoleManagementPermission(false)]
     public UnifiedRoleDefinition[]? GetRoleDefinitions()
-        => all<UnifiedRoleDefinition, UnifiedRoleDefinitionCollectionResponse>(() => client.RoleManagement.Directory.RoleDefinitions.GetAsync());
+        => beta("roleManagement/directory/roleDefinitions", UnifiedRoleDefinition.CreateFromDiscriminatorValue);
 
     [RoleManagementPermission(true)]
     public void UpdateRole(string id, DirectoryRole updateRole) => run(() => client.DirectoryRoles[id].PatchAsync(updateRole));
@@ -244,24 +245,9 @@ public sealed class MicrosoftGraphService : IMicrosoftGraph
     public DirectoryObject[]? GetServicePrincipalOwners(string enterpriseApplicationId)
         => all<DirectoryObject, DirectoryObjectCollectionResponse>(() => client.ServicePrincipals[enterpriseApplicationId].Owners.GetAsync());
 
-    /// <summary>
-    /// Beta only: read from the beta endpoint through the same client, page by page.
-    /// </summary>
     [AuditLogPermission(false)]
     public ServicePrincipalSignInActivity[]? GetServicePrincipalSignInActivities()
-    {
-        var result = new List<ServicePrincipalSignInActivity>();
-        for (var uri = "https://graph.microsoft.com/beta/reports/servicePrincipalSignInActivities"; uri != null;)
-        {
-            var request = new RequestInformation { HttpMethod = Method.GET, URI = new Uri(uri) };
-            using var stream = run(() => client.RequestAdapter.SendPrimitiveAsync<Stream>(request));
-            var page = ParseNodeFactoryRegistry.DefaultInstance.GetRootParseNode("application/json", stream);
-            result.AddRange(page.GetChildNode("value")?.GetCollectionOfObjectValues(ServicePrincipalSignInActivity.CreateFromDiscriminatorValue) ?? []);
-            uri = page.GetChildNode("@odata.nextLink")?.GetStringValue();
-        }
-
-        return result.ToArray();
-    }
+        => beta("reports/servicePrincipalSignInActivities", ServicePrincipalSignInActivity.CreateFromDiscriminatorValue);
 
     [ApplicationsPermission(true)]
     public void UpdateServicePrincipal(string id, ServicePrincipal updateServicePrincipal) => run(() => client.ServicePrincipals[id].PatchAsync(updateServicePrincipal));
@@ -387,6 +373,24 @@ public sealed class MicrosoftGraphService : IMicrosoftGraph
         var assigned = all<AppRoleAssignment, AppRoleAssignmentCollectionResponse>(() => client.ServicePrincipals[selfId].AppRoleAssignments.GetAsync())
             .Where(assignment => assignment.ResourceId?.ToString() == graphId).ToArray();
         return (selfId, graphId, assigned);
+    }
+
+    /// <summary>
+    /// Reads every page of a collection that only the beta endpoint has (in full), through the same client.
+    /// </summary>
+    private T[] beta<T>(string path, ParsableFactory<T> factory) where T : IParsable
+    {
+        var result = new List<T>();
+        for (var uri = "https://graph.microsoft.com/beta/" + path; uri != null;)
+        {
+            var request = new RequestInformation { HttpMethod = Method.GET, URI = new Uri(uri) };
+            using var stream = run(() => client.RequestAdapter.SendPrimitiveAsync<Stream>(request));
+            var page = run(() => ParseNodeFactoryRegistry.DefaultInstance.GetRootParseNodeAsync("application/json", stream));
+            result.AddRange(page.GetChildNode("value")?.GetCollectionOfObjectValues(factory) ?? []);
+            uri = page.GetChildNode("@odata.nextLink")?.GetStringValue();
+        }
+
+        return result.ToArray();
     }
 
     /// <summary>

@@ -28,7 +28,7 @@ namespace welvanix.technologies.core.analyzers.system;
 /// <summary>
 /// <c>SystemAnalyzerService</c> to calculate account relations
 /// </summary>
-public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService<AccountRelationAnalyzerConfigurationData>
+public class AccountRelationSystemAnalyzerService : SystemAnalyzerService<AccountRelationAnalyzerConfigurationData>
 {
   private readonly ConcurrentDictionary<string, int> claimIdCache = new();
                 

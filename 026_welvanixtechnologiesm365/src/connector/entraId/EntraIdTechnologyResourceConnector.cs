@@ -4,6 +4,7 @@ using welvanix.core.framework.services;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
+using ResourceData = welvanix.technologies.core.data.scanner.ResourceData;
 using welvanix.technologies.core.data.technology;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.m365.constants;

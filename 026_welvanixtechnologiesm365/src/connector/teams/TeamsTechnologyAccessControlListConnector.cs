@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.technologies.core.data;
-using welvanix.technologies.core.data.entityAttribute;
 using welvanix.technologies.core.interfaces.connector;
 
 namespace welvanix.technologies.m365.connector.teams;

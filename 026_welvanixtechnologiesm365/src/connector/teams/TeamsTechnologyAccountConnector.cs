@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data;
@@ -19,7 +20,7 @@ public sealed class TeamsTechnologyAccountConnector : ITechnologyAccountConnecto
         {
             Id = accountProperties.GetMandatoryValue("entraId"),
             ClaimId = claimId,
-            Type = AccountReferenceType.Primary
+            Type = AccountReferenceTypes.GuidType
         };
 
     public AccountReferenceData[] GetDefaultGroupAccountReferences(PropertyData[] accountProperties, int claimId) =>
@@ -31,7 +32,7 @@ public sealed class TeamsTechnologyAccountConnector : ITechnologyAccountConnecto
     public AccountReferenceData[] GetMemberAccountReferences(PropertyData[] accountProperties,
         ServiceManager serviceManager, Func<ServiceManager,AccountReferenceData, int> getClaimId) =>
         accountProperties.GetValues("members").Select(memberId => new AccountReferenceData
-            { Id = memberId, Type = AccountReferenceType.Primary, ClaimId = 0 })
+            { Id = memberId, Type = AccountReferenceTypes.GuidType, ClaimId = 0 })
             .ToArray();
 
     public AccountData PrepareAccount(ServiceManager serviceManager, AccountData account) => account;

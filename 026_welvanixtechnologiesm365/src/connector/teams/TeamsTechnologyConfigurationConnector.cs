@@ -1,5 +1,6 @@
 using System;
 
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
@@ -62,7 +63,7 @@ public class TeamsTechnologyConfigurationConnector : ITechnologyConfigurationCon
 
     public AccountReferenceData[] GetClaimAccountReferences(ServiceManager serviceManager,
         SystemEntryPointData systemEntryPoint, ScanResourceData scanResource) => new[]
-        { systemEntryPoint.Uri.ToAccountReference(), systemEntryPoint.Uri.ToAccountReference(AccountReferenceType.Special) };
+        { systemEntryPoint.Uri.ToAccountReference(AccountReferenceTypes.NameType), systemEntryPoint.Uri.ToAccountReference(AccountReferenceTypes.UriType) };
 
     public SystemScanTaskParameter ConfigureSystemScanParameter(ServiceManager serviceManager, SystemScanTaskParameter parameter) => 
         parameter;

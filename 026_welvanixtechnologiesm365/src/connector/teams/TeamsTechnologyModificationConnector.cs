@@ -6,7 +6,6 @@ using welvanix.core.framework.data.security;
 using welvanix.core.framework.services;
 
 using welvanix.technologies.core.data;
-using welvanix.technologies.core.data.captureProcessor;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.connector;
 

@@ -24,7 +24,7 @@ public sealed class EntraIdAnalyzerControllerPlugin : Service,
     public Service[] GetPluginServices(List<IFeature> services)
     {
         var analyzerInformationRegistry = services.GetService<IAnalyzerInformationRegistry>(true);
-        analyzerInformationRegistry.RegisterAnalyzer("entraId.accountRelation");
+        analyzerInformationRegistry.RegisterAnalyzer("entraId.accountRelation", null);
         return [this, ];
     }
 

@@ -1,11 +1,9 @@
-using welvanix.technologies.core.interfaces.monitor;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.services;
 using welvanix.technologies.m365.services;
-using welvanix.technologies.m365.services.scanners;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.technologies.m365.connector.entraId;

@@ -27,7 +27,7 @@ public sealed class TeamsAnalyzerControllerPlugin : Service,
     public Service[] GetPluginServices(List<IFeature> services)
     {
         var analyzerInformationRegistry = services.GetService<IAnalyzerInformationRegistry>(true);
-        analyzerInformationRegistry.RegisterAnalyzer("teams.accountRelation");
+        analyzerInformationRegistry.RegisterAnalyzer("teams.accountRelation", null);
         return [this, ];
     }
 

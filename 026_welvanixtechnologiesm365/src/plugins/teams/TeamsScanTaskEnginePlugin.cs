@@ -9,7 +9,6 @@ using welvanix.technologies.core.interfaces.connector;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.technologies.m365.connector.teams;
 using welvanix.core.framework.extensions;
-using welvanix.technologies.m365.services.scanners;
 using welvanix.technologies.m365.interfaces;
 
 namespace welvanix.technologies.m365.plugins.teams;

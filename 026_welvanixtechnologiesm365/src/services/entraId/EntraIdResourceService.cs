@@ -1,21 +1,24 @@
 using welvanix.core.framework.constants.security;
+using welvanix.core.framework.constants.io;
+using welvanix.technologies.core.constants;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.io;
 using welvanix.technologies.core;
 using welvanix.technologies.core.data.resource;
 using welvanix.technologies.core.data.scanner;
+using ResourceData = welvanix.technologies.core.data.scanner.ResourceData;
 using welvanix.technologies.m365.interfaces;
 using welvanix.technologies.m365.converter;
 using welvanix.technologies.m365.extensions;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
+using UnifiedRoleDefinition = Microsoft.Graph.Beta.Models.UnifiedRoleDefinition;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.m365.constants;
-using Microsoft.Graph.Models.Security;
 using welvanix.technologies.m365.connector.entraId;
 using welvanix.technologies.core.data.modification;
 using System.Reflection;
@@ -1120,10 +1123,10 @@ namespace welvanix.technologies.m365.services.entraId
                     {
                             new MessageData
                             {
-                                TechnologyId = Technologies.M365,
+                                TechnologyId = TechnologyIds.EntraId,
                                 NativeCode = ex.HResult,
                                 NativeMessage = ex.ToString(),
-                                Message = LanguageString.MESSAGE_RESOURCE_LOADED_PARTIALLY.ToLanguageString(nativeObject.GetDisplayName())
+                                Message = "Resource loaded partially:".ToLanguageString(nativeObject.GetDisplayName())
                             }
                         };
                 }
@@ -1782,7 +1785,7 @@ namespace welvanix.technologies.m365.services.entraId
             var ace = new AccessControlListEntryData
             {
                 HierarchyFlags = DefaultHierarchyFlags,
-                AccessType = AccessControlListEntryTypes.Allow,
+                AccessType = AccessControlListEntryTypes.AllowType,
                 ExtendedProperties = string.IsNullOrEmpty(appliesToProperty) ? null : new Dictionary<string, string> { { ExtendedPropertyNameAppliesToProperty, appliesToProperty } },
                 Rights = string.IsNullOrEmpty(standardizedPermission) ? resourcePermission : standardizedPermission
             };
@@ -1849,7 +1852,7 @@ namespace welvanix.technologies.m365.services.entraId
                 return new AccessControlListData
                 {
                     Aces = acls.ToArray(),
-                    TechnologyId = Technologies.M365,
+                    TechnologyId = TechnologyIds.EntraId,
                 };
             }
         }
@@ -1871,7 +1874,7 @@ namespace welvanix.technologies.m365.services.entraId
                         .Select(owner => new AccessControlListEntryData
                         {
                             Rights = M365Permissions.Owner,
-                            AccessType = AccessControlListEntryTypes.Allow,
+                            AccessType = AccessControlListEntryTypes.AllowType,
                             AccountReference = new AccountReferenceData
                             {
                                 Id = owner.Id,
@@ -1926,7 +1929,7 @@ namespace welvanix.technologies.m365.services.entraId
                 {
                     Aces = acls.ToArray(),
                     OwnerAccountReference = owners?.FirstOrDefault() == null ? null : new AccountReferenceData { Id = owners.First().Id, Type = AccountReferenceTypes.GuidType },
-                    TechnologyId = Technologies.M365,
+                    TechnologyId = TechnologyIds.EntraId,
                 };
             }
         }

@@ -8,6 +8,7 @@ using welvanix.core.framework.extensions;
 using welvanix.technologies.m365.extensions;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
+using UnifiedRoleDefinition = Microsoft.Graph.Beta.Models.UnifiedRoleDefinition;
 using Newtonsoft.Json;
 using static welvanix.technologies.m365.extensions.ExceptionExtensions;
 

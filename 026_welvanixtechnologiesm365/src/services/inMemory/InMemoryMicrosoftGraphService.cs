@@ -8,6 +8,7 @@ using welvanix.technologies.m365.interfaces;
 using welvanix.technologies.m365.services.entraId;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Beta.Models;
+using UnifiedRoleDefinition = Microsoft.Graph.Beta.Models.UnifiedRoleDefinition;
 using Microsoft.Graph.Users;
 using Microsoft.Kiota.Abstractions;
 using System;

@@ -1,6 +1,8 @@
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.technologies.core.services.claims;
+using welvanix.technologies.core.constants;
+using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.data.configuration;
 using welvanix.core.framework.data.security;
 using welvanix.technologies.core.data.scanner;
@@ -44,7 +46,7 @@ public sealed class TeamsResourceConfigClaimService : TechnologyResourceConfigSe
                 ParentResourceId = -1,
                 ResourceId = 0,
                 Uri = rootTenant,
-                ObjectType = (int)Microsoft365ObjectType.DirectoryRoot,
+                ObjectType = 1073741825,
                 Name = rootTenant,
                 Acl = null,
                 AclFlags = 0L,
@@ -66,6 +68,19 @@ public sealed class TeamsResourceConfigClaimService : TechnologyResourceConfigSe
 		return [];
     }
 
+    /// <summary>
+    /// Reads the resource again through the connector, under the credential.
+    /// </summary>
+    public override ResourceData GetUpdatedResource(int credentialId, ResourceData resource, SystemEntryPointData systemEntryPoint)
+    {
+        var resourceConnector = ServiceManager.GetFeature<ITechnologyConnectorRegistry>(true, false).GetTechnologyConnector(TechnologyId).ResourceConnector;
+        var scanResource = new ScanResourceData { Uri = resource.Uri, ScanUri = resource.Uri, ClaimId = resource.ClaimId, SiteId = systemEntryPoint.SiteId, ResourceId = 1 };
+        using var resourceConnection = resourceConnector.OpenResourceConnection(ServiceManager, ResourceConnectionScope.Resources, resource.Uri, credentialId);
+        resourceConnector.InitializeScanResource(ServiceManager, resourceConnection, scanResource);
+        resourceConnector.FillResource(ServiceManager, resourceConnection, new ResourceScanTaskParameter { EntryPoint = systemEntryPoint }, scanResource, ref resource);
+        return resource;
+    }
+
     protected override void UpdateRoutingParameters(LoginCredentialData[] loginCredentials)
     {
         // One set per credential: the account's claim id followed by the technology id.
@@ -73,7 +88,7 @@ public sealed class TeamsResourceConfigClaimService : TechnologyResourceConfigSe
         [
             .. loginCredentials.Select(loginCredential => new object[]
             {
-                GetClaimId(loginCredential.AccountReferenceClaim),
+                GetClaimId(new[] { loginCredential.AccountReferenceClaim }),
                 5
             })
         ];
