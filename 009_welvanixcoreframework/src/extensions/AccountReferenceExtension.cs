@@ -33,7 +33,7 @@ namespace welvanix.core.framework.extensions
         ///
         public static AccountReferenceData ToAccountReference(
             this string id,
-            int accountReferenceType)
+            int accountReferenceType = constants.security.AccountReferenceTypes.NameType)
         {
             return new AccountReferenceData
             {
