@@ -77,7 +77,7 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
                 // an LDAP path, and its claim comes from that lower-cased domain.
                 if (domainName.Length < member.Length)
                 {
-                    return new AccountReferenceData { Id = member, Type = AccountReferenceTypes.PathType, ClaimId = getClaimId.Invoke(serviceManager, domainName.ToLower().ToAccountReference(AccountReferenceTypes.NameType)) };
+                    return new AccountReferenceData { Id = member, Type = AccountReferenceTypes.PathType, ClaimId = getClaimId.Invoke(serviceManager, domainName.ToLower().ToAccountReference()) };
                 }
 
                 // SID and GUID members carry no domain part, so they get claim 0.
@@ -159,7 +159,7 @@ public sealed class ActiveDirectoryTechnologyAccountConnector : ITechnologyAccou
             // so preparing an account twice adds no duplicate.
             if (account.AccountReferences?.FirstOrDefault(ar => ar.Type == AccountReferenceTypes.NameType && string.Equals(ar.Id, domainSamAccountName, StringComparison.OrdinalIgnoreCase)) == null)
             {
-                account.AccountReferences = (account.AccountReferences ?? []).Add(domainSamAccountName.ToAccountReference(AccountReferenceTypes.NameType));
+                account.AccountReferences = (account.AccountReferences ?? []).Add(domainSamAccountName.ToAccountReference());
             }
         }
 

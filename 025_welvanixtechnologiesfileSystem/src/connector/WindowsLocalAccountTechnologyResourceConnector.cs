@@ -106,7 +106,7 @@ namespace welvanix.technologies.fileSystem.connector
                         // The server name is turned into an account reference so the server's own
                         // claim can be looked up.
                         var claimCache = serviceManager.GetFeature<IClaimCache>() as IClaimCache;
-                        var claimId = claimCache.GetClaimId(scanUriParts[0].ToAccountReference(AccountReferenceTypes.NameType));
+                        var claimId = claimCache.GetClaimId(scanUriParts[0].ToAccountReference());
                         var serverClaim = claimCache.GetClaim(claimId);
                         // A server with no cached claim is queried with an empty reference list
                         // rather than null.

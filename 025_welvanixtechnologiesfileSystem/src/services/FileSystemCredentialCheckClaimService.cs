@@ -191,36 +191,36 @@ namespace welvanix.technologies.fileSystem.services
                 // In the domain branch the site comes from the task agent registered under the
                 // user domain name.
                 siteID = taskAgentStorage.GetTaskAgentAddress(environment.UserDomainName).SiteId;
-                claimId = claimCache.GetClaimId(environment.UserDomainName.ToAccountReference(AccountReferenceTypes.NameType));
+                claimId = claimCache.GetClaimId(environment.UserDomainName.ToAccountReference());
                 // An id below 1 means the claim is unknown, so it is created with the site found
                 // above.
                 if (claimId < 1)
                 {
-                    claimId = claimCache.AddOrUpdateClaim(environment.UserDomainName.ToAccountReference(AccountReferenceTypes.NameType), siteID);
+                    claimId = claimCache.AddOrUpdateClaim(environment.UserDomainName.ToAccountReference(), siteID);
                 }
             }
             else
             {
                 // Outside a domain controller the site is looked up by the short host name.
                 siteID = taskAgentStorage.GetTaskAgentAddress(environment.HostName).SiteId;
-                claimId = claimCache.GetClaimId(environment.HostName.ToAccountReference(AccountReferenceTypes.NameType));
+                claimId = claimCache.GetClaimId(environment.HostName.ToAccountReference());
                 if (claimId < 1)
                 {
                     // The short host name is tried first and then the DNS host name. A new claim
                     // is registered only under the DNS name, so a host already known under either
                     // name keeps its existing claim.
-                    claimId = claimCache.GetClaimId(environment.DnsHostName.ToAccountReference(AccountReferenceTypes.NameType));
+                    claimId = claimCache.GetClaimId(environment.DnsHostName.ToAccountReference());
                     if (claimId < 1)
                     {
-                        claimId = claimCache.AddOrUpdateClaim(environment.DnsHostName.ToAccountReference(AccountReferenceTypes.NameType), siteID);
+                        claimId = claimCache.AddOrUpdateClaim(environment.DnsHostName.ToAccountReference(), siteID);
                     }
                 }
             }
             // Add hostname as claim for the local data server. Add FQDN too.
-            claimCache.AddClaimAccountReference(claimId, environment.HostName.ToAccountReference(AccountReferenceTypes.NameType));
+            claimCache.AddClaimAccountReference(claimId, environment.HostName.ToAccountReference());
             // Both names are attached to whichever claim was picked, including the domain claim.
             // The host therefore always resolves to this claim by either spelling.
-            claimCache.AddClaimAccountReference(claimId, environment.DnsHostName.ToAccountReference(AccountReferenceTypes.NameType));
+            claimCache.AddClaimAccountReference(claimId, environment.DnsHostName.ToAccountReference());
             // Routing parameters are set only for a plain file server. On a domain controller
             // RoutingParameterSets stays at whatever value it had before.
             if (!isWithinAD)

@@ -63,7 +63,7 @@ public class TeamsTechnologyConfigurationConnector : ITechnologyConfigurationCon
 
     public AccountReferenceData[] GetClaimAccountReferences(ServiceManager serviceManager,
         SystemEntryPointData systemEntryPoint, ScanResourceData scanResource) => new[]
-        { systemEntryPoint.Uri.ToAccountReference(AccountReferenceTypes.NameType), systemEntryPoint.Uri.ToAccountReference(AccountReferenceTypes.UriType) };
+        { systemEntryPoint.Uri.ToAccountReference(), systemEntryPoint.Uri.ToAccountReference(AccountReferenceTypes.UriType) };
 
     public SystemScanTaskParameter ConfigureSystemScanParameter(ServiceManager serviceManager, SystemScanTaskParameter parameter) => 
         parameter;
