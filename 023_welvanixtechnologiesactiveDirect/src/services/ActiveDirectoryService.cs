@@ -268,7 +268,7 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
         {
             var result = ds.FindOne();
             // If the search finds nothing, the result is an empty dictionary and not null.
-            return result == null ? new Dictionary<string, string[]>() : convertProperties(nativeObject.SchemaEntry, result.Properties, propertyNameRegex);
+            return result == null ? new Dictionary<string, string[]>() : convertProperties(Type.GetType("Mono.Runtime") == null ? nativeObject.SchemaEntry : null, result.Properties, propertyNameRegex); // Mono has no schema entries; the converter does not use it
         }
     }
 
@@ -277,6 +277,9 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
     public AccessControlListData GetAcl(ScanResourceData scanResource)
     {
         DirectoryEntry nativeObject = (DirectoryEntry)scanResource.NativeObject;
+
+        // Mono reads no security descriptors: the ACL counts as unreadable there.
+        if (Type.GetType("Mono.Runtime") != null) return null;
 
         // An object with no readable security descriptor gives null and no ACL.
         if (nativeObject?.ObjectSecurity == null)
