@@ -111,6 +111,9 @@ namespace welvanix.technologies.fileSystem.services
                     // current domain context is bound to.
                     if (!isDomainController)
                     {
+                        // A local function, so that only this call needs AccountManagement (Mono has none: the call throws and counts as no controller).
+                        bool isConnectedServer()
+                        {
                         using (PrincipalContext pc = new PrincipalContext(ContextType.Domain))
                         {
                             try
@@ -118,13 +121,16 @@ namespace welvanix.technologies.fileSystem.services
                                 // StartsWith lets a short host name match a fully qualified
                                 // connected server name; any failure here counts as not a
                                 // controller.
-                                isDomainController = pc.ConnectedServer.StartsWith(serverName, StringComparison.OrdinalIgnoreCase);
+                                return pc.ConnectedServer.StartsWith(serverName, StringComparison.OrdinalIgnoreCase);
                             }
                             catch
                             {
-                                isDomainController = false;
+                                return false;
                             }
                         }
+                        }
+
+                        isDomainController = isConnectedServer();
                     }
                 }
 

@@ -5,7 +5,9 @@ using System.Linq;
 using Backend.Tests.p024;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data;
+using welvanix.core.framework.interfaces.claim;
 using welvanix.core.framework.interfaces.configuration;
+using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.services;
@@ -15,8 +17,12 @@ using welvanix.core.framework.services.serialization;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.interfaces;
+using welvanix.technologies.core.interfaces.accounts;
+using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.services;
+using welvanix.technologies.core.services.analysis;
 using Xunit;
 
 namespace Backend.Tests.p023
@@ -37,10 +43,13 @@ namespace Backend.Tests.p023
             {
                 "GetValue" => configuration?.Invoke((string)args[0]) ?? (args.Length > 1 ? args[1] : null),
                 "Impersonate" => new MemoryStream(),
+                "GetCurrentUtcTime" => DateTime.UtcNow,
                 "Error" or "Warning" => Add(args[1]),
                 _ => null
-            }, typeof(IApplicationConfiguration), typeof(IThreadCredentialImpersonation), typeof(ILogger));
-            var serviceManager = new ServiceManager(services.Concat(new IFeature[] { host, new TechnologyConnectorRegistryService(), new JsonObjectSerializerService(), new CloneService() }).ToArray());
+            }, typeof(IApplicationConfiguration), typeof(IThreadCredentialImpersonation), typeof(ILogger),
+                typeof(ICurrentTime), typeof(IClaimCache), typeof(IWellKnownAccountDetector), typeof(IDomainCollection), typeof(IAccessRightCategoryStorage), typeof(IAccountCache), typeof(IAnalyzerInformationRegistry));
+            var hosts = new IFeature[] { host, new JsonObjectSerializerService(), new CloneService(), new AnalyzerRegistryService() };
+            var serviceManager = new ServiceManager(services.Concat(services.Any(s => s is ITechnologyConnectorRegistry) ? hosts : hosts.Append(new TechnologyConnectorRegistryService())).ToArray());
             Assert.True(serviceManager.RunServices(RunLevel.Run));
             return serviceManager;
         }
@@ -72,9 +81,10 @@ namespace Backend.Tests.p023
                         foreach (var child in connector.GetChildrenObjects(serviceManager, connection, parameter, scanResource))
                             queue.Enqueue(child);
                 }
-                catch (Exception exception) when (!connector.HandleScanError(serviceManager, connection, resource, exception))
+                catch (Exception exception)
                 {
-                    resource.Errors = (resource.Errors ?? new MessageData[0]).Append(new MessageData { NativeMessage = exception.Message }).ToArray();
+                    if (!connector.HandleScanError(serviceManager, connection, resource, exception))
+                        resource.Errors = (resource.Errors ?? new MessageData[0]).Append(new MessageData { NativeMessage = exception.Message }).ToArray();
                 }
             }
             return resources;
