@@ -210,7 +210,7 @@ namespace welvanix.technologies.report.data
         /// </summary>
         private StorageQueryData buildStorageQuery(HashSet<int> resourceIds, int hierarchyChildren, int hierarchyMaxLevel, int maxResourceCount)
         {
-            QueryData resourceIdQuery = new QueryData { Operation = QueryData.OperationTypes.IsIn, Name = nameof(ResourceData.ResourceId), Values = resourceIds.Select(id => id.ToString()).ToArray() };
+            QueryData resourceIdQuery = new QueryData { Operation = QueryData.ValueInListOperation, Name = nameof(ResourceData.ResourceId), Values = resourceIds.Select(id => id.ToString()).ToArray() };
             QueryData? hierarchyQuery = null;
 
             if(hierarchyChildren > ResourceChildrenHierarchyNone)
@@ -225,9 +225,9 @@ namespace welvanix.technologies.report.data
                     case ResourceChildrenHierarchyChangedAccessRights:
                         hierarchyQuery = new QueryData
                         {
-                            Operation = QueryData.OperationTypes.LogicalAnd,
+                            Operation = QueryData.AndOperation,
                             FirstOperand = this.buildHierarchyParentResourceIdQuery(resourceIds),
-                            SecondOperand = new QueryData { Operation = QueryData.OperationTypes.BinaryAnd, Name = "HierarchyChildResourceAclFlags", Value = 1.ToString() }
+                            SecondOperand = new QueryData { Operation = QueryData.ValueNumberAnyBitPresentOperation, Name = "HierarchyChildResourceAclFlags", Value = 1.ToString() }
                         };
                         break;
                 }
@@ -236,20 +236,20 @@ namespace welvanix.technologies.report.data
                 // allows any depth.
                 if(hierarchyMaxLevel > 0)
                 {
-                    hierarchyQuery = hierarchyQuery == null ? new QueryData { Operation = QueryData.OperationTypes.LessOrEquals, Name = "HierarchyChildResourceLevelDifference", Value = hierarchyMaxLevel.ToString() } : new QueryData { Operation = QueryData.OperationTypes.LogicalAnd, FirstOperand = hierarchyQuery, SecondOperand = new QueryData { Operation = QueryData.OperationTypes.LessOrEquals, Name = "HierarchyChildResourceLevelDifference", Value = hierarchyMaxLevel.ToString() } };
+                    hierarchyQuery = hierarchyQuery == null ? new QueryData { Operation = QueryData.ValueNumberLessOrEqualOperation, Name = "HierarchyChildResourceLevelDifference", Value = hierarchyMaxLevel.ToString() } : new QueryData { Operation = QueryData.AndOperation, FirstOperand = hierarchyQuery, SecondOperand = new QueryData { Operation = QueryData.ValueNumberLessOrEqualOperation, Name = "HierarchyChildResourceLevelDifference", Value = hierarchyMaxLevel.ToString() } };
                 }
             }
 
             return new StorageQueryData
             {
-                Query = hierarchyQuery == null ? resourceIdQuery : new QueryData { Operation = QueryData.OperationTypes.LogicalOr, FirstOperand = resourceIdQuery, SecondOperand = hierarchyQuery },
+                Query = hierarchyQuery == null ? resourceIdQuery : new QueryData { Operation = QueryData.OrOperation, FirstOperand = resourceIdQuery, SecondOperand = hierarchyQuery },
                 Paging = new QueryResultPagingData { StartIndex = 0, Count = maxResourceCount }
             };
         }
 
         private QueryData buildHierarchyParentResourceIdQuery(HashSet<int> resourceIds)
         {
-            return new QueryData { Operation = QueryData.OperationTypes.IsIn, Name = nameof(ResourceData.HierarchyParentResourceId), Values = resourceIds.Select(id => id.ToString()).ToArray() };
+            return new QueryData { Operation = QueryData.ValueInListOperation, Name = "HierarchyParentResourceId", Values = resourceIds.Select(id => id.ToString()).ToArray() };
         }
 
         /// <summary>
@@ -318,7 +318,7 @@ namespace welvanix.technologies.report.data
             // first available directory attribute.
             this.GroupAccounts = accounts.Where(a => ObjectTypes.IsTypeOf(a.Type, ObjectTypes.Group)).Select(group =>
             {
-                group.Name = !string.IsNullOrEmpty(group.Name) ? group.Name : (group.WellKnownName != null ? this.languageStrings.GetLanguageString(group.WellKnownName, this.cultureInfo) : this.getStringOrNull(group.Properties.GetMandatoryValue("cn", "displayName", "name", "userPrincipalName", "sAMAccountName", "distinguishedName", "objectSid")))!;
+                group.Name = !string.IsNullOrEmpty(group.Name) ? group.Name : (group.WellKnownName != null ? this.languageStrings.GetLanguageString(group.WellKnownName, this.cultureInfo) : this.getStringOrNull(group.Properties.GetMandatoryValue(new[] { "cn", "displayName", "name", "userPrincipalName", "sAMAccountName", "distinguishedName", "objectSid" })))!;
 
                 return group;
             }).Cast<object>().ToList();

@@ -66,7 +66,7 @@ public sealed class ModificationActionsReportDataProviderService : ReportDataPro
                 Query = new QueryData
                 {
                     Name = "ModificationId",
-                    Operation = QueryOperation.EqualsTo,
+                    Operation = QueryData.ValueEqualOperation,
                     Value = modificationId.ToString(),
                 },
             };
@@ -140,7 +140,7 @@ public sealed class ModificationActionsReportDataProviderService : ReportDataPro
                                                                                                      AnalyzerResults = seps.AnalyzerResultCodeStatistics.Select(kvp => new
                                                                                                                                                                         {
                                                                                                                                                                             AnalyzerInformationData = this.analyzerInformationRegistry!
-                                                                                                                                                                                                          .GetAnalyzersInformation(kvp.Key)
+                                                                                                                                                                                                          .GetAnalyzersInformation(new[] { kvp.Key })
                                                                                                                                                                                                           .First(),
                                                                                                                                                                             ResultCodeStatistics = kvp.Value,
                                                                                                                                                                         }).ToArray(),

@@ -60,7 +60,7 @@ namespace welvanix.technologies.report.services
 
       var generationTaskPipelineDefinition = new TaskPipelineDefinitionData
       {
-        PipelineType = (int)PipelineProcessType.Report,
+        PipelineType = 4, // report pipeline (1 analysis, 2 modification)
         Name = global::welvanix.technologies.report.constants.LanguageString.taskpipeline_item_report_name.ToLanguageString(),
         Description = global::welvanix.technologies.report.constants.LanguageString.taskpipeline_item_report_description.ToLanguageString(),
         Tasks = new[] { generationTaskItemConfiguration }

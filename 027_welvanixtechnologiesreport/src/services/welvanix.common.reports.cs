@@ -10,6 +10,7 @@ using Syncfusion.Pdf;
 using Syncfusion.XlsIO;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.expressions;
 using welvanix.core.framework.data.localization;
@@ -506,10 +507,10 @@ namespace welvanix.technologies.report.services
             // Fallback chain: Name first, then the reference Ids in the order email local part,
             // OpenID subject, Windows SID, NT account, then any reference, then the default name,
             // and finally "<unknown>".
-            return ( account?.Name ) ?? ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == (int)AccountReferenceType.EmailLocalPart ) )?.Id ) ??
-                   ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == (int)AccountReferenceType.OpenIdSubject ) )?.Id ) ??
-                   ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == (int)AccountReferenceType.WindowsSid ) )?.Id ) ??
-                   ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == (int)AccountReferenceType.NtAccount ) )?.Id ) ??
+            return ( account?.Name ) ?? ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == AccountReferenceTypes.MailType ) )?.Id ) ??
+                   ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == AccountReferenceTypes.GuidType ) )?.Id ) ??
+                   ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == AccountReferenceTypes.SidType ) )?.Id ) ??
+                   ( ( account?.AccountReferences.FirstOrDefault( ar => ar.Type == AccountReferenceTypes.NameType ) )?.Id ) ??
                    ( account?.AccountReferences.FirstOrDefault()?.Id ) ?? defaultName ?? "<unknown>";
         }
 
