@@ -11,6 +11,7 @@ using Moq;
 using UglyToad.PdfPig;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.constants.tasks;
+using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.interfaces.services;
@@ -24,6 +25,7 @@ using welvanix.core.framework.services.io;
 using welvanix.core.framework.services.localization;
 using welvanix.core.framework.services.serialization;
 using welvanix.core.framework.interfaces.environment;
+using welvanix.core.framework.interfaces.timer;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.accounts;
@@ -68,8 +70,8 @@ namespace Backend.Tests.p027
                     return true;
                 });
             var accountCache = new Mock<IAccountCache>();
-            accountCache.Setup(c => c.GetAccountsByReference(It.IsAny<DateTime>(), It.IsAny<AccountReferenceData[]>())).Returns(new[] { Alice });
-            accountCache.Setup(c => c.GetAccountByReference(It.IsAny<DateTime>(), It.IsAny<AccountReferenceData>())).Returns(Alice);
+            accountCache.Setup(c => c.GetAccountsByReference(It.IsAny<DateTime>(), It.IsAny<AccountReferenceData[]>(), It.IsAny<bool>())).Returns(new[] { Alice });
+            accountCache.Setup(c => c.GetAccountByReference(It.IsAny<DateTime>(), It.IsAny<AccountReferenceData>(), It.IsAny<bool>())).Returns(Alice);
             var reportStorage = new Mock<IReportStorage>();
             reportStorage.Setup(s => s.WriteReport(It.IsAny<ReportData>())).Callback<ReportData>(host.StoredReports.Add);
 
@@ -83,6 +85,7 @@ namespace Backend.Tests.p027
             register(host.ServiceManager, resourceStorage.Object);
             register(host.ServiceManager, accountCache.Object);
             register(host.ServiceManager, reportStorage.Object);
+            register(host.ServiceManager, new Mock<IIntervalElapsed>().Object);
             // Every other feature the report services ask for (remote storages and registries) is an empty mock.
             foreach (var type in features.OfType<Service>().SelectMany(s => s.GetRequiredFeatures(RunLevel.Terminate)).Distinct().ToArray())
                 if (typeof(ServiceManager).GetMethod(nameof(ServiceManager.GetFeature)).MakeGenericMethod(type).Invoke(host.ServiceManager, new object[] { false, false }) == null)
