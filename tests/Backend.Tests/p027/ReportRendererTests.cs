@@ -26,6 +26,7 @@ using welvanix.core.framework.services.localization;
 using welvanix.core.framework.services.serialization;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.timer;
+using welvanix.core.framework.interfaces.tasks;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.accounts;
@@ -46,6 +47,7 @@ namespace Backend.Tests.p027
         {
             public ServiceManager ServiceManager;
             public readonly List<ReportData> StoredReports = new List<ReportData>();
+            public readonly List<TaskConfigurationData> SavedTasks = new List<TaskConfigurationData>();
             public ReportCreationTaskExecutorService TaskExecutor;
         }
 
@@ -79,12 +81,16 @@ namespace Backend.Tests.p027
                 new CurrentTimeService(), new JsonObjectSerializerService(), new LanguageStringsService(), new InMemoryMessageBusService() };
             features.AddRange(new welvanix.core.framework.report.plugins.ReportTaskEnginePlugin().GetPluginServices(features));
             features.AddRange(new welvanix.technologies.report.plugins.ReportTaskEnginePlugin().GetPluginServices(features));
+            features.AddRange(new welvanix.technologies.report.plugins.ReportControllerPlugin().GetPluginServices(features));
+            var taskConfigurationStorage = new Mock<ITaskConfigurationStorage>();
+            taskConfigurationStorage.Setup(s => s.SaveNewTasks(It.IsAny<TaskConfigurationData[]>())).Callback<TaskConfigurationData[]>(host.SavedTasks.AddRange);
             host.TaskExecutor = features.OfType<ReportCreationTaskExecutorService>().Single();
             host.ServiceManager = new ServiceManager(features.ToArray());
             register(host.ServiceManager, applicationPath.Object);
             register(host.ServiceManager, resourceStorage.Object);
             register(host.ServiceManager, accountCache.Object);
             register(host.ServiceManager, reportStorage.Object);
+            register(host.ServiceManager, taskConfigurationStorage.Object);
             register(host.ServiceManager, new Mock<IIntervalElapsed>().Object);
             // Every other feature the report services ask for (remote storages and registries) is an empty mock.
             foreach (var type in features.OfType<Service>().SelectMany(s => s.GetRequiredFeatures(RunLevel.Terminate)).Distinct().ToArray())
@@ -174,6 +180,31 @@ namespace Backend.Tests.p027
             Assert.Equal(TaskStates.Failed, result.TaskState);
             Assert.Equal(Guid.Empty, value.ReportId);
             Assert.Contains("missing.docx", (string)value.ErrorMessage.Parameters[0]);
+        }
+
+        [Fact]
+        public void AvailableConfigurationsComeFromTheReportConfiguration()
+        {
+            var configurations = start().ServiceManager.GetFeature<IReportInformation>().GetAvailableReportConfigurations("resourcesAccessControlLists");
+
+            Assert.Contains(configurations, c => c.CultureName == "en-US" && c.ReportFormat == "xlsx" && !c.ConvertToPdf);
+            Assert.Contains(configurations, c => c.CultureName == "en-US" && c.ReportFormat == "xlsx" && c.ConvertToPdf);
+        }
+
+        [Fact]
+        public void ScheduledReportBecomesATaskPipeline()
+        {
+            var host = start();
+            var reportTask = new ReportTaskConfigurationData { ReportConfiguration = configuration("xlsx", false), TaskSchedule = new TaskScheduleData { StartUtcTime = DateTime.UtcNow } };
+
+            var pipelineId = host.ServiceManager.GetFeature<IReportController>().ScheduleReportGeneration(reportTask);
+
+            var task = Assert.Single(host.SavedTasks);
+            Assert.Equal("welvanix.taskPipeline", task.TaskTypeId);
+            Assert.Equal(1, task.Priority);
+            var pipeline = (TaskPipelineTaskParameter)task.Parameter;
+            Assert.Equal(pipelineId, pipeline.TaskPipelineId);
+            Assert.Equal("welvanix.tasks.report.creation", Assert.Single(pipeline.Definition.Tasks).Configuration.TaskTypeId);
         }
     }
 }
