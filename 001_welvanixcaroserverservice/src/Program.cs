@@ -3,25 +3,17 @@ using System.Collections.Generic;
 using welvanix.core.framework;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.services;
-using welvanix.core.framework.services.boot;
-using welvanix.core.framework.services.configuration.baseService;
 using welvanix.core.framework.services.logging.local;
 using welvanix.core.framework.services.logging.local.console;
 using welvanix.core.framework.services.logging.local.file;
 using welvanix.core.framework.services.program;
-using welvanix.core.framework.services.proxy;
 using welvanix.core.framework.services.serialization;
 using welvanix.core.services.baseConfiguration;
 using welvanix.core.services.controller;
 using welvanix.core.services.logging;
 using welvanix.core.services.netMQBroker;
-using welvanix.core.services.netMQBroker.client;
-using welvanix.core.services.netMQBroker.@interface;
 using welvanix.core.services.taskAgent;
 using welvanix.core.services.taskEngine;
-using welvanix.core.services.taskEngine.job;
-using welvanix.core.services.taskEngine.ui;
-using welvanix.core.services.taskEngine.ui.request;
 using welvanix.suite.service;
 
 namespace welvanix.caro.server.service

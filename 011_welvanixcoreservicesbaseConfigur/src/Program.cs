@@ -52,10 +52,10 @@ namespace welvanix.core.services.baseConfiguration
             x.AddRange(FrameworkServiceClusters.RemoteLoggingServices);
 
             //Add the System Health Service so we can see who is up
-            x.Add(new SystemHealthClientService(OrderedServiceInitializationLevel.Communications));
+            x.Add(new SystemHealthClientService(4));
             // Health reporting and remote control are both given the Communications initialization
             // level.
-            x.Add(new SystemControlService(OrderedServiceInitializationLevel.Communications));
+            x.Add(new SystemControlService(4));
 
             x.Add(new ProgramService(true));
 

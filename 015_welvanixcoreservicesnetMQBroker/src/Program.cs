@@ -52,10 +52,10 @@ namespace welvanix.core.services.netMQBroker
             result.Add(new SystemControlService(2));
 
             // One shared log rather than one per instance, kept in the "-broker" subfolder.
-            result.Add(new FileLoggerService(instanceSpecificLog: false, aSubFolderPath: "-broker"));
+            result.Add(new FileLoggerService(appendPid: false, nameExtension: "-broker"));
 
             // No broker object is passed, and this broker is not set as the primary one.
-            result.Add(new NetMQBrokerService(broker: null, setAsPrimaryNetMQBroker: false));
+            result.Add(new NetMQBrokerService(netMQBroker: null));
 
             result.Add(new ProgramService(true));
 

@@ -9,6 +9,7 @@ using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.services.program;
 using welvanix.core.framework.services.system;
 using welvanix.core.framework.services.tasks.taskAgent;
+using welvanix.core.framework.services.tasks.taskEngine;
 
 namespace welvanix.core.services.taskAgent
 {

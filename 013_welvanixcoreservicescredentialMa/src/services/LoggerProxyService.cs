@@ -11,7 +11,7 @@ namespace welvanix.core.services.credentialManager.services {
   /// </summary>
   [SuppressTracing]
   public sealed class LoggerProxyService : Service, ILogger {
-    [InjectedService(RunLevel.Essential)]
+    [InjectedService(RunLevel.Load)]
     private IProxy proxy;
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace welvanix.core.services.credentialManager.services {
   public sealed class ProxyProgramService : Service, IProgram {
     public bool IsServiceProgram => false;
 
-    [InjectedService(RunLevel.Essential)]
+    [InjectedService(RunLevel.Run)]
     private IThreadCreator threadCreator;
 
     /// <summary>

@@ -21,7 +21,7 @@ namespace welvanix.core.services.credentialManager.services {
     public ILogger Logger { get; private set; }
 
     private int intervalHandle;
-    [InjectedService(RunLevel.Essential)] private IIntervalElapsed intervalElapsed;
+    [InjectedService(RunLevel.Load)] private IIntervalElapsed intervalElapsed;
 
     protected override void Load() {
       base.Load();
@@ -61,7 +61,7 @@ namespace welvanix.core.services.credentialManager.services {
           ServiceManager temporaryServiceManager = new ServiceManager(myServices.ToArray()) { Name = "CredentialManager" };
           // The manager is kept only if it reaches Default; otherwise it is exited so partly
           // started services are released.
-          if (temporaryServiceManager.RunServices(RunLevel.Default)) {
+          if (temporaryServiceManager.RunServices(RunLevel.Run)) {
             proxyServiceManager = temporaryServiceManager;
             Logger = proxyServiceManager.GetFeature<ILogger>();
           } else {
@@ -71,7 +71,7 @@ namespace welvanix.core.services.credentialManager.services {
           proxyServiceManager = null;
           Logger = null;
         }
-      } else if (proxyServiceManager.CurrentRunLevel > RunLevel.Default) {
+      } else if (proxyServiceManager.CurrentRunLevel > RunLevel.Run) {
         proxyServiceManager.RunServices(RunLevel.Exit);
         proxyServiceManager = null;
         Logger = null;
