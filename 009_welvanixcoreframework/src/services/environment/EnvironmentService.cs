@@ -122,7 +122,8 @@ namespace welvanix.core.framework.services.environment
         /// </value>
         public bool UserInteractive
         {
-            get { return System.Environment.UserInteractive; }
+            // Mono reports false always; on Unix a program reads its console (Enter, end of input or its parent's newline).
+            get { return System.Environment.UserInteractive || IsUnixPlatform; }
         }
 
         /// <summary>

@@ -66,7 +66,12 @@ namespace welvanix.core.framework.services.program
                 {
                     try
                     {
-                        Process.GetProcessById(parentPid).WaitForExit();
+                        var parentProcess = Process.GetProcessById(parentPid);
+                        parentProcess.WaitForExit();
+
+                        // Mono returns from WaitForExit at once for a process that is not its child.
+                        while (!parentProcess.HasExited)
+                            Thread.Sleep(500);
                     }
                     finally
                     {

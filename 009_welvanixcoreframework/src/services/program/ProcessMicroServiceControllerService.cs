@@ -160,16 +160,15 @@ namespace welvanix.core.framework.services.program
             {
                 var currentProcessId = Process.GetCurrentProcess().Id;
 
-                var installPath = this.applicationPathService.InstallationBinaryPath.TrimEnd('\\');
+                var installPath = this.applicationPathService.InstallationBinaryPath.TrimEnd('\\', '/');
 
                 var processes =
                     Process
                         .GetProcesses()
                         .Where(process =>
                                process.Id != currentProcessId &&
-                               process.ProcessName.StartsWith("welvanix.", StringComparison.OrdinalIgnoreCase) &&
-                               !string.IsNullOrEmpty(process.MainModule?.FileName) &&
-                               (Path.GetDirectoryName(process.MainModule!.FileName)?.Equals(installPath, StringComparison.OrdinalIgnoreCase) ?? false))
+                               Path.GetFileName(programFileName(process)).StartsWith("welvanix.", StringComparison.OrdinalIgnoreCase) &&
+                               (Path.GetDirectoryName(programFileName(process))?.Equals(installPath, StringComparison.OrdinalIgnoreCase) ?? false))
                         .ToArray();
 
                 // Kills run in parallel; a single failure, such as a process that has already
@@ -190,6 +189,18 @@ namespace welvanix.core.framework.services.program
             {
                 LogError(ex.Message);
             }
+        }
+
+        private static string programFileName(Process process)
+        {
+            if (process.ProcessName.StartsWith("welvanix.", StringComparison.OrdinalIgnoreCase))
+                return process.MainModule?.FileName ?? string.Empty;
+
+            // Under Mono a program runs as mono-sgen; its own file is the first .exe of its command line.
+            if (process.ProcessName.StartsWith("mono", StringComparison.Ordinal) && File.Exists($"/proc/{process.Id}/cmdline"))
+                return File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0').FirstOrDefault(argument => argument.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ?? string.Empty;
+
+            return string.Empty;
         }
 
         /// <summary>

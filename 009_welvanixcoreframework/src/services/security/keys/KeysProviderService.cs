@@ -4,6 +4,7 @@ using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.security;
 using Microsoft.Win32;
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -16,6 +17,8 @@ namespace welvanix.core.framework.services.security.keys
         [InjectedService(RunLevel.Load)] private ICipher cipher;
 
         private string masterKey;
+
+        private static readonly bool isUnix = Environment.OSVersion.Platform == PlatformID.Unix;
 
         /// <summary>
         /// A missing key is created on first request and stored enciphered with the master key, so
@@ -77,7 +80,8 @@ namespace welvanix.core.framework.services.security.keys
             using (RegistryKey product = company.CreateSubKey(applicationInfo.ProductName))
             using (RegistryKey keysRoot = product.CreateSubKey("keys"))
             {
-                keysRoot.SetValue(name, key, RegistryValueKind.String);
+                // Mono's registry file (XML) does not keep control characters and lone surrogates: there the key is stored as hex.
+                keysRoot.SetValue(name, isUnix ? string.Concat(key.Select(c => ((int)c).ToString("x4"))) : key, RegistryValueKind.String);
             }
         }
 
@@ -93,7 +97,8 @@ namespace welvanix.core.framework.services.security.keys
                 {
                     // Any missing registry level throws a NullReferenceException here, which the
                     // catch turns into null so the caller creates the key.
-                    return (string) keysRoot.GetValue(name);
+                    var key = (string) keysRoot.GetValue(name);
+                    return isUnix && key != null ? new string(Enumerable.Range(0, key.Length / 4).Select(i => (char)Convert.ToInt32(key.Substring(i * 4, 4), 16)).ToArray()) : key;
                 }
             }
             catch (Exception ex)
