@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -17,14 +18,23 @@ public sealed class BuildInformationService : Service, IBuildInformation
 		return assemblyBuildTimes.GetOrAdd(assembly, (Assembly a) =>
 		{
 			var nativeModuleBaseAddress = Marshal.GetHINSTANCE(a.ManifestModule);
+			int secondsSince1970;
 
 			if (nativeModuleBaseAddress == new IntPtr(-1))
 			{
-				throw new Exception("Failed to get HINSTANCE.");
+				// Mono maps no image of the assembly: the link time is read from its file, at the same offsets.
+				if (string.IsNullOrEmpty(a.Location))
+					throw new Exception("Failed to get HINSTANCE.");
+
+				var image = File.ReadAllBytes(a.Location);
+				secondsSince1970 = BitConverter.ToInt32(image, BitConverter.ToInt32(image, 0x3c) + 8);
+			}
+			else
+			{
+				int peHeader = Marshal.ReadInt32(nativeModuleBaseAddress, 0x3c);
+				secondsSince1970 = Marshal.ReadInt32(nativeModuleBaseAddress, peHeader + 8);
 			}
 
-			int peHeader = Marshal.ReadInt32(nativeModuleBaseAddress, 0x3c);
-			int secondsSince1970 = Marshal.ReadInt32(nativeModuleBaseAddress, peHeader + 8);
 			DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			return TimeZoneInfo.ConvertTimeFromUtc(epoch.AddSeconds(secondsSince1970), TimeZoneInfo.Utc);
 		});

@@ -560,7 +560,7 @@ public sealed class NetMQBrokerService
 
             if (socket != null
                 && socket.Connected
-                && socket.IsBound)
+                && (socket.IsBound || socket.LocalEndPoint != null)) // Mono leaves IsBound false on accepted sockets
             {
                 infoBuilder
                     .Append($"Initialize client connection from {socket.RemoteEndPoint}:");
