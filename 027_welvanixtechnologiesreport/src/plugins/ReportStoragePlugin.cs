@@ -1,4 +1,3 @@
-using welvanix.core.framework.data.ftp;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.services;
 using welvanix.technologies.report.constants;
@@ -27,7 +26,7 @@ namespace welvanix.technologies.report.plugins
         {
             // The workflow must be registered before tasks of this type run, so it happens while
             // services are gathered.
-            GetService<welvanix.core.framework.interfaces.tasks.ITaskWorkflowRegistry>(services).RegisterTaskWorkflow(ReportTaskTypes.ReportCreationTaskTypeId, new ReportCreationTaskWorkflow());
+            services.GetService<welvanix.core.framework.interfaces.tasks.ITaskWorkflowRegistry>().RegisterTaskWorkflow(ReportTaskTypes.ReportCreationTaskTypeId, new ReportCreationTaskWorkflow());
 
             return
             [

@@ -10,6 +10,7 @@ using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.extensions;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.technologies.report.constants;
 using welvanix.technologies.report.data;
 
 namespace welvanix.technologies.report.services
@@ -20,10 +21,10 @@ namespace welvanix.technologies.report.services
   /// </summary>
   public sealed class ResourceAccessControlListsReportDataProviderService : ReportDataProviderService
   {
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ICurrentTime currentTime;
 
     public override string ReportType => "resourcesAccessControlLists";

@@ -22,10 +22,7 @@ public sealed class BuildInformationService : Service, IBuildInformation
 
 			if (nativeModuleBaseAddress == new IntPtr(-1))
 			{
-				// Mono maps no image of the assembly: the link time is read from its file, at the same offsets.
-				if (string.IsNullOrEmpty(a.Location))
-					throw new Exception("Failed to get HINSTANCE.");
-
+				// Mono maps no native image (GetHINSTANCE gives -1): the same PE header field is read from the file.
 				var image = File.ReadAllBytes(a.Location);
 				secondsSince1970 = BitConverter.ToInt32(image, BitConverter.ToInt32(image, 0x3c) + 8);
 			}
@@ -34,7 +31,6 @@ public sealed class BuildInformationService : Service, IBuildInformation
 				int peHeader = Marshal.ReadInt32(nativeModuleBaseAddress, 0x3c);
 				secondsSince1970 = Marshal.ReadInt32(nativeModuleBaseAddress, peHeader + 8);
 			}
-
 			DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			return TimeZoneInfo.ConvertTimeFromUtc(epoch.AddSeconds(secondsSince1970), TimeZoneInfo.Utc);
 		});
