@@ -26,10 +26,9 @@ namespace Backend.Tests.p009
             var listed = new CoreStoragePlugin();
             var plugins = MainProgram<IStoragePlugin>.FindPlugins(new IFeature[] { listed, new ListedStoragePlugin() }, Path.GetDirectoryName(typeof(MainProgramTests).Assembly.Location));
 
-            Assert.Same(listed, plugins[0]);
-            Assert.IsType<ListedStoragePlugin>(plugins[1]);
+            Assert.Same(listed, Assert.Single(plugins, plugin => plugin is CoreStoragePlugin));
+            Assert.Single(plugins, plugin => plugin is ListedStoragePlugin);
             Assert.Contains(plugins, plugin => plugin is TaskPipelineStoragePlugin);
-            Assert.Single(plugins, plugin => plugin is CoreStoragePlugin);
             Assert.Equal(plugins.Select(plugin => plugin.InitializationRank).OrderBy(rank => rank), plugins.Select(plugin => plugin.InitializationRank));
             Assert.Empty(MainProgram<INoPlugin>.FindPlugins(new IFeature[] { listed }, Path.GetDirectoryName(typeof(MainProgramTests).Assembly.Location)));
         }
