@@ -27,19 +27,19 @@ namespace welvanix.technologies.core.services.analysis
 
 		private readonly System.Collections.Concurrent.ConcurrentDictionary<string, AnalyzerInformationData> information = new System.Collections.Concurrent.ConcurrentDictionary<string, welvanix.technologies.core.data.analyzer.AnalyzerInformationData>();
 
-		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
+		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Startup)]
 		private welvanix.technologies.core.interfaces.analysis.IAnalyzerStorage analyzerStorage;
 
-		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Initialize)]
+		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		private welvanix.core.framework.interfaces.configuration.IApplicationConfiguration applicationConfiguration;
 
-		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Initialize)]
+		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		private welvanix.core.framework.interfaces.environment.IApplicationPath applicationPath;
 
-		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Initialize)]
+		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		private welvanix.core.framework.interfaces.io.IFileSystem fileSystem;
 
-		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Initialize)]
+		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		private welvanix.core.framework.interfaces.communication.IRpcFeatureRegistration rpcFeatureRegistration;
 
 		/// <summary>

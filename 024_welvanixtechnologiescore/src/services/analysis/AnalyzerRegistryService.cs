@@ -17,7 +17,7 @@ namespace welvanix.technologies.core.services.analysis
 	{
 		private readonly System.Collections.Concurrent.ConcurrentDictionary<string, IAnalyzer> analyzers = new System.Collections.Concurrent.ConcurrentDictionary<string, IAnalyzer>();
 
-		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
+		[welvanix.core.framework.attributes.InjectedService(welvanix.core.framework.constants.services.RunLevel.Startup)]
 		private welvanix.technologies.core.interfaces.analysis.IAnalyzerInformationRegistry analyzerInformationRegistry;
 
 		public void RegisterAnalyzer(string analyzerId, IAnalyzer analyzer)
