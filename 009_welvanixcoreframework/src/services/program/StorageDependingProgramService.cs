@@ -78,6 +78,10 @@ namespace welvanix.core.framework.services.program
             {
                 return false;
             }
+            catch (TimeoutException)
+            {
+                return false;
+            }
         }
     }
 }
