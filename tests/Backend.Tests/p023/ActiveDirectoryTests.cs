@@ -9,6 +9,7 @@ using System.Threading;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.services.serialization;
+using welvanix.technologies.activeDirectory.constants;
 using welvanix.technologies.activeDirectory.plugins;
 using welvanix.technologies.activeDirectory.services;
 using welvanix.technologies.core.data.modification;
@@ -37,7 +38,8 @@ namespace Backend.Tests.p023
         [Fact]
         public void InMemoryScanGivesEntriesMembersAndAcls()
         {
-            var resources = ConnectorScan.Walk(start(inMemory()), 1, "LDAP://test.local/DC=test,DC=local").ToDictionary(r => r.Name);
+            var activeDirectory = inMemory();
+            var resources = ConnectorScan.Walk(start(activeDirectory), 1, "LDAP://test.local/DC=test,DC=local").ToDictionary(r => r.Name);
 
             Assert.Equal(new[] { "alice", "bob", "Staff", "team", "test" }, resources.Keys.OrderBy(n => n));
             Assert.Equal(ObjectTypes.DirectoryGroup, resources["team"].ObjectType);
@@ -45,6 +47,10 @@ namespace Backend.Tests.p023
             Assert.Equal("CN=alice," + Staff, resources["team"].Properties.Single(p => p.Name == "member").Values.Single());
             Assert.Equal(3, resources["alice"].Acl.Aces.Length);
             Assert.Equal("S-1-5-21-1-2-3-512", resources["Staff"].Acl.OwnerAccountReference.Id);
+            // The schema names that ACEs refer to by GUID.
+            var schema = activeDirectory.GetTechnologyConfiguration(null, null).ConfigurationValues;
+            Assert.Equal("User-Force-Change-Password", schema.Single(v => v.ScopeId == ActiveDirectoryConfigurationScopeIds.ExtendedRightNames && v.ValueId == "00299570-246d-11d0-a768-00aa006e0529").Value);
+            Assert.Equal("member", schema.Single(v => v.ScopeId == ActiveDirectoryConfigurationScopeIds.PropertyNames && v.ValueId == "bf9679c0-0de6-11d0-a285-00aa003049e2").Value);
         }
 
         [Fact]
