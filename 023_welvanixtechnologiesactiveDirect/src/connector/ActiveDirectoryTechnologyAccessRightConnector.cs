@@ -42,7 +42,7 @@ public sealed class ActiveDirectoryTechnologyAccessRightConnector : Service, ITe
 																														{
 																															(categories, ace) => ace.Rights.Equals("983551")                                    &&
 																																				categories.TryGetValue("common.fullControl", out var category) ? category.Id : 0,
-																															(categories, ace) => ace.Rights.Equals("131092") && ace.HierarchyFlags == 9 &&
+																															(categories, ace) => ace.Rights.Equals("131092") && ace.HierarchyFlags == 11 &&
 																																				categories.TryGetValue("common.readOnly", out var category) ? category.Id    : 0,
 																															(categories, ace) => ace.Rights.Equals("40")                         &&
 																																				categories.TryGetValue("common.writeOnly", out var category) ? category.Id : 0,

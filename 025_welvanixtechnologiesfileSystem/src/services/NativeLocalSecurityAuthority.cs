@@ -102,9 +102,9 @@ namespace welvanix.technologies.fileSystem.services
         }
 
         private string[] getMembers(string groupName) =>
-            netEnum<IntPtr, string>((out IntPtr buffer, out int read, out int total, ref int resume) =>
+            netEnum<LocalGroupMembersInfo0, string>((out IntPtr buffer, out int read, out int total, ref int resume) =>
                     NetLocalGroupGetMembers(ServerName, groupName, 0, out buffer, MaxPreferredLength, out read, out total, ref resume),
-                sid => new SecurityIdentifier(sid).Value);
+                member => new SecurityIdentifier(member.Sid).Value);
 
         private string lookupSid(string accountName)
         {
@@ -182,6 +182,12 @@ namespace welvanix.technologies.fileSystem.services
         {
             public string Name;
             public string Comment;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct LocalGroupMembersInfo0
+        {
+            public IntPtr Sid;
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

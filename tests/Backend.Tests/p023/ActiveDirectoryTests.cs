@@ -94,8 +94,8 @@ namespace Backend.Tests.p023
                 $"dn: CN=alice,{Staff}\nobjectClass: user\ncn: alice\nsn: A\nsAMAccountName: alice\n\n" +
                 $"dn: CN=bob,{Staff}\nobjectClass: user\ncn: bob\nsn: B\nsAMAccountName: bob\n\n" +
                 $"dn: CN=team,{Staff}\nobjectClass: group\ncn: team\nsAMAccountName: team\nmember: CN=alice,{Staff}\n");
-            Process.Start(new ProcessStartInfo("slapadd", $"-f {directory}/slapd.conf -l {directory}/data.ldif") { UseShellExecute = false }).WaitForExit();
-            using var slapd = Process.Start(new ProcessStartInfo("slapd", $"-f {directory}/slapd.conf -h ldap://127.0.0.1:{port}/ -d 0") { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo("/usr/sbin/slapadd", $"-f {directory}/slapd.conf -l {directory}/data.ldif") { UseShellExecute = false }).WaitForExit();
+            using var slapd = Process.Start(new ProcessStartInfo("/usr/sbin/slapd", $"-f {directory}/slapd.conf -h ldap://127.0.0.1:{port}/ -d 0") { UseShellExecute = false });
             try
             {
                 for (var tries = 0; !connects(port) && tries < 100; tries++) Thread.Sleep(100);
