@@ -1,4 +1,3 @@
-using welvanix.core.framework.interfaces.tasks.data;
 
 namespace welvanix.core.storages.mssql.data
 {

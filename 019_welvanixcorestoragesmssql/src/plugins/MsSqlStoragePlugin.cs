@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
+using welvanix.core.framework.data.database;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.claim;
 using welvanix.core.framework.interfaces.database;
@@ -76,7 +77,7 @@ namespace welvanix.core.storages.mssql.plugins
 
             // Schemas are registered with priorities 0, 1 and 2, so core comes before tasks and
             // tasks before scripts wherever the manager orders by priority.
-            dataBaseSchemaManager.RegisterSchema(new DataBaseSchemaData
+            dataBaseSchemaManager.RegisterSchema([new DataBaseSchemaData
                                                  {
                                                      SchemaId = "core",
                                                      Priority = 0
@@ -90,7 +91,7 @@ namespace welvanix.core.storages.mssql.plugins
                                                  {
                                                      SchemaId = "scripts",
                                                      Priority = 2
-                                                 });
+                                                 }]);
 
             var coreTasksV2SchemaConverter = new CoreTasksV2SchemaConverter();
 

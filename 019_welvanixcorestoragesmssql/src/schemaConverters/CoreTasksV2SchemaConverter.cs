@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.database;
 using welvanix.core.framework.data.localization;
@@ -12,6 +13,7 @@ using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.serialization;
 using welvanix.core.framework.services;
+using welvanix.core.storages.mssql.constants;
 using welvanix.core.storages.mssql.extensions;
 
 #pragma warning disable 0618
@@ -186,13 +188,13 @@ namespace welvanix.core.storages.mssql.schemaConverters
             taskPipeline.taskStatusMessages.TryGetValue(task.TaskId, out var statusMessage);
             // The checks run in priority order: a failed previous result wins over finished,
             // finished wins over started, and anything else is pending.
-            var taskState = task.Configuration.PreviousResult?.TaskState == ExecutionState.Failed
-                ? (int)TaskStatusState.Failed
+            var taskState = task.Configuration.PreviousResult?.TaskState == TaskStates.Failed
+                ? ExecutionStates.Failed
                 : taskPipeline.finishedTaskIds.Contains(task.TaskId)
-                    ? (int)TaskStatusState.Completed
+                    ? ExecutionStates.Succeeded
                     : taskPipeline.startedTaskIds.Contains(task.TaskId)
-                        ? (int)TaskStatusState.Executing
-                        : (int)TaskStatusState.Pending;
+                        ? ExecutionStates.Executing
+                        : ExecutionStates.Waiting;
 
             commandText.AppendLine(
                 "INSERT INTO [tasks].[_pipeline_tasks] ([_pipeline_id], [_task_id], [_name], [_description], [_ratio], [_state], [_configuration], [_status_message]) " +
@@ -204,12 +206,12 @@ namespace welvanix.core.storages.mssql.schemaConverters
             if (taskPipeline.taskObjectWarnings.TryGetValue(task.TaskId, out var objectWarnings)
                 && objectWarnings.Count > 0)
             {
-                buildTaskObjectMessagesCommandText(objectSerializer, hashing, objectWarnings, (int)StatusMessageSeverity.Warning, commandText);
+                buildTaskObjectMessagesCommandText(objectSerializer, hashing, objectWarnings, MessageSeverities.Warning, commandText);
             }
 
             if (taskPipeline.taskObjectErrors.TryGetValue(task.TaskId, out var objectErrors) && objectErrors.Count > 0)
             {
-                buildTaskObjectMessagesCommandText(objectSerializer, hashing, objectErrors, (int)StatusMessageSeverity.Error, commandText);
+                buildTaskObjectMessagesCommandText(objectSerializer, hashing, objectErrors, MessageSeverities.Error, commandText);
             }
         }
 

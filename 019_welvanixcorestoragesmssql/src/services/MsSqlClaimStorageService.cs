@@ -21,7 +21,7 @@ namespace welvanix.core.storages.mssql.services {
 	/// </summary>
 	public sealed class MsSqlClaimStorageService : MsSqlCoreBaseStorageService, IClaimStorage {
 
-		[InjectedService(RunLevel.Device)]
+		[InjectedService(RunLevel.Load)]
 		private INotification notification = null;
 
 

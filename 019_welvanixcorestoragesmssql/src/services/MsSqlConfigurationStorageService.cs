@@ -18,7 +18,7 @@ namespace welvanix.core.storages.mssql.services {
 	/// </summary>
 	public sealed class MsSqlConfigurationStorageService : MsSqlCoreBaseStorageService, IConfigurationStorage {
 
-		[InjectedService(RunLevel.Pod)]
+		[InjectedService(RunLevel.Load)]
 		private INotification notification = null;
 
 
@@ -27,7 +27,7 @@ namespace welvanix.core.storages.mssql.services {
 		public string[] GetValuePathChildrenNames(int scopeId, int categoryId, int ownerId, string name) {
 			// Below the Framework run level the database services may not be injected yet, so
 			// reads answer empty or with the default.
-			if (ServiceManager.CurrentRunLevel < RunLevel.Framework) {
+			if (ServiceManager.CurrentRunLevel < RunLevel.Startup) {
 				return Array.Empty<string>();
 			}
 
@@ -48,7 +48,7 @@ namespace welvanix.core.storages.mssql.services {
 		}
 
 		public object GetValue(int scopeId, int categoryId, int ownerId, string name, object defaultValue) {
-			if (ServiceManager.CurrentRunLevel < RunLevel.Framework) {
+			if (ServiceManager.CurrentRunLevel < RunLevel.Startup) {
 				return defaultValue;
 			}
 
@@ -70,7 +70,7 @@ namespace welvanix.core.storages.mssql.services {
 		}
 
 		public object[] GetValues(int scopeId, int categoryId, int ownerId, string name, object[] defaultValue) {
-			if (ServiceManager.CurrentRunLevel < RunLevel.Framework) {
+			if (ServiceManager.CurrentRunLevel < RunLevel.Startup) {
 				return defaultValue;
 			}
 

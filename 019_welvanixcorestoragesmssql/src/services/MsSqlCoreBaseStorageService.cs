@@ -14,7 +14,6 @@ using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.serialization;
 using welvanix.core.framework.interfaces.threads;
 using welvanix.core.framework.services;
-using welvanix.core.framework.util;
 
 // ReSharper disable once CheckNamespace
 namespace welvanix.core.storages.mssql.services {
@@ -28,31 +27,31 @@ namespace welvanix.core.storages.mssql.services {
 		private readonly Dictionary<string, string> persistenceTypeReplacements = new Dictionary<string, string>();
 
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Startup)]
 		protected ICurrentTime currentTime = null;
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Startup)]
 		protected IHashing hashing = null;
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Startup)]
 		protected ICertificates certificates = null;
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Startup)]
 		protected ICipher cipher = null;
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Startup)]
 		protected IDataBaseCommandExecution dataBaseCommandExecution = null;
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Startup)]
 		protected IObjectSerializer objectSerializer = null;
 
-		[InjectedService(RunLevel.Framework)]
+		[InjectedService(RunLevel.Startup)]
 		protected IThreadPool threadPool = null;
 
-		[InjectedService(RunLevel.Pod)]
+		[InjectedService(RunLevel.Load)]
 		private IRpcFeatureRegistration rpcFeatureRegistration = null;
 
-		[InjectedService(RunLevel.Directory)]
+		[InjectedService(RunLevel.Startup)]
 		private ISerializedTypeRegistry serializedTypeRegistry = null;
 
 

@@ -5,6 +5,7 @@ using System.Linq;
 
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.claim;
@@ -20,7 +21,7 @@ namespace welvanix.core.storages.mssql.services {
 	/// </summary>
 	public sealed class MsSqlCredentialStorageService : MsSqlCoreBaseStorageService, ICredentialStorage {
 
-		[InjectedService(RunLevel.Pod)]
+		[InjectedService(RunLevel.Load)]
 		private INotification notification = null;
 
 
@@ -33,8 +34,8 @@ namespace welvanix.core.storages.mssql.services {
 				{ "@AccountReferenceType", loginCredential.AccountReferenceType },
 				{ "@AccountReferenceClaim", loginCredential.AccountReferenceClaim ?? (object)DBNull.Value },
 				{ "@Password", loginCredential.Password?.Data ?? (object)DBNull.Value },
-				{ "@SidAccountReferenceType", (int)AccountReferenceTypes.OsSid },
-				{ "@GuidAccountReferenceType", (int)AccountReferenceTypes.Guid },
+				{ "@SidAccountReferenceType", AccountReferenceTypes.SidType },
+				{ "@GuidAccountReferenceType", AccountReferenceTypes.GuidType },
 				{ "@DisplayName", loginCredential.DisplayName ?? $"{loginCredential.AccountReferenceClaim}\\{loginCredential.AccountReferenceId}" },
 				{ "@Properties", objectSerializer.Serialize(loginCredential.Properties) }
 			})) {
@@ -125,8 +126,8 @@ namespace welvanix.core.storages.mssql.services {
 				{ "@AccountReferenceId", accountReferenceId },
 				{ "@AccountReferenceType", accountReferenceType },
 				{ "@AccountReferenceClaim", accountReferenceClaim ?? (object)DBNull.Value },
-				{ "@SidAccountReferenceType", (int)AccountReferenceTypes.OsSid },
-				{ "@GuidAccountReferenceType", (int)AccountReferenceTypes.OsSid }
+				{ "@SidAccountReferenceType", AccountReferenceTypes.SidType },
+				{ "@GuidAccountReferenceType", AccountReferenceTypes.GuidType }
 			})) {
 				if (dataSetResult.Tables.Count == 1 && dataSetResult.Tables[0].Rows.Count == 1 && dataSetResult.Tables[0].Rows[0].ItemArray.Length == 1) {
 					return (int)dataSetResult.Tables[0].Rows[0].ItemArray[0];

@@ -9,6 +9,8 @@ using System.Text;
 
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.security;
+using welvanix.core.framework.constants.system;
 using welvanix.core.framework.data.database;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
@@ -32,22 +34,22 @@ namespace welvanix.core.storages.mssql.services;
 public sealed class MsSqlDataBaseCommandExecutionService : DataBaseCommandExecutionService<SqlConnection, SqlConnectionStringBuilder, SqlCommand, SqlDataAdapter, MsSqlDataBaseConfigurationData> {
     readonly ConcurrentDictionary<string, List<string>> commandBatches = new();
 
-    [InjectedService(RunLevel.READY)]
+    [InjectedService(RunLevel.Startup)]
     IEnvironment environment;
 
-    [InjectedService(RunLevel.READY)]
+    [InjectedService(RunLevel.Startup)]
     IApplicationInfo applicationInfo;
 
-    [InjectedService(RunLevel.READY)]
+    [InjectedService(RunLevel.Startup)]
     ICertificates certificates;
 
-    [InjectedService(RunLevel.READY)]
+    [InjectedService(RunLevel.Startup)]
     IObjectSerializer objectSerializer;
 
-    [InjectedService(RunLevel.READY)]
+    [InjectedService(RunLevel.Startup)]
     IDataBaseSchemaUpdateProgress dataBaseSchemaUpdateProgress;
 
-    [InjectedService(RunLevel.READY)]
+    [InjectedService(RunLevel.Startup)]
     ILanguageStrings languageStrings;
 
     /// <summary>
@@ -110,7 +112,7 @@ public sealed class MsSqlDataBaseCommandExecutionService : DataBaseCommandExecut
             string[] userInfos = (dataBaseConfiguration.UserName ?? string.Empty).Replace('\\', '/').Split('/');
 
             DataBaseCredential = new LoginCredentialData {
-                AccountReferenceType = UserType.UNKNOWN,
+                AccountReferenceType = AccountReferenceTypes.NameType,
                 AccountReferenceId = (userInfos.Length == 1 && !string.IsNullOrEmpty(userInfos[0])) ? userInfos[0] : (userInfos.Length == 2) ? userInfos[1] : environment.UserName,
                 AccountReferenceClaim = (userInfos.Length == 2) ? userInfos[0] : ((userInfos.Length == 1 && !string.IsNullOrEmpty(userInfos[0])) ? null : environment.UserDomainName),
                 Password = dataBaseConfiguration.Password
@@ -147,6 +149,28 @@ public sealed class MsSqlDataBaseCommandExecutionService : DataBaseCommandExecut
         return exception is SqlException sqlException
             ? (((sqlException.Number == 4060) && !allowMissingDatabase) || (sqlException.Class >= 17) || IsCriticalException(sqlException.InnerException, allowMissingDatabase))
             : false;
+    }
+
+    /// <summary>
+    /// Deadlock (1205): retry; timeout (-2): retry with a doubled timeout; lost connection (network
+    /// errors, severity 20 and above): retry on a new connection; anything else: log and throw.
+    /// </summary>
+    protected override ErrorResult HandleError(Exception exception) {
+        if (exception is SqlException sqlException) {
+            if (sqlException.Number == 1205) {
+                return ErrorResult.Retry;
+            }
+
+            if (sqlException.Number == -2) {
+                return ErrorResult.IncreaseTimeout | ErrorResult.Retry;
+            }
+
+            if (sqlException.Class >= 20 || new[] { -1, 2, 53, 64, 121, 233, 10053, 10054, 10060 }.Contains(sqlException.Number)) {
+                return ErrorResult.CloseConnection | ErrorResult.Retry;
+            }
+        }
+
+        return ErrorResult.Log | ErrorResult.Throw;
     }
 
     /// <summary>
@@ -199,7 +223,7 @@ public sealed class MsSqlDataBaseCommandExecutionService : DataBaseCommandExecut
 
         try {
             DataSet dataSet = QueryCommand(
-                name: "core.setServiceInstanceId",
+                commandId: "core.setServiceInstanceId",
                 parameters: new Dictionary<string, object> {
                                 { "@MaxTimeDifference", maxTimeDifferenceSeconds },
                                 { "@Time", Convert.ToInt64(now.Subtract(new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds) },
@@ -242,7 +266,7 @@ public sealed class MsSqlDataBaseCommandExecutionService : DataBaseCommandExecut
     protected override void DeleteServiceInstanceId(Guid serviceInstanceId) {
         try {
             ExecuteCommand(
-                name: "core.deleteServiceInstanceId",
+                commandId: "core.deleteServiceInstanceId",
                 parameters: new Dictionary<string, object> {
                                 { "@InstanceId", serviceInstanceId },
                 });
@@ -350,7 +374,7 @@ public sealed class MsSqlDataBaseCommandExecutionService : DataBaseCommandExecut
 
                     LogInfo($"SQL-STATUS: {languageStrings.GetLanguageString(languageString, CultureInfo.InvariantCulture)}");
 
-                    systemHealthClient.SetComponentHealthMessage(ComponentInformation.DATABASE, languageString);
+                    systemHealthClient.SetComponentHealthMessage(HealthStates.Setup, languageString);
                 }
             } catch {
             }

@@ -17,7 +17,7 @@ public sealed class MsSqlDataBaseConfigurationService : BaseConfigurationService
     public const string FileName = "welvanix.mssql.config.json";
     public const string ServiceName = "welvanix.baseConfiguration.mssql";
 
-    [InjectedService(RunLevel.RESOURCES)]
+    [InjectedService(RunLevel.Load)]
     ICertificates certificates;
 
     public MsSqlDataBaseConfigurationService(

@@ -10,13 +10,13 @@ using welvanix.core.framework.services.maintenance;
 namespace welvanix.core.storages.mssql.services;
 
 public sealed class MsSqlDataBaseMaintenanceTaskService : MaintenanceTaskService {
-    [InjectedService(RunLevel.DEPENDENCIES)]
+    [InjectedService(RunLevel.Activate)]
     IDataBaseCommandExecution dataBaseCommandExecution;
 
     /// <summary>
     /// The hour setting is clamped to 0..23, so 30 becomes 23 and -1 becomes 0; the default is 1.
     /// </summary>
-    public override MaintenanceTaskPriority Priority => MaintenanceTaskPriority.LOW;
+    public override MaintenanceTaskPriority Priority => MaintenanceTaskPriority.RemoveUnreferencedData;
 
     protected override int LocalExecutionHour => Math.Min(
         23, Math.Max(0, applicationConfiguration

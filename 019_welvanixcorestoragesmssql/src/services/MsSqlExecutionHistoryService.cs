@@ -12,10 +12,10 @@ namespace welvanix.core.storages.mssql.services;
 /// Records a Startup and a Shutdown entry so process runs can be traced in the database.
 /// </summary>
 public sealed class MsSqlExecutionHistoryService : MsSqlCoreBaseStorageService {
-    [InjectedService(RunLevel.FEATURES)]
+    [InjectedService(RunLevel.Activate)]
     IEnvironment environment;
 
-    [InjectedService(RunLevel.FEATURES)]
+    [InjectedService(RunLevel.Activate)]
     IBuildInformation buildInformation;
 
     protected override string[] ServiceNames => [];
@@ -36,7 +36,7 @@ public sealed class MsSqlExecutionHistoryService : MsSqlCoreBaseStorageService {
 
     void writeExecutionHistoryEntry(string eventValue) {
         dataBaseCommandExecution.ExecuteCommand(
-            name: "core.addExecutionHistoryEntry",
+            commandId: "core.addExecutionHistoryEntry",
             parameters: new Dictionary<string, object> {
                             { "@MinimumEventTime", currentTime.GetCurrentUtcTime().Subtract(TimeSpan.FromDays(366)).ToSqlDateTime() },
                             { "@EventTime", currentTime.GetCurrentUtcTime().ToSqlDateTime() },

@@ -23,13 +23,13 @@ namespace welvanix.core.storages.mssql.services
     /// <summary>
     /// Injection <see cref="IApplicationConfiguration"/>.
     /// </summary>
-    [InjectedService(RunLevel.Basic)]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
     /// <summary>
     /// Injection <see cref="INotification"/>.
     /// </summary>
-    [InjectedService(RunLevel.Basic)]
+    [InjectedService(RunLevel.Load)]
     private INotification notification;
 
     /// <inheritdoc/>

@@ -1,5 +1,6 @@
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
@@ -36,13 +37,13 @@ namespace welvanix.core.storages.mssql.services
         private long newTaskCount;
         private bool taskDumpEnabled;
 
-        [InjectedService(RunLevel.CONFIGURATION)] private IApplicationConfiguration applicationConfiguration = default!;
-        [InjectedService(RunLevel.ASSEMBLIES)] private ITaskWorkflowRegistry taskWorkflowRegistry = default!;
-        [InjectedService(RunLevel.ASSEMBLIES)] private ITaskEventHandlerRegistry taskEventHandlerRegistry = default!;
-        [InjectedService(RunLevel.STORAGE)] private INotification notifyService = default!;
-        [InjectedService(RunLevel.STORAGE)] private IDataBaseCommandCollection commandCollection = default!;
-        [InjectedService(RunLevel.ASSEMBLIES)] private IExecutionPlan executionPlan = default!;
-        [InjectedService(RunLevel.STORAGE)] private IIntervalElapsed intervalElapsedService = default!;
+        [InjectedService(RunLevel.Load)] private IApplicationConfiguration applicationConfiguration = default!;
+        [InjectedService(RunLevel.Load)] private ITaskWorkflowRegistry taskWorkflowRegistry = default!;
+        [InjectedService(RunLevel.Load)] private ITaskEventHandlerRegistry taskEventHandlerRegistry = default!;
+        [InjectedService(RunLevel.Load)] private INotification notifyService = default!;
+        [InjectedService(RunLevel.Register)] private IDataBaseCommandCollection commandCollection = default!;
+        [InjectedService(RunLevel.Load)] private IExecutionPlan executionPlan = default!;
+        [InjectedService(RunLevel.Activate)] private IIntervalElapsed intervalElapsedService = default!;
 
         protected override string[] ServiceNames { get; } = new[] { "welvanix.services.tasks.storage.configuration" };
 
@@ -77,17 +78,17 @@ namespace welvanix.core.storages.mssql.services
             if (taskStates != null)
                 foreach (int taskState in taskStates)
                 {
-                    if (taskState == (int)TaskState.WAITING)
+                    if (taskState == TaskStates.Waiting)
                         conditions.Add(" (w._id IS NOT NULL) ");
-                    if (taskState == (int)TaskState.PAUSED)
+                    if (taskState == TaskStates.Paused)
                         conditions.Add(" (p._id IS NOT NULL) ");
-                    if (taskState == (int)TaskState.RUNNING)
+                    if (taskState == TaskStates.Executing)
                         conditions.Add(" (r._id IS NOT NULL) ");
-                    if (taskState == (int)TaskState.SUCCEEDED)
+                    if (taskState == TaskStates.Succeeded)
                         conditions.Add(" (f._id IS NOT NULL) ");
-                    if (taskState == (int)TaskState.FAILED)
+                    if (taskState == TaskStates.Failed)
                         conditions.Add(" (e._id IS NOT NULL) ");
-                    if (taskState == (int)TaskState.NONE)
+                    if (taskState == TaskStates.Unknown)
                         conditions.Add(" ((w._id IS NULL) AND (p._id IS NULL) AND (r._id IS NULL) AND (f._id IS NULL) AND (e._id IS NULL)) ");
                 }
 
@@ -129,7 +130,7 @@ namespace welvanix.core.storages.mssql.services
             {
                 // A task with no previous success and no stored errors is genuinely due, so it
                 // stays in the result and its handler is told it is executing.
-                if ((taskConfiguration.PreviousResult?.TaskState ?? 0) != (int)TaskState.SUCCEEDED &&
+                if ((taskConfiguration.PreviousResult?.TaskState ?? 0) != TaskStates.Succeeded &&
                     !(taskConfiguration.PreviousResult?.Errors.Length > 0))
                 {
                     taskEventHandlerRegistry.GetTaskEventHandler(taskConfiguration.TaskTypeId)?.OnTaskExecuting(taskConfiguration);
@@ -139,7 +140,7 @@ namespace welvanix.core.storages.mssql.services
                 // which may queue follow-up tasks, and it is not handed out.
                 if (taskConfiguration.PreviousResult?.Errors.Length > 0)
                 {
-                    taskConfiguration.PreviousResult.TaskState = (int)TaskState.FAILED;
+                    taskConfiguration.PreviousResult.TaskState = TaskStates.Failed;
                     FinishTask(taskConfiguration, taskConfiguration.PreviousResult);
                     result.Remove(taskConfiguration);
                     continue;
@@ -194,7 +195,7 @@ namespace welvanix.core.storages.mssql.services
             TaskConfigurationData[]? childConfigs = null;
             // Only SUCCEEDED or PAUSED results may spawn child tasks. If a task gains children, it
             // is stored as paused rather than finished.
-            if (taskResult.TaskState is (int)TaskState.SUCCEEDED or (int)TaskState.PAUSED)
+            if (taskResult.TaskState is TaskStates.Succeeded or TaskStates.Paused)
                 try
                 {
                     childConfigs = taskWorkflowRegistry.GetTaskWorkflow(taskResult.TaskTypeId)
@@ -209,7 +210,7 @@ namespace welvanix.core.storages.mssql.services
                     }
                     // A task that has children is marked paused even when it reported success, so
                     // it waits for them.
-                    if (taskResult.TaskState == (int)TaskState.PAUSED || childConfigs?.Length > 0)
+                    if (taskResult.TaskState == TaskStates.Paused || childConfigs?.Length > 0)
                     {
                         taskEventHandlerRegistry.GetTaskEventHandler(taskConfiguration.TaskTypeId)?.OnTaskPaused(taskConfiguration);
                         markTask("core.markTaskAsPaused", taskConfiguration, taskResult);
@@ -224,7 +225,7 @@ namespace welvanix.core.storages.mssql.services
                 }
             switch (taskResult.TaskState)
             {
-                case (int)TaskState.PAUSED:
+                case TaskStates.Paused:
                     // Dump failures are swallowed so they cannot undo a completed pause.
                     try
                     {
@@ -234,7 +235,7 @@ namespace welvanix.core.storages.mssql.services
                     {
                     }
                     break;
-                case (int)TaskState.SUCCEEDED:
+                case TaskStates.Succeeded:
                 {
                     // Next tasks are created and the task is marked finished only when no children
                     // were saved. Otherwise the paused mark from above stands.
@@ -255,7 +256,7 @@ namespace welvanix.core.storages.mssql.services
                     dumpTables("FinishTask", () => $"finished & saved task id = {taskResult.TaskId}");
                     return;
                 }
-                case (int)TaskState.FAILED:
+                case TaskStates.Failed:
                 {
                     // A failure with no messages gets a generic one, so the stored failure always
                     // carries at least one error.
@@ -365,8 +366,8 @@ namespace welvanix.core.storages.mssql.services
 
             // The active root task is read before the delete, because afterwards its row is gone.
             // A paused root task is preferred over a running one.
-            var activeTask = GetTasks(taskStates: new[] { (int)TaskState.PAUSED }, contextIds: new[] { contextId }, onlyRootTasks: true).FirstOrDefault()
-                ?? GetTasks(taskStates: new[] { (int)TaskState.RUNNING }, contextIds: new[] { contextId }, onlyRootTasks: true).FirstOrDefault();
+            var activeTask = GetTasks(taskStates: new[] { TaskStates.Paused }, contextIds: new[] { contextId }, onlyRootTasks: true).FirstOrDefault()
+                ?? GetTasks(taskStates: new[] { TaskStates.Executing }, contextIds: new[] { contextId }, onlyRootTasks: true).FirstOrDefault();
 
             // Remove pipeline tasks
             using var taskIdList = queryTasks("core.deleteActiveTaskByContextId", new Dictionary<string, object> { { "@ContextId", contextId } });
@@ -379,7 +380,7 @@ namespace welvanix.core.storages.mssql.services
                 activeTask.PreviousResult = new()
                 {
                     TaskTypeId = activeTask.TaskTypeId,
-                    TaskState = (int)TaskState.NONE,
+                    TaskState = TaskStates.Unknown,
                 };
                 var nextConfigurations = taskWorkflowRegistry.GetTaskWorkflow(activeTask.TaskTypeId).GetNextTasks(ServiceManager, activeTask, activeTask.PreviousResult) ?? Array.Empty<TaskConfigurationData>();
                 if (nextConfigurations.Length > 0)
@@ -395,11 +396,11 @@ namespace welvanix.core.storages.mssql.services
                     taskStates[this.CastValue<long>(dr["_id"])] = taskState;
             }
 
-            dt(taskIdList.Tables[0], (int)TaskState.WAITING);
-            dt(taskIdList.Tables[1], (int)TaskState.RUNNING);
-            dt(taskIdList.Tables[2], (int)TaskState.PAUSED);
-            dt(taskIdList.Tables[3], (int)TaskState.SUCCEEDED);
-            dt(taskIdList.Tables[4], (int)TaskState.FAILED);
+            dt(taskIdList.Tables[0], TaskStates.Waiting);
+            dt(taskIdList.Tables[1], TaskStates.Executing);
+            dt(taskIdList.Tables[2], TaskStates.Paused);
+            dt(taskIdList.Tables[3], TaskStates.Succeeded);
+            dt(taskIdList.Tables[4], TaskStates.Failed);
             // The sixth result set holds the JSON of the deleted tasks. Only ids that appear in a
             // state table get an OnTaskDeleted call.
             foreach (DataRow dr in taskIdList.Tables[5].Rows)
@@ -453,7 +454,7 @@ namespace welvanix.core.storages.mssql.services
             {
                 var taskConfigurations = (TaskConfigurationData[])value;
                 var table = new DataTable("Tasks");
-                table.Columns.AddRange(
+                table.Columns.AddRange([
                     new DataColumn("_id", typeof(long)),
                     new DataColumn("_parent_task_id", typeof(long)),
                     new DataColumn("_context_id", typeof(Guid)),
@@ -462,7 +463,7 @@ namespace welvanix.core.storages.mssql.services
                     new DataColumn("_organization_id", typeof(int)),
                     new DataColumn("_site_id", typeof(int)),
                     new DataColumn("_json", typeof(string))
-                );
+                ]);
                 foreach (var tc in taskConfigurations)
                     table.Rows.Add(tc.Id, tc.ParentTaskId, tc.ContextId, tc.ScheduledTime.GetSqlTime(), (int)tc.Priority, tc.OrganizationId,
                         tc.SiteId, objectSerializer.Serialize(tc, true));

@@ -5,10 +5,10 @@ using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
+using welvanix.core.storages.mssql.constants;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.tasks;
-using welvanix.core.framework.utilities;
-using welvanix.core.storages.mssql.attributes;
 using welvanix.core.storages.mssql.data;
 using welvanix.core.storages.mssql.extensions;
 using welvanix.core.framework.attributes;
@@ -26,7 +26,7 @@ namespace welvanix.core.storages.mssql.services
     public sealed class MsSqlTaskPipelineStorageService : MsSqlCoreBaseStorageService,
         ITaskPipelineStorage, IFeature
     {
-        [InjectedService(RunLevel.Setup)]
+        [InjectedService(RunLevel.Load)]
         private IExpressionEvaluator expressionEvaluator;
 
         private readonly ConcurrentDictionary<Guid, DateTime> lastTaskPipelineStatusChangedTimes = new ConcurrentDictionary<Guid, DateTime>();
@@ -44,7 +44,7 @@ namespace welvanix.core.storages.mssql.services
         };
         protected override string[] ServiceNames { get; } = { "welvanix.services.tasks.storage.taskPipeline" };
 
-        [InjectedService(RunLevel.Setup)]
+        [InjectedService(RunLevel.Load)]
         private INotification notification;
 
     private InputTaskPipelineTaskData[] convertPipelineTasksToSqlParameter(TaskPipelineTaskItemConfigurationData[] tasks)
@@ -57,7 +57,7 @@ namespace welvanix.core.storages.mssql.services
                 Description = objectSerializer.Serialize(task.Description, true),
                 IsHidden = task.IsHidden,
                 Ratio = task.Ratio,
-                State = TaskPipelineTaskState.Waiting,
+                State = ExecutionStates.Waiting,
                 Configuration = objectSerializer.Serialize(task.Configuration, true),
                 FinishedTaskIds = objectSerializer.Serialize(task.FinishedTaskIds, false),
                 VariableCalculationExpressions = objectSerializer.Serialize(task.VariableCalculationExpressions, false),
@@ -151,11 +151,11 @@ namespace welvanix.core.storages.mssql.services
         {
             switch (taskState)
             {
-                case TaskState.Waiting: return TaskExecutionState.Waiting;
-                case TaskState.Started:
-                case TaskState.Executing: return TaskExecutionState.Executing;
-                case TaskState.Finished: return TaskExecutionState.Finished;
-                default: return TaskExecutionState.Failed;
+                case TaskStates.Waiting: return ExecutionStates.Waiting;
+                case TaskStates.Executing:
+                case TaskStates.Paused: return ExecutionStates.Executing;
+                case TaskStates.Succeeded: return ExecutionStates.Succeeded;
+                default: return ExecutionStates.Failed;
             }
         }
 
@@ -208,22 +208,22 @@ namespace welvanix.core.storages.mssql.services
                     ExecutionSeconds = finishedTime > startTime
                         ? Convert.ToInt32(finishedTime.Subtract(startTime).TotalSeconds)
                         :
-                        taskStatus.Any(tes => tes.ExecutionState != TaskExecutionState.Finished) && resultExecutionState == 0
+                        taskStatus.Any(tes => tes.ExecutionState != ExecutionStates.Succeeded) && resultExecutionState == 0
                             ? Convert.ToInt32(this.currentTime.GetCurrentUtcTime().Subtract(startTime).TotalSeconds)
                             :
                             1,
-                    WaitingRatio = taskStatus.Sum(tes => tes.ExecutionState == TaskExecutionState.Waiting ? tes.Ratio : 0),
-                    ExecutingRatio = taskStatus.Sum(tes => tes.ExecutionState == TaskExecutionState.Executing ? tes.Ratio : 0),
-                    FinishedRatio = taskStatus.Sum(tes => tes.ExecutionState == TaskExecutionState.Finished ? tes.Ratio : 0),
+                    WaitingRatio = taskStatus.Sum(tes => tes.ExecutionState == ExecutionStates.Waiting ? tes.Ratio : 0),
+                    ExecutingRatio = taskStatus.Sum(tes => tes.ExecutionState == ExecutionStates.Executing ? tes.Ratio : 0),
+                    FinishedRatio = taskStatus.Sum(tes => tes.ExecutionState == ExecutionStates.Succeeded ? tes.Ratio : 0),
                     ExecutionState = taskStatus.Length == 0
-                        ? TaskPipelineExecutionState.Finished
-                        : taskStatus.Any(tes => tes.ExecutionState == TaskExecutionState.Failed)
-                            ? TaskPipelineExecutionState.Failed
-                            : taskStatus.All(tes => tes.ExecutionState == TaskExecutionState.Waiting)
-                                ? TaskPipelineExecutionState.Waiting
-                                : taskStatus.All(tes => tes.ExecutionState == TaskExecutionState.Finished)
-                                    ? TaskPipelineExecutionState.Finished
-                                    : TaskPipelineExecutionState.Executing,
+                        ? ExecutionStates.Succeeded
+                        : taskStatus.Any(tes => tes.ExecutionState == ExecutionStates.Failed)
+                            ? ExecutionStates.Failed
+                            : taskStatus.All(tes => tes.ExecutionState == ExecutionStates.Waiting)
+                                ? ExecutionStates.Waiting
+                                : taskStatus.All(tes => tes.ExecutionState == ExecutionStates.Succeeded)
+                                    ? ExecutionStates.Succeeded
+                                    : ExecutionStates.Executing,
                     ResultExecutionState = resultExecutionState,
                     TotalWarningCount = taskStatus.Sum(t => t.ObjectWarningCount),
                     TotalErrorCount = taskStatus.Sum(t => t.ObjectErrorCount),
@@ -459,7 +459,7 @@ namespace welvanix.core.storages.mssql.services
             // Defaults to Finished. Any exception below resets the state to Finished, so an error
             // while computing variables or state never marks the task Failed or blocks recording
             // its completion.
-            var finishedTaskState = TaskPipelineTaskState.Finished;
+            var finishedTaskState = ExecutionStates.Succeeded;
             try
             {
                 if (finishedTaskConfiguration != null)
@@ -500,20 +500,20 @@ namespace welvanix.core.storages.mssql.services
 
                                 // A missing previous result counts as Aborted, which
                                 // getExecutionState maps to Failed.
-                                finishedTaskState = getExecutionState(finishedTaskConfiguration.PreviousResult?.TaskState ?? TaskState.Aborted);
-                                if (finishedTaskState == TaskPipelineTaskState.Finished)
+                                finishedTaskState = getExecutionState(finishedTaskConfiguration.PreviousResult?.TaskState ?? TaskStates.Failed);
+                                if (finishedTaskState == ExecutionStates.Succeeded)
                                 {
                                     // A task whose own state is Finished is still recorded as
                                     // Failed when its result reports a failed result execution
                                     // state.
                                     if (finishedTaskConfiguration.PreviousResult?.Value is ITaskPipelineTaskResult taskPipelineTaskResult
-                                        && taskPipelineTaskResult.TaskResultExecutionState == TaskResultExecutionState.Failed)
+                                        && taskPipelineTaskResult.TaskResultExecutionState == ResultExecutionStates.SucceededWithFatalErrors)
                                     {
-                                        finishedTaskState = TaskPipelineTaskState.Failed;
+                                        finishedTaskState = ExecutionStates.Failed;
                                     }
                                 }
 
-                                if (finishedTaskState == TaskPipelineTaskState.Failed)
+                                if (finishedTaskState == ExecutionStates.Failed)
                                 {
                                     this.LogInfo($"#{taskPipelineId}# Task {finishedTaskId} of type {finishedTaskConfiguration.TaskTypeId} (Id = {finishedTaskConfiguration.Id}, OrganizationId = {finishedTaskConfiguration.OrganizationId}, SiteId = {finishedTaskConfiguration.SiteId}) failed!");
                                 }
@@ -525,7 +525,7 @@ namespace welvanix.core.storages.mssql.services
             catch (Exception e)
             {
                 this.LogError($"Error while finishing pipeline task {finishedTaskId}#{taskPipelineId}#: { e.Message}");
-                finishedTaskState = TaskPipelineTaskState.Finished;
+                finishedTaskState = ExecutionStates.Succeeded;
             }
 
             // With a null or empty task id, nothing is written, but the status notification below
@@ -538,8 +538,8 @@ namespace welvanix.core.storages.mssql.services
                     {"@TaskId", finishedTaskId},
                     {"@State", finishedTaskState},
                     {"@Configuration", this.objectSerializer.Serialize(finishedTaskConfiguration, true)},
-                    {"@MinFinishedTaskState", TaskPipelineTaskState.Finished},
-                    {"@FailedTaskState", TaskPipelineTaskState.Failed},
+                    {"@MinFinishedTaskState", ExecutionStates.Succeeded},
+                    {"@FailedTaskState", ExecutionStates.Failed},
                     {"@FinishTime", this.currentTime.GetCurrentUtcTime()}
                 });
                 this.LogDebug($"#{taskPipelineId}# Task {finishedTaskId} finished with state {finishedTaskState}");
@@ -554,7 +554,7 @@ namespace welvanix.core.storages.mssql.services
                 // No row means the pipeline is treated as NonPersistent instead of raising an
                 // error.
                 if (dataSet.Tables.Count < 1 || dataSet.Tables[0].Rows.Count < 1)
-                    return TaskPipelineType.NonPersistent;
+                    return 0;
 
                 return (int)dataSet.Tables[0].Rows[0][0];
             }
@@ -666,16 +666,16 @@ namespace welvanix.core.storages.mssql.services
                         :
                         Convert.ToInt32(this.currentTime.GetCurrentUtcTime().Subtract(startTime).TotalSeconds),
                     FinishedTaskIds = dataSet.Tables[1].Rows.Cast<DataRow>()
-                        .Where(row => this.CastValue<int>(row["_state"]) >= TaskPipelineTaskState.Finished)
+                        .Where(row => this.CastValue<int>(row["_state"]) >= ExecutionStates.Succeeded)
                         .Select(row => this.CastValue<string>(row["_task_id"])).ToArray(),
                     ExecutingTaskIds = dataSet.Tables[1].Rows.Cast<DataRow>()
-                        .Where(row => this.CastValue<int>(row["_state"]) == TaskPipelineTaskState.Executing)
+                        .Where(row => this.CastValue<int>(row["_state"]) == ExecutionStates.Executing)
                         .Select(row => this.CastValue<string>(row["_task_id"])).ToArray(),
                     WaitingTaskIds = dataSet.Tables[1].Rows.Cast<DataRow>()
-                        .Where(row => this.CastValue<int>(row["_state"]) == TaskPipelineTaskState.Waiting)
+                        .Where(row => this.CastValue<int>(row["_state"]) == ExecutionStates.Waiting)
                         .Select(row => this.CastValue<string>(row["_task_id"])).ToArray(),
                     IsFailed = dataSet.Tables[1].Rows.Cast<DataRow>()
-                        .Any(row => this.CastValue<int>(row["_state"]) == TaskPipelineTaskState.Failed)
+                        .Any(row => this.CastValue<int>(row["_state"]) == ExecutionStates.Failed)
                 };
             }
         }
@@ -716,8 +716,8 @@ namespace welvanix.core.storages.mssql.services
         {
             var taskMessages = new Dictionary<string, InputTaskPipelineTaskMessageData>();
             var messages = new Dictionary<string, InputMessageData>();
-            this.prepareTaskMessages(warnings, TaskMessageSeverity.Warning, taskMessages, messages);
-            this.prepareTaskMessages(errors, TaskMessageSeverity.Error, taskMessages, messages);
+            this.prepareTaskMessages(warnings, MessageSeverities.Warning, taskMessages, messages);
+            this.prepareTaskMessages(errors, MessageSeverities.Error, taskMessages, messages);
             this.dataBaseCommandExecution.ExecuteCommand("core.addTaskPipelineTaskMessages", new Dictionary<string, object>
             {
                 {"@PipelineId", taskPipelineId},
@@ -757,7 +757,7 @@ namespace welvanix.core.storages.mssql.services
                 {
                     {"@PipelineId", taskPipelineId},
                     {"@TaskId", startedTaskId},
-                    {"@StartedState", TaskPipelineTaskState.Executing}
+                    {"@StartedState", ExecutionStates.Executing}
                 }))
             {
                 this.notifyTaskPipelineStatusChanged(taskPipelineId);
@@ -794,12 +794,12 @@ namespace welvanix.core.storages.mssql.services
         public TaskObjectMessagesData[] GetTaskWarningMessages(Guid taskPipelineId, string taskId, int technologyId = 0,
             int nativeCode = 0, int startIndex = 0, int count = int.MaxValue)
         {
-            return this.getFilteredTaskMessages(taskPipelineId, taskId, TaskMessageSeverity.Warning, technologyId, nativeCode, startIndex, count);
+            return this.getFilteredTaskMessages(taskPipelineId, taskId, MessageSeverities.Warning, technologyId, nativeCode, startIndex, count);
         }
 
         public TaskObjectMessagesData[] GetTaskErrorMessages(Guid taskPipelineId, string taskId, int technologyId = 0, int nativeCode = 0, int startIndex = 0, int count = int.MaxValue)
         {
-            return this.getFilteredTaskMessages(taskPipelineId, taskId, TaskMessageSeverity.Error, technologyId, nativeCode, startIndex, count);
+            return this.getFilteredTaskMessages(taskPipelineId, taskId, MessageSeverities.Error, technologyId, nativeCode, startIndex, count);
         }
 
         #endregion

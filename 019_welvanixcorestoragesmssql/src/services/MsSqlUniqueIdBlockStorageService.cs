@@ -22,21 +22,21 @@ namespace welvanix.core.storages.mssql.services
         /// All three dependencies are injected at the framework services run level and are used by
         /// every public method.
         /// </summary>
-        [InjectedService(RunLevel.FrameworkServices)]
+        [InjectedService(RunLevel.Load)]
         private IDataBaseCommandExecution commandService;
 
         /// <summary>
         /// The serialized form is both hashed for the key and stored as the context value when a
         /// context is created. Any change to its output changes the key.
         /// </summary>
-        [InjectedService(RunLevel.FrameworkServices)]
+        [InjectedService(RunLevel.Load)]
         private IObjectSerializer objectSerializer;
 
         /// <summary>
         /// The hash output is the stored key for every context. Switching to a different hash would
         /// leave rows created earlier unmatched.
         /// </summary>
-        [InjectedService(RunLevel.FrameworkServices)]
+        [InjectedService(RunLevel.Load)]
         private IHashing hashing;
 
         /// <summary>Indicates whether only a single global instance of the service is allowed in the application.</summary>

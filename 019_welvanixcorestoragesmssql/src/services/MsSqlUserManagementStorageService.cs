@@ -5,6 +5,7 @@ namespace welvanix.core.storages.mssql.services
   using System.Linq;
   using welvanix.core.framework;
   using welvanix.core.framework.attributes;
+  using welvanix.core.framework.constants.userManagement;
   using welvanix.core.framework.data.security;
   using welvanix.core.framework.data.userManagement;
   using welvanix.core.framework.extensions;
@@ -24,13 +25,13 @@ namespace welvanix.core.storages.mssql.services
     /// <summary>
     /// Injection <see cref="IEnvironment"/>.
     /// </summary>
-    [InjectedService(welvanix.core.framework.constants.services.RunLevel.Basic)]
+    [InjectedService(welvanix.core.framework.constants.services.RunLevel.Activate)]
     private IEnvironment environment;
 
     /// <summary>
     /// Injection <see cref="IDomainNameTranslation"/>.
     /// </summary>
-    [InjectedService(welvanix.core.framework.constants.services.RunLevel.Basic)]
+    [InjectedService(welvanix.core.framework.constants.services.RunLevel.Activate)]
     private IDomainNameTranslation domainNameTranslation;
 
     /// <inheritdoc/>
@@ -143,20 +144,20 @@ namespace welvanix.core.storages.mssql.services
 
         if (this.GetAccounts("admin").Length == 0)
         {
-          this.AddAccount("admin", string.Empty, new int[] { administratorRole.Id }, this.currentTime.GetCurrentUtcTime(), true, (int)AccountType.User, new PasswordData(this.certificates, "admin".ToSecureString()).GetHash(this.hashing, this.certificates));
+          this.AddAccount("admin", string.Empty, new int[] { administratorRole.Id }, this.currentTime.GetCurrentUtcTime(), true, AccountType.InternalUser, new PasswordData(this.certificates, "admin".ToSecureString()).GetHash(this.hashing, this.certificates));
         }
       }
       else
       {
         foreach (var welvanixAccount in this.GetAllAccounts())
         {
-          if (welvanixAccount?.AccountInformation?.Type == (int)AccountType.SystemUser)
+          if (welvanixAccount?.AccountInformation?.Type == AccountType.ExternalGroup)
           {
             if (welvanixAccount.AccountInformation.Name?.Contains('\\') == true)
             {
               if (welvanixAccount.AccountInformation.Name.StartsWith($@"{this.environment.HostName}\", System.StringComparison.OrdinalIgnoreCase))
               {
-                welvanixAccount.AccountInformation.Type = (int)AccountType.SystemUserLocal;
+                welvanixAccount.AccountInformation.Type = AccountType.ExternalServerGroup;
                 this.UpdateAccount(welvanixAccount, welvanixAccount.PasswordHash);
               }
               else
@@ -164,12 +165,12 @@ namespace welvanix.core.storages.mssql.services
                 try
                 {
                   this.domainNameTranslation.GetFullQualifiedDomainName(welvanixAccount.AccountInformation.Name.Split('\\')[0]);
-                  welvanixAccount.AccountInformation.Type = (int)AccountType.SystemUserExternal;
+                  welvanixAccount.AccountInformation.Type = AccountType.ExternalDomainGroup;
                   this.UpdateAccount(welvanixAccount, welvanixAccount.PasswordHash);
                 }
                 catch
                 {
-                  welvanixAccount.AccountInformation.Type = (int)AccountType.SystemUserLocal;
+                  welvanixAccount.AccountInformation.Type = AccountType.ExternalServerGroup;
                   welvanixAccount.AccountInformation.Name = $@"{this.environment.HostName}\{welvanixAccount.AccountInformation.Name.Split('\\')[1]}";
                   this.UpdateAccount(welvanixAccount, welvanixAccount.PasswordHash);
                 }
