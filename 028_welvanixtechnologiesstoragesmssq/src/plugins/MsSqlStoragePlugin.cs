@@ -116,7 +116,7 @@ namespace welvanix.technologies.storages.mssql.plugins
             // the manager knows.
             schemaManager.RegisterSchema(new DataBaseSchemaData[]
             {
-                new DataBaseSchemaData { Priority = 2, SchemaId = "technologies", RepeatedSchemaVersions = { 88, 106, 107 } }
+                new DataBaseSchemaData { Priority = 2, SchemaId = "technologies", RepeatedSchemaVersions = [88, 106, 107] }
             });
             // The converter for the "technologies" schema targets version 16. The manager calls
             // PrepareSchema and FinalizeSchema around that step, and both hooks come from the same
