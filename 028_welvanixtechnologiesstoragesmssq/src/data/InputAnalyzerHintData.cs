@@ -1,5 +1,4 @@
 using welvanix.technologies.core.data;
-using welvanix.technologies.storages.data;
 
 namespace welvanix.technologies.storages.mssql.data
 {

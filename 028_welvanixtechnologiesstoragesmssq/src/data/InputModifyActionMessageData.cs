@@ -1,6 +1,5 @@
 using System;
 using welvanix.technologies.core.data;
-using welvanix.technologies.storages.data;
 
 namespace welvanix.technologies.storages.mssql.data
 {

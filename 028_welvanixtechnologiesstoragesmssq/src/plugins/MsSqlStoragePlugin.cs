@@ -14,7 +14,6 @@ using welvanix.core.framework.services.database;
 using welvanix.technologies.storages.mssql.data;
 using welvanix.technologies.storages.mssql.schemaConverters;
 using welvanix.technologies.storages.mssql.services;
-using welvanix.technologies.storages.mssql.storages;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.interfaces.modification;

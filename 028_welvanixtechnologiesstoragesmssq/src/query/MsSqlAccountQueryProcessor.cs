@@ -57,26 +57,26 @@ namespace welvanix.technologies.storages.mssql.query
             {
                 // Default mode has no relation fields, so a filter on AccountRelation* throws
                 // NotSupportedException in this mode.
-                case AccountQueryModeType.Default:
+                case 1:
                     fieldQueryModes = new Dictionary<string, int>()
                     {
-                        { "AccountId", ResourceQueryBaseModeType.Default },
-                        { "AccountType", ResourceQueryBaseModeType.Default },
-                        { "AccountFlags", ResourceQueryBaseModeType.Default },
-                        { "AccountIsActive", ResourceQueryBaseModeType.Default },
-                        { "AccountWhenDeleted", ResourceQueryBaseModeType.Default },
-                        { "AccountTechnologyId", ResourceQueryBaseModeType.Default },
-                        { "AccountClaimId", ResourceQueryBaseModeType.Default },
-                        { "AccountScanId", ResourceQueryBaseModeType.Default },
-                        { "AccountResourceId", ResourceQueryBaseModeType.Default },
-                        { "AccountResourceReferenceId", ResourceQueryBaseModeType.Default },
-                        { "AccountName", ResourceQueryBaseModeType.Default },
-                        { "AccountPropertyName", ResourceQueryBaseModeType.Properties },
-                        { "AccountPropertyValue", ResourceQueryBaseModeType.Properties },
-                        { "AccountReferenceObject", ResourceQueryBaseModeType.References },
-                        { "AccountReferenceValue", ResourceQueryBaseModeType.References },
-                        { "AccountReferenceType", ResourceQueryBaseModeType.References },
-                        { "AccountReferenceClaimId", ResourceQueryBaseModeType.References },
+                        { "AccountId", QueryMode.Accounts },
+                        { "AccountType", QueryMode.Accounts },
+                        { "AccountFlags", QueryMode.Accounts },
+                        { "AccountIsActive", QueryMode.Accounts },
+                        { "AccountWhenDeleted", QueryMode.Accounts },
+                        { "AccountTechnologyId", QueryMode.Accounts },
+                        { "AccountClaimId", QueryMode.Accounts },
+                        { "AccountScanId", QueryMode.Accounts },
+                        { "AccountResourceId", QueryMode.Accounts },
+                        { "AccountResourceReferenceId", QueryMode.Accounts },
+                        { "AccountName", QueryMode.Accounts },
+                        { "AccountPropertyName", QueryMode.AccountProperties },
+                        { "AccountPropertyValue", QueryMode.AccountProperties },
+                        { "AccountReferenceObject", QueryMode.AccountReferences },
+                        { "AccountReferenceValue", QueryMode.AccountReferences },
+                        { "AccountReferenceType", QueryMode.AccountReferences },
+                        { "AccountReferenceClaimId", QueryMode.AccountReferences },
                     };
 
                     fieldQueryNames = new Dictionary<string, string>()
@@ -124,30 +124,30 @@ namespace welvanix.technologies.storages.mssql.query
 
                 // Credential and System share one column set. They differ only in the mode given
                 // to the relation fields: Relations for Credential, SystemRelations for System.
-                case AccountQueryModeType.Credential:
-                case AccountQueryModeType.System:
+                case 2:
+                case 3:
                     fieldQueryModes = new Dictionary<string, int>()
                     {
-                        { "AccountId", ResourceQueryBaseModeType.Default },
-                        { "AccountType", ResourceQueryBaseModeType.Default },
-                        { "AccountFlags", ResourceQueryBaseModeType.Default },
-                        { "AccountIsActive", ResourceQueryBaseModeType.Default },
-                        { "AccountWhenDeleted", ResourceQueryBaseModeType.Default },
-                        { "AccountTechnologyId", ResourceQueryBaseModeType.Default },
-                        { "AccountClaimId", ResourceQueryBaseModeType.Default },
-                        { "AccountScanId", ResourceQueryBaseModeType.Default },
-                        { "AccountResourceId", ResourceQueryBaseModeType.Default },
-                        { "AccountResourceReferenceId", ResourceQueryBaseModeType.Default },
-                        { "AccountName", ResourceQueryBaseModeType.Default },
-                        { "AccountPropertyName", ResourceQueryBaseModeType.Properties },
-                        { "AccountPropertyValue", ResourceQueryBaseModeType.Properties },
-                        { "AccountReferenceObject", ResourceQueryBaseModeType.References },
-                        { "AccountReferenceValue", ResourceQueryBaseModeType.References },
-                        { "AccountReferenceType", ResourceQueryBaseModeType.References },
-                        { "AccountReferenceClaimId", ResourceQueryBaseModeType.References },
-                        { "AccountRelationDirect", accountQueryMode == AccountQueryModeType.Credential ? ResourceQueryBaseModeType.Relations : ResourceQueryBaseModeType.SystemRelations },
-                        { "AccountRelationIndirect", accountQueryMode == AccountQueryModeType.Credential ? ResourceQueryBaseModeType.Relations : ResourceQueryBaseModeType.SystemRelations },
-                        { "AccountRelationLevel", accountQueryMode == AccountQueryModeType.Credential ? ResourceQueryBaseModeType.Relations : ResourceQueryBaseModeType.SystemRelations },
+                        { "AccountId", QueryMode.Accounts },
+                        { "AccountType", QueryMode.Accounts },
+                        { "AccountFlags", QueryMode.Accounts },
+                        { "AccountIsActive", QueryMode.Accounts },
+                        { "AccountWhenDeleted", QueryMode.Accounts },
+                        { "AccountTechnologyId", QueryMode.Accounts },
+                        { "AccountClaimId", QueryMode.Accounts },
+                        { "AccountScanId", QueryMode.Accounts },
+                        { "AccountResourceId", QueryMode.Accounts },
+                        { "AccountResourceReferenceId", QueryMode.Accounts },
+                        { "AccountName", QueryMode.Accounts },
+                        { "AccountPropertyName", QueryMode.AccountProperties },
+                        { "AccountPropertyValue", QueryMode.AccountProperties },
+                        { "AccountReferenceObject", QueryMode.AccountReferences },
+                        { "AccountReferenceValue", QueryMode.AccountReferences },
+                        { "AccountReferenceType", QueryMode.AccountReferences },
+                        { "AccountReferenceClaimId", QueryMode.AccountReferences },
+                        { "AccountRelationDirect", accountQueryMode == 2 ? QueryMode.AccountMembers : QueryMode.AccountMemberOfs },
+                        { "AccountRelationIndirect", accountQueryMode == 2 ? QueryMode.AccountMembers : QueryMode.AccountMemberOfs },
+                        { "AccountRelationLevel", accountQueryMode == 2 ? QueryMode.AccountMembers : QueryMode.AccountMemberOfs },
                     };
 
                     fieldQueryNames = new Dictionary<string, string>()
@@ -213,7 +213,7 @@ namespace welvanix.technologies.storages.mssql.query
         /// </summary>
         protected override IQueryResult CreateConstantQueryResult(QueryData query)
         {
-            currentQueryMode = ResourceQueryBaseModeType.None;
+            currentQueryMode = QueryMode.Nothing;
             return new MsSqlAccountQueryResult(currentQueryMode, query.ConstantValue ? "1 = 1" : "1 = 0");
         }
 
@@ -255,7 +255,7 @@ namespace welvanix.technologies.storages.mssql.query
             var where = "1 = 0";
             // Both guards fall back to the always-false "1 = 0". An unsupported operation throws
             // instead.
-            if (currentQueryMode != ResourceQueryBaseModeType.None // unknown mode
+            if (currentQueryMode != QueryMode.Nothing // unknown mode
                 && fieldValueString != null) // unknown value
             {
                 where = CalculateValueCompareOperation(query.Operation, fieldQueryName, fieldValueString) ?? throw new NotSupportedException(string.Format("Operation {0} not supported!", query.Operation));

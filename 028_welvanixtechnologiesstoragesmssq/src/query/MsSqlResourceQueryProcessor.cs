@@ -51,19 +51,19 @@ namespace welvanix.technologies.storages.mssql.query
             // Creates the query mode mapping.
             fieldQueryModes = new Dictionary<string, int>
             {
-                { "ResourceId", (Int32) QueryMode.ResourceQuery },
-                { "ResourceParentId", (Int32) QueryMode.ResourceQuery },
-                { "HierarchyParentResourceId", (Int32) (QueryMode.ResourceHierarchyChildQuery | QueryMode.ResourceHierarchyParentQuery) },
-                { "ResourceAclId", (Int32) QueryMode.ResourceQuery },
-                { "ResourceAclFlags", (Int32) QueryMode.ResourceQuery },
-                { "ResourceSystemEntryPointId", (Int32) QueryMode.ResourceQuery },
-                { "ResourceClaimId", (Int32) QueryMode.ResourceQuery },
-                { "ResourceTechnologyId", (Int32) QueryMode.ResourceQuery },
-                { "HierarchyChildResourceAclFlags", (Int32) (QueryMode.ResourceHierarchyChildQuery | QueryMode.ResourceHierarchyIntersectionQuery) },
-                { "HierarchyChildResourceLevelDifference", (Int32) (QueryMode.ResourceHierarchyChildQuery | QueryMode.ResourceHierarchyIntersectionQuery) },
-                { "ObjectUri", (Int32) QueryMode.ResourceUriQuery },
-                { "ResourceUri", (Int32) QueryMode.ResourceUriQuery },
-                { "ResourceName", (Int32) QueryMode.ResourceQuery }
+                { "ResourceId", (Int32) QueryMode.Resources },
+                { "ResourceParentId", (Int32) QueryMode.Resources },
+                { "HierarchyParentResourceId", (Int32) (QueryMode.ResourceHierarchies | QueryMode.ResourceHierarchyParents) },
+                { "ResourceAclId", (Int32) QueryMode.Resources },
+                { "ResourceAclFlags", (Int32) QueryMode.Resources },
+                { "ResourceSystemEntryPointId", (Int32) QueryMode.Resources },
+                { "ResourceClaimId", (Int32) QueryMode.Resources },
+                { "ResourceTechnologyId", (Int32) QueryMode.Resources },
+                { "HierarchyChildResourceAclFlags", (Int32) (QueryMode.ResourceHierarchies | QueryMode.ResourceHierarchyChildren) },
+                { "HierarchyChildResourceLevelDifference", (Int32) (QueryMode.ResourceHierarchies | QueryMode.ResourceHierarchyChildren) },
+                { "ObjectUri", (Int32) QueryMode.ResourceUris },
+                { "ResourceUri", (Int32) QueryMode.ResourceUris },
+                { "ResourceName", (Int32) QueryMode.Resources }
             };
 
             // Creates the field name mapping.
@@ -109,10 +109,10 @@ namespace welvanix.technologies.storages.mssql.query
             // Constant results carry mode None, so an AND or OR with a constant never takes the
             // constant's parent clause; both sides still receive it in the plain and child
             // clauses.
-            currentQueryMode = (Int32) QueryMode.None;
+            currentQueryMode = (Int32) QueryMode.Nothing;
 
             return new MsSqlResourceQueryResult(
-                modes: 0,
+                mode: 0,
                 where: query.ConstantValue ? "1 = 1" : "1 = 0",
                 whereHierarchyParents: query.ConstantValue ? "1 = 1" : "1 = 0",
                 whereHierarchyChildren: query.ConstantValue ? "1 = 1" : "1 = 0");
@@ -142,13 +142,13 @@ namespace welvanix.technologies.storages.mssql.query
             // operand has the bit, its parent clause is taken alone; when neither has it, "1 = 0"
             // marks the parent filter as not applicable.
             return new MsSqlResourceQueryResult(
-                modes: firstResult.Mode | secondResult.Mode,
+                mode: firstResult.Mode | secondResult.Mode,
                 where: $"({firstResult.Where}) AND ({secondResult.Where})",
-                whereHierarchyParents: (firstResult.Mode & (Int32) QueryMode.ResourceHierarchyParentQuery) != 0 && (secondResult.Mode & (Int32) QueryMode.ResourceHierarchyParentQuery) != 0
+                whereHierarchyParents: (firstResult.Mode & (Int32) QueryMode.ResourceHierarchyParents) != 0 && (secondResult.Mode & (Int32) QueryMode.ResourceHierarchyParents) != 0
                 ? $"({firstResult.WhereHierarchyParents}) AND ({secondResult.WhereHierarchyParents})"
-                : ((firstResult.Mode & (Int32) QueryMode.ResourceHierarchyParentQuery) != 0
+                : ((firstResult.Mode & (Int32) QueryMode.ResourceHierarchyParents) != 0
                     ? firstResult.WhereHierarchyParents
-                    : ((secondResult.Mode & (Int32) QueryMode.ResourceHierarchyParentQuery) != 0
+                    : ((secondResult.Mode & (Int32) QueryMode.ResourceHierarchyParents) != 0
                         ? secondResult.WhereHierarchyParents
                         : "1 = 0")),
                 whereHierarchyChildren: $"({firstResult.WhereHierarchyChildren}) AND ({secondResult.WhereHierarchyChildren})");
@@ -178,13 +178,13 @@ namespace welvanix.technologies.storages.mssql.query
             // widen the parent filter. For example, HierarchyParentResourceId = 5 OR ResourceName
             // = 'x' gives the parent clause "H.[_id] = 5".
             return new MsSqlResourceQueryResult(
-                modes: firstResult.Mode | secondResult.Mode,
+                mode: firstResult.Mode | secondResult.Mode,
                 where: $"({firstResult.Where}) OR ({secondResult.Where})",
-                whereHierarchyParents: (firstResult.Mode & (Int32)QueryMode.ResourceHierarchyParentQuery) != 0 && (secondResult.Mode & (Int32)QueryMode.ResourceHierarchyParentQuery) != 0
+                whereHierarchyParents: (firstResult.Mode & (Int32)QueryMode.ResourceHierarchyParents) != 0 && (secondResult.Mode & (Int32)QueryMode.ResourceHierarchyParents) != 0
                 ? $"({firstResult.WhereHierarchyParents}) OR ({secondResult.WhereHierarchyParents})"
-                : ((firstResult.Mode & (Int32)QueryMode.ResourceHierarchyParentQuery) != 0
+                : ((firstResult.Mode & (Int32)QueryMode.ResourceHierarchyParents) != 0
                     ? firstResult.WhereHierarchyParents
-                    : ((secondResult.Mode & (Int32)QueryMode.ResourceHierarchyParentQuery) != 0
+                    : ((secondResult.Mode & (Int32)QueryMode.ResourceHierarchyParents) != 0
                         ? secondResult.WhereHierarchyParents
                         : "1 = 0")),
                 whereHierarchyChildren: $"({firstResult.WhereHierarchyChildren}) OR ({secondResult.WhereHierarchyChildren})");
@@ -209,9 +209,9 @@ namespace welvanix.technologies.storages.mssql.query
             // stays "1 = 0" rather than becoming "NOT (...)", which would turn a not-applicable
             // filter into one that matches everything.
             return new MsSqlResourceQueryResult(
-                modes: result.Mode,
+                mode: result.Mode,
                 where: $"NOT ({result.Where})",
-                whereHierarchyParents: (result.Mode & (Int32) QueryMode.ResourceHierarchyParentQuery) != 0
+                whereHierarchyParents: (result.Mode & (Int32) QueryMode.ResourceHierarchyParents) != 0
                 ? $"NOT ({result.WhereHierarchyParents})"
                 : "1 = 0",
                 whereHierarchyChildren: $"NOT ({result.WhereHierarchyChildren})");
@@ -226,7 +226,7 @@ namespace welvanix.technologies.storages.mssql.query
             // matches nothing instead of throwing; the mode stored here also stays in
             // currentQueryMode after the call.
             if (!fieldQueryModes.TryGetValue(query.Name, out currentQueryMode))
-                currentQueryMode = (Int32) QueryMode.None;
+                currentQueryMode = (Int32) QueryMode.Nothing;
 
             // A missing name leaves valueName null, but it is only used once the mode and value
             // checks have passed, and every field with a mode also has a name here.
@@ -239,7 +239,7 @@ namespace welvanix.technologies.storages.mssql.query
 
             // Both a known mode and a converted value are required; a field with a mode but no
             // converter would otherwise emit a comparison against a null value string.
-            if (currentQueryMode != (Int32) QueryMode.None &&
+            if (currentQueryMode != (Int32) QueryMode.Nothing &&
                 valueString != null)
             {
                 whereClause = CalculateValueCompareOperation(query.Operation, valueName, valueString);
@@ -254,7 +254,7 @@ namespace welvanix.technologies.storages.mssql.query
             // plain, parent and child queries alike; the mode bits tell the combinators which
             // variants it really belongs to.
             return new MsSqlResourceQueryResult(
-                modes: currentQueryMode,
+                mode: currentQueryMode,
                 where: whereClause,
                 whereHierarchyParents: whereClause,
                 whereHierarchyChildren: whereClause);
@@ -263,13 +263,13 @@ namespace welvanix.technologies.storages.mssql.query
         /// <inheritdoc />
         protected override IQueryResult CreateObjectTypeQueryResult(QueryData query)
         {
-            currentQueryMode = (Int32) QueryMode.ResourceQuery;
+            currentQueryMode = (Int32) QueryMode.Resources;
 
             // A single type is written as an equality and several as an IN list. For example,
             // types 3 and 7 give "R.[_type] IN (3,7)". The type numbers are written without
             // quotes.
             return new MsSqlResourceQueryResult(
-                modes: currentQueryMode,
+                mode: currentQueryMode,
                 where: query.ObjectTypes.Length == 1 ? $"R.[_type] = {query.ObjectTypes[0]}" : $"R.[_type] IN ({String.Join(",", query.ObjectTypes)})",
                 whereHierarchyParents: query.ObjectTypes.Length == 1 ? $"R.[_type] = {query.ObjectTypes[0]}" : $"R.[_type] IN ({String.Join(",", query.ObjectTypes)})",
                 whereHierarchyChildren: query.ObjectTypes.Length == 1 ? $"R.[_type] = {query.ObjectTypes[0]}" : $"R.[_type] IN ({String.Join(",", query.ObjectTypes)})");
@@ -283,7 +283,7 @@ namespace welvanix.technologies.storages.mssql.query
             var valueString = String.Empty;
 
             if (!fieldQueryModes.TryGetValue(query.Name, out currentQueryMode))
-                currentQueryMode = (Int32) QueryMode.None;
+                currentQueryMode = (Int32) QueryMode.Nothing;
 
             fieldQueryNames.TryGetValue(query.Name, out var valueName);
 
@@ -298,7 +298,7 @@ namespace welvanix.technologies.storages.mssql.query
             // An empty value string, from an empty value list or a field without a converter,
             // becomes "1 = 0", because "IN ()" is not valid SQL Server syntax.
             return new MsSqlResourceQueryResult(
-                modes: currentQueryMode,
+                mode: currentQueryMode,
                 where: valueString.Length > 0 ? whereClause : "1 = 0",
                 whereHierarchyParents: valueString.Length > 0 ? whereClause : "1 = 0",
                 whereHierarchyChildren: valueString.Length > 0 ? whereClause : "1 = 0");

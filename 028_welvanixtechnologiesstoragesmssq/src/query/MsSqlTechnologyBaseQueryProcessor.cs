@@ -1,3 +1,4 @@
+using welvanix.core.framework.data.query;
 using welvanix.core.storages.mssql.extensions;
 using welvanix.technologies.core.services.query;
 
@@ -20,19 +21,19 @@ namespace welvanix.technologies.storages.mssql.query
         {
             switch (operation)
             {
-                case QueryOperationType.Equal:                  return fieldName + " = " + fieldValue;
-                case QueryOperationType.NotEqual:               return fieldName + " <> " + fieldValue;
-                case QueryOperationType.StringLike:             return fieldName + " LIKE '%" + fieldValue.Substring(1, fieldValue.Length - 2).ToSqlLikeString() + "%'";
-                case QueryOperationType.StringBeginWith:        return fieldName + " LIKE '" + fieldValue.Substring(1, fieldValue.Length - 2).ToSqlLikeString() + "%'";
-                case QueryOperationType.StringEndWith:          return fieldName + " LIKE '%" + fieldValue.Substring(1, fieldValue.Length - 2).ToSqlLikeString() + "'";
-                case QueryOperationType.GreaterThan:            return fieldName + " > " + fieldValue;
-                case QueryOperationType.GreaterThanOrEqual:     return fieldName + " >= " + fieldValue;
-                case QueryOperationType.LessThan:               return fieldName + " < " + fieldValue;
-                case QueryOperationType.LessThanOrEqual:        return fieldName + " <= " + fieldValue;
+                case QueryData.ValueEqualOperation:               return fieldName + " = " + fieldValue;
+                case QueryData.ValueNotEqualOperation:               return fieldName + " <> " + fieldValue;
+                case QueryData.ValueContainsOperation:             return fieldName + " LIKE '%" + fieldValue.Substring(1, fieldValue.Length - 2).ToSqlLikeString() + "%'";
+                case QueryData.ValueStartsWithOperation:        return fieldName + " LIKE '" + fieldValue.Substring(1, fieldValue.Length - 2).ToSqlLikeString() + "%'";
+                case QueryData.ValueEndsWithOperation:          return fieldName + " LIKE '%" + fieldValue.Substring(1, fieldValue.Length - 2).ToSqlLikeString() + "'";
+                case QueryData.ValueNumberGreaterOperation:            return fieldName + " > " + fieldValue;
+                case QueryData.ValueNumberGreaterOrEqualOperation:     return fieldName + " >= " + fieldValue;
+                case QueryData.ValueNumberLessOperation:               return fieldName + " < " + fieldValue;
+                case QueryData.ValueNumberLessOrEqualOperation:        return fieldName + " <= " + fieldValue;
                 // Example: flags 6 gives "(col & 6) <> 0", true if bit 2 or bit 4 is set.
-                case QueryOperationType.ValueFlagAny:           return "(" + fieldName + " & " + fieldValue + ") <> 0";
+                case QueryData.ValueNumberAnyBitPresentOperation:           return "(" + fieldName + " & " + fieldValue + ") <> 0";
                 // Example: flags 6 gives "(col & 6) = 6", true only if both bits are set.
-                case QueryOperationType.ValueFlagAll:           return "(" + fieldName + " & " + fieldValue + ") = " + fieldValue;
+                case QueryData.ValueNumberAllBitsPresentOperation:           return "(" + fieldName + " & " + fieldValue + ") = " + fieldValue;
             }
 
             return null;

@@ -26,10 +26,10 @@ namespace welvanix.technologies.storages.mssql.services
         private DateTime accessRightCategoryTime = DateTime.MinValue;
         private Dictionary<string, AccessRightCategoryData> accessRightCategoryCache;
 
-        [InjectedService(RunLevel.STORAGE)]
+        [InjectedService(RunLevel.Load)]
         protected ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.STORAGE)]
+        [InjectedService(RunLevel.Load)]
         protected IAccessRightCategoryStorage accessRightCategoryStorage;
 
         protected Dictionary<string, AccessRightCategoryData> GetAccessRightCategories()

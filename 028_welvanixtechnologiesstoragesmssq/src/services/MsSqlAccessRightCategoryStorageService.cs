@@ -16,7 +16,7 @@ namespace welvanix.technologies.storages.mssql.services
 {
     public sealed class MsSqlAccessRightCategoryStorageService : MsSqlTechnologiesBaseStorageService, IAccessRightCategoryStorage, IFeature
     {
-        [InjectedService(RunLevel.BUILTIN_SERVICES)]
+        [InjectedService(RunLevel.Activate)]
         IBuiltinAccessRightCategories builtinAccessRightCategories;
 
         public AccessRightCategoryData[] GetAccessRightCategories()

@@ -28,11 +28,11 @@ namespace welvanix.technologies.storages.mssql.services
 {
     public sealed class MsSqlAccountStorageService : MsSqlTechnologiesBaseStorageService, IAccountStorage, IFeature
     {
-        [InjectedService(runLevel: RunLevel.Standard)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private INotification notification = default;
-        [InjectedService(runLevel: RunLevel.Standard)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private IClaimCache claimCache = default;
-        [InjectedService(runLevel: RunLevel.Standard)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry = default;
 
         /// <summary>
@@ -617,7 +617,7 @@ namespace welvanix.technologies.storages.mssql.services
             // Processor kind 1 is the plain account query. Member queries use 2 and member-of
             // queries use 3. Reference literals are embedded as 0x-prefixed hex of their hash.
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 1,
-                getAccountReferenceDataHex: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
+                accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
             var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "A.[_name] DESC" : "A.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
@@ -671,7 +671,7 @@ namespace welvanix.technologies.storages.mssql.services
         public int QueryMemberAccounts(DateTime readTime, int groupAccountId, StorageQueryData storageQuery, Guid queryId)
         {
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 2,
-                getAccountReferenceDataHex: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
+                accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
             var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "RA.[_name] DESC" : "RA.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
@@ -722,7 +722,7 @@ namespace welvanix.technologies.storages.mssql.services
         public int QueryMemberOfAccounts(DateTime readTime, int memberAccountId, StorageQueryData storageQuery, Guid queryId)
         {
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 3,
-                getAccountReferenceDataHex: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
+                accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
             var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "RA.[_name] DESC" : "RA.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;

@@ -34,9 +34,9 @@ namespace welvanix.technologies.storages.mssql.services
     /// </summary>
     public sealed class MsSqlAnalysisStorageService:MsSqlModifyActionTechnologyStorageService,IAnalysisResultWriteStorage,IFeature,IAnalysisResultReadStorage,IStatisticsSource
     {
-        [InjectedService(RunLevel.Start)]
+        [InjectedService(RunLevel.Load)]
         private readonly IApplicationConfiguration _applicationConfiguration=null;
-        [InjectedService(RunLevel.Start)]
+        [InjectedService(RunLevel.Load)]
         private readonly IUniqueIdProvider _uniqueIdProvider=null;
 
         #region IFeature Implementation
@@ -44,11 +44,11 @@ namespace welvanix.technologies.storages.mssql.services
         #endregion
 
         #region IInitialization Implementation
-        [InjectedService(RunLevel.Initialization)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerStorage _analyzerStorage=null;
-        [InjectedService(RunLevel.Initialization)]
+        [InjectedService(RunLevel.Load)]
         private IStatisticsCalculator _statisticsCalculator=null;
-        [InjectedService(RunLevel.Initialization)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerInformationRegistry _analyzerInformationRegistry=null;
         #endregion
 
@@ -957,7 +957,7 @@ namespace welvanix.technologies.storages.mssql.services
             try
             {
                 // Precondition: a constant query carries a Boolean ConstantValue.
-                if(queryData.Query.Operation==(Int32)LogicalQueryOperation.ConstantValue && (Boolean)queryData.Query.ConstantValue)
+                if(queryData.Query.Operation==QueryData.ConstantOperation && (Boolean)queryData.Query.ConstantValue)
                 {
                     foreach(Int32 analysisId in analysisIds)
                     {

@@ -26,7 +26,7 @@ namespace welvanix.technologies.storages.mssql.services
         private long analyzersChangedHandlerId;
 
         #region Injected services
-        [InjectedService(RunLevel.Framework)]
+        [InjectedService(RunLevel.Register)]
         private INotification notification;
         #endregion
 

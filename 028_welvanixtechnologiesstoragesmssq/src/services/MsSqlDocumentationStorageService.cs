@@ -29,16 +29,16 @@ namespace welvanix.technologies.storages.mssql.services
 	/// </summary>
 	public sealed class MsSqlDocumentationStorageService : MsSqlModifyActionTechnologyStorageService, IDocumentationReadStorage, IDocumentationWriteStorage
 	{
-		[InjectedService(core.framework.constants.services.RunLevel.CORE_SERVICES)]
+		[InjectedService(core.framework.constants.services.RunLevel.Load)]
 		IAnalyzerStorage analyzerStorage;
 
-		[InjectedService(core.framework.constants.services.RunLevel.CORE_SERVICES)]
+		[InjectedService(core.framework.constants.services.RunLevel.Load)]
 		IStatisticsCalculator statisticsCalculator;
 
-		[InjectedService(core.framework.constants.services.RunLevel.CORE_SERVICES)]
+		[InjectedService(core.framework.constants.services.RunLevel.Load)]
 		IAnalyzerInformationRegistry analyzerInformationRegistry;
 
-		[InjectedService(core.framework.constants.services.RunLevel.CORE_SERVICES)]
+		[InjectedService(core.framework.constants.services.RunLevel.Load)]
 		IApplicationConfiguration applicationConfiguration;
 
 		#region Interface IDocumentationReadStorage

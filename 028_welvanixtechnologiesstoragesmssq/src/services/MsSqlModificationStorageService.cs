@@ -36,13 +36,13 @@ namespace welvanix.technologies.storages.mssql.services
 
         #region private dependencies
 
-        [InjectedService(RunLevel.Storage)]
+        [InjectedService(RunLevel.Load)]
         INotification notification;
 
-        [InjectedService(RunLevel.Storage)]
+        [InjectedService(RunLevel.Load)]
         ILicenseStorage licenseStorage;
 
-        [InjectedService(RunLevel.Storage)]
+        [InjectedService(RunLevel.Load)]
         IAnalysisResultReadStorage analysisResultReadStorage;
 
         #endregion

@@ -7,7 +7,6 @@ using welvanix.core.framework.interfaces.database;
 using welvanix.core.framework.interfaces.io;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.cache;
-using welvanix.core.storages.mssql.interfaces;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.analysis;
 using welvanix.technologies.core.data.interaction;
@@ -324,7 +323,7 @@ namespace welvanix.technologies.storages.mssql.services {
     public sealed class MsSqlRemoveOldAnalysisAndModificationsMaintenanceTaskService : welvanix.core.framework.services.maintenance.MaintenanceTaskService {
         #region Configurable properties
 
-        public override welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority Priority => welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority.High;
+        public override welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority Priority => welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority.RemoveOutdatedData;
 
         /// <summary>
         /// The configured hour is clamped to the range 0 to 23. Without a configuration the hour is
@@ -336,7 +335,7 @@ namespace welvanix.technologies.storages.mssql.services {
 
         #endregion
 
-        [welvanix.core.framework.attributes.InjectedService(RunLevel.StorageInitialization)]
+        [welvanix.core.framework.attributes.InjectedService(RunLevel.Activate)]
         private IDataBaseCommandExecution dataBaseCommandExecution;
 
         protected override void Execute() {

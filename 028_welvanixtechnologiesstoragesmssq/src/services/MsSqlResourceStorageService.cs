@@ -33,7 +33,6 @@ using welvanix.technologies.core.interfaces.query;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.services.query;
 using welvanix.technologies.storages.mssql.data;
-using welvanix.technologies.storages.mssql.extensions;
 using welvanix.technologies.storages.mssql.query;
 using Newtonsoft.Json;
 
@@ -42,7 +41,7 @@ namespace welvanix.technologies.storages.mssql.services;
 /// <summary>
 /// Resource storage service for mssql
 /// </summary>
-public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechnologyStorageService, IResourceScanStorage
+public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechnologyStorageService, IResourceStorage, IResourceScanStorage
 {
 
     #region Private fields
@@ -231,25 +230,25 @@ public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechno
     /// <summary>
     /// The unique id provider service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private IUniqueIdProvider uniqueIdProvider;
 
     /// <summary>
     /// The task pipeline storage service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private ITaskPipelineStorage taskPipelineStorage;
 
     /// <summary>
     /// The system storage service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private ISystemStorage systemStorage;
 
     /// <summary>
     /// The application configuration service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
     #endregion

@@ -10,7 +10,7 @@ namespace welvanix.technologies.storages.mssql.services
 {
     public sealed class MsSqlSystemScanTaskEventHandlerService : TaskEventHandlerBaseService<SystemScanTaskParameter>
     {
-        [InjectedService(RunLevel.SERVICE_STARTED)]
+        [InjectedService(RunLevel.Load)]
         private IDataBaseCommandExecution dataBaseCommandExecution = null;
 
         public override string TaskTypeId => "welvanix.scanner.system";

@@ -82,33 +82,33 @@ namespace welvanix.technologies.storages.report.mssql.query
             {
                 switch (query.Operation)
                 {
-                    case QueryOperation.EqualValue:
+                    case QueryData.ValueEqualOperation:
                         where = name + " = " + value;
                         break;
-                    case QueryOperation.NotEqualValue:
+                    case QueryData.ValueNotEqualOperation:
                         where = name + " <> " + value;
                         break;
-                    case QueryOperation.ContainValue:
+                    case QueryData.ValueContainsOperation:
                         where = name + " LIKE '%" + ((string)value).Substring(1, ((string)value).Length - 2).ToSqlLikeString() + "%'";
                         break;
-                    case QueryOperation.GreaterValue:
+                    case QueryData.ValueNumberGreaterOperation:
                         where = name + " > " + value;
                         break;
-                    case QueryOperation.GreaterEqualValue:
+                    case QueryData.ValueNumberGreaterOrEqualOperation:
                         where = name + " >= " + value;
                         break;
-                    case QueryOperation.LessValue:
+                    case QueryData.ValueNumberLessOperation:
                         where = name + " < " + value;
                         break;
-                    case QueryOperation.LessEqualValue:
+                    case QueryData.ValueNumberLessOrEqualOperation:
                         where = name + " <= " + value;
                         break;
-                    case QueryOperation.LogicalOrValue:
+                    case QueryData.OrOperation:
                         where = "(" + name + " | " + value + ") <> 0";
                         break;
                     // Matches only when every bit of the value is set in the field. For value 6, a
                     // field of 7 matches and a field of 4 does not.
-                    case QueryOperation.LogicalAndValue:
+                    case QueryData.AndOperation:
                         where = "(" + name + " & " + value + ") = " + value;
                         break;
                 }

@@ -33,7 +33,7 @@ namespace welvanix.technologies.storages.report.mssql.services
     {
         protected override string[] ServiceNames { get { return new[] { "welvanix.storages.reports" }; } }
 
-        [InjectedService(RunLevel.Framework)]
+        [InjectedService(RunLevel.Load)]
         private INotification notification;
 
         public void WriteReport(ReportData report)
