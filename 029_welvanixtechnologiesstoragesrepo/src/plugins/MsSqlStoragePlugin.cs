@@ -45,9 +45,9 @@ namespace welvanix.technologies.storages.report.mssql.plugins
             // can be found.
             var dataBaseSchemaManager = services.Union(result).GetService<IDataBaseSchemaManager>(true);
 
-            dataBaseSchemaManager.RegisterSchema(
+            dataBaseSchemaManager.RegisterSchema([
                 new DataBaseSchemaData{SchemaId = "reports", Priority = 3}
-            );
+            ]);
         }
 
         private void registerTableParameterTypes(List<IFeature> services)
