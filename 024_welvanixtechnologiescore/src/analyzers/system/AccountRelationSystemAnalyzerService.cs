@@ -13,7 +13,6 @@ using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.graphRelationCalculation;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.tasks;
-using welvanix.core.framework.interfaces.tasks.streaming;
 using welvanix.core.framework.services.communication.stream;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data;
@@ -23,7 +22,6 @@ using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.services.analysis;
-using welvanix.core.framework.data.query.sorting;
 
 namespace welvanix.technologies.core.analyzers.system;
 
@@ -202,16 +200,16 @@ public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService
                         
           var claimQuery = new QueryData
                            {
-                             Operation = QueryOperationType.And,
+                             Operation = QueryData.AndOperation,
                              FirstOperand = new QueryData
                                             {
-                                              Operation = QueryOperationType.PropertyCondition,
+                                              Operation = QueryData.ValueEqualOperation,
                                               Name = "ResourceClaimId",
                                               Value = claimId.ToString()
                                             },
                              SecondOperand = new QueryData
                                              {
-                                               Operation = QueryOperationType.PropertyCondition,
+                                               Operation = QueryData.ValueEqualOperation,
                                                Name = "ResourceTechnologyId",
                                                Value = technologyId.ToString()
                                              }
@@ -225,7 +223,7 @@ public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService
           {
             claimsQuery = new QueryData
                           {
-                            Operation = QueryOperationType.Or,
+                            Operation = QueryData.OrOperation,
                             FirstOperand = claimsQuery,
                             SecondOperand = claimQuery
                           };
@@ -242,15 +240,15 @@ public sealed class AccountRelationSystemAnalyzerService : SystemAnalyzerService
                                                        Sorting = new SortQueryResultData
                                                                  {
                                                                    Name = "ResourceUri",
-                                                                   Direction = QueryResultSortingOrder.Ascending
+                                                                   Direction = 0 /* ascending */
                                                                  },
                                                        Query = new QueryData
                                                                {
-                                                                 Operation = QueryOperationType.And,
+                                                                 Operation = QueryData.AndOperation,
                                                                  FirstOperand = claimsQuery,
                                                                  SecondOperand = new QueryData
                                                                                  {
-                                                                                   Operation = QueryOperationType.TypeCondition,
+                                                                                   Operation = QueryData.ObjectTypeOperation,
                                                                                    ObjectTypes = objectTypes.ToArray()
                                                                                  }
                                                                }

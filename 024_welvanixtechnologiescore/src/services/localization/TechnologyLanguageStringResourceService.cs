@@ -556,14 +556,14 @@ namespace welvanix.technologies.core.services.localization
         /// runs and before Load.
         /// </summary>
         private readonly Dictionary<int, Dictionary<string, string>>
-                moduleLanguageStrings = LanguageStrings.INITIALIZE_TECHNOLOGY_LANGUAGE_STRINGS;
+                moduleLanguageStrings;
 
         /// <summary>
         /// The service framework fills this field at the RESOURCE run level, not this class. Load
         /// dereferences it without a check, so it must be injected before Load runs, or
         /// registration throws a NullReferenceException.
         /// </summary>
-        [InjectedService(RunLevel.RESOURCE)]
+        [InjectedService(RunLevel.Load)]
         private ILanguageStrings languageStrings;
 
         /// <summary>

@@ -24,25 +24,25 @@ namespace welvanix.technologies.core.services.modification;
 
 public sealed class ModificationManagerService : Service, IModificationManager, IFeature
 {
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IRpcFeatureRegistration rpcFeatureRegistration;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private IModificationStorage modificationStorage;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ISystemStorage systemStorage;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ITaskConfigurationStorage taskConfigurationStorage;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ICurrentTime currentTime;
 
-    [InjectedService(RunLevel.None)]
+    [InjectedService(RunLevel.Load)]
     private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
     /// <summary>
@@ -322,14 +322,14 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         var modificationTaskGroupId = Guid.NewGuid();
 
         // schedule modification tasks
-        var taskPriority = startTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5d ? TaskPriority.High : TaskPriority.Normal;
+        var taskPriority = startTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5d ? 300 /* high */ : 1300 /* normal */;
         // Pipeline tasks are built from the stored plan, so PrepareModification must have run and
         // stored one first.
         var modificationPipelineTaskConfigurations = CalculateModificationPipelineTasks(modificationId, (short)taskPriority, modificationTaskGroupId, true);
         var modificationInformation = modificationStorage.GetModificationInformation(modificationId);
         var modificationPipeline = new TaskPipelineDefinitionData
         {
-            PipelineType = TaskPipelineType.Modification,
+            PipelineType = 2, // modification pipeline
             Name = modificationName ?? "cos_modificationPipeline_modify_name".ToLanguageString(),
             Description = modificationDescription ?? "cos_modificationPipeline_modify_description".ToLanguageString(),
             Tasks = modificationPipelineTaskConfigurations.ToArray()
@@ -356,7 +356,7 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
             ScheduledTime = startTime
         };
 
-        taskConfigurationStorage.SaveNewTasks(modificationTaskConfiguration);
+        taskConfigurationStorage.SaveNewTasks(new[] { modificationTaskConfiguration });
 
         return modificationTaskGroupId;
     }
@@ -488,7 +488,7 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         var modificationInformation = modificationStorage.GetModificationInformation(modificationId);
         // Only a running modification can be cancelled; anything else, including an unknown id,
         // returns false.
-        if (modificationInformation == null || modificationInformation.State != ModificationState.Running)
+        if (modificationInformation == null || modificationInformation.State != ModificationState.Executing)
         {
             return false;
         }
@@ -496,7 +496,7 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         // Active tasks are removed before the state is set to canceled.
         taskConfigurationStorage.DeleteActiveContextTasks(modificationInformation.ExecutionContextId);
 
-        modificationStorage.FinishModification(modificationId, ModificationState.Canceled);
+        modificationStorage.FinishModification(modificationId, ModificationResult.Canceled);
 
         return true;
     }

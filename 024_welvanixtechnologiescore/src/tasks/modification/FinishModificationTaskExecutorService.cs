@@ -3,13 +3,13 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.tasks;
-using welvanix.core.framework.localization;
 using welvanix.core.framework.services.tasks.taskEngine;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.documentation;
 using welvanix.technologies.core.interfaces.modification;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.modification
 {
@@ -21,31 +21,31 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationWriteStorage documentationWriteStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationReadStorage documentationReadStorage = default;
 
         /// <summary>
         /// The injected task pipeline storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage taskPipelineStorage = default;
 
         /// <summary>
         /// The injected analysis result storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.analysis.IAnalysisResultWriteStorage analysisResultStorage = default;
 
         /// <inheritdoc/>
@@ -70,7 +70,7 @@ namespace welvanix.technologies.core.tasks.modification
                 // which includes a total of zero with no errors. Otherwise any error gives ERRORS,
                 // then any warning gives WARNINGS, and only a clean run gives SUCCESS. For
                 // example, 2 errors in 10 actions gives ERRORS.
-                taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, taskPipelineExecutionStatus.TotalErrorCount >= parameter.TotalModifyActionCount ? TaskPipelineExecutionStates.ERROR : taskPipelineExecutionStatus.TotalErrorCount > 0 ? TaskPipelineExecutionStates.ERRORS : taskPipelineExecutionStatus.TotalWarningCount > 0 ? TaskPipelineExecutionStates.WARNINGS : TaskPipelineExecutionStates.SUCCESS);
+                taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, taskPipelineExecutionStatus.TotalErrorCount >= parameter.TotalModifyActionCount ? ResultExecutionStates.SucceededWithFatalErrors : taskPipelineExecutionStatus.TotalErrorCount > 0 ? ResultExecutionStates.SucceededWithErrors : taskPipelineExecutionStatus.TotalWarningCount > 0 ? ResultExecutionStates.SucceededWithWarnings : ResultExecutionStates.Succeeded);
             }
 
             /* update results to document errors / warnings */
@@ -84,10 +84,10 @@ namespace welvanix.technologies.core.tasks.modification
             var statistic = documentationReadStorage.GetModificationExecutionStatistic(parameter.ModificationId);
 
             /* mark modification as finish */
-            modificationStorage.FinishModification(parameter.ModificationId, statistic.ErrorActionCount > 0 ? ModificationStates.CHECKED : ModificationStates.SUCCESSFUL);
+            modificationStorage.FinishModification(parameter.ModificationId, statistic.ErrorActionCount > 0 ? ModificationResult.SucceededWithErrors : ModificationResult.Succeeded);
 
             /* mark task as successful */
-            result.TaskState = TaskStates.COMPLETED;
+            result.TaskState = TaskStates.Succeeded;
         }
     }
 }

@@ -1,5 +1,6 @@
 using welvanix.core.framework;
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.data.tasks;
@@ -19,6 +20,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.tasks.scanner;
 
@@ -26,28 +28,28 @@ public sealed class AccountScanTaskExecutorService
     : TaskExecutorService<AccountScanTaskParameter, AccountScanTaskResult>
 {
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IClaimCache claimCache;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private ISystemStorage systemStorage;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IAccountStorage accountStorage;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private ITaskPipelineStorage pipelineStorage;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IAccountReferenceResolver accountReferenceResolver;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IWellKnownAccountDetector wellKnownAccountDetector;
 
-    [InjectedService]
+    [InjectedService(RunLevel.Load)]
     private IThreadCredentialImpersonation threadCredentialImpersonation;
 
     public override string TaskTypeId
@@ -75,11 +77,11 @@ public sealed class AccountScanTaskExecutorService
         {
             if (previousValue == null)
             {
-                result.TaskState = TaskState.Failed;
+                result.TaskState = TaskStates.Failed;
             }
             else
             {
-                result.TaskState = TaskState.Success;
+                result.TaskState = TaskStates.Succeeded;
                 accountStorage.FinalizeReadTime(
                     parameter.ScanTime);
             }
@@ -307,7 +309,7 @@ public sealed class AccountScanTaskExecutorService
             resultValue.NotProcessedAccountReferences = Array.Empty<AccountReferenceData>();
             resultValue.ProgressVariableName = parameter.ProgressVariableName;
             resultValue.ProcessedAccountReferenceCount = parameter.AccountReferences.Length;
-            result.TaskState = TaskState.Success;
+            result.TaskState = TaskStates.Succeeded;
         }
         catch (Exception exception)
         {
@@ -315,7 +317,7 @@ public sealed class AccountScanTaskExecutorService
                 string.Format(
                     "Error while scanning accounts: {0}",
                     exception));
-            result.TaskState = TaskState.Error;
+            result.TaskState = TaskStates.Failed;
         }
     }
 
