@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using welvanix.core.framework.data.query;
-using welvanix.core.framework.query;
 using welvanix.core.storages.mssql.extensions;
 using welvanix.technologies.core.services.query;
 

@@ -2,15 +2,8 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using welvanix.core.framework.data.query;
-using welvanix.core.framework.data.model;
-using welvanix.core.framework.data.hierarchy;
-using welvanix.core.framework.data.user;
 using welvanix.core.storages.mssql.extensions;
 using welvanix.technologies.core.services.query;
-using welvanix.technologies.core.services.query.result;
-using welvanix.technologies.core.services.security;
-using welvanix.technologies.core.services.security.result;
-using welvanix.technologies.core.services.storages.query;
 
 namespace welvanix.technologies.storages.mssql.query
 {

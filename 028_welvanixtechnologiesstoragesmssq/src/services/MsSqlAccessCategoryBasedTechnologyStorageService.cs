@@ -9,11 +9,9 @@ using welvanix.core.framework.attributes;
 using welvanix.core.framework.interfaces.database;
 using welvanix.core.storages.mssql.services;
 
-using welvanix.technologies.core.interfaces.data;
 using welvanix.technologies.core.interfaces;
 using coreDataObjects = welvanix.core.framework.data;
 using welvanix.technologies.core.interfaces.connector;
-using welvanix.technologies.core.serializableDataObjects;
 using welvanix.technologies.core.data;
 
 namespace welvanix.technologies.storages.mssql.services

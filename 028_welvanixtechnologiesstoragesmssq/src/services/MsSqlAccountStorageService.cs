@@ -204,14 +204,14 @@ namespace welvanix.technologies.storages.mssql.services
             {
                 accounts.Add(new AccountData()
                 {
-                    AccountReferences = [wkn.Pattern.ToAccountReference((int)AccountReferenceTypeOs.Sid)],
+                    AccountReferences = [wkn.Pattern.ToAccountReference(AccountReferenceTypes.SidType)],
                     IsActive = true,
                     WellKnownName = wkn.Name
                 });
             }
             // Read time 0 (UTC) places these accounts ahead of every real scan read time. Only the
             // SID type is passed as unique, so uniqueness is checked on SIDs alone.
-            AddAccounts(new DateTime(0, DateTimeKind.Utc), [.. accounts], [(int)AccountReferenceTypeOs.Sid]);
+            AddAccounts(new DateTime(0, DateTimeKind.Utc), [.. accounts], [AccountReferenceTypes.SidType]);
 
             var accountReferences = new List<InputAccountReferenceData>();
             foreach (var wkn in WellKnownAccountReferences.WellKnownSids.Where(wkn => wkn.IsGlobal))
@@ -220,7 +220,7 @@ namespace welvanix.technologies.storages.mssql.services
                 {
                     Reference = wkn.Pattern,
                     ClaimId = 0,
-                    Type = (int)AccountReferenceTypeOs.Sid,
+                    Type = AccountReferenceTypes.SidType,
                     Hash = [42]
                 });
             }
@@ -618,7 +618,7 @@ namespace welvanix.technologies.storages.mssql.services
             // queries use 3. Reference literals are embedded as 0x-prefixed hex of their hash.
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 1,
                 accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
-            var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "A.[_name] DESC" : "A.[_name] ASC";
+            var directionSql = storageQuery.Sorting?.Direction == 1 ? "A.[_name] DESC" : "A.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
             AccountData[] accounts;
@@ -672,7 +672,7 @@ namespace welvanix.technologies.storages.mssql.services
         {
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 2,
                 accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
-            var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "RA.[_name] DESC" : "RA.[_name] ASC";
+            var directionSql = storageQuery.Sorting?.Direction == 1 ? "RA.[_name] DESC" : "RA.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
             AccountData[] accounts;
@@ -723,7 +723,7 @@ namespace welvanix.technologies.storages.mssql.services
         {
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 3,
                 accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
-            var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "RA.[_name] DESC" : "RA.[_name] ASC";
+            var directionSql = storageQuery.Sorting?.Direction == 1 ? "RA.[_name] DESC" : "RA.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
             AccountData[] accounts;

@@ -13,6 +13,7 @@ using welvanix.core.framework.interfaces.uniqueIds;
 using welvanix.core.framework.services.communication.stream;
 using welvanix.core.framework.services.threads;
 using welvanix.core.storages.mssql.extensions;
+using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
@@ -804,8 +805,8 @@ namespace welvanix.technologies.storages.mssql.services
                     DateTime endTime=GetUtcTime(dataRow["_end_time"]);
                     // Analyses started in 2024 or earlier that have ended but still report Unknown
                     // are shown as Success.
-                    if(startTime.Year<=2024 && endTime>=startTime && result==(Int32)AnalysisResult.Unknown)
-                        result=(Int32)AnalysisResult.Success;
+                    if(startTime.Year<=2024 && endTime>=startTime && result==0)
+                        result=1;
                     return new AnalysisInformationData
                     {
                         AnalysisId=(Int32)dataRow["_id"],
@@ -1159,7 +1160,7 @@ namespace welvanix.technologies.storages.mssql.services
                 // Reverses the map so database ids resolve back to analyzer id strings.
                 Dictionary<Int32,String> analyzerIds=_analyzerStorage.GetAnalyzerIds().ToDictionary(kvp=>kvp.Value,kvp=>kvp.Key);
                 // Only AnalysisResultCode.Success counts as a success.
-                Object analyzerResultStatistics=_statisticsCalculator.StartStatisticsCalculation(queryStatistics,StatisticCalculationModes.ComputeUniqueCounters,false,resultCode=>AnalysisResultCode.Success==(AnalysisResultCode)resultCode);
+                Object analyzerResultStatistics=_statisticsCalculator.StartStatisticsCalculation(queryStatistics,StatisticCalculationModes.Newest,false,resultCode=>resultCode==0);
                 foreach(DataRow analyzerCounter in dataResult.Tables[1].Rows)
                 {
                     String analyzerId=analyzerIds[CastValue<Int32>(analyzerCounter["_analyzer_id"])];

@@ -1,5 +1,4 @@
 using welvanix.core.framework.attributes;
-using welvanix.core.framework.communication.notifications;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;

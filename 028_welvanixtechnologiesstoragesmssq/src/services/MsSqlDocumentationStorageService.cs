@@ -10,6 +10,7 @@ using welvanix.core.framework.services.communication.stream;
 using welvanix.core.framework.services.threads;
 using welvanix.core.storages.mssql.extensions;
 using welvanix.core.storages.mssql.services;
+using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.analysis;
@@ -29,16 +30,16 @@ namespace welvanix.technologies.storages.mssql.services
 	/// </summary>
 	public sealed class MsSqlDocumentationStorageService : MsSqlModifyActionTechnologyStorageService, IDocumentationReadStorage, IDocumentationWriteStorage
 	{
-		[InjectedService(core.framework.constants.services.RunLevel.Load)]
+		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		IAnalyzerStorage analyzerStorage;
 
-		[InjectedService(core.framework.constants.services.RunLevel.Load)]
+		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		IStatisticsCalculator statisticsCalculator;
 
-		[InjectedService(core.framework.constants.services.RunLevel.Load)]
+		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		IAnalyzerInformationRegistry analyzerInformationRegistry;
 
-		[InjectedService(core.framework.constants.services.RunLevel.Load)]
+		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		IApplicationConfiguration applicationConfiguration;
 
 		#region Interface IDocumentationReadStorage
@@ -148,7 +149,7 @@ namespace welvanix.technologies.storages.mssql.services
 								stream.Write(buffer);
 							}
 						}
-					}, comments, ThreadPoolService.Priority.LOW);
+					}, comments, ThreadPoolService.Priority.Low);
 					return true;
 				}
 			}
@@ -241,7 +242,7 @@ namespace welvanix.technologies.storages.mssql.services
 								stream.Write(buffer);
 							}
 						}
-					}, comments, ThreadPoolService.Priority.LOW);
+					}, comments, ThreadPoolService.Priority.Low);
 					return true;
 				}
 			}
@@ -300,7 +301,7 @@ namespace welvanix.technologies.storages.mssql.services
 									kvp => kvp.Key,
 									kvp => kvp.Value.Select(arc => new ModificationResultCodeStatisticData {
 										ResultCode = arc.Key,
-										ResultMessage = (ModifyResultCodes.ResultCodeMessages.TryGetValue(arc.Key, out core.framework.data.localization.LanguageStringData resultMessage) ? resultMessage : ModifyResultCodes.ResultCodeMessages[Int32.MaxValue]),
+										ResultMessage = (ModifyResultCodes.ResultCodeMessages.TryGetValue(arc.Key, out welvanix.core.framework.data.localization.LanguageStringData resultMessage) ? resultMessage : ModifyResultCodes.ResultCodeMessages[Int32.MaxValue]),
 										ResultCount = arc.Value
 									}).ToArray());
 								systemEntryPointStats.Add(systemEntryPointStat);
@@ -354,7 +355,7 @@ namespace welvanix.technologies.storages.mssql.services
 						kvp => kvp.Key,
 						kvp => kvp.Value.Select(arc => new ModificationResultCodeStatisticData {
 							ResultCode = arc.Key,
-							ResultMessage = (ModifyResultCodes.ResultCodeMessages.TryGetValue(arc.Key, out core.framework.data.localization.LanguageStringData resultMessage) ? resultMessage : ModifyResultCodes.ResultCodeMessages[Int32.MaxValue]),
+							ResultMessage = (ModifyResultCodes.ResultCodeMessages.TryGetValue(arc.Key, out welvanix.core.framework.data.localization.LanguageStringData resultMessage) ? resultMessage : ModifyResultCodes.ResultCodeMessages[Int32.MaxValue]),
 							ResultCount = arc.Value
 						}).ToArray());
 					systemEntryPointStats.Add(systemEntryPointStat);
@@ -394,7 +395,7 @@ namespace welvanix.technologies.storages.mssql.services
 				var analyzerIds = analyzerStorage.GetAnalyzerIds((string[])null).ToDictionary(kvp => kvp.Value, kvp => kvp.Key);
 				// A result code of 0 counts as success, matching the modification statistics
 				// above.
-				var statisticCounter = statisticsCalculator.StartStatisticsCalculation(queryStatistics, StatisticCalculationModes.DISTINCT_OBJECT_COUNT, allowExtendedDetails: true, isSucceedCounterFunc: ((resultCode) => resultCode == 0));
+				var statisticCounter = statisticsCalculator.StartStatisticsCalculation(queryStatistics, StatisticCalculationModes.Newest, hasResultCodes: true, isSuccessResultCode: ((resultCode) => resultCode == 0));
 
 				foreach (DataRow dr in storedResult.Tables[1].Rows)
 				{
@@ -403,12 +404,12 @@ namespace welvanix.technologies.storages.mssql.services
 					var analyzerId = analyzerIds[this.CastValue<int>(dr["_analyzer_id"])];
 					statisticsCalculator.ProcessCounter(
 						statisticCounter, 
-						intervalStart: (DateTime)dr["_interval_start_date"], 
+						intervalStartDate: (DateTime)dr["_interval_start_date"], 
 						claimId: this.CastValue<int>(dr["_claim_id"]),
 						technologyId: this.CastValue<int>(dr["_technology_id"]), 
 						analyzerId: analyzerId,
 						resultCode: this.CastValue<int>(dr["_result_code"]),
-						riskCategory: analyzerInformationRegistry.GetAnalyzerInformation(analyzerId)?.RiskCategory ?? RiskCategories.LOW_RISK,
+						riskCategory: analyzerInformationRegistry.GetAnalyzerInformation(analyzerId)?.RiskCategory ?? 100,
 						count: this.CastValue<int>(dr["_count"])
 						);
 				}

@@ -11,7 +11,6 @@ using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.database;
 using welvanix.core.framework.interfaces.licenses;
-using welvanix.technologies.core.data.analysis;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.modification;

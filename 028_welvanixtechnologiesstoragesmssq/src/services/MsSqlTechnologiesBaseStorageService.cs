@@ -5,7 +5,6 @@ using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.database;
 using welvanix.core.framework.interfaces.serialization;
 using welvanix.core.framework.services;
-using welvanix.core.framework.settings;
 using welvanix.core.storages.mssql.services;
 
 namespace welvanix.technologies.storages.mssql.services
