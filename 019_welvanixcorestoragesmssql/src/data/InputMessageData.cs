@@ -1,4 +1,3 @@
-
 namespace welvanix.core.storages.mssql.data
 {
     /// <summary>
