@@ -103,12 +103,12 @@ namespace welvanix.technologies.storages.report.mssql.query
                     case QueryData.ValueNumberLessOrEqualOperation:
                         where = name + " <= " + value;
                         break;
-                    case QueryData.OrOperation:
+                    case QueryData.ValueNumberAnyBitPresentOperation:
                         where = "(" + name + " | " + value + ") <> 0";
                         break;
                     // Matches only when every bit of the value is set in the field. For value 6, a
                     // field of 7 matches and a field of 4 does not.
-                    case QueryData.AndOperation:
+                    case QueryData.ValueNumberAllBitsPresentOperation:
                         where = "(" + name + " & " + value + ") = " + value;
                         break;
                 }
