@@ -1,5 +1,4 @@
 using welvanix.core.framework.attributes;
-using welvanix.core.framework.communication.notifications;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
@@ -26,7 +25,7 @@ namespace welvanix.technologies.storages.mssql.services
         private long analyzersChangedHandlerId;
 
         #region Injected services
-        [InjectedService(RunLevel.Framework)]
+        [InjectedService(RunLevel.Register)]
         private INotification notification;
         #endregion
 
