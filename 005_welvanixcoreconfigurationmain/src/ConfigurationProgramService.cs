@@ -34,19 +34,19 @@ namespace welvanix.core.configuration.main
     /// </summary>
     private          bool   shutDown      = false;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private ILanguageStrings languageStrings;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private ICommandLine commandLine;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private IConsole      console;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private IConfigurationManager configurationManager;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private IClone clone;
 
     #region Implementation of IProgram

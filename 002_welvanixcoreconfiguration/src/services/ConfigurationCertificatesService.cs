@@ -10,6 +10,7 @@ using System.Web.Security;
 namespace welvanix.core.configuration.services
     {
     using welvanix.core.configuration.extensions;
+    using welvanix.core.configuration.helper;
     using welvanix.core.configuration.interfaces;
     using welvanix.core.framework.interfaces.services;
 
@@ -69,6 +70,12 @@ namespace welvanix.core.configuration.services
 
         public X509Certificate2 CreateSelfSignedCertificate(String friendlyName)
             {
+            // Mono has no CertificateRequest.CreateSelfSigned; the same certificate is built with BouncyCastle there.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                return SelfSignedCertificateHelper.Create(friendlyName);
+                }
+
             var subjectAlternativeNameBuilder = new SubjectAlternativeNameBuilder();
 
             // Resolving the empty host name yields this machine's DNS name, lower-cased so the

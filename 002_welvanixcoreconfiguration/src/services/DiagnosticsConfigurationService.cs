@@ -49,10 +49,10 @@ namespace welvanix.core.configuration.services
     /// Both services are injected at the IOBase run level. No member here may be used before
     /// injection, or the file access fails with a null reference.
     /// </summary>
-    [InjectedService(RunLevel.IOBase)]
+    [InjectedService(RunLevel.Activate)]
     private IApplicationPath applicationPath = null;
 
-    [InjectedService(RunLevel.IOBase)]
+    [InjectedService(RunLevel.Activate)]
     private IFileSystem fileSystem = null;
 
     #endregion Private members

@@ -36,11 +36,11 @@ namespace welvanix.core.configuration.services
         /// </summary>
         public const String IsConfiguredTag = ":isConfigured:";
 
-        [InjectedService(RunLevel.Initializing6)]
+        [InjectedService(RunLevel.Activate)]
         private ICurrentTime currentTime;
-        [InjectedService(RunLevel.Initializing6)]
+        [InjectedService(RunLevel.Activate)]
         private IFileSystem fileSystem;
-        [InjectedService(RunLevel.Initializing6)]
+        [InjectedService(RunLevel.Activate)]
         private ILicenseStorage licenseStorage;
 
         private Boolean isLicensed(LicenseInfoData licenseInfo)

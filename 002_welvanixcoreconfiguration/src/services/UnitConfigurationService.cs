@@ -19,7 +19,7 @@ namespace welvanix.core.configuration.services
         /// This is injected at the Registering3 level so that it is available in Register, where
         /// the unit adds itself.
         /// </summary>
-        [InjectedService(RunLevel.Registering3)]
+        [InjectedService(RunLevel.Register)]
         private IConfigurationManager configurationManager;
 
         #region IUnitConfiguration

@@ -1,6 +1,7 @@
 using welvanix.core.configuration.data;
+using welvanix.core.configuration.helper;
 using welvanix.core.framework.attributes;
-using welvanix.core.framework.constants.localization;
+using welvanix.core.framework.constants.userManagement;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
@@ -48,31 +49,31 @@ namespace welvanix.core.configuration.services
         /// <summary>
         /// Gets language strings.
         /// </summary>
-        [InjectedService(RunLevel.Main)]
+        [InjectedService(RunLevel.Activate)]
         private ILanguageStrings languageStrings;
 
         /// <summary>
         /// Gets environment.
         /// </summary>
-        [InjectedService(RunLevel.Main)]
+        [InjectedService(RunLevel.Activate)]
         private IEnvironment environment;
 
         /// <summary>
         /// Gets domain name translation.
         /// </summary>
-        [InjectedService(RunLevel.Main)]
+        [InjectedService(RunLevel.Activate)]
         private IDomainNameTranslation domainNameTranslation;
 
         /// <summary>
         /// Gets user management storage.
         /// </summary>
-        [InjectedService(RunLevel.Main)]
+        [InjectedService(RunLevel.Activate)]
         private IUserManagementStorage userManagementStorage;
 
         /// <summary>
         /// Get current time.
         /// </summary>
-        [InjectedService(RunLevel.Main)]
+        [InjectedService(RunLevel.Activate)]
         private ICurrentTime currentTime;
 
         #endregion
@@ -110,6 +111,11 @@ namespace welvanix.core.configuration.services
                 }
 
                 // If account does not exist and is a local account, create the account.
+                if (UnixAccounts.IsUnix)
+                {
+                    UnixAccounts.AddGroup(adminGroupAccount.AccountName);
+                }
+                else
                 using (var computer = new DirectoryEntry("WinNT://.,Computer"))
                 {
                     // The bare account name is used because the group is created on the local
@@ -127,6 +133,11 @@ namespace welvanix.core.configuration.services
             {
                 // Membership is only managed for a local group; a domain group's members are left
                 // to the domain.
+                if (UnixAccounts.IsUnix)
+                {
+                    UnixAccounts.AddGroupMember(adminGroupAccount.AccountName, adminUserAccount.AccountName);
+                }
+                else
                 using (var localAdministratorsGroup = new DirectoryEntry("WinNT://./" + adminGroupAccount.AccountName + ",group"))
                 {
                     var members = (System.Collections.IEnumerable)localAdministratorsGroup.Invoke("Members", new object[0]);
@@ -172,7 +183,7 @@ namespace welvanix.core.configuration.services
             {
                 // A domain group cannot contain a local user, so this pairing is rejected before
                 // any role is assigned.
-                throw new Exception(this.languageStrings.GetLanguageString(LanguageStringIdentifiers.AdminGroupAndUserAccountMustBeInTheSameDomain.ToLanguageString(adminUserAccount.Name, adminGroupAccount.Name), CultureInfo.CurrentUICulture));
+                throw new Exception(this.languageStrings.GetLanguageString(ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameErrorNoLocalMemberOfDomainGroup.ToLanguageString(adminUserAccount.Name, adminGroupAccount.Name), CultureInfo.CurrentUICulture));
             }
 
             // First throws when the read-only "Administrator" role is missing, so the storage must
@@ -181,10 +192,10 @@ namespace welvanix.core.configuration.services
 
             // Only non-deleted group accounts are reused; a deleted entry or a user account with
             // the same name leads to a new group account being added.
-            var adminGroup = this.userManagementStorage.GetAccounts(adminGroupAccount.Name).FirstOrDefault((a) => (!a.AccountInformation.IsDeleted) && ((a.AccountInformation.Type == (int)AccountTypeData.DomainGroup) || (a.AccountInformation.Type == (int)AccountTypeData.LocalGroup) || (a.AccountInformation.Type == (int)AccountTypeData.BuildInGroup)));
+            var adminGroup = this.userManagementStorage.GetAccounts(adminGroupAccount.Name).FirstOrDefault((a) => (!a.AccountInformation.IsDeleted) && ((a.AccountInformation.Type == AccountType.ExternalDomainGroup) || (a.AccountInformation.Type == AccountType.ExternalServerGroup) || (a.AccountInformation.Type == AccountType.InternalGroup)));
             if (adminGroup == null)
             {
-                adminGroup = this.userManagementStorage.AddAccount(adminGroupAccount.Name, string.Empty, new[] { adminRole.Id }, this.currentTime.GetCurrentUtcTime(), true, adminGroupAccount.IsLocalAccount ? (int)AccountTypeData.LocalGroup : (int)AccountTypeData.DomainGroup, string.Empty);
+                adminGroup = this.userManagementStorage.AddAccount(adminGroupAccount.Name, string.Empty, new[] { adminRole.Id }, this.currentTime.GetCurrentUtcTime(), true, adminGroupAccount.IsLocalAccount ? AccountType.ExternalServerGroup : AccountType.ExternalDomainGroup, string.Empty);
             }
             else
             {
@@ -219,9 +230,9 @@ namespace welvanix.core.configuration.services
                 (!a.AccountInformation.IsDeleted) &&
                 (a.AccountInformation.Id != adminGroup.AccountInformation.Id) &&
                 (
-                    (a.AccountInformation.Type == (int)AccountTypeData.BuildInUser) ||
-                    (a.AccountInformation.Type == (int)AccountTypeData.LocalGroup) ||
-                    (a.AccountInformation.Type == (int)AccountTypeData.DomainGroup)
+                    (a.AccountInformation.Type == AccountType.InternalUser) ||
+                    (a.AccountInformation.Type == AccountType.ExternalServerGroup) ||
+                    (a.AccountInformation.Type == AccountType.ExternalDomainGroup)
                 ) &&
                 (a.AccountInformation.Roles.Any((r) => r.Id == adminRole.Id))).Select((a) =>
             {
@@ -246,12 +257,12 @@ namespace welvanix.core.configuration.services
 
             if ((currentConfigurationValues.ContainsKey(AdminGroupNameParameterName) == false) || string.IsNullOrEmpty((string)currentConfigurationValues[AdminGroupNameParameterName]))
             {
-                adminGroupErrors = LanguageStringIdentifiers.NoAdminGroupSpecified.ToLanguageString();
+                adminGroupErrors = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameErrorNoAdminGroupConfigured.ToLanguageString();
             }
 
             if ((currentConfigurationValues.ContainsKey(AdminUserNameParameterName) == false) || string.IsNullOrEmpty((string)currentConfigurationValues[AdminUserNameParameterName]))
             {
-                adminUserErrors = LanguageStringIdentifiers.NoAdminUserSpecified.ToLanguageString();
+                adminUserErrors = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminUserNameErrorNoAdminUserConfigured.ToLanguageString();
             }
 
             return new Dictionary<string, LanguageStringData>
@@ -270,6 +281,12 @@ namespace welvanix.core.configuration.services
         /// <exception cref="COMException">Account could not be found due to host or domain could not be contacted.</exception>
         private void testAccountExistence(string accountName)
         {
+            if (UnixAccounts.IsUnix)
+            {
+                UnixAccounts.TestExistence(accountName);
+                return;
+            }
+
             var ntaccount = new NTAccount(accountName);
             // Resolving the name to a SID proves the account exists; the exceptions listed above
             // propagate to the caller.
@@ -306,8 +323,8 @@ namespace welvanix.core.configuration.services
                     AdminGroupNameParameterName, new ConfigurationParameterData
                     {
                         Name = AdminGroupNameParameterName,
-                        Label = LanguageStringIdentifiers.AdminGroupParameterName.ToLanguageString(),
-                        Description = LanguageStringIdentifiers.AdminGroupParameterDescription.ToLanguageString(),
+                        Label = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameLabel.ToLanguageString(),
+                        Description = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameDescription.ToLanguageString(),
                         HideInputValue = false,
                         DataType = typeof(string),
                         Validator = (value, configuration) =>
@@ -327,7 +344,7 @@ namespace welvanix.core.configuration.services
                                 var ai = new AccountInformationData((string)value, this.environment.HostName);
 
                                 // If request failed and the account is a domain account, the account is not valid.
-                                return ai.IsDomainAccount ? LanguageStringIdentifiers.NoDomainAccountSpecified.ToLanguageString(value) : null;
+                                return ai.IsDomainAccount ? ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameErrorNoAdminGroupExist.ToLanguageString(value) : null;
                             }
                         },
                         ConvertFromString = value => value,
@@ -338,8 +355,8 @@ namespace welvanix.core.configuration.services
                     AdminUserNameParameterName, new ConfigurationParameterData
                     {
                         Name = AdminUserNameParameterName,
-                        Label = LanguageStringIdentifiers.AdminUserParameterName.ToLanguageString(),
-                        Description = LanguageStringIdentifiers.AdminUserParameterDescription.ToLanguageString(),
+                        Label = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminUserNameLabel.ToLanguageString(),
+                        Description = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminUserNameDescription.ToLanguageString(),
                         HideInputValue = false,
                         DataType = typeof(string),
                         Validator = (value, configuration) =>
@@ -357,7 +374,7 @@ namespace welvanix.core.configuration.services
                             catch
                             {
                                 // If request failed, the account is not valid.
-                                return LanguageStringIdentifiers.NoAccountSpecified.ToLanguageString(value);
+                                return ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminUserNameErrorNoAdminUserExist.ToLanguageString(value);
                             }
                         },
                         ConvertFromString = value => value,
@@ -389,9 +406,9 @@ namespace welvanix.core.configuration.services
                     (a.AccountInformation.IsDeleted == false) &&
                     (a.AccountInformation.Roles.Any((r) => r.Id == adminRole.Id)) &&
                     (
-                        (a.AccountInformation.Type == (int)AccountTypeData.BuildInGroup) ||
-                        (a.AccountInformation.Type == (int)AccountTypeData.LocalGroup) ||
-                        (a.AccountInformation.Type == (int)AccountTypeData.DomainGroup)
+                        (a.AccountInformation.Type == AccountType.InternalGroup) ||
+                        (a.AccountInformation.Type == AccountType.ExternalServerGroup) ||
+                        (a.AccountInformation.Type == AccountType.ExternalDomainGroup)
                     )
                 )
                 .ToArray();
@@ -404,6 +421,18 @@ namespace welvanix.core.configuration.services
                 if (ai.IsLocalAccount)
                 {
                     // Copy the administrators group settings.
+                    if (UnixAccounts.IsUnix)
+                    {
+                        var firstMember = UnixAccounts.GetGroupMembers(ai.AccountName).FirstOrDefault();
+                        if (firstMember != null)
+                        {
+                            adminGroup = ai.Name;
+                            adminUser = this.environment.HostName + "\\" + firstMember;
+                            break;
+                        }
+                        continue;
+                    }
+
                     using (var localAdministratorsGroup = new DirectoryEntry("WinNT://./" + ai.AccountName + ",group"))
                     {
                         var members = (System.Collections.IEnumerable)localAdministratorsGroup.Invoke("Members", new object[0]);
@@ -504,19 +533,19 @@ namespace welvanix.core.configuration.services
             {
                 new SummaryData
                 {
-                    Name = LanguageStringIdentifiers.AdminGroupParameterName.ToLanguageString(),
+                    Name = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameLabel.ToLanguageString(),
                     Value = adminGroupAi == null
-                        ? LanguageStringIdentifiers.NoAdminGroupSpecified.ToLanguageString()
+                        ? ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameErrorNoAdminGroupConfigured.ToLanguageString()
                         : adminGroupAi.IsDomainAccount
-                            ? LanguageStringIdentifiers.NetworkAccount.ToLanguageString(adminGroupAi.Name)
-                            : LanguageStringIdentifiers.LocalAccount.ToLanguageString(adminGroupAi.Name),
+                            ? ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameSummaryDomain.ToLanguageString(adminGroupAi.Name)
+                            : ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminGroupNameSummaryLocal.ToLanguageString(adminGroupAi.Name),
                 },
                 new SummaryData
                 {
-                    Name = LanguageStringIdentifiers.AdminUserParameterName.ToLanguageString(),
+                    Name = ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminUserNameLabel.ToLanguageString(),
                     Value = (adminUserAi == null) || (adminGroupAi == null)
-                        ? LanguageStringIdentifiers.NoAdminUserSpecified.ToLanguageString()
-                        : LanguageStringIdentifiers.UserIsPartOfTheGroup.ToLanguageString(adminUserAi.Name, adminGroupAi.Name),
+                        ? ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminUserNameErrorNoAdminUserConfigured.ToLanguageString()
+                        : ConfigurationLanguageStringResourceService.ConfigurationUserManagementAdminUserNameSummary.ToLanguageString(adminUserAi.Name, adminGroupAi.Name),
                 }
             };
         }

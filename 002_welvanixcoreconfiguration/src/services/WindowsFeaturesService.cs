@@ -295,8 +295,9 @@ namespace welvanix.core.configuration.services
                 {
                     Arguments = dismArguments,
                     CreateNoWindow = true,
+                    // Unix has no system dism.exe; the stand-in beside this program runs there.
                     FileName = Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.System),
+                        Environment.OSVersion.Platform == PlatformID.Unix ? AppDomain.CurrentDomain.BaseDirectory : Environment.GetFolderPath(Environment.SpecialFolder.System),
                         "dism.exe"
                     ),
                     RedirectStandardOutput = true,

@@ -51,7 +51,7 @@ public sealed class IisConfigurationService
     //
     // --------------------------------------------------------------------------------------------
 
-    [InjectedService(RunLevel.First)]
+    [InjectedService(RunLevel.Activate)]
     private IConfigurationCertificates? certificatesSvc;
 
     // --------------------------------------------------------------------------------------------

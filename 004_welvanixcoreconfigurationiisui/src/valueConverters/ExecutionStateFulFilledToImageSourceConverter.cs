@@ -35,15 +35,15 @@ namespace welvanix.core.configuration.iis.ui.valueConverters
                 {
                     // Only Success gives the OK icon. Every other listed state, including
                     // Scheduled and InProgress, shows the error icon.
-                    case nsExecutionState.Error:
-                    case nsExecutionState.Paused:
+                    case nsExecutionState.NotInstalled:
+                    case nsExecutionState.Stopped:
                         imageResourceId = "ErrorCircle-Image";
                         break;
-                    case nsExecutionState.Success:
+                    case nsExecutionState.Started:
                         imageResourceId = "Ok-Image";
                         break;
-                    case nsExecutionState.Scheduled:
-                    case nsExecutionState.InProgress:
+                    case nsExecutionState.Starting:
+                    case nsExecutionState.Stopping:
                         imageResourceId = "ErrorCircle-Image";
                         break;
                 }

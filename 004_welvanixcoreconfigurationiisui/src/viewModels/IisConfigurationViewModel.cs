@@ -1,4 +1,3 @@
-using welvanix.core.configuration.events;
 using welvanix.core.configuration.extensions;
 using welvanix.core.configuration.interfaces;
 using welvanix.core.configuration.ui.extensions;
@@ -9,7 +8,6 @@ using welvanix.core.configuration.iis.enums;
 using welvanix.core.configuration.iis.services;
 using welvanix.core.configuration.iis.ui.types;
 using welvanix.core.framework.services;
-using welvanix.core.framework.tracing;
 using GalaSoft.MvvmLight.CommandWpf;
 using Microsoft.Win32;
 using System;
@@ -25,7 +23,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Application = System.Windows.Application;
 using Cursors = System.Windows.Input.Cursors;
-using welvanix.core.configuration.iis.types;
 
 namespace welvanix.core.configuration.iis.ui.viewModels;
 
@@ -44,7 +41,7 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
     public IisConfigurationViewModel(ServiceManager serviceManager)
         : base(serviceManager, "IIS-Configuration")
     {
-        configurationIis = serviceManager.GetFeature<IConfigurationIis>(cacheFeature: true);
+        configurationIis = serviceManager.GetFeature<IConfigurationIis>(true);
         // Port validity is never computed directly on change. Every trigger goes through
         // portChecker, which later runs checkPort.
         portChecker = new UpdateHelper<object>(checkPort, 250);
@@ -62,7 +59,7 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
         };
         // This placeholder uses Undefined states so the coerce callbacks, which dereference
         // IisConfigurationResult, never see null before the first check finishes.
-        IisConfigurationResult = new IisConfigurationResult(AppPoolInstallState.Undefined, ExecutionState.Undefined, SiteInstallState.Undefined, ExecutionState.Undefined, null, null, null);
+        IisConfigurationResult = new IisConfigurationResult(AppPoolInstallState.Unknown, ExecutionState.Unknown, SiteInstallState.Unknown, ExecutionState.Unknown, null, null, null);
 
         // Starts the first background check, so the constructor must run on the UI thread that
         // owns the synchronization context.
@@ -172,8 +169,8 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
     /// Undefined counts as present. After a failed check the uninstall option stays visible unless
     /// both pool and site are known to be Missing.
     /// </summary>
-    private bool onShowUninstallCoerce() => ( IisConfigurationResult.AppPoolInstallState != AppPoolInstallState.Missing 
-                                           || IisConfigurationResult.SiteInstallState != SiteInstallState.Missing );
+    private bool onShowUninstallCoerce() => ( IisConfigurationResult.AppPoolInstallState != AppPoolInstallState.NotInstalled 
+                                           || IisConfigurationResult.SiteInstallState != SiteInstallState.NotInstalled );
 
     public static readonly DependencyProperty ShowApplyProperty =
         DependencyProperty.Register(nameof(ShowApply), typeof(bool), typeof(IisConfigurationViewModel),
@@ -332,7 +329,7 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
             ExecutionState siteExecutionState = iisManager.GetSiteExecutionState("CARO Suite");
             X509Certificate2 sslBinding = iisManager.GetBindingCertificate("CARO Suite");
             int? bindingPort = iisManager.GetBindingPort("CARO Suite");
-            IConfigurationCertificates configurationCertificates = ServiceManager!.GetFeature<IConfigurationCertificates>(cacheFeature: true);
+            IConfigurationCertificates configurationCertificates = ServiceManager!.GetFeature<IConfigurationCertificates>(true);
             X509Certificate2[] certificatesMy = configurationCertificates.GetCertificatesFromStore(StoreName.My);
             X509Certificate2[] certificatesWebHosting = configurationCertificates.GetCertificatesFromStore("WebHosting");
             // Union keeps one copy of a certificate found in both stores, using certificate
@@ -347,7 +344,7 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
 
             // Any failure becomes an all-Undefined result instead of an exception, so the
             // continuation can always read task.Result.
-            result = new IisConfigurationResult(AppPoolInstallState.Undefined, ExecutionState.Undefined, SiteInstallState.Undefined, ExecutionState.Undefined, null, null, null);
+            result = new IisConfigurationResult(AppPoolInstallState.Unknown, ExecutionState.Unknown, SiteInstallState.Unknown, ExecutionState.Unknown, null, null, null);
         }
 
         LogDebug("Finished IIS configuration check. IsValid: {0}", result.IsValid);
@@ -365,8 +362,8 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
             IsLoading = false;
             IisConfigurationResult = task.Result;
             ConfigurationState = IisConfigurationResult.IsValid
-                ? ConfigurationState.Success
-                : ConfigurationState.Error;
+                ? ConfigurationState.Pass
+                : ConfigurationState.Fail;
 
             // Prepare combo items
 
@@ -392,7 +389,7 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
             // 21443, is proposed. An installed site keeps 443 even if the port is busy.
             if (port == 443 && configurationIis.IsPortInUse(port))
             {
-                if (siteInstallState == SiteInstallState.Missing || siteInstallState == SiteInstallState.Undefined)
+                if (siteInstallState == SiteInstallState.NotInstalled || siteInstallState == SiteInstallState.Unknown)
                 {
                     port = 21443;
                 }
@@ -512,8 +509,8 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
             AppPoolInstallState appPoolInstallState = iisManager.GetAppPoolInstallState("CARO AppPool", "v4.0", true);
             switch (appPoolInstallState)
             {
-                case AppPoolInstallState.Missing:
-                case AppPoolInstallState.Conflict:
+                case AppPoolInstallState.NotInstalled:
+                case AppPoolInstallState.MisConfigured:
                     iisManager.InstallOrUpdateAppPool("CARO AppPool", "v4.0", true);
                     break;
 
@@ -533,10 +530,10 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
             // always rewritten.
             switch (siteInstallState)
             {
-                case SiteInstallState.Missing:
+                case SiteInstallState.NotInstalled:
                 case SiteInstallState.Installed:
-                case SiteInstallState.Stopped:
-                case SiteInstallState.Conflict:
+                case SiteInstallState.BindingMismatch:
+                case SiteInstallState.MisConfigured:
                     iisManager
                         .InstallOrUpdateSite("CARO AppPool", "CARO Suite",
                             parameter.PhysicalPath,
@@ -623,7 +620,7 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
             SiteInstallState siteInstallState = iisManager.GetSiteInstallState("CARO Suite", "");
 
             // Success means both the pool and the site are reported Missing after the commit.
-            return appPoolInstallState == AppPoolInstallState.Missing && siteInstallState == SiteInstallState.Missing;
+            return appPoolInstallState == AppPoolInstallState.NotInstalled && siteInstallState == SiteInstallState.NotInstalled;
         }
     }
 

@@ -13,6 +13,7 @@ namespace welvanix.core.configuration.main.ui.viewModels {
   using welvanix.core.configuration.mssql.ui.viewModels;
   using welvanix.core.configuration.ui.types;
   using welvanix.core.configuration.ui.viewModels;
+  using welvanix.core.framework.constants.system;
   using welvanix.core.framework.data.system;
   using welvanix.core.framework.interfaces.configuration;
   using welvanix.core.framework.interfaces.system;
@@ -225,7 +226,7 @@ namespace welvanix.core.configuration.main.ui.viewModels {
     private SystemHealthData onSystemHealthCoerce(SystemHealthData basevalue) => this.systemHealthManager.GetSystemHealth();
     private void onSystemHealthChanged(SystemHealthData oldValue, SystemHealthData newValue) {
       // A missing or critical health reading hides every screen.
-      if (newValue is null || newValue.SystemHealthState == SystemState.Critical) {
+      if (newValue is null || newValue.SystemHealthState == HealthStates.Error) {
         this.setView(View.None);
       } else if (this.View == View.None) {
         this.setView(View.Home);
@@ -327,7 +328,7 @@ namespace welvanix.core.configuration.main.ui.viewModels {
       // This picks the first Failed unit in view-model Order. Units in Wait or other states are
       // passed over, and if none has failed the Summary is shown.
       foreach (UnitConfigurationViewModel viewModel in this.unitConfigurationViewModels) {
-        if (viewModel.ConfigurationState == ConfigurationState.Failed) {
+        if (viewModel.ConfigurationState == ConfigurationState.Fail) {
           this.setView(viewModel.UnitName);
           return;
         }

@@ -11,6 +11,7 @@ using welvanix.core.configuration.data;
 using welvanix.core.configuration.interfaces;
 using welvanix.core.configuration.services;
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.system;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
@@ -39,17 +40,17 @@ namespace welvanix.core.configuration.mssql.services
         public const String UserNameParameterName = "dataBase.userName";
         public const String UserPasswordParameterName = "dataBase.userPassword";
 
-        [InjectedServiceAttribute(RunLevel.Default)]
+        [InjectedServiceAttribute(RunLevel.Activate)]
         private IEnvironment environment;
-        [InjectedServiceAttribute(RunLevel.Default)]
+        [InjectedServiceAttribute(RunLevel.Activate)]
         private ICertificates certificates;
-        [InjectedServiceAttribute(RunLevel.ServicesStopped)]
+        [InjectedServiceAttribute(RunLevel.Activate)]
         private IBaseConfiguration<MsSqlDataBaseConfigurationData> baseConfiguration;
-        [InjectedServiceAttribute(RunLevel.ServicesStopped)]
+        [InjectedServiceAttribute(RunLevel.Activate)]
         private ILanguageStrings languageStrings;
-        [InjectedServiceAttribute(RunLevel.Default)]
+        [InjectedServiceAttribute(RunLevel.Activate)]
         private IMessageBus messageBus;
-        [InjectedServiceAttribute(RunLevel.Default)]
+        [InjectedServiceAttribute(RunLevel.Activate)]
         private IThreadCreator threadCreator;
         private Boolean inTesting;
         private Int32 consumerId;
@@ -464,12 +465,12 @@ namespace welvanix.core.configuration.mssql.services
                         {
                             foreach (List<MicroServiceHealthNotificationData> storageMessages in storageMessages.Values)
                             {
-                                if (storageMessages.Count > 0 && storageMessages[0].RunLevel < 5 && storageMessages[0].Severity == (Int32) MicroServiceHealthNotificationData.ActivityStatus.Successful)
+                                if (storageMessages.Count > 0 && storageMessages[0].RunLevel < 5 && storageMessages[0].Severity == HealthStates.Ok)
                                 {
                                     // The storage process has come back up: its newest message is
                                     // a successful report in the range from ServicesStopped to 7,
                                     // so the restart after saving is treated as done.
-                                    if (storageMessages.Last().RunLevel >= (Int32) RunLevel.ServicesStopped && storageMessages.Last().RunLevel <= 7 && storageMessages.Last().Severity == (Int32) MicroServiceHealthNotificationData.ActivityStatus.Successful)
+                                    if (storageMessages.Last().RunLevel >= (Int32) RunLevel.Activate && storageMessages.Last().RunLevel <= 7 && storageMessages.Last().Severity == HealthStates.Ok)
                                     {
                                         successful = true;
                                         break;
@@ -480,7 +481,7 @@ namespace welvanix.core.configuration.mssql.services
                                     // 30 second limit counts from the latest sign of progress, and
                                     // any error found for an earlier process in this pass is
                                     // discarded.
-                                    if (storageMessages.Last().RunLevel < (Int32) RunLevel.StorageService)
+                                    if (storageMessages.Last().RunLevel < (Int32) RunLevel.Activate)
                                     {
                                         stopwatch.Restart();
                                         error = false;
@@ -492,7 +493,7 @@ namespace welvanix.core.configuration.mssql.services
                                     // Shutdown or beyond, never reported StorageService itself,
                                     // and had a failed message below StorageService before that.
                                     if (storageMessages.Last().RunLevel >= (Int32) RunLevel.Shutdown &&
-                                        storageMessages.All(msg => msg.RunLevel != (Int32) RunLevel.StorageService) && storageMessages.Any(msg => msg.RunLevel < (Int32) RunLevel.StorageService && msg.Severity == (Int32) MicroServiceHealthNotificationData.ActivityStatus.Failed))
+                                        storageMessages.All(msg => msg.RunLevel != (Int32) RunLevel.Activate) && storageMessages.Any(msg => msg.RunLevel < (Int32) RunLevel.Activate && msg.Severity == HealthStates.Error))
                                     {
                                         error = true;
                                         // The message before the newest is taken as the cause, on
@@ -539,7 +540,7 @@ namespace welvanix.core.configuration.mssql.services
                         // Sorted newest first so FirstOrDefault picks the most recent failure.
                         failedMessages.Sort((m1, m2) => m2.TimeStamp.CompareTo(m1.TimeStamp));
 
-                        MicroServiceHealthNotificationData lastFailedMessage = failedMessages.FirstOrDefault(message => message.Severity == (Int32) MicroServiceHealthNotificationData.ActivityStatus.Failed);
+                        MicroServiceHealthNotificationData lastFailedMessage = failedMessages.FirstOrDefault(message => message.Severity == HealthStates.Error);
 
                         if (lastFailedMessage != null)
                             throw new Exception(this.languageStrings.GetLanguageString(lastFailedMessage.Message, CultureInfo.CurrentUICulture));
@@ -593,7 +594,7 @@ namespace welvanix.core.configuration.mssql.services
                                                                                                                         {
                                                                                                                             // Only messages whose component type includes the
                                                                                                                             // StorageService flag are kept.
-                                                                                                                            if ((notificationMessage.ComponentType & (Int32) MicroServiceHealthNotificationData.ComponentTypes.StorageService) != (Int32) MicroServiceHealthNotificationData.ComponentTypes.StorageService)
+                                                                                                                            if ((notificationMessage.ComponentType & CoreSystemComponents.StorageService) != CoreSystemComponents.StorageService)
                                                                                                                                 return;
                                                                                                                             lock (this.storageMessages)
                                                                                                                             {
@@ -614,7 +615,7 @@ namespace welvanix.core.configuration.mssql.services
                                                                                                                         },
                                                               false,
                                                               true,
-                                                              "health");
+                                                              new[] { "health" });
         }
 
         /// <summary>
@@ -622,7 +623,7 @@ namespace welvanix.core.configuration.mssql.services
         /// </summary>
         protected override void Exit()
         {
-            this.messageBus.Unsubscribe(this.consumerId, "system", "health");
+            this.messageBus.Unsubscribe(this.consumerId, "system", new[] { "health" });
             base.Exit();
         }
 

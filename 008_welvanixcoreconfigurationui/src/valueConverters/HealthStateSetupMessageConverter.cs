@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Data;
+using welvanix.core.framework.constants.system;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.system;
 
@@ -31,11 +32,11 @@ namespace welvanix.core.configuration.ui.valueConverters
             // text.
             LanguageStringData[] messageStringDataItems = systemHealth.Components.Where(
                     c => c.MicroServices.Any(
-                        ms => ms.ServiceHealthState == ServiceStatus.BrokenDependency))
+                        ms => ms.ServiceHealthState == HealthStates.Setup))
                 .ToArray()
                 .Select(c => c.MicroServices.FirstOrDefault(
-                        ms => ms.ServiceHealthState == ServiceStatus.BrokenDependency
-                           || ms.ServiceHealthState == ServiceStatus.Stopped)
+                        ms => ms.ServiceHealthState == HealthStates.Setup
+                           || ms.ServiceHealthState == HealthStates.Error)
                     ?.Message)
                 .ToArray();
 

@@ -30,13 +30,13 @@ namespace welvanix.core.configuration.ui.valueConverters
                 // Convert from `LanguageStringData`
                 case LanguageStringData languageStringData:
                     // Returns null when LanguageStrings has not been set.
-                    return LanguageStrings?.GetLanguageString(id: languageStringData, culture: CultureInfo.CurrentUICulture);
+                    return LanguageStrings?.GetLanguageString(languageString: languageStringData, cultureInfo: CultureInfo.CurrentUICulture);
 
                 // Convert from Int to LanguageStringData.
                 case int messageId:
                     // An int is treated as a message id and turned into a LanguageStringData
                     // before the lookup.
-                    return LanguageStrings?.GetLanguageString(id: messageId.ToLanguageString(), culture: CultureInfo.CurrentUICulture);
+                    return LanguageStrings?.GetLanguageString(languageString: messageId.ToLanguageString(), cultureInfo: CultureInfo.CurrentUICulture);
 
                 // Any other type, including null, gives null, so the target shows nothing.
                 default:

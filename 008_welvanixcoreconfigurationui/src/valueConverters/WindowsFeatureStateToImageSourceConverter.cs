@@ -32,7 +32,7 @@ namespace welvanix.core.configuration.ui.valueConverters
                     imageSourceKey = "DisablePending-Image";
                     break;
 
-                case WindowsFeatureState.Error:
+                case WindowsFeatureState.Disabled:
                     imageSourceKey = "ErrorCircle-Image";
                     break;
 

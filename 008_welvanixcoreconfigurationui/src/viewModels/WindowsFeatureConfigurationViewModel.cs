@@ -25,7 +25,7 @@ namespace welvanix.core.configuration.ui.viewModels
             
             // Placeholder items with no state are shown until the first load fills in real states.
             FeaturesResult = new FeaturesResult(
-                featureNames.Select(f => new WindowsFeatureStateItem(f)).ToArray(),
+                featureNames.Select(f => new WindowsFeatureStateItem(f, default)).ToArray(),
                 featureNames);
         
             LoadConfiguration();

@@ -1,0 +1,12 @@
+namespace welvanix.core.configuration.ui.controls
+{
+    /// <summary>
+    /// Mark of a step in the step indicator.
+    /// </summary>
+    public enum StepState
+    {
+        None,
+        NeedConfiguration,
+        Configured
+    }
+}
