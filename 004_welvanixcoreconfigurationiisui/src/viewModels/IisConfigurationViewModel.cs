@@ -241,6 +241,16 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
 
     protected override void RefreshExecute() => checkWebClientConfiguration();
 
+    /// <summary>
+    /// The selection as the unit's parameters: an option item stands for its keyword.
+    /// </summary>
+    protected override Dictionary<string, object> PrepareConfiguration() => new()
+    {
+        [IisConfigurationService.PortParameterName] = SelectedPort,
+        [IisConfigurationService.CertificateParameterName] = SelectedCertificate is CertificateOptionItem option ? (option.ReuseIfPossible ? "auto" : "new") : SelectedCertificate?.Value?.Thumbprint,
+        [IisConfigurationService.InstallParameterName] = true
+    };
+
     #endregion
 
     #region Private Methods
