@@ -200,7 +200,7 @@ namespace welvanix.core.configuration.services
         public const int ConfigurationUserManagementAdminUserNameSummary = 714;
         #endregion Constant defintions
 
-        [InjectedService(RunLevel.Startup)]
+        [InjectedService(RunLevel.Load)]
         #pragma warning disable 169
         private ILanguageStrings languageStrings;
         #pragma warning restore 169

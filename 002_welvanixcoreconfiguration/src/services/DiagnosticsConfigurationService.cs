@@ -176,7 +176,7 @@ namespace welvanix.core.configuration.services
         new SummaryData(){ Name = "Method-Tracing Namespace-Name-Pattern".ToLanguageString(), Value = diagnosticConfigurationData.MethodTracingConfiguration.NamespaceNamePattern.ToLanguageString() },
         new SummaryData(){ Name = "Method-Tracing Class-Name-Pattern".ToLanguageString(), Value = diagnosticConfigurationData.MethodTracingConfiguration.ClassNamePattern.ToLanguageString() },
         new SummaryData(){ Name = "Method-Tracing Method-Name-Pattern".ToLanguageString(), Value = diagnosticConfigurationData.MethodTracingConfiguration.MethodNamePattern.ToLanguageString() },
-        new SummaryData(){ Name = "Method-Tracing max value length".ToLanguageString(), Value = diagnosticConfigurationData.MethodTracingConfiguration.MaxValueLength.ToLanguageString() },
+        new SummaryData(){ Name = "Method-Tracing max value length".ToLanguageString(), Value = diagnosticConfigurationData.MethodTracingConfiguration.MaxValueLength.ToString().ToLanguageString() },
       };
     }
 
@@ -255,9 +255,9 @@ namespace welvanix.core.configuration.services
         // always leads to a write.
         if (this.AreConfigurationsEqual(current_configuration, configuration) == false)
         {
-          // The direct casts require every key to be present with the exact boxed type. A missing
-          // key or a long in place of an int throws, and the outer catch then reports that message
-          // against every parameter.
+          // The direct casts require every key to be present with the exact boxed type (the length
+          // may be an int or a long, as after a clone). A missing key throws, and the outer catch
+          // then reports that message against every parameter.
           DiagnosticConfigurationData diagnosticConfigurationData = new DiagnosticConfigurationData()
           {
             Enabled = (bool)configuration[DiagnosticsEnabledParameterName],
@@ -274,7 +274,7 @@ namespace welvanix.core.configuration.services
               NamespaceNamePattern = (string)configuration[MethodTracingNamespaceNamePatternParameterName],
               ClassNamePattern = (string)configuration[MethodTracingClassNamePatternParameterName],
               MethodNamePattern = (string)configuration[MethodTracingMethodNamePatternParameterName],
-              MaxValueLength = (int)configuration[MethodTracingMethodMaxValueLengthParameterName],
+              MaxValueLength = Convert.ToInt32(configuration[MethodTracingMethodMaxValueLengthParameterName]),
             },
           };
 
