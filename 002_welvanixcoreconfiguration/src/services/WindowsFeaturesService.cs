@@ -210,6 +210,8 @@ namespace welvanix.core.configuration.services
                     {
                         // try install features
                         EnableFeatures(WindowsFeaturesService.RequiredFeatures);
+                        // The enable run leaves no states in the cache; query them again for the test below.
+                        GetFeatureStates(WindowsFeaturesService.RequiredFeatures);
                     }
                 }
 
