@@ -18,7 +18,8 @@ namespace welvanix.core.configuration.helper
     /// <summary>
     /// Builds the self-signed server certificate of ConfigurationCertificatesService where Mono lacks
     /// CertificateRequest: RSA 2048, SHA-256, the machine name as subject and DNS name, valid from a day ago for two
-    /// years, and returned with its private key.
+    /// years, and returned with its private key. Mono cannot set a friendly name on Unix; the name goes with the
+    /// key as its PKCS#12 alias.
     /// </summary>
     public static class SelfSignedCertificateHelper
     {
@@ -44,15 +45,12 @@ namespace welvanix.core.configuration.helper
             var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keyPair.Private, random));
 
             var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry("key", new AsymmetricKeyEntry(keyPair.Private), new[] { new X509CertificateEntry(certificate) });
+            store.SetKeyEntry(friendlyName, new AsymmetricKeyEntry(keyPair.Private), new[] { new X509CertificateEntry(certificate) });
             var password = Membership.GeneratePassword(20, 5);
             using var stream = new MemoryStream();
             store.Save(stream, password.ToCharArray(), random);
 
-            return new X509Certificate2(stream.ToArray(), password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.MachineKeySet)
-            {
-                FriendlyName = friendlyName
-            };
+            return new X509Certificate2(stream.ToArray(), password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.MachineKeySet);
         }
     }
 }

@@ -71,11 +71,14 @@ namespace welvanix.core.configuration.services
         public X509Certificate2 CreateSelfSignedCertificate(String friendlyName)
             {
             // Mono has no CertificateRequest.CreateSelfSigned; the same certificate is built with BouncyCastle there.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
-                {
-                return SelfSignedCertificateHelper.Create(friendlyName);
-                }
+            // The Windows path is a method of its own, as Mono cannot even compile it.
+            return Environment.OSVersion.Platform == PlatformID.Unix
+                ? SelfSignedCertificateHelper.Create(friendlyName)
+                : createSelfSignedCertificate(friendlyName);
+            }
 
+        X509Certificate2 createSelfSignedCertificate(String friendlyName)
+            {
             var subjectAlternativeNameBuilder = new SubjectAlternativeNameBuilder();
 
             // Resolving the empty host name yields this machine's DNS name, lower-cased so the
