@@ -19,16 +19,16 @@ namespace welvanix.technologies.report.services
   /// </summary>
   public sealed class ReportControllerService : Service, IReportController
   {
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ITaskConfigurationStorage taskConfigurationStorage;
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ITaskPipelineStorage taskPipelineStorage;
 
-    [ InjectedService(RunLevel.Connecting) ]
+    [ InjectedService(RunLevel.Activate) ]
     private ICurrentTime currentTime;
 
-    [ InjectedService(RunLevel.RpcServices) ]
+    [ InjectedService(RunLevel.Load) ]
     private IRpcFeatureRegistration rpcFeatureRegistration;
 
     /// <summary>
@@ -48,7 +48,7 @@ namespace welvanix.technologies.report.services
         VariableCalculationExpressions = new System.Collections.Generic.Dictionary<string, string>(),
         Name = global::welvanix.technologies.report.constants.LanguageString.taskpipeline_item_report_name.ToLanguageString(),
         Description = global::welvanix.technologies.report.constants.LanguageString.taskpipeline_item_report_description.ToLanguageString(),
-        Ratio = 1.0,
+        Ratio = 1,
         Configuration = new TaskConfigurationData
         {
           ParentTaskId = 0,
@@ -70,7 +70,7 @@ namespace welvanix.technologies.report.services
       {
         ContextId = pipelineId,
         TaskTypeId = "welvanix.taskPipeline",
-        Priority = (reportTaskConfiguration.TaskSchedule.StartUtcTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5 ? TaskPriorityGroups.TaskPipelineSystem : TaskPriorityGroups.TaskPipelineUrgent),
+        Priority = (short)(reportTaskConfiguration.TaskSchedule.StartUtcTime.Subtract(currentTime.GetCurrentUtcTime()).TotalSeconds > 5 ? 0 : 1), // normal priority when scheduled for later, high when it is to run now
         SiteId = 0,
         Parameter = new TaskPipelineTaskParameter
         {
