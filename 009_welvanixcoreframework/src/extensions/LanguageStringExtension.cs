@@ -53,21 +53,6 @@ namespace welvanix.core.framework.extensions
         }
 
         /// <summary>
-        ///     Creates a <see cref="LanguageStringData"/> instance from a text that is formatted with the given parameters.
-        /// </summary>
-        public static LanguageStringData ToLanguageString(
-            this string text,
-            params object[] parameters)
-        {
-            return new LanguageStringData
-            {
-                Id = 1,
-                Strings = new System.Collections.Generic.Dictionary<string, string> { { "en-US", text } },
-                Parameters = parameters
-            };
-        }
-
-        /// <summary>
         ///     Joins a language string with another.
         /// </summary>
         /// <param name="left">
