@@ -189,7 +189,18 @@ namespace welvanix.core.configuration.main
       Dictionary<String,
                  Object> configuration = unitConfiguration.CreateDefaultConfiguration();
       Dictionary<String,
-                 Object> currentConfiguration = unitConfiguration.LoadCurrentConfiguration();
+                 Object> currentConfiguration;
+
+      try
+        {
+        currentConfiguration = unitConfiguration.LoadCurrentConfiguration();
+        }
+      catch (Exception)
+        {
+        // Settings that cannot be read (e.g. their storage service is not reachable) count as none
+        // stored, as the units that catch this themselves return; the test then reports the failure.
+        currentConfiguration = new Dictionary<String, Object>();
+        }
 
       foreach (var name in currentConfiguration.Keys)
         {
