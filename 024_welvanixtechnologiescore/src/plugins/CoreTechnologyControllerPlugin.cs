@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.plugins;
@@ -26,7 +27,7 @@ namespace welvanix.technologies.core.plugins
 		/// a different instance from the local registry created in GetPluginServices, which shadows
 		/// this field by name.
 		/// </summary>
-		[InjectedService]
+		[InjectedService(RunLevel.Load)]
 		private IAnalyzerInformationRegistry analyzerInformationRegistry = null;
 
 		#endregion
@@ -61,10 +62,10 @@ namespace welvanix.technologies.core.plugins
 
 			// These ids are registered without metadata. Two of them match analyzers built by the
 			// task engine plugin, so keep the strings identical in both places.
-			analyzerInformationRegistry.RegisterAnalyzer("welvanix.analyzer.all.account");
-			analyzerInformationRegistry.RegisterAnalyzer("ad.accountRelation");
-			analyzerInformationRegistry.RegisterAnalyzer("all.exportSystem.scan");
-			analyzerInformationRegistry.RegisterAnalyzer("all.exportObject.scan");
+			analyzerInformationRegistry.RegisterAnalyzer("welvanix.analyzer.all.account", null);
+			analyzerInformationRegistry.RegisterAnalyzer("ad.accountRelation", null);
+			analyzerInformationRegistry.RegisterAnalyzer("all.exportSystem.scan", null);
+			analyzerInformationRegistry.RegisterAnalyzer("all.exportObject.scan", null);
 
 			// Returning this plugin as one of the services lets the host inject its fields and
 			// call Load on it.

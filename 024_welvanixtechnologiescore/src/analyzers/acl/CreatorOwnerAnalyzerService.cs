@@ -6,9 +6,11 @@ using welvanix.technologies.core.analyzers;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.constants;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -34,18 +36,18 @@ namespace welvanix.technologies.core.analyzers.acl
 
 			// Only share permission lists are checked; file-system ACLs never produce actions
 			// here.
-			if (acl.TechnologyId == AccessControlListTechnologyIdentifiers.NtfsShare)
+			if (acl.TechnologyId == TechnologyIds.FileSystem)
 			{
 				foreach (var ace in acl?.Aces ?? Array.Empty<AccessControlListEntryData>())
 				{
 					// Only direct entries are flagged; inherited ones come from the parent and
 					// cannot be removed here.
-					if (ace.IsInherited == false && ace.AccountReference.Type == AccountReferenceType.SID && "S-1-3-0".Equals(ace.AccountReference.Id))
+					if (ace.IsInherited == false && ace.AccountReference.Type == AccountReferenceTypes.SidType && "S-1-3-0".Equals(ace.AccountReference.Id))
 					{
 						// One action per matching ACE, each removing only that entry.
 						actions.Add(new ModifyActionData
 						{
-							ActionId = ModifyActionIdentifier.RemoveAces,
+							ActionId = ModifyActionIds.ChangeObjectAcl,
 							SourceAnalyzer = Id,
 							Explanations = new[] { 102.ToLanguageString() },
 							ActionParameters = new[] { new ModifyActionParameterData
@@ -83,7 +85,7 @@ namespace welvanix.technologies.core.analyzers.acl
 				analyzerHints.Add(new AnalyzerHintData
 				{
 					SourceAnalyzer = Id,
-					TechnologyId = AccessControlListTechnologyIdentifiers.NtfsShare,
+					TechnologyId = TechnologyIds.FileSystem,
 					SystemEntryPointId = resource.SystemEntryPointId,
 					ObjectUri = resource.Uri,
 					Explanations = new[] { 116.ToLanguageString(), 117.ToLanguageString() },

@@ -16,13 +16,13 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected current service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.environment.ICurrentTime currentTime = default;
 
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <inheritdoc/>
@@ -34,7 +34,7 @@ namespace welvanix.technologies.core.tasks.modification
             // A modification from the previous result is reused, so repeated runs append to the
             // same modification. It is created only on the first run, with no scans or analyses
             // attached.
-            resultValue.ModificationId = previousValue?.ModificationId ?? modificationStorage.CreateModification(parameter.UserId, welvanix.technologies.core.data.modification.ModificationTypes.ACTIONS, parameter.PipelineId, Array.Empty<int>(), Array.Empty<int>(), currentTime.GetCurrentUtcTime());
+            resultValue.ModificationId = previousValue?.ModificationId ?? modificationStorage.CreateModification(parameter.UserId, 258 /* manual modification */, parameter.PipelineId, Array.Empty<int>(), Array.Empty<int>(), currentTime.GetCurrentUtcTime());
 
             foreach (var action in parameter.Actions)
             {

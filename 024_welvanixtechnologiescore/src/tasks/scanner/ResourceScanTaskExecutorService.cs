@@ -12,10 +12,8 @@ using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.interfaces.uniqueIds;
-using welvanix.core.framework.security.principals;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.tasks.taskEngine;
-using welvanix.core.framework.tasks;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
@@ -23,7 +21,6 @@ using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
-using welvanix.technologies.core.interfaces.resources;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.interfaces.technology;
 using Newtonsoft.Json;
@@ -33,6 +30,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -66,7 +64,7 @@ namespace welvanix.technologies.core.tasks.scanner
         // PRIVATE
         //
 
-        private sealed class ResourceScanContext : IDisposable
+        private sealed partial class ResourceScanContext : IDisposable
         {
             public readonly ServiceManager serviceManager;
             public readonly ITechnologyConnector technologyConnector;
@@ -118,16 +116,16 @@ namespace welvanix.technologies.core.tasks.scanner
 
             public ResourceScanContext(ServiceManager serviceManager, ITechnologyConnector technologyConnector, long taskId, ResourceScanTaskParameter parameter, ManualResetEvent cancelEvent, ManualResetEvent notLongerAliveTaskEvent, ManualResetEvent terminateTaskEngineEvent)
             {
-                var configuration = serviceManager.GetFeature<IApplicationConfiguration>(throwExceptionIfNotFound: false);
+                var configuration = serviceManager.GetFeature<IApplicationConfiguration>(logWarningOnNotExisting: false);
 
                 this.serviceManager = serviceManager;
                 this.technologyConnector = technologyConnector;
                 this.taskId = taskId;
                 this.parameter = parameter;
-                this.claimCache = serviceManager.GetFeature<IClaimCache>(throwExceptionIfNotFound: false);
-                this.accountReferenceResolver = serviceManager.GetFeature<IAccountReferenceResolver>(throwExceptionIfNotFound: false);
-                this.wellKnownAccountDetector = serviceManager.GetFeature<IWellKnownAccountDetector>(throwExceptionIfNotFound: false);
-                this.currentTime = serviceManager.GetFeature<ICurrentTime>(throwExceptionIfNotFound: false);
+                this.claimCache = serviceManager.GetFeature<IClaimCache>(logWarningOnNotExisting: false);
+                this.accountReferenceResolver = serviceManager.GetFeature<IAccountReferenceResolver>(logWarningOnNotExisting: false);
+                this.wellKnownAccountDetector = serviceManager.GetFeature<IWellKnownAccountDetector>(logWarningOnNotExisting: false);
+                this.currentTime = serviceManager.GetFeature<ICurrentTime>(logWarningOnNotExisting: false);
 
                 // The order of this array is relied on by index. CanSaveScanResults reads index 2
                 // as the cancel event and index 3 as the not-alive event. scanResources treats
@@ -162,40 +160,40 @@ namespace welvanix.technologies.core.tasks.scanner
             }
         }
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.threads.IThreadCreator threadCreator;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IResourceScanStorage resourceScanStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IUniqueIdProvider uniqueIdProvider;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyStorage technologyStorage;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime;
 
-        [InjectedService(RunLevel.ServicesOnly)]
+        [InjectedService(RunLevel.Load)]
         private IGarbageCollector garbageCollector;
 
         private void enqueueScanResource(ResourceScanContext resourceScanContext, ResourceScanTaskParameter parameter, ScanResourceData scanResource)
@@ -268,7 +266,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 while (Interlocked.Read(ref resourceScanContext.activeThreadCount) < maxThreadCount)
                 {
                     Interlocked.Increment(ref resourceScanContext.activeThreadCount);
-                    threadCreator.StartThread(() => scanResources(resourceScanContext, parameter), useBackgroundThread: true, ThreadPriority.Normal, false, "Resource-Scanner");
+                    threadCreator.StartThread(() => scanResources(resourceScanContext, parameter), background: true, ThreadPriority.Normal, false, "Resource-Scanner");
                 }
             }
         }
@@ -390,7 +388,7 @@ namespace welvanix.technologies.core.tasks.scanner
                     Message = msg,
                     RelatedObjectReference = kvp.Key,
                     RelatedObjectTechnologyId = parameter.EntryPoint.TechnologyId,
-                    RelatedObjectType = (int)ModelObjectType.Resource
+                    RelatedObjectType = 1 /* resource */
                 })).
                 Aggregate(new List<TaskPipelineTaskMessageData>(), (list, messages) =>
                 {
@@ -564,7 +562,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         {
                             // Only the part of the resolved name before the first backslash is
                             // looked up as an account.
-                            var accountName = resourceScanContext.accountReferenceResolver.ResolveToName(accountReference)?.Name?.Split('\\').FirstOrDefault()?.ToAccountReference();
+                            var accountName = resourceScanContext.accountReferenceResolver.ResolveToName(accountReference)?.Name?.Split('\\').FirstOrDefault()?.ToAccountReference(AccountReferenceTypes.NameType);
                             claimId = (accountName != null) ? resourceScanContext.claimCache.GetClaimId(accountName) : 0;
 
                             // A claim found by name is linked to the original reference, so the
@@ -590,7 +588,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 if (accountReference is null) return;
                 // Only security-identifier references receive claim ids, and only when they have
                 // none yet.
-                if (accountReference.Type != AccountReferenceType.SecurityIdentifier) return;
+                if (accountReference.Type != AccountReferenceTypes.SidType) return;
                 if (accountReference.ClaimId != 0) return;
 
                 var wellknownSid = resourceScanContext.wellKnownAccountDetector.GetWellKnownSid(accountReference);
