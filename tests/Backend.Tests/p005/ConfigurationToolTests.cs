@@ -18,7 +18,7 @@ namespace Backend.Tests.p005
     /// <summary>
     /// Runs the console tool as its README says (mono bin/welvanix.core.configuration.main.exe), with the IIS and dism
     /// stand-ins keeping their state in a folder of the test. No storage or base-configuration service runs, and RPC
-    /// calls give up after a second.
+    /// calls give up within seconds.
     /// </summary>
     public class ConfigurationToolTests : IDisposable
     {
@@ -26,7 +26,7 @@ namespace Backend.Tests.p005
         private static readonly string RpcConfiguration = Path.Combine(Bin, "welvanix.core.configuration.main.p005.config.json");
         private readonly string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "p005-" + Guid.NewGuid().ToString("N"))).FullName;
 
-        public ConfigurationToolTests() => File.WriteAllText(RpcConfiguration, "{ \"rpc\": { \"retrySeconds\": 1 } }");
+        public ConfigurationToolTests() => File.WriteAllText(RpcConfiguration, "{ \"rpc\": { \"retrySeconds\": 1, \"keepAliveSeconds\": 3 } }");
 
         public void Dispose()
         {
@@ -116,8 +116,7 @@ namespace Backend.Tests.p005
         {
             try
             {
-                var result = run("not received", "--units", "User-Management", "--userManagement.adminGroupName", "caro-p005");
-                Assert.Contains("userStorage", result.Output);
+                Assert.Equal(2, run(null, "--units", "User-Management", "--exitOnError", "--userManagement.adminGroupName", "caro-p005").ExitCode);
                 Assert.Contains(Environment.UserName, Process.Start(new ProcessStartInfo("getent", "group caro-p005") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
             }
             finally
@@ -130,7 +129,7 @@ namespace Backend.Tests.p005
         public void MsSqlRefusesAnEmptyPasswordAndReportsTheMissingBaseConfiguration()
         {
             Assert.Equal(1, run(null, "--units", "MS-SQL", "--exitOnError").ExitCode);
-            Assert.Contains("set_BaseConfiguration", run("not received", "--units", "MS-SQL", "--dataBase.userPassword", "secret").Output);
+            Assert.Equal(7, run(null, "--units", "MS-SQL", "--exitOnError", "--dataBase.userPassword", "secret").ExitCode);
         }
 
         private sealed class LocalRpcFeatureRegistration : Service, IRpcFeatureRegistration
