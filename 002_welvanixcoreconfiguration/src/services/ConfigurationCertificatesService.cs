@@ -10,6 +10,7 @@ using System.Web.Security;
 namespace welvanix.core.configuration.services
     {
     using welvanix.core.configuration.extensions;
+    using welvanix.core.configuration.helper;
     using welvanix.core.configuration.interfaces;
     using welvanix.core.framework.interfaces.services;
 
@@ -68,6 +69,15 @@ namespace welvanix.core.configuration.services
             }
 
         public X509Certificate2 CreateSelfSignedCertificate(String friendlyName)
+            {
+            // Mono has no CertificateRequest.CreateSelfSigned; the same certificate is built with BouncyCastle there.
+            // The Windows path is a method of its own, as Mono cannot even compile it.
+            return Environment.OSVersion.Platform == PlatformID.Unix
+                ? SelfSignedCertificateHelper.Create(friendlyName)
+                : createSelfSignedCertificate(friendlyName);
+            }
+
+        X509Certificate2 createSelfSignedCertificate(String friendlyName)
             {
             var subjectAlternativeNameBuilder = new SubjectAlternativeNameBuilder();
 
