@@ -54,12 +54,13 @@ namespace Backend.Tests.p005
                 if (untilOutput != null && e.Data?.Contains(untilOutput) == true) seen.Set();
             };
             process.BeginOutputReadLine();
+            string text() { lock (output) return output.ToString(); }
             if (untilOutput != null)
             {
-                Assert.True(seen.Wait(TimeSpan.FromMinutes(2)), output.ToString());
+                Assert.True(seen.Wait(TimeSpan.FromMinutes(2)), text());
                 process.Kill();
             }
-            Assert.True(process.WaitForExit(120000), output.ToString());
+            Assert.True(process.WaitForExit(120000), text());
             process.WaitForExit();
             lock (output) return (untilOutput != null ? 0 : process.ExitCode, output.ToString());
         }
