@@ -36,7 +36,7 @@ namespace welvanix.technologies.storages.mssql.services
 		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
 		IStatisticsCalculator statisticsCalculator;
 
-		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
+		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Run)]
 		IAnalyzerInformationRegistry analyzerInformationRegistry;
 
 		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
