@@ -25,7 +25,7 @@ namespace Backend.Tests.p019
         [Fact]
         public void TheStorageReadsTheMsSqlSettingsFromTheBaseConfigurationService()
         {
-            const string configuration = "{\"messageBusType\":\"inMemory\"}";
+            const string configuration = "{\"messageBusType\":\"inProcessNetMQ\"}";
             File.WriteAllText(Path.Combine(folder, MsSqlDataBaseConfigurationService.FileName), "{\"DataBaseSource\":\"sql01\\\\caro\",\"DataBaseName\":\"caro\",\"IntegratedSecurity\":true,\"Version\":3}");
             var server = FolderApplicationPath.Run(folder, configuration, FrameworkServiceClusters.CommunicationServices, FrameworkServiceClusters.ProcessApplicationServices, [new SystemHealthClientService(CoreSystemComponents.BaseConfigurationService)], new MsSqlBaseConfigurationPlugin().GetPluginServices(new List<IFeature>()));
             var client = FolderApplicationPath.Run(folder, configuration, FrameworkServiceClusters.CommunicationServices);
