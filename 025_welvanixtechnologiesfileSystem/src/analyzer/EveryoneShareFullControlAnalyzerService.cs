@@ -3,8 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.security;
+using welvanix.core.framework.constants.io;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
+using welvanix.technologies.core.services.localization;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.core.analyzers;
@@ -42,7 +45,7 @@ namespace welvanix.technologies.fileSystem.analyzer
 
             // A missing ACL, an empty one or one with no Access-purpose entries cannot grant share
             // access, so there is nothing to report.
-            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryData.AccessControlPurpose.Access))
+            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryPurpose.ShareAccessControlListEntry))
             {
                 return null;
             }
@@ -63,7 +66,7 @@ namespace welvanix.technologies.fileSystem.analyzer
             {
                 // Only allow entries referenced by SID are checked, since the well-known patterns
                 // below match SID strings.
-                if (ace.AccountReference.Type == AccountReferenceData.ReferenceType.Sid && ace.AccessType == AccessControlListEntryData.AccessControl.Allow)
+                if (ace.AccountReference.Type == AccountReferenceTypes.SidType && ace.AccessType == AccessControlListEntryTypes.AllowType)
                 {
                     // Each account check runs only when its configuration switch is on; the first
                     // match adds the hint, so an ACE yields at most one hint even if it matches
@@ -77,7 +80,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                         {
                             SourceAnalyzer = AnalyzerId,
                             HintId = FileSystemAnalyzerHintIds.EveryoneShareFullAccess,
-                            Explanations = new[] { LocalizationIds.AnalyzerEveryoneShareFullControl.HintEveryoneShareFullAccess.ToLanguageString() },
+                            Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareEveryoneFullControlShare.ToLanguageString() },
                             HintParameters = new Dictionary<string, object>
                             {
                                 { "ACE", ace },
@@ -93,7 +96,7 @@ namespace welvanix.technologies.fileSystem.analyzer
                 {
                     new AnalyzerResultData()
                     {
-                        Description = LocalizationIds.AnalyzerEveryoneShareFullControl.HintEveryoneShareFullAccessDescription.ToLanguageString(),
+                        Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareEveryoneFullControlShareDescription.ToLanguageString(),
                         Hints = hints.ToArray()
                     }
                 };
@@ -119,7 +122,7 @@ namespace welvanix.technologies.fileSystem.analyzer
             {
                 // Only one level of member relations is followed; relations of the related
                 // accounts are not expanded further.
-                return accountCache.GetAccountsById(scanStartTime, account.MemberRelations.Select(mr => mr.RelatedAccountId).ToArray(), false).Any(memberAccount => memberAccount.AccountReferences.Any(memberAccountReference => memberAccountReference.Type == AccountReferenceData.ReferenceType.Sid && wellKnown.Regex.IsMatch(memberAccountReference.Id)));
+                return accountCache.GetAccountsById(scanStartTime, account.MemberRelations.Select(mr => mr.RelatedAccountId).ToArray(), false).Any(memberAccount => memberAccount.AccountReferences.Any(memberAccountReference => memberAccountReference.Type == AccountReferenceTypes.SidType && wellKnown.Regex.IsMatch(memberAccountReference.Id)));
             }
 
             return false;
@@ -128,14 +131,14 @@ namespace welvanix.technologies.fileSystem.analyzer
         protected override bool IsResultApplicableToResource(AnalyzerResultData analyzerResult, EveryoneShareFullControlAnalyzerConfigurationData analyzerConfiguration, ResourceData resource)
         {
             // Results apply only to share objects of the file system technology.
-            return resource.TechnologyId == SupportedTechnologies.FileSystemTechnology.Id && resource.ObjectType == ObjectTypeFlagData.FileSystem.Share.Value;
+            return resource.TechnologyId == TechnologyIds.FileSystem && resource.ObjectType == 1073741840;
         }
 
         private int fullAccessCategoryId = 0;
 
         private bool isFullAccessAce(AccessControlListEntryData ace)
         {
-            return ace.AccessRightCategoryId == fullAccessCategoryId && ace.Purpose == AccessControlListEntryData.AccessControlPurpose.Access;
+            return ace.AccessRightCategoryId == fullAccessCategoryId && ace.Purpose == AccessControlListEntryPurpose.ShareAccessControlListEntry;
         }
     }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.io;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
@@ -13,7 +14,7 @@ using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.services.analysis;
 using welvanix.technologies.fileSystem.data.analyzer;
-using static welvanix.core.framework.data.localization.LocalizationIds;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.fileSystem.analyzer
 {
@@ -46,18 +47,18 @@ namespace welvanix.technologies.fileSystem.analyzer
             {
                 return new AnalyzerResultData()
                 {
-                    Description = AnalyzerRestrictedModify.RestrictedModifyDescription.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyDescription.ToLanguageString(),
                     Hints = modifyAces.Select(modifyAce => new AnalyzerHintData()
                     {
                         SystemEntryPointId = resource.SystemEntryPointId,
                         TechnologyId = resource.TechnologyId,
                         SourceAnalyzer = Id,
                         ObjectUri = resource.Uri,
-                        Explanations = new[] { AnalyzerRestrictedModify.RestrictedModifyShareIsInherited.ToLanguageString(), AnalyzerRestrictedModify.RestrictedModifyWillBeModified.ToLanguageString() },
+                        Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAcl.ToLanguageString(), TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyExplanation.ToLanguageString() },
                         HintId = FileSystemAnalyzerHintIds.RestrictedModify,
                         HintParameters = new Dictionary<string, object>()
                         {
-                            { "ShareIsInherited", AnalyzerRestrictedModify.RestrictedModifyShareIsInherited.ToLanguageString() },
+                            { "ShareIsInherited", TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAcl.ToLanguageString() },
                             { "AclRemoveAces", modifyAce },
                             {
                                 "AclAddAces", new AccessControlListEntryData()
@@ -81,17 +82,17 @@ namespace welvanix.technologies.fileSystem.analyzer
             // rejected separately.
             return new AnalyzerResultData()
             {
-                Description = AnalyzerRestrictedModify.RestrictedModifyDescription.ToLanguageString(),
+                Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyDescription.ToLanguageString(),
                 Actions = modifyAces.Select(modifyAce => new ModifyActionData()
                 {
                     ModifyActionId = Guid.NewGuid(),
                     SystemEntryPointId = resource.SystemEntryPointId,
                     ClaimId = resource.ClaimId,
                     TechnologyId = resource.TechnologyId,
-                    ActionId = FileSystemScanner.ModifyActionId.RestrictedModifyPermission,
+                    ActionId = ModifyActionIds.ChangeObjectAcl,
                     ChangedObjectUri = resource.Uri,
                     SourceAnalyzer = Id,
-                    Explanations = new[] { AnalyzerRestrictedModify.RestrictedModifyWillBeModified.ToLanguageString() },
+                    Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerRestrictedModifyExplanation.ToLanguageString() },
                     ActionParameters = new[]
                     {
                         new ModifyActionParameterData()
@@ -153,7 +154,7 @@ namespace welvanix.technologies.fileSystem.analyzer
         /// </summary>
         private bool isModifyAce(AccessControlListEntryData ace)
         {
-            return ace.AccessType == AccessControlListEntryData.AccessControl.Allow && ace.Rights == modifyRight && !ace.IsInherited && ace.HierarchyFlags == AccessControlListEntryData.HierarchyFlag.ThisFolderSubfoldesAndFiles;
+            return ace.AccessType == AccessControlListEntryTypes.AllowType && ace.Rights == modifyRight && !ace.IsInherited && ace.HierarchyFlags == 3;
         }
 
         private readonly AccountReferenceEqualityComparer accountReferenceComparer = new AccountReferenceEqualityComparer();

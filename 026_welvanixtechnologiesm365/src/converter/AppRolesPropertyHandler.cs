@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using welvanix.technologies.core.data.scanner;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter;
 
@@ -14,7 +14,7 @@ public sealed class AppRolesPropertyHandler : EntityPropertyHandler
     {
         IsReadOnly                  = true;
         IsSingleValue               = false;
-        DataType                    = FormAttributeDataType.ValueArray;
+        DataType                    = 3; // string
         ConvertToPropertyDataValues = value =>
                                       {
                                           // Only a List<AppRole> is accepted; other types return

@@ -3,7 +3,7 @@ using System.Linq;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.m365.extensions;
 using welvanix.technologies.m365.resources;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter;
 
@@ -18,7 +18,7 @@ public sealed class AssignedLicenseNamesPropertyHandler : EntityPropertyHandler
         IsReadOnly                  = true;
         IsSingleValue               = true;
         EntityPropertyName          = nameof(User.AssignedLicenses);
-        DataType                    = FormAttributeDataType.ValueArray;
+        DataType                    = 3; // string
         ConvertToPropertyDataValues = value =>
                                       {
                                           // Only a List<AssignedLicense> is accepted; other types

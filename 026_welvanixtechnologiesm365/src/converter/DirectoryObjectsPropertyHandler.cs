@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 using welvanix.technologies.m365.extensions;
 
@@ -12,7 +12,7 @@ public sealed class DirectoryObjectsPropertyHandler : EntityPropertyHandler
     public DirectoryObjectsPropertyHandler()
     {
         IsSingleValue = false;
-        DataType = PropertyDataType.Position;
+        DataType = 101; // directory object ids
 
         // Only the object ids are stored, as references.
         ConvertToPropertyDataValues =

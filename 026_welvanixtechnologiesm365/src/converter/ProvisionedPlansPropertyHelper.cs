@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 using welvanix.technologies.m365.resources;
 
@@ -15,7 +15,7 @@ public sealed class ProvisionedPlansPropertyHelper: UriEntityPropertyHandler
         DisplayName = "Provisioned Plans";
         IsReadOnly = true;
         IsSingleValue = false;
-        DataType = PropertyDataType.EntityUriReference;
+        DataType = 22; // Tenant-URI + entity reference
 
         // Each plan maps to "<TenantUri>/Service-Plans/<service plan id>", looked up from its
         // Service name; Distinct drops repeats when several plans share one service.

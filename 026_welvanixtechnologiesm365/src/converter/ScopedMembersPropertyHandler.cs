@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 using welvanix.technologies.m365.extensions;
 
@@ -12,7 +12,7 @@ public sealed class ScopedMembersPropertyHandler : EntityPropertyHandler
     public ScopedMembersPropertyHandler()
     {
         IsSingleValue = false;
-        DataType = PropertyDataType.Position;
+        DataType = 101; // directory object ids
 
         // Only membership ids are stored.
         ConvertToPropertyDataValues =
