@@ -33,6 +33,11 @@ namespace welvanix.core.framework.services.communication.inMemory
             this.synchronousProcessing = synchronousProcessing;
         }
 
+        /// <summary>
+        /// A bus whose service manager has exited is not handed to later service managers.
+        /// </summary>
+        public bool IsStopped => exchanges == null;
+
         public bool HasConsumer(string exchangeOrQueueName, string key)
         {
             return exchanges.TryGetValue(exchangeOrQueueName, out var exchange) && exchange.HasConsumer(key);

@@ -38,13 +38,13 @@ namespace welvanix.core.framework.services.communication.messageBus
                 case "inmemory" :
                     // Only the first registration passes true; later ones register the shared bus
                     // with false, unlike the other branches.
-                    if (inMemoryMessageBusBroker == null)
+                    if (inMemoryMessageBusBroker == null || inMemoryMessageBusBroker.IsStopped)
                         this.ServiceManager.RegisterService<IMessageBus>(inMemoryMessageBusBroker = new InMemoryMessageBusService(false), true);
                     else
                         this.ServiceManager.RegisterService<IMessageBus>(inMemoryMessageBusBroker, false);
                     break;
                 case "inmemorysync":
-                    if (inMemoryMessageBusBroker == null)
+                    if (inMemoryMessageBusBroker == null || inMemoryMessageBusBroker.IsStopped)
                         this.ServiceManager.RegisterService(inMemoryMessageBusBroker = new InMemoryMessageBusService(true), true);
                     else
                         this.ServiceManager.RegisterService(inMemoryMessageBusBroker, true);
