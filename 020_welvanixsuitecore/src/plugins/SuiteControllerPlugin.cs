@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using welvanix.core.framework.enumerations;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.system;

@@ -8,7 +8,6 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.helpers;
 using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.localization;

@@ -260,7 +260,7 @@ namespace welvanix.suite.core.services
         /// assigned in this class. Load dereferences it, so injection must have happened before
         /// Load runs.
         /// </summary>
-        [InjectedService(RunLevel.NORMAL)]
+        [InjectedService(RunLevel.Load)]
         private ILanguageStrings languageStrings;
         /// <summary>
         /// Registration happens at load time rather than in the constructor, because the injected

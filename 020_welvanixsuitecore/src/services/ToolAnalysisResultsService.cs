@@ -20,13 +20,13 @@ namespace welvanix.suite.core.services
     public sealed class ToolAnalysisResultsService
         : Service, IToolAnalysisResults, IFeature
     {
-        [InjectedService(level: RunLevel.Service)]
+        [InjectedService(RunLevel.Load)]
         private IObjectSerializer objectSerializer;
 
-        [InjectedService(level: RunLevel.Signal)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
-        [InjectedService(level: RunLevel.Signal)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultReadStorage analysisResultReadStorage;
 
         public int[] GetToolScanIds(Guid toolCollectionId)

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
-using welvanix.core.framework.data.filesystem;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
 using welvanix.suite.core.interfaces;
@@ -697,7 +697,14 @@ namespace welvanix.suite.core.services
 
 		public TaskConfigurationData[] GetScheduledPipelineTaskConfigurations()
 		{
-			return taskConfigurationStorage.GetTasks(types: new[] { realTimeScheduleType }).Where(t => t.TaskTypeId.Equals("welvanix.taskPipeline.root") && (t.Parameter is TaskPipelineTaskParameter)).ToArray();
+			return taskConfigurationStorage.GetTasks(taskStates: new[] { realTimeScheduleType }).Where(t => t.TaskTypeId.Equals("welvanix.taskPipeline.root") && (t.Parameter is TaskPipelineTaskParameter)).ToArray();
+		}
+
+		public ToolCollectionStartInfoData[] GetExecutingToolCollections()
+		{
+			return taskConfigurationStorage.GetTasks(taskStates: new[] { TaskStates.Executing }, onlyRootTasks: true).Where(t => t.TaskTypeId == "welvanix.taskPipeline.root" && t.Parameter is TaskPipelineTaskParameter)
+				.Select(t => (task: t, parameter: (TaskPipelineTaskParameter)t.Parameter))
+				.Select(t => new ToolCollectionStartInfoData { Id = t.task.ContextId, IsManuallyStarted = t.task.Priority == highTaskPipelinePriority, StartTime = t.task.ScheduledTime, ToolIds = t.parameter.PipelineConfiguration?.ToolIds, FinishedNotifyMessage = t.parameter.TaskFinishedNotifyMessage }).ToArray();
 		}
 
 		/// <summary>
@@ -776,28 +783,28 @@ namespace welvanix.suite.core.services
 
 		private readonly Dictionary<string, Func<object, object, object>> taskParametersMerges;
 
-		[InjectedService(RunLevel.ToolsInitializedPreStart)]
+		[InjectedService(RunLevel.Load)]
 		private INotification notification = null;
 
-		[InjectedService(RunLevel.ToolsInitializedPreStart)]
+		[InjectedService(RunLevel.Load)]
 		private ITaskConfigurationStorage taskConfigurationStorage = null;
 
-		[InjectedService(RunLevel.ToolsInitializedPreStart)]
+		[InjectedService(RunLevel.Load)]
 		private IToolManager toolManager = null;
 
-		[InjectedService(RunLevel.Minimum)]
+		[InjectedService(RunLevel.Load)]
 		private ILicenseStorage licenseStorage = null;
 
-		[InjectedService(RunLevel.Bootstrap)]
+		[InjectedService(RunLevel.Load)]
 		private IRpcFeatureRegistration rpcFeatureRegistration = null;
 
-		[InjectedService(RunLevel.Bootstrap)]
+		[InjectedService(RunLevel.Load)]
 		private IClone clone = null;
 
-		[InjectedService(RunLevel.Bootstrap)]
+		[InjectedService(RunLevel.Load)]
 		private IObjectSerializer objectSerializer = null;
 
-		[InjectedService(RunLevel.Bootstrap)]
+		[InjectedService(RunLevel.Load)]
 		private IExpressionEvaluator expressionEvaluator = null;
 
 		#endregion

@@ -5,7 +5,6 @@ using welvanix.core.framework.interfaces.clone;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.expressions;
-using welvanix.core.framework.interfaces.generator;
 using welvanix.core.framework.interfaces.io;
 using welvanix.core.framework.interfaces.licenses;
 using welvanix.core.framework.interfaces.security;
@@ -49,25 +48,25 @@ namespace welvanix.suite.core.services
 
         #region Injected Services
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private IApplicationPath applicationPath = default!;
+        [InjectedService(RunLevel.Initialize)] private IApplicationPath applicationPath = default!;
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private IExpressionEvaluator expressionEvaluator = default!;
+        [InjectedService(RunLevel.Initialize)] private IExpressionEvaluator expressionEvaluator = default!;
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private IClone clone = default!;
+        [InjectedService(RunLevel.Initialize)] private IClone clone = default!;
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private IFileSystem fileSystem = default!;
+        [InjectedService(RunLevel.Initialize)] private IFileSystem fileSystem = default!;
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private IObjectSerializer objectSerializer = default!;
+        [InjectedService(RunLevel.Initialize)] private IObjectSerializer objectSerializer = default!;
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private ICertificates certificates = default!;
+        [InjectedService(RunLevel.Initialize)] private ICertificates certificates = default!;
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private ILicenseStorage licenseStorage = default!;
+        [InjectedService(RunLevel.Initialize)] private ILicenseStorage licenseStorage = default!;
 
-        [InjectedService(RunLevel.AfterRunningAssemblyLoaders)] private IAnalyzerStorage analyzerStorage = default!;
+        [InjectedService(RunLevel.Initialize)] private IAnalyzerStorage analyzerStorage = default!;
 
         [InjectedService(RunLevel.Startup)] private IAnalyzerInformationRegistry analyzerInformationRegistry = default!;
 
-        [InjectedService(RunLevel.Startup)] private IRpcFeatureRegistration rpcFeatureRegistration = default!;
+        [InjectedService(RunLevel.Load)] private IRpcFeatureRegistration rpcFeatureRegistration = default!;
 
         #endregion
 
@@ -107,7 +106,7 @@ namespace welvanix.suite.core.services
             // Handlers must be registered before the Initialize run-level ends. Initialize pairs
             // definitions with the handlers known at that point, and later registrations would
             // never be paired.
-            if (ServiceManager.CurrentRunLevel > RunLevel.AfterRunningAssemblyLoaders)
+            if (ServiceManager.CurrentRunLevel > RunLevel.Initialize)
             {
                 throw new InvalidOperationException($"Registering of {nameof(IToolHandler)} is not allowed within the current run-level {ServiceManager.CurrentRunLevel}");
             }

@@ -5,13 +5,10 @@ using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.services;
-using welvanix.core.framework.services.certificates;
-using welvanix.core.framework.services.config;
 using welvanix.core.framework.services.localization;
 using welvanix.suite.core.data;
 using welvanix.suite.core.data.tools;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.services.scanner;
 
 namespace welvanix.suite.core.services.toolHandlers
 {

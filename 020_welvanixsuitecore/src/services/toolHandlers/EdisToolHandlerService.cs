@@ -6,20 +6,18 @@ using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.services;
-using welvanix.core.framework.services.config;
 using welvanix.core.framework.services.localization;
 using welvanix.suite.core.data;
 using welvanix.suite.core.data.tools;
 using welvanix.technologies.activeDirectory.services;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.services.scanner;
 
 namespace welvanix.suite.core.services.toolHandlers
 {
     public sealed class EdisToolHandlerService : ToolHandlerService<EdisToolConfigurationData>
     {
-        [InjectedService(RunLevel.ServicesBundleInitialization)]
+        [InjectedService(RunLevel.Load)]
         private IActiveDirectory activeDirectory;
 
         public override string ToolId => "welvanix.edis";

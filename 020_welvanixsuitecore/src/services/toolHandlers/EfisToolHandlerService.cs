@@ -8,14 +8,11 @@ using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.services;
-using welvanix.core.framework.services.certificates;
-using welvanix.core.framework.services.config;
 using welvanix.core.framework.services.localization;
 using welvanix.suite.core.data;
 using welvanix.suite.core.data.tools;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.services.scanner;
 
 namespace welvanix.suite.core.services.toolHandlers
 {

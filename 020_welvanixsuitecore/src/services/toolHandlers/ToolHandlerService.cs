@@ -1,6 +1,5 @@
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.interfaces.settings;
 using welvanix.suite.core.data;
 using welvanix.suite.core.data.tools;
 using welvanix.technologies.core.data.analyzer;

@@ -47,49 +47,49 @@ namespace welvanix.suite.core.services.toolHandlers
         /// </summary>
         private readonly string propertyNameRegexPattern = $"^dc$|^cn$|^sn$|extensionAttribute2|extensionAttribute6|givenName|displayName|description|distinguishedName|groupType|mail|memberOf|member|sAMAccountName|objectClass|objectSid|objectGUID|primaryGroupID|userAccountControl|pwdLastSet|lastLogonTimestamp|accountExpires|Interactive|streetAddress|telephoneNumber|postalCode|physicalDeliveryOfficeName|employeeNumber|employeeId";
 
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IClone clone;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IApplicationConfiguration applicationConfiguration;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IExpressionEvaluator expressionEvaluator;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IEnvironment environment;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected ICommandLine commandLine;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected ILanguageStrings languageStrings;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected ICredentialStorage credentialStorage;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected ICertificates certificates;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IAccountReferenceResolver accountReferenceResolver;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IWellKnownAccountDetector wellKnownAccountDetector;
 
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IAccountCache accountCache;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IAccountStorage accountStorage;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IResourceStorage resourceStorage;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IAccountReferenceUtility accountReferenceUtility;
 
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IObjectSerializer objectSerializer;
-        [InjectedService(RunLevel.Suite)]
+        [InjectedService(RunLevel.Register)]
         protected IToolManager toolManager;
 
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected ICurrentTime currentTime;
 
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected ISystemStorage systemStorage;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected IClaimCache claimCache;
-        [InjectedService(RunLevel.Required)]
+        [InjectedService(RunLevel.Load)]
         protected ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>

@@ -5,7 +5,6 @@ using System.Web.Http.Description;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.interfaces.scripting;
 using welvanix.core.framework.interfaces.logging;
-using welvanix.suite.webApi.routing;
 using welvanix.technologies.core.interfaces;
 using welvanix.suite.webApi.attributes;
 using welvanix.suite.webApi.controllers.v1;

@@ -2,7 +2,6 @@ using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.logging;
-using welvanix.suite.core.managers;
 using welvanix.suite.webApi.attributes;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.resource;

@@ -11,7 +11,6 @@ using welvanix.core.framework.interfaces.claim;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.suite.webApi.attributes;
 using welvanix.suite.webApi.controllers.v1;
-using welvanix.suite.webApi.routing;
 using welvanix.technologies.core.interfaces.accounts;
 
 namespace welvanix.suite.webApi.controllers.v1

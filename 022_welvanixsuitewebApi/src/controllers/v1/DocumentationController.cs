@@ -1,9 +1,7 @@
-using welvanix.core.framework.data.enumeration;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.userManagement;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.logging;
-using welvanix.suite.core.managers;
 using welvanix.suite.webApi.attributes;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.documentation;

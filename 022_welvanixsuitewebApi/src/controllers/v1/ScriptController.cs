@@ -11,7 +11,6 @@ using welvanix.core.framework.interfaces;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.scripting;
 using welvanix.suite.webApi.controllers.v1;
-using welvanix.suite.webApi.routing;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.interfaces;
 using welvanix.suite.webApi.attributes;

@@ -21,7 +21,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
     {
         #region Dependency Injection
 
-        [InjectedService(RunLevel.TECHNOLOGY)]
+        [InjectedService(RunLevel.Load)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
 
         #endregion

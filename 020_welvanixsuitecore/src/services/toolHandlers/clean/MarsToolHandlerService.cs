@@ -1,29 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using welvanix.cos.framework.command.clean.manageAccountsAccessRights;
 using welvanix.core.framework.data.configuration;
 using welvanix.core.framework.data.localization;
-using welvanix.core.framework.data.persistency;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.extensions.security;
-using welvanix.core.framework.logging;
-using welvanix.core.framework.security;
-using welvanix.core.security;
-using welvanix.defence.core.infocollect.command.working;
-using welvanix.resources.translations.clean;
 using welvanix.suite.core.data;
 using welvanix.suite.core.data.tools.clean;
-using welvanix.suite.core.framework.root;
-using welvanix.suite.core.services.configuration;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.configuration;
-using welvanix.technologies.core.data.environment;
-using welvanix.technologies.core.data.localization;
 using welvanix.technologies.core.data.scanner;
-using welvanix.technologies.core.framework.toolSuite;
-using welvanix.technologies.m365.framework.authorization;
 
 namespace welvanix.suite.core.services.toolHandlers.clean
 {
