@@ -14,5 +14,7 @@ namespace welvanix.suite.core.data
         /// </summary>
         /// <value>The is enabled license value path.</value>
         public string IsEnabledLicenseValuePath { get; set; }
+
+        public string[] ToolIds { get; set; }
     }
 }

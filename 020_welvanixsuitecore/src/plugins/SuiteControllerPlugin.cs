@@ -28,7 +28,7 @@ namespace welvanix.suite.core.plugins
 		public Service[] GetPluginServices(List<IFeature> services)
 		{
 			// register the Controller task handler components with only 1 instance
-			services.GetService<ISystemHealthManager>(true).RegisterComponentType(SystemComponentStatus.Healthy, 1, ChainRole.Controller);
+			services.GetService<ISystemHealthManager>(true).RegisterComponentType(8, 1, 1);
 
 			// This plugin contributes no services; its only effect is registering the health
 			// component above.

@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.extensions;
@@ -178,7 +179,7 @@ namespace welvanix.suite.core.services
 
         public ToolInformationData[] ListTools()
         {
-            var allowPreview = this.applicationConfiguration.GetValue<bool>("tool.allowPreview");
+            var allowPreview = this.applicationConfiguration.GetValue<bool>("tool.allowPreview", false);
             return this.toolManager.GetToolIds()
                                    .Select(toolId => this.toolManager.GetToolConfiguration(toolId))
                                    .Where(toolConfiguration => !(toolConfiguration.IsPreview) | allowPreview)
@@ -286,7 +287,7 @@ namespace welvanix.suite.core.services
                                         PipelineTaskId = "resourceScanUpdate",
                                         UserId = 0,
                                         OriginalScanId = scanId,
-                                        ScanMode = SystemScanModeTypes.Update,
+                                        ScanMode = 2 /* update: only if modified */,
                                         RelativeSystemEntryPoints = new RelativeSystemEntryPointData[0]
                                     }
                                 }
@@ -519,8 +520,8 @@ namespace welvanix.suite.core.services
                 WaitingRatio = 100,
                 ExecutingRatio = 0,
                 FinishedRatio = 0,
-                ExecutionState = BackgroundTaskExecutionState.Waiting,
-                ResultExecutionState = BackgroundTaskExecutionState.Waiting,
+                ExecutionState = TaskStates.Waiting,
+                ResultExecutionState = TaskStates.Waiting,
                 TotalWarningCount = 0,
                 TotalErrorCount = 0,
                 TaskExecutionProgress = new TaskPipelineTaskExecutionStatusData[0]
@@ -546,8 +547,8 @@ namespace welvanix.suite.core.services
                                                             WaitingRatio = 100,
                                                             ExecutingRatio = 0,
                                                             FinishedRatio = 0,
-                                                            ExecutionState = BackgroundTaskExecutionState.Waiting,
-                                                            ResultExecutionState = BackgroundTaskExecutionState.Waiting,
+                                                            ExecutionState = TaskStates.Waiting,
+                                                            ResultExecutionState = TaskStates.Waiting,
                                                             TotalWarningCount = 0,
                                                             TotalErrorCount = 0,
                                                             TaskExecutionProgress = pipeline.Definition.Tasks.Select(t =>
@@ -557,7 +558,7 @@ namespace welvanix.suite.core.services
                                                                                                     Name = t.Name,
                                                                                                     Description = t.Description,
                                                                                                     Ratio = t.Ratio,
-                                                                                                    ExecutionState = BackgroundTaskExecutionState.Waiting,
+                                                                                                    ExecutionState = TaskStates.Waiting,
                                                                                                     LastStatusMessage = null
                                                                                                  }).ToArray()
                                                                  })

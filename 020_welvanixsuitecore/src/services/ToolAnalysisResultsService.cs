@@ -120,7 +120,7 @@ namespace welvanix.suite.core.services
             {
                 Query = new QueryData
                 {
-                    Operation = QueryOperation.Equal,
+                    Operation = QueryData.ValueInListOperation,
                     Name = "AnalysisAnalyzerId",
                     Values = analyzerIds,
                 },
@@ -132,7 +132,7 @@ namespace welvanix.suite.core.services
                 Sorting = new SortQueryResultData
                 {
                     Name = "Uri",
-                    Direction = QueryResultSortingDirection.Ascending,
+                    Direction = 0,
                 }
             };
             return queryAnalysisResults(analyzerAnalysisIds, query);

@@ -704,7 +704,7 @@ namespace welvanix.suite.core.services
 		{
 			return taskConfigurationStorage.GetTasks(taskStates: new[] { TaskStates.Executing }, onlyRootTasks: true).Where(t => t.TaskTypeId == "welvanix.taskPipeline.root" && t.Parameter is TaskPipelineTaskParameter)
 				.Select(t => (task: t, parameter: (TaskPipelineTaskParameter)t.Parameter))
-				.Select(t => new ToolCollectionStartInfoData { Id = t.task.ContextId, IsManuallyStarted = t.task.Priority == highTaskPipelinePriority, StartTime = t.task.ScheduledTime, ToolIds = t.parameter.PipelineConfiguration?.ToolIds, FinishedNotifyMessage = t.parameter.TaskFinishedNotifyMessage }).ToArray();
+				.Select(t => new ToolCollectionStartInfoData { Id = t.task.ContextId, IsManuallyStarted = t.task.Priority == highTaskPipelinePriority, StartTime = t.task.ScheduledTime, ToolIds = (t.parameter.PipelineConfiguration as TaskPipelineConfigurationData)?.ToolIds, FinishedNotifyMessage = t.parameter.TaskFinishedNotifyMessage }).ToArray();
 		}
 
 		/// <summary>

@@ -329,7 +329,7 @@ namespace welvanix.suite.core.services
 
         public ToolTaskPipelineContextData BuildTaskPipelineContext(int userId, string toolId, dynamic toolConfiguration)
         {
-            return getToolHandler(toolId).BuildTaskPipelineContext(userId, GetToolConfiguration(toolId), toolConfiguration);
+            return getToolHandler(toolId).BuildTaskPipelineContext(GetToolConfiguration(toolId), userId, toolConfiguration);
         }
 
         #endregion
@@ -371,7 +371,7 @@ namespace welvanix.suite.core.services
 
                                 // A signed source whose file fails verification is skipped, and
                                 // the tool from that file is not loaded.
-                                if (toolSource.Verify && !certificates.VerifySignedDocumentContent(toolConfigurationString, SignerRole.ToolsConfiguration))
+                                if (toolSource.Verify && !certificates.VerifySignedDocumentContent(toolConfigurationString, welvanix.core.framework.services.security.certificates.CertificatesService.BuiltinFileVerificationPublicCertificateId))
                                 {
                                     LogDebug($"Skipping tool configuration from {fileName}: file verification failed!");
 

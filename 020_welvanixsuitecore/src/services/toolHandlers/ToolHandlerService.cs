@@ -78,7 +78,7 @@ public abstract class ToolHandlerService<TToolConfiguration> : ToolHandlerServic
             {
                 switch (parameterDefinition.DataType)
                 {
-                    case (int)ParameterDataTypes.INTEGER:
+                    case 1:
                         // Cast to long rather than int so whole numbers parsed from JSON compare
                         // against the min and max bounds without a narrowing conversion; a
                         // non-numeric value lands in the InvalidCastException handler.
@@ -94,9 +94,9 @@ public abstract class ToolHandlerService<TToolConfiguration> : ToolHandlerServic
 
                         break;
 
-                    case (int)ParameterDataTypes.STRING:
-                    case (int)ParameterDataTypes.FILE_SYSTEM_PATH:
-                    case (int)ParameterDataTypes.ACTIVE_DIRECTORY_SEARCH_FILTER:
+                    case 3:
+                    case 21:
+                    case 22:
                         var stringValue = (string)parameterValue;
 
                         // A null string reaches this line when neither the path nor the default
@@ -115,16 +115,16 @@ public abstract class ToolHandlerService<TToolConfiguration> : ToolHandlerServic
 
                         break;
 
-                    case (int)ParameterDataTypes.STRING_LIST:
+                    case 11:
                         // List values are expected as a JSON array; a missing list counts as zero
                         // entries in the length checks below.
                         var stringListValue = ((Newtonsoft.Json.Linq.JArray)parameterValue).ToObject<string[]>();
 
                         if ((stringListValue?.Length ?? 0) < parameterDefinition.MinListLength)
-                            results.Add(new ToolConfigurationParameterValidationResultData(parameterDefinition.Id, stringListValue, $"105-The number of entries in the list is less than the required minimum number!".ToLanguageString(parameterDefinition.MinListLength)));
+                            results.Add(new ToolConfigurationParameterValidationResultData(parameterDefinition.Id, stringListValue, $"105-The number of entries in the list is less than the required minimum number {parameterDefinition.MinListLength}!".ToLanguageString()));
 
                         if ((stringListValue?.Length ?? 0) > parameterDefinition.MaxListLength)
-                            results.Add(new ToolConfigurationParameterValidationResultData(parameterDefinition.Id, stringListValue, $"106-The number of entries in the list is greater than the required maximum number!".ToLanguageString(parameterDefinition.MaxListLength)));
+                            results.Add(new ToolConfigurationParameterValidationResultData(parameterDefinition.Id, stringListValue, $"106-The number of entries in the list is greater than the required maximum number {parameterDefinition.MaxListLength}!".ToLanguageString()));
 
                         break;
                 }

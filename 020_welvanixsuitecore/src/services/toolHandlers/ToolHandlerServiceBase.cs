@@ -894,7 +894,7 @@ namespace welvanix.suite.core.services.toolHandlers
         /// <param name="accountName">Optional account name</param>
         /// <param name="password">Optional account password</param>
         /// <returns>Relative system entry point representation</returns>
-        protected RelativeSystemEntryPointData CreateFileSystemEntryPoint(string fileServerName, string uri, string accountName, PasswordData password)
+        protected RelativeSystemEntryPointData CreateFileSystemEntryPoint(string fileServerName, string uri, string accountName, PasswordData password = null)
         {
             string[] split = (accountName ?? environment.UserDomainName + "\\" + environment.UserName).Split('\\');
             string accountReference = split.Length == 2 ? split[1] : split[0];

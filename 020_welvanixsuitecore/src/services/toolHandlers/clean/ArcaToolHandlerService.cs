@@ -40,7 +40,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                 new("welvanix.accountResourceAnalyzerIds",
                     toolConfiguration.AccountResourceAnalyzerIds,
                     toolConfiguration.AccountResourceAnalyzerIds?.Length is 0,
-                    localization.LanguageStrings.welvanix.core.parameter.error.validation.emptyParameterList.ToLanguageString()),
+                    SuiteLanguageStringResourceService.SuiteNoAnalyzerSelected.ToLanguageString()),
             };
 
             // Analyzers are picked by their configuration Id; ids with no matching configuration

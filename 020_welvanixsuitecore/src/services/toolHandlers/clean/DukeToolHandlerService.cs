@@ -40,7 +40,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                 ValidateResourceEntryPoints("welvanix.resource.entryPoint", toolConfiguration.ResourceEntryPointIds, toolConfiguration.Uri),
                 ValidateAccountReferenceList(null, null, "welvanix.unwantedAccounts", toolConfiguration.UnwantedAccountReferences,
                     [1, 2], false, 0,
-                    localization.LanguageStrings.welvanix.core.parameter.error.validation.emptyParameterList, lastValidatedSids),
+                    SuiteLanguageStringResourceService.SuiteNoAccountReferenceSpecified, lastValidatedSids),
             ];
             return new ToolConfigurationValidationResultData
             {

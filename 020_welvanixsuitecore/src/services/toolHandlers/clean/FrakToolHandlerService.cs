@@ -35,7 +35,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         #region Methods
 
         public override Object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition) =>
-                new FrakToolConfigurationData() { Uri = commandLine.GetParameterValue<String>("uri", null) };
+                new FrakToolConfigurationData() { Uri = commandLine.GetParameterValue("uri", null) };
 
         protected override ToolConfigurationValidationResultData ValidateToolConfiguration(ToolDefinitionData toolDefinition, FrakToolConfigurationData toolConfiguration)
         {
@@ -100,7 +100,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
             // domain user only when none is found.
             RelativeSystemEntryPointData[] entryPoints = toolConfiguration.ResourceEntryPointIds?.Select(id =>
                            new RelativeSystemEntryPointData() { RelativeUri = String.Empty, SystemEntryPointId = id }).ToArray() ?? 
-                           new RelativeSystemEntryPointData[] { GetSystemEntryPointId((Int32)SystemEntryPointTypeData.File, server, toolConfiguration.Uri) ?? 
+                           new RelativeSystemEntryPointData[] { GetSystemEntryPointId(2, server, toolConfiguration.Uri) ?? 
                                                                 CreateFileSystemEntryPoint(server, toolConfiguration.Uri, environment.UserDomainName + "\\" + environment.UserName) };
 
             inputVariables.Add("EntryPoints", entryPoints);

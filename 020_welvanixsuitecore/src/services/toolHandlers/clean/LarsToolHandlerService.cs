@@ -9,6 +9,7 @@ using welvanix.suite.core.data;
 using welvanix.suite.core.data.tools.clean;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.configuration;
+using welvanix.technologies.core.data.scanner;
 
 namespace welvanix.suite.core.services.toolHandlers.clean
 {
@@ -95,7 +96,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                                                .ToArray ()
                               ??
                               [
-                                  GetSystemEntryPointId (SystemEntryPointTechnologyIdImplementation.SystemTechnologyIdInfrastructureEntityFileSystem, host, toolConfiguration.Uri)
+                                  GetSystemEntryPointId (2, host, toolConfiguration.Uri)
                                   ?? CreateFileSystemEntryPoint (host, toolConfiguration.Uri, this.environment.UserDomainName + "\\" + this.environment.UserName)
                               ];
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.configuration;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
@@ -51,13 +52,13 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                 ValidateAutomatedReviewAndModification (toolConfiguration),
                 ValidateResourceEntryPoints ("welvanix.resource.entryPoint", toolConfiguration.ResourceEntryPointIds, toolConfiguration.Uri),
                 (minimumAccessRightCategoryIsNumeric
-                    ? ValidateNumberValue ("welvanix.minimumAccessRightCategoryId", 1, Int32.MaxValue, minimumAccessRightCategoryLongValue, AccountAccessRightCategoryTranslationDK.AccessControlList.ToLanguageString ())
-                    : ValidateListValue ("welvanix.minimumAccessRightCategoryId", 1, 1, minimumAccessRightCategoryIdList, AccountAccessRightCategoryTranslationDK.AccessControlList.ToLanguageString ()))
+                    ? ValidateNumberValue ("welvanix.minimumAccessRightCategoryId", 1, Int32.MaxValue, minimumAccessRightCategoryLongValue, SuiteLanguageStringResourceService.SuiteNoAccessRightSelected.ToLanguageString ())
+                    : ValidateListValue ("welvanix.minimumAccessRightCategoryId", 1, 1, minimumAccessRightCategoryIdList, SuiteLanguageStringResourceService.SuiteNoAccessRightSelected.ToLanguageString ()))
                       ?? new ToolConfigurationParameterValidationResultData ("welvanix.minimumAccessRightCategoryId", minimumAccessRightCategoryIsNumeric ? (object) minimumAccessRightCategoryLongValue : minimumAccessRightCategoryIdList, false),
                 ValidateAccountReferenceList (null, null, "welvanix.minimumAuthorizedAccountReferences",
-                                              toolConfiguration.MinimumAuthorizedAccountReferences, [AdvancedSecurityIdentifier.AccountAttributeTypeSid,
-                                                                                                     AdvancedSecurityIdentifier.AccountAttributeTypeDisplayName], false, 0,
-                                              AccountAccessPermissionCategoryTranslationDK.UnauthorizedAccessAssignment, this.lastValidatedSids)
+                                              toolConfiguration.MinimumAuthorizedAccountReferences, [AccountReferenceTypes.SidType,
+                                                                                                     AccountReferenceTypes.NameType], false, 0,
+                                              SuiteLanguageStringResourceService.SuiteUserAccountReferenceNotResolvable, this.lastValidatedSids)
             ];
 
             // Errors are reported if any parameter failed.
@@ -117,7 +118,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                                                .ToArray ()
                               ??
                               [
-                                  GetSystemEntryPointId (SystemEntryPointTechnologyIdImplementation.SystemTechnologyIdInfrastructureEntityFileSystem, host, toolConfiguration.Uri)
+                                  GetSystemEntryPointId (2, host, toolConfiguration.Uri)
                                   ?? CreateFileSystemEntryPoint (host, toolConfiguration.Uri, this.environment.UserDomainName + "\\" + this.environment.UserName)
                               ];
 

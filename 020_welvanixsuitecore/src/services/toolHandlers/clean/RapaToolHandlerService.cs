@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.configuration;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.security;
@@ -9,6 +10,7 @@ using welvanix.suite.core.data;
 using welvanix.suite.core.data.tools.clean;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.configuration;
+using welvanix.technologies.core.data.scanner;
 
 namespace welvanix.suite.core.services.toolHandlers.clean
 {
@@ -45,9 +47,9 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                 ValidateAutomatedReviewAndModification (toolConfiguration),
                 ValidateResourceEntryPoints ("welvanix.resource.entryPoint", toolConfiguration.ResourceEntryPointIds, toolConfiguration.Uri),
                 ValidateAccountReferenceList (null, null, "welvanix.ignoredDirectAccountAccountReferences",
-                                              toolConfiguration.IgnoredDirectAccountAccountReferences, [AdvancedSecurityIdentifier.AccountAttributeTypeSid,
-                                                                                                        AdvancedSecurityIdentifier.AccountAttributeTypeDisplayName], true, 0,
-                                              AccountAccountAccessRightTranslationDK.AccessAccountRight, this.lastValidatedSids)
+                                              toolConfiguration.IgnoredDirectAccountAccountReferences, [AccountReferenceTypes.SidType,
+                                                                                                        AccountReferenceTypes.NameType], true, 0,
+                                              SuiteLanguageStringResourceService.SuiteUserAccountReferenceNotResolvable, this.lastValidatedSids)
             ];
 
             // Errors are reported if any check failed.
@@ -105,7 +107,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                                                .ToArray ()
                               ??
                               [
-                                  GetSystemEntryPointId (SystemEntryPointTechnologyIdImplementation.SystemTechnologyIdInfrastructureEntityFileSystem, host, toolConfiguration.Uri)
+                                  GetSystemEntryPointId (2, host, toolConfiguration.Uri)
                                   ?? CreateFileSystemEntryPoint (host, toolConfiguration.Uri, this.environment.UserDomainName + "\\" + this.environment.UserName)
                               ];
 

@@ -22,7 +22,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         public override Object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition) =>
                 new DukeToolConfigurationData()
                 {
-                        Uri = commandLine.GetParameterValue<String>("uri", null),
+                        Uri = commandLine.GetParameterValue("uri", null),
                         UnwantedAccountReferences = commandLine.GetParameterValue("unwantedAccounts", String.Empty).Split(new Char[]{ ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
                 };
         
@@ -73,7 +73,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
             // by the current domain user.
             RelativeSystemEntryPointData[] entryPoints = toolConfiguration.ResourceEntryPointIds?.Select(id =>
                            new RelativeSystemEntryPointData() { RelativeUri = String.Empty, SystemEntryPointId = id }).ToArray() ?? 
-                           new RelativeSystemEntryPointData[] { GetSystemEntryPointId((Int32)SystemEntryPointTypeData.File, server, toolConfiguration.Uri) ?? 
+                           new RelativeSystemEntryPointData[] { GetSystemEntryPointId(2, server, toolConfiguration.Uri) ?? 
                                                                 CreateFileSystemEntryPoint(server, toolConfiguration.Uri, environment.UserDomainName + "\\" + environment.UserName) };
 
             inputVariables.Add("EntryPoints", entryPoints);
