@@ -1,5 +1,6 @@
 namespace welvanix.suite.core.extensions
 {
+    using welvanix.core.framework.constants.security;
     using welvanix.core.framework.data.io;
     using welvanix.core.framework.data.security;
     using welvanix.core.framework.extensions;
@@ -97,28 +98,28 @@ namespace welvanix.suite.core.extensions
                                 accountReferences,
                                 "samAccountName",
                                 true,
-                                (int)UsageType.Sam);
+                                (int)AccountReferenceTypes.NameType);
 
                             AddAccountReference(
                                 activeDirectoryEntry,
                                 accountReferences,
                                 "objectSid",
                                 false,
-                                (int)UsageType.Sid);
+                                (int)AccountReferenceTypes.SidType);
 
                             AddAccountReference(
                                 activeDirectoryEntry,
                                 accountReferences,
                                 "objectGuid",
                                 false,
-                                (int)UsageType.ObjectId);
+                                (int)AccountReferenceTypes.GuidType);
 
                             AddAccountReference(
                                 activeDirectoryEntry,
                                 accountReferences,
                                 "mail",
                                 false,
-                                (int)UsageType.EmailAddress);
+                                (int)AccountReferenceTypes.MailType);
 
                             if (accountReferences.Count > 0)
                             {

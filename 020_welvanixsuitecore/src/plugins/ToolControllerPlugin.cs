@@ -16,6 +16,7 @@ using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.services.accounts;
+using welvanix.technologies.core.services;
 using welvanix.technologies.core.services.analysis;
 using welvanix.technologies.core.services.scan;
 using welvanix.technologies.m365.services.resolver;

@@ -53,7 +53,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                 ValidateResourceEntryPoints ("welvanix.resource.entryPoint", toolConfiguration.ResourceEntryPointIds, toolConfiguration.Uri),
                 (minimumAccessRightCategoryIsNumeric
                     ? ValidateNumberValue ("welvanix.minimumAccessRightCategoryId", 1, Int32.MaxValue, minimumAccessRightCategoryLongValue, SuiteLanguageStringResourceService.SuiteNoAccessRightSelected.ToLanguageString ())
-                    : ValidateListValue ("welvanix.minimumAccessRightCategoryId", 1, 1, minimumAccessRightCategoryIdList, SuiteLanguageStringResourceService.SuiteNoAccessRightSelected.ToLanguageString ()))
+                    : ValidateListValue<int> ("welvanix.minimumAccessRightCategoryId", 1, 1, minimumAccessRightCategoryIdList, SuiteLanguageStringResourceService.SuiteNoAccessRightSelected.ToLanguageString ()))
                       ?? new ToolConfigurationParameterValidationResultData ("welvanix.minimumAccessRightCategoryId", minimumAccessRightCategoryIsNumeric ? (object) minimumAccessRightCategoryLongValue : minimumAccessRightCategoryIdList, false),
                 ValidateAccountReferenceList (null, null, "welvanix.minimumAuthorizedAccountReferences",
                                               toolConfiguration.MinimumAuthorizedAccountReferences, [AccountReferenceTypes.SidType,
