@@ -31,6 +31,7 @@ namespace System.Management.Automation
         NotImplemented = 3,
         InvalidArgument = 5,
         InvalidOperation = 7,
+        InvalidResult = 11,
         ObjectNotFound = 13,
         ConnectionError = 27,
         AuthenticationError = 28

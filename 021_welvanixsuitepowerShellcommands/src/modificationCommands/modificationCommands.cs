@@ -149,7 +149,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
     /// Starts an execution of a modification and writes its id. With WaitForCompletion, it writes
     /// Guid.Empty if the run has not finished within WaitSeconds.
     /// </summary>
-    [Cmdlet(VerbsCommon.Start, "CaroModificationExecution")]
+    [Cmdlet(VerbsLifecycle.Start, "CaroModificationExecution")]
     [OutputType(typeof(Guid))]
     public class StartCaroModificationExecutionCommand : SessionCommand {
 
