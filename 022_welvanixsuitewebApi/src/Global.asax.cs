@@ -103,7 +103,7 @@ namespace welvanix.suite.webApi
 
         private static ServiceManager getServiceManager()
         {
-            if (serviceManager?.CurrentRunLevel == RunLevel.UserInteractionServices)
+            if (serviceManager?.CurrentRunLevel == RunLevel.Run)
             {
                 return serviceManager;
             }
@@ -129,7 +129,7 @@ namespace welvanix.suite.webApi
                 services.Add(new welvanix.core.framework.services.system.SystemHealthClientService(256));
                 services.Add(new welvanix.core.framework.services.system.SystemControlService(256, (sm) =>
                 {
-                    IProgram program = sm.GetFeature<IProgram>(throwException: true);
+                    IProgram program = sm.GetFeature<IProgram>(true);
                     program.InitiateShutdown();
                 }));
                 services.Add(new WebApiCallsService());
@@ -153,18 +153,18 @@ namespace welvanix.suite.webApi
                     plugin.RegisterExternalResources(serviceManager);
                 }
 
-                IApplicationInfo applicationInfo = serviceManager.GetFeature<IApplicationInfo>(throwException: true);
+                IApplicationInfo applicationInfo = serviceManager.GetFeature<IApplicationInfo>(true);
                 applicationInfo.SetApplicationName("webApi");
 
-                if (!serviceManager.RunServices(RunLevel.UserInteractionServices))
+                if (!serviceManager.RunServices(RunLevel.Run))
                 {
-                    IisDiagnostic.LogMessage(LogLevel.Event, "WebApiApplication.GetServiceManager(): The initialization of one ServiceManager instance failed!");
+                    IisDiagnostic.LogMessage(LogLevel.Error, "WebApiApplication.GetServiceManager(): The initialization of one ServiceManager instance failed!");
                     serviceManager = null;
                 }
             }
             catch (Exception e)
             {
-                IisDiagnostic.LogMessage(LogLevel.Event, $"WebApiApplication.GetServiceManager(): Error while creating ServiceManager instance -> {e}");
+                IisDiagnostic.LogMessage(LogLevel.Error, $"WebApiApplication.GetServiceManager(): Error while creating ServiceManager instance -> {e}");
                 serviceManager = null;
             }
 

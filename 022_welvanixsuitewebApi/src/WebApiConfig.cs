@@ -14,7 +14,7 @@ namespace welvanix.suite.webApi
             config.MessageHandlers.Add(new ServiceManagerMessageHandler());
 
             ServiceManager serviceManager = new ServiceManager(FrameworkServiceClusters.CommonApplicationServices);
-            if (serviceManager.GetFeature<welvanix.core.framework.interfaces.configuration.IApplicationConfiguration>(throwException: true).GetValue<bool>("webApi.logRequests"))
+            if (serviceManager.GetFeature<welvanix.core.framework.interfaces.configuration.IApplicationConfiguration>(true).GetValue<bool>("webApi.logRequests", false))
             {
                 config.MessageHandlers.Add(new LogMessageHandler());
             }

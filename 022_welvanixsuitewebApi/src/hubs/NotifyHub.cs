@@ -1,6 +1,8 @@
+using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using welvanix.suite.webApi.interfaces;
 
@@ -18,20 +20,27 @@ namespace welvanix.suite.webApi.hubs
         public override Task OnConnected()
         {
             var serviceManager = WebApiApplication.GetServiceManager();
-            serviceManager.GetFeature<core.framework.interfaces.logging.ILogger>().Info(nameof(NotifyHub), $"New connection (id = {Context.ConnectionId}) established.");
+            serviceManager.GetFeature<welvanix.core.framework.interfaces.logging.ILogger>().Info(nameof(NotifyHub), $"New connection (id = {Context.ConnectionId}) established.");
 
-            var notifyImpl = serviceManager.GetFeature<core.framework.interfaces.communication.INotification>();
+            var notifyImpl = serviceManager.GetFeature<welvanix.core.framework.interfaces.communication.INotification>();
             var _forwarders = serviceManager.GetFeature<INotifyForwarderRegistry>();
-            var notifyHandlerIds = new List<long>();
-            // One handler is registered per forwarder, and every id is kept so none is left
-            // registered after the connection closes.
-            foreach (INotifyForwarder forwarder in _forwarders.GetNotifyForwarders())
+            lock (ConnectionNotifyHandlerIds)
             {
-                var handlerId = forwarder.RegisterNotifyHandler(notifyImpl, this);
-                notifyHandlerIds.Add(handlerId);
+                // The forwarders broadcast to all clients, so their handlers are registered once
+                // for the first connection and shared by the later ones.
+                var notifyHandlerIds = ConnectionNotifyHandlerIds.Values.FirstOrDefault();
+                if (notifyHandlerIds == null)
+                {
+                    notifyHandlerIds = new List<long>();
+                    foreach (INotifyForwarder forwarder in _forwarders.GetNotifyForwarders())
+                    {
+                        var handlerId = forwarder.RegisterNotifyHandler(notifyImpl, this);
+                        notifyHandlerIds.Add(handlerId);
+                    }
+                }
+                // Indexer assignment replaces any earlier list stored under the same connection id.
+                ConnectionNotifyHandlerIds[Context.ConnectionId] = notifyHandlerIds;
             }
-            // Indexer assignment replaces any earlier list stored under the same connection id.
-            ConnectionNotifyHandlerIds[Context.ConnectionId] = notifyHandlerIds;
 
             return base.OnConnected();
         }
@@ -39,13 +48,14 @@ namespace welvanix.suite.webApi.hubs
         public override Task OnDisconnected(bool stopCalled)
         {
             var serviceManager = WebApiApplication.GetServiceManager();
-            serviceManager.GetFeature<core.framework.interfaces.logging.ILogger>().Info(nameof(NotifyHub), $"Existing connection (id = {Context.ConnectionId}) closed.");
+            serviceManager.GetFeature<welvanix.core.framework.interfaces.logging.ILogger>().Info(nameof(NotifyHub), $"Existing connection (id = {Context.ConnectionId}) closed.");
 
             // TryRemove makes a repeated or unknown disconnect a no-op instead of unregistering
             // twice.
-            if (ConnectionNotifyHandlerIds.TryRemove(Context.ConnectionId, out var notifyHandlerIds))
+            lock (ConnectionNotifyHandlerIds)
+            if (ConnectionNotifyHandlerIds.TryRemove(Context.ConnectionId, out var notifyHandlerIds) && ConnectionNotifyHandlerIds.IsEmpty)
             {
-                var notifyImpl = serviceManager.GetFeature<core.framework.interfaces.communication.INotification>();
+                var notifyImpl = serviceManager.GetFeature<welvanix.core.framework.interfaces.communication.INotification>();
                 foreach (var handlerId in notifyHandlerIds)
                 {
                     notifyImpl.UnregisterNotifyHandler(handlerId);

@@ -15,7 +15,7 @@ namespace welvanix.suite.webApi.plugins
         
         public Service[] GetPluginServices(List<IFeature> services)
         {
-            interfaces.INotifyForwarderRegistry registry = services.GetService<interfaces.INotifyForwarderRegistry>(throwException: true);
+            interfaces.INotifyForwarderRegistry registry = services.GetService<interfaces.INotifyForwarderRegistry>(true);
             registry.RegisterNotifyForwarder(new SystemHealthChangedNotifyForwarder());
             registry.RegisterNotifyForwarder(new MicroServiceHealthNotifyForwarder());
             
@@ -45,7 +45,7 @@ namespace welvanix.suite.webApi.plugins
 
         public void RegisterExternalResources(ServiceManager serviceManager)
         {
-            IRpcExternalReferenceRegistration registration = serviceManager.GetFeature<IRpcExternalReferenceRegistration>(throwException: true);
+            IRpcExternalReferenceRegistration registration = serviceManager.GetFeature<IRpcExternalReferenceRegistration>(true);
 
             registration.RegisterExternalFeatureReference<welvanix.core.framework.interfaces.system.ISystemHealthManager>("welvanix.services.healthManager");
             

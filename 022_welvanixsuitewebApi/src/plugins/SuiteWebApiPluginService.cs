@@ -32,7 +32,7 @@ namespace welvanix.suite.webApi.plugins
         
         public void RegisterExternalResources(ServiceManager serviceManager)
         {
-            IRpcExternalReferenceRegistration registration = serviceManager.GetFeature<IRpcExternalReferenceRegistration>(throwException: true);
+            IRpcExternalReferenceRegistration registration = serviceManager.GetFeature<IRpcExternalReferenceRegistration>(true);
 
             registration.RegisterExternalFeatureReference<welvanix.core.framework.interfaces.licenses.ILicenseStorage>("welvanix.services.storage.license");
             registration.RegisterExternalFeatureReference<technologies.core.interfaces.configuration.ISystemStorage>("welvanix.technologies.systemStorage");

@@ -27,13 +27,13 @@ namespace welvanix.suite.webApi.services
         private long startedCallCount;
         private int nextCallId;
 
-        [InjectedService(runLevel: RunLevel.Initialization)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private ICurrentTime currentTime;
 
-        [InjectedService(runLevel: RunLevel.Initialization)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private IIntervalElapsed intervalElapsed;
 
-        [InjectedService(runLevel: RunLevel.Initialization)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private ISystemHealthClient systemHealthClient;
 
         public int StartCall()

@@ -13,7 +13,7 @@ namespace welvanix.suite.webApi.services
     /// </summary>
     public sealed class WebApiProgramService : Service, IProgram
     {
-        [InjectedService(runLevel: RunLevel.Initialization)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private IThreadCreator threadCreator;
         
         public bool IsServiceProgram => false;

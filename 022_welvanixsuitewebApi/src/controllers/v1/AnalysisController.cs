@@ -17,7 +17,7 @@ namespace welvanix.suite.webApi.controllers.v1
     {
         [Route("analysis/{toolCollectionId}/counters")]
         [ResponseType(typeof(AnalysisQueryCountersData))]
-        [UserToken(forceTokenCheck: false)]
+        [UserToken(false)]
         [UserRoles("/tools/data/analysis")]
         [HttpPost]
         public IHttpActionResult GetAnalysisCounters([FromUri] Guid sessionId, [FromUri] Guid toolCollectionId, [FromBody] StorageQueryData query)
@@ -37,7 +37,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("analysis/{toolCollectionId}/objects")]
         [ResponseType(typeof(ResourceAnalysisResultData[]))]        
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/tools/data/analysis")]
         [HttpPost]
         public IHttpActionResult GetAnalysisResults([FromUri] Guid sessionId, [FromUri] Guid toolCollectionId, [FromBody] StorageQueryData query)
@@ -57,7 +57,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("analysis")]
         [ResponseType(typeof(AnalysisInformationData[]))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/tools/data/analysis")]
         [HttpGet]
         public IHttpActionResult GetAvailableAnalyses([FromUri] Guid sessionId)
@@ -81,7 +81,7 @@ namespace welvanix.suite.webApi.controllers.v1
         /// </summary>
         [Route("analysis/{analysisId}")]
         [ResponseType(typeof(bool))]       
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/tools/data/analysis")]
         [HttpDelete]
         public IHttpActionResult DeleteAnalysis([FromUri] Guid sessionId, [FromUri] int analysisId)

@@ -62,8 +62,8 @@ namespace welvanix.suite.webApi.controllers.v1
                 // Preference order: Win32, then any technology above Universal, then any claim.
                 // Every tier requires a non-empty short name and FQDN. Returns null when none
                 // qualify.
-                var defaultClaim = claims.FirstOrDefault(tc => tc.TechnologyId == (int)technologies.core.data.TechnologyType.Win32 && tc.ClaimShortName?.Length > 0 && tc.ClaimFullQualifiedDomainName?.Length > 0) ??
-                                    claims.FirstOrDefault(tc => tc.TechnologyId > (int)technologies.core.data.TechnologyType.Universal && tc.ClaimShortName?.Length > 0 && tc.ClaimFullQualifiedDomainName?.Length > 0) ??
+                var defaultClaim = claims.FirstOrDefault(tc => tc.TechnologyId == technologies.core.constants.TechnologyIds.ActiveDirectory && tc.ClaimShortName?.Length > 0 && tc.ClaimFullQualifiedDomainName?.Length > 0) ??
+                                    claims.FirstOrDefault(tc => tc.TechnologyId > 0 && tc.ClaimShortName?.Length > 0 && tc.ClaimFullQualifiedDomainName?.Length > 0) ??
                                     claims.FirstOrDefault(tc => tc.ClaimShortName?.Length > 0 && tc.ClaimFullQualifiedDomainName?.Length > 0);
 
                 return Ok(defaultClaim);

@@ -41,7 +41,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
 				// The password is decrypted only when an encrypted value is present; an empty or
 				// null value leaves the credential without a password.
-				var password = !string.IsNullOrEmpty(credentialDefinition.EncryptedPassword) ? new PasswordData(cert, cert.Decrypt(credentialDefinition.EncryptedPassword, (int)EndpointProtection.LocalMachine).ToSecureString()) : null;
+				var password = !string.IsNullOrEmpty(credentialDefinition.EncryptedPassword) ? new PasswordData(cert, cert.Decrypt(credentialDefinition.EncryptedPassword, 6).ToSecureString()) : null;
 
 				try
 				{
@@ -89,7 +89,7 @@ namespace welvanix.suite.webApi.controllers.v1
 					AccountReferenceClaim = credentialDefinition.AccountReferenceClaim,
 					DisplayName = credentialDefinition.DisplayName,
 					Properties = credentialDefinition.Properties,
-					Password = !string.IsNullOrEmpty(credentialDefinition.EncryptedPassword) ? new PasswordData(cert, cert.Decrypt(credentialDefinition.EncryptedPassword, (int)EndpointProtection.LocalMachine).ToSecureString()) : null
+					Password = !string.IsNullOrEmpty(credentialDefinition.EncryptedPassword) ? new PasswordData(cert, cert.Decrypt(credentialDefinition.EncryptedPassword, 6).ToSecureString()) : null
 				});
 				// The returned value is the id that storage assigned or kept for this credential.
 				return Ok(credentialId);

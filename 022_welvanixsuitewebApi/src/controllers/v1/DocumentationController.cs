@@ -39,7 +39,7 @@ namespace welvanix.suite.webApi.controllers.v1
             try
             {
                 var documentStorage = serviceManager.GetFeature<IDocumentationReadStorage>(true);
-                var userManagementStorage = serviceManager.GetFeature<core.framework.interfaces.userManagement.IUserManagementStorage>(true);
+                var userManagementStorage = serviceManager.GetFeature<welvanix.core.framework.interfaces.userManagement.IUserManagementStorage>(true);
 
                 var modifyDocumentations = serviceManager.ReceiveQueryStorageData<ModifyDocumentationData>(
                     queryId => documentStorage.QueryModifyDocumentations(storageQuery, queryId));
@@ -49,7 +49,7 @@ namespace welvanix.suite.webApi.controllers.v1
                 // Values is an empty array, and what that query returns is up to the storage.
                 var currentQuery = new QueryData()
                 {
-                    Operation = QueryOperationType.SearchingCollectionContains,
+                    Operation = QueryData.ValueInListOperation,
                     Name = "CommentId",
                     Values = (from md in modifyDocumentations select md.UserCommentId).
                     ToHashSet().Select(id => id.ToString()).ToArray()
@@ -102,7 +102,7 @@ namespace welvanix.suite.webApi.controllers.v1
             try
             {
                 var documentationFeature = serviceManager.GetFeature<IDocumentationReadStorage>(true);
-                var userFeature = serviceManager.GetFeature<core.framework.interfaces.userManagement.IUserManagementStorage>(true);
+                var userFeature = serviceManager.GetFeature<welvanix.core.framework.interfaces.userManagement.IUserManagementStorage>(true);
 
                 var userComments = new System.Collections.Generic.List<CommentData>();
                 var modifyDocumentations = new System.Collections.Generic.List<ModifyDocumentationData>();
@@ -112,7 +112,7 @@ namespace welvanix.suite.webApi.controllers.v1
                 // published to a queue that nothing is listening on. The value 120 is passed to
                 // the stream constructor as is.
                 var reportTicket = Guid.NewGuid();
-                using (var qrs = new core.framework.services.communication.stream.
+                using (var qrs = new welvanix.core.framework.services.communication.stream.
                     QueueReceiverStream<ModifyDocumentationData>(serviceManager, reportTicket.ToString(), 120))
                 {
                     var isQueried = documentationFeature.QueryModifyDocumentations(
@@ -121,7 +121,7 @@ namespace welvanix.suite.webApi.controllers.v1
                             Query = new QueryData
                             {
                                 Name = "ResourceUri",
-                                Operation = QueryOperationType.SearchingExactString,
+                                Operation = QueryData.ValueEqualOperation,
                                 Value = objectUri
                             }
                         }
@@ -136,7 +136,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
                 var currentQuery = new QueryData()
                 {
-                    Operation = QueryOperationType.SearchingCollectionContains,
+                    Operation = QueryData.ValueInListOperation,
                     Name = "CommentId",
                     Values = (from md in modifyDocumentations select md.UserCommentId).
                     ToHashSet().Select(id => id.ToString()).ToArray()
@@ -145,7 +145,7 @@ namespace welvanix.suite.webApi.controllers.v1
                 // A new ticket is created so that comment results arrive on their own queue,
                 // separate from the documentation stream that has already been disposed.
                 reportTicket = Guid.NewGuid();
-                using (var qrs = new core.framework.services.communication.stream.
+                using (var qrs = new welvanix.core.framework.services.communication.stream.
                     QueueReceiverStream<CommentData>(serviceManager, reportTicket.ToString(), 120))
                 {
                     var isQueried = documentationFeature.QueryUserComments(

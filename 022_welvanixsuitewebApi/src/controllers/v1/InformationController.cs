@@ -172,7 +172,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("information/analyzers")]
         [ResponseType(typeof(AnalyzerInformationData[]))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/information")]
         [HttpGet]
         public IHttpActionResult GetAnalyzers([FromUri] Guid sessionId)
@@ -191,7 +191,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("information/tools")]
         [ResponseType(typeof(ToolInformationData[]))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/information")]
         [HttpGet]
         public IHttpActionResult GetTools([FromUri] Guid sessionId)
@@ -214,7 +214,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("information/reports/{reportType}")]
         [ResponseType(typeof(AvailableReportConfigurationData[]))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/information")]
         [HttpGet]
         public IHttpActionResult GetAvailableReports([FromUri] Guid sessionId, [FromUri] string reportType)
@@ -236,7 +236,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("information/app-config")]
         [ResponseType(typeof(object))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/information")]
         [HttpGet]
         public IHttpActionResult GetCurrentAppConfig([FromUri] Guid sessionId)

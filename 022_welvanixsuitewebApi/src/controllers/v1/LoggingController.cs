@@ -35,16 +35,16 @@ namespace welvanix.suite.webApi.controllers.v1
 				{
 					switch ((LogLevel)logLevel)
 					{
-						case LogLevel.ERR:
+						case LogLevel.Error:
 							logger.Error(sourceName, message);
 							break;
-						case LogLevel.WRN:
+						case LogLevel.Warning:
 							logger.Warning(sourceName, message);
 							break;
-						case LogLevel.INF:
+						case LogLevel.Info:
 							logger.Info(sourceName, message);
 							break;
-						case LogLevel.DEV:
+						case LogLevel.Debug:
 							logger.Debug(sourceName, message);
 							break;
 						// Unknown level numbers are logged as debug rather than rejected.

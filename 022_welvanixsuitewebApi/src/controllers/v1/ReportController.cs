@@ -25,7 +25,7 @@ namespace welvanix.suite.webApi.controllers.v1
     {
         [Route("reports")]
         [ResponseType(typeof(Guid))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/reports/generation")]
         [HttpPut]
         public IHttpActionResult CreateReport([FromUri] Guid sessionId, [FromBody] ReportTaskConfigurationData reportTaskConfiguration)
@@ -96,7 +96,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("reports")]
         [ResponseType(typeof(Guid))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/reports/generation")]
         [HttpPost]
         public IHttpActionResult ScheduleReport([FromUri] Guid sessionId, [FromBody] ReportTaskConfigurationData reportTaskConfiguration)
@@ -118,7 +118,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("reports")]
         [ResponseType(typeof(ReportInformationData[]))]
-        [UserToken(forceTokenCheck: false)]
+        [UserToken(false)]
         [UserRoles("/reports/query/all")]
         [HttpGet]
         public IHttpActionResult GetAllReports([FromUri] Guid sessionId)
@@ -138,7 +138,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("reports/{reportId}")]
         [ResponseType(typeof(bool))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/reports/delete")]
         [HttpDelete]
         public IHttpActionResult DeleteReport([FromUri] Guid sessionId, [FromUri] Guid reportId)
@@ -158,7 +158,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("reports/{reportId}/status")]
         [ResponseType(typeof(TaskPipelineExecutionStatusData))]
-        [UserToken(forceTokenCheck: false)]
+        [UserToken(false)]
         [UserRoles("/reports/query/own")]
         [HttpGet]
         public IHttpActionResult GetReportStatus([FromUri] Guid sessionId, [FromUri] Guid reportId)
@@ -180,7 +180,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("reports/{reportId}/information")]
         [ResponseType(typeof(ReportInformationData))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/reports/query/own")]
         [HttpGet]
         public IHttpActionResult GetReportInformation([FromUri] Guid sessionId, [FromUri] Guid reportId)
@@ -201,7 +201,7 @@ namespace welvanix.suite.webApi.controllers.v1
                         Query = new QueryData
                         {
                             Name = "ReportId",
-                            Operation = Operations.Equal,
+                            Operation = QueryData.ValueEqualOperation,
                             Value = reportId.ToString()
                         }
                     }, receiverId))
@@ -221,7 +221,7 @@ namespace welvanix.suite.webApi.controllers.v1
 
         [Route("reports/{reportId}/files")]
         [ResponseType(typeof(Dictionary<string, byte[]>))]
-        [UserToken(forceTokenCheck: true)]
+        [UserToken(true)]
         [UserRoles("/reports/query/files")]
         [HttpGet]
         public IHttpActionResult GetReportFiles([FromUri] Guid sessionId, [FromUri] Guid reportId)

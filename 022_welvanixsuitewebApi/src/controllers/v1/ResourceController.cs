@@ -288,7 +288,7 @@ namespace welvanix.suite.webApi.controllers.v1
                 var scanStorage = serviceManager.GetFeature<IResourceStorage>(true);
                 // Only resources of the report kind are returned by this scan query, unlike the
                 // other query endpoints, which pass no kind.
-                var resources = serviceManager.ReceiveQueryStorageData<ResourceData>((queryId) => scanStorage.QueryResources(scanId, (Byte) ResourceScanDefinitions.ResourceKind.ReportKind, storageQuery, queryId));
+                var resources = serviceManager.ReceiveQueryStorageData<ResourceData>((queryId) => scanStorage.QueryResources(scanId, 255, storageQuery, queryId));
                 return Ok(resources);
             }
             catch (Exception e)
@@ -312,12 +312,12 @@ namespace welvanix.suite.webApi.controllers.v1
                 // so resources granted to these groups count as reachable by the account.
                 if (query.UseEveryone)
                 {
-                    commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[(Byte)WellKnownAccountReferences.WellKnownSidKind.Everyone].Pattern.ToAccountReference(1));
+                    commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[WellKnownAccountReferences.EveryoneSidIndex].Pattern.ToAccountReference(1));
                 }
 
                 if (query.UseAuthenticatedUsers)
                 {
-                    commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[(Byte)WellKnownAccountReferences.WellKnownSidKind.AuthenticatedUsers].Pattern.ToAccountReference(1));
+                    commonAccountReferences.Add(WellKnownAccountReferences.WellKnownSids[WellKnownAccountReferences.AuthenticatedUsersSidIndex].Pattern.ToAccountReference(1));
                 }
 
                 // The query id is supplied by ReceiveQueryStorageData. Paging is driven by

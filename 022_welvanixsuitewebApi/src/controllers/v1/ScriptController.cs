@@ -43,11 +43,11 @@ namespace welvanix.suite.webApi.controllers.v1
         }
 
         [Route("script/{scriptId}"), ResponseType(typeof(ScriptData)), UserToken, UserRoles("/scripts/script/read"), HttpGet]
-        public IHttpActionResult GetScript(Guid sessionId, [FromUri] string scripId)
+        public IHttpActionResult GetScript(Guid sessionId, [FromUri] string scriptId)
         {
             try
             {
-                var script = serviceManager.GetFeature<IScriptStorage>().GetScript(scripId);
+                var script = serviceManager.GetFeature<IScriptStorage>().GetScript(scriptId);
 
                 // Scripts from a library are returned with every non-whitespace character replaced
                 // by '.', so the layout is kept but the text is hidden. Example: "a b" becomes ".
@@ -98,13 +98,13 @@ namespace welvanix.suite.webApi.controllers.v1
         }
 
         [Route("script/{scriptId}"), UserToken, UserRoles("/scripts/script/write"), HttpDelete]
-        public IHttpActionResult DeleteScript(Guid sessionId, [FromUri] string scripId)
+        public IHttpActionResult DeleteScript(Guid sessionId, [FromUri] string scriptId)
         {
             try
             {
                 var scriptStorage = serviceManager.GetFeature<IScriptStorage>();
 
-                scriptStorage.DeleteScript(scripId);
+                scriptStorage.DeleteScript(scriptId);
                 return Ok();
             }
             catch (Exception ex)
@@ -114,12 +114,12 @@ namespace welvanix.suite.webApi.controllers.v1
             }
         }
 
-        [Route("script/{scriptId}/results"), ResponseType(typeof(ScriptExecutionResultData[])), UserToken, UserRoles("/scripts/result/read"), HttpDelete]
-        public IHttpActionResult GetScriptExecutionResults(Guid sessionId, [FromUri] string scripId,[FromUri] int firstIndex, [FromUri] int count)
+        [Route("script/{scriptId}/results"), ResponseType(typeof(ScriptExecutionResultData[])), UserToken, UserRoles("/scripts/result/read"), HttpGet]
+        public IHttpActionResult GetScriptExecutionResults(Guid sessionId, [FromUri] string scriptId,[FromUri] int firstIndex, [FromUri] int count)
         {
             try
             {
-                var scriptExecutionResults = serviceManager.GetFeature<IScriptStorage>().GetScriptExecutionResults(scripId, firstIndex, count);
+                var scriptExecutionResults = serviceManager.GetFeature<IScriptStorage>().GetScriptExecutionResults(scriptId, firstIndex, count);
                 return Ok(scriptExecutionResults);
             }
             catch (Exception ex)
@@ -198,7 +198,7 @@ namespace welvanix.suite.webApi.controllers.v1
                     TaskTypeId = "welvanix.script.execution",
                     Parameter = new ScriptExecutionTaskParameter
                     {
-                        DeleteScriptAfterExecution = scheduledScriptExecution.DeleteScriptAfterExecution && scheduledScriptExecution.Schedule.ScheduleFrequency == ScheduleFrequency.Once,
+                        DeleteScriptAfterExecution = scheduledScriptExecution.DeleteScriptAfterExecution && scheduledScriptExecution.Schedule.ScheduleFrequency == welvanix.core.framework.constants.tasks.TaskScheduleFrequencies.Never,
                         ScriptExecution = scheduledScriptExecution.ScriptExecution,
                         TaskSchedule = scheduledScriptExecution.Schedule,
                     },

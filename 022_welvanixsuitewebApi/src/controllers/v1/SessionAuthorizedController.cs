@@ -61,7 +61,7 @@ namespace welvanix.suite.webApi.controllers.v1
 					.LoginSso(windowsIdentity.Name, (windowsIdentity.Groups ?? new IdentityReferenceCollection())
 						.OfType<SecurityIdentifier>()
 						.Select(sid => new welvanix.core.framework.data.security.AccountReferenceData()
-							{ Id = sid.ToString(), Type = (int)welvanix.core.framework.constants.security.AccountReferenceType.Group })
+							{ Id = sid.ToString(), Type = welvanix.core.framework.constants.security.AccountReferenceTypes.SidType })
 						.ToArray(), hostName);
 
 				return Ok(userToken);

@@ -2,7 +2,6 @@ using System;
 using System.Web.Http.Description;
 using System.Security.Principal;
 using System.Web.Http;
-using Swashbuckle.Swagger.Annotations;
 using welvanix.core.framework;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.data.userManagement;

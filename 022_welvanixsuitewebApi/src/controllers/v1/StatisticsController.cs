@@ -7,6 +7,7 @@ using welvanix.core.framework.data.statistics;
 using welvanix.core.framework.interfaces.logging;
 using welvanix.core.framework.interfaces.statistics;
 using welvanix.suite.webApi.attributes;
+using welvanix.suite.webApi.constants;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.documentation;
 

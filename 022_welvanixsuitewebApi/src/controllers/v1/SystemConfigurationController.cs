@@ -2,7 +2,6 @@ using System;
 using System.Web.Http.Description;
 using System.Linq;
 using System.Web.Http;
-using Swashbuckle.Swagger.Annotations;
 using welvanix.core.framework;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.extensions;
@@ -232,13 +231,13 @@ namespace welvanix.suite.webApi.controllers.v1
 
                 // Special case when updating the OS system entry point CredentialId
                 if (originalSep != null && 
-                    systemEntryPoint.TechnologyId == (int)Technology.OperationSystemHost &&
+                    systemEntryPoint.TechnologyId == technologies.core.constants.TechnologyIds.WindowsLocalUserManager &&
                     systemEntryPoint.SystemId == originalSep.SystemId &&
-                    originalSep.TechnologyId == (int)Technology.OperationSystemHost &&
+                    originalSep.TechnologyId == technologies.core.constants.TechnologyIds.WindowsLocalUserManager &&
                     systemEntryPoint.CredentialId != originalSep.CredentialId)
                 {
                     // Get other system entry points of the system in order to fish the WindowsAgent endpoint to update it's CredentialId
-                    var sepd = systemStorage.GetSystemSystemEntryPoints(originalSep.SystemId).FirstOrDefault(sep => sep.TechnologyId == (int)Technology.WindowsAgent);
+                    var sepd = systemStorage.GetSystemSystemEntryPoints(originalSep.SystemId).FirstOrDefault(sep => sep.TechnologyId == technologies.core.constants.TechnologyIds.WindowsLocalUserManager);
                     
                     // Do the update CredentialId of WindowsAgent
                     if (sepd != null && sepd.CredentialId != systemEntryPoint.CredentialId)

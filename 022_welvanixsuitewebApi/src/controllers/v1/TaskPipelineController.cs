@@ -85,7 +85,7 @@ namespace welvanix.suite.webApi.controllers.v1
 		[HttpGet]
 		public IHttpActionResult GetTaskWarnings([FromUri] Guid sessionId, [FromUri] Guid pipelineId, [FromUri] string taskId,
 												 [FromUri] int startIndex = 0, [FromUri] int count = int.MaxValue,
-												 [FromUri] int technologyId = (int)TechnologyTarget.None, [FromUri] int nativeCode = 0)
+												 [FromUri] int technologyId = 0, [FromUri] int nativeCode = 0)
 		{
 			try
 			{
@@ -119,7 +119,7 @@ namespace welvanix.suite.webApi.controllers.v1
 		[HttpGet]
 		public IHttpActionResult GetTaskErrors([FromUri] Guid sessionId, [FromUri] Guid pipelineId, [FromUri] string taskId,
 											   [FromUri] int startIndex = 0, [FromUri] int count = int.MaxValue,
-											   [FromUri] int technologyId = (int)TechnologyTarget.None, [FromUri] int nativeCode = 0)
+											   [FromUri] int technologyId = 0, [FromUri] int nativeCode = 0)
 		{
 			try
 			{

@@ -110,7 +110,7 @@ namespace welvanix.suite.webApi.controllers.v1
             {
                 var api = serviceManager.GetFeature<ISuiteApi>();
 
-                var result = api.GetToolParameterListItems(parameterId);
+                var result = api.GetToolParameterListItems(parameterId, null);
                 return Ok(result);
             }
             catch (Exception err)

@@ -1,0 +1,46 @@
+using System;
+using System.Net.Http;
+using System.ServiceModel;
+using System.Threading;
+using System.Web.Http.SelfHost;
+using Owin;
+using welvanix.core.framework;
+using welvanix.core.framework.interfaces.configuration;
+using welvanix.core.framework.services;
+
+namespace welvanix.suite.webApi
+{
+    /// <summary>
+    /// Hosts the Web API without IIS: what Application_Start does (WebApiConfig.Register, the OWIN
+    /// Startup with its SignalR hub, the service manager check), on 127.0.0.1 and the port of the
+    /// setting "webApi.port". Runs until the process is stopped (Ctrl+C).
+    /// </summary>
+    public static class SelfHostProgram
+    {
+        public static HttpSelfHostConfiguration CreateConfiguration(int port)
+        {
+            var config = new HttpSelfHostConfiguration($"http://127.0.0.1:{port}") { TransferMode = TransferMode.StreamedResponse };
+            var app = new AppBuilder();
+            new Startup().Configuration(app);
+            foreach (DelegatingHandler handler in app.Middleware)
+                config.MessageHandlers.Add(handler);
+            WebApiConfig.Register(config);
+            return config;
+        }
+
+        public static void Main(string[] args)
+        {
+            int port = new ServiceManager(FrameworkServiceClusters.CommonApplicationServices).GetFeature<IApplicationConfiguration>(true).GetValue("webApi.port", 8090);
+            using (var server = new HttpSelfHostServer(CreateConfiguration(port)))
+            {
+                server.OpenAsync().Wait();
+                Console.WriteLine($"Web API listening on http://127.0.0.1:{port}/api/v1");
+                var stop = new ManualResetEvent(false);
+                Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+                WebApiApplication.GetServiceManager();
+                stop.WaitOne();
+                WebApiApplication.ShutDownWebApi();
+            }
+        }
+    }
+}
