@@ -18,7 +18,7 @@ namespace welvanix.suite.powerShell.commands.accessRightCategoryCommands
         protected override void ProcessRecord()
         {
             var categories = CreateWebApiMethodCall()
-            .InvokeResult<AccessRightCategoryData[]>("access-right-categories", WebApiMethodCall.GET, new
+            .InvokeResult<AccessRightCategoryData[]>("access-right-categories", WebApiMethodCall.Get, new
             {
                 SessionId = CaroSession.UserToken.Session.SessionId
             }, true, null, CaroSession.SkipCertificateCheck);

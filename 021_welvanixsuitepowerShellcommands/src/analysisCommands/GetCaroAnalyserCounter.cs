@@ -30,7 +30,7 @@ namespace welvanix.suite.powerShell.commands.analysisCommands
             {
                 var newQueryAllSafeData = new QueryData
                 {
-                    Operation = (int)QueryOperator.IsConstant,
+                    Operation = QueryData.ConstantOperation,
                     ConstantValue = true
                 };
                 query = new StorageQueryData() { Query = newQueryAllSafeData };
@@ -50,7 +50,7 @@ namespace welvanix.suite.powerShell.commands.analysisCommands
                 }
             }
             var result = CreateWebApiMethodCall()
-                .InvokeResult<AnalysisQueryCountersData>($"analysis/{toolCollectionId}/counters", WebApiMethodCall.POST, new
+                .InvokeResult<AnalysisQueryCountersData>($"analysis/{toolCollectionId}/counters", WebApiMethodCall.Post, new
                 {
                     SessionId = CaroSession.UserToken.Session.SessionId
                 }, true, query, CaroSession.SkipCertificateCheck);

@@ -30,7 +30,7 @@ namespace welvanix.suite.powerShell.commands.analysisCommands
             {
                 var newQueryAllSafeData = new QueryData
                 {
-                    Operation = (int)QueryOperator.IsConstant,
+                    Operation = QueryData.ConstantOperation,
                     ConstantValue = true
                 };
                 query = new StorageQueryData() { Query = newQueryAllSafeData };
@@ -40,9 +40,9 @@ namespace welvanix.suite.powerShell.commands.analysisCommands
                 // Otherwise matches results whose AnalysisAnalyzerId is one of the given values.
                 var newQueryAllSafeData = new QueryData
                 {
-                    Operation = (int)QueryOperator.ArrayN,
+                    Operation = QueryData.ValueInListOperation,
                     ConstantValue = true,
-                    Name = nameof(ResourceAnalysisResultData.AnalysisAnalyzerId),
+                    Name = "AnalysisAnalyzerId",
                     Values = Values
                 };
                 query = new StorageQueryData() { Query = newQueryAllSafeData };
@@ -50,7 +50,7 @@ namespace welvanix.suite.powerShell.commands.analysisCommands
 
             // The query is sent in the POST body.
             var result = CreateWebApiMethodCall()
-            .InvokeResult<AnalysisQueryCountersData>($"analysis/{toolCollectionId}/counters", WebApiMethodCall.POST, new
+            .InvokeResult<AnalysisQueryCountersData>($"analysis/{toolCollectionId}/counters", WebApiMethodCall.Post, new
             {
                 SessionId = CaroSession.UserToken.Session.SessionId
             }, true, query, CaroSession.SkipCertificateCheck);

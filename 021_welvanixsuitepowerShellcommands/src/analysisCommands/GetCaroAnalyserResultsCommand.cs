@@ -38,7 +38,7 @@ namespace welvanix.suite.powerShell.commands.analysisCommands
             dynamic query = ConvertToDynamic(QueryObject);
 
             ResourceAnalysisResultData[] toolCollectionSpecificData = callStorage
-            .InvokeResult<ResourceAnalysisResultData[]>($"analysis/{toolCollectionId}/objects", WebApiMethodCall.POST, new
+            .InvokeResult<ResourceAnalysisResultData[]>($"analysis/{toolCollectionId}/objects", WebApiMethodCall.Post, new
             {
                 SessionId = CaroSession.UserToken.Session.SessionId
             }, true, query, CaroSession.SkipCertificateCheck);

@@ -68,7 +68,7 @@ namespace welvanix.suite.powerShell.commands.baseCommands
         {
             // Replaces the whole user token with the login response, keyed by the current session
             // id.
-            CaroSession.UserToken = webApiMethodCall.InvokeResult<UserTokenData>("session/login", WebApiMethodCall.POST, new
+            CaroSession.UserToken = webApiMethodCall.InvokeResult<UserTokenData>("session/login", WebApiMethodCall.Post, new
             {
                 SessionId = CaroSession.UserToken.Session.SessionId
             }, true, null, CaroSession.SkipCertificateCheck);

@@ -20,7 +20,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             // The array is written as a single object, so it is not split into separate pipeline
             // items.
             var data = CreateWebApiMethodCall()
-                .InvokeResult<LoginCredentialData[]>("credentials/all", WebApiMethodCall.GET,
+                .InvokeResult<LoginCredentialData[]>("credentials/all", WebApiMethodCall.Get,
                     new { SessionId = CaroSession.UserToken.Session.SessionId }, true, null, CaroSession.SkipCertificateCheck);
 
             WriteObject(data);

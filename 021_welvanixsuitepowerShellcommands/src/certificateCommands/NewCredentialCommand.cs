@@ -39,7 +39,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             // Strips the PEM armor lines starting with "--", the line breaks and the spaces,
             // leaving bare base64 for the certificate bytes.
             var base64publicCert = string.Join(string.Empty,
-                CreateWebApiMethodCall().InvokeResult<string>("certificate", WebApiMethodCall.GET,
+                CreateWebApiMethodCall().InvokeResult<string>("certificate", WebApiMethodCall.Get,
                         new {}, true, null, CaroSession.SkipCertificateCheck).Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(line => !line.StartsWith("--"))
                     .Select(line => line.Replace(" ", string.Empty)).ToArray());
@@ -70,7 +70,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             };
 
             var data = CreateWebApiMethodCall()
-                .InvokeResult<int>("credentials", WebApiMethodCall.PUT,
+                .InvokeResult<int>("credentials", WebApiMethodCall.Put,
                     new { SessionId = CaroSession.UserToken.Session.SessionId }, true, defintion, CaroSession.SkipCertificateCheck);
 
             WriteObject(data);

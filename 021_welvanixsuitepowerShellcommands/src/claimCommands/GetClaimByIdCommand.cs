@@ -22,7 +22,7 @@ namespace welvanix.suite.powerShell.commands.claimCommands
         protected override void ProcessRecord()
         {
             // Writes whatever the server returns for this id to the pipeline.
-            var data = CreateWebApiMethodCall().InvokeResult<ClaimData>($"claims/id/{ClaimId}", WebApiMethodCall.GET, new {SessionId = CaroSession.UserToken.Session.SessionId}, true, null, CaroSession.SkipCertificateCheck);
+            var data = CreateWebApiMethodCall().InvokeResult<ClaimData>($"claims/id/{ClaimId}", WebApiMethodCall.Get, new {SessionId = CaroSession.UserToken.Session.SessionId}, true, null, CaroSession.SkipCertificateCheck);
 
             WriteObject(data);
         }

@@ -27,7 +27,7 @@ namespace welvanix.suite.powerShell.commands.claimCommands
         protected override void ProcessRecord()
         {
             // The type comes before the id in the route.
-            var data = CreateWebApiMethodCall().InvokeResult<int>($"claims/ref/{AccountReferenceType}/{AccountReferenceId}", WebApiMethodCall.GET, new { SessionId = CaroSession.UserToken.Session.SessionId }, true, null, CaroSession.SkipCertificateCheck);
+            var data = CreateWebApiMethodCall().InvokeResult<int>($"claims/ref/{AccountReferenceType}/{AccountReferenceId}", WebApiMethodCall.Get, new { SessionId = CaroSession.UserToken.Session.SessionId }, true, null, CaroSession.SkipCertificateCheck);
 
             WriteObject(data);
         }

@@ -44,7 +44,7 @@ namespace welvanix.suite.powerShell.commands.commonCommands {
                 serviceManager.RegisterService(new CoreLanguageStringResourceService(), true);
                 serviceManager.RegisterService(new TechnologyLanguageStringResourceService(), true);
                 serviceManager.RegisterService(new SuiteLanguageStringResourceService(), true);
-                serviceManager.RunServices(RunLevel.Initialized);
+                serviceManager.RunServices(RunLevel.Initialize);
             }
 
             // Looks up the string for the caller's current culture, so the same id can give

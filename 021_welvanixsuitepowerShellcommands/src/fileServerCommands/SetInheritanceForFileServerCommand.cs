@@ -74,7 +74,7 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
 
             // The modification is created for the one scan; a non-positive id means creation
             // failed and is handled by the final else branch.
-            var modificationId = webApiMethodCall.InvokeResult<int>("modifications", WebApiMethodCall.PUT, new
+            var modificationId = webApiMethodCall.InvokeResult<int>("modifications", WebApiMethodCall.Put, new
             {
                 SessionId = CaroSession.UserToken.Session.SessionId,
                 PipelineId = TaskPipelineId,
@@ -124,7 +124,7 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
                 // The action list goes in the request body; planning and execution only run when
                 // the server reports the action as added.
                 var added = webApiMethodCall.InvokeResult<bool>($"modifications/{modificationId}/actions",
-                    WebApiMethodCall.POST, new
+                    WebApiMethodCall.Post, new
                     {
                         SessionId = CaroSession.UserToken.Session.SessionId
                     }, true, list.ToArray(), CaroSession.SkipCertificateCheck);
@@ -132,7 +132,7 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
                 {
                     // plan modification
                     webApiMethodCall.InvokeResult<Dictionary<Guid, Guid[]>>($"modifications/{modificationId}/plan",
-                        WebApiMethodCall.PUT, new
+                        WebApiMethodCall.Put, new
                         {
                             SessionId = CaroSession.UserToken.Session.SessionId
                         }, true,
@@ -140,7 +140,7 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
 
                     // run the modification
                     var executionId = webApiMethodCall.InvokeResult<Guid>($"modifications/{modificationId}/execution",
-                        WebApiMethodCall.PUT, new
+                        WebApiMethodCall.Put, new
                         {
                             SessionId = CaroSession.UserToken.Session.SessionId
                         }, true,
@@ -159,7 +159,7 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
                             var stopWatch = new System.Diagnostics.Stopwatch();
                             stopWatch.Start();
                             status = webApiMethodCall.InvokeResult<TaskPipelineExecutionStatusData>(
-                                $"modifications/{modificationId}/execution/{executionId}", WebApiMethodCall.GET,
+                                $"modifications/{modificationId}/execution/{executionId}", WebApiMethodCall.Get,
                                 new
                                 {
                                     SessionId = CaroSession.UserToken.Session.SessionId
@@ -171,7 +171,7 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
                             {
                                 System.Threading.Thread.Sleep(1000);
                                 status = webApiMethodCall.InvokeResult<TaskPipelineExecutionStatusData>(
-                                    $"modifications/{modificationId}/execution/{executionId}", WebApiMethodCall.GET,
+                                    $"modifications/{modificationId}/execution/{executionId}", WebApiMethodCall.Get,
                                     new
                                     {
                                         SessionId = CaroSession.UserToken.Session.SessionId

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Diagnostics;
 using System.Management.Automation;
+using welvanix.core.framework.constants.tasks;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.services.communication;
 using welvanix.suite.powerShell.commands.baseCommands;
@@ -170,7 +171,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands
                         CaroSession.SkipCertificateCheck);
                     // Polls while the state is below Running; a null status ends the loop, because
                     // the lifted comparison is false.
-                    while (sw.Elapsed.TotalSeconds < WaitSeconds && status?.ExecutionState < ExecutionState.Running)
+                    while (sw.Elapsed.TotalSeconds < WaitSeconds && status?.ExecutionState < ExecutionStates.Executing)
                     {
                         Thread.Sleep(1000);
                         status = methodCall.InvokeResult<TaskPipelineExecutionStatusData>(
@@ -184,7 +185,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands
                     }
                     // States up to and including Paused count as not started, so the id is
                     // replaced with Guid.Empty; a null status leaves the id unchanged.
-                    if (status?.ExecutionState <= ExecutionState.Paused)
+                    if (status?.ExecutionState <= ExecutionStates.Waiting)
                     {
                         result = Guid.Empty;
                     }

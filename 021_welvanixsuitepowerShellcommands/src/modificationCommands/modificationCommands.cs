@@ -1,6 +1,7 @@
 using welvanix.suite.powerShell.commands.baseCommands;
 using System;
 using System.Management.Automation;
+using welvanix.core.framework.constants.tasks;
 using System.Collections.Generic;
 using welvanix.suite.webApi.data;
 using welvanix.core.framework.data.tasks;
@@ -33,7 +34,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
             // The actions are sent as the request body, converted to dynamic from the pipeline
             // objects. Only the session id goes in the query values.
-            var result = call.InvokeResult<bool>($"modifications/{ModificationId}/actions", "POST", new { Session = CaroSession.UserToken.Session.SessionId }, true, data, CaroSession.SkipCertificateCheck);
+            var result = call.InvokeResult<bool>($"modifications/{ModificationId}/actions", "POST", new { SessionId = CaroSession.UserToken.Session.SessionId }, true, data, CaroSession.SkipCertificateCheck);
 
             WriteObject(result);
         }
@@ -56,7 +57,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
             var result = CreateWebApiMethodCall().InvokeResult<PipelineConfigurationData>(
                 $"tools/parameters/{ExecutionId}",
                 "GET",
-                new { Session = CaroSession.UserToken.Session.SessionId }, true,
+                new { SessionId = CaroSession.UserToken.Session.SessionId }, true,
                 null,
                 CaroSession.SkipCertificateCheck)
                 .ModificationConfiguration.ModificationId;
@@ -81,7 +82,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
             var result = CreateWebApiMethodCall().InvokeResult<int>(
                 $"modifications/{ModificationId}/count",
                 "GET",
-                new { Session = CaroSession.UserToken.Session.SessionId },
+                new { SessionId = CaroSession.UserToken.Session.SessionId },
                 true, null,
                 CaroSession.SkipCertificateCheck);
 
@@ -105,7 +106,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
             var result = call.InvokeResult<Dictionary<Guid, Guid[]>>(
                 $"modifications/{ModificationId}/plan/preparation", "GET",
-                new { Session = CaroSession.UserToken.Session.SessionId },
+                new { SessionId = CaroSession.UserToken.Session.SessionId },
                 true, null,
                 CaroSession.SkipCertificateCheck);
 
@@ -137,7 +138,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
             var result = CreateWebApiMethodCall().InvokeResult<TaskPipelineExecutionStatusData>(
                 $"modifications/{ModificationId}/execution/{ModificationExecutionId}", "GET",
-                new { Session = CaroSession.UserToken.Session.SessionId },
+                new { SessionId = CaroSession.UserToken.Session.SessionId },
                 true, null,
                 CaroSession.SkipCertificateCheck);
 
@@ -183,7 +184,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
             var result = call.InvokeResult<Guid>(          
                  $"modifications/{ModificationId}/execution", "PUT",
-                 new { Session = CaroSession.UserToken.Session.SessionId },
+                 new { SessionId = CaroSession.UserToken.Session.SessionId },
                  true, StartTime,
                  CaroSession.SkipCertificateCheck);
 
@@ -199,7 +200,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
                 var executionStarus =  call.InvokeResult<TaskPipelineExecutionStatusData>(
                     $"modifications/{ModificationId}/execution/{result}", "GET",
-                    new { Session = CaroSession.UserToken.Session.SessionId },
+                    new { SessionId = CaroSession.UserToken.Session.SessionId },
                     true, 
                     null,
                     CaroSession.SkipCertificateCheck);
@@ -209,12 +210,12 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
                 // WaitSeconds is compared with elapsed seconds, so the default of 2000 allows more
                 // than half an hour. A null status makes the lifted comparison false and ends the
                 // loop at once.
-                while (stopwatch.Elapsed.TotalSeconds < WaitSeconds && executionStarus?.ExecutionState < TaskPipelineExecutionStatusEnumeration.Executed)
+                while (stopwatch.Elapsed.TotalSeconds < WaitSeconds && executionStarus?.ExecutionState < ExecutionStates.Succeeded)
                 {
                     Thread.Sleep(1000);
                     executionStarus = call.InvokeResult<TaskPipelineExecutionStatusData>(
                                    $"modifications/{ModificationId}/execution/{result}", "GET",
-                                   new { Session = CaroSession.UserToken.Session.SessionId },
+                                   new { SessionId = CaroSession.UserToken.Session.SessionId },
                                  true, null,
                              CaroSession.SkipCertificateCheck);
 
@@ -226,7 +227,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
                 // A run still at or below Executing after the wait is reported as Guid.Empty, so
                 // callers can tell a timeout from a started execution. A null status leaves the
                 // returned id unchanged.
-                if (executionStarus?.ExecutionState <= TaskPipelineExecutionStatusEnumeration.Executing)
+                if (executionStarus?.ExecutionState <= ExecutionStates.Executing)
                     result = Guid.Empty;
             }
 
@@ -257,7 +258,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
             var result = call.InvokeResult<bool>(
                 $"modifications/{ModificationId}/plan/preparation", "PUT",
-                new { Session = CaroSession.UserToken.Session.SessionId },
+                new { SessionId = CaroSession.UserToken.Session.SessionId },
                 true, null,
                 CaroSession.SkipCertificateCheck);
 
@@ -268,7 +269,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
                 var status = call.InvokeResult<Dictionary<Guid, Guid[]>>(
                     $"modifications/{ModificationId}/plan/preparation", "GET",
-                    new { Session = CaroSession.UserToken.Session.SessionId },
+                    new { SessionId = CaroSession.UserToken.Session.SessionId },
                     true, null,
                     CaroSession.SkipCertificateCheck);
 
@@ -285,7 +286,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
 
                     status = call.InvokeResult<Dictionary<Guid, Guid[]>>(
                         $"modifications/{ModificationId}/plan/preparation", "GET",
-                        new { Session = CaroSession.UserToken.Session.SessionId },
+                        new { SessionId = CaroSession.UserToken.Session.SessionId },
                         true, null,
                         CaroSession.SkipCertificateCheck);
 
@@ -324,7 +325,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
             // Creation passes the pipeline id and the scan and analysis id arrays as query values,
             // with no body. An absent taskPipelineId is sent as null.
             var result = CreateWebApiMethodCall().InvokeResult<int>($"modifications", "PUT",
-                new { Session = CaroSession.UserToken.Session.SessionId, taskPipelineId, scanIds, analysisIds },
+                new { SessionId = CaroSession.UserToken.Session.SessionId, taskPipelineId, scanIds, analysisIds },
                 true, null,
                 CaroSession.SkipCertificateCheck);
 

@@ -1,3 +1,13 @@
+using System;
+using System.Collections.Generic;
+using welvanix.core.framework.constants.tasks;
+using welvanix.core.framework.data.tasks;
+using welvanix.core.framework.services.communication;
+using welvanix.suite.powerShell.commands.baseCommands;
+using welvanix.suite.powerShell.data;
+using welvanix.core.framework.data.security;
+using welvanix.technologies.core.data;
+using welvanix.technologies.report.data;
 using System.Net.Http;
 using System.Resources;
 using System.Globalization;
@@ -220,8 +230,8 @@ public sealed class NewReportCommand : SessionCommand
          // Same 250 ms polling and MaxWaitSeconds cap as the scan update, but the session is not
          // refreshed between polls.
          while(watch.Elapsed.TotalSeconds < MaxWaitSeconds &&
-               status?.ExecutionState != TaskState.Finished &&
-               status?.ExecutionState != TaskState.Canceled)
+               status?.ExecutionState != ExecutionStates.Succeeded &&
+               status?.ExecutionState != ExecutionStates.Failed)
          {
             Thread.Sleep(250);
             status = webApi.InvokeResult<TaskPipelineExecutionStatusData>(string.Format("reports/{0}/status", reportId),
@@ -235,7 +245,7 @@ public sealed class NewReportCommand : SessionCommand
          // Any end other than Finished within the time limit turns the output into Guid.Empty,
          // even though the report may still finish later on the server.
          if(status == null ||
-            status.ExecutionState != TaskState.Finished)
+            status.ExecutionState != ExecutionStates.Succeeded)
          {
             reportId = Guid.Empty;
          }

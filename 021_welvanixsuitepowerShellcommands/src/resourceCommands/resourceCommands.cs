@@ -1,3 +1,16 @@
+using System;
+using System.Collections.Generic;
+using welvanix.core.framework.constants.tasks;
+using welvanix.core.framework.data.tasks;
+using welvanix.core.framework.services.communication;
+using welvanix.suite.powerShell.commands.baseCommands;
+using welvanix.suite.powerShell.data;
+using welvanix.core.framework.constants.io;
+using welvanix.core.framework.data.io;
+using welvanix.core.framework.data.query;
+using welvanix.technologies.core.data;
+using welvanix.technologies.core.data.scanner;
+using welvanix.suite.webApi.data;
 using System.Linq;
 using System.Management.Automation;
 using System.Threading;
@@ -156,7 +169,7 @@ public abstract class ResourcesCommand : SessionCommand
                {
                   // Keeps only entries whose purpose is Access; all other purposes are removed
                   // unless IncludeAllAcePurposes is set.
-                  resource.Acl.Aces = resource.Acl.Aces.Where(ace => ace.Purpose == AccessControlListEntryPurpose.Access).ToArray(); 
+                  resource.Acl.Aces = resource.Acl.Aces.Where(ace => ace.Purpose == AccessControlListEntryPurpose.DirectAccessControlListEntry).ToArray(); 
                }
             }
          }
@@ -212,8 +225,8 @@ public sealed class StartScanUpdatesCommand : SessionCommand
          // Polls every 250 ms until the state is Finished or Canceled or MaxWaitSeconds passes;
          // with the default 900 that is about 3600 polls. A null status keeps the loop going.
          while(watch.Elapsed.TotalSeconds < MaxWaitSeconds && 
-               status?.ExecutionState != TaskState.Finished && 
-               status?.ExecutionState != TaskState.Canceled)
+               status?.ExecutionState != ExecutionStates.Succeeded && 
+               status?.ExecutionState != ExecutionStates.Failed)
          {
             Thread.Sleep(250);
             status = webApi.InvokeResult<TaskPipelineExecutionStatusData>(string.Format("tools/execution/{0}", executionId),
@@ -230,7 +243,7 @@ public sealed class StartScanUpdatesCommand : SessionCommand
          // Anything but Finished, including cancellation, a timeout or no status, is reported as
          // Guid.Empty, so callers test for that value rather than catch an error.
          if(status == null || 
-            status.ExecutionState != TaskState.Finished)
+            status.ExecutionState != ExecutionStates.Succeeded)
          {
             executionId = Guid.Empty;
          }
@@ -365,7 +378,7 @@ public sealed class GetCurrentRootResourcesCommand : ResourcesCommand
       // as the reference time.
       ResourceData[] resources = CreateWebApiMethodCall().InvokeResult<ResourceData[]>("resources/root-resources",
                                                                                        "GET",
-                                                                                       new RootResourcesStatusData<Guid, DateTime>(CaroSession.UserToken.Session.SessionId, new DateTime(9999, 12, 31, 23, 59, 59)),
+                                                                                       new { SessionId = CaroSession.UserToken.Session.SessionId, Time = new DateTime(9999, 12, 31, 23, 59, 59) },
                                                                                        true,
                                                                                        null,
                                                                                        CaroSession.SkipCertificateCheck);

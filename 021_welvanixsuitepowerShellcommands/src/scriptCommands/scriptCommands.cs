@@ -1,3 +1,14 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using welvanix.core.framework.constants.tasks;
+using welvanix.core.framework.data.tasks;
+using welvanix.core.framework.services.communication;
+using welvanix.suite.powerShell.commands.baseCommands;
+using welvanix.suite.powerShell.data;
+using System.Management.Automation;
+using welvanix.core.framework.data.scripting;
+using welvanix.suite.webApi.data;
 namespace welvanix.suite.powerShell.commands.scriptCommands;
 
 //--- Add-CaroScheduledScriptExecution ---
@@ -58,7 +69,7 @@ public class AddScheduledScriptExecutionCommand : SessionCommand
          {
             Id = Guid.NewGuid(),
             StartUtcTime = ScheduledTime,
-            ScheduleFrequency = TaskScheduleFrequency.Once
+            ScheduleFrequency = TaskScheduleFrequencies.Never
          };
       }
       // Host falls back to this machine's name, and a null environment is replaced by an empty one

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Management.Automation;
+using welvanix.core.framework.constants.tasks;
 using System.Threading;
 using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.services.communication;
@@ -99,9 +100,9 @@ namespace welvanix.suite.powerShell.commands.toolsCommands {
                     new {
                         SessionId = CaroSession.UserToken.Session.SessionId,
                         ToolIds = ToolIds,
-                        ScheduleName = Name,
-                        ScheduleDescription = Description,
-                        ScheduleIsManuallyStarted = IsManuallyStarted,
+                        Name = Name,
+                        Description = Description,
+                        IsManuallyStarted = IsManuallyStarted,
                         ToolCollectionId = ToolCollectionId
                     },
                     true,
@@ -138,7 +139,7 @@ namespace welvanix.suite.powerShell.commands.toolsCommands {
                 // The status starts as null, so the loop always runs at least once when
                 // WaitSeconds is above zero. It polls about once per second until the run is
                 // Finished or WaitSeconds elapses; with the default 3600 that is up to an hour.
-                while ((stopWatch.Elapsed.TotalSeconds < WaitSeconds) && (executionStatus?.ExecutionState != TaskExecutionState.Finished)) {
+                while ((stopWatch.Elapsed.TotalSeconds < WaitSeconds) && (executionStatus?.ExecutionState != ExecutionStates.Succeeded)) {
                     // wait 1 seconds
                     Thread.Sleep(1000);
 
@@ -154,7 +155,7 @@ namespace welvanix.suite.powerShell.commands.toolsCommands {
 
                     // A canceled run ends the wait at once instead of polling out the remaining
                     // time.
-                    if (executionStatus?.ExecutionState == TaskExecutionState.Canceled)
+                    if (executionStatus?.ExecutionState == ExecutionStates.Failed)
                         // stop directly on cancel
                         break;
 
@@ -165,7 +166,7 @@ namespace welvanix.suite.powerShell.commands.toolsCommands {
 
                 // Canceled, timed out or any other unfinished state is reported as an error with
                 // the last known state, or an empty state if no poll ran.
-                if (executionStatus?.ExecutionState != TaskExecutionState.Finished) {
+                if (executionStatus?.ExecutionState != ExecutionStates.Succeeded) {
                     executionId = Guid.Empty;
                     WriteError(
                         new ErrorRecord(
