@@ -10,6 +10,7 @@ using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.interfaces;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.services.analysis;
+using welvanix.core.framework.constants.io;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -21,10 +22,10 @@ namespace welvanix.technologies.core.analyzers.acl
     {
         protected override string AnalyzerId => MinimumAccountAccessRightAnalyzerService.Id;
 
-        [InjectedService(RunLevel.MapperContainers)]
+        [InjectedService(RunLevel.Load)]
         private IAccessRightCategoryStorage accessRightCategoryStorage;
 
-        [InjectedService(RunLevel.MapperContainers)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         protected override MinimumAccountAccessRightAnalyzerConfigurationData PrepareAnalyzerConfiguration(MinimumAccountAccessRightAnalyzerConfigurationData analyzerConfiguration)
@@ -68,7 +69,7 @@ namespace welvanix.technologies.core.analyzers.acl
                                     {
                                         Rights = accessRightCategoryRights,
                                         AccessMask = accessRightCategoryRights,
-                                        AccessType = AccessTypes.Allow,
+                                        AccessType = AccessControlListEntryTypes.AllowType,
                                         HierarchyFlags = ((byte)7).ToHierarchyFlags(),
                                         IsInherited = false,
                                         Purpose = 0,

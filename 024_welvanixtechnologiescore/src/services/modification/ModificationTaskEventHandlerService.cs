@@ -8,6 +8,7 @@ using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.data.tasks;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.documentation;
+using welvanix.core.framework.constants.tasks;
 
 namespace welvanix.technologies.core.services.modification;
 
@@ -19,32 +20,32 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 	/// <recommendation name="Modification Manager">
 	/// This service should be included to be able to call functions that manage modifications in the CL / CU backend.
 	/// </recommendation>
-	[InjectedService(RunLevel.BEFORE_STARTUP)] private IModificationManager modificationManager;
+	[InjectedService(RunLevel.Load)] private IModificationManager modificationManager;
 
 	/// <recommendation name="Modification Storage">
 	/// This service should be included to perform all modification handling tasks that require storage access.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IModificationStorage modificationStorage;
+	[InjectedService(RunLevel.Load)] private IModificationStorage modificationStorage;
 
 	/// <recommendation name="Documentation Write storage">
 	/// This service should be included to be able to call functions that write documentation objects to the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IDocumentationWriteStorage documentationWriteStorage;
+	[InjectedService(RunLevel.Load)] private IDocumentationWriteStorage documentationWriteStorage;
 
 	/// <recommendation name="Documentation Read storage">
 	/// This service should be included to be able to call functions that read documentation objects from the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IDocumentationReadStorage documentationReadStorage;
+	[InjectedService(RunLevel.Load)] private IDocumentationReadStorage documentationReadStorage;
 	
 	/// <recommendation name="Task Pipeline storage">
 	/// This service should be included to be able to call functions that read and update task pipelines in the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private ITaskPipelineStorage taskPipelineStorage;
+	[InjectedService(RunLevel.Load)] private ITaskPipelineStorage taskPipelineStorage;
 
 	/// <recommendation name="Analysis Result Write Storage">
 	/// This service should be included to be able to call functions that write analysis objects to the storage - e.g.: delete a analysis result object from the storage.
 	/// </recommendation>
-	[InjectedService(RunLevel.ON_STARTUP)] private IAnalysisResultWriteStorage analysisResultStorage;
+	[InjectedService(RunLevel.Load)] private IAnalysisResultWriteStorage analysisResultStorage;
 	
 	/// <inheritdoc cref="ITaskEventHandlerService.TaskTypeId"/>
 	public override string TaskTypeId => "welvanix.taskPipeline";
@@ -72,7 +73,7 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 		    }
 		    // The pipeline is flagged WARNING on every failure of a modification main task,
 		    // whatever the error count turns out to be.
-		    this.taskPipelineStorage.SetResultExecutionState(parameter.TaskPipelineId, ResultExecutionState.WARNING);
+		    this.taskPipelineStorage.SetResultExecutionState(parameter.TaskPipelineId, ResultExecutionStates.SucceededWithWarnings);
 			
 		    // Modify result statistics are refreshed before they are read below. If this ran after
 		    // the read, the error count deciding the final state could be out of date.
@@ -82,7 +83,7 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 		    // The final state depends only on the error action count. Any count above zero gives
 		    // FINISHED_WITH_ERROR, and zero gives FINISHED. This happens even though the task
 		    // itself failed.
-		    this.modificationStorage.FinishModification(modificationId, modificationExecutionStatistic.ErrorActionCount > 0 ? ModificationExecutionState.FINISHED_WITH_ERROR : ModificationExecutionState.FINISHED);
+		    this.modificationStorage.FinishModification(modificationId, modificationExecutionStatistic.ErrorActionCount > 0 ? ModificationResult.SucceededWithErrors : ModificationResult.Succeeded);
 		}
 	}
 
@@ -93,11 +94,11 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 	/// <param name="taskConfiguration">Details about the task.</param>
 	/// <param name="parameter">Details about the pipeline task.</param>
 	/// <param name="taskState">The state of the task before the cancellation.</param>
-	protected override void OnTaskDeleted(TaskConfigurationData taskConfiguration, TaskPipelineTaskParameter parameter, TaskState taskState)
+	protected override void OnTaskDeleted(TaskConfigurationData taskConfiguration, TaskPipelineTaskParameter parameter, int taskState)
 	{
 		// Only deletions of tasks that ended FAILED or FINISHED_WITH_ERRORS are handled. Deleting
 		// a task in any other state does nothing here.
-		if (taskState is TaskState.FAILED or TaskState.FINISHED_WITH_ERRORS)
+		if (taskState == TaskStates.Failed)
 		{
 			// check: was a modification in execution
 			if (parameter.NextPipelineTaskId.IsModificationMainTask(out var modificationId))
@@ -110,7 +111,7 @@ public sealed class ModificationTaskEventHandlerService : TaskEventHandlerBaseSe
 				// Analyses are deleted only when the pipeline carries the MODIFICATION_PIPELINE
 				// flag. Other pipeline types keep their analyses, and the modification is only
 				// cancelled.
-				if (this.taskPipelineStorage.GetPipelineType(parameter.TaskPipelineId).HasFlag(TaskPipelineType.MODIFICATION_PIPELINE))
+				if ((this.taskPipelineStorage.GetPipelineType(parameter.TaskPipelineId) & 2 /* modification pipeline */) != 0)
 				{
 					var modificationInformationData = this.modificationStorage.GetModificationInformation(modificationId);
 					// If no modification information is stored, there are no analysis ids to

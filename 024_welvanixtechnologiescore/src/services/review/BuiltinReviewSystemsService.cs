@@ -4,6 +4,7 @@ using welvanix.core.framework.data.query;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data.review;
+using welvanix.technologies.core.services.localization;
 using welvanix.technologies.core.interfaces.review;
 
 namespace welvanix.technologies.core.services.review
@@ -20,7 +21,7 @@ namespace welvanix.technologies.core.services.review
         /// <value>
         /// The review system storage.
         /// </value>
-        [InjectedService(RunLevel.VeryLate)]
+        [InjectedService(RunLevel.Activate)]
         private IReviewSystemStorage reviewSystemStorage;
         #endregion
 
@@ -38,15 +39,15 @@ namespace welvanix.technologies.core.services.review
                 // count.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemAll.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemAllDescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpAll.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpAllDescription.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -54,16 +55,16 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 1000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop1000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop1000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 1000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -71,16 +72,16 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 5000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop5000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop5000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 5000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -88,16 +89,16 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 10000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop10000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop10000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 10000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -105,16 +106,16 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 20000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop20000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop20000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 20000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -122,16 +123,16 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 50000 items.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop50000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop50000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 50000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -140,31 +141,31 @@ namespace welvanix.technologies.core.services.review
                 // line.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop100000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop100000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 100000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
                 }); this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop200000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop200000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 200000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }
@@ -172,16 +173,16 @@ namespace welvanix.technologies.core.services.review
                 // Paged at 500000 items, the largest of the set.
                 this.reviewSystemStorage.AddReviewSystem(new ReviewSystemData()
                 {
-                    Name = Constants.LanguageConstants.ReviewSystemOOOOOOOO.ToLanguageString(),
-                    Description = Constants.LanguageConstants.ReviewSystemOOOOOOOODescription.ToLanguageString(),
-                    Type = ReviewSystemType.Query,
+                    Name = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop500000.ToLanguageString(),
+                    Description = TechnologyLanguageStringResourceService.TechnologyAutoCleanUpTop500000Description.ToLanguageString(),
+                    Type = ReviewSystemTypes.DIRECT,
                     Builtin = true,
                     StorageQuery = new StorageQueryData()
                     {
                         Paging = new QueryResultPagingData() { Count = 500000 },
                         Query = new QueryData()
                         {
-                            Operation = QueryOperation.Constant,
+                            Operation = QueryData.ConstantOperation,
                             ConstantValue = true
                         }
                     }

@@ -17,6 +17,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using welvanix.core.framework.constants.tasks;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.tasks.review
 {
@@ -28,37 +30,37 @@ namespace welvanix.technologies.core.tasks.review
         /// <summary>
         /// The injected current time service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.environment.ICurrentTime currentTime = default;
 
         /// <summary>
         /// The injected task pipeline storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage taskPipelineStorage = default;
 
         /// <summary>
         /// The injected review system storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.review.IReviewSystemStorage reviewSystemStorage = default;
 
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <summary>
         /// The injected expression evaluator service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.expressions.IExpressionEvaluator expressionEvaluator = default;
 
         /// <summary>
         /// The injected analysis storage service.
         /// </summary>
-        [InjectedService(RunLevel.WELVANIX_CORE)]
+        [InjectedService(RunLevel.Load)]
         private welvanix.technologies.core.interfaces.analysis.IAnalysisResultReadStorage analysisStorage = default;
 
         /// <inheritdoc/>
@@ -80,7 +82,7 @@ namespace welvanix.technologies.core.tasks.review
 
                 /* ensure task pipeline has all required information */
                 {
-                    taskPipelineStorage.AddTaskPipelineType(parameter.PipelineId, TaskPipelineTypes.ANALYZE);
+                    taskPipelineStorage.AddTaskPipelineType(parameter.PipelineId, 1 /* analysis pipeline */);
                 }
 
                 /* ensure a modification exists for the review tasks */
@@ -88,7 +90,7 @@ namespace welvanix.technologies.core.tasks.review
                 {
                     // A modification id of zero means none was passed in. The new id goes into the
                     // result so later steps work on the same modification.
-                    resultValue.ModificationId = modificationStorage.CreateModification(parameter.UserId, ModificationTypes.AUTOMATED_REVIEW, parameter.PipelineId, parameter.ScanIds, parameter.AnalysisIds, currentTime.GetCurrentUtcTime());
+                    resultValue.ModificationId = modificationStorage.CreateModification(parameter.UserId, 2050 /* automatic modification */, parameter.PipelineId, parameter.ScanIds, parameter.AnalysisIds, currentTime.GetCurrentUtcTime());
                     LogInfo($"Modification {resultValue.ModificationId} created by automated review");
                 }
                 else
@@ -113,7 +115,7 @@ namespace welvanix.technologies.core.tasks.review
                             // For example, at i = 1 of 3 it shows 33. The message is set before
                             // the increment, so it reports the systems already finished and never
                             // reaches 100.
-                            taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, welvanix.core.framework.localization.LanguageStrings.PROCESSING_ANALYZER_RESULTS_PROGRESS.ToLanguageString(i, reviewSystemsWithType1.Length, i * 100 / reviewSystemsWithType1.Length));
+                            taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusReviewExecution.ToLanguageString(i, reviewSystemsWithType1.Length, i * 100 / reviewSystemsWithType1.Length));
                             ++i;
 
                             LogDebug($"Applying review system {reviewSystem.Id} on analysis ids {string.Join(", ", parameter.AnalysisIds)} and modification id {resultValue.ModificationId}: {JsonConvert.SerializeObject(reviewSystem.StorageQuery, Formatting.Indented)}");
@@ -136,14 +138,14 @@ namespace welvanix.technologies.core.tasks.review
                     // visited, though, so in a later slice the progress starts at zero against the
                     // full total. If the total is zero, no callback runs, so the division below is
                     // never reached.
-                    var totalAnalysisResultCount = analysisStorage.GetQueryCounters(parameter.AnalysisIds, new StorageQueryData() { Query = new QueryData() { Operation = QueryOperation.CONSTANT, ConstantValue = true } }).TotalObjectCount;
+                    var totalAnalysisResultCount = analysisStorage.GetQueryCounters(parameter.AnalysisIds, new StorageQueryData() { Query = new QueryData() { Operation = QueryData.ConstantOperation, ConstantValue = true } }).TotalObjectCount;
                     ServiceManager.ProcessQueryStorageData<ResourceAnalysisResultData>(queryId =>
                     {
                         // The results are sorted by resource URI so that paging with StartIndex
                         // and Count gives slices that do not overlap from one task to the next.
                         return analysisStorage.QueryAnalysisResults(parameter.AnalysisIds, new StorageQueryData()
                         {
-                            Query = new QueryData() { Operation = QueryOperation.CONSTANT, ConstantValue = true },
+                            Query = new QueryData() { Operation = QueryData.ConstantOperation, ConstantValue = true },
                             Paging = new QueryResultPagingData()
                             {
                                 StartIndex = parameter.FirstAnalysisResultIndex,
@@ -151,13 +153,13 @@ namespace welvanix.technologies.core.tasks.review
                             },
                             Sorting = new SortQueryResultData()
                             {
-                                Name = nameof(ResourceAnalysisResultData.ResourceUri),
-                                Direction = SortingDirectionTypes.ASCENDING,
+                                Name = "ResourceUri",
+                                Direction = 0 /* ascending */,
                             }
                         }, queryId);
                     }, analysisResult =>
                     {
-                        taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, welvanix.core.framework.localization.LanguageStrings.PROCESSING_ANALYZER_RESULTS_PROGRESS.ToLanguageString(analysisIndex, totalAnalysisResultCount, analysisIndex * 100 / totalAnalysisResultCount));
+                        taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusReviewExecution.ToLanguageString(analysisIndex, totalAnalysisResultCount, analysisIndex * 100 / totalAnalysisResultCount));
                         ++analysisIndex;
 
                         // The list is passed by ref because applyReviewSystems may flush it to
@@ -179,13 +181,13 @@ namespace welvanix.technologies.core.tasks.review
                 // held when it was reused, not just those added by this run.
                 LogInfo($"Automated review selected {selectedModifyActionCount} modify actions to modification {resultValue.ModificationId}");
 
-                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, welvanix.core.framework.localization.LanguageStrings.REVIEWED_ANALYZER_RESULTS.ToLanguageString(reviewSystemCount, selectedModifyActionCount));
+                taskPipelineStorage.SetExecutingTaskStatusMessage(parameter.PipelineId, parameter.PipelineTaskId, TechnologyLanguageStringResourceService.TechnologyAllStatusReviewFinished.ToLanguageString(reviewSystemCount, selectedModifyActionCount));
             }
             catch (Exception ex)
             {
                 LogError($"Failed to apply review system: " + ex.Message);
 
-                result.TaskState = welvanix.core.framework.constants.tasks.TaskStates.ERROR;
+                result.TaskState = welvanix.core.framework.constants.tasks.TaskStates.Failed;
             }
         }
 
