@@ -5,7 +5,7 @@ namespace welvanix.technologies.core.data.configuration
         public string Id { get; set; }
         public string VariableName { get; set; }
         public string GroupId { get; set; }
-        public string Path { get; set; }
+        public string[] Path { get; set; }
         public int DataType { get; set; }
         public object DefaultValue { get; set; }
         public string IsEnabledExpression { get; set; }
