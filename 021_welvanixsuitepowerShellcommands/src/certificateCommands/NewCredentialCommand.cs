@@ -8,6 +8,7 @@ using welvanix.core.framework.extensions;
 using welvanix.core.framework.services.communication;
 using welvanix.suite.powerShell.commands.baseCommands;
 using welvanix.suite.webApi.data;
+using welvanix.core.framework.services.security.certificates;
 
 namespace welvanix.suite.powerShell.commands.certificateCommands
 {
@@ -57,7 +58,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             {
                 // OAEP with SHA-384 padding, so decryption must use the same padding; the variable
                 // is reused to hold the base64 ciphertext.
-                sourceBytes = publicKey.Encrypt(sourceBytes, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA384);
+                sourceBytes = MonoOaepSha384.IsNeeded ? MonoOaepSha384.Encrypt(publicKey, sourceBytes) : publicKey.Encrypt(sourceBytes, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA384);
                 unsecuredPassword = Convert.ToBase64String(sourceBytes);
             }
 

@@ -8,6 +8,7 @@ using welvanix.core.framework.data.userManagement;
 using welvanix.core.framework.extensions;
 using welvanix.suite.powerShell.commands.baseCommands;
 using welvanix.suite.powerShell.data;
+using welvanix.core.framework.services.security.certificates;
 
 namespace welvanix.suite.powerShell.commands.sessionCommands {
     /// <summary>
@@ -59,7 +60,7 @@ namespace welvanix.suite.powerShell.commands.sessionCommands {
             using (var rsa = certificate.GetRSAPublicKey()) {
                 // The padding must match what the server uses to decrypt; changing it makes every
                 // login fail.
-                buffer = rsa.Encrypt(buffer, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA384);
+                buffer = MonoOaepSha384.IsNeeded ? MonoOaepSha384.Encrypt(rsa, buffer) : rsa.Encrypt(buffer, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA384);
                 encryptedPassword = Convert.ToBase64String(buffer);
             }
 

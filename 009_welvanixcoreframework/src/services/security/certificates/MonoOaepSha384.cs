@@ -12,11 +12,11 @@ namespace welvanix.core.framework.services.security.certificates
     /// Mono's RSA has no OAEP padding with SHA-384; under Mono the same padding comes from
     /// BouncyCastle, so data stays exchangeable with .NET on Windows.
     /// </summary>
-    internal static class MonoOaepSha384
+    public static class MonoOaepSha384
     {
-        internal static readonly bool IsNeeded = Type.GetType("Mono.Runtime") != null;
+        public static readonly bool IsNeeded = Type.GetType("Mono.Runtime") != null;
 
-        internal static byte[] Encrypt(RSA key, byte[] data) => process(true, DotNetUtilities.GetRsaPublicKey(key.ExportParameters(false)), data);
+        public static byte[] Encrypt(RSA key, byte[] data) => process(true, DotNetUtilities.GetRsaPublicKey(key.ExportParameters(false)), data);
 
         internal static byte[] Decrypt(RSA key, byte[] data) => process(false, DotNetUtilities.GetRsaKeyPair(key.ExportParameters(true)).Private, data);
 
