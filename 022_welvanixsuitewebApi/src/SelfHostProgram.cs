@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.ServiceModel;
+using System.Reflection;
 using System.Threading;
+using System.Web.Http.Dispatcher;
 using System.Web.Http.SelfHost;
 using Owin;
 using welvanix.core.framework;
@@ -17,6 +20,15 @@ namespace welvanix.suite.webApi
     /// </summary>
     public static class SelfHostProgram
     {
+        /// <summary>
+        /// The controllers are all in this assembly; Web API's scan of every loaded assembly stops
+        /// under Mono at RabbitMQ.Client's event source types.
+        /// </summary>
+        private sealed class ControllerAssemblies : IAssembliesResolver
+        {
+            public ICollection<Assembly> GetAssemblies() => new[] { typeof(SelfHostProgram).Assembly };
+        }
+
         public static HttpSelfHostConfiguration CreateConfiguration(int port)
         {
             var config = new HttpSelfHostConfiguration($"http://127.0.0.1:{port}") { TransferMode = TransferMode.StreamedResponse };
@@ -24,6 +36,7 @@ namespace welvanix.suite.webApi
             new Startup().Configuration(app);
             foreach (DelegatingHandler handler in app.Middleware)
                 config.MessageHandlers.Add(handler);
+            config.Services.Replace(typeof(IAssembliesResolver), new ControllerAssemblies());
             WebApiConfig.Register(config);
             return config;
         }

@@ -1,6 +1,7 @@
 // Stand-in for SignalR's hub endpoint: GET <host>/signalr/connect?hub=<name> keeps an event stream
-// (text/event-stream) open; its first event is {"C":connectionId}, then every client call of the
-// hub follows. A comment line every 10 seconds finds closed connections.
+// (text/event-stream) open; its first event, sent once the hub's OnConnected is done, is
+// {"C":connectionId}, then every client call of the hub follows. A comment line every 10 seconds
+// finds closed connections.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -31,7 +32,7 @@ namespace Microsoft.AspNet.SignalR.Hubs
             if (request.Method != HttpMethod.Get || !request.RequestUri.AbsolutePath.TrimEnd('/').EndsWith("/signalr/connect", StringComparison.OrdinalIgnoreCase))
                 return base.SendAsync(request, cancellationToken);
             string name = request.GetQueryNameValuePairs().FirstOrDefault(p => p.Key == "hub").Value;
-            Type hubType = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => { try { return a.GetTypes(); } catch { return new Type[0]; } })
+            Type hubType = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(Hub).Assembly.GetName().Name)).SelectMany(a => a.GetTypes())
                 .FirstOrDefault(t => typeof(Hub).IsAssignableFrom(t) && !t.IsAbstract && string.Equals(hubName(t), name, StringComparison.OrdinalIgnoreCase));
             if (hubType == null)
                 return Task.FromResult(request.CreateResponse(HttpStatusCode.NotFound));
@@ -95,9 +96,9 @@ namespace Microsoft.AspNet.SignalR.Hubs
             {
                 string connectionId = Guid.NewGuid().ToString();
                 var connection = new Connection(hubName, stream);
-                connection.Send("data: " + JsonConvert.SerializeObject(new { C = connectionId }) + "\n\n");
                 await invokeHub(hubType, hubName, connectionId, hub => hub.OnConnected());
                 Connections[connectionId] = connection;
+                connection.Send("data: " + JsonConvert.SerializeObject(new { C = connectionId }) + "\n\n");
                 while (await Task.WhenAny(connection.Closed.Task, Task.Delay(10000)) != connection.Closed.Task)
                     connection.Send(":\n\n");
                 Connections.TryRemove(connectionId, out _);
