@@ -19,6 +19,7 @@ using Xunit;
 
 namespace Backend.Tests.p022
 {
+    [Collection("WebApiApplication")]
     public class NotifyHubTests : IDisposable
     {
         /// <summary>The client's end of the event stream: the events written to it, one per entry.</summary>
