@@ -77,9 +77,9 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
             var modificationId = webApiMethodCall.InvokeResult<int>("modifications", WebApiMethodCall.Put, new
             {
                 SessionId = CaroSession.UserToken.Session.SessionId,
-                PipelineId = TaskPipelineId,
-                Scans = new[] { scanId },
-                Categories = new[] { -1 }
+                TaskPipelineId = TaskPipelineId,
+                ScanIds = new[] { scanId },
+                AnalysisIds = new[] { -1 }
             }, true, null, CaroSession.SkipCertificateCheck);
 
             if (modificationId > 0)

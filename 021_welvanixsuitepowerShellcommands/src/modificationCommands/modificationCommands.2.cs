@@ -93,7 +93,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands
             bool queryActionResult = this.CreateWebApiMethodCall().InvokeResult<bool>(
                 $"modifications/{modificationId}/query-actions",
                 "POST",
-                new { SessionId = CaroSession.UserToken.Session.SessionId, TaskPipelineId },
+                new { SessionId = CaroSession.UserToken.Session.SessionId, SourceToolCollectionId = TaskPipelineId },
                 true,
                 this.ConvertToDynamic(QueryObject),
                 CaroSession.SkipCertificateCheck);
