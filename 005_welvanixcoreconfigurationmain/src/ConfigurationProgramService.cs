@@ -34,19 +34,19 @@ namespace welvanix.core.configuration.main
     /// </summary>
     private          bool   shutDown      = false;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private ILanguageStrings languageStrings;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private ICommandLine commandLine;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private IConsole      console;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private IConfigurationManager configurationManager;
 
-    [InjectedService(RunLevel.AfterInjection)]
+    [InjectedService(RunLevel.Run)]
     private IClone clone;
 
     #region Implementation of IProgram
@@ -189,7 +189,18 @@ namespace welvanix.core.configuration.main
       Dictionary<String,
                  Object> configuration = unitConfiguration.CreateDefaultConfiguration();
       Dictionary<String,
-                 Object> currentConfiguration = unitConfiguration.LoadCurrentConfiguration();
+                 Object> currentConfiguration;
+
+      try
+        {
+        currentConfiguration = unitConfiguration.LoadCurrentConfiguration();
+        }
+      catch (Exception)
+        {
+        // Settings that cannot be read (e.g. their storage service is not reachable) count as none
+        // stored, as the units that catch this themselves return; the test then reports the failure.
+        currentConfiguration = new Dictionary<String, Object>();
+        }
 
       foreach (var name in currentConfiguration.Keys)
         {

@@ -3,8 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.io;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
+using welvanix.technologies.core.services.localization;
 using welvanix.core.framework.extensions;
 using welvanix.technologies.core.analyzers.acl;
 using welvanix.technologies.core.data;
@@ -34,7 +36,7 @@ namespace welvanix.technologies.fileSystem.analyzer
 
             // Without any Access-purpose entry there are no share permissions to judge, so no
             // result is produced even for an unprotected ACL.
-            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryData.AccessControlPurpose.Access))
+            if (acl == null || acl.Aces == null || acl.Aces.Length == 0 || acl.Aces.All(ace => ace.Purpose != AccessControlListEntryPurpose.ShareAccessControlListEntry))
             {
                 return null;
             }
@@ -46,14 +48,14 @@ namespace welvanix.technologies.fileSystem.analyzer
                 {
                     new AnalyzerResultData()
                     {
-                        Description = LocalizationIds.AnalyzerInheritedSharePermissions.HintInheritedSharePermissionsDescription.ToLanguageString(),
+                        Description = TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAclDescription.ToLanguageString(),
                         Hints = new AnalyzerHintData[]
                         {
                             new AnalyzerHintData()
                             {
                                 SourceAnalyzer = AnalyzerId,
                                 HintId = FileSystemAnalyzerHintIds.InheritedSharePermissions,
-                                Explanations = new[] { LocalizationIds.AnalyzerInheritedSharePermissions.HintInheritedSharePermissions.ToLanguageString() }
+                                Explanations = new[] { TechnologyLanguageStringResourceService.TechnologyFsAnalyzerShareInheritedAcl.ToLanguageString() }
                             }
                         }
                     }
@@ -67,7 +69,7 @@ namespace welvanix.technologies.fileSystem.analyzer
         {
             // Unlike the full-control analyzer, this does not check the technology id, so any
             // resource with the share object type qualifies.
-            return resource.ObjectType == ObjectTypeFlagData.FileSystem.Share.Value;
+            return resource.ObjectType == 1073741840;
         }
     }
 }

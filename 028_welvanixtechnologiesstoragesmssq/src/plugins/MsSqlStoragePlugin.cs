@@ -14,7 +14,6 @@ using welvanix.core.framework.services.database;
 using welvanix.technologies.storages.mssql.data;
 using welvanix.technologies.storages.mssql.schemaConverters;
 using welvanix.technologies.storages.mssql.services;
-using welvanix.technologies.storages.mssql.storages;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.interfaces.modification;
@@ -116,7 +115,7 @@ namespace welvanix.technologies.storages.mssql.plugins
             // the manager knows.
             schemaManager.RegisterSchema(new DataBaseSchemaData[]
             {
-                new DataBaseSchemaData { Priority = 2, SchemaId = "technologies", RepeatedSchemaVersions = { 88, 106, 107 } }
+                new DataBaseSchemaData { Priority = 2, SchemaId = "technologies", RepeatedSchemaVersions = [88, 106, 107] }
             });
             // The converter for the "technologies" schema targets version 16. The manager calls
             // PrepareSchema and FinalizeSchema around that step, and both hooks come from the same

@@ -11,7 +11,6 @@ using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.database;
 using welvanix.core.framework.interfaces.licenses;
-using welvanix.technologies.core.data.analysis;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.modification;
@@ -36,13 +35,13 @@ namespace welvanix.technologies.storages.mssql.services
 
         #region private dependencies
 
-        [InjectedService(RunLevel.Storage)]
+        [InjectedService(RunLevel.Load)]
         INotification notification;
 
-        [InjectedService(RunLevel.Storage)]
+        [InjectedService(RunLevel.Load)]
         ILicenseStorage licenseStorage;
 
-        [InjectedService(RunLevel.Storage)]
+        [InjectedService(RunLevel.Load)]
         IAnalysisResultReadStorage analysisResultReadStorage;
 
         #endregion

@@ -12,12 +12,10 @@ using welvanix.core.framework.data;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.data.query;
-using welvanix.core.framework.data.scanner;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.database;
-using welvanix.core.framework.interfaces.handlers;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.interfaces.uniqueIds;
@@ -29,11 +27,9 @@ using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
-using welvanix.technologies.core.interfaces.query;
 using welvanix.technologies.core.interfaces.scan;
 using welvanix.technologies.core.services.query;
 using welvanix.technologies.storages.mssql.data;
-using welvanix.technologies.storages.mssql.extensions;
 using welvanix.technologies.storages.mssql.query;
 using Newtonsoft.Json;
 
@@ -42,7 +38,7 @@ namespace welvanix.technologies.storages.mssql.services;
 /// <summary>
 /// Resource storage service for mssql
 /// </summary>
-public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechnologyStorageService, IResourceScanStorage
+public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechnologyStorageService, IResourceStorage, IResourceScanStorage
 {
 
     #region Private fields
@@ -231,25 +227,25 @@ public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechno
     /// <summary>
     /// The unique id provider service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private IUniqueIdProvider uniqueIdProvider;
 
     /// <summary>
     /// The task pipeline storage service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private ITaskPipelineStorage taskPipelineStorage;
 
     /// <summary>
     /// The system storage service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private ISystemStorage systemStorage;
 
     /// <summary>
     /// The application configuration service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Core)]
+    [InjectedService(RunLevel.Load)]
     private IApplicationConfiguration applicationConfiguration;
 
     #endregion

@@ -4,13 +4,14 @@ using welvanix.core.framework.services;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
+using ResourceData = welvanix.technologies.core.data.scanner.ResourceData;
 using welvanix.technologies.core.data.technology;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.m365.constants;
 using welvanix.technologies.m365.extensions;
 using welvanix.technologies.m365.interfaces;
 using welvanix.technologies.m365.services.entraId;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.connector.entraId
 {

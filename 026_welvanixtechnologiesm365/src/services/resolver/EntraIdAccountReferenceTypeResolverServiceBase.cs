@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using welvanix.core.framework.attributes;
-using welvanix.core.framework.constants.claims;
 using welvanix.core.framework.constants.security;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.claim;
@@ -11,8 +10,6 @@ using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.claim;
 using welvanix.core.framework.interfaces.security;
-using welvanix.technologies.core.constants.data.configuration;
-using welvanix.technologies.core.constants.security;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.services.analysis;
 using welvanix.technologies.m365.interfaces;
@@ -25,11 +22,11 @@ namespace welvanix.technologies.m365.services.resolver
 	public abstract class EntraIdAccountReferenceTypeResolverServiceBase : AccountReferenceTypeResolverService
 	{
 		/** fields ******************************************************/
-		[InjectedService(types: RunLevel.Low)]
+		[InjectedService(RunLevel.Load)]
 		ICertificates certificates;
-		[InjectedService(types: RunLevel.Low)]
+		[InjectedService(RunLevel.Load)]
 		ICredentialStorage credentialStorage;
-		[InjectedService(types: RunLevel.Low)]
+		[InjectedService(RunLevel.Load)]
 		ISystemStorage systemStorage;
 
 		protected IMicrosoft365 m365Service;

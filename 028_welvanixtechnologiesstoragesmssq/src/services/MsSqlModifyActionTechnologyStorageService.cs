@@ -6,14 +6,9 @@ using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.database;
 using welvanix.core.framework.interfaces.io;
 using welvanix.core.framework.services;
-using welvanix.core.framework.services.cache;
-using welvanix.core.storages.mssql.interfaces;
 using welvanix.technologies.core.data;
-using welvanix.technologies.core.data.analysis;
-using welvanix.technologies.core.data.interaction;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.connector;
-using welvanix.technologies.core.interfaces.storage;
 using welvanix.technologies.storages.mssql.data;
 using System;
 using System.Collections.Generic;
@@ -324,7 +319,7 @@ namespace welvanix.technologies.storages.mssql.services {
     public sealed class MsSqlRemoveOldAnalysisAndModificationsMaintenanceTaskService : welvanix.core.framework.services.maintenance.MaintenanceTaskService {
         #region Configurable properties
 
-        public override welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority Priority => welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority.High;
+        public override welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority Priority => welvanix.core.framework.constants.maintenance.MaintenanceTaskPriority.RemoveOutdatedData;
 
         /// <summary>
         /// The configured hour is clamped to the range 0 to 23. Without a configuration the hour is
@@ -336,7 +331,7 @@ namespace welvanix.technologies.storages.mssql.services {
 
         #endregion
 
-        [welvanix.core.framework.attributes.InjectedService(RunLevel.StorageInitialization)]
+        [welvanix.core.framework.attributes.InjectedService(RunLevel.Activate)]
         private IDataBaseCommandExecution dataBaseCommandExecution;
 
         protected override void Execute() {
