@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using welvanix.core.framework.enumerations;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.system;
@@ -29,7 +28,7 @@ namespace welvanix.suite.core.plugins
 		public Service[] GetPluginServices(List<IFeature> services)
 		{
 			// register the Controller task handler components with only 1 instance
-			services.GetService<ISystemHealthManager>(true).RegisterComponentType(SystemComponentStatus.Healthy, 1, ChainRole.Controller);
+			services.GetService<ISystemHealthManager>(true).RegisterComponentType(8, 1, 1);
 
 			// This plugin contributes no services; its only effect is registering the health
 			// component above.
