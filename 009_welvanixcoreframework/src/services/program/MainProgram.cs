@@ -95,12 +95,25 @@ namespace welvanix.core.framework.services.program
                 var known = new HashSet<Type>(plugins.Select(plugin => plugin.GetType()));
                 foreach (var file in Directory.GetFiles(folder, "welvanix.*.dll"))
                     foreach (var type in loadTypes(file))
-                        if (type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && typeof(TPlugin).IsAssignableFrom(type) &&
-                            type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null && known.Add(type))
+                        if (isPlugin(type) && known.Add(type))
                             plugins.Add((TPlugin)Activator.CreateInstance(type, true));
             }
 
             return plugins.OrderBy(plugin => plugin.InitializationRank).ToArray();
+        }
+
+        private static bool isPlugin(Type type)
+        {
+            try
+            {
+                return type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && typeof(TPlugin).IsAssignableFrom(type) &&
+                       type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+            }
+            catch (TypeLoadException)
+            {
+                // A type that needs an assembly this runtime lacks (WPF under Mono) is no plugin here.
+                return false;
+            }
         }
 
         private static IEnumerable<Type> loadTypes(string file)
