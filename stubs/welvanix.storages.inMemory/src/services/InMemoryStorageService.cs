@@ -1,0 +1,35 @@
+// Stand-in for SQL Server: base of the in-memory storages, in place of 019's MsSqlCoreBaseStorageService.
+using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
+using welvanix.core.framework.interfaces.communication;
+using welvanix.core.framework.interfaces.environment;
+using welvanix.core.framework.interfaces.uniqueIds;
+using welvanix.core.framework.services;
+
+namespace welvanix.storages.inMemory.services
+{
+    /// <summary>
+    /// Registers each RPC name of the storage. The data lives in this process only, so every name is a global singleton.
+    /// </summary>
+    public abstract class InMemoryStorageService : Service
+    {
+        protected readonly object access = new object();
+
+        [InjectedService(RunLevel.Load)] protected INotification notification;
+        [InjectedService(RunLevel.Load)] protected ICurrentTime currentTime;
+        [InjectedService(RunLevel.Load)] private IRpcFeatureRegistration rpcFeatureRegistration;
+        [InjectedService(RunLevel.Startup)] private IUniqueIdProvider uniqueIdProvider;
+
+        protected abstract string[] ServiceNames { get; }
+
+        /// <summary>The next id of the context, from the project's unique-id services (in place of an identity column).</summary>
+        protected long NextId(string contextId) => uniqueIdProvider.GetNextId(contextId, 100);
+
+        protected override void Load()
+        {
+            base.Load();
+            foreach (var serviceName in ServiceNames)
+                rpcFeatureRegistration.RegisterRpcFeature(serviceName, () => this, true, true);
+        }
+    }
+}
