@@ -210,6 +210,8 @@ namespace welvanix.core.configuration.services
                     {
                         // try install features
                         EnableFeatures(WindowsFeaturesService.RequiredFeatures);
+                        // The enable run leaves no states in the cache; query them again for the test below.
+                        GetFeatureStates(WindowsFeaturesService.RequiredFeatures);
                     }
                 }
 
@@ -295,8 +297,9 @@ namespace welvanix.core.configuration.services
                 {
                     Arguments = dismArguments,
                     CreateNoWindow = true,
+                    // Unix has no system dism.exe; the stand-in beside this program runs there.
                     FileName = Path.Combine(
-                        Environment.GetFolderPath(Environment.SpecialFolder.System),
+                        Environment.OSVersion.Platform == PlatformID.Unix ? AppDomain.CurrentDomain.BaseDirectory : Environment.GetFolderPath(Environment.SpecialFolder.System),
                         "dism.exe"
                     ),
                     RedirectStandardOutput = true,

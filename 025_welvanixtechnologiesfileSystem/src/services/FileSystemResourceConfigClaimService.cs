@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using welvanix.core.framework.attributes;
-using welvanix.core.framework.clone;
 using welvanix.core.framework.constants.io;
 using welvanix.core.framework.constants.security;
 using welvanix.core.framework.constants.services;
@@ -19,8 +18,6 @@ using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.io;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.services;
-using welvanix.core.framework.text.matching.pattern;
-using welvanix.technologies.core.constants.domain;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
@@ -61,49 +58,49 @@ namespace welvanix.technologies.fileSystem.services
         /// <summary>
         /// Translates domain names into their FQDN and NetBIOS forms.
         /// </summary>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IDomainNameTranslation domainNameTranslation;
 
         /// <summary>
         /// Configuration handler for accessing system settings.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
         /// <summary>
         /// Environment information provider.
         /// </summary>
-        [InjectedService(RunLevel.LevelFour)]
+        [InjectedService(RunLevel.Load)]
         private IEnvironment environment;
 
         /// <summary>
         /// Impersonation by stored credential identifier.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IThreadCredentialImpersonation threadCredentialImpersonation;
 
         /// <summary>
         /// Impersonation by login credential.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IThreadImpersonation threadImpersonation;
 
         /// <summary>
         /// Common file system provider.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IFileSystem fileSystem;
 
         /// <summary>
         /// Registry of the technology connectors.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>
         /// Object cloning service.
         /// </summary>
-        [InjectedService(RunLevel.LevelOne)]
+        [InjectedService(RunLevel.Load)]
         private IClone clone;
 
         #region Overrides of TechnologyResourceConfigService
@@ -605,7 +602,7 @@ namespace welvanix.technologies.fileSystem.services
             }
 
             // Try to get a claim for the current computer, too
-            int comClaimID = GetClaimId(environment.DnsHostName,environment.HostName);
+            int comClaimID = GetClaimId(new[] { environment.DnsHostName, environment.HostName });
             // The computer claim is always added, even if it repeats a domain claim id.
             routingParameters.Add(new object[]{comClaimID,2});
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.m365.extensions;
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter;
 
@@ -22,7 +22,7 @@ public sealed class AppRoleAssignmentsPropertyHandler : EntityPropertyHandler
         DisplayName                 = "AppRole Assignments";
         IsReadOnly                  = true;
         IsSingleValue               = false;
-        DataType                    = FormAttributeDataType.ValueArray;
+        DataType                    = 3; // string
         ConvertToPropertyDataValues = value =>
                                       {
                                           // Only a List<AppRoleAssignment> is accepted; other

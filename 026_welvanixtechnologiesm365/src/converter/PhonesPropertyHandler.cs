@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Microsoft.Graph.Beta.Models;
+using Microsoft.Graph.Models;
 
 namespace welvanix.technologies.m365.converter;
 
@@ -10,7 +10,7 @@ public sealed class PhonesPropertyHandler : EntityPropertyHandler
     public PhonesPropertyHandler()
     {
         IsSingleValue = false;
-        DataType = PropertyDataType.String;
+        DataType = 3; // string
 
         // Only a List<Phone> is converted; any other input yields null, and each phone's Number
         // becomes one stored value.

@@ -9,11 +9,9 @@ using welvanix.core.framework.attributes;
 using welvanix.core.framework.interfaces.database;
 using welvanix.core.storages.mssql.services;
 
-using welvanix.technologies.core.interfaces.data;
 using welvanix.technologies.core.interfaces;
 using coreDataObjects = welvanix.core.framework.data;
 using welvanix.technologies.core.interfaces.connector;
-using welvanix.technologies.core.serializableDataObjects;
 using welvanix.technologies.core.data;
 
 namespace welvanix.technologies.storages.mssql.services
@@ -26,10 +24,10 @@ namespace welvanix.technologies.storages.mssql.services
         private DateTime accessRightCategoryTime = DateTime.MinValue;
         private Dictionary<string, AccessRightCategoryData> accessRightCategoryCache;
 
-        [InjectedService(RunLevel.STORAGE)]
+        [InjectedService(RunLevel.Load)]
         protected ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.STORAGE)]
+        [InjectedService(RunLevel.Load)]
         protected IAccessRightCategoryStorage accessRightCategoryStorage;
 
         protected Dictionary<string, AccessRightCategoryData> GetAccessRightCategories()

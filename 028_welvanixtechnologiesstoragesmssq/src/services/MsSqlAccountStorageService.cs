@@ -28,11 +28,11 @@ namespace welvanix.technologies.storages.mssql.services
 {
     public sealed class MsSqlAccountStorageService : MsSqlTechnologiesBaseStorageService, IAccountStorage, IFeature
     {
-        [InjectedService(runLevel: RunLevel.Standard)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private INotification notification = default;
-        [InjectedService(runLevel: RunLevel.Standard)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private IClaimCache claimCache = default;
-        [InjectedService(runLevel: RunLevel.Standard)]
+        [InjectedService(runLevel: RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry = default;
 
         /// <summary>
@@ -204,14 +204,14 @@ namespace welvanix.technologies.storages.mssql.services
             {
                 accounts.Add(new AccountData()
                 {
-                    AccountReferences = [wkn.Pattern.ToAccountReference((int)AccountReferenceTypeOs.Sid)],
+                    AccountReferences = [wkn.Pattern.ToAccountReference(AccountReferenceTypes.SidType)],
                     IsActive = true,
                     WellKnownName = wkn.Name
                 });
             }
             // Read time 0 (UTC) places these accounts ahead of every real scan read time. Only the
             // SID type is passed as unique, so uniqueness is checked on SIDs alone.
-            AddAccounts(new DateTime(0, DateTimeKind.Utc), [.. accounts], [(int)AccountReferenceTypeOs.Sid]);
+            AddAccounts(new DateTime(0, DateTimeKind.Utc), [.. accounts], [AccountReferenceTypes.SidType]);
 
             var accountReferences = new List<InputAccountReferenceData>();
             foreach (var wkn in WellKnownAccountReferences.WellKnownSids.Where(wkn => wkn.IsGlobal))
@@ -220,7 +220,7 @@ namespace welvanix.technologies.storages.mssql.services
                 {
                     Reference = wkn.Pattern,
                     ClaimId = 0,
-                    Type = (int)AccountReferenceTypeOs.Sid,
+                    Type = AccountReferenceTypes.SidType,
                     Hash = [42]
                 });
             }
@@ -617,8 +617,8 @@ namespace welvanix.technologies.storages.mssql.services
             // Processor kind 1 is the plain account query. Member queries use 2 and member-of
             // queries use 3. Reference literals are embedded as 0x-prefixed hex of their hash.
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 1,
-                getAccountReferenceDataHex: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
-            var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "A.[_name] DESC" : "A.[_name] ASC";
+                accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
+            var directionSql = storageQuery.Sorting?.Direction == 1 ? "A.[_name] DESC" : "A.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
             AccountData[] accounts;
@@ -671,8 +671,8 @@ namespace welvanix.technologies.storages.mssql.services
         public int QueryMemberAccounts(DateTime readTime, int groupAccountId, StorageQueryData storageQuery, Guid queryId)
         {
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 2,
-                getAccountReferenceDataHex: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
-            var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "RA.[_name] DESC" : "RA.[_name] ASC";
+                accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
+            var directionSql = storageQuery.Sorting?.Direction == 1 ? "RA.[_name] DESC" : "RA.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
             AccountData[] accounts;
@@ -722,8 +722,8 @@ namespace welvanix.technologies.storages.mssql.services
         public int QueryMemberOfAccounts(DateTime readTime, int memberAccountId, StorageQueryData storageQuery, Guid queryId)
         {
             var processor = new MsSqlAccountQueryProcessor(objectSerializer, 3,
-                getAccountReferenceDataHex: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
-            var directionSql = storageQuery.Sorting?.Direction == QueryDirection.Descending ? "RA.[_name] DESC" : "RA.[_name] ASC";
+                accountReferenceValueConverter: (accountReference) => $"0x{GetAccountReferenceHash(accountReference).ToHexString()}");
+            var directionSql = storageQuery.Sorting?.Direction == 1 ? "RA.[_name] DESC" : "RA.[_name] ASC";
             var msSqlAccountQueryResult = (MsSqlAccountQueryResult)processor.ProcessQuery(storageQuery.Query);
             int count;
             AccountData[] accounts;

@@ -4,9 +4,13 @@ using System.Linq;
 using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.io;
+using welvanix.technologies.core.data.scanner;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.licenses;
 using welvanix.technologies.core.data.analyzer;
+using welvanix.technologies.core.data.modification;
+using welvanix.core.framework.data.security;
+using welvanix.core.framework.extensions;
 
 namespace welvanix.technologies.core.analyzers.acl
 {
@@ -32,10 +36,10 @@ namespace welvanix.technologies.core.analyzers.acl
 
         private DateTime enableDocumentOwnerTime = DateTime.MinValue;
 
-        [InjectedService(RunLevel.Application)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null!;
 
-        [InjectedService(RunLevel.Application)]
+        [InjectedService(RunLevel.Load)]
         private ILicenseStorage licenseStorage = null!;
 
         public override string AnalyzerId => Id;

@@ -14,6 +14,7 @@ using welvanix.core.framework.services.tasks.taskPipeline;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.services.accounts
 {
@@ -37,28 +38,28 @@ namespace welvanix.technologies.core.services.accounts
         /// Service injected upon instantiation.
         /// Used to set the current time.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null;
 
         /// <summary>
         /// Service injected upon instantiation.
         /// Used to interact with the system configuration storage.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage = null;
 
         /// <summary>
         /// Service injected upon instantiation.
         /// Used to access claims in cache.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache = null;
 
         /// <summary>
         /// Service injected upon instantiation.
         /// Gets TechnologyConnectors.
         /// </summary>
-        [InjectedService(RunLevel.Normal)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry registry = null;
 
         /// <summary>
@@ -152,7 +153,7 @@ namespace welvanix.technologies.core.services.accounts
             if (systemEntryPoint == null)
             {
                 // Try get claim id and system entry point from claims.
-                var claimId = claimCache.GetClaimId(uri.ToAccountReference());
+                var claimId = claimCache.GetClaimId(uri.ToAccountReference(AccountReferenceTypes.NameType));
                 // Only positive claim ids lead to a lookup in the claim mapping.
                 if (claimId > 0)
                 {
@@ -217,7 +218,7 @@ namespace welvanix.technologies.core.services.accounts
                             {
                                 Query = new QueryData
                                 {
-                                    Operation = welvanix.core.framework.constants.QueryOperation.Constant,
+                                    Operation = QueryData.ConstantOperation,
                                     ConstantValue = true
                                 }
                             }, queryId));

@@ -27,7 +27,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The technology connector registry.
         /// </value>
-        [InjectedService(RunLevel.Immediately)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The system storage.
         /// </value>
-        [InjectedService(RunLevel.Immediately)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage;
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The resource scan storage.
         /// </value>
-        [InjectedService(RunLevel.Immediately)]
+        [InjectedService(RunLevel.Load)]
         private IResourceScanStorage resourceScanStorage;
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The resource storage.
         /// </value>
-        [InjectedService(RunLevel.Immediately)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage resourceStorage;
         #endregion
 
@@ -70,7 +70,7 @@ namespace welvanix.technologies.core.services.scan
             base.OnTaskExecuting(taskConfiguration, parameter);
             // A rescan is limited only when OnlyIfModified is set and an earlier scan id is given.
             // Otherwise the entry points are left as they are.
-            if ((parameter.ScanMode & SystemScanMode.OnlyIfModified) == SystemScanMode.OnlyIfModified && parameter.OriginalScanId > 0)
+            if ((parameter.ScanMode & 2 /* only if modified */) == 2 && parameter.OriginalScanId > 0)
             {
                 parameter.RelativeSystemEntryPoints = this.calculateRescanRelativeSystemEntryPoints(parameter.OriginalScanId);
                 taskConfiguration.Parameter = parameter;

@@ -16,6 +16,8 @@ using welvanix.core.framework.extensions;
 using welvanix.technologies.core.constants;
 using welvanix.core.framework.services.logging;
 using welvanix.core.framework.interfaces.logging;
+using welvanix.core.framework.constants.tasks;
+using welvanix.core.framework.constants.security;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -49,7 +51,7 @@ namespace welvanix.technologies.core.tasks.scanner
             TaskResultData taskResult, AccountScanTaskResult resultValue)
         {
             //  NOTE: Wait for the resource scan children to finish, before actually evaluating accounts...
-            if (taskResult.TaskState != (int)TaskState.Finished) return Array.Empty<TaskConfigurationData>();
+            if (taskResult.TaskState != TaskStates.Succeeded) return Array.Empty<TaskConfigurationData>();
 
             //  NOTE: We must not generate chunk tasks again, if we get called a second time with "taskResult.TaskState" being set to Finished...
             if (configurationParameter.AccountReferences != null) return Array.Empty<TaskConfigurationData>();
@@ -87,7 +89,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 resources.Select(ro => ro.SystemEntryPointId).Distinct().ToArray()).Where(SystemIsNotM365)
                 .ToDictionary(sep => sep.Id, sep => sep);
             bool SystemIsNotM365(SystemEntryPointData entryPoint)
-                => entryPoint.TechnologyId != (int)TechnologyId.Microsoft365 && entryPoint.TechnologyId != (int)TechnologyId.Azure;
+                => entryPoint.TechnologyId != (int)TechnologyIds.Teams && entryPoint.TechnologyId != (int)TechnologyIds.EntraId;
 
             //  NOTE: Here we build up hash sets of account references in order to deduplicate redundands per claim cluster...
             var accountReferenceGraph = new Dictionary<int, Dictionary<int, HashSet<AccountReferenceData>>>();
@@ -106,20 +108,20 @@ namespace welvanix.technologies.core.tasks.scanner
             foreach (var entryPointAccountReferences in resourceScanAccountReferences)
                 foreach (var scanAccountReference in entryPointAccountReferences.Value)
                     if (!wellKnownAccountDetector.IsGlobalWellKnownAccount(scanAccountReference) ||
-                        !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[(int)WellKnownSid.BuildInAdministrators].Pattern)
-                        && !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[(int)WellKnownSid.DomainAdministrators].Pattern))
+                        !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[56 /* S-1-5-32-544 */].Pattern)
+                        && !scanAccountReference.Id.Equals(WellKnownAccountReferences.WellKnownSids[39 /* domain admins */].Pattern))
                     {
                         // A claim id of 0 means the reference has no resolved claim.
                         var claimId = scanAccountReference.ClaimId;
                         //  NOTE: For special accounts (like ADMINISTRATOR) as well as unknown group accounts (like RA group) we must try to resolve a claim id, if not available...
 
-                        if (claimId == 0 && (scanAccountReference.Type != (int)EntryType.User || scanAccountReference.Id.Length > 20))
+                        if (claimId == 0 && (scanAccountReference.Type != AccountReferenceTypes.SidType || scanAccountReference.Id.Length > 20))
                         {
                             // Resolution is only tried for non-user entries or ids longer than 20
                             // characters; if no claim account reference comes back, claimId stays
                             // 0.
                             var claimAccountReference = scanAccountReference.ToClaimAccountReference(serviceManager);
-                            if (claimAccountReference != null) claimId = claimCache.AddOrUpdateClaim(claimAccountReference);
+                            if (claimAccountReference != null) claimId = claimCache.AddOrUpdateClaim(claimAccountReference, configurationParameter.SiteId);
                         }
 
                         //  NOTE: We don't care about dependencies between any two claim clusters (because a cluster is just another chunk like treatment)...
@@ -220,8 +222,8 @@ namespace welvanix.technologies.core.tasks.scanner
 
             //  NOTE: We could optimize this a bit by merging it with the creation of the other pipeline variables...
             serviceManager.GetFeature<ITaskPipelineStorage>().CalculatePipelineVariable(configurationParameter.PipelineId, varName,
-                $"new('{nameof(AccountStatisticsData.AccountReferenceCount)}', {accountReferenceCount}," +
-                $"             '{nameof(AccountStatisticsData.ProcessedAccountReferenceCount)}', 0)");
+                $"new('AccountReferenceCount', {accountReferenceCount}," +
+                $"             'ProcessedAccountReferenceCount', 0)");
 
             return subTasks.ToArray();
         }

@@ -20,7 +20,9 @@ using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.interfaces.scan;
-using welvanix.technologies.core.loc.interfaces;
+using welvanix.technologies.core.constants;
+using welvanix.core.framework.constants.tasks;
+using welvanix.technologies.core.services.localization;
 
 namespace welvanix.technologies.core.tasks.scanner
 {
@@ -33,40 +35,40 @@ namespace welvanix.technologies.core.tasks.scanner
     {
         #region private data members
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IResourceScanStorage resourceScanStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultWriteStorage analysisStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IResourceStorage resourceStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ICredentialStorage credentialStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ISystemStorage systemStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IScriptStorage scriptStorage;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IScriptExecution scriptExecution;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
-        [InjectedService(RunLevel.WELVANIX_APPLICATION)]
+        [InjectedService(RunLevel.Load)]
         private IThreadCredentialImpersonation threadCredentialImpersonation;
 
         #endregion
@@ -91,7 +93,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         {
                             // no scan
                             resultValue.IsCreated = false;
-                            result.TaskState = WelvanixTaskState.Failed;
+                            result.TaskState = TaskStates.Failed;
                             return;
                         }
                     }
@@ -117,7 +119,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         resultValue.AnalysisId = analysisStorage.CreateAnalysis(parameter.UserId, parameter.ScanMode == 4 /* = NewResources*/ ? 1 /* = Modifications */ : parameter.ScanMode, new ScanInformationData[] { new ScanInformationData { ScanId = resultValue.ScanId } });
 
                         // more work to do
-                        result.TaskState = WelvanixTaskState.Paused;
+                        result.TaskState = TaskStates.Paused;
                     }
                     else
                     {
@@ -125,7 +127,7 @@ namespace welvanix.technologies.core.tasks.scanner
                         resultValue.IsCreated = false;
 
                         // finished
-                        result.TaskState = WelvanixTaskState.Failed;
+                        result.TaskState = TaskStates.Failed;
                     }
                 }
                 else
@@ -160,14 +162,14 @@ namespace welvanix.technologies.core.tasks.scanner
                             taskPipelineStorage.SetExecutingTaskStatusMessage(
                                 parameter.PipelineId,
                                 parameter.PipelineTaskId,
-                                $"{string.Join(", ", relativeEntryPoints.Select(rep => { var sep = systemStorage.GetSystemEntryPoint(rep.SystemEntryPointId); var technologyConnector = technologyConnectorRegistry.GetTechnologyConnector(sep.TechnologyId); return !technologyConnector.ConfigurationConnector.ValidateUri(sep.Uri) ? sep.Name ?? sep.Uri : technologyConnector.ConfigurationConnector.CombineUri(sep.Uri, rep.RelativeUri); }))}, {currentTime.GetCurrentUtcTime()} {resultValue.TotalScanObjectCount}".ToLanguageString<ServiceLocalization>(s => s.SystemScanTaskExecutorService_FriendlyNames_Template));
+                                TechnologyLanguageStringResourceService.TechnologyAllStatusScannerFinished.ToLanguageString(string.Join(", ", relativeEntryPoints.Select(rep => { var sep = systemStorage.GetSystemEntryPoint(rep.SystemEntryPointId); var technologyConnector = technologyConnectorRegistry.GetTechnologyConnector(sep.TechnologyId); return !technologyConnector.ConfigurationConnector.ValidateUri(sep.Uri) ? sep.Name ?? sep.Uri : technologyConnector.ConfigurationConnector.CombineUri(sep.Uri, rep.RelativeUri); })), currentTime.GetCurrentUtcTime(), resultValue.TotalScanObjectCount));
                         }
                         else
                         {
                             taskPipelineStorage.SetExecutingTaskStatusMessage(
                                 parameter.PipelineId,
                                 parameter.PipelineTaskId,
-                                $"{relativeEntryPoints.Length} selected sources, {currentTime.GetCurrentUtcTime()} {resultValue.TotalScanObjectCount}".ToLanguageString<ServiceLocalization>(s => s.SystemScanTaskExecutorService_FriendlyNames_Template_ManyEntryPoints));
+                                TechnologyLanguageStringResourceService.TechnologyAllStatusScannerFinished.ToLanguageString($"{relativeEntryPoints.Length} selected sources", currentTime.GetCurrentUtcTime(), resultValue.TotalScanObjectCount));
                         }
 
                         // find out how many sites failed their scan
@@ -206,25 +208,25 @@ namespace welvanix.technologies.core.tasks.scanner
                         // which passes a 75 minimum. Requiring a failure first keeps a minimum of
                         // 100 from failing a clean run. Only the first technology that misses its
                         // minimum is logged.
-                        if (countersByTechnology.TryGetValue((int)TechnologyEntryType.ActiveDirectory, out var adCounterData) && adCounterData.FailureCounter > 0 && 
+                        if (countersByTechnology.TryGetValue((int)TechnologyIds.ActiveDirectory, out var adCounterData) && adCounterData.FailureCounter > 0 && 
                             ((adCounterData.SuccessCounter * 100) / (adCounterData.SuccessCounter + adCounterData.FailureCounter)) < activeDirectoryMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for Active Directory entry points was not reached. Counters: Success = {adCounterData.SuccessCounter}, Failure = {adCounterData.FailureCounter}");
                             resultState = 400;
                         }
-                        else if (countersByTechnology.TryGetValue((int)TechnologyEntryType.FileSystem, out var fsCounterData) && fsCounterData.FailureCounter > 0 &&
+                        else if (countersByTechnology.TryGetValue((int)TechnologyIds.FileSystem, out var fsCounterData) && fsCounterData.FailureCounter > 0 &&
                             ((fsCounterData.SuccessCounter * 100) / (fsCounterData.SuccessCounter + fsCounterData.FailureCounter)) < fileSystemMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for File System entry points was not reached. Counters: Success = {fsCounterData.SuccessCounter}, Failure = {fsCounterData.FailureCounter}");
                             resultState = 400;
                         }
-                        else if (countersByTechnology.TryGetValue((int)TechnologyEntryType.WindowsServer, out var wsCounterData) && wsCounterData.FailureCounter > 0 &&
+                        else if (countersByTechnology.TryGetValue((int)TechnologyIds.WindowsLocalUserManager, out var wsCounterData) && wsCounterData.FailureCounter > 0 &&
                             ((wsCounterData.SuccessCounter * 100) / (wsCounterData.SuccessCounter + wsCounterData.FailureCounter)) < windowsServerMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for Windows Server entry points was not reached. Counters: Success = {wsCounterData.SuccessCounter}, Failure = {wsCounterData.FailureCounter}");
                             resultState = 400;
                         }
-                        else if (countersByTechnology.TryGetValue((int)TechnologyEntryType.M365EntraId, out var m365CounterData) && m365CounterData.FailureCounter > 0 &&
+                        else if (countersByTechnology.TryGetValue((int)TechnologyIds.EntraId, out var m365CounterData) && m365CounterData.FailureCounter > 0 &&
                             ((m365CounterData.SuccessCounter * 100) / (m365CounterData.SuccessCounter + m365CounterData.FailureCounter)) < m365EntraIDMinSuccessMinimum)
                         {
                             LogError($"Scan {resultValue.ScanId} failed, because the configured minimum percentage for M365 EntraID entry points was not reached. Counters: Success = {m365CounterData.SuccessCounter}, Failure = {m365CounterData.FailureCounter}");
@@ -244,7 +246,7 @@ namespace welvanix.technologies.core.tasks.scanner
                     }
 
                     // finished
-                    result.TaskState = WelvanixTaskState.Done;
+                    result.TaskState = TaskStates.Succeeded;
                 }
             }
             catch (Exception e)
@@ -255,7 +257,7 @@ namespace welvanix.technologies.core.tasks.scanner
                 resultValue.TaskResultExecutionState = 400;
 
                 // finished
-                result.TaskState = WelvanixTaskState.Done;
+                result.TaskState = TaskStates.Succeeded;
             }
         }
 
