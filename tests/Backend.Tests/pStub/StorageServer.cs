@@ -9,20 +9,19 @@ using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.services;
-using welvanix.core.framework.plugins.tasks;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.communication.messageBus;
 using welvanix.core.framework.services.maintenance;
 using welvanix.core.framework.services.tasks;
 using welvanix.core.framework.services.tasks.taskScheduler;
-using welvanix.storages.inMemory.plugins;
+using welvanix.core.framework.services.program;
 using Xunit;
 
 namespace Backend.Tests.pStub
 {
     /// <summary>
-    /// The storage service's own services (as its Program lists them, less the program, health and control services that need a running program) joined by the storage plugins in rank order, as
-    /// MainProgram joins them; and a second service manager that reaches the storages over the in-memory bus.
+    /// The storage service's own services (as its Program lists them, less the program, health and control services that need a running program) joined by the storage plugins beside the tests (the
+    /// stand-in's among them), as MainProgram finds and joins them; and a second service manager that reaches the storages over the in-memory bus.
     /// </summary>
     [CollectionDefinition(nameof(StorageServer), DisableParallelization = true)]
     public sealed class StorageServer : MessageBusRegistrationService
@@ -39,11 +38,11 @@ namespace Backend.Tests.pStub
             services.AddRange(FrameworkServiceClusters.CommunicationServices);
             services.AddRange(FrameworkServiceClusters.TimeServices);
             services.AddRange(new IFeature[] { new MaintenanceService(), new TaskWorkflowRegistryService(), new TaskEventHandlerRegistryService() });
-            foreach (var plugin in services.OfType<IStoragePlugin>().Concat(plugins).Concat(new IStoragePlugin[] { new TaskPipelineStoragePlugin(), new InMemoryStoragePlugin() })
-                         .OrderBy(plugin => plugin.InitializationRank).ToArray())
+            foreach (var plugin in MainProgram<IStoragePlugin>.FindPlugins(services, Path.GetDirectoryName(typeof(StorageServer).Assembly.Location)))
                 services.AddRange(plugin.GetPluginServices(services));
             var server = new ServiceManager(services.ToArray());
-            Assert.True(server.RunServices(RunLevel.Run));
+            var ok = server.RunServices(RunLevel.Run);
+            Assert.True(ok, string.Join("\n", server.GetFeature<welvanix.core.framework.interfaces.logging.IUnhandledLogEntriesCollector>(true).UnhandledLogEntries.Select(e => e.LogLevel + " " + e.Source + ": " + e.Message)));
             return server;
         }
 

@@ -2,10 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using welvanix.core.framework.attributes;
-using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.configuration;
-using welvanix.core.framework.interfaces.serialization;
 
 namespace welvanix.storages.inMemory.services
 {
@@ -16,8 +13,6 @@ namespace welvanix.storages.inMemory.services
     public sealed class InMemoryConfigurationStorageService : InMemoryStorageService, IConfigurationStorage
     {
         private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
-        [InjectedService(RunLevel.Load)] private IObjectSerializer objectSerializer;
 
         protected override string[] ServiceNames => new[] { "welvanix.services.storage.configuration" };
 

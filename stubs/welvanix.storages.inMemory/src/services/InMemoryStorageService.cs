@@ -3,6 +3,7 @@ using welvanix.core.framework.attributes;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.environment;
+using welvanix.core.framework.interfaces.serialization;
 using welvanix.core.framework.interfaces.uniqueIds;
 using welvanix.core.framework.services;
 
@@ -17,13 +18,17 @@ namespace welvanix.storages.inMemory.services
 
         [InjectedService(RunLevel.Load)] protected INotification notification;
         [InjectedService(RunLevel.Load)] protected ICurrentTime currentTime;
+        [InjectedService(RunLevel.Load)] protected IObjectSerializer objectSerializer;
         [InjectedService(RunLevel.Load)] private IRpcFeatureRegistration rpcFeatureRegistration;
-        [InjectedService(RunLevel.Startup)] private IUniqueIdProvider uniqueIdProvider;
+        [InjectedService(RunLevel.Startup)] protected IUniqueIdProvider uniqueIdProvider;
 
         protected abstract string[] ServiceNames { get; }
 
         /// <summary>The next id of the context, from the project's unique-id services (in place of an identity column).</summary>
         protected long NextId(string contextId) => uniqueIdProvider.GetNextId(contextId, 100);
+
+        /// <summary>A copy through the serializer, as a database hands out what it stored and keeps what it was given.</summary>
+        protected T Copy<T>(T value) => objectSerializer.Deserialize<T>(objectSerializer.Serialize(value));
 
         protected override void Load()
         {
