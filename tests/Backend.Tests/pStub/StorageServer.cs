@@ -29,7 +29,7 @@ namespace Backend.Tests.pStub
         public const string Configuration = "{\"messageBusType\":\"inMemory\"}";
 
         /// <summary>Runs on a fresh in-memory bus: the shared one stops with the service manager that started it.</summary>
-        internal static ServiceManager Run(string folder, params IStoragePlugin[] plugins)
+        internal static ServiceManager Run(string folder)
         {
             inMemoryMessageBusBroker = null;
             File.WriteAllText(Path.Combine(folder, "CARO.test.config.json"), Configuration);
@@ -38,9 +38,12 @@ namespace Backend.Tests.pStub
             services.AddRange(FrameworkServiceClusters.CommunicationServices);
             services.AddRange(FrameworkServiceClusters.TimeServices);
             services.AddRange(new IFeature[] { new MaintenanceService(), new TaskWorkflowRegistryService(), new TaskEventHandlerRegistryService() });
-            foreach (var plugin in MainProgram<IStoragePlugin>.FindPlugins(services, Path.GetDirectoryName(typeof(StorageServer).Assembly.Location)))
+            var plugins = MainProgram<IStoragePlugin>.FindPlugins(services, Path.GetDirectoryName(typeof(StorageServer).Assembly.Location));
+            foreach (var plugin in plugins)
                 services.AddRange(plugin.GetPluginServices(services));
             var server = new ServiceManager(services.ToArray());
+            foreach (var plugin in plugins)
+                plugin.RegisterExternalResources(server);
             var ok = server.RunServices(RunLevel.Run);
             Assert.True(ok, string.Join("\n", server.GetFeature<welvanix.core.framework.interfaces.logging.IUnhandledLogEntriesCollector>(true).UnhandledLogEntries.Select(e => e.LogLevel + " " + e.Source + ": " + e.Message)));
             return server;

@@ -1,10 +1,12 @@
 // Stand-in for SQL Server: the storage plugin that serves the storages from memory when no SQL Server is configured,
-// in place of the MS-SQL storage plugins of parts 019, 028 and 029.
+// in place of the MS-SQL storage plugins of parts 019, 028 and 029 (the licence storage is none of them).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.database;
+using welvanix.core.framework.interfaces.licenses;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.interfaces.tasks;
@@ -16,6 +18,11 @@ using welvanix.core.framework.services.scripting;
 using welvanix.core.framework.services.tasks.taskScheduler;
 using welvanix.core.framework.services.uniqueIds;
 using welvanix.storages.inMemory.services;
+using welvanix.storages.inMemory.services.reports;
+using welvanix.storages.inMemory.services.technologies;
+using welvanix.technologies.core.interfaces.accounts;
+using welvanix.technologies.core.services.accounts;
+using welvanix.technologies.core.services.analysis;
 
 namespace welvanix.storages.inMemory.plugins
 {
@@ -40,6 +47,11 @@ namespace welvanix.storages.inMemory.plugins
                 return Array.Empty<Service>();
 
             var claimStorage = new InMemoryClaimStorageService();
+            var accountStorage = new InMemoryAccountStorageService();
+            var analysisStorage = new InMemoryAnalysisStorageService();
+            var modificationStorage = new InMemoryModificationStorageService(analysisStorage);
+            var documentationStorage = new InMemoryDocumentationStorageService(modificationStorage);
+            analysisStorage.IsModifyActionFinished = documentationStorage.IsFinished;
             var result = new List<Service>
             {
                 claimStorage,
@@ -52,7 +64,20 @@ namespace welvanix.storages.inMemory.plugins
                 new InMemoryTaskConfigurationStorageService(),
                 new InMemoryTaskPipelineStorageService(),
                 new InMemoryUserManagementStorageService(),
-                new InMemoryUserSessionStorageService()
+                new InMemoryUserSessionStorageService(),
+
+                new InMemorySystemStorageService(),
+                new InMemoryTechnologyStorageService(),
+                new InMemoryAccessRightCategoryStorageService(),
+                new InMemoryReviewSystemStorageService(),
+                new InMemoryAnalyzerStorageService(),
+                new InMemoryResourceStorageService(),
+                accountStorage,
+                new AccountStorageService(accountStorage, true),
+                analysisStorage,
+                modificationStorage,
+                documentationStorage,
+                new InMemoryReportStorageService()
             };
 
             var features = new HashSet<Type>(result.SelectMany(service => service.GetImplementedFeatures()).Where(type => type != typeof(IService)));
@@ -65,11 +90,16 @@ namespace welvanix.storages.inMemory.plugins
                 result.Add(new UniqueIdProviderService());
             if (!services.Any(service => service is IExecutionPlan))
                 result.Add(new ExecutionPlanService());
+            if (!services.Any(service => service is IAccountCache))
+                result.AddRange(new Service[] { new AccountCacheService(), new AccountReferenceResolverService(), new NameToSidAccountReferenceTypeResolverService() });
             return result.ToArray();
         }
 
+        /// <summary>The modification storage reads the licence's cap from the licence storage, which another program serves.</summary>
         public void RegisterExternalResources(ServiceManager serviceManager)
         {
+            if (!IsSqlServerConfigured && serviceManager.GetFeature<ILicenseStorage>(false, true) == null)
+                serviceManager.GetFeature<IRpcExternalReferenceRegistration>(true).RegisterExternalFeatureReference<ILicenseStorage>("welvanix.services.storage.license");
         }
     }
 }
