@@ -33,7 +33,7 @@ namespace welvanix.storages.inMemory.services.technologies
         private readonly Dictionary<int, Modification> modifications = new Dictionary<int, Modification>();
         private readonly InMemoryAnalysisStorageService analysisStorage;
 
-        [InjectedService(RunLevel.Load)] private ILicenseStorage licenseStorage;
+        [InjectedService(RunLevel.Activate)] private ILicenseStorage licenseStorage;
 
         public InMemoryModificationStorageService(InMemoryAnalysisStorageService analysisStorage) => this.analysisStorage = analysisStorage;
 

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Collections.Generic;
+using welvanix.core.framework.constants.services;
+using welvanix.core.framework.data.query;
+using welvanix.core.framework.extensions;
+using welvanix.technologies.core.data.configuration;
+using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.interfaces.configuration;
+using welvanix.technologies.core.interfaces.scan;
+using Xunit;
+
+namespace Backend.Tests.pStub
+{
+    [Collection(nameof(StorageServer))]
+    public class TechnologyStorageTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "store-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose() => Directory.Delete(folder, true);
+
+        [Fact]
+        public void ScanStoresItsResourcesWhenClosedAndAQueryFiltersAndPagesThem()
+        {
+            var server = StorageServer.Run(folder);
+            var client = StorageServer.Client(folder, references => references
+                .RegisterExternalFeatureReference<ISystemStorage>("welvanix.technologies.systemStorage")
+                .RegisterExternalFeatureReference<IResourceScanStorage>("welvanix.resource.scanStorage")
+                .RegisterExternalFeatureReference<IResourceStorage>("welvanix.resource.storage"));
+            var systems = client.GetFeature<ISystemStorage>();
+            var scans = client.GetFeature<IResourceScanStorage>();
+            var resources = client.GetFeature<IResourceStorage>();
+
+            var system = systems.AddSystem("fs1", @"\\fs1");
+            var entryPoint = systems.AddSystemEntryPoint(new SystemEntryPointData { SystemId = system.Id, TechnologyId = 2, Uri = @"\\fs1\share", ScanConfiguration = new ScanConfigurationData() });
+            Assert.Equal(@"\\fs1\share", Assert.Single(systems.GetSystemSystemEntryPoints(system.Id)).Uri);
+            var scanId = scans.CreateScan(1, 0, DateTime.UtcNow, new[] { new RelativeSystemEntryPointData { SystemEntryPointId = entryPoint.Id } }, 0);
+
+            scans.EnqueueUnprocessedScanResources(scanId, entryPoint.Id, new[] { new ScanResourceData { Uri = entryPoint.Uri } });
+            var queued = Assert.Single(scans.DequeueUnprocessedScanResources(scanId, 0, entryPoint.Id, 10, 120));
+            Assert.Equal(0, scans.GetUnprocessedScanResourceCount(scanId, 0, entryPoint.Id, 120));
+            scans.DeleteUnprocessedScanResources(scanId, 0, entryPoint.Id, new[] { queued.Id });
+
+            var collection = new ResourceCollectionData();
+            ResourceData resource(int id, int parentId, string name, int type) => new ResourceData { ResourceId = id, ParentResourceId = parentId, Name = name, Uri = @"\\fs1\share" + (parentId > 0 ? @"\" + name : ""), ObjectType = type, SystemEntryPointId = entryPoint.Id, ScanId = scanId, TechnologyId = 2 };
+            collection.AddResources(new[] { resource(1, 0, "share", ObjectTypes.FileSystemDirectory), resource(2, 1, "a.txt", ObjectTypes.File), resource(3, 1, "b.txt", ObjectTypes.File), resource(4, 1, "c.doc", ObjectTypes.File) });
+            var writerId = Guid.NewGuid();
+            scans.WriteResources(scanId, writerId, collection);
+            scans.FinishWriterResourceCollections(scanId, writerId);
+            Assert.Equal(0, resources.GetResourceCount(scanId));
+            Assert.Equal(4, scans.CloseScan(Guid.Empty, null, scanId, 0, 1));
+
+            var root = Assert.Single(resources.ReadRootResources(scanId));
+            Assert.Equal((1L, 8L, true), (root.LeftBower, root.RightBower, root.HasContainerChildren));
+            var query = new StorageQueryData
+            {
+                Query = new QueryData { Operation = QueryData.ValueEndsWithOperation, Name = "ResourceUri", Value = ".txt" },
+                Sorting = new SortQueryResultData { Name = "ResourceName", Direction = 1 },
+                Paging = new QueryResultPagingData { StartIndex = 1, Count = 5 }
+            };
+            Assert.Equal(2, resources.GetQueryResourceCount(scanId, query));
+            Assert.Equal(new[] { "a.txt" }, client.ReceiveQueryStorageData<ResourceData>(queryId => resources.QueryResources(scanId, 255, query, queryId)).Select(found => found.Name));
+            Assert.Empty(resources.ReadResources(scanId + 1, new[] { 1 }));
+            Assert.Equal($"Scan {scanId + 1} does not exist.", Assert.Throws<KeyNotFoundException>(() => scans.IncrementScanTaskCount(scanId + 1, 0, entryPoint.Id)).Message);
+            client.RunServices(RunLevel.Terminate);
+            server.RunServices(RunLevel.Terminate);
+        }
+    }
+}
