@@ -20,13 +20,13 @@ namespace welvanix.suite.core.services
     public sealed class ToolAnalysisResultsService
         : Service, IToolAnalysisResults, IFeature
     {
-        [InjectedService(level: RunLevel.Service)]
+        [InjectedService(RunLevel.Load)]
         private IObjectSerializer objectSerializer;
 
-        [InjectedService(level: RunLevel.Signal)]
+        [InjectedService(RunLevel.Load)]
         private ITaskPipelineStorage taskPipelineStorage;
 
-        [InjectedService(level: RunLevel.Signal)]
+        [InjectedService(RunLevel.Load)]
         private IAnalysisResultReadStorage analysisResultReadStorage;
 
         public int[] GetToolScanIds(Guid toolCollectionId)
@@ -120,7 +120,7 @@ namespace welvanix.suite.core.services
             {
                 Query = new QueryData
                 {
-                    Operation = QueryOperation.Equal,
+                    Operation = QueryData.ValueInListOperation,
                     Name = "AnalysisAnalyzerId",
                     Values = analyzerIds,
                 },
@@ -132,7 +132,7 @@ namespace welvanix.suite.core.services
                 Sorting = new SortQueryResultData
                 {
                     Name = "Uri",
-                    Direction = QueryResultSortingDirection.Ascending,
+                    Direction = 0,
                 }
             };
             return queryAnalysisResults(analyzerAnalysisIds, query);

@@ -8,6 +8,7 @@ using welvanix.core.framework.extensions;
 using welvanix.core.framework.services.communication;
 using welvanix.suite.powerShell.commands.baseCommands;
 using welvanix.suite.webApi.data;
+using welvanix.core.framework.services.security.certificates;
 
 namespace welvanix.suite.powerShell.commands.certificateCommands
 {
@@ -39,7 +40,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             // Strips the PEM armor lines starting with "--", the line breaks and the spaces,
             // leaving bare base64 for the certificate bytes.
             var base64publicCert = string.Join(string.Empty,
-                CreateWebApiMethodCall().InvokeResult<string>("certificate", WebApiMethodCall.GET,
+                CreateWebApiMethodCall().InvokeResult<string>("certificate", WebApiMethodCall.Get,
                         new {}, true, null, CaroSession.SkipCertificateCheck).Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(line => !line.StartsWith("--"))
                     .Select(line => line.Replace(" ", string.Empty)).ToArray());
@@ -57,7 +58,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             {
                 // OAEP with SHA-384 padding, so decryption must use the same padding; the variable
                 // is reused to hold the base64 ciphertext.
-                sourceBytes = publicKey.Encrypt(sourceBytes, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA384);
+                sourceBytes = MonoOaepSha384.IsNeeded ? MonoOaepSha384.Encrypt(publicKey, sourceBytes) : publicKey.Encrypt(sourceBytes, System.Security.Cryptography.RSAEncryptionPadding.OaepSHA384);
                 unsecuredPassword = Convert.ToBase64String(sourceBytes);
             }
 
@@ -70,7 +71,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             };
 
             var data = CreateWebApiMethodCall()
-                .InvokeResult<int>("credentials", WebApiMethodCall.PUT,
+                .InvokeResult<int>("credentials", WebApiMethodCall.Put,
                     new { SessionId = CaroSession.UserToken.Session.SessionId }, true, defintion, CaroSession.SkipCertificateCheck);
 
             WriteObject(data);
