@@ -21,11 +21,12 @@ namespace welvanix.storages.inMemory.services
 
         protected override string[] ServiceNames { get; } = { "welvanix.services.tasks.storage.taskPipeline" };
 
-        protected override void Startup()
+        /// <summary>The storage is made before the RPC names are registered, so no call finds it missing.</summary>
+        protected override void Load()
         {
-            base.Startup();
             storage = new TaskPipelineStorage(ServiceManager, () => pipelines.Values.ToArray(), id => pipelines.TryGetValue(id, out var pipeline) ? pipeline : null,
                 (id, pipeline) => pipelines[id] = pipeline, (id, pipeline) => pipelines[id] = pipeline, id => pipelines.TryRemove(id, out _));
+            base.Load();
         }
 
         public void CreateTaskPipeline(TaskPipelineDefinitionData taskPipelineDefinition, string stateNotificationMessage, TaskPipelineStateData state, TaskScheduleData pipelineSchedule) =>
