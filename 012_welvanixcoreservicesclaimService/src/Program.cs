@@ -12,6 +12,7 @@ using welvanix.core.framework.services.notificationDestinations;
 using welvanix.core.framework.services.program;
 using welvanix.core.framework.services.system;
 using System.Collections.Generic;
+using welvanix.core.framework.services.security.impersonation;
 
 namespace welvanix.core.services.claimServices
 {
@@ -47,6 +48,7 @@ namespace welvanix.core.services.claimServices
 			services.Add(new SystemHealthClientService(512));
 			services.Add(new SystemControlService(512));
 			services.Add(new ClaimCacheService());
+			services.Add(new ThreadCredentialImpersonationService());
 			services.Add(new ScriptNotificationDestinationService());
 
 			// The RPC registration is looked up from the list built so far, so it must come after

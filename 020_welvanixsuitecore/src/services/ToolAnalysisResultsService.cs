@@ -23,7 +23,7 @@ namespace welvanix.suite.core.services
         [InjectedService(RunLevel.Load)]
         private IObjectSerializer objectSerializer;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Run)]
         private ITaskPipelineStorage taskPipelineStorage;
 
         [InjectedService(RunLevel.Load)]

@@ -28,7 +28,7 @@ namespace welvanix.technologies.core.services.accounts
 	{
 		[InjectedService(RunLevel.Load)]
 		private IExpressionEvaluator expressionEvaluator;
-		[InjectedService(RunLevel.Load)]
+		[InjectedService(RunLevel.Run)]
 		private IResourceStorage resourceStorage;
 		[InjectedService(RunLevel.Load)]
 		private IAccountReferenceResolver accountReferenceResolver;
