@@ -26,7 +26,7 @@ namespace welvanix.suite.core.services
         [InjectedService(RunLevel.Run)]
         private ITaskPipelineStorage taskPipelineStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalysisResultReadStorage analysisResultReadStorage;
 
         public int[] GetToolScanIds(Guid toolCollectionId)

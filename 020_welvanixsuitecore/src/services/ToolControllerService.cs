@@ -786,13 +786,13 @@ namespace welvanix.suite.core.services
 		[InjectedService(RunLevel.Load)]
 		private INotification notification = null;
 
-		[InjectedService(RunLevel.Load)]
+		[InjectedService(RunLevel.Startup)]
 		private ITaskConfigurationStorage taskConfigurationStorage = null;
 
 		[InjectedService(RunLevel.Load)]
 		private IToolManager toolManager = null;
 
-		[InjectedService(RunLevel.Load)]
+		[InjectedService(RunLevel.Startup)]
 		private ILicenseStorage licenseStorage = null;
 
 		[InjectedService(RunLevel.Load)]

@@ -14,7 +14,7 @@ namespace welvanix.technologies.activeDirectory.plugins;
 /// </summary>
 public sealed class ActiveDirectoryControllerPlugin : Service, IControllerPlugin
 {
-	[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
+	[InjectedService(welvanix.core.framework.constants.services.RunLevel.Startup)]
 	private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
 	public int InitializationRank => 10000;

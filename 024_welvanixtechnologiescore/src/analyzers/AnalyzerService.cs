@@ -20,7 +20,7 @@ namespace welvanix.technologies.core.analyzers
         [InjectedService(RunLevel.Load)]
         protected IObjectSerializer objectSerializer;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         public abstract string AnalyzerId { get; }

@@ -94,7 +94,7 @@ namespace welvanix.technologies.fileSystem.services
         /// <summary>
         /// Registry of the technology connectors.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>

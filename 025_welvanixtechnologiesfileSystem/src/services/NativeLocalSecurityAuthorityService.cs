@@ -38,7 +38,7 @@ namespace welvanix.technologies.fileSystem.services
         /// <summary>
         /// The well-known account detection object
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IWellKnownAccountDetector wellKnownAccountDetector;
         /// <summary>
         /// The domain collection

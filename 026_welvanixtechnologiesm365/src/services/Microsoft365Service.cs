@@ -18,7 +18,7 @@ public sealed class Microsoft365Service : Service, IMicrosoft365
     public const string ServiceName = "welvanix.m365.service";
     [InjectedService(RunLevel.Load)]
     private ICertificates certificates;
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ICredentialStorage credentialStorage;
 
     private readonly Dictionary<string, EntraIdResourceService> resourceServices = new();

@@ -24,10 +24,10 @@ namespace welvanix.technologies.storages.mssql.services
         private DateTime accessRightCategoryTime = DateTime.MinValue;
         private Dictionary<string, AccessRightCategoryData> accessRightCategoryCache;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected IAccessRightCategoryStorage accessRightCategoryStorage;
 
         protected Dictionary<string, AccessRightCategoryData> GetAccessRightCategories()

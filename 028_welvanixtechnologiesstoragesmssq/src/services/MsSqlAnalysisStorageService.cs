@@ -45,7 +45,7 @@ namespace welvanix.technologies.storages.mssql.services
         #endregion
 
         #region IInitialization Implementation
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerStorage _analyzerStorage=null;
         [InjectedService(RunLevel.Load)]
         private IStatisticsCalculator _statisticsCalculator=null;

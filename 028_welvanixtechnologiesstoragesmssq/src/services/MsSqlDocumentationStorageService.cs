@@ -30,7 +30,7 @@ namespace welvanix.technologies.storages.mssql.services
 	/// </summary>
 	public sealed class MsSqlDocumentationStorageService : MsSqlModifyActionTechnologyStorageService, IDocumentationReadStorage, IDocumentationWriteStorage
 	{
-		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]
+		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Startup)]
 		IAnalyzerStorage analyzerStorage;
 
 		[InjectedService(welvanix.core.framework.constants.services.RunLevel.Load)]

@@ -38,10 +38,10 @@ namespace welvanix.technologies.storages.mssql.services
         [InjectedService(RunLevel.Load)]
         INotification notification;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         ILicenseStorage licenseStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         IAnalysisResultReadStorage analysisResultReadStorage;
 
         #endregion

@@ -233,13 +233,13 @@ public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechno
     /// <summary>
     /// The task pipeline storage service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ITaskPipelineStorage taskPipelineStorage;
 
     /// <summary>
     /// The system storage service instance that gets injected by the service manager
     /// </summary>
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ISystemStorage systemStorage;
 
     /// <summary>

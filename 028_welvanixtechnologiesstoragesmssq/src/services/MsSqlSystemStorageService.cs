@@ -25,7 +25,7 @@ namespace welvanix.technologies.storages.mssql.services
         /// Resolved at service initialization; entry point writes fall back to disallowing multiple
         /// entry points while it is null.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry = null;
 
 

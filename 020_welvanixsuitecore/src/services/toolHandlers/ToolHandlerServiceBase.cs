@@ -59,7 +59,7 @@ namespace welvanix.suite.core.services.toolHandlers
         protected ICommandLine commandLine;
         [InjectedService(RunLevel.Load)]
         protected ILanguageStrings languageStrings;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected ICredentialStorage credentialStorage;
         [InjectedService(RunLevel.Load)]
         protected ICertificates certificates;
@@ -70,9 +70,9 @@ namespace welvanix.suite.core.services.toolHandlers
 
         [InjectedService(RunLevel.Load)]
         protected IAccountCache accountCache;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected IAccountStorage accountStorage;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected IResourceStorage resourceStorage;
         [InjectedService(RunLevel.Load)]
         protected IAccountReferenceUtility accountReferenceUtility;
@@ -85,11 +85,11 @@ namespace welvanix.suite.core.services.toolHandlers
         [InjectedService(RunLevel.Load)]
         protected ICurrentTime currentTime;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected ISystemStorage systemStorage;
         [InjectedService(RunLevel.Load)]
         protected IClaimCache claimCache;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>

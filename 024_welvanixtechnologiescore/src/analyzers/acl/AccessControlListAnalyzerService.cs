@@ -25,7 +25,7 @@ namespace welvanix.technologies.core.analyzers.acl
     public abstract class AccessControlListAnalyzerService<TAnalyzerConfigurationData> : AnalyzerService, IAccessControlListAnalyzer
     {
         #region Private fields
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected IAccessRightCategoryStorage accessRightCategoryStorage;
         #endregion
 

@@ -22,10 +22,10 @@ namespace welvanix.technologies.core.analyzers.acl
     {
         protected override string AnalyzerId => MinimumAccountAccessRightAnalyzerService.Id;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAccessRightCategoryStorage accessRightCategoryStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         protected override MinimumAccountAccessRightAnalyzerConfigurationData PrepareAnalyzerConfiguration(MinimumAccountAccessRightAnalyzerConfigurationData analyzerConfiguration)

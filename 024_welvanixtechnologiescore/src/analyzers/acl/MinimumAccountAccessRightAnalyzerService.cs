@@ -30,7 +30,7 @@ namespace welvanix.technologies.core.analyzers.acl
 
         public override bool RequireParentAcl => false;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceStorage resourceStorage;
 
         protected override AnalyzerResultData[] AnalyzeAccessControlList(DateTime scanStartTime, MinimumAccountAccessRightAnalyzerConfigurationData analyzerConfiguration, int parentId, AccessControlListData parentAcl, AccessControlListData acl, List<AnalyzerResultData> existingAnalyzerResults)

@@ -39,7 +39,7 @@ namespace welvanix.technologies.core.analyzers.acl
         [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null!;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ILicenseStorage licenseStorage = null!;
 
         public override string AnalyzerId => Id;

@@ -39,15 +39,15 @@ namespace welvanix.technologies.core.analyzers.resource
         private ICurrentTime currentTime;
         [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceStorage resourceStorage;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAccountStorage accountStorage;
         [InjectedService(RunLevel.Load)]
         private IExpressionEvaluator expressionEvaluator;
         [InjectedService(RunLevel.Load)]
         private IAccountReferenceResolver accountReferenceResolver;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage taskPipelineStorage;
         #endregion
 

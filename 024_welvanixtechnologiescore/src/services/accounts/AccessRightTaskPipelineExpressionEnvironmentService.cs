@@ -27,14 +27,14 @@ namespace welvanix.technologies.core.services.accounts
         /// Service injected upon instantiation.
         /// Used to retrieve access right categories from storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAccessRightCategoryStorage storage = null;
 
         /// <summary>
         /// Service injected upon instantiation.
         /// Used to retrieve TechnologyConnectors.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry registry = null;
 
         /// <summary>

@@ -28,7 +28,7 @@ public sealed class AccountCacheService : Service, IAccountCache
 	[InjectedService(RunLevel.Register)]
 	private INotification notification; 
 	
-	[InjectedService(RunLevel.Load)]
+	[InjectedService(RunLevel.Startup)]
 	private IAccountStorage accountStorage; 
 	
 	private readonly ConcurrentDictionary<string, int> accountReferenceIds = new(); 

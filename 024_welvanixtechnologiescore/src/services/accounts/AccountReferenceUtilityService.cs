@@ -34,7 +34,7 @@ namespace welvanix.technologies.core.services.accounts
 		private IAccountReferenceResolver accountReferenceResolver;
 		[InjectedService(RunLevel.Load)]
 		private IWellKnownAccountDetector wellKnownAccountDetector;
-		[InjectedService(RunLevel.Load)]
+		[InjectedService(RunLevel.Startup)]
 		private IAccountStorage accountStorage;
 		[InjectedService(RunLevel.Load)]
 		private IAccountCache accountCache;

@@ -45,7 +45,7 @@ namespace welvanix.technologies.core.services.accounts
         /// Service injected upon instantiation.
         /// Used to interact with the system configuration storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ISystemStorage systemStorage = null;
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace welvanix.technologies.core.services.accounts
         /// Service injected upon instantiation.
         /// Gets TechnologyConnectors.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry registry = null;
 
         /// <summary>

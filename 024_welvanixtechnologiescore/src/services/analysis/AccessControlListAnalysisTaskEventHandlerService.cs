@@ -20,7 +20,7 @@ namespace welvanix.technologies.core.services.analysis
     {
         #region Private & Protected Fields
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalysisResultWriteStorage analysisResultStorage;
 
         #endregion

@@ -22,10 +22,10 @@ namespace welvanix.technologies.core.services.analysis
     {
         #region Private & Protected Fields
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalysisResultWriteStorage analysisResultStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerConfigurationHandlerRegistry analyzerConfigurationHandlerRegistry;
 
         #endregion

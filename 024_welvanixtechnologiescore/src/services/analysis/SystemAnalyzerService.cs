@@ -17,7 +17,7 @@ namespace welvanix.technologies.core.services.analysis
         /// <summary>
         /// The service instance for accessing task pipeline storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         protected ITaskPipelineStorage taskPipelineStorage = null;
 
         /// <summary>

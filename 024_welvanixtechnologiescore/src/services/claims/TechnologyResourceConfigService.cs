@@ -47,7 +47,7 @@ namespace welvanix.technologies.core.services.claims
         private ITaskAgentStorage taskAgentStorage;
         [InjectedService(RunLevel.Initialize)]
         private IEnvironment environment;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ICredentialStorage credentialStorage;
         [InjectedService(RunLevel.Load)]
         private INotification notification;

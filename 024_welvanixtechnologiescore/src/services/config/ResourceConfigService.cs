@@ -28,9 +28,9 @@ namespace welvanix.technologies.core.services.config
     {
         #region Private & Protected Fields
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ISystemStorage systemStorage;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ICredentialStorage credentialStorage;
         [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;

@@ -30,19 +30,19 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
     [InjectedService(RunLevel.Load)]
     private IRpcFeatureRegistration rpcFeatureRegistration;
 
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private IModificationStorage modificationStorage;
 
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ISystemStorage systemStorage;
 
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ITaskConfigurationStorage taskConfigurationStorage;
 
     [InjectedService(RunLevel.Load)]
     private ICurrentTime currentTime;
 
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
     /// <summary>

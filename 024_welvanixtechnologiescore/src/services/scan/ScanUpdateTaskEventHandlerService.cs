@@ -27,7 +27,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The technology connector registry.
         /// </value>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The system storage.
         /// </value>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ISystemStorage systemStorage;
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The resource scan storage.
         /// </value>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceScanStorage resourceScanStorage;
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The resource storage.
         /// </value>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceStorage resourceStorage;
         #endregion
 

@@ -39,13 +39,13 @@ namespace welvanix.technologies.core.tasks.analyzer
         [InjectedService(RunLevel.Load)]
         private ICurrentTime currentTime = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage pipelineStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceStorage scanStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalysisResultWriteStorage analysisStorage;
 
         [InjectedService(RunLevel.Load)]

@@ -18,7 +18,7 @@ namespace welvanix.technologies.core.tasks.analyzer
 {
     public sealed class ObjectTreeAnalysisTaskExecutorService : TaskExecutorService<ObjectTreeAnalysisTaskParameter, ObjectTreeAnalysisTaskResult>
     {
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceStorage scanStorage;
 
         public override string TaskTypeId

@@ -36,25 +36,25 @@ namespace welvanix.technologies.core.tasks.analyzer
         /// <summary>
         /// The injected account storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAccountStorage accountStorage;
 
         /// <summary>
         /// The injected resource storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceStorage resourceStorage;
 
         /// <summary>
         /// The injected analysis result write storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalysisResultWriteStorage analysisWriteStorage;
 
         /// <summary>
         /// The injected analyzer registry
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerRegistry analyzerRegistry;
 
         /// <summary>
@@ -72,13 +72,13 @@ namespace welvanix.technologies.core.tasks.analyzer
         /// <summary>
         /// The injected analysis result write storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalysisResultWriteStorage analysisResultWriteStorage;
 
         /// <summary>
         /// The injected task pipeline storage.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage taskPipelineStorage;
 
         /// <summary>

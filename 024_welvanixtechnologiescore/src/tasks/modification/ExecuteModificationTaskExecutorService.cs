@@ -38,25 +38,25 @@ namespace welvanix.technologies.core.tasks.modification
     {
         private readonly Dictionary<Int32, Func<ITechnologyModificationConnector, IDisposable, ModifyActionData, ModifyActionVariablesData, SystemEntryPointData, ModificationInformationData, ModifyResultData[]>> modifyActionExecutors;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ISystemStorage systemStorage = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IModificationStorage modificationStorage = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry = null;
 
         [InjectedService(RunLevel.Load)]
         private IThreadCredentialImpersonation threadImpersonation = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IDocumentationWriteStorage documentationWriteStorage = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IDocumentationReadStorage documentationReadStorage = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage taskPipelineStorage = null;
 
         [InjectedService(RunLevel.Load)]
@@ -65,10 +65,10 @@ namespace welvanix.technologies.core.tasks.modification
         [InjectedService(RunLevel.Load)]
         private IEnvironment environment = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ICredentialStorage credentialStorage = null;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IScriptStorage scriptStorage = null;
 
         [InjectedService(RunLevel.Load)]

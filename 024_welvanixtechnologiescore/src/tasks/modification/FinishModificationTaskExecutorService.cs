@@ -21,31 +21,31 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationWriteStorage documentationWriteStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationReadStorage documentationReadStorage = default;
 
         /// <summary>
         /// The injected task pipeline storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage taskPipelineStorage = default;
 
         /// <summary>
         /// The injected analysis result storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.analysis.IAnalysisResultWriteStorage analysisResultStorage = default;
 
         /// <inheritdoc/>

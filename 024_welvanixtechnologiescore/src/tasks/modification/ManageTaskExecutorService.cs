@@ -22,7 +22,7 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <inheritdoc/>

@@ -29,7 +29,7 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected task pipeline storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage taskPipelineStorage = default;
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <inheritdoc/>

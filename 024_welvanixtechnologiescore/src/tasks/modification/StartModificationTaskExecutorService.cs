@@ -18,13 +18,13 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.modification.IModificationStorage modificationStorage = default;
 
         /// <summary>
         /// The injected documentation storage service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.documentation.IDocumentationWriteStorage documentationWriteStorage = default;
 
         /// <summary>

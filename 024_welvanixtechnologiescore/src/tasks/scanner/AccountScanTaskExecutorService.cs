@@ -34,13 +34,13 @@ public sealed class AccountScanTaskExecutorService
     [InjectedService(RunLevel.Load)]
     private IClaimCache claimCache;
 
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ISystemStorage systemStorage;
 
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private IAccountStorage accountStorage;
 
-    [InjectedService(RunLevel.Load)]
+    [InjectedService(RunLevel.Startup)]
     private ITaskPipelineStorage pipelineStorage;
 
     [InjectedService(RunLevel.Load)]

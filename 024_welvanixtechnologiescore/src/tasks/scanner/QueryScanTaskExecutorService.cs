@@ -28,16 +28,16 @@ namespace welvanix.technologies.core.tasks.scanner
         [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ICredentialStorage credentialStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceScanStorage resourceScanStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage taskPipelineStorage;
 
         /// <summary>

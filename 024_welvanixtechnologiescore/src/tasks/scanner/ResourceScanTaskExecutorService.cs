@@ -163,22 +163,22 @@ namespace welvanix.technologies.core.tasks.scanner
         [InjectedService(RunLevel.Load)]
         private IApplicationConfiguration applicationConfiguration;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyConnectorRegistry technologyConnectorRegistry;
 
         [InjectedService(RunLevel.Load)]
         private welvanix.core.framework.interfaces.threads.IThreadCreator threadCreator;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ISystemStorage systemStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ICredentialStorage credentialStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IResourceScanStorage resourceScanStorage;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage taskPipelineStorage;
 
         [InjectedService(RunLevel.Load)]
@@ -187,7 +187,7 @@ namespace welvanix.technologies.core.tasks.scanner
         [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private ITechnologyStorage technologyStorage;
 
         [InjectedService(RunLevel.Load)]

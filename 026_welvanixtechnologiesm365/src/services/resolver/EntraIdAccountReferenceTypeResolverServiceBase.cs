@@ -24,9 +24,9 @@ namespace welvanix.technologies.m365.services.resolver
 		/** fields ******************************************************/
 		[InjectedService(RunLevel.Load)]
 		ICertificates certificates;
-		[InjectedService(RunLevel.Load)]
+		[InjectedService(RunLevel.Startup)]
 		ICredentialStorage credentialStorage;
-		[InjectedService(RunLevel.Load)]
+		[InjectedService(RunLevel.Startup)]
 		ISystemStorage systemStorage;
 
 		protected IMicrosoft365 m365Service;

@@ -21,7 +21,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
     {
         #region Dependency Injection
 
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
 
         #endregion
