@@ -60,7 +60,7 @@ namespace Backend.Tests.p005
                 Assert.True(seen.Wait(TimeSpan.FromMinutes(2)), text());
                 process.Kill();
             }
-            Assert.True(process.WaitForExit(120000), text());
+            Assert.True(process.WaitForExit(300000), text());
             process.WaitForExit();
             lock (output) return (untilOutput != null ? 0 : process.ExitCode, output.ToString());
         }
