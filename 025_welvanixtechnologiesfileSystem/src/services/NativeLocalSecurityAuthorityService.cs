@@ -36,9 +36,9 @@ namespace welvanix.technologies.fileSystem.services
         [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
         /// <summary>
-        /// The well-known account detection object
+        /// The well-known account detection object, taken when first needed: the programs that only check
+        /// credentials have none
         /// </summary>
-        [InjectedService(RunLevel.Startup)]
         private IWellKnownAccountDetector wellKnownAccountDetector;
         /// <summary>
         /// The domain collection
@@ -214,7 +214,7 @@ namespace welvanix.technologies.fileSystem.services
                                 Id = sid.ToString(),
                                 Type = 1
                             };
-                            WellKnownSidData wellKnownSid = wellKnownAccountDetector.GetWellKnownSid(sidInfo);
+                            WellKnownSidData wellKnownSid = (wellKnownAccountDetector ??= ServiceManager.GetFeature<IWellKnownAccountDetector>()).GetWellKnownSid(sidInfo);
                             // A SID is given the machine's claim when it is a short non-global
                             // well-known SID or lies under the machine SID (prefix plus '-'); the
                             // '-' keeps a machine SID ending in 12 from matching one ending in

@@ -47,7 +47,7 @@ namespace welvanix.technologies.core.services.claims
         private ITaskAgentStorage taskAgentStorage;
         [InjectedService(RunLevel.Initialize)]
         private IEnvironment environment;
-        [InjectedService(RunLevel.Startup)]
+        [InjectedService(RunLevel.Initialize)]
         private ICredentialStorage credentialStorage;
         [InjectedService(RunLevel.Load)]
         private INotification notification;

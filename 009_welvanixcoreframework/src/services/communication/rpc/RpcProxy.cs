@@ -99,7 +99,8 @@ public sealed class RpcProxy<TRpcService> : RealProxy, IDisposable
 
         for (var i = 0; i < methodParameters.Length; i++)
         {
-            var serializedValue = objectSerializer.Serialize(call.InArgs[i], true);
+            // A proxy injected before the RPC service has loaded takes the serializer from it at call time.
+            var serializedValue = (objectSerializer ?? rpc.ObjectSerializer).Serialize(call.InArgs[i], true);
 
             var routingAttribute = methodParameters[i].GetCustomAttribute<RpcRoutingParameterAttribute>();
             if (routingAttribute != null)

@@ -43,6 +43,8 @@ public sealed class RpcService : Service, IRpc, IFeature
     private readonly ConcurrentDictionary<string, ServiceStatistics> services = new();
     private readonly ConcurrentDictionary<string, int> requestConsumerIds = new(); //service name -> message consumer id
 
+    internal IObjectSerializer ObjectSerializer => objectSerializer;
+
     private int responseConsumerId;
     private int retrySeconds;
     private int keepAliveSeconds;
