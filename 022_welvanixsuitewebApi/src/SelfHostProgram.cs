@@ -8,7 +8,9 @@ using System.Web.Http.Dispatcher;
 using System.Web.Http.SelfHost;
 using Owin;
 using welvanix.core.framework;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.configuration;
+using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.services;
 
 namespace welvanix.suite.webApi
@@ -43,7 +45,11 @@ namespace welvanix.suite.webApi
 
         public static void Main(string[] args)
         {
-            int port = new ServiceManager(FrameworkServiceClusters.CommonApplicationServices).GetFeature<IApplicationConfiguration>(true).GetValue("webApi.port", 8090);
+            // The settings the Web API's service manager reads (application name "webApi", as Global.asax sets it).
+            var settings = new ServiceManager(FrameworkServiceClusters.CommonApplicationServices);
+            settings.GetFeature<IApplicationInfo>(true).SetApplicationName("webApi");
+            settings.RunServices(RunLevel.Configure);
+            int port = settings.GetFeature<IApplicationConfiguration>(true).GetValue("webApi.port", 8090);
             using (var server = new HttpSelfHostServer(CreateConfiguration(port)))
             {
                 server.OpenAsync().Wait();

@@ -620,33 +620,33 @@ namespace welvanix.suite.core.services
 
         #region Dependency Injection
 
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IApplicationConfiguration applicationConfiguration;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IToolManager toolManager;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IToolController toolController;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IToolAnalysisResults toolAnalysisResults;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IModificationStorage modificationStorage;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IReviewSystemStorage reviewSystemStorage;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskConfigurationStorage taskConfigurationStorage;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage taskPipelineStorage;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private ISystemStorage systemStorage;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IAccessRightCategoryStorage accessRightCategoryStorage;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IBuildInformation buildInformation;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private IObjectSerializer objectSerializer;
-        [InjectedService(RunLevel.Shutdown)]
+        [InjectedService(RunLevel.Startup)]
         private ILanguageStrings languageStrings;
         #endregion Dependency Injection
 	}

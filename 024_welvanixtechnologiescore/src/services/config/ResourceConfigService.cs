@@ -34,7 +34,7 @@ namespace welvanix.technologies.core.services.config
         private ICredentialStorage credentialStorage;
         [InjectedService(RunLevel.Load)]
         private IClaimCache claimCache;
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private IClaimsResourceConfig claimsResourceConfig;
         [InjectedService(RunLevel.Load)]
         private IEnvironment environment;
