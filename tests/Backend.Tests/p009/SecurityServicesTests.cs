@@ -112,7 +112,7 @@ namespace Backend.Tests.p009
         }
 
         [Fact]
-        public void OnUnixAStoredCredentialKeepsTheThreadAndADirectLogonIsRefused()
+        public void OnUnixAStoredCredentialKeepsTheThreadAndADirectLogonChecksTheLocalPassword()
         {
             if (Environment.OSVersion.Platform != PlatformID.Unix)
                 return;
@@ -120,7 +120,8 @@ namespace Backend.Tests.p009
 
             using (threadImpersonation.Impersonate(new LoginCredentialData { AccountReferenceId = "alice" }, 2, false, false, false))
                 Assert.Equal(Environment.UserName, System.Security.Principal.WindowsIdentity.GetCurrent().Name.Split('\\', '/')[^1]);
-            Assert.Throws<PlatformNotSupportedException>(() => threadImpersonation.Impersonate("alice", "secret", 3));
+            Assert.Throws<UnauthorizedAccessException>(() => threadImpersonation.Impersonate("alice", "secret", 3));
+            Assert.Throws<UnauthorizedAccessException>(() => threadImpersonation.Impersonate("root", "secret", 3));
         }
     }
 }

@@ -147,7 +147,10 @@ namespace welvanix.core.framework.services.userManagement
                 using (this.ServiceManager.GetFeature<IThreadImpersonation>()
                            .Impersonate(userName, password.GetPassword(this.certificates), networkType))
                 {
-                    var groupAccountReferences = WindowsIdentity.GetCurrent()
+                    // On Unix the thread keeps its identity: the user's groups are those of /etc/group that list the user.
+                    var groupAccountReferences = this.environment.IsUnixPlatform ? System.IO.File.ReadLines("/etc/group").Select(line => line.Split(':'))
+                        .Where(fields => fields[3].Split(',').Contains(new AccountInformationData(userName, this.environment.HostName).AccountName))
+                        .Select(fields => new AccountReferenceData { Id = new AccountInformationData(fields[0], this.environment.HostName).Name, Type = AccountReferenceTypes.NameType }).ToArray() : WindowsIdentity.GetCurrent()
                         .Groups?.OfType<SecurityIdentifier>().Select(sid => new AccountReferenceData
                             { Id = sid.ToString(), Type = AccountReferenceTypes.SidType })
                         .ToArray() ?? Array.Empty<AccountReferenceData>();

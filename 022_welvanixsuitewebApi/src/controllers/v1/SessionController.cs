@@ -43,7 +43,9 @@ namespace welvanix.suite.webApi.controllers.v1
                 try
                 {
                     NTAccount ntAccount = new System.Security.Principal.NTAccount(userLoginData.UserName);
-                    ntAccount.Translate(typeof(System.Security.Principal.SecurityIdentifier));
+                    // Mono maps no account names; on Unix the logon tells whether the account exists.
+                    if (Environment.OSVersion.Platform != PlatformID.Unix)
+                        ntAccount.Translate(typeof(System.Security.Principal.SecurityIdentifier));
 
                     //Username and password are correct
                     UserTokenData userData = userManagement.LoginWindowsUser(userLoginData.UserName, new PasswordData(certificates, certificates.Decrypt(userLoginData.Password, 6).ToSecureString()), userLoginData.HostName);

@@ -6,6 +6,9 @@ using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.services.security.tokenPrivileges;
 using welvanix.core.framework.stuff;
 using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 
 namespace welvanix.core.framework.services.security.impersonation
@@ -13,7 +16,7 @@ namespace welvanix.core.framework.services.security.impersonation
     /// <summary>
     /// Runs the calling thread under a Windows account until the result is disposed. On Unix there is
     /// no Windows logon: a stored credential leaves the thread as it is, a direct user name and
-    /// password logon is refused.
+    /// password logon checks the local account's password.
     /// </summary>
     public sealed class ThreadImpersonationService : Service, IThreadImpersonation
     {
@@ -32,8 +35,14 @@ namespace welvanix.core.framework.services.security.impersonation
 
         public IDisposable Impersonate(string userName, string password, int loginType, bool withAdministrativePrivileges, bool invalidateWrongCredential, bool useLoginCache)
         {
+            // No Windows logon on Unix: the password of the local account is checked against /etc/shadow and the thread keeps its identity.
             if (environment.IsUnixPlatform)
-                throw new PlatformNotSupportedException("Windows logon is not available on this platform");
+            {
+                var shadow = File.ReadLines("/etc/shadow").Select(line => line.Split(':')).FirstOrDefault(fields => fields[0] == userName.Substring(userName.IndexOf('\\') + 1));
+                if (shadow == null || password == null || Marshal.PtrToStringAnsi(crypt(password, shadow[1])) != shadow[1])
+                    throw new UnauthorizedAccessException("Logon failure: unknown user name or bad password");
+                return new EmptyDisposable();
+            }
             var separator = userName.IndexOf('\\');
             var token = windowsAuthority.Login(separator < 0 ? null : userName.Substring(0, separator), userName.Substring(separator + 1), password, loginType, invalidateWrongCredential, useLoginCache);
             // IntPtr.Zero means the service's own account: the thread keeps its identity.
@@ -65,6 +74,9 @@ namespace welvanix.core.framework.services.security.impersonation
             }
             return new Impersonation(context, release);
         }
+
+        [DllImport("libcrypt.so.1")]
+        private static extern IntPtr crypt(string key, string setting);
 
         private sealed class Impersonation : IDisposable
         {
