@@ -193,9 +193,9 @@ namespace welvanix.core.storages.mssql.services
         {
             Interlocked.Increment(ref finishedTaskCount);
             TaskConfigurationData[]? childConfigs = null;
-            // Only SUCCEEDED or PAUSED results may spawn child tasks. If a task gains children, it
-            // is stored as paused rather than finished.
-            if (taskResult.TaskState is TaskStates.Succeeded or TaskStates.Paused)
+            // Only SUCCEEDED, PAUSED or EXECUTING (a first pass that comes back) results may spawn
+            // child tasks. If a task gains children, it is stored as paused rather than finished.
+            if (taskResult.TaskState is TaskStates.Succeeded or TaskStates.Paused or TaskStates.Executing)
                 try
                 {
                     childConfigs = taskWorkflowRegistry.GetTaskWorkflow(taskResult.TaskTypeId)
@@ -210,7 +210,7 @@ namespace welvanix.core.storages.mssql.services
                     }
                     // A task that has children is marked paused even when it reported success, so
                     // it waits for them.
-                    if (taskResult.TaskState == TaskStates.Paused || childConfigs?.Length > 0)
+                    if (taskResult.TaskState is TaskStates.Paused or TaskStates.Executing || childConfigs?.Length > 0)
                     {
                         taskEventHandlerRegistry.GetTaskEventHandler(taskConfiguration.TaskTypeId)?.OnTaskPaused(taskConfiguration);
                         markTask("core.markTaskAsPaused", taskConfiguration, taskResult);
@@ -225,6 +225,7 @@ namespace welvanix.core.storages.mssql.services
                 }
             switch (taskResult.TaskState)
             {
+                case TaskStates.Executing:
                 case TaskStates.Paused:
                     // Dump failures are swallowed so they cannot undo a completed pause.
                     try

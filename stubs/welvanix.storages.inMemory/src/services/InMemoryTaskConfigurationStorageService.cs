@@ -118,7 +118,8 @@ namespace welvanix.storages.inMemory.services
         public void FinishTask(TaskConfigurationData taskConfiguration, TaskResultData taskResult)
         {
             TaskConfigurationData[] childConfigs = null;
-            if (taskResult.TaskState is TaskStates.Succeeded or TaskStates.Paused)
+            // An executing result (a first pass that comes back) pauses like a paused one.
+            if (taskResult.TaskState is TaskStates.Succeeded or TaskStates.Paused or TaskStates.Executing)
             {
                 childConfigs = taskWorkflowRegistry.GetTaskWorkflow(taskResult.TaskTypeId).GetChildTasks(ServiceManager, taskConfiguration, taskResult);
                 if (childConfigs?.Length > 0)
@@ -127,7 +128,7 @@ namespace welvanix.storages.inMemory.services
                         childConfig.ParentTaskId = taskResult.TaskId;
                     SaveNewTasks(childConfigs);
                 }
-                if (taskResult.TaskState == TaskStates.Paused || childConfigs?.Length > 0)
+                if (taskResult.TaskState is TaskStates.Paused or TaskStates.Executing || childConfigs?.Length > 0)
                 {
                     taskEventHandlerRegistry.GetTaskEventHandler(taskConfiguration.TaskTypeId)?.OnTaskPaused(taskConfiguration);
                     markTask(TaskStates.Paused, taskConfiguration, taskResult);
@@ -136,6 +137,7 @@ namespace welvanix.storages.inMemory.services
 
             switch (taskResult.TaskState)
             {
+                case TaskStates.Executing:
                 case TaskStates.Paused:
                     return;
                 case TaskStates.Succeeded:
