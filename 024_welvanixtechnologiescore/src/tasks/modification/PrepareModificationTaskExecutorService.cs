@@ -35,7 +35,7 @@ namespace welvanix.technologies.core.tasks.modification
         /// <summary>
         /// The injected modification manager service.
         /// </summary>
-        [InjectedService(RunLevel.Load)]
+        [InjectedService(RunLevel.Startup)]
         private welvanix.technologies.core.interfaces.modification.IModificationManager modificationManager = default;
 
         /// <summary>
