@@ -73,7 +73,8 @@ namespace welvanix.technologies.fileSystem.connector
             {
                 result.Add(new ScanResourceData
                 {
-                    Uri = Path.Combine(scanResource.Uri, valueSimulator.GenerateText(random)),
+                    // Path.Combine joins with "/" under Mono; the URI stays a UNC path with backslashes.
+                    Uri = Path.Combine(scanResource.Uri, valueSimulator.GenerateText(random)).ToNormalPath(),
                     Depth = scanResource.Depth + 1,
                     ClaimId = scanResource.ClaimId,
                     SiteId = scanResource.SiteId,
