@@ -1,6 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Backend.Tests.p009;
+using welvanix.core.framework;
+using welvanix.core.framework.extensions;
+using welvanix.core.framework.interfaces.communication;
+using welvanix.core.framework.interfaces.services;
+using welvanix.core.framework.services.tasks.taskEngine;
+using welvanix.core.framework.services.tasks.taskPipeline;
 using welvanix.core.framework.services;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.constants.tasks;
@@ -61,6 +70,41 @@ namespace Backend.Tests.pStub
             pipelines.AddFinishedTaskPipelineTask(context, "a", null);
             var status = pipelines.GetTaskPipelineExecutionStatus(context);
             Assert.Equal((1, 1, 1), (status.FinishedRatio, status.WaitingRatio, status.ExecutionState));
+            client.RunServices(RunLevel.Terminate);
+            server.RunServices(RunLevel.Terminate);
+        }
+
+        [Fact]
+        public void PipelineWhoseTasksComeBackExecutingOnTheirFirstPassRunsToItsEnd()
+        {
+            var server = StorageServer.Run(folder);
+            server.GetFeature<ITaskWorkflowRegistry>().RegisterTaskWorkflow("test.step", new ParentWorkflow());
+            var communication = FrameworkServiceClusters.CommunicationServices;
+            communication.GetService<IRpcExternalReferenceRegistration>(true)
+                .RegisterExternalFeatureReference<ITaskConfigurationStorage>("welvanix.services.tasks.storage.configuration")
+                .RegisterExternalFeatureReference<ITaskPipelineStorage>("welvanix.services.tasks.storage.taskPipeline");
+            var executor = new TaskPipelineTaskExecutorService();
+            var client = FolderApplicationPath.Run(folder, StorageServer.Configuration, communication, new IFeature[] { executor, new TaskExecutorRegistryService() });
+            var tasks = client.GetFeature<ITaskConfigurationStorage>();
+            var pipelineId = Guid.NewGuid();
+            var definition = new TaskPipelineDefinitionData { Tasks = new[] { new TaskPipelineTaskItemConfigurationData { TaskId = "a", Ratio = 1, FinishedTaskIds = new string[0], Configuration = new TaskConfigurationData { TaskTypeId = "test.step" } } } };
+            tasks.SaveNewTasks(new[] { new TaskConfigurationData { TaskTypeId = "welvanix.taskPipeline", ContextId = pipelineId, Parameter = new TaskPipelineTaskParameter { TaskPipelineId = pipelineId, Definition = definition, InitialVariables = new Dictionary<string, object>() } } });
+
+            // The task engine's part: the pipeline executor (Executing on its first pass) and a step that succeeds.
+            var stepRuns = 0;
+            for (TaskConfigurationData[] due; (due = tasks.GetNextTasksAndMarkAsExecuting(0, 0, 5)).Length > 0;)
+                foreach (var task in due)
+                {
+                    var result = new TaskResultData { TaskId = task.Id, TaskTypeId = task.TaskTypeId, TaskState = task.TaskTypeId == "test.step" ? TaskStates.Succeeded : TaskStates.Unknown };
+                    if (task.TaskTypeId == "test.step")
+                        stepRuns++;
+                    else
+                        executor.ExecuteTask(task, result, new ManualResetEvent(false), new ManualResetEvent(false), new ManualResetEvent(false));
+                    tasks.FinishTask(task, result);
+                }
+            var status = client.GetFeature<ITaskPipelineStorage>().GetTaskPipelineExecutionStatus(pipelineId);
+            Assert.Equal((1, ExecutionStates.Succeeded, 1), (stepRuns, status.ExecutionState, status.FinishedRatio));
+            Assert.Empty(tasks.GetTasks(contextIds: new[] { pipelineId }));
             client.RunServices(RunLevel.Terminate);
             server.RunServices(RunLevel.Terminate);
         }
