@@ -42,6 +42,7 @@ namespace Backend.Tests.p023
             var host = FakeService.Create((method, args) => method.Name switch
             {
                 "GetValue" => configuration?.Invoke((string)args[0]) ?? (args.Length > 1 ? args[1] : null),
+                "GetValuePathChildrenNames" => configuration?.Invoke((string)args[0]) ?? new string[0],
                 "Impersonate" => new MemoryStream(),
                 "GetCurrentUtcTime" => DateTime.UtcNow,
                 "Error" or "Warning" => Add(args[1]),

@@ -55,6 +55,19 @@ namespace Backend.Tests.p025
         }
 
         [Fact]
+        public void SimulatedFileServerGivesFoldersBelowItsShareAsUncPaths()
+        {
+            var settings = new Dictionary<string, object> { ["simulation.enabled"] = true, ["simulation.fileSystem"] = new[] { "fs1" }, ["simulation.fileSystem.fs1.fullQualifiedDomainName"] = "fs1",
+                ["simulation.fileSystem.fs1.netBiosName"] = "FS1", ["simulation.fileSystem.fs1.maxSubFolderCount"] = 4, ["simulation.fileSystem.fs1.maxSubFolderDepth"] = 2 };
+            var services = new List<IFeature> { new TechnologyConnectorRegistryService() };
+            var serviceManager = ConnectorScan.Start(services.Concat(new FileSystemTaskEnginePlugin().GetPluginServices(services)), path => settings.TryGetValue(path, out var value) ? value : null);
+
+            var resources = ConnectorScan.Walk(serviceManager, 2, @"\\fs1\share");
+            Assert.Contains(resources, r => r.Depth == 2);
+            Assert.All(resources.Skip(1), r => Assert.Matches(@"^\\\\fs1\\share(\\[A-Za-z]+)+$", r.Uri));
+        }
+
+        [Fact]
         public void ScanOfLocalFolderTreeGivesFoldersAndReportsAMissingFolder()
         {
             var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fs-" + Guid.NewGuid().ToString("N"))).FullName;
