@@ -22,7 +22,7 @@ namespace welvanix.technologies.core.services.scan
         /// <value>
         /// The analyzer information registry.
         /// </value>
-        [InjectedService(RunLevel.Run)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
         #endregion
 
