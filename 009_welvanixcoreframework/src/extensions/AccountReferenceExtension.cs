@@ -169,7 +169,18 @@ namespace welvanix.core.framework.extensions
             var claimCache = serviceManager.GetFeature<IClaimCache>(true, false);
             var environment = serviceManager.GetFeature<IEnvironment>(true, false);
             var claimId = claimCache.GetClaimId(new AccountReferenceData {Id = accountReference.Id, Type = accountReference.Type, ClaimId = 1});
+            // The domain and machine claims are found through AccountManagement, which Mono lacks: on Unix the name alone is the claim.
+            if (!Diagnostic.IsUnitTesting && !environment.IsUnixPlatform)
+                claimId = getComputerClaimId(accountReference, serviceManager, logger, claimCache, environment, claimId);
 
+            if (claimId == 0)
+                claimId = claimCache.AddOrUpdateClaim(new AccountReferenceData {Id = accountReference.Id, Type = 0});
+
+            return claimId;
+        }
+
+        private static int getComputerClaimId(AccountReferenceData accountReference, ServiceManager serviceManager, ILogger logger, IClaimCache claimCache, IEnvironment environment, int claimId)
+        {
             if (!Diagnostic.IsUnitTesting && claimId == 0)
             {
                 try
@@ -260,10 +271,7 @@ namespace welvanix.core.framework.extensions
                 }
             }
 
-            if (claimId == 0)      
-                claimId = claimCache.AddOrUpdateClaim(new AccountReferenceData {Id = accountReference.Id, Type = 0});   
-
-            return claimId;           
+            return claimId;
         }
 
         private static List<string> domainController;
