@@ -49,6 +49,7 @@ namespace Backend.Tests.pStub
             Assert.Equal("Service", credentials.GetCredential(credentialId).DisplayName);
             Assert.Equal("secret", credentials.GetCredentialPassword(credentialId).Data);
             Assert.Equal(-1, credentials.GetCredentialId("svc", 0, "FABRIKAM"));
+            Assert.Equal(new[] { "SVC" }, credentials.GetSiteCredentials(3).Select(credential => credential.AccountReferenceId));
 
             configuration.SetValue(0, 1, 0, "reports.retention.days", 30L);
             configuration.SetValue(0, 1, 0, "reports.format", "pdf");

@@ -3,6 +3,7 @@ using System.IO;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.constants.userManagement;
 using welvanix.core.framework.interfaces.userManagement;
+using welvanix.core.framework.services.security.hashing;
 using Xunit;
 
 namespace Backend.Tests.pStub
@@ -25,6 +26,9 @@ namespace Backend.Tests.pStub
             var sessions = client.GetFeature<IUserSessionStorage>();
 
             var administrator = Assert.Single(users.GetAllAccountRoles(), role => role.IsReadOnly && role.Name == UserManagementDefaults.DefaultAdminRoleName);
+            var initial = Assert.Single(users.GetAccounts(UserManagementDefaults.DefaultAdminUserName));
+            Assert.Equal((AccountType.InternalUser, administrator.Id, Convert.ToBase64String(new HashingService().GenerateHash(UserManagementDefaults.DefaultAdminUserPassword))),
+                (initial.AccountInformation.Type, Assert.Single(initial.AccountInformation.Roles).Id, initial.PasswordHash));
             var account = users.AddAccount("Anna", string.Empty, new[] { administrator.Id }, DateTime.UtcNow, true, AccountType.InternalUser, "hash");
             Assert.Throws<InvalidOperationException>(() => users.AddAccount("Bert", string.Empty, new[] { administrator.Id + 1 }, DateTime.UtcNow, true, AccountType.InternalUser, "hash"));
             account.AccountInformation.IsActive = false;

@@ -3,21 +3,26 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using welvanix.core.framework.attributes;
+using welvanix.core.framework.constants.services;
 using welvanix.core.framework.constants.userManagement;
 using welvanix.core.framework.data.userManagement;
+using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.userManagement;
 
 namespace welvanix.storages.inMemory.services
 {
     /// <summary>
     /// Accounts, their roles and user data. The storage starts with the read-only role "Administrator" granting every
-    /// access right, as the database's schema does.
+    /// access right and the initial administrator account (internal user "admin", password "admin"), as the database's schema does.
     /// </summary>
     public sealed class InMemoryUserManagementStorageService : InMemoryStorageService, IUserManagementStorage
     {
         private readonly Dictionary<int, WelvanixAccountRoleData> roles = new Dictionary<int, WelvanixAccountRoleData>();
         private readonly Dictionary<int, WelvanixAccountData> accounts = new Dictionary<int, WelvanixAccountData>();
         private readonly Dictionary<int, string> userData = new Dictionary<int, string>();
+
+        [InjectedService(RunLevel.Startup)] private IHashing hashing;
 
         protected override string[] ServiceNames { get; } = { "welvanix.userManagement.userStorage" };
 
@@ -114,6 +119,8 @@ namespace welvanix.storages.inMemory.services
             base.Activate();
             var administratorRoleId = AddAccountRole(UserManagementDefaults.DefaultAdminRoleName, string.Empty, 0, ".*");
             roles[administratorRoleId].IsReadOnly = true;
+            AddAccount(UserManagementDefaults.DefaultAdminUserName, string.Empty, new[] { administratorRoleId }, currentTime.GetCurrentUtcTime(), true, AccountType.InternalUser,
+                Convert.ToBase64String(hashing.GenerateHash(UserManagementDefaults.DefaultAdminUserPassword)));
         }
 
         // Unknown role ids fail the call, as the database's foreign key does.
