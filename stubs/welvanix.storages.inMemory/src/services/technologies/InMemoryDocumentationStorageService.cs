@@ -3,12 +3,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.statistics;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.statistics;
 using welvanix.core.framework.extensions;
+using welvanix.core.framework.interfaces.claim;
+using welvanix.core.framework.interfaces.statistics;
 using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.modification;
+using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.documentation;
 using welvanix.technologies.core.services.query;
 
@@ -87,7 +91,37 @@ namespace welvanix.storages.inMemory.services.technologies
             };
         }
 
-        public StatisticsData GetStatistics(QueryStatisticsData queryStatistics) => throw new NotSupportedException("Modify result statistics over time are not served by the in-memory storage.");
+        /// <summary>
+        /// The documented results executed in the query's intervals (the last one ends at its end date), counted per interval, claim,
+        /// technology, analyzer and result code through the project's statistics calculator; the claims (filtered by name,
+        /// sorted by name or result count, paged) are those of the matching results.
+        /// </summary>
+        public StatisticsData GetStatistics(QueryStatisticsData queryStatistics)
+        {
+            var claimCache = ServiceManager.GetFeature<IClaimCache>();
+            var analyzerInformationRegistry = ServiceManager.GetFeature<IAnalyzerInformationRegistry>();
+            var statisticsCalculator = ServiceManager.GetFeature<IStatisticsCalculator>();
+            var intervalDays = Math.Min(182500, queryStatistics.IntervalDays);
+            var firstStart = queryStatistics.EndUtcDate.AddDays(-(double)intervalDays * queryStatistics.IntervalCount);
+            string claimName(int claimId) => claimCache.GetClaim(claimId)?.AccountReferences?.FirstOrDefault(reference => reference.Type == 0)?.Id ?? string.Empty;
+            ModifyDocumentationData[] results;
+            lock (access)
+                results = documentations.Where(documentation => documentation.ExecutionTime >= firstStart && documentation.ExecutionTime < queryStatistics.EndUtcDate
+                    && queryStatistics.ClaimIds?.Contains(documentation.ModifyResult.ClaimId) != false && queryStatistics.TechnologyIds?.Contains(documentation.ModifyResult.TechnologyId) != false
+                    && queryStatistics.AnalyzerIds?.Contains(documentation.ModifyAction?.SourceAnalyzer, StringComparer.OrdinalIgnoreCase) != false
+                    && queryStatistics.ResultCodes?.Contains(documentation.ModifyResult.ResultCode) != false).ToArray();
+            var claims = results.GroupBy(documentation => (documentation.ModifyResult.ClaimId, documentation.ModifyResult.TechnologyId))
+                .Where(claim => string.IsNullOrEmpty(queryStatistics.ClaimFilter) || claimName(claim.Key.ClaimId).IndexOf(queryStatistics.ClaimFilter, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
+            var sorted = queryStatistics.ClaimSorting?.Name == "ModifyResultClaimName"
+                ? InMemoryQuery.Sort(claims, claim => claimName(claim.Key.ClaimId), queryStatistics.ClaimSorting)
+                : InMemoryQuery.Sort(claims, claim => claim.Count(), queryStatistics.ClaimSorting ?? new SortQueryResultData { Direction = 1 });
+            var calculation = statisticsCalculator.StartStatisticsCalculation(queryStatistics, StatisticCalculationModes.Newest, true, resultCode => resultCode == 0);
+            foreach (var counter in InMemoryQuery.Page(sorted, queryStatistics.ClaimPaging).SelectMany(claim => claim)
+                .GroupBy(documentation => (Interval: (int)((documentation.ExecutionTime - firstStart).TotalDays / intervalDays), documentation.ModifyResult.ClaimId, documentation.ModifyResult.TechnologyId, Analyzer: documentation.ModifyAction?.SourceAnalyzer ?? string.Empty, documentation.ModifyResult.ResultCode)))
+                statisticsCalculator.ProcessCounter(calculation, firstStart.AddDays((double)intervalDays * counter.Key.Interval), counter.Key.ClaimId, counter.Key.TechnologyId, counter.Key.Analyzer,
+                    counter.Key.ResultCode, analyzerInformationRegistry.GetAnalyzerInformation(counter.Key.Analyzer)?.RiskCategory ?? 100, counter.Count());
+            return statisticsCalculator.FinishStatisticsCalculation(calculation, claims.Length);
+        }
 
         public long WriteUserComment(int userId, int commentMediaType, string userComment, DateTime commentTime)
         {
