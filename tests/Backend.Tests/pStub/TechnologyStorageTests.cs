@@ -3,10 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.query;
+using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
+using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.scan;
 using Xunit;
@@ -27,10 +31,12 @@ namespace Backend.Tests.pStub
             var client = StorageServer.Client(folder, references => references
                 .RegisterExternalFeatureReference<ISystemStorage>("welvanix.technologies.systemStorage")
                 .RegisterExternalFeatureReference<IResourceScanStorage>("welvanix.resource.scanStorage")
-                .RegisterExternalFeatureReference<IResourceStorage>("welvanix.resource.storage"));
+                .RegisterExternalFeatureReference<IResourceStorage>("welvanix.resource.storage")
+                .RegisterExternalFeatureReference<IAccountStorage>("welvanix.analyzer.accountWriteStorage"));
             var systems = client.GetFeature<ISystemStorage>();
             var scans = client.GetFeature<IResourceScanStorage>();
             var resources = client.GetFeature<IResourceStorage>();
+            var accounts = client.GetFeature<IAccountStorage>();
 
             var system = systems.AddSystem("fs1", @"\\fs1");
             var entryPoint = systems.AddSystemEntryPoint(new SystemEntryPointData { SystemId = system.Id, TechnologyId = 2, Uri = @"\\fs1\share", ScanConfiguration = new ScanConfigurationData() });
@@ -44,7 +50,9 @@ namespace Backend.Tests.pStub
 
             var collection = new ResourceCollectionData();
             ResourceData resource(int id, int parentId, string name, int type) => new ResourceData { ResourceId = id, ParentResourceId = parentId, Name = name, Uri = @"\\fs1\share" + (parentId > 0 ? @"\" + name : ""), ObjectType = type, SystemEntryPointId = entryPoint.Id, ScanId = scanId, TechnologyId = 2 };
-            collection.AddResources(new[] { resource(1, 0, "share", ObjectTypes.FileSystemDirectory), resource(2, 1, "a.txt", ObjectTypes.File), resource(3, 1, "b.txt", ObjectTypes.File), resource(4, 1, "c.doc", ObjectTypes.File) });
+            var granted = resource(3, 1, "b.txt", ObjectTypes.File);
+            (granted.Acl, granted.AclFlags) = (new AccessControlListData { TechnologyId = 2, Aces = new[] { new AccessControlListEntryData { AccountReference = "S-1-5-21-9-1001".ToAccountReference(1), Rights = "Read" } } }, 1);
+            collection.AddResources(new[] { resource(1, 0, "share", ObjectTypes.FileSystemDirectory), resource(2, 1, "a.txt", ObjectTypes.File), granted, resource(4, 1, "c.doc", ObjectTypes.File) });
             var writerId = Guid.NewGuid();
             scans.WriteResources(scanId, writerId, collection);
             scans.FinishWriterResourceCollections(scanId, writerId);
@@ -62,6 +70,16 @@ namespace Backend.Tests.pStub
             Assert.Equal(2, resources.GetQueryResourceCount(scanId, query));
             Assert.Equal(new[] { "a.txt" }, client.ReceiveQueryStorageData<ResourceData>(queryId => resources.QueryResources(scanId, 255, query, queryId)).Select(found => found.Name));
             Assert.Empty(resources.ReadResources(scanId + 1, new[] { 1 }));
+
+            // A user reaches b.txt through the group it is a member of.
+            var readTime = DateTime.UtcNow;
+            var userReference = "S-1-5-21-9-1000".ToAccountReference(1);
+            var userId = accounts.AddAccounts(readTime, new[] { new AccountData { Name = "anna", AccountReferences = new[] { userReference } }, new AccountData { Name = "staff", AccountReferences = new[] { "S-1-5-21-9-1001".ToAccountReference(1) } } })[0];
+            var historyIds = accounts.GetAccountHistoryIds(readTime, new[] { userReference, "S-1-5-21-9-1001".ToAccountReference(1) });
+            accounts.SetRelations(readTime, new Dictionary<long, AccountHistoryRelationData[]> { [historyIds[0]] = new[] { new AccountHistoryRelationData { RelatedAccountHistoryId = historyIds[1], IsDirect = true, Level = 1 } } });
+            var accessible = Assert.Single(client.ReceiveQueryStorageData<AccountAccessibleResourceData>(queryId => resources.QueryAccountAccessibleResources(new AccountData { Id = userId, ReadTime = readTime },
+                new AccountReferenceData[0], false, true, resources.ReadRootResources(scanId), 5, 0, 10, queryId)));
+            Assert.Equal(("b.txt", "staff", true), (accessible.ResourceName, Assert.Single(accessible.AccountAces).AccountName, accessible.AccountAces[0].IsDirect));
             Assert.Equal($"Scan {scanId + 1} does not exist.", Assert.Throws<KeyNotFoundException>(() => scans.IncrementScanTaskCount(scanId + 1, 0, entryPoint.Id)).Message);
             client.RunServices(RunLevel.Terminate);
             server.RunServices(RunLevel.Terminate);

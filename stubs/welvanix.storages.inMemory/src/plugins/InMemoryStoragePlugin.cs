@@ -71,7 +71,7 @@ namespace welvanix.storages.inMemory.plugins
                 new InMemoryAccessRightCategoryStorageService(),
                 new InMemoryReviewSystemStorageService(),
                 new InMemoryAnalyzerStorageService(),
-                new InMemoryResourceStorageService(),
+                new InMemoryResourceStorageService(accountStorage),
                 accountStorage,
                 new AccountStorageService(accountStorage, true),
                 analysisStorage,

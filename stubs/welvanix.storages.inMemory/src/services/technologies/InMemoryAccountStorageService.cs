@@ -243,6 +243,9 @@ namespace welvanix.storages.inMemory.services.technologies
         private AccountData latest(int accountId, DateTime readTime) =>
             histories.Where(history => history.Id == accountId && history.ReadTime <= readTime).OrderByDescending(history => history.ReadTime).FirstOrDefault();
 
+        /// <summary>The state of each account at the read time, with its relations (for the accessible resources of an account).</summary>
+        internal AccountData[] AccountsAt(DateTime readTime) => accountsAt(readTime);
+
         /// <summary>The state of each account at the read time, with its relations.</summary>
         private AccountData[] accountsAt(DateTime readTime)
         {

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using welvanix.core.framework.constants.security;
 using welvanix.core.framework.data.io;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.security;
@@ -38,6 +39,10 @@ namespace welvanix.storages.inMemory.services.technologies
         private readonly Dictionary<int, Scan> scans = new Dictionary<int, Scan>();
         private long nextCollectionId;
         private long nextUnprocessedId;
+
+        private readonly InMemoryAccountStorageService accountStorage;
+
+        public InMemoryResourceStorageService(InMemoryAccountStorageService accountStorage) => this.accountStorage = accountStorage;
 
         protected override string[] ServiceNames { get; } = { "welvanix.resource.storage", "welvanix.resource.scanStorage" };
 
@@ -304,8 +309,37 @@ namespace welvanix.storages.inMemory.services.technologies
                 return (find(scanId)?.Resources.GetAclIds() ?? new int[0]).OrderBy(aclId => aclId).Skip(firstIndex).Take(count).ToArray();
         }
 
+        /// <summary>
+        /// The resources below the roots (at most maxLevel deeper) whose ACL has entries of the account (direct), of the groups it is a
+        /// member of at its read time, or of the common account references (with the "Domain Users" group of the domains of its SIDs
+        /// when asked for), each with those entries; only resources with ACL flags of their own when asked for. Ordered by scan and
+        /// resource id and paged.
+        /// </summary>
         public bool QueryAccountAccessibleResources(AccountData account, AccountReferenceData[] commonAccountReferences, bool useDomainUsers, bool onlyChangedAclResources,
-            ResourceData[] rootResources, int maxLevel, int firstIndex, int count, Guid queryId) => throw new NotSupportedException("Account accessible resources are not served by the in-memory storage.");
+            ResourceData[] rootResources, int maxLevel, int firstIndex, int count, Guid queryId)
+        {
+            var accounts = accountStorage.AccountsAt(account.ReadTime);
+            var member = accounts.FirstOrDefault(known => known.Id == account.Id) ?? account;
+            AccountData holderOf(AccountReferenceData reference) => accounts.FirstOrDefault(known => known.AccountReferences.Any(own => matches(own, reference))) ?? new AccountData { AccountReferences = new[] { reference } };
+            var domainUsers = useDomainUsers ? member.AccountReferences.Where(reference => reference.Type == AccountReferenceTypes.SidType && reference.Id.LastIndexOf('-') > 0)
+                .Select(reference => (reference.Id.Substring(0, reference.Id.LastIndexOf('-')) + "-513").ToAccountReference(AccountReferenceTypes.SidType)) : new AccountReferenceData[0];
+            var holders = new[] { (Account: member, IsDirect: true, IsCommon: false) }
+                .Concat(member.MemberOfRelations.Select(relation => (Account: accounts.FirstOrDefault(group => group.Id == relation.RelatedAccountId), relation.IsDirect, IsCommon: false)).Where(holder => holder.Account != null))
+                .Concat(commonAccountReferences.Concat(domainUsers).Select(reference => (Account: holderOf(reference), IsDirect: false, IsCommon: true))).ToArray();
+            var results = rootResources.SelectMany(root => resources(root.ScanId).Where(resource => resource.LeftBower >= root.LeftBower && resource.RightBower <= root.RightBower
+                    && resource.Depth <= root.Depth + (long)maxLevel && resource.Acl?.Aces != null && (!onlyChangedAclResources || resource.AclFlags != 0)))
+                .GroupBy(resource => (resource.ScanId, resource.ResourceId)).Select(group => group.First()).OrderBy(resource => resource.ScanId).ThenBy(resource => resource.ResourceId)
+                .Select(resource => new AccountAccessibleResourceData
+                {
+                    ResourceScanId = resource.ScanId, ResourceId = resource.ResourceId, ResourceTechnologyId = resource.TechnologyId, ResourceType = resource.ObjectType, ResourceName = resource.Name,
+                    ResourceUri = resource.Uri, ResourceAclFlags = resource.AclFlags,
+                    AccountAces = resource.Acl.Aces.SelectMany(ace => holders.Where(holder => holder.Account.AccountReferences.Any(reference => matches(reference, ace.AccountReference)))
+                        .Select(holder => new AccountAccessibleAceData { AccountId = holder.Account.Id, AccountName = holder.Account.Name, IsDirect = holder.IsDirect, IsCommon = holder.IsCommon, Ace = ace }).Take(1)).ToArray()
+                }).Where(result => result.AccountAces.Length > 0);
+            return ServiceManager.SendStorageQueryResults(queryId, results.Skip(firstIndex).Take(count).ToArray());
+        }
+
+        private static bool matches(AccountReferenceData a, AccountReferenceData b) => b != null && a.Type == b.Type && string.Equals(a.Id, b.Id, StringComparison.OrdinalIgnoreCase);
 
         private Scan find(int scanId) => scans.TryGetValue(scanId, out var found) ? found : null;
 
