@@ -38,6 +38,9 @@ namespace Backend.Tests.p009
 
             Assert.Equal(new long[] { 1, 2, 3 }, new[] { ids.GetNextId("files", 2), ids.GetNextId("files", 2), ids.GetNextId("files", 2) });
             Assert.Equal("context files is in use", Assert.Throws<InvalidOperationException>(() => ids.DeleteContext("files")).Message);
+            // Comparing proxies asks the other service nothing.
+            var storage = client.GetFeature<IUniqueIdBlockStorage>();
+            Assert.Equal((true, false), (storage.Equals(storage), storage.Equals(ids)));
             client.RunServices(RunLevel.Terminate);
             server.RunServices(RunLevel.Terminate);
         }

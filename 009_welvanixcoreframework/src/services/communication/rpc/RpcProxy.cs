@@ -42,6 +42,10 @@ public sealed class RpcProxy<TRpcService> : RealProxy, IDisposable
             throw new InvalidOperationException("Only method calls accepted");
         }
 
+        // Equals, GetHashCode and ToString are the proxy's own: no calls of the remote service.
+        if (methodInfo.DeclaringType == typeof(object))
+            return new ReturnMessage(methodInfo.Name == nameof(Equals) ? ReferenceEquals(GetTransparentProxy(), call.Args[0]) : methodInfo.Invoke(this, call.Args), null, 0, call.LogicalCallContext, call);
+
         // A retry attribute on the method overrides the interface or service value.
         var retrySeconds = methodInfo.GetCustomAttributes(typeof(RpcProxyRetrySecondsAttribute), true)
             .Cast<RpcProxyRetrySecondsAttribute>().FirstOrDefault()?.RetrySeconds ?? this.retrySeconds;
