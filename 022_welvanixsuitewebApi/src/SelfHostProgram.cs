@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System.ServiceModel;
 using System.Reflection;
 using System.Threading;
+using System.Web.Http;
 using System.Web.Http.Dispatcher;
 using System.Web.Http.SelfHost;
 using Owin;
@@ -50,15 +52,52 @@ namespace welvanix.suite.webApi
             settings.GetFeature<IApplicationInfo>(true).SetApplicationName("webApi");
             settings.RunServices(RunLevel.Configure);
             int port = settings.GetFeature<IApplicationConfiguration>(true).GetValue("webApi.port", 8090);
-            using (var server = new HttpSelfHostServer(CreateConfiguration(port)))
+            // Served through HttpListener: Mono's WCF channel under HttpSelfHostServer answers each request a second or two
+            // late and holds a streamed response (the hub's event stream) back until it ends.
+            using (var invoker = new HttpMessageInvoker(new HttpServer(CreateConfiguration(port))))
+            using (var listener = new HttpListener())
             {
-                server.OpenAsync().Wait();
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
                 Console.WriteLine($"Web API listening on http://127.0.0.1:{port}/api/v1");
                 var stop = new ManualResetEvent(false);
                 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+                new Thread(() => { while (true) { var context = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => serve(invoker, context)); } }) { IsBackground = true }.Start();
                 WebApiApplication.GetServiceManager();
                 stop.WaitOne();
                 WebApiApplication.ShutDownWebApi();
+            }
+        }
+
+        private static async void serve(HttpMessageInvoker invoker, HttpListenerContext context)
+        {
+            try
+            {
+                var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), context.Request.Url);
+                if (context.Request.HasEntityBody)
+                    request.Content = new StreamContent(context.Request.InputStream);
+                foreach (string name in context.Request.Headers)
+                    if (!request.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name)))
+                        request.Content?.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name));
+                using (var response = await invoker.SendAsync(request, CancellationToken.None))
+                {
+                    context.Response.StatusCode = (int)response.StatusCode;
+                    foreach (var header in response.Headers)
+                        context.Response.AddHeader(header.Key, string.Join(",", header.Value));
+                    if (response.Content != null)
+                    {
+                        context.Response.ContentType = response.Content.Headers.ContentType?.ToString();
+                        await response.Content.CopyToAsync(context.Response.OutputStream);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                context.Response.StatusCode = 500;
+            }
+            finally
+            {
+                context.Response.Close();
             }
         }
     }
