@@ -194,7 +194,8 @@ namespace welvanix.core.framework.services.security.credentials
 
         private void writeConfigFile(int port)
         {
-            var credentialsFileName = Path.Combine(this.applicationPath.MachineConfigurationPath, this.applicationInfo.ProductName+"."+this.applicationInfo.ApplicationName.Replace("welvanix.core.services.",string.Empty)+".config.json");
+            // On Unix each program has a machine configuration folder of its own; the installation's etc folder is read by all.
+            var credentialsFileName = Path.Combine(Environment.OSVersion.Platform == PlatformID.Unix ? this.applicationPath.InstallationConfigurationPath : this.applicationPath.MachineConfigurationPath, this.applicationInfo.ProductName+"."+this.applicationInfo.ApplicationName.Replace("welvanix.core.services.",string.Empty)+".config.json");
             this.fileSystem.WriteAllText(credentialsFileName, this.objectSerializer.Serialize(new { credentialManager = new { server = new { tcp = new { port = port } } } }, false));
         }
     }
