@@ -17,10 +17,19 @@ using welvanix.core.framework.interfaces.licenses;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.userManagement;
 using welvanix.core.framework.services;
+using welvanix.core.framework.interfaces.tasks;
+using welvanix.suite.core.interfaces;
+using welvanix.suite.core.services;
 using welvanix.suite.powerShell.commands.certificateCommands;
+using welvanix.suite.powerShell.commands.informationCommands;
 using welvanix.suite.powerShell.commands.sessionCommands;
 using welvanix.suite.powerShell.data;
 using welvanix.suite.webApi;
+using welvanix.technologies.core.interfaces;
+using welvanix.technologies.core.interfaces.analysis;
+using welvanix.technologies.core.interfaces.configuration;
+using welvanix.technologies.core.interfaces.modification;
+using welvanix.technologies.core.interfaces.review;
 using Backend.Tests.p009;
 using Backend.Tests.p024;
 using Xunit;
@@ -29,7 +38,7 @@ namespace Backend.Tests.p021
 {
     /// <summary>
     /// The cmdlets against the self-hosted Web API, whose service manager has the certificates of the framework and, for the
-    /// back end, a user management that knows one user and a credential storage with one credential.
+    /// back end, a user management that knows one user, a credential storage with one credential and the suite API over empty storages.
     /// </summary>
     [Collection("WebApiApplication")]
     public class CmdletTests : IDisposable
@@ -50,14 +59,17 @@ namespace Backend.Tests.p021
             var backEnd = FakeService.Create((method, args) => method.Name switch
             {
                 "LoginUser" => (string)args[0] == "admin" && ((PasswordData)args[1]).GetPassword(serviceManager.GetFeature<ICertificates>()) == "secret" ? token : throw new UnauthorizedAccessException("Wrong user name or password"),
+                "LoginWindowsUser" => throw new UnauthorizedAccessException("Logon failure: unknown user name or bad password"),
                 "RefreshToken" => (Guid)args[0] == session.SessionId ? token : throw new UnauthorizedAccessException("Session not found"),
                 "GetCredentials" => new[] { new LoginCredentialData { DisplayName = "file server", AccountReferenceId = "scanner", AccountReferenceClaim = "CARO" } },
                 _ => null
-            }, typeof(IUserManagement), typeof(ICredentialStorage), typeof(ILicenseStorage));
+            }, typeof(IUserManagement), typeof(ICredentialStorage), typeof(ILicenseStorage), typeof(IToolManager), typeof(IToolController), typeof(IToolAnalysisResults),
+               typeof(IModificationStorage), typeof(IReviewSystemStorage), typeof(ITaskConfigurationStorage), typeof(ITaskPipelineStorage), typeof(ISystemStorage),
+               typeof(IAccessRightCategoryStorage), typeof(IAnalyzerInformationRegistry));
             var keys = FolderApplicationPath.Run(Directory.CreateDirectory(Path.Combine(folder, "keys")).FullName, "{}");
             File.WriteAllText(Path.Combine(certificates, "6.pwd"), keys.GetFeature<ICertificates>().Encrypt("caro", 1));
             keys.RunServices(RunLevel.Terminate);
-            serviceManager = new ServiceManager(new welvanix.core.framework.interfaces.services.IFeature[] { new FolderApplicationPath(folder), backEnd }, FrameworkServiceClusters.CommonApplicationServices);
+            serviceManager = new ServiceManager(new welvanix.core.framework.interfaces.services.IFeature[] { new FolderApplicationPath(folder), backEnd, new SuiteApiService() }, FrameworkServiceClusters.CommonApplicationServices);
             Assert.True(serviceManager.RunServices(RunLevel.Run));
             typeof(WebApiApplication).GetField("serviceManager", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, serviceManager);
 
@@ -92,6 +104,7 @@ namespace Backend.Tests.p021
         {
             var session = new ConnectCommand { HostName = "127.0.0.1", Port = port, NoSsl = true, Credential = new PSCredential("admin", "secret".ToSecureString()) }.Invoke<PsCaroSessionData>().Single();
             Assert.Equal("admin", session.UserToken.UserInformation.Name);
+            Assert.StartsWith("CARO-Suite ", (string)new GetCaroVersionCommand { HostName = "127.0.0.1", Port = port, NoSsl = true }.Invoke<object>().Single());
 
             var credentials = new GetAllCredentialCommand { CaroSession = session }.Invoke<LoginCredentialData[]>().Single();
             Assert.Equal("file server", credentials.Single().DisplayName);
