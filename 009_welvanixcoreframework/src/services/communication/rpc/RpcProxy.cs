@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading;
@@ -41,6 +42,12 @@ public sealed class RpcProxy<TRpcService> : RealProxy, IDisposable
         {
             throw new InvalidOperationException("Only method calls accepted");
         }
+
+        // Methods of System.Object are answered here (sets and dictionaries of services call them); the remote service
+        // knows only its interface.
+        if (methodInfo.DeclaringType == typeof(object))
+            return new ReturnMessage(methodInfo.Name switch { nameof(Equals) => ReferenceEquals(GetTransparentProxy(), call.Args[0]), nameof(GetHashCode) => RuntimeHelpers.GetHashCode(this), _ => serviceName },
+                null, 0, call.LogicalCallContext, call);
 
         // A retry attribute on the method overrides the interface or service value.
         var retrySeconds = methodInfo.GetCustomAttributes(typeof(RpcProxyRetrySecondsAttribute), true)
