@@ -38,6 +38,9 @@ namespace Backend.Tests.p009
 
             Assert.Equal(new long[] { 1, 2, 3 }, new[] { ids.GetNextId("files", 2), ids.GetNextId("files", 2), ids.GetNextId("files", 2) });
             Assert.Equal("context files is in use", Assert.Throws<InvalidOperationException>(() => ids.DeleteContext("files")).Message);
+            // Sets of services compare the proxy: Equals stays on this side.
+            var storage = client.GetFeature<IUniqueIdBlockStorage>();
+            Assert.True(storage.Equals(storage));
             client.RunServices(RunLevel.Terminate);
             server.RunServices(RunLevel.Terminate);
         }
