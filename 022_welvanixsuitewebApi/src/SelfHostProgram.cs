@@ -90,14 +90,12 @@ namespace welvanix.suite.webApi
                         await response.Content.CopyToAsync(context.Response.OutputStream);
                     }
                 }
+                context.Response.Close();
             }
             catch (Exception)
             {
-                context.Response.StatusCode = 500;
-            }
-            finally
-            {
-                context.Response.Close();
+                // The client went away while the answer was written.
+                context.Response.Abort();
             }
         }
     }
