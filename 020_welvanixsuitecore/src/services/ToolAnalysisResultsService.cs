@@ -23,7 +23,7 @@ namespace welvanix.suite.core.services
         [InjectedService(RunLevel.Load)]
         private IObjectSerializer objectSerializer;
 
-        [InjectedService(RunLevel.Run)]
+        [InjectedService(RunLevel.Startup)]
         private ITaskPipelineStorage taskPipelineStorage;
 
         [InjectedService(RunLevel.Startup)]

@@ -43,7 +43,7 @@ namespace welvanix.technologies.activeDirectory.services
         IDomainNameTranslation domainNameTranslation;
         [InjectedService(RunLevel.Load)]
         IApplicationConfiguration applicationConfiguration;
-        [InjectedService(RunLevel.Run)]
+        [InjectedService(RunLevel.Startup)]
         IThreadCredentialImpersonation threadCredentialImpersonation;
         [InjectedService(RunLevel.Load)]
         IThreadImpersonation threadImpersonation;

@@ -49,7 +49,7 @@ namespace welvanix.technologies.storages.mssql.services
         private IAnalyzerStorage _analyzerStorage=null;
         [InjectedService(RunLevel.Load)]
         private IStatisticsCalculator _statisticsCalculator=null;
-        [InjectedService(RunLevel.Run)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerInformationRegistry _analyzerInformationRegistry=null;
         #endregion
 

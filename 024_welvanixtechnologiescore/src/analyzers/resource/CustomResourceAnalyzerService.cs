@@ -19,7 +19,7 @@ namespace welvanix.technologies.core.analyzers.resource
     [MultipleServiceInstances]
     public sealed class CustomResourceAnalyzerService : ResourceAnalyzerService<CustomResourceAnalyzerConfigurationData, CustomResourceAnalyzerContextData>
     {
-        [InjectedService(RunLevel.Run)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
 
 

@@ -28,7 +28,7 @@ namespace welvanix.technologies.core.services.accounts
 	{
 		[InjectedService(RunLevel.Load)]
 		private IExpressionEvaluator expressionEvaluator;
-		[InjectedService(RunLevel.Run)]
+		[InjectedService(RunLevel.Startup)]
 		private IResourceStorage resourceStorage;
 		[InjectedService(RunLevel.Load)]
 		private IAccountReferenceResolver accountReferenceResolver;

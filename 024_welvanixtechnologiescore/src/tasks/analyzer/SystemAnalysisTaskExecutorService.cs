@@ -60,7 +60,7 @@ namespace welvanix.technologies.core.tasks.analyzer
         /// <summary>
         /// The injected analyzer information registry
         /// </summary>
-        [InjectedService(RunLevel.Run)]
+        [InjectedService(RunLevel.Startup)]
         private IAnalyzerInformationRegistry analyzerInformationRegistry;
 
         /// <summary>
