@@ -52,21 +52,40 @@ namespace welvanix.suite.webApi
             settings.GetFeature<IApplicationInfo>(true).SetApplicationName("webApi");
             settings.RunServices(RunLevel.Configure);
             int port = settings.GetFeature<IApplicationConfiguration>(true).GetValue("webApi.port", 8090);
-            // Served through HttpListener: Mono's WCF channel under HttpSelfHostServer answers each request a second or two
-            // late and holds a streamed response (the hub's event stream) back until it ends.
-            using (var invoker = new HttpMessageInvoker(new HttpServer(CreateConfiguration(port))))
-            using (var listener = new HttpListener())
+            using (Listen(port))
             {
-                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-                listener.Start();
                 Console.WriteLine($"Web API listening on http://127.0.0.1:{port}/api/v1");
                 var stop = new ManualResetEvent(false);
                 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-                new Thread(() => { while (true) { var context = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => serve(invoker, context)); } }) { IsBackground = true }.Start();
                 WebApiApplication.GetServiceManager();
                 stop.WaitOne();
                 WebApiApplication.ShutDownWebApi();
             }
+        }
+
+        /// <summary>
+        /// Serves the Web API on 127.0.0.1 and the port through HttpListener until the listener is closed: Mono's WCF channel
+        /// under HttpSelfHostServer answers each request a second or two late and holds a streamed response (the hub's event
+        /// stream) back until it ends.
+        /// </summary>
+        public static HttpListener Listen(int port)
+        {
+            var invoker = new HttpMessageInvoker(new HttpServer(CreateConfiguration(port)));
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true) { var context = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => serve(invoker, context)); }
+                }
+                catch (Exception) when (!listener.IsListening)
+                {
+                    // Closed.
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
         }
 
         private static async void serve(HttpMessageInvoker invoker, HttpListenerContext context)

@@ -166,8 +166,7 @@ public class GetScriptExecutionResultsCommand : SessionCommand
    #region -- Parameters - ----------------------------------------------------
 
    /// <summary>
-   /// Count and FirstIndex are declared but never sent with the request, so the server's full
-   /// result list is always returned.
+   /// Count and FirstIndex are sent with the request; their defaults return the full result list.
    /// </summary>
    [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public string ScriptId { get; set; }
@@ -188,7 +187,7 @@ public class GetScriptExecutionResultsCommand : SessionCommand
       // path change the address requested.
       ScriptExecutionResultData[] results = CreateWebApiMethodCall().InvokeResult<ScriptExecutionResultData[]>("scripts/script/" + ScriptId + "/results",
                                                                                                                "GET",
-                                                                                                               new UserRequestData<Guid>(CaroSession.UserToken.Session.SessionId),
+                                                                                                               new { CaroSession.UserToken.Session.SessionId, FirstIndex, Count },
                                                                                                                true,
                                                                                                                null,
                                                                                                                CaroSession.SkipCertificateCheck);

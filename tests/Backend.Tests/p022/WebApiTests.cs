@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using welvanix.core.framework.interfaces.security;
+using Xunit;
+
+namespace Backend.Tests.p022
+{
+    /// <summary>
+    /// The controllers, a group a test, through the Web API in memory over the back end of <see cref="WebApiBackEnd"/>.
+    /// </summary>
+    [Collection(nameof(WebApiBackEnd))]
+    public class WebApiTests
+    {
+        private readonly WebApiBackEnd backEnd;
+        private readonly Guid sessionId;
+
+        public WebApiTests(WebApiBackEnd backEnd)
+        {
+            this.backEnd = backEnd;
+            sessionId = (Guid)call(HttpMethod.Put, "session/login", new { UserName = "admin", Password = encrypt("admin"), HostName = "test" })["Session"]["SessionId"];
+        }
+
+        /// <summary>The password as a client sends it: encrypted with the Web API's certificate.</summary>
+        private string encrypt(string password) => backEnd.WebApi.GetFeature<ICertificates>().Encrypt(password, 6);
+
+        private HttpResponseMessage send(HttpMethod method, string route, object body = null) =>
+            backEnd.Client.SendAsync(new HttpRequestMessage(method, route.Replace("{session}", sessionId.ToString()))
+                { Content = body == null ? null : new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") }).Result;
+
+        private JToken call(HttpMethod method, string route, object body = null)
+        {
+            var response = send(method, route, body);
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, $"{method} {route}: {response.StatusCode} {text}");
+            return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+        }
+
+        [Fact]
+        public void SessionIsReadKeepsUserDataAndEndsAtLogout()
+        {
+            Assert.Equal(sessionId, (Guid)call(HttpMethod.Get, "session/login?sessionId={session}")["SessionId"]);
+            call(HttpMethod.Post, "session/user-data?sessionId={session}", "{\"layout\":1}");
+            Assert.Equal("{\"layout\":1}", (string)call(HttpMethod.Get, "session/user-data?sessionId={session}"));
+            Assert.StartsWith("CARO-Suite ", (string)call(HttpMethod.Get, "information/version"));
+            Assert.StartsWith("-----BEGIN CERTIFICATE-----", (string)call(HttpMethod.Get, "certificate"));
+
+            Assert.Equal(HttpStatusCode.Unauthorized, send(HttpMethod.Put, "session/login", new { UserName = "admin", Password = encrypt("guess"), HostName = "test" }).StatusCode);
+            Assert.True((bool)call(HttpMethod.Delete, "session/login?sessionId={session}"));
+            var refused = send(HttpMethod.Get, "credentials/all?sessionId={session}");
+            Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
+            Assert.Equal("{\"Message\":\"An error has occurred.\"}", refused.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void UserIsAddedFoundDeactivatedAndDeleted()
+        {
+            var id = (int)call(HttpMethod.Put, "users?sessionId={session}", new { UserName = "auditor", Password = encrypt("s3cret"), RoleIds = new[] { 1 } });
+            Assert.Equal(id, (int)call(HttpMethod.Get, "users/auditor?sessionId={session}").Single()["Id"]);
+
+            Assert.True((bool)call(HttpMethod.Post, $"users/{id}/deactivate?sessionId={{session}}"));
+            Assert.False((bool)call(HttpMethod.Get, "users/auditor?sessionId={session}").Single()["IsActive"]);
+            Assert.True((bool)call(HttpMethod.Delete, $"users/{id}?sessionId={{session}}"));
+            Assert.DoesNotContain(call(HttpMethod.Get, "users?sessionId={session}"), user => (int)user["Id"] == id && !(bool)user["IsDeleted"]);
+        }
+
+        [Fact]
+        public void TaskAgentIsSetAndPipelinesAreListed()
+        {
+            call(HttpMethod.Post, "taskAgents?sessionId={session}", new { HostName = "agent1", TaskEngineCount = 3 });
+            Assert.Equal(3, (int)call(HttpMethod.Get, "taskAgents/agent1?sessionId={session}")["TaskEngineCount"]);
+            Assert.Equal(HttpStatusCode.NotFound, send(HttpMethod.Get, "taskAgents/nobody?sessionId={session}").StatusCode);
+            Assert.Empty(call(HttpMethod.Get, "pipelines?sessionId={session}"));
+        }
+
+        [Fact]
+        public void ClaimsCredentialsAccountsAndResourcesOfAnEmptyStorage()
+        {
+            Assert.Equal(0, (int)call(HttpMethod.Get, "credentials/count?sessionId={session}"));
+            Assert.Empty(call(HttpMethod.Get, "resources/scans?sessionId={session}"));
+            Assert.Empty(call(HttpMethod.Get, "accounts/read-times/all?sessionId={session}"));
+            Assert.Null(call(HttpMethod.Get, "claims/id/42?sessionId={session}").ToObject<object>());
+        }
+
+        [Fact]
+        public void ToolStartIsRefusedWithoutALicenceAndNothingIsAnalysed()
+        {
+            Assert.Empty(call(HttpMethod.Get, "information/tools?sessionId={session}"));
+            Assert.Equal(HttpStatusCode.InternalServerError, send(HttpMethod.Put, "tools/execution?sessionId={session}&toolIds=welvanix.clean.dars&name=scan&description=d", new { }).StatusCode);
+            Assert.Empty(call(HttpMethod.Get, "tools/execution?sessionId={session}"));
+            Assert.Empty(call(HttpMethod.Get, "analysis?sessionId={session}"));
+        }
+
+        [Fact]
+        public void LogEntryIsWritten()
+        {
+            Assert.True((bool)call(HttpMethod.Put, "logging?sessionId={session}&logLevel=2&sourceName=client", "hello"));
+        }
+    }
+}
