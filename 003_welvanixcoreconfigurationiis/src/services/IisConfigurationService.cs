@@ -88,10 +88,10 @@ public sealed class IisConfigurationService
                     {
                         var port = Convert.ToInt32(value);
                         // Accepts 1 through 65534; 0, negatives and 65535 are rejected. A null
-                        // value converts to 0 and is rejected as well.
+                        // (or empty) value converts to 0 and is rejected as well.
                         return (port <= 0 || port >= 65535) ? "Not valid port".ToLanguageString() : null;
                     },
-                    ConvertFromString = value => value == null ? default(int?) : Convert.ToInt32(value),
+                    ConvertFromString = value => String.IsNullOrEmpty(value) ? default(int?) : Convert.ToInt32(value),
                     ConvertToString = value =>
                     {
                         if (value == null)

@@ -106,10 +106,11 @@ namespace Backend.Tests.p005
         }
 
         [Fact]
-        public void IisConfigurationRefusesAPortOutOfRangeWithItsMessage()
+        public void IisConfigurationRefusesAnEmptyPortOrOneOutOfRangeWithItsMessage()
         {
             Assert.Contains("Not valid port", run("Not valid port", "--units", "IIS-Configuration", "--iis.port", "70000").Output);
             Assert.Equal(1, run(null, "--units", "IIS-Configuration", "--exitOnError", "--iis.certificate", "auto", "--iis.port", "0").ExitCode);
+            Assert.Equal(1, run(null, "--units", "IIS-Configuration", "--exitOnError", "--iis.certificate", "auto", "--iis.port", "").ExitCode);
         }
 
         [Fact]
