@@ -53,8 +53,6 @@ namespace Backend.Tests.p022
 
         public WebApiBackEnd()
         {
-            // Each RPC call blocks a pool thread until its answer, which another pool thread delivers: the pool starts with enough of them.
-            System.Threading.ThreadPool.SetMinThreads(64, 64);
             storage = StorageServer.Run(Directory.CreateDirectory(Path.Combine(folder, "storage")).FullName);
             controller = run(Path.Combine(folder, "controller"), MainProgram<IControllerPlugin>.FindPlugins(new IFeature[0], bin),
                 new SystemHealthManagerService(), new ClaimCacheService(null), new MailNotificationDestinationService(),
