@@ -30,7 +30,7 @@ namespace welvanix.core.framework
             }
             // Unit-test runs read from a separate common_UnitTest folder so they never pick up the
             // production configuration.
-            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MIVAVEL Service GmbH", IsUnitTesting ? "common_UnitTest" : "common", DiagnosticConfigurationFileName);
+            var file = ConfigurationFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MIVAVEL Service GmbH", IsUnitTesting ? "common_UnitTest" : "common", DiagnosticConfigurationFileName);
             if (File.Exists(file))
             {
                 try
@@ -64,5 +64,10 @@ namespace welvanix.core.framework
 
         public static bool IsDiagnosticEnabled => DiagnosticConfiguration.Enabled;
         public static DiagnosticConfigurationData DiagnosticConfiguration { get; }
+
+        /// <summary>
+        /// The settings file read above, which the Diagnostics unit of the configuration tool writes.
+        /// </summary>
+        public static string ConfigurationFile { get; }
     }
 }

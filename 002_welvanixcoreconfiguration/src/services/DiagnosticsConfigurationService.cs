@@ -6,7 +6,7 @@ using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.diagnostic;
 using welvanix.core.framework.data.localization;
 using welvanix.core.framework.extensions;
-using welvanix.core.framework.interfaces.environment;
+using welvanix.core.framework;
 using welvanix.core.framework.interfaces.io;
 using System;
 using System.Collections.Generic;
@@ -46,12 +46,9 @@ namespace welvanix.core.configuration.services
     #region Private members
 
     /// <summary>
-    /// Both services are injected at the IOBase run level. No member here may be used before
+    /// The file system is injected at the IOBase run level. No member here may be used before
     /// injection, or the file access fails with a null reference.
     /// </summary>
-    [InjectedService(RunLevel.Activate)]
-    private IApplicationPath applicationPath = null;
-
     [InjectedService(RunLevel.Activate)]
     private IFileSystem fileSystem = null;
 
@@ -398,9 +395,8 @@ namespace welvanix.core.configuration.services
 
     private string getConfigFileName()
     {
-      // The file sits two folders above MachineConfigurationPath, in a "common" folder, so every
-      // unit that resolves the same machine path reads and writes one shared file.
-      return Path.Combine(new string[] { this.applicationPath.MachineConfigurationPath, "..", "..", "common", "welvanixDiagnostic.config.json" });
+      // The file that every program reads at its start (Diagnostic).
+      return Diagnostic.ConfigurationFile;
     }
 
     #endregion
