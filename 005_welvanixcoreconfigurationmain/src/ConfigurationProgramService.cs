@@ -167,6 +167,9 @@ namespace welvanix.core.configuration.main
         {
         if (testResults.Values.Any(result => result != null))
           {
+          this.writeUnitTestResults(unitConfiguration,
+                                    configuration,
+                                    testResults);
           // The exit code equals the number of failed parameters, e.g. three failures exit with
           // code 3; zero errors never exits here.
           int errorCount = testResults.Values.Count(result => result != null);
@@ -232,14 +235,23 @@ namespace welvanix.core.configuration.main
         {
         this.console.WriteLine("  ----------------------------------------------------------");
 
+        // A result under a key that is no parameter is the unit's own (License: the storage's
+        // refusal of the file).
+        if (!unitConfiguration.Parameters.ContainsKey(testResult.Key))
+          {
+          this.console.WriteLine("  " + unitConfiguration.Name + ":");
+          }
         // Hidden values show as a mask when set and as empty when unset, so a secret is never
         // printed.
-        this.console.WriteLine("  " + this.languageStrings.GetLanguageString(unitConfiguration.Parameters[testResult.Key].Label,
+        else
+          {
+          this.console.WriteLine("  " + this.languageStrings.GetLanguageString(unitConfiguration.Parameters[testResult.Key].Label,
                                                                               CultureInfo.CurrentUICulture) + " (" + (unitConfiguration.Parameters[testResult.Key].HideInputValue
                                                                                                                        ? String.IsNullOrEmpty(unitConfiguration.Parameters[testResult.Key].ConvertToString(configuration[testResult.Key]))
                                                                                                                            ? string.Empty
                                                                                                                            : "•••••"
                                                                                                                        : unitConfiguration.Parameters[testResult.Key].ConvertToString(configuration[testResult.Key])) + "):");
+          }
         this.console.Write("  ");
         // Error text is wrapped at 48 columns with a two-space indent to sit under the parameter
         // line.
