@@ -1,13 +1,15 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using welvanix.core.configuration.services;
-using welvanix.core.framework.interfaces.communication;
+using welvanix.core.framework;
+using welvanix.core.framework.interfaces.localization;
 using welvanix.core.framework.interfaces.services;
-using welvanix.core.framework.services;
 using welvanix.core.framework.services.licenses;
 using welvanix.core.framework.services.security.systemFingerPrint;
 using Backend.Tests.p009;
@@ -17,8 +19,8 @@ namespace Backend.Tests.p005
 {
     /// <summary>
     /// Runs the console tool as its README says (mono bin/welvanix.core.configuration.main.exe), with the IIS and dism
-    /// stand-ins keeping their state in a folder of the test. No storage or base-configuration service runs, and RPC
-    /// calls give up within seconds.
+    /// stand-ins keeping their state in a folder of the test. No storage or base-configuration service runs (the License
+    /// test serves the licence storage itself over the broker), and RPC calls give up within seconds.
     /// </summary>
     public class ConfigurationToolTests : IDisposable
     {
@@ -65,14 +67,56 @@ namespace Backend.Tests.p005
             lock (output) return (untilOutput != null ? 0 : process.ExitCode, output.ToString());
         }
 
+        /// <summary>Starts the broker as the README says and returns once it listens.</summary>
+        private static Process startBroker(string arguments = "")
+        {
+            var broker = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "welvanix.core.services.netMQBroker.exe") + "\" " + arguments)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true
+            });
+            broker.BeginOutputReadLine();
+            var stopwatch = Stopwatch.StartNew();
+            while (stopwatch.Elapsed.TotalSeconds < 60)
+            {
+                try { using (new TcpClient("127.0.0.1", 23456)) return broker; } catch (SocketException) { Thread.Sleep(200); }
+            }
+            broker.Kill();
+            throw new TimeoutException("broker");
+        }
+
+        private static void stop(Process broker)
+        {
+            broker.StandardInput.WriteLine();
+            Assert.True(broker.WaitForExit(60000));
+            broker.Dispose();
+        }
+
+        /// <summary>
+        /// Runs the broker without --diagnostic to its end and tells whether it wrote its run-level log. Tool and broker
+        /// run in unit-test mode, so they share the common_UnitTest folder, not the settings of programs on this machine.
+        /// </summary>
+        private static bool brokerWritesItsRunLevelLog()
+        {
+            var broker = startBroker("--IsUnitTesting");
+            var pid = broker.Id;
+            stop(broker);
+            var logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MIVAVEL Service GmbH", "common_UnitTest", "diagnosticLog");
+            var written = Directory.Exists(logs) ? Directory.GetFiles(logs, $"*.{pid}.log") : new string[0];
+            var runLevels = written.Any(log => File.ReadAllText(log).Contains("Entering run level 'Run'"));
+            Array.ForEach(written, File.Delete);
+            return runLevels;
+        }
+
         [Fact]
         public void DiagnosticsWritesItsSettingsAndReadsThemBack()
         {
-            var result = run(null, "--units", "Diagnostics", "--exitOnError", "--diagnostics.methodTracing.maxValueLength", "256");
+            var result = run(null, "--units", "Diagnostics", "--exitOnError", "--diagnostics.enabled", "true", "--diagnostics.methodTracing.maxValueLength", "256", "--IsUnitTesting");
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("max value length:" + Environment.NewLine + "256", result.Output);
+            Assert.True(brokerWritesItsRunLevelLog());
 
-            Assert.Equal(0, run(null, "--units", "Diagnostics", "--exitOnError", "--diagnostics.methodTracing.maxValueLength", "512").ExitCode);
+            Assert.Equal(0, run(null, "--units", "Diagnostics", "--exitOnError", "--diagnostics.enabled", "false", "--diagnostics.methodTracing.maxValueLength", "512", "--IsUnitTesting").ExitCode);
+            Assert.False(brokerWritesItsRunLevelLog());
         }
 
         [Fact]
@@ -134,20 +178,16 @@ namespace Backend.Tests.p005
             Assert.Equal(7, run(null, "--units", "MS-SQL", "--exitOnError", "--dataBase.userPassword", "secret").ExitCode);
         }
 
-        private sealed class LocalRpcFeatureRegistration : Service, IRpcFeatureRegistration
-        {
-            public IRpcFeatureRegistration RegisterRpcFeature(string serviceName, Func<object> rpcServiceFactory, bool isLocalSingleton, bool isGlobalSingleton) => this;
-        }
-
         [Fact]
         public void LicenseRefusesAFileThatIsNoLicenceAndReportsTheProductUnlicensed()
         {
             var licenseFile = Path.Combine(data, "caro.lic");
             File.WriteAllText(licenseFile, "{ \"Info\": { \"ProductEdition\": 1 } }");
+            var broker = startBroker();
             var license = new LicenseConfigurationService();
-            var serviceManager = FolderApplicationPath.Run(data, "{}", new IFeature[]
+            var serviceManager = FolderApplicationPath.Run(data, "{ \"messageBusType\": \"netMQ\" }", FrameworkServiceClusters.CommunicationServices, new IFeature[]
             {
-                new LocalRpcFeatureRegistration(), new SystemFingerPrintService(), new LicenseStorageService(), new ConfigurationManagerService(), license
+                new SystemFingerPrintService(), new LicenseStorageService(), new ConfigurationManagerService(), license
             });
             try
             {
@@ -156,10 +196,19 @@ namespace Backend.Tests.p005
                 var saved = license.TestAndSaveConfiguration(new() { { LicenseConfigurationService.LicenseFileParameterName, licenseFile } }, null);
                 Assert.NotNull(saved[LicenseConfigurationService.SaveResultTag]);
                 Assert.Equal("Not licensed", license.TestCurrentConfiguration(null)[LicenseConfigurationService.LicenseFileParameterName].Parameters[0]);
+
+                // The tool, reaching this storage over the broker, prints the refusal as the unit's result.
+                var refusal = "  License:" + Environment.NewLine + "  " + serviceManager.GetFeature<ILanguageStrings>().GetLanguageString(saved[LicenseConfigurationService.SaveResultTag], CultureInfo.CurrentUICulture);
+                File.WriteAllText(RpcConfiguration, "{ \"messageBusType\": \"netMQ\", \"rpc\": { \"retrySeconds\": 1, \"keepAliveSeconds\": 3 } }");
+                var exited = run(null, "--units", "License", "--exitOnError", "--license.FilePath", licenseFile);
+                Assert.Equal(1, exited.ExitCode);
+                Assert.Contains(refusal, exited.Output);
+                Assert.Contains(refusal + Environment.NewLine + "  ---", run("Path to the license file", "--units", "License", "--license.FilePath", licenseFile).Output);
             }
             finally
             {
                 serviceManager.RunServices(welvanix.core.framework.constants.services.RunLevel.Terminate);
+                stop(broker);
             }
         }
     }
