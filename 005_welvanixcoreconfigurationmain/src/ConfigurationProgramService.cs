@@ -241,10 +241,10 @@ namespace welvanix.core.configuration.main
           {
           this.console.WriteLine("  " + unitConfiguration.Name + ":");
           }
-        // Hidden values show as a mask when set and as empty when unset, so a secret is never
-        // printed.
         else
           {
+          // Hidden values show as a mask when set and as empty when unset, so a secret is never
+          // printed.
           this.console.WriteLine("  " + this.languageStrings.GetLanguageString(unitConfiguration.Parameters[testResult.Key].Label,
                                                                               CultureInfo.CurrentUICulture) + " (" + (unitConfiguration.Parameters[testResult.Key].HideInputValue
                                                                                                                        ? String.IsNullOrEmpty(unitConfiguration.Parameters[testResult.Key].ConvertToString(configuration[testResult.Key]))
