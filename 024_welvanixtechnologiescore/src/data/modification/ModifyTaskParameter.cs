@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
 
 namespace welvanix.technologies.core.data.modification
 {
@@ -14,6 +17,13 @@ namespace welvanix.technologies.core.data.modification
         public string PipelineTaskId { get; set; }
         public string ModificationProgressVariableName { get; set; }
         public bool SaveModificationDetails { get; set; }
-        public ModifyActionVariablesData[] ModifyActionsVariables { get; set; }
+
+        /// <summary>The variables of each modify action, by its id, as the modification manager writes them.</summary>
+        [JsonProperty(nameof(ModifyActionsVariables))]
+        private Dictionary<Guid, Dictionary<string, string>> modifyActionsVariables { get; set; }
+
+        [JsonIgnore]
+        public ModifyActionVariablesData[] ModifyActionsVariables => modifyActionsVariables?.Select(action => new ModifyActionVariablesData
+            { ModifyActionId = action.Key, VariableValues = action.Value.Select(variable => new PropertyData { Name = variable.Key, Values = new[] { variable.Value } }).ToArray() }).ToArray();
     }
 }

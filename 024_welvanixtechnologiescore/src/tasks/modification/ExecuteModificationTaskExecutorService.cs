@@ -104,13 +104,12 @@ namespace welvanix.technologies.core.tasks.modification
 
             var modificationInformation = this.modificationStorage.GetModificationInformation(parameter.ModificationId);
 
-            // An empty sequence id means there is nothing to run. The task then only switches to
-            // Executing.
+            // An empty sequence id means there is nothing to run. The task then only succeeds.
             var modifyActionSequence = parameter.ModifyActionSequenceId.Equals(Guid.Empty)
                 ? null
                 : this.modificationStorage.GetModifyActionSequence(parameter.ModificationId, parameter.ModifyActionSequenceId);
 
-            result.TaskState = TaskStates.Executing;
+            result.TaskState = TaskStates.Succeeded;
 
             if (modifyActionSequence != null)
             {
