@@ -58,7 +58,7 @@ namespace welvanix.technologies.core.services.query
 
     /// <summary>
     /// Every extractor yields a string, so comparisons against query text are ordinal string
-    /// equality after the converter runs.
+    /// equality after the converter runs, reference objects aside (see CompareValues).
     /// </summary>
     protected override Func<AccountData, object> GetFieldExtractor(String fieldName)
     {
@@ -156,6 +156,10 @@ namespace welvanix.technologies.core.services.query
           throw new NotSupportedException();
       }
     }
+
+    // The query holds a reference object serialized with type information, the extractor without.
+    protected override int CompareValues(string fieldName, object value1, object value2) => fieldName != "AccountReferenceObject" ? base.CompareValues(fieldName, value1, value2)
+      : this.comparer.Equals(this.objectSerializer.Deserialize<AccountReferenceData>((string)value1, false), this.objectSerializer.Deserialize<AccountReferenceData>((string)value2, false)) ? 0 : 1;
 
     protected override IQueryResult CreateObjectTypeQueryResult(QueryData query)
     {
