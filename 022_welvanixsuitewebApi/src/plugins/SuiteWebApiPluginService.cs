@@ -38,6 +38,7 @@ namespace welvanix.suite.webApi.plugins
             registration.RegisterExternalFeatureReference<technologies.core.interfaces.configuration.ISystemStorage>("welvanix.technologies.systemStorage");
             registration.RegisterExternalFeatureReference<welvanix.core.framework.interfaces.tasks.ITaskPipelineStorage>("welvanix.services.tasks.storage.taskPipeline");
             registration.RegisterExternalFeatureReference<technologies.core.interfaces.analysis.IAnalysisResultReadStorage>("welvanix.analyzer.analysisReadStorage");
+            registration.RegisterExternalFeatureReference<technologies.core.interfaces.analysis.IAnalysisResultWriteStorage>("welvanix.analyzer.analysisWriteStorage");
             registration.RegisterExternalFeatureReference<technologies.core.interfaces.analysis.IAnalyzerInformationRegistry>("welvanix.technologies.analyzerInformationRegistry");
             registration.RegisterExternalFeatureReference<technologies.core.interfaces.IAccessRightCategoryStorage>("welvanix.technologies.accessRightCategoryStorage");
             registration.RegisterExternalFeatureReference<suite.core.interfaces.IToolController>("welvanix.suite.toolController");
