@@ -6,6 +6,8 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using welvanix.core.framework.interfaces.security;
+using welvanix.technologies.core.data.scanner;
+using welvanix.technologies.core.interfaces.analysis;
 using Xunit;
 
 namespace Backend.Tests.p022
@@ -87,11 +89,18 @@ namespace Backend.Tests.p022
         }
 
         [Fact]
-        public void ToolStartIsRefusedWithoutALicenceAndNothingIsAnalysed()
+        public void ToolStartIsRefusedWithoutALicenceAndAStoredAnalysisIsDeleted()
         {
             Assert.Empty(call(HttpMethod.Get, "information/tools?sessionId={session}"));
             Assert.Equal(HttpStatusCode.InternalServerError, send(HttpMethod.Put, "tools/execution?sessionId={session}&toolIds=welvanix.clean.dars&name=scan&description=d", new { }).StatusCode);
             Assert.Empty(call(HttpMethod.Get, "tools/execution?sessionId={session}"));
+            Assert.Empty(call(HttpMethod.Get, "analysis?sessionId={session}"));
+
+            var analyses = backEnd.WebApi.GetFeature<IAnalysisResultWriteStorage>(true);
+            var analysisId = analyses.CreateAnalysis(1, 0, new ScanInformationData[0]);
+            analyses.CloseAnalysis(analysisId, 1);
+            Assert.Equal(analysisId, (int)call(HttpMethod.Get, "analysis?sessionId={session}").Single()["AnalysisId"]);
+            Assert.True((bool)call(HttpMethod.Delete, $"analysis/{analysisId}?sessionId={{session}}"));
             Assert.Empty(call(HttpMethod.Get, "analysis?sessionId={session}"));
         }
 

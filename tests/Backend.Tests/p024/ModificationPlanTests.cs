@@ -2,27 +2,37 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Newtonsoft.Json.Linq;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.constants.tasks;
+using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.configuration;
 using welvanix.core.framework.interfaces.environment;
+using welvanix.core.framework.interfaces.scripting;
+using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.services;
+using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.modification;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.technologies.core.interfaces.documentation;
 using welvanix.technologies.core.interfaces.modification;
+using welvanix.technologies.core.tasks.modification;
 using Xunit;
 
 namespace Backend.Tests.p024
 {
     public class ModificationPlanTests
     {
-        private static readonly ModifyActionData first = new ModifyActionData { ModifyActionId = Guid.NewGuid(), TechnologyId = 2, SystemEntryPointId = 1, ChangedObjectUri = "fs://srv/a" };
-        private static readonly ModifyActionData second = new ModifyActionData { ModifyActionId = Guid.NewGuid(), TechnologyId = 2, SystemEntryPointId = 1, ChangedObjectUri = "fs://srv/b" };
-        private static readonly ModifyActionData dependent = new ModifyActionData { ModifyActionId = Guid.NewGuid(), TechnologyId = 2, SystemEntryPointId = 2, ChangedObjectUri = "fs://srv/c", RequiredModifyActions = new Dictionary<Guid, Guid> { [first.ModifyActionId] = Guid.NewGuid() } };
+        private static readonly ModifyActionData first = new ModifyActionData { ModifyActionId = Guid.NewGuid(), ActionId = ModifyActionIds.ChangeObjectAclInheritance, TechnologyId = 2, SystemEntryPointId = 1, ChangedObjectUri = "fs://srv/a" };
+        private static readonly ModifyActionData second = new ModifyActionData { ModifyActionId = Guid.NewGuid(), ActionId = ModifyActionIds.ChangeObjectAclInheritance, TechnologyId = 2, SystemEntryPointId = 1, ChangedObjectUri = "fs://srv/b" };
+        private static readonly ModifyActionData dependent = new ModifyActionData { ModifyActionId = Guid.NewGuid(), ActionId = ModifyActionIds.ChangeObjectAclInheritance, TechnologyId = 2, SystemEntryPointId = 2, ChangedObjectUri = "fs://srv/c", RequiredModifyActions = new Dictionary<Guid, Guid> { [first.ModifyActionId] = Guid.NewGuid() } };
 
         private readonly List<ModifyActionSequenceData> sequences = new List<ModifyActionSequenceData>();
+        private readonly List<Guid> executed = new List<Guid>();
+        private readonly ExecuteModificationTaskExecutorService executor = new ExecuteModificationTaskExecutorService();
         private ModificationExecutionPlanData plan;
         private int clearedPlans;
         private bool storageFails;
@@ -34,17 +44,31 @@ namespace Backend.Tests.p024
                 case "GetValue": return (string)args[0] == "modification.preparation.minActionsPerSequence" ? 1 : args[1];
                 case "GetModifyActionCount": return 3;
                 case "GetModifyActionsPage": return storageFails ? throw new InvalidOperationException("storage down") : new[] { dependent, second, first };
+                case "GetModifyActionsList": return ((Guid[])args[1]).Select(id => new[] { dependent, second, first }.Single(action => action.ModifyActionId == id)).ToArray();
+                case "GetModifyActionSequences": return sequences.ToArray();
+                case "GetModifyActionSequence": return sequences.Single(sequence => sequence.Id == (Guid)args[1]);
+                case "GetExecutionPlan": return plan;
+                case "GetModificationInformation": return new ModificationInformationData { ModificationId = 9 };
+                case "GetSystemEntryPoint": return new welvanix.technologies.core.data.configuration.SystemEntryPointData { Id = (int)args[0] };
                 case "AddModifyActionSequence": sequences.Add((ModifyActionSequenceData)args[1]); return null;
                 case "SetExecutionPlan": plan = (ModificationExecutionPlanData)args[1]; return null;
                 case "ClearExecutionPlan": clearedPlans++; return null;
                 case "get_ModificationConnector": return FakeService.Create(modification, typeof(ITechnologyModificationConnector));
                 case "GetTechnologyConnector": return FakeService.Create(host, typeof(ITechnologyConnector));
+                case "get_ResourceConnector": return FakeService.Create(host, typeof(ITechnologyResourceConnector));
                 default: return null;
             }
         }
 
-        private static object modification(MethodInfo method, object[] args)
+        private object modification(MethodInfo method, object[] args)
         {
+            if (method.Name == "get_SupportedModifyActionIds")
+                return new[] { ModifyActionIds.ChangeObjectAclInheritance };
+            if (method.Name == "ChangeAclInheritance")
+            {
+                executed.Add(((ModifyActionData)args[3]).ModifyActionId);
+                return new[] { new ModifyResultData { IsFinished = true } };
+            }
             var x = (ModifyActionData)args[0];
             var y = (ModifyActionData)args[1];
             return method.Name == "CompareModifyActions" ? string.CompareOrdinal(x.ChangedObjectUri, y.ChangedObjectUri)
@@ -53,17 +77,20 @@ namespace Backend.Tests.p024
 
         private IModificationManager start()
         {
-            var serviceManager = new ServiceManager(new welvanix.technologies.core.services.modification.ModificationManagerService(),
+            var serviceManager = new ServiceManager(new welvanix.technologies.core.services.modification.ModificationManagerService(), executor,
                 FakeService.Create(host, typeof(IApplicationConfiguration), typeof(IRpcFeatureRegistration), typeof(IModificationStorage), typeof(ISystemStorage),
-                    typeof(ITaskConfigurationStorage), typeof(ICurrentTime), typeof(ITechnologyConnectorRegistry)));
+                    typeof(ITaskConfigurationStorage), typeof(ICurrentTime), typeof(ITechnologyConnectorRegistry), typeof(ITaskExecutorRegistry), typeof(IThreadCredentialImpersonation),
+                    typeof(IDocumentationWriteStorage), typeof(IDocumentationReadStorage), typeof(ITaskPipelineStorage), typeof(IEnvironment), typeof(ICredentialStorage),
+                    typeof(IScriptStorage), typeof(IScriptExecution)));
             Assert.True(serviceManager.RunServices(RunLevel.Run));
             return serviceManager.GetFeature<IModificationManager>();
         }
 
         [Fact]
-        public void ActionsAreSplitIntoSequencesAndADependentActionWaitsForItsRequirement()
+        public void ActionsAreSplitIntoSequencesThatRunAndADependentActionWaitsForItsRequirement()
         {
-            Assert.True(start().PrepareModification(9));
+            var manager = start();
+            Assert.True(manager.PrepareModification(9));
 
             Assert.Equal(2, sequences.Count);
             Assert.Equal(new[] { first.ModifyActionId }, sequences[0].ModifyActionIds);
@@ -71,6 +98,16 @@ namespace Backend.Tests.p024
             Assert.Equal(new[] { sequences[0].Id }, sequences[1].RequiredSequenceIds);
             Assert.Equal(new[] { sequences[0].Id }, plan.FirstModifyActionSequenceIds);
             Assert.Equal(sequences.Select(s => s.Id), plan.ModifyActionSequenceIds);
+
+            // The dependent action's sequence task runs its actions on the connector, with the variables the manager wrote for it;
+            // the pipeline puts the start task's comment id in place of its expression.
+            var modify = manager.CalculateModificationPipelineTasks(9, 0, Guid.NewGuid(), false).Single(task => task.TaskId == $"Modify ({sequences[1].Id})").Configuration;
+            var parameter = JObject.FromObject(modify.Parameter);
+            parameter["UserCommentId"] = 1;
+            var result = new TaskResultData();
+            executor.ExecuteTask(new TaskConfigurationData { TaskTypeId = modify.TaskTypeId, Parameter = parameter }, result, null, null, null);
+            Assert.Equal(TaskStates.Succeeded, result.TaskState);
+            Assert.Equal(new[] { second.ModifyActionId, dependent.ModifyActionId }, executed);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.data.security;
+using welvanix.core.framework.services.serialization;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.services.query;
@@ -37,13 +38,16 @@ namespace Backend.Tests.p024
         [Fact]
         public void AccountsAreFilteredByReferencesAndState()
         {
-            var accounts = new InMemoryAccountQueryProcessor(null, 1, null, new AccountData
+            var serializer = new JsonObjectSerializerService();
+            var accounts = new InMemoryAccountQueryProcessor(serializer, 1, null, new AccountData
             {
                 Id = 4, Name = "alice", IsActive = true,
                 AccountReferences = new[] { new AccountReferenceData { Id = "S-1-5-21-1-2-3-1105", Type = 1 } }
             });
 
             Assert.True(matches(accounts, new QueryData { Operation = QueryData.ValueInListOperation, Name = "AccountReferenceValue", Values = new[] { "S-1-5-32-544", "S-1-5-21-1-2-3-1105" } }));
+            // The account cache asks for a reference object serialized with type information.
+            Assert.True(matches(accounts, new QueryData { Operation = QueryData.ValueInListOperation, Name = "AccountReferenceObject", Values = new[] { serializer.Serialize(new AccountReferenceData { Id = "S-1-5-21-1-2-3-1105", Type = 1 }) } }));
             Assert.False(matches(accounts, new QueryData
             {
                 Operation = QueryData.OrOperation,
