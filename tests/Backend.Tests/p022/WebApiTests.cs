@@ -96,6 +96,13 @@ namespace Backend.Tests.p022
         }
 
         [Fact]
+        public void SystemHealthListsTheRunningWebApiAsActive()
+        {
+            var webApi = call(HttpMethod.Get, "information/system-health?sessionId={session}")["Components"].Single(c => (int)c["ComponentType"] == 256);
+            Assert.Equal(1, (int)webApi["ActiveMicroServiceCount"]);
+        }
+
+        [Fact]
         public void LogEntryIsWritten()
         {
             Assert.True((bool)call(HttpMethod.Put, "logging?sessionId={session}&logLevel=2&sourceName=client", "hello"));

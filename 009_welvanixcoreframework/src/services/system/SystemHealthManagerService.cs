@@ -314,10 +314,10 @@ namespace welvanix.core.framework.services.system
                     var finishedProcesses = new List<KeyValuePair<long, List<MicroServiceHealthNotificationData>>>();
                     foreach (var process in componentMessages)
                     {
-                        // A process that has reached the ready level is counted as finished; all
-                        // of them are removed except that, while the incoming message is below the
-                        // run level, the newest is kept.
-                        if (process.Value.Any(msg => msg.RunLevel >= (int)RunLevel.Run))
+                        // A process that has passed the run level (a shut-down stage) is counted
+                        // as finished; all of them are removed except that, while the incoming
+                        // message is below the run level, the newest is kept.
+                        if (process.Value.Any(msg => msg.RunLevel > (int)RunLevel.Run))
                         {
                             finishedProcesses.Add(process);
                         }
