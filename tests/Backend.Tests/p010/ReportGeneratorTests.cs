@@ -101,9 +101,9 @@ namespace Backend.Tests.p010
         [Fact]
         public void TextGeneratorRunsTheScript()
         {
-            var report = render(ReportDocumentFormats.Text, Head + Body.Replace("{#if", ";{#if") + ";" + Call, Procedure);
+            var report = render(ReportDocumentFormats.Text, Head + Body.Replace("{#if", ";{#if") + ";" + Call + "{#set i = 0}{#while i < 2};w{#val i}{#set i = i + 1}{#endwhile}", Procedure);
 
-            Assert.Equal(string.Join(";", Expected), Encoding.UTF8.GetString(report).TrimStart('\uFEFF'));
+            Assert.Equal(string.Join(";", Expected) + ";w0;w1", Encoding.UTF8.GetString(report).TrimStart('\uFEFF'));
         }
 
         [Fact]

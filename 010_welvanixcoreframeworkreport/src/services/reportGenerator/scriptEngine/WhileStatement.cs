@@ -39,10 +39,9 @@ namespace welvanix.core.framework.report.services.reportGenerator.scriptEngine
 			// The document text before the loop header is emitted once, not on every iteration.
 			AppendToResult(result, document, documentPosition, StartPosition - 1, scriptEnvironment);
 
-			// This is the position just before the loop header. Each iteration restarts here so
-			// that the nested statements, which skip the header themselves, run again from the
-			// same place.
-			int loopStatementPosition = documentPosition;
+			// This is the position just after the loop header. Each iteration restarts here so
+			// that the nested statements run again from the same place.
+			int loopStatementPosition = EndPosition + 1;
 
 			bool condition;
 			try
