@@ -67,7 +67,7 @@ namespace Backend.Tests.p027
                     Task.Run(() =>
                     {
                         using var sender = new QueueSenderStream<ResourceData>(host.ServiceManager, queryId.ToString());
-                        sender.Write(new[] { resource(10, "Finance", AliceReference, false), resource(11, "Payroll", AliceReference, true) });
+                        sender.Write(new[] { resource(10, "Finance", AliceReference, false), resource(11, "Payroll", AliceReference, true), new ResourceData { ScanId = 1, ResourceId = 12, Name = "Root" } });
                     });
                     return true;
                 });
@@ -133,6 +133,7 @@ namespace Backend.Tests.p027
             var rows = XDocument.Load(archive.GetEntry("xl/worksheets/sheet1.xml").Open()).Descendants(s + "row")
                 .Select(row => string.Join("|", row.Elements(s + "c").Select(c => c.Value))).ToArray();
             Assert.Equal("Share permissions", rows[0]);
+            // Root, with no ACL, is left out.
             Assert.Equal(new[] { "Finance|\\\\server\\share\\Finance|||", "||Alice|Allow|Modify", "Payroll|\\\\server\\share\\Payroll|||", "||Alice|Deny|Modify" }, rows.Skip(3));
         }
 
