@@ -60,7 +60,7 @@ namespace welvanix.core.framework.extensions
                         result = getYearlyResult(taskSchedule, lastScheduledTime);
                         break;
 
-                    case TaskScheduleFrequencies.Never:
+                    case TaskScheduleFrequencies.Continuously:
                         result = now;
                         break;
 

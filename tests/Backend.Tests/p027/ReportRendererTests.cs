@@ -167,6 +167,9 @@ namespace Backend.Tests.p027
             Assert.Equal(TaskStates.Succeeded, result.TaskState);
             Assert.NotEqual(Guid.Empty, value.ReportId);
             Assert.Equal(value.ReportId, Assert.Single(host.StoredReports).Information.Id);
+            // Scheduled "Never": the task is not planned again.
+            var task = new TaskConfigurationData { Parameter = new ReportTaskConfigurationData { ReportConfiguration = configuration("xlsx", false), TaskSchedule = new TaskScheduleData() } };
+            Assert.Empty(new ReportCreationTaskWorkflow().GetNextTasks(host.ServiceManager, task, result));
         }
 
         [Fact]
