@@ -1,9 +1,16 @@
-// Stand-in for Windows PowerShell's runspaces and pipelines. There is no PowerShell language
-// engine under Mono: a pipeline runs no script; it ends with no output and one error record
-// that says so, which the callers report as a failed run.
+// Stand-in for Windows PowerShell's runspaces and pipelines. Mono has no PowerShell engine, so
+// PowerShell.Invoke and Pipeline.Invoke hand their script text on to PowerShell itself, a pwsh
+// process (the file that the environment variable PWSH names, else pwsh on PATH; see PwshProcess),
+// with the runspace's variables set in it. What the script writes comes back as output objects,
+// its errors (terminating ones too) as error records. Each run is a process of its own: variables
+// that a script sets do not outlive it. A runspace on this machine (localhost, its name, loopback)
+// runs as the current process whatever credential it holds; remote runspaces (WSMan to another
+// host) are out of reach here, and opening one fails.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Management.Automation.Runspaces;
+using System.Net;
 
 namespace System.Management.Automation
 {
@@ -55,8 +62,9 @@ namespace System.Management.Automation
 
         public Collection<PSObject> Invoke()
         {
-            HadErrors = scripts.Count > 0;
-            return new Collection<PSObject>();
+            var output = PwshProcess.Run(string.Join(Environment.NewLine, scripts), Runspace?.SessionStateProxy.Variables, out var errors);
+            HadErrors = errors.Count > 0;
+            return output;
         }
 
         public void Dispose()
@@ -97,6 +105,8 @@ namespace System.Management.Automation.Runspaces
         public void SetVariable(string name, object value) => variables[name] = value;
 
         public object GetVariable(string name) => variables.TryGetValue(name, out var value) ? value : null;
+
+        internal IDictionary<string, object> Variables => variables;
     }
 
     public sealed class Runspace : IDisposable
@@ -114,12 +124,14 @@ namespace System.Management.Automation.Runspaces
 
         public void Open()
         {
-            if (!string.IsNullOrEmpty(ConnectionInfo?.ComputerName))
+            var computerName = ConnectionInfo?.ComputerName;
+            if (!string.IsNullOrEmpty(computerName) && computerName != "." && !string.Equals(computerName, "localhost", StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(computerName, Environment.MachineName, StringComparison.OrdinalIgnoreCase) && !(IPAddress.TryParse(computerName, out var address) && IPAddress.IsLoopback(address)))
                 throw new PSRemotingTransportException("Remote runspaces are not available on this host: " + ConnectionInfo.ComputerName);
             RunspaceStateInfo = RunspaceState.Opened;
         }
 
-        public Pipeline CreatePipeline() => new Pipeline();
+        public Pipeline CreatePipeline() => new Pipeline(this);
 
         public void Dispose() => RunspaceStateInfo = RunspaceState.Closed;
     }
@@ -169,6 +181,13 @@ namespace System.Management.Automation.Runspaces
 
     public sealed class Pipeline : IDisposable
     {
+        private readonly Runspace runspace;
+
+        internal Pipeline(Runspace runspace)
+        {
+            this.runspace = runspace;
+        }
+
         public List<Command> Commands { get; } = new List<Command>();
 
         public PipelineReader<PSObject> Output { get; } = new PipelineReader<PSObject>();
@@ -179,12 +198,11 @@ namespace System.Management.Automation.Runspaces
 
         public Collection<PSObject> Invoke()
         {
-            foreach (var command in Commands)
-            {
-                HadErrors = true;
-                Error.Write(new ErrorRecord(new NotSupportedException("No PowerShell engine on this host: the script was not run."), "NoPowerShellEngine", ErrorCategory.NotImplemented, command.CommandText));
-            }
-            return new Collection<PSObject>();
+            var output = PwshProcess.Run(string.Join(Environment.NewLine, Commands.Select(command => command.CommandText)), runspace.SessionStateProxy.Variables, out var errors);
+            foreach (var error in errors)
+                Error.Write(error);
+            HadErrors = errors.Count > 0;
+            return output;
         }
 
         public void Dispose()
