@@ -1,17 +1,10 @@
 // Stand-in for Windows PowerShell's cmdlet model (Cmdlet, its attributes, SwitchParameter, verb
-// names): no PowerShell runtime exists under Mono. A host sets a cmdlet's parameters and calls
-// Invoke, which runs BeginProcessing, ProcessRecord and EndProcessing and returns what the cmdlet
-// wrote; WriteError ends the run with a CmdletInvocationException carrying the error record.
-using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
-
+// names), which the module builds against. The module runs in PowerShell itself (pwsh), whose own
+// cmdlet model takes this one's place; nothing runs a cmdlet here, so writing fails.
 namespace System.Management.Automation
 {
     public abstract class Cmdlet
     {
-        private List<object> output;
-
         protected virtual void BeginProcessing()
         {
         }
@@ -24,46 +17,11 @@ namespace System.Management.Automation
         {
         }
 
-        public void WriteObject(object sendToPipeline) => (output ?? throw new InvalidOperationException("The cmdlet is not running.")).Add(sendToPipeline);
+        public void WriteObject(object sendToPipeline) => throw new NotSupportedException("Cmdlets run in pwsh.");
 
-        public void WriteObject(object sendToPipeline, bool enumerateCollection)
-        {
-            if (enumerateCollection && sendToPipeline is IEnumerable items && !(sendToPipeline is string))
-                foreach (object item in items)
-                    WriteObject(item);
-            else
-                WriteObject(sendToPipeline);
-        }
+        public void WriteObject(object sendToPipeline, bool enumerateCollection) => throw new NotSupportedException("Cmdlets run in pwsh.");
 
-        public void WriteError(ErrorRecord errorRecord) => throw new CmdletInvocationException(errorRecord);
-
-        public IEnumerable Invoke() => Invoke<object>();
-
-        public IEnumerable<T> Invoke<T>()
-        {
-            output = new List<object>();
-            try
-            {
-                BeginProcessing();
-                ProcessRecord();
-                EndProcessing();
-                return output.Cast<T>().ToList();
-            }
-            finally
-            {
-                output = null;
-            }
-        }
-    }
-
-    public class CmdletInvocationException : Exception
-    {
-        public CmdletInvocationException(ErrorRecord errorRecord) : base(errorRecord.ToString(), errorRecord.Exception)
-        {
-            ErrorRecord = errorRecord;
-        }
-
-        public ErrorRecord ErrorRecord { get; }
+        public void WriteError(ErrorRecord errorRecord) => throw new NotSupportedException("Cmdlets run in pwsh.");
     }
 
     public struct SwitchParameter

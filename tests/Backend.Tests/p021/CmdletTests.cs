@@ -1,121 +1,93 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Management.Automation;
-using System.Net;
-using welvanix.core.framework.data.security;
-using welvanix.core.framework.data.scripting;
-using welvanix.core.framework.extensions;
-using welvanix.suite.powerShell.commands.accessRightCategoryCommands;
-using welvanix.suite.powerShell.commands.certificateCommands;
-using welvanix.suite.powerShell.commands.credentialsCommands;
-using welvanix.suite.powerShell.commands.informationCommands;
-using welvanix.suite.powerShell.commands.modificationCommands;
-using welvanix.suite.powerShell.commands.reportCommands;
-using welvanix.suite.powerShell.commands.resourceCommands;
-using welvanix.suite.powerShell.commands.scriptCommands;
-using welvanix.suite.powerShell.commands.sessionCommands;
-using welvanix.suite.powerShell.commands.systemsCommands;
-using welvanix.suite.powerShell.commands.toolsCommands;
-using welvanix.suite.powerShell.data;
-using welvanix.technologies.core.data.configuration;
-using welvanix.technologies.core.data;
+using System.Text;
 using Backend.Tests.p022;
 using Xunit;
 
 namespace Backend.Tests.p021
 {
     /// <summary>
-    /// The cmdlets, a group a test, against the Web API on loopback over the back end of <see cref="WebApiBackEnd"/>.
+    /// The cmdlets, a group a test, run in PowerShell (pwsh: the file PWSH names, else pwsh on PATH) as a user runs them: the module is imported from the
+    /// build and $s holds a session of admin, against the Web API on loopback over the back end of <see cref="WebApiBackEnd"/>.
     /// </summary>
     [Collection(nameof(WebApiBackEnd))]
     public class CmdletTests
     {
+        private static readonly string module = Path.Combine(Path.GetDirectoryName(typeof(CmdletTests).Assembly.Location), "welvanix.suite.powerShell.commands.dll");
         private readonly WebApiBackEnd backEnd;
 
         public CmdletTests(WebApiBackEnd backEnd) => this.backEnd = backEnd;
 
-        private PsCaroSessionData connect(string password = "admin") =>
-            new ConnectCommand { HostName = "127.0.0.1", Port = backEnd.Port, NoSsl = true, Credential = new PSCredential("admin", password.ToSecureString()) }.Invoke<PsCaroSessionData>().Single();
-
-        [Fact]
-        public void ConnectOpensASessionThatDisconnectEnds()
+        /// <summary>Runs the script after the import and the login; returns the lines it writes. Any error fails the run.</summary>
+        private string pwsh(string script)
         {
-            var session = connect();
-            Assert.Equal("admin", session.UserToken.UserInformation.Name);
-            Assert.NotNull(new GetAllCredentialCommand { CaroSession = session }.Invoke<LoginCredentialData[]>().Single());
-
-            Assert.True(new DisconnectCommand { CaroSession = session }.Invoke<bool>().Single());
-            Assert.Null(new GetAllCredentialCommand { CaroSession = session }.Invoke<object>().Single());
-            Assert.Throws<WebException>(() => connect("guess"));
+            var login = $"Connect-CARO -HostName 127.0.0.1 -Port {backEnd.Port} -NoSsl -Credential ([pscredential]::new('admin', (ConvertTo-SecureString $password -AsPlainText -Force)))";
+            script = $"$ErrorActionPreference = 'Stop'; Import-Module '{module}'; function login($password) {{ {login} }}; $s = login admin\n{script}";
+            using var process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("PWSH") ?? "pwsh", "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            });
+            var error = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(120000), "pwsh did not end");
+            Assert.True(process.ExitCode == 0, error.Result + output);
+            return output.Replace("\r", "").Trim();
         }
 
         [Fact]
-        public void CredentialIsCreatedReadAndRemoved()
-        {
-            var session = connect();
-            var id = new NewCredentialCommand { CaroSession = session, UserReferenceId = "DOM1\\scanner", UserReferenceType = 2, UserReferenceClaim = "CARO", Password = "p@ss".ToSecureString() }.Invoke<int>().Single();
-
-            Assert.Contains(new GetAllCredentialCommand { CaroSession = session }.Invoke<LoginCredentialData[]>().Single(), c => c.AccountReferenceId == "DOM1\\scanner");
-            Assert.Equal(id, new GetCredentialCommand { CaroSession = session, UserReferenceId = "DOM1\\scanner", UserReferenceType = 2, UserReferenceClaim = "CARO" }.Invoke<int>().Single());
-            new RemoveCredentialIdCommand { CaroSession = session, credentialId = id }.Invoke<object>().ToList();
-            Assert.DoesNotContain(new GetAllCredentialCommand { CaroSession = session }.Invoke<LoginCredentialData[]>().Single(), c => c.AccountReferenceId == "DOM1\\scanner");
-        }
+        public void ConnectOpensASessionThatDisconnectEnds() =>
+            Assert.Equal("admin\nTrue\nTrue\nTrue\nWebException", pwsh(@"$s.UserToken.UserInformation.Name
+$null -ne (Get-CaroAllCredentials -CaroSession $s)
+Disconnect-CARO -CaroSession $s
+$null -eq (Get-CaroAllCredentials -CaroSession $s)
+try { login guess } catch { $_.Exception.GetType().Name }"));
 
         [Fact]
-        public void SystemIsAddedAndListed()
-        {
-            var session = connect();
-            var system = new AddSystemCommand { CaroSession = session, Name = "fs1", Uri = "\\\\fs1" }.Invoke<SystemData>().Single();
+        public void CredentialIsCreatedReadAndRemoved() =>
+            Assert.Equal("True\nTrue\nTrue\nFalse", pwsh(@"$id = New-CaroCredential -CaroSession $s -UserReferenceId 'DOM1\scanner' -UserReferenceType 2 -UserReferenceClaim CARO -Password (ConvertTo-SecureString 'p@ss' -AsPlainText -Force)
+(Get-CaroAllCredentials -CaroSession $s).AccountReferenceId -contains 'DOM1\scanner'
+$id -eq (Get-CaroCredentials -CaroSession $s -UserReferenceId 'DOM1\scanner' -UserReferenceType 2 -UserReferenceClaim CARO)
+Remove-CaroCredentialId -CaroSession $s -credentialId $id
+(Get-CaroAllCredentials -CaroSession $s).AccountReferenceId -contains 'DOM1\scanner'"));
 
-            Assert.Contains(system.Id, new GetAllSystemIdsCommand { CaroSession = session }.Invoke<int[]>().Single());
-            Assert.Contains(system.Id, new GetCaroSystemsCommand { CaroSession = session }.Invoke<int[]>().Single());
-        }
+        [Fact]
+        public void SystemIsAddedAndListed() =>
+            Assert.Equal("True\nTrue", pwsh(@"$system = New-CaroSystem -CaroSession $s -Name fs1 -Uri '\\fs1'
+(Get-CaroAllSystemIds -CaroSession $s) -contains $system.Id
+(Get-CaroSystems -CaroSession $s) -contains $system.Id"));
 
         [Fact]
         public void ScriptIsAddedReadAndRemoved()
         {
-            var session = connect();
             var file = Path.GetTempFileName();
             File.WriteAllText(file, "Write-Output 1");
-            new AddScriptCommand { CaroSession = session, ScriptId = "cleanup", Type = 1, Path = file }.Invoke<object>().ToList();
+            Assert.Equal("True\nWrite-Output 1\n0\nFalse", pwsh($@"Add-CaroScript -CaroSession $s -ScriptId cleanup -Type 1 -Path '{file}'
+(Get-CaroScriptIds -CaroSession $s) -contains 'cleanup'
+(Get-CaroScript -CaroSession $s -ScriptId cleanup).ScriptText
+(Get-CaroScriptExecutionResults -CaroSession $s -ScriptId cleanup).Count
+Remove-CaroScript -CaroSession $s -ScriptId cleanup
+(Get-CaroScriptIds -CaroSession $s) -contains 'cleanup'"));
             File.Delete(file);
-
-            Assert.Contains("cleanup", new GetScriptIdsCommand { CaroSession = session }.Invoke<string[]>().Single());
-            Assert.Equal("Write-Output 1", new GetScriptCommand { CaroSession = session, ScriptId = "cleanup" }.Invoke<ScriptData>().Single().ScriptText);
-            Assert.Empty(new GetScriptExecutionResultsCommand { CaroSession = session, ScriptId = "cleanup" }.Invoke<ScriptExecutionResultData[]>().Single());
-            new RemoveScriptCommand { CaroSession = session, ScriptId = "cleanup" }.Invoke<object>().ToList();
-            Assert.DoesNotContain("cleanup", new GetScriptIdsCommand { CaroSession = session }.Invoke<string[]>().Single());
         }
+
+        // The refusal is the API's error answer, which New-CaroExecution turns into no execution id.
+        [Fact]
+        public void NoToolIsOfferedOrStartedWithoutALicence() =>
+            Assert.Equal("True\n0\n00000000-0000-0000-0000-000000000000\n0", pwsh($@"(Get-CaroVersion -HostName 127.0.0.1 -Port {backEnd.Port} -NoSsl).StartsWith('CARO-Suite ')
+@(Get-CaroTools -CaroSession $s).Count
+""$(New-CaroExecution -CaroSession $s -ToolIds welvanix.clean.dars -ToolConfiguration ([pscustomobject]@{{}}) -Name scan)""
+@(Get-CaroAllExecution -CaroSession $s).Count"));
 
         [Fact]
-        public void NoToolIsOfferedOrStartedWithoutALicence()
-        {
-            var session = connect();
-            Assert.StartsWith("CARO-Suite ", (string)new GetCaroVersionCommand { HostName = "127.0.0.1", Port = backEnd.Port, NoSsl = true }.Invoke<object>().Single());
-            Assert.Empty(new GetCaroToolsCommand { CaroSession = session }.Invoke<object>().Cast<object>());
-
-            // The refusal is the API's error answer, which the cmdlet turns into no execution id.
-            Assert.Equal(Guid.Empty, new NewCaroExecutionCommand { CaroSession = session, ToolIds = new[] { "welvanix.clean.dars" }, Name = "scan" }.Invoke<Guid>().Single());
-            Assert.Empty(new GetAllExecutionCommand { CaroSession = session }.Invoke<object>().Cast<object>());
-        }
+        public void ModificationIsCreatedAndCounted() =>
+            Assert.Equal("0", pwsh(@"$id = New-CaroModification -CaroSession $s -taskPipelineId ([guid]::NewGuid()) -scanIds 1 -analysisIds 1
+Get-CaroModificationCount -CaroSession $s -ModificationId $id"));
 
         [Fact]
-        public void ModificationIsCreatedAndCounted()
-        {
-            var session = connect();
-            var id = new NewModificationCommand { CaroSession = session, taskPipelineId = Guid.NewGuid(), scanIds = new int[0], analysisIds = new int[0] }.Invoke<int>().Single();
-
-            Assert.Equal(0, new GetCaroModificationCountCommand { CaroSession = session, ModificationId = id }.Invoke<int>().Single());
-        }
-
-        [Fact]
-        public void ReportsResourcesAndBuiltInAccessRightCategories()
-        {
-            var session = connect();
-            Assert.Empty((System.Collections.IEnumerable)new GetCaroReportsCommand { CaroSession = session }.Invoke<object>().Single());
-            Assert.Contains(new GetAccessRightCategoriesCommand { CaroSession = session }.Invoke<AccessRightCategoryData>(), category => category.Code.Id == 1);
-            Assert.Empty((System.Collections.IEnumerable)new GetResourceCommand { CaroSession = session, ScanId = 99, ResourceId = 1 }.Invoke<object>().Single() ?? new object[0]);
-        }
+        public void ReportsResourcesAndBuiltInAccessRightCategories() =>
+            Assert.Equal("0\nTrue\n0", pwsh(@"(Get-CaroReports -CaroSession $s).Count
+@(Get-CaroAccessRightCategories -CaroSession $s).Code.Id -contains 1
+(Get-CaroResource -CaroSession $s -ScanId 99 -ResourceId 1).Count"));
     }
 }
