@@ -1,11 +1,9 @@
-// Stand-in for Windows PowerShell's runspaces and pipelines. Mono has no PowerShell engine, so
-// PowerShell.Invoke and Pipeline.Invoke hand their script text on to PowerShell itself, a pwsh
-// process (the file that the environment variable PWSH names, else pwsh on PATH; see PwshProcess),
-// with the runspace's variables set in it. What the script writes comes back as output objects,
-// its errors (terminating ones too) as error records. Each run is a process of its own: variables
-// that a script sets do not outlive it. A runspace on this machine (localhost, its name, loopback)
-// runs as the current process whatever credential it holds; remote runspaces (WSMan to another
-// host) are out of reach here, and opening one fails.
+// Stand-in for Windows PowerShell's runspaces and pipelines. Mono has no PowerShell engine:
+// PowerShell.Invoke and Pipeline.Invoke hand their script on to pwsh (PwshProcess) with the
+// runspace's variables; its output comes back as output objects, its errors as error records.
+// Each run is a process of its own, so variables that a script sets do not outlive it. A runspace
+// on this machine (localhost, its name, loopback) runs as the current process whatever credential
+// it holds; remote runspaces (WSMan to another host) are out of reach here: opening one fails.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
