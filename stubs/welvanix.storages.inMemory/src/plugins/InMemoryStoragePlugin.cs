@@ -58,7 +58,7 @@ namespace welvanix.storages.inMemory.plugins
                 new ClaimCacheService(claimStorage),
                 new InMemoryCredentialStorageService(),
                 new InMemoryConfigurationStorageService(),
-                new InMemoryScriptStorageService(),
+                new InMemoryScriptResultStorageService(),
                 new InMemoryUniqueIdBlockStorageService(),
                 new InMemoryTaskAgentStorageService(),
                 new InMemoryTaskConfigurationStorageService(),
