@@ -9,6 +9,7 @@ using welvanix.core.framework.services.security.impersonation;
 using welvanix.core.framework.services.security.tokenPrivileges;
 using welvanix.core.framework.services.system;
 using welvanix.core.framework.services.tasks.taskEngine;
+using welvanix.suite.core.extensions;
 
 namespace welvanix.core.services.taskEngine
 {
@@ -37,9 +38,16 @@ namespace welvanix.core.services.taskEngine
         public static void Main(string[] args)
         {
             Program program = new Program();
-            // Both arguments are passed as null; the base Main receives no command-line values, so
-            // args is never forwarded.
-            program.Main(null, null);
+            // The connectors' test data (--testActiveDirectoryData and the like) replaces the
+            // services of the scans run here; the files are read before the file system turns
+            // into the in-memory one of the file-system test data.
+            program.Main(null, services =>
+            {
+                program.LoadActiveDirectoryTestData(services);
+                program.LoadMicrosoft365TestData(services);
+                program.LoadFileSystemTestData(services);
+                program.LoadLocalAccountsTestData(services);
+            });
         }
 
         #endregion

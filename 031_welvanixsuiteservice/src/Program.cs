@@ -9,7 +9,6 @@ using welvanix.core.framework.services.program;
 using welvanix.core.framework.services.system;
 using welvanix.suite.core;
 using welvanix.suite.core.constants;
-using welvanix.suite.core.extensions;
 using welvanix.suite.core.interfaces;
 using welvanix.suite.core.services;
 using welvanix.technologies.core.interfaces;
@@ -32,14 +31,7 @@ namespace welvanix.suite.service
 
         public static void Main(string[] args)
         {
-            var program = new Program();
-            program.Main(null, services =>
-            {
-                program.LoadActiveDirectoryTestData(services);
-                program.LoadFileSystemTestData(services);
-                program.LoadLocalAccountsTestData(services);
-                program.LoadMicrosoft365TestData(services);
-            });
+            new Program().Main();
         }
 
         protected override List<IFeature> GetInternalServices()

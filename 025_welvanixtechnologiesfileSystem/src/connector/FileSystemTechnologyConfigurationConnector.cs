@@ -96,7 +96,8 @@ namespace welvanix.technologies.fileSystem.connector
             }
             else
             {
-                return System.IO.Path.Combine(rootUri, relativeUri).TrimEnd('\\');
+                // Path.Combine joins with "/" under Mono; the URI stays a path with backslashes.
+                return System.IO.Path.Combine(rootUri, relativeUri).Replace('/', '\\').TrimEnd('\\');
             }
         }
 

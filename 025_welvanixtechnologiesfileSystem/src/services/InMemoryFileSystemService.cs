@@ -15,10 +15,11 @@ namespace welvanix.technologies.fileSystem.services
 {
     /// <summary>
     /// File system kept in memory: folders, files and shares (\\server\share entries) with their ACLs,
-    /// loaded from test data. Paths are compared ignoring case and slash direction.
+    /// loaded from test data. Paths are compared ignoring case and slash direction. Handlers of a file are called when it is written.
     /// </summary>
-    public sealed class InMemoryFileSystemService : Service, IFileSystem
+    public sealed class InMemoryFileSystemService : Service, IFileSystem, IFileWatcher
     {
+        private readonly ConcurrentDictionary<string, Action<string>> fileChangedHandlers = new ConcurrentDictionary<string, Action<string>>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, InMemoryFileSystemEntryData> entries = new ConcurrentDictionary<string, InMemoryFileSystemEntryData>(StringComparer.OrdinalIgnoreCase);
         private readonly AccessControlListEntryEqualityComparer aceComparer = new AccessControlListEntryEqualityComparer();
 
@@ -170,7 +171,15 @@ namespace welvanix.technologies.fileSystem.services
                 entry = entries[path] = new InMemoryFileSystemEntryData { Path = path };
             entry.FileBytes = content;
             entry.LastModifyTime = DateTime.Now;
+            if (fileChangedHandlers.TryGetValue(path, out var onFileChanged))
+                onFileChanged?.Invoke(filePathName);
         }
+
+        public void RegisterFileChangedHandler(string filePathName, Action<string> onFileChanged) =>
+            fileChangedHandlers.AddOrUpdate(key(filePathName), onFileChanged, (_, handlers) => handlers + onFileChanged);
+
+        public void UnregisterFileChangedHandler(string filePathName, Action<string> onFileChanged) =>
+            fileChangedHandlers.AddOrUpdate(key(filePathName), (Action<string>)null, (_, handlers) => handlers - onFileChanged);
 
         public Stream OpenRead(string filePathName) => new MemoryStream(ReadAllBytes(filePathName), false);
 

@@ -783,6 +783,7 @@ public sealed class ResourceCollectionData
       Depth = indexedResource.Resource.Depth,
       LeftBower = indexedResource.Resource.LeftBower,
       RightBower = indexedResource.Resource.RightBower,
+      HasChildren = indexedResource.Resource.HasChildren,
       HasContainerChildren = indexedResource.Resource.HasContainerChildren,
       HasDocumentChildren = indexedResource.Resource.HasDocumentChildren,
       Properties = indexedResource.Resource.Properties,

@@ -396,20 +396,27 @@ namespace welvanix.storages.inMemory.services.technologies
                 .SelectMany(scan => ReadRootResources(scan.ScanId)).Where(resource => InMemoryQuery.Matches(new InMemoryResourceQueryProcessor(null, resource), query.Query))
                 .GroupBy(resource => resource.Uri).Select(group => group.First()).ToArray();
 
-        /// <summary>The original resources but those rescanned, with the rescanned ones; children of a rescanned resource move to its new copy.</summary>
+        /// <summary>
+        /// The original resources but those rescanned, with the rescanned ones. A rescanned resource takes the id and parent of
+        /// the original one it replaces (a rescanned root has no parent in its own scan), a new one the next free id.
+        /// </summary>
         private static ResourceCollectionData replace(ResourceCollectionData original, ResourceCollectionData rescanned)
         {
+            var originals = original.GetResources().ToDictionary(resource => (resource.SystemEntryPointId, resource.Uri));
+            var nextId = originals.Values.Select(resource => resource.ResourceId).DefaultIfEmpty().Max();
             var newResources = rescanned.GetResources();
-            var newIds = newResources.ToDictionary(resource => (resource.SystemEntryPointId, resource.Uri), resource => resource.ResourceId);
-            var replacedIds = original.GetResources().Where(resource => newIds.ContainsKey((resource.SystemEntryPointId, resource.Uri)))
-                .ToDictionary(resource => resource.ResourceId, resource => newIds[(resource.SystemEntryPointId, resource.Uri)]);
+            var ids = newResources.ToDictionary(resource => resource.ResourceId, resource => originals.TryGetValue((resource.SystemEntryPointId, resource.Uri), out var replaced) ? replaced.ResourceId : ++nextId);
             var result = new ResourceCollectionData();
-            foreach (var resource in original.GetResources().Where(resource => !replacedIds.ContainsKey(resource.ResourceId)).Concat(newResources))
+            foreach (var resource in newResources)
             {
-                if (replacedIds.TryGetValue(resource.ParentResourceId, out var newParentId))
-                    resource.ParentResourceId = newParentId;
+                resource.ParentResourceId = originals.TryGetValue((resource.SystemEntryPointId, resource.Uri), out var replaced) ? replaced.ParentResourceId
+                    : ids.TryGetValue(resource.ParentResourceId, out var parentId) ? parentId : resource.ParentResourceId;
+                resource.ResourceId = ids[resource.ResourceId];
                 result.AddResource(resource);
             }
+            // An original resource whose URI was added above is skipped.
+            foreach (var resource in originals.Values)
+                result.AddResource(resource);
             return result;
         }
 
