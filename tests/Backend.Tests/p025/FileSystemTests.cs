@@ -11,6 +11,7 @@ using welvanix.core.framework.services.serialization;
 using welvanix.technologies.core.data.analyzer;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.analysis;
+using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.services;
 using welvanix.technologies.fileSystem.analyzer;
 using welvanix.technologies.fileSystem.data.analyzer;
@@ -65,6 +66,10 @@ namespace Backend.Tests.p025
             var resources = ConnectorScan.Walk(serviceManager, 2, @"\\fs1\share");
             Assert.Contains(resources, r => r.Depth == 2);
             Assert.All(resources.Skip(1), r => Assert.Matches(@"^\\\\fs1\\share(\\[A-Za-z]+)+$", r.Uri));
+            // A scan update rescans a folder below its entry point by this path.
+            var configuration = serviceManager.GetFeature<ITechnologyConnectorRegistry>().GetTechnologyConnector(2).ConfigurationConnector;
+            var child = resources.First(r => r.Depth == 2).Uri;
+            Assert.Equal(child, configuration.CombineUri(@"\\fs1\share", configuration.GetRelativeUri(child, @"\\fs1\share")));
         }
 
         [Fact]

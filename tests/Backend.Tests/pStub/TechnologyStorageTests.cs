@@ -60,7 +60,7 @@ namespace Backend.Tests.pStub
             Assert.Equal(4, scans.CloseScan(Guid.Empty, null, scanId, 0, 1));
 
             var root = Assert.Single(resources.ReadRootResources(scanId));
-            Assert.Equal((1L, 8L, true), (root.LeftBower, root.RightBower, root.HasContainerChildren));
+            Assert.Equal((1L, 8L, true, true), (root.LeftBower, root.RightBower, root.HasContainerChildren, root.HasChildren));
             var query = new StorageQueryData
             {
                 Query = new QueryData { Operation = QueryData.ValueEndsWithOperation, Name = "ResourceUri", Value = ".txt" },
@@ -81,6 +81,15 @@ namespace Backend.Tests.pStub
                 new AccountReferenceData[0], false, true, resources.ReadRootResources(scanId), 5, 0, 10, queryId)));
             Assert.Equal(("b.txt", "staff", true), (accessible.ResourceName, Assert.Single(accessible.AccountAces).AccountName, accessible.AccountAces[0].IsDirect));
             Assert.Equal($"Scan {scanId + 1} does not exist.", Assert.Throws<KeyNotFoundException>(() => scans.IncrementScanTaskCount(scanId + 1, 0, entryPoint.Id)).Message);
+            // A rescan of b.txt, numbered from 1 in its own scan, replaces it in the original scan, which keeps its root.
+            var rescanId = scans.CreateScan(1, 2, DateTime.UtcNow, new[] { new RelativeSystemEntryPointData { SystemEntryPointId = entryPoint.Id, RelativeUri = "b.txt", RootResourceId = 3 } }, scanId);
+            var rescan = new ResourceCollectionData();
+            rescan.AddResource(new ResourceData { ResourceId = 1, Uri = granted.Uri, Name = "b.txt", ObjectType = ObjectTypes.File, SystemEntryPointId = entryPoint.Id, ScanId = rescanId, TechnologyId = 2 });
+            scans.WriteResources(rescanId, writerId, rescan);
+            scans.FinishWriterResourceCollections(rescanId, writerId);
+            scans.CloseScan(Guid.Empty, null, rescanId, scanId, 1);
+            Assert.Equal(@"\\fs1\share", Assert.Single(resources.ReadRootResources(scanId)).Uri);
+            Assert.Equal((granted.Uri, 1), resources.ReadResources(scanId, new[] { 3 }).Select(found => (found.Uri, found.ParentResourceId)).Single());
             client.RunServices(RunLevel.Terminate);
             server.RunServices(RunLevel.Terminate);
         }
