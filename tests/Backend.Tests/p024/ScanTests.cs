@@ -23,6 +23,7 @@ using welvanix.core.framework.interfaces.uniqueIds;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.serialization;
 using welvanix.technologies.core.analyzers.acl;
+using welvanix.technologies.core.analyzers.resource;
 using welvanix.technologies.core.connector;
 using welvanix.technologies.core.data;
 using welvanix.technologies.core.data.analyzer;
@@ -30,6 +31,7 @@ using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.data.technology;
 using welvanix.technologies.core.interfaces;
+using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.configuration;
 using welvanix.technologies.core.interfaces.connector;
@@ -167,6 +169,26 @@ namespace Backend.Tests.p024
             var findings = resources.Values.Where(r => creatorOwner.AnalyzeAccessControlLists(DateTime.UtcNow, new CreatorOwnerAnalyzerConfigurationData(), r.ParentResourceId, null, r.Acl, new List<AnalyzerResultData>()) != null).ToArray();
             Assert.Equal(connector.Unreadable, Assert.Single(findings).Uri);
             serviceManager.RunServices(RunLevel.Terminate);
+        }
+
+        /// <summary>The account analysis, with the settings the task engine ships, gives an AD user the account references of its properties.</summary>
+        [Fact]
+        public void AccountAnalysisGivesADirectoryUserTheReferencesOfItsProperties()
+        {
+            var bin = Path.GetDirectoryName(typeof(ScanTests).Assembly.Location);
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "acc-" + Guid.NewGuid().ToString("N"))).FullName;
+            var analyzer = new AccountCalculationResourceAnalyzerService();
+            var serviceManager = p009.FolderApplicationPath.Run(folder, File.ReadAllText(Path.Combine(bin, "welvanix.core.services.taskEngine.config.json")),
+                [analyzer, new AnalyzerRegistryService(), new TechnologyConnectorRegistryService(), new welvanix.core.framework.services.expressions.ExpressionEvaluator(), FakeService.Create(host, typeof(ICurrentTime), typeof(IResourceStorage), typeof(IAccountStorage),
+                    typeof(IAccountReferenceResolver), typeof(ITaskPipelineStorage), typeof(IClaimCache), typeof(IAnalyzerInformationRegistry))]);
+            var context = (AccountCalculationAnalysisContextData)analyzer.InitializeResourceAnalysis(new SystemAnalysisTaskParameter(), new AccountAnalyzerConfigurationData());
+            var user = new ResourceData { TechnologyId = 1, ObjectType = ObjectTypes.DirectoryUser, Uri = "LDAP://CN=alice,DC=test,DC=local", Properties = new[]
+                { new PropertyData { Name = "cn", Values = new[] { "alice" } }, new PropertyData { Name = "objectSid", Values = new[] { "S-1-5-21-1-2-3-1101" } }, new PropertyData { Name = "mail", Values = new[] { "alice@test.local" } } } };
+            analyzer.AnalyzeResource(null, new AccountAnalyzerConfigurationData(), context, null, user);
+            serviceManager.RunServices(RunLevel.Terminate);
+            Directory.Delete(folder, true);
+
+            Assert.Equal(new[] { ("S-1-5-21-1-2-3-1101", 1), ("alice@test.local", 3) }, Assert.Single(context.Accounts).AccountReferences.Select(reference => (reference.Id, reference.Type)));
         }
     }
 }
