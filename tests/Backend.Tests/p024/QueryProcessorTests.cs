@@ -42,12 +42,12 @@ namespace Backend.Tests.p024
             var accounts = new InMemoryAccountQueryProcessor(serializer, 1, null, new AccountData
             {
                 Id = 4, Name = "alice", IsActive = true,
-                AccountReferences = new[] { new AccountReferenceData { Id = "S-1-5-21-1-2-3-1105", Type = 1 } }
+                AccountReferences = new[] { new AccountReferenceData { Id = "S-1-5-21-1-2-3-1105", Type = 1 }, new AccountReferenceData { Id = "alice@dom1.local", Type = 3 } }
             });
 
             Assert.True(matches(accounts, new QueryData { Operation = QueryData.ValueInListOperation, Name = "AccountReferenceValue", Values = new[] { "S-1-5-32-544", "S-1-5-21-1-2-3-1105" } }));
-            // The account cache asks for a reference object serialized with type information.
-            Assert.True(matches(accounts, new QueryData { Operation = QueryData.ValueInListOperation, Name = "AccountReferenceObject", Values = new[] { serializer.Serialize(new AccountReferenceData { Id = "S-1-5-21-1-2-3-1105", Type = 1 }) } }));
+            // The account cache asks for a reference object serialized with type information, any of the account's.
+            Assert.True(matches(accounts, new QueryData { Operation = QueryData.ValueInListOperation, Name = "AccountReferenceObject", Values = new[] { serializer.Serialize(new AccountReferenceData { Id = "alice@dom1.local", Type = 3 }) } }));
             Assert.False(matches(accounts, new QueryData
             {
                 Operation = QueryData.OrOperation,

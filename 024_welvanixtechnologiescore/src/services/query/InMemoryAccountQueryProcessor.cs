@@ -174,6 +174,7 @@ namespace welvanix.technologies.core.services.query
     {
       switch (fieldName)
       {
+        case "AccountReferenceObject":
         case "AccountReferenceValue":
           if (this.account.AccountReferences?.Length > this.accountReferenceIndex + 1)
           {
