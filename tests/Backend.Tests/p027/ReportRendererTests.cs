@@ -24,6 +24,7 @@ using welvanix.core.framework.services.environment;
 using welvanix.core.framework.services.io;
 using welvanix.core.framework.services.localization;
 using welvanix.core.framework.services.serialization;
+using welvanix.core.framework.services.threads;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.timer;
 using welvanix.core.framework.interfaces.tasks;
@@ -78,7 +79,8 @@ namespace Backend.Tests.p027
             reportStorage.Setup(s => s.WriteReport(It.IsAny<ReportData>())).Callback<ReportData>(host.StoredReports.Add);
 
             var features = new List<IFeature> { new ReportGeneratorTests.RecordingLogger(), new ApplicationConfigurationService(), new CloneService(), new FileSystemService(),
-                new CurrentTimeService(), new JsonObjectSerializerService(), new LanguageStringsService(), new InMemoryMessageBusService() };
+                new CurrentTimeService(), new JsonObjectSerializerService(), new LanguageStringsService(), new InMemoryMessageBusService(),
+                new ThreadChainService(), new ThreadCreatorService(), new ThreadPoolService() };
             features.AddRange(new welvanix.core.framework.report.plugins.ReportTaskEnginePlugin().GetPluginServices(features));
             features.AddRange(new welvanix.technologies.report.plugins.ReportTaskEnginePlugin().GetPluginServices(features));
             features.AddRange(new welvanix.technologies.report.plugins.ReportControllerPlugin().GetPluginServices(features));
