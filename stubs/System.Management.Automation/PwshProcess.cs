@@ -17,18 +17,18 @@ namespace System.Management.Automation
 {
     internal static class PwshProcess
     {
-        // The variables are set in the host's scope and the script runs in a child scope of it;
-        // informational records (warnings, verbose, host writes) are dropped as a host-less runspace drops them.
+        // The script runs in a runspace of its own with the variables set in it, so that `exit` ends the script and not pwsh;
+        // informational records (warnings, verbose, host writes) stay in the runspace's streams as a host-less runspace keeps them.
         private const string Host = @"$ProgressPreference = 'SilentlyContinue'
 ${__in} = [Console]::In.ReadToEnd() | ConvertFrom-Json
 ${__out} = [Collections.Generic.List[string]]::new(); ${__err} = [Collections.Generic.List[string]]::new()
-foreach (${__v} in ${__in}.variables.PSObject.Properties) { Set-Variable ${__v}.Name ${__v}.Value }
-foreach (${__v} in ${__in}.credentials.PSObject.Properties) { Set-Variable ${__v}.Name ([pscredential]::new(${__v}.Value.UserName, (ConvertTo-SecureString ${__v}.Value.Password -AsPlainText -Force))) }
+${__ps} = [powershell]::Create().AddScript(${__in}.script)
+foreach (${__v} in ${__in}.variables.PSObject.Properties) { ${__ps}.Runspace.SessionStateProxy.SetVariable(${__v}.Name, ${__v}.Value) }
+foreach (${__v} in ${__in}.credentials.PSObject.Properties) { ${__ps}.Runspace.SessionStateProxy.SetVariable(${__v}.Name, [pscredential]::new(${__v}.Value.UserName, (ConvertTo-SecureString ${__v}.Value.Password -AsPlainText -Force))) }
 try {
-  & ([scriptblock]::Create(${__in}.script)) *>&1 | ForEach-Object {
-    if ($_ -is [Management.Automation.ErrorRecord]) { ${__err}.Add(""$_"") }
-    elseif ($_ -isnot [Management.Automation.InformationalRecord] -and $_ -isnot [Management.Automation.InformationRecord]) { ${__out}.Add((ConvertTo-Json -InputObject $_ -Depth 3 -Compress -EscapeHandling EscapeNonAscii -WarningAction Ignore)) } }
-} catch { ${__err}.Add(""$_"") }
+  ${__ps}.Invoke() | ForEach-Object { ${__out}.Add((ConvertTo-Json -InputObject $_ -Depth 3 -Compress -EscapeHandling EscapeNonAscii -WarningAction Ignore)) }
+} catch { ${__ps}.Streams.Error.Add([Management.Automation.ErrorRecord]::new($_.Exception.InnerException, 'ScriptError', 'NotSpecified', $null)) }
+${__ps}.Streams.Error | ForEach-Object { ${__err}.Add(""$_"") }
 ConvertTo-Json -Compress -EscapeHandling EscapeNonAscii @{ output = ${__out}.ToArray(); errors = ${__err}.ToArray() }";
 
         private static readonly JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });

@@ -29,6 +29,11 @@ namespace Backend.Tests.p009
             result = session.ExecuteScript(new ScriptData { Id = "hello", Type = 1, ScriptText = "Write-Error \"no $name\"; throw 'stopped'" }, execution);
             Assert.Equal(2, result.ExitCode);
             Assert.Equal(new[] { "no world", "stopped" }, result.ErrorOutput);
+
+            // `exit` ends the script, not the engine: what was written before it comes back.
+            result = session.ExecuteScript(new ScriptData { Id = "hello", Type = 1, ScriptText = "\"bye \" + $name; Write-Error \"no $name\"; exit 3; 'after'" }, execution);
+            Assert.Equal((2, "\"bye world\""), (result.ExitCode, result.Result));
+            Assert.Equal(new[] { "no world" }, result.ErrorOutput);
         }
     }
 }

@@ -99,6 +99,7 @@ namespace Backend.Tests.p022
             var analyses = backEnd.WebApi.GetFeature<IAnalysisResultWriteStorage>(true);
             var analysisId = analyses.CreateAnalysis(1, 0, new ScanInformationData[0]);
             analyses.CloseAnalysis(analysisId, 1);
+            analyses.CalculateAnalysisStatistics(-1); // what the end of a manual modification (analysis -1) asks for changes nothing
             Assert.Equal(analysisId, (int)call(HttpMethod.Get, "analysis?sessionId={session}").Single()["AnalysisId"]);
             Assert.True((bool)call(HttpMethod.Delete, $"analysis/{analysisId}?sessionId={{session}}"));
             Assert.Empty(call(HttpMethod.Get, "analysis?sessionId={session}"));

@@ -80,11 +80,9 @@ namespace welvanix.storages.inMemory.services.technologies
             }
         }
 
-        /// <summary>The counters are counted when asked for, so only an unknown analysis is an error here.</summary>
+        /// <summary>The counters are counted when asked for, so there is nothing to calculate, for an unknown analysis neither (the SQL procedure updates nothing then).</summary>
         public void CalculateAnalysisStatistics(int analysisId)
         {
-            lock (access)
-                analysis(analysisId);
         }
 
         public void DeleteAnalysis(int analysisId)
