@@ -86,14 +86,25 @@ namespace welvanix.core.framework.services.netMQ.broker
                 else
                 {
                     // A Set between the failed dequeue and this wait is kept by the auto-reset
-                    // event, so no item is missed.
-                    actionAdded.WaitOne();
+                    // event, so no item is missed. Dispose may close the event before this wait;
+                    // it has set isTerminated before, so the loop ends.
+                    try
+                    {
+                        actionAdded.WaitOne();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                 }
             }
 
-            if (terminated.SafeWaitHandle.IsClosed == false)
+            // Dispose may close the event at any time after the loop has seen isTerminated.
+            try
             {
                 terminated.Set();
+            }
+            catch (ObjectDisposedException)
+            {
             }
         }
 
