@@ -86,15 +86,8 @@ namespace welvanix.core.framework.services.netMQ.broker
                 else
                 {
                     // A Set between the failed dequeue and this wait is kept by the auto-reset
-                    // event, so no item is missed. Dispose may close the event before this wait;
-                    // it has set isTerminated before, so the loop ends.
-                    try
-                    {
-                        actionAdded.WaitOne();
-                    }
-                    catch (ObjectDisposedException)
-                    {
-                    }
+                    // event, so no item is missed.
+                    actionAdded.WaitOne();
                 }
             }
 

@@ -80,7 +80,7 @@ namespace welvanix.storages.inMemory.services.technologies
             }
         }
 
-        /// <summary>The counters are counted when asked for, so there is nothing to calculate, for an unknown analysis neither (the SQL procedure updates nothing then).</summary>
+        /// <summary>The counters are counted when asked for, so there is nothing to calculate; for an analysis not held (-1 for a manual modification) nothing changes either, as in the SQL procedure.</summary>
         public void CalculateAnalysisStatistics(int analysisId)
         {
         }
