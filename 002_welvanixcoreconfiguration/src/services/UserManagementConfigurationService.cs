@@ -478,6 +478,7 @@ namespace welvanix.core.configuration.services
                                                 var accountDirectoryName = accountDirectoryEntry2.Path;
                                                 accountDirectoryName = accountDirectoryName.Substring(accountDirectoryName.IndexOf(",DC=", StringComparison.OrdinalIgnoreCase) + 1);
                                                 adminUser = this.getNetBiosDomainName(accountDirectoryName.Replace(",DC=", ".").Replace("DC=", string.Empty)) + "\\" + accountDirectoryEntry2.Properties["samAccountName"].Cast<object>().LastOrDefault();
+                                                adminGroup = ai.Name;
                                             }
                                         }
                                     }
@@ -622,10 +623,9 @@ namespace welvanix.core.configuration.services
             {
                 // When the test finds any error after a changed save, the earlier configuration is
                 // written back. An exception from that restore is not caught here.
-                if (result.Values.Any((s) => s != null))
+                if (result.Values.Any((s) => s != null) && currentConfiguration.ContainsKey(AdminGroupNameParameterName) && currentConfiguration.ContainsKey(AdminUserNameParameterName))
                 {
-                    // If the earlier configuration lacks either key, this restore throws
-                    // KeyNotFoundException.
+                    // An earlier configuration that lacks either key has nothing to restore.
                     this.saveConfiguration(currentConfiguration);
                 }
             }
