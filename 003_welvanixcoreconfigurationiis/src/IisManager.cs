@@ -180,6 +180,10 @@ namespace welvanix.core.configuration.iis {
             // Reset the site's physical path (as it might change)
             site.Applications["/"].VirtualDirectories["/"].Attributes["physicalPath"].Value = physicalPath;
 
+            var existingAppPool = getAppPool(appPoolName);
+            if(existingAppPool != null)
+                site.Applications["/"].ApplicationPoolName = existingAppPool.Name;
+
             // Add new bindings
             site.Bindings.Clear();
             var hostName = $"*:{port}:";
