@@ -145,7 +145,7 @@ public sealed class IisConfigurationService
                     {
                         return null;
                     },
-                    ConvertFromString = value => value == "1" || value == "y" || value.Equals(true.ToString(), StringComparison.OrdinalIgnoreCase) || value.Equals("yes", StringComparison.OrdinalIgnoreCase),
+                    ConvertFromString = value => value == "1" || value == "y" || string.Equals(value, true.ToString(), StringComparison.OrdinalIgnoreCase) || string.Equals(value, "yes", StringComparison.OrdinalIgnoreCase),
                     ConvertToString = value => value.ToString()
                 }
             }
@@ -435,8 +435,8 @@ public sealed class IisConfigurationService
 
     private void updateAvailableCertificates()
     {
-        // Cleared first so certificates removed from the stores drop out. Add would throw if the
-        // same thumbprint came back from both stores.
+        // Cleared first so certificates removed from the stores drop out. A thumbprint that comes
+        // back from both stores is kept once.
         availableCertificates.Clear();
 
         //
@@ -448,7 +448,7 @@ public sealed class IisConfigurationService
             if(string.IsNullOrEmpty(certificate.Thumbprint))
                 continue;
 
-            availableCertificates.Add(certificate.Thumbprint, certificate);
+            availableCertificates[certificate.Thumbprint] = certificate;
         }
 
         //
