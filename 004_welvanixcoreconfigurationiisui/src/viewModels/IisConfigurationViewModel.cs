@@ -296,7 +296,8 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
 
         // Uses the bound port from the last check, not SelectedPort, so the browser opens what IIS
         // actually serves.
-        Process.Start(new ProcessStartInfo($"https://{HostName}:{IisConfigurationResult.BindingPort!}"));
+        string portPart = IisConfigurationResult.BindingPort is int boundPort ? $":{boundPort}" : string.Empty;
+        Process.Start(new ProcessStartInfo($"https://{HostName}{portPart}") { UseShellExecute = true });
     }
 
     #region IIS configuration checking
