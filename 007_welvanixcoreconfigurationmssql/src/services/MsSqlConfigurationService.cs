@@ -313,7 +313,7 @@ namespace welvanix.core.configuration.mssql.services
                         MsSqlConfigurationService.UserDomainNameParameterName, data.UserName?.Split('\\').Length!=2?String.Empty: (data.UserName)?.Split('\\').FirstOrDefault()??String.Empty
                     },
                     {
-                        MsSqlConfigurationService.UserNameParameterName, data.UserName?.Split('\\').Length!=2?String.Empty: (data.UserName)?.Split('\\').LastOrDefault()??String.Empty
+                        MsSqlConfigurationService.UserNameParameterName, data.UserName?.Split('\\').Length!=2?(data.UserName??String.Empty): (data.UserName)?.Split('\\').LastOrDefault()??String.Empty
                     },
                     {
                         MsSqlConfigurationService.UserPasswordParameterName,
@@ -362,7 +362,7 @@ namespace welvanix.core.configuration.mssql.services
         /// <summary>
         /// Equal only when both hold every compared key. Server, instance, database and user names
         /// compare without case; the password compares exactly after decryption. Integrated
-        /// security is not compared.
+        /// security compares by value.
         /// </summary>
         public override Boolean AreConfigurationsEqual(Dictionary<String, Object> config1, Dictionary<String, Object> config2)
         {
@@ -372,6 +372,8 @@ namespace welvanix.core.configuration.mssql.services
                    config2.ContainsKey(MsSqlConfigurationService.InstanceParameterName) &&
                    config1.ContainsKey(MsSqlConfigurationService.NameParameterName) &&
                    config2.ContainsKey(MsSqlConfigurationService.NameParameterName) &&
+                   config1.ContainsKey(MsSqlConfigurationService.IntegratedSecurityParameterName) &&
+                   config2.ContainsKey(MsSqlConfigurationService.IntegratedSecurityParameterName) &&
                    config1.ContainsKey(MsSqlConfigurationService.UserDomainNameParameterName) &&
                    config2.ContainsKey(MsSqlConfigurationService.UserDomainNameParameterName) &&
                    config1.ContainsKey(MsSqlConfigurationService.UserNameParameterName) &&
@@ -381,6 +383,7 @@ namespace welvanix.core.configuration.mssql.services
                    String.Equals((String) config1[MsSqlConfigurationService.ServerParameterName], (String) config2[MsSqlConfigurationService.ServerParameterName], StringComparison.OrdinalIgnoreCase) &&
                    String.Equals((String) config1[MsSqlConfigurationService.InstanceParameterName], (String) config2[MsSqlConfigurationService.InstanceParameterName], StringComparison.OrdinalIgnoreCase) &&
                    String.Equals((String) config1[MsSqlConfigurationService.NameParameterName], (String) config2[MsSqlConfigurationService.NameParameterName], StringComparison.OrdinalIgnoreCase) &&
+                   Object.Equals(config1[MsSqlConfigurationService.IntegratedSecurityParameterName], config2[MsSqlConfigurationService.IntegratedSecurityParameterName]) &&
                    String.Equals((String) config1[MsSqlConfigurationService.UserDomainNameParameterName], (String) config2[MsSqlConfigurationService.UserDomainNameParameterName], StringComparison.OrdinalIgnoreCase)
                    && String.Equals((String) config1[MsSqlConfigurationService.UserNameParameterName], (String) config2[MsSqlConfigurationService.UserNameParameterName], StringComparison.OrdinalIgnoreCase)
                    && String.Equals(((PasswordData) config1[MsSqlConfigurationService.UserPasswordParameterName]).GetPassword(certificates), ((PasswordData) config2[MsSqlConfigurationService.UserPasswordParameterName]).GetPassword(certificates), StringComparison.Ordinal);
@@ -706,9 +709,13 @@ namespace welvanix.core.configuration.mssql.services
                 }
 
                 // A timed-out attempt is tried again at once while time remains; innerException
-                // then keeps whatever the aborted thread last set.
+                // then keeps whatever the aborted thread last set, or a timeout error if none.
                 if (timeouted)
+                {
+                    if (innerException == null)
+                        innerException = new TimeoutException();
                     continue;
+                }
 
                 // Success, or an error the service itself reported, ends the loop.
                 if (innerException == null || innerException is StorageException)
