@@ -290,9 +290,16 @@ namespace welvanix.core.configuration.ui.viewModels
         protected virtual void CheckConfigurationStateComplete(System.Threading.Tasks.Task<Dictionary<string, LanguageStringData>> task)
         {
             IsLoading = false;
-            // Reading Result rethrows any exception from the test as an AggregateException on the
-            // UI thread.
-            HandleCheckConfigurationStateResults(task.Result);
+            // A test that throws is logged and marks the step as failed.
+            if (task.IsFaulted)
+            {
+                LogError("Unable to test UnitConfiguration: " + task.Exception.GetBaseException().Message);
+                ConfigurationState = ConfigurationState.Fail;
+            }
+            else
+            {
+                HandleCheckConfigurationStateResults(task.Result);
+            }
             
             StatusMessage = null;
         }
@@ -399,7 +406,8 @@ namespace welvanix.core.configuration.ui.viewModels
             Dictionary<string, object> newConfiguration)
         {
             //Merge configuration
-            var configuration = unitConfiguration.LoadCurrentConfiguration();
+            var configuration = unitConfiguration.LoadCurrentConfiguration()
+                                ?? unitConfiguration.CreateDefaultConfiguration();
 
             foreach (var key in newConfiguration.Keys)
             {
@@ -420,6 +428,14 @@ namespace welvanix.core.configuration.ui.viewModels
         {
             disableStatusMessageProcessing();
             IsLoading = false;
+
+            if (task.IsFaulted)
+            {
+                LogError("Unable to save UnitConfiguration: " + task.Exception.GetBaseException().Message);
+                ConfigurationState = ConfigurationState.Fail;
+                LoadConfiguration();
+                return;
+            }
 
             HandleCheckConfigurationStateResults(task.Result);
 
