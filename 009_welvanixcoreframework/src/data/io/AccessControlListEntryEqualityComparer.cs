@@ -1,5 +1,6 @@
 using welvanix.core.framework.data.security;
 using Newtonsoft.Json;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -60,13 +61,13 @@ namespace welvanix.core.framework.data.io
 
 		public int GetHashCode(AccessControlListEntryData obj)
 		{
-			// The hash uses Rights while Equals uses AccessMask. A null Rights makes this throw.
+			// The hash uses AccessMask like Equals; Rights is not compared.
 			return this.accountReferenceComparer.GetHashCode(obj.AccountReference)
 				^ obj.AccessType.GetHashCode()
-				^ obj.Rights.GetHashCode()
+				^ (obj.AccessMask?.GetHashCode() ?? 0)
 				^ obj.HierarchyFlags.GetHashCode()
 				^ obj.IsInherited.GetHashCode()
-				^ JsonConvert.SerializeObject(obj.ExtendedProperties).GetHashCode();
+				^ JsonConvert.SerializeObject(obj.ExtendedProperties?.OrderBy(kv => kv.Key, StringComparer.Ordinal)).GetHashCode();
 		}
 
 		public long GetLongHashCode(AccessControlListEntryData obj)
