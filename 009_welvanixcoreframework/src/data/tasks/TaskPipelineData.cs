@@ -25,7 +25,7 @@ namespace welvanix.core.framework.data.tasks
     /// <summary>
     /// Used for the transfer of pipeline global Variables during the processing of each task.
     /// </summary>
-    public Dictionary<string, object> variables;
+    public Dictionary<string, object> variables = new Dictionary<string, object>();
 
     /// <summary>
     /// The time the pipeline was started.
