@@ -141,7 +141,7 @@ namespace welvanix.core.framework.extensions
                     return index <= 0 ? null : accountReference.Id.Substring(0, index).ToAccountReference(1);
                 case 3:
                     index = accountReference.Id.LastIndexOf('@');
-                    return index <= 0 || index +1 >= accountReference.Id.Length ? null : accountReference.Id.Substring(index).ToAccountReference(3);
+                    return index <= 0 || index +1 >= accountReference.Id.Length ? null : accountReference.Id.Substring(index + 1).ToAccountReference(3);
                 default:
                     return null;
             }
