@@ -30,7 +30,7 @@ namespace welvanix.core.framework.extensions
         /// </returns>
         public static T[] Add<T>(this T[] array, T item)
         {
-            return (array ?? new T[0]).Union(new[] {item}).ToArray();
+            return (array ?? new T[0]).Concat(new[] {item}).ToArray();
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace welvanix.core.framework.extensions
         /// </returns>
         public static T[] AddRange<T>(this T[] array, T[] items)
         {
-            return (array ?? new T[0]).Union(items).ToArray();
+            return (array ?? new T[0]).Concat(items).ToArray();
         }
 
         /// <summary>
