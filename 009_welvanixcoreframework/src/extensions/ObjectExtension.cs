@@ -13,7 +13,7 @@ namespace welvanix.core.framework.extensions
     public static class ObjectExtension
     {
         private static readonly Regex IdentifierRegex = new Regex(@"^[_a-zA-Z][_a-zA-Z0-9]*$");
-        private static readonly Regex ExpressionRegex = new Regex(@"\""@@.*@@\""");
+        private static readonly Regex ExpressionRegex = new Regex(@"\""@@.*?@@\""");
         
         /// <summary>
         /// Converts the given object to the given type. If this is not possible, using Json conversion, the default type value will be returned.
@@ -128,7 +128,7 @@ namespace welvanix.core.framework.extensions
                             if (partIndex < 0 || partIndex >= forEachInfo.Length - 1)
                                 throw new System.ArgumentException(@"Missing parameters for $foreach statement: " + forEachInfo);
 
-                            var parts = forEachInfo.Split(',').Select(part => part.Trim()).ToArray();
+                            var parts = forEachInfo.Split(new[] { ',' }, 2).Select(part => part.Trim()).ToArray();
                             if (parts.Any(string.IsNullOrEmpty))
                                 throw new System.ArgumentException(@"Missing parameter value for $foreach statement: " + forEachInfo);
 
