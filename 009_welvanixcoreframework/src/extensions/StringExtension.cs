@@ -86,7 +86,7 @@ namespace welvanix.core.framework.extensions
                             read = composedStream.Read(readBuffer, 0, readBuffer.Length);
                             if (read > 0)
                                 resultStream.Write(readBuffer, 0, read);
-                        } while (read >= readBuffer.Length);
+                        } while (read > 0);
 
                         resultStream.Flush();
                         return (encoding ?? Encoding.Unicode).GetString(resultStream.ToArray());
