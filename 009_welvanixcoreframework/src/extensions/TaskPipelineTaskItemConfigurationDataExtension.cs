@@ -7,8 +7,8 @@ namespace welvanix.core.framework.extensions
     public static class TaskPipelineTaskItemConfigurationDataExtension
     {
         /// <summary>
-        /// Insertion ordering: each task goes just before the last position, scanning from the end,
-        /// where all its finished-task prerequisites lie among the tasks already scanned, otherwise
+        /// Insertion ordering: each task goes just after the last of its finished-task prerequisites,
+        /// found scanning from the end among the tasks already sorted, otherwise
         /// it is appended.
         /// </summary>
         public static TaskPipelineTaskItemConfigurationData[] Sort(this TaskPipelineTaskItemConfigurationData[] tasks)
@@ -20,15 +20,14 @@ namespace welvanix.core.framework.extensions
                 var taskIds = new List<string>();
                 for (var i = sortedTasks.Count - 1; i >= 0; i--)
                 {
-                    // With no prerequisites this is true immediately, so such a task is inserted
-                    // before the current last element.
-                    if (task.FinishedTaskIds.All(fti => taskIds.Contains(fti)))
+                    taskIds.Add(sortedTasks[i].TaskId);
+
+                    // With no prerequisites this is never true, so such a task is appended.
+                    if (task.FinishedTaskIds.Any(fti => taskIds.Contains(fti)))
                     {
-                        index = i;
+                        index = i + 1;
                         break;
                     }
-
-                    taskIds.Add(sortedTasks[i].TaskId);
                 }
 
                 if (index < 0)
