@@ -88,6 +88,8 @@ namespace welvanix.core.framework.extensions
                 if (result <= lastScheduledTime)
                     result = result.AddDays(taskSchedule.RepeatEvery);
             }
+            else if (result <= lastScheduledTime)
+                result = result.AddDays(1);
 
             return result;
         }
@@ -130,7 +132,7 @@ namespace welvanix.core.framework.extensions
 
                 return result;
             }
-            else return result;
+            else return DateTime.MaxValue;
         }
 
         private static DateTime getMonthlyResult(TaskScheduleData taskSchedule, DateTime lastScheduledTime)
@@ -145,10 +147,12 @@ namespace welvanix.core.framework.extensions
                     else
                     {
                         var startDate = new DateTime(lastScheduledTime.Year, lastScheduledTime.Month,
-                            taskSchedule.MonthlyFrequency.DayOfMonth, taskSchedule.StartUtcTime.Hour,
+                            1, taskSchedule.StartUtcTime.Hour,
                             taskSchedule.StartUtcTime.Minute, taskSchedule.StartUtcTime.Second,
                             taskSchedule.StartUtcTime.Millisecond, DateTimeKind.Utc);
-                        result = startDate.AddMonths(taskSchedule.RepeatEvery);
+                        result = startDate.AddMonths(Math.Max(taskSchedule.RepeatEvery, 1));
+                        result = result.AddDays(Math.Min(taskSchedule.MonthlyFrequency.DayOfMonth,
+                            DateTime.DaysInMonth(result.Year, result.Month)) - 1);
                     }
                 }
                 else
@@ -161,7 +165,7 @@ namespace welvanix.core.framework.extensions
                         result = result.AddMonths(taskSchedule.RepeatEvery);
                         var startMonth = result.Month;
                         var i = taskSchedule.MonthlyFrequency.WeekOfMonth;
-                        while (i > 1 && (int)result.DayOfWeek == taskSchedule.MonthlyFrequency.DayOfWeek)
+                        while (i > 1 || (int)result.DayOfWeek != taskSchedule.MonthlyFrequency.DayOfWeek)
                         {
                             if ((int)result.DayOfWeek == taskSchedule.MonthlyFrequency.DayOfWeek)
                                 i--;
@@ -190,10 +194,12 @@ namespace welvanix.core.framework.extensions
                     else
                     {
                         var startDate = new DateTime(lastScheduledTime.Year, lastScheduledTime.Month,
-                            taskSchedule.MonthlyFrequency.DayOfMonth, taskSchedule.StartUtcTime.Hour,
+                            1, taskSchedule.StartUtcTime.Hour,
                             taskSchedule.StartUtcTime.Minute, taskSchedule.StartUtcTime.Second,
                             taskSchedule.StartUtcTime.Millisecond, DateTimeKind.Utc);
                         result = startDate.AddYears(taskSchedule.RepeatEvery);
+                        result = result.AddDays(Math.Min(taskSchedule.YearlyFrequency.DayOfMonth,
+                            DateTime.DaysInMonth(result.Year, result.Month)) - 1);
                     }
                 }
                 else
@@ -205,10 +211,10 @@ namespace welvanix.core.framework.extensions
                     {
                         result = result.AddYears(taskSchedule.RepeatEvery);
                         var startMonth = result.Month;
-                        var i = taskSchedule.MonthlyFrequency.WeekOfMonth;
-                        while (i > 1 && (int)result.DayOfWeek == taskSchedule.MonthlyFrequency.DayOfWeek)
+                        var i = taskSchedule.YearlyFrequency.WeekOfMonth;
+                        while (i > 1 || (int)result.DayOfWeek != taskSchedule.YearlyFrequency.DayOfWeek)
                         {
-                            if ((int)result.DayOfWeek == taskSchedule.MonthlyFrequency.DayOfWeek)
+                            if ((int)result.DayOfWeek == taskSchedule.YearlyFrequency.DayOfWeek)
                                 i--;
 
                             result = result.AddDays(1);
