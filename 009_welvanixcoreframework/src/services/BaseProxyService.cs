@@ -2,6 +2,7 @@ namespace welvanix.core.framework.services
 {
     using System;
     using System.Reflection;
+    using System.Runtime.ExceptionServices;
     using System.Runtime.Remoting.Messaging;
     using System.Runtime.Remoting.Proxies;
 
@@ -34,12 +35,13 @@ namespace welvanix.core.framework.services
             var callContext = OnEnter(methodCallMessage, methodInfo);
             try
             {
-                var result = OnInvoke(methodCallMessage, methodInfo, callContext, ServiceInstance);
+                var invokeMessage = new MethodCallMessageWrapper(methodCallMessage);
+                var result = OnInvoke(invokeMessage, methodInfo, callContext, ServiceInstance);
                 // If OnExit throws, the catch blocks still run OnException with the same context,
                 // so cleanup in both hooks must tolerate running twice.
                 OnExit(methodCallMessage, methodInfo, callContext, result);
 
-                return new ReturnMessage(result, null, 0, methodCallMessage.LogicalCallContext, methodCallMessage);
+                return new ReturnMessage(result, invokeMessage.Args, invokeMessage.ArgCount, methodCallMessage.LogicalCallContext, methodCallMessage);
             }
             catch (AggregateException ae)
             {
@@ -62,7 +64,15 @@ namespace welvanix.core.framework.services
 
         protected virtual object OnInvoke(IMethodCallMessage methodCallMessage, MethodInfo methodInfo, TCallContext callContext, Service service)
         {
-            return methodInfo.Invoke(service, methodCallMessage.InArgs);
+            try
+            {
+                return methodInfo.Invoke(service, methodCallMessage.Args);
+            }
+            catch (TargetInvocationException tie) when (tie.InnerException != null)
+            {
+                ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
+                throw;
+            }
         }
 
         protected virtual void OnExit(IMethodCallMessage methodCallMessage, MethodInfo methodInfo, TCallContext callContext, object result)
