@@ -297,10 +297,9 @@ namespace welvanix.core.framework.services
 
 					if (injectedValueAttribute != null)
 					{
-						// The value goes through a JSON round trip, which copies it. Objects come
-						// back as Json.NET tokens rather than the field's own type, so SetValue
-						// fails unless the field type accepts them.
-						var value = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(valueHandler.GetValue<object>(injectedValueAttribute.Path, injectedValueAttribute.DefaultValue)));
+						// The value goes through a JSON round trip, which copies it and converts
+						// it to the field's own type.
+						var value = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(valueHandler.GetValue<object>(injectedValueAttribute.Path, injectedValueAttribute.DefaultValue)), valueField.FieldType);
 						valueField.SetValue(this, value);
 					}
 				}
@@ -314,7 +313,7 @@ namespace welvanix.core.framework.services
 
 					if (injectedValueAttribute != null)
 					{
-						var value = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(valueHandler.GetValue<object>(injectedValueAttribute.Path, injectedValueAttribute.DefaultValue)));
+						var value = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(valueHandler.GetValue<object>(injectedValueAttribute.Path, injectedValueAttribute.DefaultValue)), valueProperty.PropertyType);
 						valueProperty.SetValue(this, value);
 					}
 				}
