@@ -179,7 +179,7 @@ namespace welvanix.core.framework.services.communication
                     var errorResponse = (HttpWebResponse)e.Response;
                     this.LastStatusCode = errorResponse != null ? errorResponse.StatusCode : default(HttpStatusCode);
 
-                    if (this.LastStatusCode == HttpStatusCode.InternalServerError)
+                    if (this.LastStatusCode == HttpStatusCode.InternalServerError && repeats > 1)
                     {
                         repeats--;
                         Thread.Sleep(500);
