@@ -58,8 +58,8 @@ namespace welvanix.core.framework.services.communication.inMemory
         {
             lock (access)
                 return
-                    processingConsumers.Any(consumer => consumer.Keys.Any(k => k.Equals(key, StringComparison.Ordinal)))
-                    || waitingConsumers.Any(consumer => consumer.Keys.Any(k => k.Equals(key, StringComparison.Ordinal)));
+                    processingConsumers.Any(consumer => consumer.Keys != null && consumer.Keys.Any(k => k.Equals(key, StringComparison.Ordinal)))
+                    || waitingConsumers.Any(consumer => consumer.Keys != null && consumer.Keys.Any(k => k.Equals(key, StringComparison.Ordinal)));
         }
 
         public void Publish<TMessage>(TMessage message, string key = null, Action<TMessage, int> messageNotDeliverableHandler = null)
@@ -91,11 +91,11 @@ namespace welvanix.core.framework.services.communication.inMemory
                 var hasConsumer = false;
                 lock (access)
                 {
-                    // A null key matches any consumer. A consumer subscribed with null keys would
-                    // throw here when a key is given.
+                    // A null key matches any consumer. A consumer subscribed with null keys
+                    // matches only a null key.
                     currentConsumer =
                         waitingConsumers
-                            .FirstOrDefault(c => key == null || c.Keys.Contains(key));
+                            .FirstOrDefault(c => key == null || (c.Keys != null && c.Keys.Contains(key)));
 
                     if (currentConsumer != null)
                     {
@@ -106,7 +106,7 @@ namespace welvanix.core.framework.services.communication.inMemory
                         if (waitingConsumers.Count == 0)
                             waitingConsumerAvailable.Reset();
                     }
-                    else hasConsumer = processingConsumers.Any(c => key == null || c.Keys.Contains(key));
+                    else hasConsumer = processingConsumers.Any(c => key == null || (c.Keys != null && c.Keys.Contains(key)));
                 }
 
                 if (currentConsumer != null)
