@@ -24,6 +24,11 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
         /// </summary>
         private readonly ConcurrentDictionary<string, HashSet<int>> keyConsumerIds = new ConcurrentDictionary<string, HashSet<int>>();
 
+        /// <summary>
+        /// Broker consumer tags per consumer id and key.
+        /// </summary>
+        private readonly ConcurrentDictionary<Tuple<int, string>, string> consumerTags = new ConcurrentDictionary<Tuple<int, string>, string>();
+
         #endregion Class Variables
 
         #region Constructors
@@ -104,7 +109,8 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
                 model.QueueBind(queueName, exchangeName, key);
                 // Each Bind starts another broker consumer on the shared queue, and the broker
                 // spreads messages across them.
-                model.BasicConsume(queueName, true, string.Empty, false, receiveExclusive, new Dictionary<string, object>(), basicConsumer);
+                string consumerTag = model.BasicConsume(queueName, true, string.Empty, false, receiveExclusive, new Dictionary<string, object>(), basicConsumer);
+                consumerTags[Tuple.Create(consumerId, key)] = consumerTag;
             }
 
             return consumerId;
@@ -119,6 +125,11 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
                 string key = k ?? string.Empty;
                 string queueName = key.Length == 0 ? exchangeName : $"{exchangeName}_{key}";
 
+                if (consumerTags.TryRemove(Tuple.Create(consumerId, key), out string consumerTag))
+                {
+                    model.BasicCancel(consumerTag);
+                }
+
                 //  Synchronized to avoid situation where subscribe threads reconnect a just deleted queue.
 
                 if (keyConsumerIds.TryGetValue(key, out HashSet<int> consumerIds))
@@ -129,7 +140,7 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
                         // in place.
                         if (consumerId == -1 || (consumerIds.Remove(consumerId) && consumerIds.Count == 0))
                         {
-                            model.QueueUnbind(queueName, exchangeName, key, args);
+                            model.QueueUnbind(queueName, exchangeName, key, null);
                         }
                     }
                 }
