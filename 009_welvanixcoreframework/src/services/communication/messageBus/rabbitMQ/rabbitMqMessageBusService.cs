@@ -38,7 +38,7 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
             HttpWebRequest request;
             // The exchange name is escaped as a path segment, and the virtual host too, so the
             // default "/" becomes "%2F".
-            string uri = string.Format("{0}://{1}:{2}/api/exchanges/{3}/{4}/bindings/source", configuration.SslEnabled ? "https" : "http", configuration.HostName, configuration.ManagementPort, Uri.EscapeDataString(configuration.VirtualHost), Uri.EscapeDataString(exchangeOrQueueName));
+            string uri = string.IsNullOrEmpty(configuration.ManagementUri) ? string.Format("{0}://{1}:{2}/api/exchanges/{3}/{4}/bindings/source", configuration.SslEnabled ? "https" : "http", configuration.HostName, configuration.ManagementPort, Uri.EscapeDataString(configuration.VirtualHost), Uri.EscapeDataString(exchangeOrQueueName)) : configuration.ManagementUri.TrimEnd('/') + "/api/exchanges/" + Uri.EscapeDataString(configuration.VirtualHost) + "/" + Uri.EscapeDataString(exchangeOrQueueName) + "/bindings/source";
             Stream stream = null;
             string result = null;
 
@@ -101,7 +101,10 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
             {
                 try
                 {
-                    return broker.ConsumerCount(queueName) != 0;
+                    using (IModel model = connection.CreateModel())
+                    {
+                        return model.ConsumerCount(queueName) != 0;
+                    }
                 }
                 catch
                 {
@@ -113,7 +116,7 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
         public override void DeleteUnusedResources()
         {
             HttpWebRequest request;
-            string uri = string.Format("{0}://{1}:{2}/api/queues/{3}", configuration.SslEnabled ? "https" : "http", configuration.HostName, configuration.ManagementPort, Uri.EscapeDataString(configuration.VirtualHost));
+            string uri = string.IsNullOrEmpty(configuration.ManagementUri) ? string.Format("{0}://{1}:{2}/api/queues/{3}", configuration.SslEnabled ? "https" : "http", configuration.HostName, configuration.ManagementPort, Uri.EscapeDataString(configuration.VirtualHost)) : configuration.ManagementUri.TrimEnd('/') + "/api/queues/" + Uri.EscapeDataString(configuration.VirtualHost);
             Stream stream = null;
             string result;
             request = WebRequest.CreateHttp(new Uri(uri));
