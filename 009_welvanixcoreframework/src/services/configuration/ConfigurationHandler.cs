@@ -55,7 +55,13 @@ namespace welvanix.core.framework.services.configuration
 
         public T[] GetValues<T>(string valuePath, T[] defaultValue)
         {
-            lock (values) return configurationCache.GetValues(valuePath, defaultValue, vp =>
+            lock (values)
+            {
+                // As in GetValue, a missing path yields the caller's own default and is not cached.
+                JToken present;
+                try { present = getValuePathToken(valuePath); } catch { present = null; }
+                if (present == null) return defaultValue;
+                return configurationCache.GetValues(valuePath, defaultValue, vp =>
               {
                   try
                   {
@@ -82,6 +88,7 @@ namespace welvanix.core.framework.services.configuration
                   }
                   catch { return defaultValue; }
               });
+            }
         }
 
         public string ConvertConfigurationToJson(string root = null)
@@ -99,7 +106,14 @@ namespace welvanix.core.framework.services.configuration
 
         public T GetValue<T>(string valuePath, T defaultValue)
         {
-            lock (values) return configurationCache.GetValue(valuePath, defaultValue, vp =>
+            lock (values)
+            {
+                // A missing or null path yields the caller's own default and is not cached, since
+                // another caller may pass a different default for the same path.
+                JToken present;
+                try { present = getValuePathToken(valuePath); } catch { present = null; }
+                if (present == null || present.Type == JTokenType.Null) return defaultValue;
+                return configurationCache.GetValue(valuePath, defaultValue, vp =>
               {
                   try
                   {
@@ -118,6 +132,7 @@ namespace welvanix.core.framework.services.configuration
                   }
                   catch { return defaultValue; }
               });
+            }
         }
 
         public override string ToString()
