@@ -410,6 +410,7 @@ namespace welvanix.core.framework.services.database
     public void ExecuteCommand( String commandId, Dictionary<String, Object> parameters = null )
     {
       // Command Execution and Load Balancing
+      Int32 passCount = 0;
       while ( true )
       {
         // Pooled connection
@@ -427,10 +428,16 @@ namespace welvanix.core.framework.services.database
           // Done
           if ( !retry )
           {
-            // Only a result without retry ends the loop; a retry with ForceClose returns early
+            // Only a result without retry ends the loop normally; a retry with ForceClose returns early
             // from executeCommand so this using block disposes and drops the connection, and the
             // next pass takes another one from the pool or creates one.
             return;
+          }
+
+          // Limit passes on fresh connections
+          if ( ++passCount > DefaultMaxConnectionAgeMinutes )
+          {
+            throw new StorageException( 0, "Command '" + commandId + "' failed after repeated reconnects" );
           }
         }
       }
@@ -536,6 +543,7 @@ namespace welvanix.core.framework.services.database
     {
       // Load balancing
       DataSet dataSet = null;
+      Int32 passCount = 0;
       // Same loop pattern as ExecuteCommand: each pass gets a pooled connection, and only a forced
       // close leaves the inner retry loop and lands here again.
       while ( true )
@@ -558,6 +566,12 @@ namespace welvanix.core.framework.services.database
             // break, not return, so the using block disposes the connection before the DataSet is
             // returned.
             break;
+          }
+
+          // Limit passes on fresh connections
+          if ( ++passCount > DefaultMaxConnectionAgeMinutes )
+          {
+            throw new StorageException( 0, "Command '" + commandId + "' failed after repeated reconnects" );
           }
         }
       }
@@ -1088,8 +1102,9 @@ namespace welvanix.core.framework.services.database
               // Reset before every Fill so an error captured in an earlier attempt is not rethrown
               // on a later, successful one.
               exception = null;
-              // The same DataSet is reused across retries, so a partial fill from a failed attempt
-              // may remain in it.
+              // A new DataSet per attempt, so a partial fill from a failed attempt
+              // does not remain in it.
+              dataSet = new DataSet();
               dataAdapter.Fill( dataSet );
               if ( exception != null )
               {
@@ -1111,6 +1126,13 @@ namespace welvanix.core.framework.services.database
                 this.LogError( "Error while executing command " + commandId + ": " + exception2.Message );
               }
               this.handleDatabaseCommandExecutionError( commandId, parameters, poolConnection, command, actionCommandIdStatistic, exception2, ref retryCount, ref retry, ref timeoutFactor );
+
+              // Force close?
+              if ( retry && poolConnection.ForceClose )
+              {
+                // Done
+                return null;
+              }
             }
             finally
             {
@@ -1308,6 +1330,10 @@ namespace welvanix.core.framework.services.database
 
         // Max-Retry-Count (10 continous retries / minute should be enough to read an overloaded amount of commands in the standard database timeout of 30 seconds and/or very large transactions >= 10 minutes = 600 seconds)
         retry = retryCount <= DefaultMaxConnectionAgeMinutes;
+        if ( !retry )
+        {
+          throw ( exception is System.Data.SqlClient.SqlException retrySqlException ) ? new StorageException( retrySqlException ) : new StorageException( 0, exception.Message );
+        }
       }
     }
 
