@@ -246,13 +246,13 @@ namespace welvanix.core.framework.services.database
             {
                 registeredSchemaConverters.TryGetValue(schemaId, out var schemaConverters);
 
-                // A repeated version reenters the block, but the loop still starts above the
-                // current version, so at the required version no step runs.
+                // A repeated version reenters the block and the loop starts at the current
+                // version, so the repeated version's step runs again.
                 if (currentSchemaVersions[schemaId] < requiredSchemaVersions[schemaId] || registeredSchemas[schemaId].RepeatedSchemaVersions.Contains(currentSchemaVersions[schemaId]))
                 {
                     LogInfo($"Upgrading database for schema {schemaId} from version {currentSchemaVersions[schemaId]} to {requiredSchemaVersions[schemaId]} ...");
 
-                    for (var version = currentSchemaVersions[schemaId] + 1; version <= requiredSchemaVersions[schemaId]; version++)
+                    for (var version = registeredSchemas[schemaId].RepeatedSchemaVersions.Contains(currentSchemaVersions[schemaId]) ? currentSchemaVersions[schemaId] : currentSchemaVersions[schemaId] + 1; version <= requiredSchemaVersions[schemaId]; version++)
                     {
                         systemHealthClient.SetComponentHealthMessage(HealthSeverities.Warning, 10219.ToLanguageString(dataBaseSchemaUpdateProgress.SchemaProcessingStep, dataBaseSchemaUpdateProgress.TotalSchemaStepCount));
 
