@@ -30,12 +30,36 @@ public sealed class DomainNameTranslationService : Service, IDomainNameTranslati
 	
 	public string GetFullQualifiedDomainName(string netBiosOrFullQualifiedDomainName)
 	{
-		return netBiosFqdn.GetOrAdd(netBiosOrFullQualifiedDomainName, name => getDomainName(name, "nCName")?.Replace(",DC=", ".").Replace("DC=", string.Empty));
+		if (netBiosFqdn.TryGetValue(netBiosOrFullQualifiedDomainName, out var cached))
+		{
+			return cached;
+		}
+
+		var fqdn = getDomainName(netBiosOrFullQualifiedDomainName, "nCName")?.Replace(",DC=", ".").Replace("DC=", string.Empty);
+
+		if (fqdn != null)
+		{
+			netBiosFqdn[netBiosOrFullQualifiedDomainName] = fqdn;
+		}
+
+		return fqdn;
 	}
 
 	public string GetNetBiosDomainName(string netBiosOrFullQualifiedDomainName)
 	{
-		return fqdnNetBios.GetOrAdd(netBiosOrFullQualifiedDomainName, name => getDomainName(name, "nETBIOSName"));
+		if (fqdnNetBios.TryGetValue(netBiosOrFullQualifiedDomainName, out var cached))
+		{
+			return cached;
+		}
+
+		var netBios = getDomainName(netBiosOrFullQualifiedDomainName, "nETBIOSName");
+
+		if (netBios != null)
+		{
+			fqdnNetBios[netBiosOrFullQualifiedDomainName] = netBios;
+		}
+
+		return netBios;
 	}
 
 	private string getDomainName(string netBiosOrFullQualifiedDomainName, string resultPropertyName)
