@@ -40,10 +40,10 @@ public sealed class EnvironmentLogService : Service
 			string.Format("  Company-Name:       {0}{1}", getValue(() => applicationInfo.CompanyName, "n/a"), Environment.NewLine) +
 			string.Format("  Product-Name:       {0}{1}", getValue(() => applicationInfo.ProductName, "n/a"), Environment.NewLine) +
 			string.Format("  Application-Name:   {0}{1}", getValue(() => applicationInfo.ApplicationName, "n/a"), Environment.NewLine) +
-			string.Format("  Product Version:    {0}{1}", getValue(() => buildInformation.GetAssemblyProductVersion(GetType().Assembly), "n/a"), Environment.NewLine) +
-			string.Format("  Product Release:    {0}{1}", getValue(() => buildInformation.GetAssemblyProductRelease(GetType().Assembly), "n/a"), Environment.NewLine) +
-			string.Format("  Product Stage:      {0}{1}", getValue(() => buildInformation.GetAssemblyProductStage(GetType().Assembly), "n/a"), Environment.NewLine) +
-			string.Format("  Product Build-Time: {0}", getValue(() => buildInformation.GetAssemblyBuildTime(GetType().Assembly), "n/a"))
+			string.Format("  Product Version:    {0}{1}", getValue(() => buildInformation.GetAssemblyProductVersion(Assembly.GetEntryAssembly() ?? GetType().Assembly), "n/a"), Environment.NewLine) +
+			string.Format("  Product Release:    {0}{1}", getValue(() => buildInformation.GetAssemblyProductRelease(Assembly.GetEntryAssembly() ?? GetType().Assembly), "n/a"), Environment.NewLine) +
+			string.Format("  Product Stage:      {0}{1}", getValue(() => buildInformation.GetAssemblyProductStage(Assembly.GetEntryAssembly() ?? GetType().Assembly), "n/a"), Environment.NewLine) +
+			string.Format("  Product Build-Time: {0}", getValue(() => buildInformation.GetAssemblyBuildTime(Assembly.GetEntryAssembly() ?? GetType().Assembly), "n/a"))
 		);
 	}
 	
