@@ -74,7 +74,7 @@ public sealed class SingletonService : Service, ISingleton, IFeature
         
 		lock (singletonIds)
 		{
-			if (!singletonIds.TryGetValue(singletonId.Name, out var existingSingletonId) || singletonId.Time < existingSingletonId.Time || singletonId.Id.CompareTo(existingSingletonId.Id) < 0)
+			if (!singletonIds.TryGetValue(singletonId.Name, out var existingSingletonId) || singletonId.Time < existingSingletonId.Time || (singletonId.Time == existingSingletonId.Time && singletonId.Id.CompareTo(existingSingletonId.Id) < 0))
 			{
 				singletonIds[singletonId.Name] = singletonId;
 			}
