@@ -566,6 +566,10 @@ namespace welvanix.core.framework.services.expressions
                     }
                 }
             }
+            else
+            {
+                return type;
+            }
 
             throw new KeyNotFoundException(variableName);
         }
