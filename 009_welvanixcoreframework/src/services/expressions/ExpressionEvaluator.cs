@@ -117,7 +117,7 @@ namespace welvanix.core.framework.services.expressions
                     var evalEnd = jsonText.IndexOf("@@\"", evalStart + 3, StringComparison.Ordinal);
                     // For "@@a+b@@" starting at index 5, the text runs from 8 and is 3 characters
                     // long.
-                    string expressionText = jsonText.Substring(evalStart + 3, evalEnd - evalStart - 3);
+                    string expressionText = JsonConvert.DeserializeObject<string>("\"" + jsonText.Substring(evalStart + 3, evalEnd - evalStart - 3) + "\"", new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                     string evaluationText;
                     try
                     {
