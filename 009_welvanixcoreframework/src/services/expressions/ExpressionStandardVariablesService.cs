@@ -129,9 +129,9 @@ namespace welvanix.core.framework.services.expressions
             foreach (var pair in value.MemberValues)
             {
                 writer.WritePropertyName(pair.Key);
-                // WriteValue handles only primitive values; nested objects and service instances
-                // are not serialised recursively.
-                writer.WriteValue(pair.Value);
+                // Values are written through the serializer, so nested objects and service
+                // instances are serialised recursively.
+                serializer.Serialize(writer, pair.Value);
             }
 
             writer.WriteEndObject();
@@ -147,8 +147,12 @@ namespace welvanix.core.framework.services.expressions
 
             expando.MemberValues.Clear();
 
+            var startDepth = reader.Depth;
             while (reader.Read())
             {
+                if (reader.TokenType == Newtonsoft.Json.JsonToken.EndObject && reader.Depth == startDepth)
+                    break;
+
                 // Every token is stored under its full JSON path with its raw value, so nested
                 // content is flattened rather than rebuilt as child objects.
                 expando.MemberValues[reader.Path] = reader.Value;
