@@ -20,11 +20,11 @@ namespace welvanix.core.framework.services.expressions.engine
             object firstValue = FirstOperand.EvaluateValue(expressionEvaluationEnvironment);
             object secondValue = SecondOperand.EvaluateValue(expressionEvaluationEnvironment);
 
-            // DBNull on either side forces string concatenation; a null second operand here throws
-            // NullReferenceException.
+            // DBNull on either side forces string concatenation; a null operand here is treated
+            // as empty.
             if (firstValue == DBNull.Value || secondValue == DBNull.Value)
             {
-                return expressionEvaluationEnvironment.ReturnEvaluationResult(this, firstValue?.ToString() + secondValue.ToString());
+                return expressionEvaluationEnvironment.ReturnEvaluationResult(this, firstValue?.ToString() + secondValue?.ToString());
             }
             if (firstValue is string && secondValue is string)
             {
