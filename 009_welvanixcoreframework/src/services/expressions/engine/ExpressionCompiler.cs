@@ -519,7 +519,12 @@ namespace welvanix.core.framework.services.expressions.engine
         {
             if (unaryOperationFactory.TryGetValue(operatorExpressionToken.TokenText, out var current))
             {
+                var operandToken = peekNextToken();
                 var operandExpression = compileSingleExpression();
+                if (operandExpression == null)
+                {
+                    throw new ExpressionCompilerException("expression expected at " + operandToken, expressionText, operandToken.TokenPosition);
+                }
                 return current(operatorExpressionToken.TokenPosition, operandExpression.EndPosition, operandExpression);
             }
 
