@@ -39,9 +39,8 @@ namespace welvanix.core.framework.services.expressions.engine
                 // An integer remainder by zero throws DivideByZeroException, which is rewrapped as
                 // an evaluation error below.
                 var result = ConvertToLong(firstValue) % ConvertToLong(secondValue);
-                // There is no lower bound check, so a result below int.MinValue makes
-                // Convert.ToInt32 overflow, which is reported as an evaluation error.
-                if (result <= int.MaxValue)
+                // A result within the int range is narrowed to int; any other result stays long.
+                if (result >= int.MinValue && result <= int.MaxValue)
                 {
                     return expressionEvaluationEnvironment.ReturnEvaluationResult(this, Convert.ToInt32(result));
                 }
