@@ -49,7 +49,12 @@ namespace welvanix.core.framework.services.expressions.engine
                 {
                     // The fallback also covers byte and short. A float, decimal or null operand
                     // fails inside ConvertToInt and is rewrapped below.
-                    return expressionEvaluationEnvironment.ReturnEvaluationResult(this, ConvertToInt(firstOperandValue) * ConvertToInt(secondOperandValue));
+                    var product = (long)ConvertToInt(firstOperandValue) * ConvertToInt(secondOperandValue);
+                    if (product >= int.MinValue && product <= int.MaxValue)
+                    {
+                        return expressionEvaluationEnvironment.ReturnEvaluationResult(this, (int)product);
+                    }
+                    return expressionEvaluationEnvironment.ReturnEvaluationResult(this, product);
                 }
             }
             catch (ExpressionEvaluationException)
