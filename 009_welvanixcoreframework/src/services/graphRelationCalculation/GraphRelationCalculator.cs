@@ -110,6 +110,7 @@ namespace welvanix.core.framework.services.graphRelationCalculation
          // The pending collection now belongs to a stored node, so it is dropped before the next
          // AddDirectRelation.
          nodeRelationCollection = null;
+         lastNodeId = InitialValue;
          var nodeRelationCalculationData = new NodeRelationCalculationData( nodes );
          foreach ( var node in nodes.Values )
          {
