@@ -90,7 +90,7 @@ namespace welvanix.core.framework.services.logging
       try
       {
         // Invoked via reflection, so an exception from the target arrives wrapped in
-        // TargetInvocationException and the logged message is that wrapper's.
+        // TargetInvocationException; the inner exception is logged and returned instead.
         object obj = methodInfo.Invoke((object) this.instance, methodCallMessage.InArgs);
         if (flag)
         {
@@ -105,14 +105,15 @@ namespace welvanix.core.framework.services.logging
       }
       catch (Exception ex)
       {
+        Exception actual = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
         if (flag)
         {
           stopwatch.Stop();
-          this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> Exception: {1} ({2})", (object) str, (object) ex.Message, (object) stopwatch.Elapsed));
+          this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> Exception: {1} ({2})", (object) str, (object) actual.Message, (object) stopwatch.Elapsed));
         }
         // The exception is handed back through the proxy and rethrown to the caller rather than
         // swallowed.
-        return (IMessage) new ReturnMessage(ex, methodCallMessage);
+        return (IMessage) new ReturnMessage(actual, methodCallMessage);
       }
     }
   }
