@@ -549,6 +549,7 @@ public sealed class NetMQBrokerService
         SocketAsyncEventArgs args)
     {
         var infoBuilder = new StringBuilder();
+        Stream networkStream = null;
         
         try
         {
@@ -568,7 +569,7 @@ public sealed class NetMQBrokerService
                 LogDiagnostic(
                     $"Client connected from {socket.RemoteEndPoint}");
 
-                Stream networkStream = new NetworkStream(
+                networkStream = new NetworkStream(
                     socket,
                     FileAccess.ReadWrite, true);
 
@@ -583,6 +584,8 @@ public sealed class NetMQBrokerService
                         networkStream,
                         false);
 
+                    networkStream = sslStream;
+
                     infoBuilder
                         .AppendLine()
                         .Append("  + SSL stream created");
@@ -594,8 +597,6 @@ public sealed class NetMQBrokerService
                     infoBuilder
                         .AppendLine()
                         .Append("  + SSL authentication as server finished");
-
-                    networkStream = sslStream;
                 }
 
                 var streamReaderWriter = new ProcedureCallBinaryStreamReaderWriter<int>(
@@ -651,7 +652,10 @@ public sealed class NetMQBrokerService
             }
 
             LogError(
-                $"Error while establishing connection to client: {exception}\nargs = {JsonConvert.SerializeObject(args, Formatting.Indented)}");
+                $"Error while establishing connection to client: {exception}\nsocketError = {args.SocketError}");
+
+            networkStream?.Dispose();
+            args.AcceptSocket?.Dispose();
 
             // Cleared so the progress already logged in the catch is not logged a second time
             // below.
