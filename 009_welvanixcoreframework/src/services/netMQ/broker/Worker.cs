@@ -44,8 +44,14 @@ namespace welvanix.core.framework.services.netMQ.broker
         {
             isTerminated = true;
             actionAdded.Set();
-            actionAdded.Dispose();
-            terminated.Dispose();
+            // The handles are disposed only once the worker thread has ended: from an action on the worker thread
+            // waiting would deadlock, and an action that does not end within the wait must not hold up the caller;
+            // the handles are then left to finalization.
+            if (Thread.CurrentThread.ManagedThreadId != id && terminated.WaitOne(5000))
+            {
+                actionAdded.Dispose();
+                terminated.Dispose();
+            }
         }
 
         public WorkerStatus GetStatus()
