@@ -295,8 +295,13 @@ namespace welvanix.core.framework.services.netMQ.broker.clients
         {
             // UserId is set only if a pending call with this id was actually removed. A connection
             // confirmation for an unknown id leaves the identity unchanged.
-            if (succeededMethodCallReturn(methodCallId))
+            if (asyncMethodCalls.TryRemove(methodCallId, out var asyncMethodCall))
+            {
                 UserId = userId;
+                asyncMethodCall.FinishedEvent.Set();
+            }
+            else
+                succeededMethodCallReturn(methodCallId);
         }
 
         public void ConnectionRejected(long methodCallId, int reason)
