@@ -246,7 +246,7 @@ namespace welvanix.core.framework.services.netMQ.broker.clients
                         SendingClientMessageId = (long)parameters[2],
                         Key = (string)parameters[3],
                         Data = (byte[])parameters[4],
-                        NotifyFlags = (int)parameters[5],
+                        NotifyFlags = Convert.ToInt32(parameters[5]),
                         QueueReceiverCount = 0,
                         SendingClient = this,
                         SendTime = DateTime.UtcNow
