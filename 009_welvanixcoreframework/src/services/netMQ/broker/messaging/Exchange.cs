@@ -202,12 +202,19 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
                     {
                         if (keys == null || keys.Contains(keyQueues.Key, StringComparer.Ordinal) == true)
                         {
-                            if (keyQueues.Value.Remove(queue) == true && keyQueues.Value.Count == 0)
+                            if (keyQueues.Value.Remove(queue) == true)
                             {
-                                queues.Remove(keyQueues.Key);
+                                if (keyQueues.Value.Count == 0)
+                                {
+                                    queues.Remove(keyQueues.Key);
+                                }
+                                queue.BoundExchangeName = null;
                             }
-                            queue.BoundExchangeName = null;
                         }
+                    }
+                    if (allKeysQueues.Contains(queue) || queues.Values.Any(q => q.Contains(queue)))
+                    {
+                        queue.BoundExchangeName = Name;
                     }
                     result = queues.Count == 0;
                     finishedEvent.Set();
