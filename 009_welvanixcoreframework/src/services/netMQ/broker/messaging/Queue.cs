@@ -30,6 +30,7 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 		private long totalQueuedMessageCount;
 		private long totalUnknownProcessedMessageCount;
 		private bool canBeRemoved;
+		private bool exclusivelySubscribed;
 
 		public Queue(string name, int messageTimeToLive, Worker worker, string statisticScope)
 		{
@@ -87,6 +88,9 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 								// Just ignore any errors.
 							}
 						}
+
+						waitingMessages.Clear();
+						processingMessages.Clear();
 
 						((AutoResetEvent)parameters[0]).Set();
 					}, new object[] { allMessagesCanceled });
@@ -189,8 +193,8 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 		private void subscribe(INetMQBrokerClient client, long methodCallId, int clientSubscriberId, bool exclusive)
 		{
 			// An exclusive subscription is refused while any subscriber, waiting or processing,
-			// exists; a non-exclusive subscribe is not checked against an earlier exclusive one.
-			if (exclusive && (waitingSubscribers.Count + processingSubscribers.Count) > 0)
+			// exists; a non-exclusive subscribe is refused while an exclusive one exists.
+			if ((exclusive || exclusivelySubscribed) && (waitingSubscribers.Count + processingSubscribers.Count) > 0)
 			{
 				client.QueueNotSubscribed(methodCallId, Name, BrokerErrorCodes.QueueAlreadySubscribed);
 				return;
@@ -199,6 +203,7 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 			// A new subscriber revokes any pending removal, so a later Remove call does nothing
 			// while this subscriber is present.
 			canBeRemoved = false;
+			exclusivelySubscribed = exclusive;
 			waitingSubscribers.Enqueue(new Subscriber { Client = client, ClientSubscriberId = clientSubscriberId });
 			client.QueueSubscribed(methodCallId, Name);
 
