@@ -52,11 +52,12 @@ namespace welvanix.core.framework.services.netMQ.broker.statistics
                 IntervalCounter.consumed  += counter.consumed;
                 IntervalCounter.notified  += counter.notified;
                 IntervalCounter.processed += counter.processed;
-                // The start is updated before the length, so the length is measured from the new
-                // earliest start.
+                // The latest end is taken before the start is updated, so the length is measured
+                // from the new earliest start to that end.
+                long intervalEnd = Math.Max(IntervalCounter.intervalStart == DateTime.MaxValue ? 0 : IntervalCounter.intervalStart.Add(IntervalCounter.intervalLength).Ticks,
+                                            counter.intervalStart.Add(counter.intervalLength).Ticks);
                 IntervalCounter.intervalStart = new DateTime(Math.Min(IntervalCounter.intervalStart.Ticks, counter.intervalStart.Ticks));
-                IntervalCounter.intervalLength = TimeSpan.FromTicks(new DateTime(Math.Max(IntervalCounter.intervalStart.Add(IntervalCounter.intervalLength).Ticks,
-                                                                                         counter.intervalStart.Add(counter.intervalLength).Ticks)).Subtract(IntervalCounter.intervalStart).Ticks);
+                IntervalCounter.intervalLength = TimeSpan.FromTicks(intervalEnd - IntervalCounter.intervalStart.Ticks);
             }
         }
         #endregion
