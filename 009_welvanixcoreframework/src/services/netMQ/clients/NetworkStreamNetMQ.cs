@@ -546,7 +546,7 @@ namespace welvanix.core.framework.services.netMQ.clients
 
         /// <summary>
         /// Fires notifyAction once enough publish notices have come in to reach queueReceiverCount,
-        /// counted in deliveredCount. The callback runs on a task and its exceptions are swallowed.
+        /// counted in publishedCount. The callback runs on a task and its exceptions are swallowed.
         /// </summary>
         private void handleMessagePublished(object[] parameters)
         {
@@ -561,7 +561,7 @@ namespace welvanix.core.framework.services.netMQ.clients
             {
                 var context = (MessageNotifyContext)state;
 
-                if (Interlocked.Increment(ref context.deliveredCount) >= queueReceiverCount)
+                if (Interlocked.Increment(ref context.publishedCount) >= queueReceiverCount)
                 {
                     try
                     {
@@ -768,6 +768,7 @@ namespace welvanix.core.framework.services.netMQ.clients
             public Action<long, int> notifyAction;
             public int notifyFlags;
             public int processedCount;
+            public int publishedCount;
         }
 
         #endregion
