@@ -133,6 +133,7 @@ public sealed class ProcedureCallBinaryStreamReaderWriter<TProcedureId>
         catch (Exception ex)
         {
             this.logDiagnostic?.Invoke($@"Error while receiving messages: {ex}");
+            this.stopReceiving.Set();
         }
     }
 
@@ -264,7 +265,7 @@ public sealed class ProcedureCallBinaryStreamReaderWriter<TProcedureId>
             stream.Write(validData, 0, validData.Length);
         return;
         }
-    var validJSonData = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(value, this.serializerSettings));
+    var validJSonData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value, this.serializerSettings));
 
         stream.WriteByte(9);
         stream.Write(BitConverter.GetBytes(validJSonData.Length), 0, 4);
@@ -329,7 +330,7 @@ public sealed class ProcedureCallBinaryStreamReaderWriter<TProcedureId>
     
         position += 4;
 
-    var typedValue = JsonConvert.DeserializeObject(Encoding.ASCII.GetString(buffer, position, valueLength));
+    var typedValue = JsonConvert.DeserializeObject(Encoding.UTF8.GetString(buffer, position, valueLength));
 
         position += valueLength;
     return typedValue;
