@@ -28,6 +28,7 @@ namespace welvanix.core.framework.services.program
         private ICommandLine commandLine;
 
         private readonly ConcurrentDictionary<string, EventWaitHandle> externalChildExitEvents = new ConcurrentDictionary<string, EventWaitHandle>();
+        private readonly ConcurrentDictionary<string, string> externalChildExitEventNames = new ConcurrentDictionary<string, string>();
         private readonly ManualResetEvent internalServiceExitEvent = new ManualResetEvent(false);
         private readonly ConcurrentBag<IMicroService> terminatedMicroServiceProcesses = new ConcurrentBag<IMicroService>();
 
@@ -39,7 +40,7 @@ namespace welvanix.core.framework.services.program
         protected override IMicroService CreateMicroService(MicroServiceStartInfoData microServiceStartInfo, int instanceId)
         {
             // A fresh event name per call; it is only used when no event exists yet for this file
-            // name, otherwise the child gets a name that is not the cached event's name.
+            // name, otherwise the cached event's name is given to the child.
             var childExitEventName = "welvanix.exit." + Guid.NewGuid().ToString().Replace("-", string.Empty);
 
             // One named exit event per process file name, so every instance of the same executable
@@ -48,6 +49,11 @@ namespace welvanix.core.framework.services.program
             {
                 childExitEvent = new EventWaitHandle(false, EventResetMode.ManualReset, childExitEventName);
                 externalChildExitEvents[microServiceStartInfo.ProcessFileName] = childExitEvent;
+                externalChildExitEventNames[microServiceStartInfo.ProcessFileName] = childExitEventName;
+            }
+            else
+            {
+                childExitEventName = externalChildExitEventNames[microServiceStartInfo.ProcessFileName];
             }
 
             // The host's own remaining arguments are appended after the configured ones, so
@@ -138,6 +144,7 @@ namespace welvanix.core.framework.services.program
             }
 
             this.externalChildExitEvents.Clear();
+            this.externalChildExitEventNames.Clear();
 
             this.LogInfo("Deactivate finished");
         }
