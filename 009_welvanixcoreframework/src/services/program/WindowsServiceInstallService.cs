@@ -102,6 +102,34 @@ namespace welvanix.core.framework.services.program
             return result;
         }
 
+        private static string quoteArgument(string arg)
+        {
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            {
+                return arg;
+            }
+
+            var builder = new System.Text.StringBuilder("\"");
+            var backslashes = 0;
+
+            foreach (var c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+
+                builder.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                builder.Append(c);
+                backslashes = 0;
+            }
+
+            builder.Append('\\', backslashes * 2).Append('"');
+
+            return builder.ToString();
+        }
+
         protected override void Load()
         {
             base.Load();
@@ -114,7 +142,7 @@ namespace welvanix.core.framework.services.program
                 // by uninstall, so both must match.
                 var serviceName = Assembly.GetEntryAssembly()!.GetCustomAttributes<AssemblyTitleAttribute>().First().Title!;
                 var serviceDescription = Assembly.GetEntryAssembly()!.GetCustomAttributes<AssemblyDescriptionAttribute>().First().Description!;
-                var serviceStartCommandLine = commandLineArguments.Where(arg => !arg.Equals("--install", StringComparison.OrdinalIgnoreCase));
+                var serviceStartCommandLine = commandLineArguments.Where(arg => !arg.Equals("--install", StringComparison.OrdinalIgnoreCase)).Select(quoteArgument);
 
                 // The executable path is quoted so paths with spaces work; all other arguments
                 // except --install become the service's start arguments.
