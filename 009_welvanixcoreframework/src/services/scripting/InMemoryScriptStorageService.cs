@@ -43,6 +43,7 @@ namespace welvanix.core.framework.services.scripting
                 throw new Exception("Invalid script library data.");
             }
             libraries[scriptLibrary.LibraryInformation.Id] = scriptLibrary;
+            libraryScripts.Clear();
         }
 
         public virtual ScriptData GetScript(string scriptId)
@@ -105,6 +106,7 @@ namespace welvanix.core.framework.services.scripting
         public virtual void DeleteScriptLibrary(string scriptLibraryId)
         {
             libraries.TryRemove(scriptLibraryId, out var _);
+            libraryScripts.Clear();
         }
 
         public virtual void AddScriptExecutionResult(ScriptExecutionResultData scriptExecutionResult)
