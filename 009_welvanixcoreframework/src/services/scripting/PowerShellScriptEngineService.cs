@@ -17,6 +17,8 @@ namespace welvanix.core.framework.services.scripting
 
         private readonly HashSet<string> enabledHosts = new(StringComparer.OrdinalIgnoreCase);
 
+        private readonly HashSet<string> trustedAddresses = new(StringComparer.OrdinalIgnoreCase);
+
         private ServiceManager? serviceManagerIntern = null;
 
         public override IScriptExecutionSession CreateSession(ServiceManager serviceManager, string userName, System.Security.SecureString password, string host)
@@ -71,7 +73,8 @@ namespace welvanix.core.framework.services.scripting
                         serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 5 " + string.Join(";", hostNames));
                         powerShell.Runspace = runspace;
                         serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 6 " + string.Join(";", hostNames));
-                        powerShell.AddScript(string.Join(Environment.NewLine, ipAddresses.Select(ipAddress => string.Format("WinRM set winrm/config/client '@{{TrustedHosts=\"{0}\"}}'", ipAddress))));
+                        trustedAddresses.UnionWith(ipAddresses.Select(ipAddress => ipAddress.ToString()));
+                        powerShell.AddScript(string.Format("WinRM set winrm/config/client '@{{TrustedHosts=\"{0}\"}}'", string.Join(",", trustedAddresses)));
                         serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 7 " + string.Join(";", hostNames));
                         powerShell.Invoke();
                         serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 8 " + string.Join(";", hostNames));
