@@ -98,7 +98,7 @@ namespace welvanix.core.framework.services.scripting
                 {
                     Id = Guid.NewGuid(),
                     ScriptId = scriptExecution.ScriptId,
-                    User = ServiceManager.GetFeature<IEnvironment>().UserDomainName + "\\\\" +
+                    User = ServiceManager.GetFeature<IEnvironment>().UserDomainName + "\\" +
                            ServiceManager.GetFeature<IEnvironment>().UserName,
                     Output = Array.Empty<string>(),
                     StartTime = ServiceManager.GetFeature<ICurrentTime>().GetCurrentUtcTime(),
