@@ -23,6 +23,7 @@ namespace welvanix.core.framework.services.security.authorities
         private readonly object access = new object();
         private readonly Dictionary<string, TokenCacheEntry> userTokenCache = new Dictionary<string, TokenCacheEntry>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<IntPtr, string> tokenKeys = new Dictionary<IntPtr, string>();
+        private readonly HashSet<IntPtr> uncachedTokens = new HashSet<IntPtr>();
         private readonly Dictionary<string, byte[]> passwordHashes = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         private readonly byte[] passwordHashKey = createPasswordHashKey();
         private readonly SecurityPermission unmanagedCodePermission = new SecurityPermission(SecurityPermissionFlag.UnmanagedCode);
@@ -78,7 +79,11 @@ namespace welvanix.core.framework.services.security.authorities
                             tokenKeys.Add(tokenCacheEntry.Token, key);
                             passwordHashes[key] = computePasswordHash(userPassword);
                         }
-                        else LogDebug("No Token Cache: " + userDomainName + "\\" + userName);
+                        else
+                        {
+                            LogDebug("No Token Cache: " + userDomainName + "\\" + userName);
+                            uncachedTokens.Add(tokenCacheEntry.Token);
+                        }
                     }
                     else if (tokenCacheEntry.IsOutdated(nowUtc) && tokenCacheEntry.IsReferenced == false)
                     {
@@ -148,6 +153,10 @@ namespace welvanix.core.framework.services.security.authorities
                         // the entry is no longer reachable from either dictionary afterwards.
                         Win32.CloseHandle(token);
                     }
+                }
+                else if (uncachedTokens.Remove(token))
+                {
+                    Win32.CloseHandle(token);
                 }
             }
         }
