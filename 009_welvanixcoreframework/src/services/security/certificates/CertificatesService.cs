@@ -25,7 +25,7 @@ namespace welvanix.core.framework.services.security.certificates
     {
         /// <summary>
         /// Ids 4 and above are free for uploaded certificates, but an upload under a built-in id
-        /// replaces its loader.
+        /// replaces its loader until the next start.
         /// </summary>
         public const int BuiltinLicensePublicCertificateId = 0;
         public const int BuiltinPasswordPublicCertificateId = 1;
@@ -252,17 +252,19 @@ namespace welvanix.core.framework.services.security.certificates
             // Installed certificates are copied first so the scans below pick them up as uploaded
             // files.
             copyInstalledCertificates();
+            int[] builtinCertificateIds = certificateLoaders.Keys.ToArray();
             string[] uploadedCertificateFiles =
                 fileSystem.GetFiles(certificateDirectory, "*.cer", SearchOption.TopDirectoryOnly);
             for (int i = 0; i < uploadedCertificateFiles.Length; i++)
             {
                 string certificateFileName = uploadedCertificateFiles[i];
-                // Only files named by an integer id are registered; Add throws if the id already
-                // has a loader, such as a built-in id.
-                if (int.TryParse(Path.GetFileNameWithoutExtension(certificateFileName), out int certificateId))
-                    certificateLoaders.Add(certificateId, id => loadPublicCertificate(
+                // Only files named by an integer id are registered; a file for a built-in id is
+                // skipped, so the built-in loader stays.
+                if (int.TryParse(Path.GetFileNameWithoutExtension(certificateFileName), out int certificateId) &&
+                    !builtinCertificateIds.Contains(certificateId))
+                    certificateLoaders[certificateId] = id => loadPublicCertificate(
                         openFileSystemStream(certificateFileName),
-                        checkCertificate));
+                        checkCertificate);
             }
 
             uploadedCertificateFiles = fileSystem.GetFiles(certificateDirectory, "*.pfx", SearchOption.TopDirectoryOnly);
@@ -274,14 +276,14 @@ namespace welvanix.core.framework.services.security.certificates
                 string passwordFileName = certificateFileName.Substring(0,
                     certificateFileName.Length - 3) + "pwd";
                 if (int.TryParse(Path.GetFileNameWithoutExtension(certificateFileName), out int certificateId) &&
-                    fileSystem.FileExists(passwordFileName))
-                    certificateLoaders.Add(certificateId, id => loadPrivateCertificate(
+                    !builtinCertificateIds.Contains(certificateId) && fileSystem.FileExists(passwordFileName))
+                    certificateLoaders[certificateId] = id => loadPrivateCertificate(
                         openFileSystemStream(passwordFileName), openFileSystemStream(certificateFileName),
                         passwordStreamReader =>
                         {
                             string encrypted = passwordStreamReader.ReadLine();
                             return Decrypt(encrypted, BuiltinPasswordPrivateCertificateId);
-                        }, checkCertificate));
+                        }, checkCertificate);
             }
         }
 
