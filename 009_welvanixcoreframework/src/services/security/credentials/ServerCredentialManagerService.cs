@@ -134,7 +134,7 @@ namespace welvanix.core.framework.services.security.credentials
                 catch (Exception ex)
                 {
                     this.LogError(ex.ToString());
-                    break;
+                    continue;
                 }
             }
             this.stopped.Set();
