@@ -190,12 +190,15 @@ namespace welvanix.core.framework.services.security.credentials.file
                     loadCredentials(machineCredentialsFileName);
                     this.fileSystem.FileRename(machineCredentialsFileName, credentialsFileName);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    this.LogError("Error migrating credentials from file " + machineCredentialsFileName + ": " + ex.Message);
                     lock (this.access)
                     {
-                        this.credentials = null;
-                        saveCredentials(credentialsFileName);
+                        if (this.credentials != null)
+                        {
+                            saveCredentials(credentialsFileName);
+                        }
                     }
                 }
             }
@@ -230,8 +233,6 @@ namespace welvanix.core.framework.services.security.credentials.file
                     {
                         this.LogError("Error reading credentials from file " + this.credentialsFileName + ": " + ex.Message);
                         this.LogDiagnostic("Error reading credentials from file " + this.credentialsFileName + ": " + ex.Message);
-                        this.credentials = null;
-                        saveCredentials(this.credentialsFileName);
                     }
                 }
             });
