@@ -33,10 +33,10 @@ namespace welvanix.core.framework.services.security.credentials.windows
     internal static extern bool CredEnumerateW(string filter, int flag, out UInt32 count, out IntPtr pCredentials);
 
     /// <summary>
-    /// No CharSet is declared here, so strings go through the default ANSI marshaling, unlike the
-    /// Unicode imports around it.
+    /// Strings go through Unicode marshaling, like the Unicode imports around it and the
+    /// CREDUI_INFO struct.
     /// </summary>
-    [DllImport("credui.dll")]
+    [DllImport("credui.dll", EntryPoint = "CredUIPromptForCredentialsW", CharSet = CharSet.Unicode)]
     internal static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO creditUR, string targetName, IntPtr reserved1, int iError, StringBuilder userName, int maxUserName, StringBuilder password, int maxPassword, [MarshalAs(UnmanagedType.Bool)] ref bool pfSave, int flags);
 
     /// <summary>
