@@ -101,7 +101,7 @@ namespace welvanix.core.framework.services.security.keys
                     return isUnix && key != null ? new string(Enumerable.Range(0, key.Length / 4).Select(i => (char)Convert.ToInt32(key.Substring(i * 4, 4), 16)).ToArray()) : key;
                 }
             }
-            catch (Exception ex)
+            catch (NullReferenceException ex)
             {
                 LogError("Key for " + name + " not found: " + ex.Message);
                 return null;
