@@ -54,7 +54,7 @@ namespace welvanix.core.framework.services.serialization
                             {
                                 // append continued row line break
                                 fileRowCells[fileRowCells.Count - 1] +=
-                                    "\\r\\n" + rowContinuedCells[0].TrimEnd();
+                                    rowSeparator + rowContinuedCells[0].TrimEnd();
 
                                 fileRowCells.AddRange(rowContinuedCells.Skip(1));
                             }
@@ -84,9 +84,9 @@ namespace welvanix.core.framework.services.serialization
                     var resultCell = cell == null || cell.Equals(System.DBNull.Value) ? null : System.Convert.ToString(cell);
                     if (!string.IsNullOrEmpty(resultCell))
                     {
-                        // escape cells with cell or row separator or multiline cells
-                        if (resultCell.Contains(cellSeparator) || resultCell.Contains(rowSeparator))
-                            streamWriter.Write("\"" + resultCell + "\"");
+                        // escape cells with cell or row separator, quote chars or multiline cells
+                        if (resultCell.Contains(cellSeparator) || resultCell.Contains(rowSeparator) || resultCell.Contains("\""))
+                            streamWriter.Write("\"" + resultCell.Replace("\"", "\\\"") + "\"");
                         else
                             streamWriter.Write(resultCell);
                     }
@@ -166,6 +166,9 @@ namespace welvanix.core.framework.services.serialization
                     while (cellStartIndex < row.Length
                         && (row[cellStartIndex] != '"' || cellStartIndex > 0 && row[cellStartIndex - 1] == '\\'))
                     {
+                        // drop escape char of escaped quote
+                        if (row[cellStartIndex] == '"' && cell.Length > 0)
+                            cell.Length--;
                         cell.Append(row[cellStartIndex++]);
                     }
                     if (cellStartIndex >= row.Length)
