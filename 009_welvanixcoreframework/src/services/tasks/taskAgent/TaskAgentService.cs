@@ -135,10 +135,11 @@ namespace welvanix.core.framework.services.tasks.taskAgent
 							// Organization/Site changed: Shutdown any active task engine and initiate shutdown.
 							LogInfo("Organization or site changed for this agent. Shutting down all active task engines & restart agent...");
 							// A move to another organization or site needs a fresh start, so
-							// engines stop and the program exits; the new configuration is still
-							// stored below.
+							// engines stop and the program exits; the old configuration stays, so a
+							// later update takes this branch again instead of restarting engines.
 							ShutdownAllTaskEngines();
 							program.InitiateShutdown();
+							return;
 						}
 					}
 
