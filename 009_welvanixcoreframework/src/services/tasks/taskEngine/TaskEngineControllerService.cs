@@ -349,6 +349,7 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 
 			// Keeping tasks alive which are running on this task engine
 			long[] currentTaskConfigurationIds = null;
+			TaskConfigurationData[] keepAliveTaskConfigurations = null;
 			lock (this.access)
 			{
 				if (now >= this.nextKeepAliveTime)
@@ -361,6 +362,7 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 							.Skip((int)Math.Max(this.currentTaskConfigurationIndex, 0L))
 							.Select(tc => tc.Id)
 							.ToArray();
+						keepAliveTaskConfigurations = this.taskConfigurations;
 						checkForMarkTasksAsAlive = true;
 					}
 
@@ -376,7 +378,9 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 					.ToHashSet();
 				lock (this.access)
 				{
-					if (this.taskConfigurations != null)
+					// Only the batch whose ids were sent is checked; a batch fetched meanwhile is left alone.
+					if (this.taskConfigurations != null &&
+					    ReferenceEquals(this.taskConfigurations, keepAliveTaskConfigurations))
 					{
 						for (var index =
 						         Math.Max((int)this.currentTaskConfigurationIndex, 0);
