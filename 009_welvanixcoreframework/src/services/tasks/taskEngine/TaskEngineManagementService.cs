@@ -289,6 +289,21 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 
 				engineRegisterEvents.TryRemove(engineHostId, out var __);
 
+				// A host that registers after Deactivate has taken its snapshot is stopped here.
+				string lateEngine = null;
+				lock (access)
+				{
+					if (configuredTaskEngineCount == 0)
+					{
+						lateEngine = engineHosts.Where(h => GetEngineHostId(h.Value.EngineHost) == engineHostId).Select(h => h.Key).FirstOrDefault();
+					}
+				}
+				if (lateEngine != null)
+				{
+					shutdownTaskEngine(lateEngine);
+					return;
+				}
+
 				sw.Stop();
 				LogDebug($"engine host (id = {engineHostId} started (start time = {sw.Elapsed}). {engineHosts.Count} task engines currently registered.");
 			}
