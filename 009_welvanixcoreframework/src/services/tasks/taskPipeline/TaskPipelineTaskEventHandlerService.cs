@@ -47,7 +47,7 @@ namespace welvanix.core.framework.services.tasks.taskPipeline
 
         protected override void OnTaskPaused(TaskConfigurationData taskConfiguration, TaskPipelineTaskParameter parameter)
         {
-            base.OnTaskExecuting(taskConfiguration, parameter);
+            base.OnTaskPaused(taskConfiguration, parameter);
             LogDebug($"OnTaskPaused({parameter.TaskPipelineId}, {parameter.NextPipelineTaskId})");
         }
 
