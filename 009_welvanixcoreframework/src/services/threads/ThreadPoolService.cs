@@ -313,6 +313,8 @@ namespace welvanix.core.framework.services.threads
                         // Runs on every exit path, so startThreads sees the true count and can
                         // replace threads that left.
                         threads.Remove(Thread.CurrentThread);
+                        if (!isShutdownRequested && waitingTasks.Count > 0)
+                            startThreads(waitingTasks.Count + executingTaskCount);
                     }
                 }
             }
