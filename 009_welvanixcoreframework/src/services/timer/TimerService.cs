@@ -93,7 +93,7 @@ public sealed class TimerService : Service, ITimer
     protected override void Activate()
     {
 		base.Activate();
-        // A one-second interval makes now.Second == 0 reach each minute boundary in secondChanged.
+        // A one-second interval lets secondChanged see each minute boundary.
         intervalElapsedHandlerId = intervalElapsed.RegisterIntervalElapsedHandler(1, this.secondChanged);
     }
     protected override void Deactivate()
@@ -109,15 +109,17 @@ public sealed class TimerService : Service, ITimer
     private void secondChanged(DateTime lastIntervalTime, DateTime now)
     {
         List<Action<DateTime>> actions = new List<Action<DateTime>>();
+        // The first tick has no last interval time (MinValue); it crosses no boundary.
+        if (lastIntervalTime == DateTime.MinValue) lastIntervalTime = now;
           
         lock (this.timerEventHandlers)
         {
             if(this.timerEventHandlers.TryGetValue(TimerEvent.SecondChanged, out List<Action<DateTime>> allActions))  { actions.AddRange(allActions); }
-            // Checks read now's own fields, so 00:00:00 fires second, minute, hour and day
-            // handlers in that order.
-            if((now.Second == 0) && ( this.timerEventHandlers.TryGetValue(TimerEvent.MinuteChanged, out  allActions)))  { actions.AddRange(allActions); }
-            if((now.Second == 0) && (now.Minute == 0) && (this.timerEventHandlers.TryGetValue(TimerEvent.HourChanged, out allActions))) { actions.AddRange(allActions); }
-            if((now.Second == 0) && (now.Minute == 0) && (now.Hour == 0) && (this.timerEventHandlers.TryGetValue(TimerEvent.DayChanged, out allActions))) { actions.AddRange(allActions); }
+            // Checks compare now against the last interval time, so crossing midnight fires second,
+            // minute, hour and day handlers in that order.
+            if((now.Ticks / TimeSpan.TicksPerMinute != lastIntervalTime.Ticks / TimeSpan.TicksPerMinute) && ( this.timerEventHandlers.TryGetValue(TimerEvent.MinuteChanged, out  allActions)))  { actions.AddRange(allActions); }
+            if((now.Ticks / TimeSpan.TicksPerHour != lastIntervalTime.Ticks / TimeSpan.TicksPerHour) && (this.timerEventHandlers.TryGetValue(TimerEvent.HourChanged, out allActions))) { actions.AddRange(allActions); }
+            if((now.Date != lastIntervalTime.Date) && (this.timerEventHandlers.TryGetValue(TimerEvent.DayChanged, out allActions))) { actions.AddRange(allActions); }
         }
 
         lock (this.timerElapsedHandlers)
