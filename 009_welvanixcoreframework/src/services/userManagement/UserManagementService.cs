@@ -211,13 +211,13 @@ namespace welvanix.core.framework.services.userManagement
                             {
                                 var memberPath = memberDirectoryEntry.Path;
                                 if ((!string.IsNullOrEmpty(memberPath) &&
-                                     memberPath.IndexOf("://" + loggedOnUserInformation.DomainName + "/" +
+                                     memberPath.EndsWith("://" + loggedOnUserInformation.DomainName + "/" +
                                                         loggedOnUserInformation.AccountName,
-                                         StringComparison.OrdinalIgnoreCase) > 0) ||
-                                    allGroups.Any(groupAccount => memberPath?.IndexOf(
+                                         StringComparison.OrdinalIgnoreCase)) ||
+                                    allGroups.Any(groupAccount => memberPath != null && memberPath.EndsWith(
                                                                       "://" + groupAccount.DomainName + "/" +
                                                                       groupAccount.AccountName,
-                                                                      StringComparison.OrdinalIgnoreCase) > 0))
+                                                                      StringComparison.OrdinalIgnoreCase)))
                                 {
                                     groupAccountReferences =
                                         groupAccountReferences.Add(
@@ -270,7 +270,8 @@ namespace welvanix.core.framework.services.userManagement
             else
             {
                 anAccount.AccountInformation.IsActive = true;
-                anAccount.AccountInformation.Roles = this.userManagementStorage.GetAccountRoles(welvanixRoleIds.ToArray());
+                if (anAccount.AccountInformation.Type == AccountType.ImplicitExternalUser)
+                    anAccount.AccountInformation.Roles = this.userManagementStorage.GetAccountRoles(welvanixRoleIds.ToArray());
                 this.userManagementStorage.UpdateAccount(anAccount, string.Empty);
             }
             return new UserTokenData
