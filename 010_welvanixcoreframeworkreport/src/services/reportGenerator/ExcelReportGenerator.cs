@@ -53,11 +53,11 @@ internal sealed class ExcelReportGenerator: OfficeReportGenerator
             PreserveWhitespace = false
         };
         document.Load(sharedStringFileEntryStream);
-        // Only "si" items that have a direct "t" child are added, so rich-text items built from
-        // runs are skipped, and the indexes of later items then shift relative to the file.
+        // Every "si" item is added; rich-text items built from runs use the joined text of their
+        // runs, so the indexes stay aligned with the file.
         foreach (XmlNode node in document.DocumentElement?.ChildNodes.OfType<XmlNode>().Where(n => n.LocalName.Equals("si")) ?? [])
         {
-            string text = node["t"]?.InnerText;
+            string text = node["t"]?.InnerText ?? string.Concat(node.ChildNodes.OfType<XmlNode>().Where(n => n.LocalName.Equals("r")).Select(r => r["t"]?.InnerText));
             if (text is not null)
             {
                 sharedStrings.Add(text);
@@ -66,12 +66,12 @@ internal sealed class ExcelReportGenerator: OfficeReportGenerator
     }
 
     /// <summary>
-    /// The shared-string part is left out of the report archive completely, since every reference
-    /// to it is inlined.
+    /// The shared-string part stays in the report archive and is emptied when processed, since
+    /// every reference to it is inlined while other parts still point to it.
     /// </summary>
     protected override bool SkipEntryProcessing(string zipArchiveEntryFullName)
     {
-        return zipArchiveEntryFullName.Equals(SharedStringFileName);
+        return false;
     }
 
     protected override XmlDocument ProcessDocument(string documentName, XmlDocument document, Dictionary<string, ScriptProcedureData> scriptProcedures, ReportVariableData[] variables, ReportFunctionData[] functions, Dictionary<string, object> builtinVariables, Dictionary<string, Func<IExpressionEvaluationEnvironment, object[], object>> builtinFunctions, out bool isDocumentUnchanged)
