@@ -176,7 +176,7 @@ namespace welvanix.core.framework.report.services.reportGenerator
     /// <summary>
     /// Parses "name(p1, p2)}" starting at position. It returns the index just after the closing
     /// "}", or -1 if the header does not match. Example: for " sum(a, b)}" it sets name "sum" and
-    /// parameters ["a","b"]. Names need at least two characters, and "()" gives an empty parameter
+    /// parameters ["a","b"]. Procedure names need at least two characters, and "()" gives an empty parameter
     /// array.
     /// </summary>
     private int getScriptProcedureValues(string scriptProcedureFileContent, int position, out string name, out string[] parameters)
@@ -184,6 +184,7 @@ namespace welvanix.core.framework.report.services.reportGenerator
       name = null;
       parameters = null;
       var nameRegex = new System.Text.RegularExpressions.Regex(@"[\s]*[\w_][\w_\d]+");
+      var parameterRegex = new System.Text.RegularExpressions.Regex(@"[\s]*[\w_][\w_\d]*");
       var leftBracketRegex = new System.Text.RegularExpressions.Regex(@"[\s]*\(");
       var commaRegex = new System.Text.RegularExpressions.Regex(@"[\s]*,");
       var closingBracketRegex = new System.Text.RegularExpressions.Regex(@"[\s]*\)[\s]*}");
@@ -199,7 +200,7 @@ namespace welvanix.core.framework.report.services.reportGenerator
         return -1;
       var parameterList = new List<string>();
       position = match.Index + match.Length;
-      match = nameRegex.Match(scriptProcedureFileContent, position);
+      match = parameterRegex.Match(scriptProcedureFileContent, position);
       while (match.Success && match.Index == position)
       {
         parameterList.Add(scriptProcedureFileContent.Substring(match.Index, match.Length).Trim());
@@ -208,7 +209,7 @@ namespace welvanix.core.framework.report.services.reportGenerator
         if (!match.Success || match.Index != position)
           break;
         position = match.Index + match.Length;
-        match = nameRegex.Match(scriptProcedureFileContent, position);
+        match = parameterRegex.Match(scriptProcedureFileContent, position);
       }
       match = closingBracketRegex.Match(scriptProcedureFileContent, position);
       if (!match.Success || match.Index != position)
