@@ -234,7 +234,7 @@ namespace welvanix.core.framework.report.services.reportGenerator
         .Replace("<w:proofErr w:type=\"spellStart\" /><w:proofErr w:type=\"spellEnd\" />", string.Empty)
         .Replace("<w:proofErr w:type=\"gramStart\" /><w:proofErr w:type=\"gramEnd\" />", string.Empty);
 
-      var tStart = resultPart.IndexOf("<w:t", StringComparison.Ordinal);
+      var tStart = resultPart.Length > 0 ? indexOfNodeStart(resultPart, "<w:t", 0) : -1;
       while (tStart >= 0 && resultPart.Length > tStart + 4)
       {
         var tClose = resultPart.IndexOf('>', tStart + 4);
@@ -260,7 +260,7 @@ namespace welvanix.core.framework.report.services.reportGenerator
           resultPart = resultPart.Substring(0, preservePosition) + resultPart.Substring(preservePosition + 21);
           tStart = tEnd - 21 + 4;
         }
-        tStart = resultPart.IndexOf("<w:t", tStart + 4, StringComparison.Ordinal);
+        tStart = indexOfNodeStart(resultPart, "<w:t", tStart + 4);
       }
       return resultPart;
     }
