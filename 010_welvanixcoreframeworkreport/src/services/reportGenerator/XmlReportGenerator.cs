@@ -164,22 +164,16 @@ namespace welvanix.core.framework.report.services.reportGenerator
             replacements["xx0x2E"] = ".";
             replacements["xx0x7B"] = "{";
             replacements["xx0x7D"] = "}";
-            var text = document.OuterXml;
-            // Replacements run on the raw XML text, tag names and attributes included, in
-            // dictionary order, so one replacement can produce the key of a later one.
-            foreach (var replacement in replacements)
-            {
-                text = text.Replace(replacement.Key, replacement.Value);
-            }
-
-            var result = new XmlDocument();
-            result.LoadXml(text);
+            // Replacements run on text and attribute values in dictionary order, so one
+            // replacement can produce the key of a later one.
+            var result = (XmlDocument)document.CloneNode(true);
+            processReplacements(result, replacements);
             return result;
         }
 
         private void processReplacements(XmlNode node, Dictionary<string, string> replacements)
         {
-            if (node.NodeType == XmlNodeType.Text)
+            if (node.NodeType == XmlNodeType.Text || node.NodeType == XmlNodeType.CDATA)
             {
                 foreach (var replacement in replacements)
                 {
@@ -190,7 +184,15 @@ namespace welvanix.core.framework.report.services.reportGenerator
                 }
             }
 
-            foreach (var childNode in node.ChildNodes.OfType<XmlNode>())
+            if (node.Attributes != null)
+            {
+                foreach (var attribute in node.Attributes.OfType<XmlAttribute>().ToArray())
+                {
+                    processReplacements(attribute, replacements);
+                }
+            }
+
+            foreach (var childNode in node.ChildNodes.OfType<XmlNode>().ToArray())
             {
                 processReplacements(childNode, replacements);
             }
