@@ -146,6 +146,11 @@ namespace welvanix.core.framework.report.services.reportGenerator.scriptEngine
 		{
 			// The element name counts as accessed.
 			var result = new Dictionary<string, bool> { { ElementName, true } };
+			var bodyVariables = base.GetAccessedVariableNames(scriptEnvironment);
+			if (bodyVariables != null)
+			{
+				result = result.Merge(bodyVariables);
+			}
 			return result.Merge(scriptEnvironment.GetExpression(ListExpression).GetAccessedVariableNames());
 		}
 	}
