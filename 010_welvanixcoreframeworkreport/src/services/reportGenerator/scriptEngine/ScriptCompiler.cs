@@ -376,6 +376,10 @@ namespace welvanix.core.framework.report.services.reportGenerator.scriptEngine
                     case TokenType.EndBlock:
                         throw new Exception("wrong endblock");
 
+                    case TokenType.Remove:
+                        statement = new RemoveStatement(tokenStartPosition, tokenEndPosition, tokenIndex) { EmptyEndToken = emptyEndToken };
+                        break;
+
                     case TokenType.Unknown:
                         throw new NotSupportedException("Token not recognized: " + token.Text);
 
@@ -457,7 +461,7 @@ namespace welvanix.core.framework.report.services.reportGenerator.scriptEngine
                     position++;
                 }
                 else if (position >= document.Length ||
-                         (document[position] != ',' && document[position] != ')'))
+                         document[position] != ')')
                 {
                     throw new SyntaxErrorException($"')' or ',' expected at position {position}.");
                 }
