@@ -27,7 +27,7 @@ namespace welvanix.core.storages.mssql.extensions
                 switch (ch)
                 {
                     case '\'':
-                        sb.Append("[']");
+                        sb.Append("['']");
                         break;
                     case '[':
                         sb.Append("[[]");
