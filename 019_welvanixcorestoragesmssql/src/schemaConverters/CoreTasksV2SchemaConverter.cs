@@ -40,8 +40,8 @@ namespace welvanix.core.storages.mssql.schemaConverters
         /// <param name="dataBaseCommandExecution">The database command execution service.</param>
         public void PrepareSchema(ServiceManager serviceManager, IDataBaseCommandExecution dataBaseCommandExecution)
         {
-            // Any failure while reading or building the script is logged and swallowed, so no
-            // command is registered and commandId keeps its previous value.
+            // Any failure while reading or building the script is logged and rethrown, so no
+            // command is registered and the caller learns that preparation failed.
             try
             {
                 var dataBaseCommandCollection = serviceManager.GetFeature<IDataBaseCommandCollection>();
@@ -74,11 +74,11 @@ namespace welvanix.core.storages.mssql.schemaConverters
             }
             catch (Exception exception)
             {
-                // The logger is optional; when it is not available, the failure is dropped without
-                // a trace.
+                // The logger is optional; when it is not available, the failure is only rethrown.
                 serviceManager
                     .GetFeature<ILogger>()?
                     .Error(nameof(CoreTasksV2SchemaConverter), $"Failed to create convert-script for pipeline data: {exception.Message}");
+                throw;
             }
         }
 
