@@ -79,7 +79,7 @@ namespace welvanix.core.storages.mssql.services {
 						// Finds the caller's index for row r by matching type and id, assuming the
 						// procedure returns rows in the order the ids were sent; with duplicate
 						// references the first matching index wins.
-						for (; i < accountReferences.Length && (accountReferences[i].Type != entry.Key || !accountReferences[i].Id.Equals(entry.Value[r].Id)); i++) { }
+						for (; i < accountReferences.Length && (accountReferences[i].Type != entry.Key || !string.Equals(accountReferences[i].Id, entry.Value[r].Id)); i++) { }
 						result[i] = (int)table.Rows[r][0];
 					}
 				}
