@@ -388,7 +388,7 @@ namespace welvanix.core.storages.mssql.services
                     catch (Exception e)
                     {
                         LogError($"Error while evaluating task expression 'RemoveFromPipelineExpression': {e.Message}");
-                        return false;
+                        return !false;
                     }
                 })
                 .ToArray();
@@ -585,7 +585,7 @@ namespace welvanix.core.storages.mssql.services
                 // pipeline yields null rather than an exception. A NULL column value also passes
                 // through CastValue here before the replacements run.
                 var serializedPipelineConfiguration = dataSet.Tables.Count == 1 && dataSet.Tables[0].Rows.Count == 1
-                    ? this.CastValue<string>(dataSet.Tables[0].Rows[0][0])
+                    ? this.CastValue<string>(dataSet.Tables[0].Rows[0][0]) ?? "null"
                     : "null";
 
                 // Each replacement rewrites the head of the stored JSON before deserialization.
