@@ -39,9 +39,17 @@ namespace welvanix.suite.core.services
             HashSet<int> scanIds = new HashSet<int>();
             foreach (TaskConfigurationData systemScanTask in systemScanTasks)
             {
-                // Unlike the analysis path, this cast expects a live SystemScanTaskResult and is
-                // not guarded; any other value type throws here.
-                SystemScanTaskResult scanTaskResult = (SystemScanTaskResult)systemScanTask.PreviousResult.Value;
+                // Like the analysis path, the stored result arrives either as a live
+                // SystemScanTaskResult or as a Newtonsoft JObject; a task with no result yet is skipped.
+                object value = systemScanTask.PreviousResult?.Value;
+                if (value == null)
+                {
+                    continue;
+                }
+                Newtonsoft.Json.Linq.JObject jObject = value as Newtonsoft.Json.Linq.JObject;
+                SystemScanTaskResult scanTaskResult = jObject != null
+                    ? jObject.ToObject<SystemScanTaskResult>()
+                    : (SystemScanTaskResult)value;
                 // Only scans that were actually created contribute ids; the set drops duplicates
                 // when tasks share a scan.
                 if (scanTaskResult.IsCreated)
