@@ -234,6 +234,8 @@ namespace welvanix.suite.core.services
         {
             var result = new Dictionary<string, ToolConfigurationParameterGroupDefinitionData>();
 
+            ExpressionEvaluationEnvironment expressionEvaluationEnvironment = new ExpressionEvaluationEnvironment(ServiceManager);
+
             toolIds = toolIds.Where(toolId => licenseStorage.IsLicensed(toolId)).ToArray();
 
             foreach (var toolId in toolIds)
@@ -253,7 +255,17 @@ namespace welvanix.suite.core.services
 
                     foreach (var analyzerConfiguration in analyzerConfigurations.Where(analyzer => toolAnalyzerIds.Any(toolAnalyzerId => new Regex(toolAnalyzerId).IsMatch(analyzer.Information.AnalyzerId))))
                     {
-                        result1.AddRange(analyzerConfiguration.ConfigurationParameterGroupDefinitions.Select(parameterGroup => JsonConvert.DeserializeObject<ToolConfigurationParameterGroupDefinitionData>(JsonConvert.SerializeObject(parameterGroup))).Where(parameterGroup => parameterGroup != null).Select(parameterGroup =>
+                        var clonedAnalyzerConfiguration = clone.CloneObject(analyzerConfiguration);
+
+                        clonedAnalyzerConfiguration.Id = getAnalyzerId(clonedAnalyzerConfiguration.Information.AnalyzerId);
+
+                        expressionEvaluationEnvironment.SetVariableValue(new ExpressionVariableData("Analyzer", clonedAnalyzerConfiguration));
+
+                        expressionEvaluationEnvironment.RegisterFunction("getAnalyzerId", getAnalyzerId);
+
+                        clonedAnalyzerConfiguration.ConfigurationParameterGroupDefinitions = expressionEvaluator.EvaluatePropertyValues(clonedAnalyzerConfiguration.ConfigurationParameterGroupDefinitions, expressionEvaluationEnvironment)!;
+
+                        result1.AddRange(clonedAnalyzerConfiguration.ConfigurationParameterGroupDefinitions.Select(parameterGroup => JsonConvert.DeserializeObject<ToolConfigurationParameterGroupDefinitionData>(JsonConvert.SerializeObject(parameterGroup))).Where(parameterGroup => parameterGroup != null).Select(parameterGroup =>
                         {
                             // ToolIds is set to the requested id as given, while the merge below
                             // adds toolHandler.ToolId. These can differ, for example when the tool
