@@ -192,15 +192,17 @@ namespace welvanix.suite.core.services.query
 								}
 							}
 
-							// Moving to the next entry point only looks one entry point ahead. If
-							// that one has no mapped claims, or an empty claim array, the walk
-							// ends here even when later entry points have claims.
-							this.systemEntryPointClaimKeyIndex += 1;
+							// Moving to the next entry point skips any entry points that have no
+							// mapped claims, or an empty claim array, until one with claims is
+							// found or the entry points run out.
 							this.systemEntryPointClaimValueIndex = 0;
 
-							if (cleanConfiguration?.ResourceEntryPointIds?.Length > this.systemEntryPointClaimKeyIndex && systemEntryPointClaimMapping.TryGetValue(cleanConfiguration.ResourceEntryPointIds[this.systemEntryPointClaimKeyIndex], out claims) && claims.Length > this.systemEntryPointClaimValueIndex)
+							while (cleanConfiguration?.ResourceEntryPointIds?.Length > ++this.systemEntryPointClaimKeyIndex)
 							{
-								return queryObject;
+								if (systemEntryPointClaimMapping.TryGetValue(cleanConfiguration.ResourceEntryPointIds[this.systemEntryPointClaimKeyIndex], out claims) && claims.Length > this.systemEntryPointClaimValueIndex)
+								{
+									return queryObject;
+								}
 							}
 						}
 					}
