@@ -97,11 +97,10 @@ public abstract class ToolHandlerService<TToolConfiguration> : ToolHandlerServic
                     case 3:
                     case 21:
                     case 22:
-                        var stringValue = (string)parameterValue;
+                        var stringValue = (string)parameterValue ?? String.Empty;
 
-                        // A null string reaches this line when neither the path nor the default
-                        // yields a value; the Length access then throws outside the
-                        // InvalidCastException handler.
+                        // A missing string, where neither the path nor the default yields a
+                        // value, is checked as empty text.
                         if (stringValue.Length < parameterDefinition.MinStringLength)
                             results.Add(new ToolConfigurationParameterValidationResultData(parameterDefinition.Id, stringValue, $"099-Text is shorter than the required minimum length!".ToLanguageString()));
 
@@ -118,7 +117,7 @@ public abstract class ToolHandlerService<TToolConfiguration> : ToolHandlerServic
                     case 11:
                         // List values are expected as a JSON array; a missing list counts as zero
                         // entries in the length checks below.
-                        var stringListValue = ((Newtonsoft.Json.Linq.JArray)parameterValue).ToObject<string[]>();
+                        var stringListValue = ((Newtonsoft.Json.Linq.JArray)parameterValue)?.ToObject<string[]>();
 
                         if ((stringListValue?.Length ?? 0) < parameterDefinition.MinListLength)
                             results.Add(new ToolConfigurationParameterValidationResultData(parameterDefinition.Id, stringListValue, $"105-The number of entries in the list is less than the required minimum number {parameterDefinition.MinListLength}!".ToLanguageString()));
@@ -129,7 +128,7 @@ public abstract class ToolHandlerService<TToolConfiguration> : ToolHandlerServic
                         break;
                 }
             }
-            catch (InvalidCastException)
+            catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
             {
                 results.Add(new ToolConfigurationParameterValidationResultData(parameterDefinition.Id, parameterValue, $"107-The value is not of the expected type!".ToLanguageString()));
             }
