@@ -39,14 +39,14 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                 ValidateResourceEntryPoints("welvanix.resource.entryPoint", toolConfiguration.ResourceEntryPointIds, toolConfiguration.Uri),
                 new("welvanix.accountResourceAnalyzerIds",
                     toolConfiguration.AccountResourceAnalyzerIds,
-                    toolConfiguration.AccountResourceAnalyzerIds?.Length is 0,
+                    toolConfiguration.AccountResourceAnalyzerIds is null or { Length: 0 },
                     SuiteLanguageStringResourceService.SuiteNoAnalyzerSelected.ToLanguageString()),
             };
 
             // Analyzers are picked by their configuration Id; ids with no matching configuration
             // add no parameter checks here.
             ResourceAnalyzerConfigurationData[] accountAnalyzers = analyzerInformationRegistry.GetAnalyzerConfigurations()
-                .Where(analyzer => toolConfiguration.AccountResourceAnalyzerIds.Contains(analyzer.Id)).ToArray();
+                .Where(analyzer => toolConfiguration.AccountResourceAnalyzerIds?.Contains(analyzer.Id) == true).ToArray();
 
             // The configuration is round-tripped through JSON into a dynamic object so analyzer
             // parameter checks can read settings by name without a typed class.
