@@ -41,9 +41,9 @@ namespace welvanix.suite.core.services.toolHandlers.clean
 			toolConfiguration.Uri = commandLine.GetParameterValue("uri", null);
 
 			// Owners may be separated by commas or semicolons, and empty entries are dropped:
-			// "a;;b,c" gives ["a","b","c"]. A missing allowedOwner value makes Split throw on
+			// "a;;b,c" gives ["a","b","c"]. A missing allowedOwner value leaves the list
 			// null.
-			toolConfiguration.AllowedOwnerAccountReferences = commandLine.GetParameterValue("allowedOwner", null).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+			toolConfiguration.AllowedOwnerAccountReferences = commandLine.GetParameterValue("allowedOwner", null)?.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
 
 			return toolConfiguration;
 		}
