@@ -32,10 +32,10 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// </summary>
         public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition1)
         {
-            return new BaksToolConfigurationData
+            return new DarsToolConfigurationData
                    {
                        Uri = this.commandLine.GetParameterValue ("uri", null),
-                       AllowedOwnerAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", null)
+                       IgnoredDirectUserAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", null)
                                                            .Split ([',', ';'], StringSplitOptions.RemoveEmptyEntries)
                    };
         }
