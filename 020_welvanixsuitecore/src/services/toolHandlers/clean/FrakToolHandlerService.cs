@@ -44,12 +44,12 @@ namespace welvanix.suite.core.services.toolHandlers.clean
                     {
                             ValidateAutomatedReviewAndModification(toolConfiguration),
                             ValidateResourceEntryPoints("welvanix.resource.entryPoint", toolConfiguration.ResourceEntryPointIds, toolConfiguration.Uri),
-                            new ToolConfigurationParameterValidationResultData("welvanix.resourceResourceAnalyzerIds", toolConfiguration.ResourceResourceAnalyzerIds, toolConfiguration.ResourceResourceAnalyzerIds?.Length == 0, 227.ToLanguageString())
+                            new ToolConfigurationParameterValidationResultData("welvanix.resourceResourceAnalyzerIds", toolConfiguration.ResourceResourceAnalyzerIds, toolConfiguration.ResourceResourceAnalyzerIds is null or { Length: 0 }, 227.ToLanguageString())
                     };
 
             // Only the analyzers the user selected have their own parameters validated; unknown
             // ids are silently dropped.
-            ResourceAnalyzerConfigurationData[] configurations = analyzerInformationRegistry.GetAnalyzerConfigurations().Where(analyzer => toolConfiguration.ResourceResourceAnalyzerIds.Contains(analyzer.Id)).ToArray();
+            ResourceAnalyzerConfigurationData[] configurations = analyzerInformationRegistry.GetAnalyzerConfigurations().Where(analyzer => toolConfiguration.ResourceResourceAnalyzerIds?.Contains(analyzer.Id) == true).ToArray();
             // Round-trips the configuration through JSON so analyzer parameter checks can read its
             // members by name on a dynamic object.
             dynamic toolConfigAsJson = JsonConvert.DeserializeObject<dynamic>(JsonConvert.SerializeObject(toolConfiguration));
