@@ -34,7 +34,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
             return new BaksToolConfigurationData
                    {
                        Uri = this.commandLine.GetParameterValue ("uri", null),
-                       AllowedOwnerAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", null)
+                       AllowedOwnerAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", String.Empty)
                                                            .Split ([',', ';'], StringSplitOptions.RemoveEmptyEntries)
                    };
         }
