@@ -164,10 +164,10 @@ namespace welvanix.suite.powerShell.commands.fileServerCommands
                                 {
                                     SessionId = CaroSession.UserToken.Session.SessionId
                                 }, true, null, CaroSession.SkipCertificateCheck);
-                            // Polls while under the time limit and the state is below 2, and keeps
-                            // polling as long as status is null, even past WaitSeconds.
-                            while (stopWatch.Elapsed.TotalSeconds < WaitSeconds && status?.ExecutionState < 2 ||
-                                   status == null)
+                            // Polls while under the time limit and the state is below 2 or status
+                            // is still null.
+                            while (stopWatch.Elapsed.TotalSeconds < WaitSeconds &&
+                                   (status == null || status.ExecutionState < 2))
                             {
                                 System.Threading.Thread.Sleep(1000);
                                 status = webApiMethodCall.InvokeResult<TaskPipelineExecutionStatusData>(
