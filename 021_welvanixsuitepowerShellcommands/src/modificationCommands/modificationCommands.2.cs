@@ -48,6 +48,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands
     /// execution id, or Guid.Empty when the query actions are rejected or, with WaitForCompletion,
     /// the execution is not past Paused in time.
     /// </summary>
+    [Cmdlet(VerbsLifecycle.Start, "CaroCleanUp")]
     [OutputType(typeof(Guid))]
     public class StartCaroCleanUpCommand : SessionCommand
     {
