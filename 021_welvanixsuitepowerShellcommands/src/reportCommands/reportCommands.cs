@@ -135,40 +135,40 @@ public sealed class NewReportCommand : SessionCommand
 {
    #region -- Parameters - ----------------------------------------------------
 
-   [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 1, ValueFromPipelineByPropertyName = true)]
    public string ReportType { get; set; }
 
-   [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 2, ValueFromPipelineByPropertyName = true)]
    public string Title { get; set; }
 
-   [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 3, ValueFromPipelineByPropertyName = true)]
    public string ResultFileName { get; set; }
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 4, ValueFromPipelineByPropertyName = true)]
    public string ReportFormat { get; set; } = "docx";
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true)]
    public SwitchParameter ConvertToPdf { get; set; } = false;
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 5, ValueFromPipelineByPropertyName = true)]
    public string CultureName { get; set; } = CultureInfo.CurrentCulture.Name;
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 6, ValueFromPipelineByPropertyName = true)]
    public string TimeZoneId { get; set; } = TimeZoneInfo.Local.Id;
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 7, ValueFromPipelineByPropertyName = true)]
    public PSObject[] Properties { get; set; } = new PSObject[0];
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 8, ValueFromPipelineByPropertyName = true)]
    public PSObject[] ResourceReferences { get; set; } = new PSObject[0];
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 9, ValueFromPipelineByPropertyName = true)]
    public PSObject[] AccountReferences { get; set; } = new PSObject[0];
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true)]
    public SwitchParameter WaitUntilFinished { get; set; } = false;
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 10, ValueFromPipelineByPropertyName = true)]
    public int MaxWaitSeconds { get; set; } = 900;
 
    #endregion
