@@ -61,7 +61,7 @@ public sealed class SelectResourcesCommand : ResourcesCommand
 {
    #region -- Parameters - ----------------------------------------------------
 
-   [Parameter(Mandatory = true, Position = 0, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public int ScanId { get; set; }
 
    [Parameter(Mandatory = true)]
@@ -191,10 +191,10 @@ public sealed class StartScanUpdatesCommand : SessionCommand
    [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public int ScanId { get; set; }
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true)]
    public bool WaitUntilFinished { get; set; } = true;
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true)]
    public int MaxWaitSeconds { get; set; } = 900;
 
    #endregion
@@ -298,10 +298,10 @@ public sealed class GetResourceCommand : ResourcesCommand
 {
    #region -- Parameters - ----------------------------------------------------
 
-   [Parameter(Mandatory = true, Position = 0, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public int ScanId { get; set; }
 
-   [Parameter(Mandatory = true, Position = 0, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 2, ValueFromPipelineByPropertyName = true)]
    public int ResourceId { get; set; }
 
    #endregion
@@ -332,10 +332,10 @@ public sealed class GetChildrenResources : ResourcesCommand
 {
    #region -- Parameters - ----------------------------------------------------
 
-   [Parameter(Mandatory = true, Position = 0, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public int ScanId { get; set; }
 
-   [Parameter(Mandatory = true, Position = 0, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = true, Position = 2, ValueFromPipelineByPropertyName = true)]
    public int ParentId { get; set; }
 
    #endregion
@@ -365,7 +365,7 @@ public sealed class GetCurrentRootResourcesCommand : ResourcesCommand
 {
    #region -- Parameters - ----------------------------------------------------
 
-   [Parameter(Mandatory = false, Position = 0, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public int TechnologyId { get; set; } = -1;
 
    #endregion
