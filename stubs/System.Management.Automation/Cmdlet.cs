@@ -1,4 +1,4 @@
-// Stand-in for Windows PowerShell's cmdlet model (Cmdlet, its attributes, SwitchParameter, verb
+// Stand-in for Windows PowerShell's cmdlet model (Cmdlet, PSCmdlet, its attributes, SwitchParameter, verb
 // names), which the module builds against. The module runs in PowerShell itself (pwsh), whose own
 // cmdlet model takes this one's place; nothing runs a cmdlet here, so writing fails.
 namespace System.Management.Automation
@@ -22,6 +22,11 @@ namespace System.Management.Automation
         public void WriteObject(object sendToPipeline, bool enumerateCollection) => throw new NotSupportedException("Cmdlets run in pwsh.");
 
         public void WriteError(ErrorRecord errorRecord) => throw new NotSupportedException("Cmdlets run in pwsh.");
+    }
+
+    public abstract class PSCmdlet : Cmdlet
+    {
+        public string GetUnresolvedProviderPathFromPSPath(string path) => throw new NotSupportedException("Cmdlets run in pwsh.");
     }
 
     public struct SwitchParameter

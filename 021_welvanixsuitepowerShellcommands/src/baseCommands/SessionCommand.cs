@@ -12,7 +12,7 @@ namespace welvanix.suite.powerShell.commands.baseCommands
     /// Base for cmdlets that need a session from the connect command; the session can be piped in
     /// as the first positional argument.
     /// </summary>
-    public class SessionCommand : Cmdlet
+    public class SessionCommand : PSCmdlet
     {
         [Parameter(Mandatory = true, Position = 0, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
         public PsCaroSessionData CaroSession { get; set; }

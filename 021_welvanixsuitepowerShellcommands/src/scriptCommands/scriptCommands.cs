@@ -149,7 +149,7 @@ public class AddScriptCommand : SessionCommand
                                          Id = ScriptId,
                                          Type = Type,
                                          InitialScriptExecutionEnvironment = InitialExecutionEnvironment,
-                                         ScriptText = File.ReadAllText(Path)
+                                         ScriptText = File.ReadAllText(GetUnresolvedProviderPathFromPSPath(Path))
                                       },
                                       CaroSession.SkipCertificateCheck);
    }
@@ -171,10 +171,10 @@ public class GetScriptExecutionResultsCommand : SessionCommand
    [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public string ScriptId { get; set; }
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 2, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public int Count { get; set; } = int.MaxValue;
 
-   [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+   [Parameter(Mandatory = false, Position = 3, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
    public int FirstIndex { get; set; }
 
    #endregion
