@@ -44,7 +44,7 @@ namespace welvanix.suite.powerShell.commands.sessionCommands {
                 true,
                 null!,
                 SkipCertificateCheck
-            ).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Where(line => !line.StartsWith("--"))
+            ).Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries).Where(line => !line.StartsWith("--"))
                .Select(line => line.Replace(" ", string.Empty)).ToArray();
             // Chunks are joined with no separator because base64 decoding needs one unbroken
             // string; a malformed certificate throws here before any password is encrypted.
