@@ -34,7 +34,7 @@ namespace welvanix.suite.webApi.attributes
     {
       base.OnActionExecuting(actionContext);
 
-      if ((all && !RequiredRoles.All(requiredRole => BaseApiController.userToken.UserInformation.Roles.All(role => new Regex(role.AccessRights).IsMatch(requiredRole))))
+      if ((all && !RequiredRoles.All(requiredRole => BaseApiController.userToken.UserInformation.Roles.Any(role => new Regex(role.AccessRights).IsMatch(requiredRole))))
        || (!all && !RequiredRoles.Any(requiredRole => BaseApiController.userToken.UserInformation.Roles.Any(role => new Regex(role.AccessRights).IsMatch(requiredRole)))))
       {
         BaseApiController.serviceManager.LogDiagnostic(@"UserRoles", $@"Access denied: required roles = {string.Join(@", ", RequiredRoles)}; user roles = {string.Join(@", ", BaseApiController.userToken.UserInformation.Roles.Select(r => r.Name))} for URI {actionContext.Request.RequestUri.AbsoluteUri}");
