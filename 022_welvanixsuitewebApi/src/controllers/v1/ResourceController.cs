@@ -146,13 +146,15 @@ namespace welvanix.suite.webApi.controllers.v1
                     // without reading their root resources.
                     if (scanInformation.RelativeSystemEntryPoints.Any((rsep) => !addedSystemEntryPointIds.Contains(rsep.SystemEntryPointId)))
                     {
+                        var coveredBeforeScan = new HashSet<Int32>(addedSystemEntryPointIds);
                         foreach (var resource in resourceStorage.ReadRootResources(scanInformation.ScanId))
                         {
-                            // HashSet.Add returns false for an entry point already taken, so each
-                            // entry point contributes root resources from one scan only. Later
-                            // roots from the same scan with the same entry point are dropped too.
-                            if (addedSystemEntryPointIds.Add(resource.SystemEntryPointId))
+                            // Entry points taken by a newer scan are skipped, so each entry point
+                            // contributes root resources from one scan only. All roots from that
+                            // scan with the same entry point are kept.
+                            if (!coveredBeforeScan.Contains(resource.SystemEntryPointId))
                             {
+                                addedSystemEntryPointIds.Add(resource.SystemEntryPointId);
                                 resources.Add(resource);
                             }
                         }
