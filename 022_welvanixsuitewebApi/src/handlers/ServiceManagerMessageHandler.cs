@@ -12,10 +12,9 @@ namespace welvanix.suite.webApi.handlers
     public sealed class ServiceManagerMessageHandler : DelegatingHandler
     {
         /// <summary>
-        /// Not async: the inner task is returned without being awaited, so EndCall in the finally
-        /// runs once the pipeline has been started, not when the response is complete.
+        /// The inner task is awaited, so EndCall in the finally runs once the response is complete.
         /// </summary>
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             try
             {
@@ -25,7 +24,7 @@ namespace welvanix.suite.webApi.handlers
                 var requestId = apiCalls?.StartCall() ?? -1;
                 try
                 {
-                    var result = base.SendAsync(request, cancellationToken);
+                    var result = await base.SendAsync(request, cancellationToken);
                     return result;
                 }
                 finally
@@ -35,9 +34,9 @@ namespace welvanix.suite.webApi.handlers
             }
             catch(Exception ex)
             {
-                // Only exceptions thrown while starting the pipeline land here; the exception text
+                // Exceptions thrown anywhere in the pipeline land here; the exception text
                 // becomes the body of a 500 response.
-                var errorTask = Task.FromResult(new HttpResponseMessage { StatusCode = HttpStatusCode.InternalServerError, Content = new StringContent(ex.ToString()) });
+                var errorTask = new HttpResponseMessage { StatusCode = HttpStatusCode.InternalServerError, Content = new StringContent(ex.ToString()) };
                 return errorTask;
             }
         }
