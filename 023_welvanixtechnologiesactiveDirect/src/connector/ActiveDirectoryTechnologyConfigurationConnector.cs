@@ -42,9 +42,9 @@ namespace welvanix.technologies.activeDirectory.connector
 
         public bool IsChildUri(string parentUri, string childUri)
         {
-            // Both paths are cut after the first '/', so a bare name is used whole; a null
-            // argument throws.
-            return parentUri.Equals(childUri, StringComparison.OrdinalIgnoreCase) || ("," + parentUri.Substring(parentUri.IndexOf('/') + 1)).StartsWith(childUri.Substring(childUri.IndexOf('/') + 1), StringComparison.OrdinalIgnoreCase);
+            // Both paths are cut after the last '/', so the LDAP:// prefix and a server name drop
+            // and a bare name is used whole; a null argument throws.
+            return parentUri.Equals(childUri, StringComparison.OrdinalIgnoreCase) || childUri.Substring(childUri.LastIndexOf('/') + 1).EndsWith("," + parentUri.Substring(parentUri.LastIndexOf('/') + 1), StringComparison.OrdinalIgnoreCase);
         }
 
         public string GetRelativeUri(string uri, string rootUri)
