@@ -202,9 +202,9 @@ namespace welvanix.technologies.activeDirectory.connector
                                                                                                                                      .ToList()));
                         object expressionResult = expressionEvaluator.Evaluate<object>(change.MergeExpression, expressionEvaluationEnvironment);
 
-                        // An enumerable result becomes one string per element. A string is also
-                        // enumerable, so a string result becomes one string per character.
-                        if (expressionResult is IEnumerable enumerableResult)
+                        // An enumerable result becomes one string per element. A string result
+                        // is kept as one value.
+                        if (expressionResult is IEnumerable enumerableResult && !(expressionResult is string))
                         {
                             newValue = enumerableResult.Cast<object>().Select(v => v.ToString()).ToArray();
                         }
@@ -605,8 +605,8 @@ namespace welvanix.technologies.activeDirectory.connector
 
                 Process? powerShellProcess = null;
                 IThreadCreator threadCreator = serviceManager.GetFeature<IThreadCreator>();
-                // The process is started and awaited on a separate thread so that the Join timeout
-                // below bounds how long this call can block.
+                // The process is started and awaited on a separate thread; the waits inside that
+                // thread bound how long the Join below can block.
                 var handle = threadCreator.StartThread(new Action(() =>
                 {
                     try
@@ -615,6 +615,14 @@ namespace welvanix.technologies.activeDirectory.connector
                         powerShellProcess = Process.Start(processStartInfo);
                         if (powerShellProcess != null && !powerShellProcess.HasExited)
                         {
+                            if (processStartInfo.RedirectStandardOutput)
+                            {
+                                powerShellProcess.BeginOutputReadLine();
+                            }
+                            if (processStartInfo.RedirectStandardError)
+                            {
+                                powerShellProcess.BeginErrorReadLine();
+                            }
                             log?.Info("MoveObject", "Warte für 30 Sekunden");
                             // WaitForExit takes milliseconds, so 300000 is five minutes, not the
                             // 30 seconds in the log text. If the wait times out, result2 keeps its
@@ -670,10 +678,9 @@ namespace welvanix.technologies.activeDirectory.connector
                         }
                     }
                 }), true, ThreadPriority.Normal);
-                // Join waits at most 60000 ms, one minute, which is shorter than the five-minute
-                // process wait. If the thread is still running, the finally block copies whatever
-                // result2 holds at that moment, usually the preparation-phase failure.
-                handle.Join(60000);
+                // Join waits until the thread ends, so the finally block copies the final result2,
+                // after the process wait or the fallback start has finished.
+                handle.Join();
                 // 12345 only marks in the log that the process is missing or still running; it is
                 // not a result code.
                 log?.Info("MoveObject", $"After Join - Process Start Success {(powerShellProcess != null && powerShellProcess.HasExited ? powerShellProcess.ExitCode : 12345)} --> ResultCode {result2.ResultCode}");
