@@ -255,7 +255,7 @@ namespace welvanix.technologies.activeDirectory.services
                 SystemEntryPointId=-1,
                 ScanId=-1,
                 ParentResourceId=-1,
-                ResourceId = nextResourceId,
+                ResourceId = Interlocked.Increment(ref nextResourceId),
                 Uri = "LDAP://DC=" + activeDirectoryName.Replace(".", ",DC="),                
                 ObjectType = 1073741825,
                 Name = activeDirectoryName,
