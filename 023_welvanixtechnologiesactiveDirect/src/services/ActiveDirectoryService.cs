@@ -452,7 +452,7 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
                 // MoveTo.
                 newParent.RefreshCache();
             }
-            catch (ActiveDirectoryObjectNotFoundException adonfe)
+            catch (COMException adonfe) when (adonfe.HResult == unchecked((int)0x80072030))
             {
                 throw new ContainerNotFoundException(newParentLdapPath, adonfe.HResult, adonfe.Message);
             }
@@ -462,7 +462,7 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
                 objectToMoveDirectoryEntry = new DirectoryEntry(objectLdapPath);
                 objectToMoveDirectoryEntry.RefreshCache();
             }
-            catch (ActiveDirectoryObjectNotFoundException adonfe)
+            catch (COMException adonfe) when (adonfe.HResult == unchecked((int)0x80072030))
             {
                 // If the source is missing but an object of the same name already sits under the
                 // new parent, the move counts as done and the method returns without error.
@@ -482,7 +482,7 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
             // parent causes the exists exception below.
             objectToMoveDirectoryEntry.MoveTo(newParent);
         }
-        catch (ActiveDirectoryObjectExistsException adoee)
+        catch (COMException adoee) when (adoee.HResult == unchecked((int)0x80071392))
         {
             throw new ResourceAlreadyExistException(fullNewParentObjectLdapPath, adoee.HResult, adoee.Message);
         }
@@ -517,11 +517,14 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
 
             if (directoryEntry.Properties.Contains(propertyValuesKeyValuePair.Key))
             {
-                // Each assignment to Value replaces the whole collection, so after this loop only
-                // the last given value remains. The loop below then trims the collection to the
+                // Each given value is written at its own index, or added when the collection is
+                // shorter. The loop below then trims the collection to the
                 // length of the array.
                 for (int i = 0; i < propertyValuesKeyValuePair.Value.Length; i++)
-                    directoryEntry.Properties[propertyValuesKeyValuePair.Key].Value = convertPropertyValueToObject(propertyValuesKeyValuePair.Key, propertyValuesKeyValuePair.Value[i]);
+                    if (i < directoryEntry.Properties[propertyValuesKeyValuePair.Key].Count)
+                        directoryEntry.Properties[propertyValuesKeyValuePair.Key][i] = convertPropertyValueToObject(propertyValuesKeyValuePair.Key, propertyValuesKeyValuePair.Value[i]);
+                    else
+                        directoryEntry.Properties[propertyValuesKeyValuePair.Key].Add(convertPropertyValueToObject(propertyValuesKeyValuePair.Key, propertyValuesKeyValuePair.Value[i]));
 
                 // Trims the collection while it holds more values than were given. An empty array
                 // clears the property entirely.
