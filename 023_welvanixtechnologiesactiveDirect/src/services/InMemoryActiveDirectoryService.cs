@@ -306,9 +306,8 @@ namespace welvanix.technologies.activeDirectory.services
         {
             string parentLdapPath = LdapExtension.GetLdapParentPath(objectLdapPath);
             
-            // The new path always uses the "CN=" prefix, even when the object being moved was an
-            // OU.
-            string newObjectLdapPath = LdapExtension.GetLdapCombinedPath(newParentLdapPath, "CN=" + LdapExtension.GetLdapName(objectLdapPath));
+            // The new path keeps the RDN prefix of the object being moved, such as "CN=" or "OU=".
+            string newObjectLdapPath = LdapExtension.GetLdapCombinedPath(newParentLdapPath, objectLdapPath.Split('/').Last().Substring(0, 3) + LdapExtension.GetLdapName(objectLdapPath));
             
             
             InMemoryEntry parentEntry = this.getEntry(parentLdapPath);
@@ -332,9 +331,24 @@ namespace welvanix.technologies.activeDirectory.services
             //do same with active directory nodes
             activeDirectoryNodes.TryRemove(objectLdapPath, out var node);
 
-            // The moved node keeps its old LdapPath and properties. Only the dictionary key
-            // changes, and children under the moved node are not re-keyed.
+            // The moved node gets its new LdapPath, and entries below it are re-keyed with
+            // paths under the new position. Other properties are kept.
+            node.LdapPath = newObjectLdapPath;
             activeDirectoryNodes[newObjectLdapPath] = node;
+
+            string oldDn = objectLdapPath.Split('/').Last();
+            string newDn = newObjectLdapPath.Split('/').Last();
+            string newPathPrefix = newObjectLdapPath.Substring(0, newObjectLdapPath.Length - newDn.Length);
+            foreach (string descendantKey in activeDirectoryNodes.Keys.Where(k => k.Split('/').Last().EndsWith("," + oldDn, StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                if (activeDirectoryNodes.TryRemove(descendantKey, out var descendantNode))
+                {
+                    string descendantDn = descendantKey.Split('/').Last();
+                    string descendantNewPath = newPathPrefix + descendantDn.Substring(0, descendantDn.Length - oldDn.Length) + newDn;
+                    descendantNode.LdapPath = descendantNewPath;
+                    activeDirectoryNodes[descendantNewPath] = descendantNode;
+                }
+            }
         }
         
         
@@ -367,8 +381,8 @@ namespace welvanix.technologies.activeDirectory.services
         {
             ChangedGroupMembersData changedGroupMembersData = new ChangedGroupMembersData
             {
-                AddedMemberAccountDistinguishedNames = this.AddMembers(ldapPath, membersToAdd).AddedMemberAccountDistinguishedNames,
-                RemovedMemberAccountDistinguishedNames = this.RemoveMembers(ldapPath, membersToRemove).RemovedMemberAccountDistinguishedNames
+                AddedMemberAccountDistinguishedNames = (membersToAdd != null && membersToAdd.Length > 0) ? this.AddMembers(ldapPath, membersToAdd).AddedMemberAccountDistinguishedNames : Array.Empty<string>(),
+                RemovedMemberAccountDistinguishedNames = (membersToRemove != null && membersToRemove.Length > 0) ? this.RemoveMembers(ldapPath, membersToRemove).RemovedMemberAccountDistinguishedNames : Array.Empty<string>()
             };
             return changedGroupMembersData;
         }
@@ -376,8 +390,8 @@ namespace welvanix.technologies.activeDirectory.services
         {
             ChangedGroupMembersData changedGroupMembersData = new ChangedGroupMembersData
             {
-                AddedMemberAccountDistinguishedNames = this.AddMembers(group, membersToAdd).AddedMemberAccountDistinguishedNames,
-                RemovedMemberAccountDistinguishedNames = this.RemoveMembers(group, membersToRemove).RemovedMemberAccountDistinguishedNames
+                AddedMemberAccountDistinguishedNames = (membersToAdd != null && membersToAdd.Length > 0) ? this.AddMembers(group, membersToAdd).AddedMemberAccountDistinguishedNames : Array.Empty<string>(),
+                RemovedMemberAccountDistinguishedNames = (membersToRemove != null && membersToRemove.Length > 0) ? this.RemoveMembers(group, membersToRemove).RemovedMemberAccountDistinguishedNames : Array.Empty<string>()
             };
             return changedGroupMembersData;
 
@@ -500,15 +514,11 @@ namespace welvanix.technologies.activeDirectory.services
             {
                 foreach (AccessControlListEntryData addAccessControlListEntry in addAccessControlListEntries)
                 {
-                    // The entry is added once for every existing ACE it does not match. With three
-                    // current ACEs, one of them equal, it is added twice. Adds alone do not set
-                    // isModified, so they are saved only when something else changed too.
-                    foreach (AccessControlListEntryData existingAccessControlListEntry in currentAccessControlList.Aces)
+                    // The entry is added once, unless an equal ACE is already present.
+                    if (!newAces.Any(existingAccessControlListEntry => this.aceComparer.Equals(existingAccessControlListEntry, addAccessControlListEntry)))
                     {
-                        if (!this.aceComparer.Equals(existingAccessControlListEntry, addAccessControlListEntry))
-                        {
-                            newAces.Add(addAccessControlListEntry);
-                        }
+                        newAces.Add(addAccessControlListEntry);
+                        isModified = true;
                     }
                 }
             }
@@ -645,12 +655,12 @@ namespace welvanix.technologies.activeDirectory.services
 
             if (!properties.ContainsKey("distinguishedName"))
             {
-                // distinguishedName defaults to the bare RDN, such as "CN=name", not the full DN.
+                // distinguishedName defaults to the full DN of the new object.
                 propertyDatas.Add(new PropertyData()
                 {
                     Id = 0,
                     Name = "distinguishedName",
-                    Values = new[] { dirKeyName }
+                    Values = new[] { bld.Item2 }
                 });
             }
 
@@ -762,9 +772,9 @@ namespace welvanix.technologies.activeDirectory.services
             }
             catch (Exception ex)
             {
-                // Errors are logged here and not thrown again. After an error, the count check
-                // below throws whenever the loop stopped early.
+                // Errors are logged here and thrown again.
                 logError($"can't remove member(s) from \"{groupLdapPath}\" {ex}");
+                throw;
             }
 
             // check if all membersToRemove removed
