@@ -318,7 +318,7 @@ namespace welvanix.technologies.core.analyzers
 		{
 			// Folders deeper than UntilLevel are not analyzed, matching the depth limit applied to
 			// allowed entries above.
-			return analyzerConfiguration.AllowedListGroupEntries.UntilLevel;
+			return analyzerConfiguration.AllowedListGroupEntries != null ? analyzerConfiguration.AllowedListGroupEntries.UntilLevel : int.MaxValue;
 		}
 
 		/// <summary>
