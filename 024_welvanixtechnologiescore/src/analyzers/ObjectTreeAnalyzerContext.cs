@@ -155,22 +155,20 @@ namespace welvanix.technologies.core.analyzers
                         result.Add(res);
                 }
 
-                // Storage is read only when no cached result has this parent. Once any child is
-                // cached, the cached set is returned as it stands.
-                if (result.Count > 0)
-                    return result.ToArray();
+                // Storage is always read as well, since the cache may hold only some children.
             }
 
-            // Entries read from storage replace any cached entry with the same ResourceId.
-            result.AddRange(analysisResultReadStorage.ReadChildrenObjectAnalysisResults(analysisId, scanId, parentResourceId));
-            if (result.Count > 0)
+            // Entries read from storage are added only when no entry with the same ResourceId
+            // is cached; a cached entry is kept.
+            var stored = analysisResultReadStorage.ReadChildrenObjectAnalysisResults(analysisId, scanId, parentResourceId);
+            lock (resultAccess)
             {
-                lock (resultAccess)
+                foreach (var res in stored)
                 {
-                    foreach (var res in result)
-                    {
-                        resourceAnalysisResults[res.ResourceId] = res;
-                    }
+                    if (resourceAnalysisResults.ContainsKey(res.ResourceId))
+                        continue;
+                    resourceAnalysisResults[res.ResourceId] = res;
+                    result.Add(res);
                 }
             }
 
