@@ -86,6 +86,8 @@ namespace welvanix.technologies.core.analyzers
 
          foreach (var test in resourceAnalyzer.Tests)
          {
+            expressionEvaluationEnvironment.SetVariableValue(new ExpressionVariableData("resource", resource));
+
             try
             {
                if (testCondition(test))
@@ -105,8 +107,8 @@ namespace welvanix.technologies.core.analyzers
                      var actions = new List<ModifyActionData>();
                      var hints = new List<AnalyzerHintData>();
                      // Rebinding "resource" to each target makes "@@...@@" parameters below
-                     // evaluate against that target. The variable keeps the last target after the
-                     // loop, so later tests see it, not the original resource.
+                     // evaluate against that target. Each test rebinds it to the original resource
+                     // before its condition runs.
                      expressionEvaluationEnvironment.SetVariableValue(new ExpressionVariableData("resource", r));
 
                      if (test.Actions?.Length > 0)
