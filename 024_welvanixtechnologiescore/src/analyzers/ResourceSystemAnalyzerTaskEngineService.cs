@@ -189,8 +189,9 @@ namespace welvanix.technologies.core.analyzers
                   }
                }
             }
-            catch
+            catch (Exception exception)
             {
+               LogError($"Analyzer definition '{analyzerDefinition.Information?.AnalyzerId}' failed for resource '{resource.ResourceId}': {exception}");
             }
          }
       }
