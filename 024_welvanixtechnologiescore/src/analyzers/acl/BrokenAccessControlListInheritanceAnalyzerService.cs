@@ -94,7 +94,7 @@ namespace welvanix.technologies.core.analyzers.acl
 			foreach (var action in analyzerResult.Actions.Where(action => action.SourceAnalyzer.Equals(Id)))
 			{
 				// For AnalyzerHint the removed ACE is irrelevant...
-				var aclRemoveAces = (AccessControlListEntryData[])action.ActionParameters.First(ap => ap.Name.Equals("AclRemoveAces")).Value;
+				var aclRemoveAces = (AccessControlListEntryData[])action.ActionParameters.FirstOrDefault(ap => ap.Name.Equals("AclRemoveAces"))?.Value;
 
 				analyzerHints.Add(new AnalyzerHintData
 				{
