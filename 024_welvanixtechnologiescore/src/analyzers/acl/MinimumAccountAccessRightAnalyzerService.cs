@@ -40,6 +40,7 @@ namespace welvanix.technologies.core.analyzers.acl
             // Results are only produced for ACLs with entries, for technology 2, and only when the
             // configuration holds minimum entries for that technology.
             if (acl == null || acl.Aces == null || acl.Aces.Length == 0 ||
+                analyzerConfiguration.TechnologyMinimumAces == null ||
                 !analyzerConfiguration.TechnologyMinimumAces.TryGetValue(acl.TechnologyId, out AccessControlListEntryData[] minimumAces) ||
                 acl.TechnologyId != 2)
             {
@@ -278,9 +279,9 @@ namespace welvanix.technologies.core.analyzers.acl
 
         protected override bool IsResultApplicableToResource(AnalyzerResultData analyzerResult, MinimumAccountAccessRightAnalyzerConfigurationData analyzerConfiguration, ResourceData resource)
         {
-            // A result applies to resources that have a parent or a protected ACL. For technology
+            // A result applies to resources that have no parent or a protected ACL. For technology
             // 2, a non-file object at depth 2 or 3 whose parent is a file is also accepted.
-            bool result = resource.ParentResourceId != 0 || resource.Acl?.IsProtected == true;
+            bool result = resource.ParentResourceId == 0 || resource.Acl?.IsProtected == true;
 
             if (!result && resource.TechnologyId == 2)
             {
