@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading;
 using welvanix.core.framework.data;
 using welvanix.core.framework.data.io;
@@ -77,6 +78,15 @@ public sealed class ResourceCollectionData
     accountReferences[0] = null;
     acls[0] = null;
     this.readOnly = readOnly;
+  }
+
+  [OnDeserialized]
+  private void onDeserialized(StreamingContext context)
+  {
+    foreach (var key in accountReferences.Keys.Concat(aces.Keys).Concat(acls.Keys))
+      nextId = Math.Max(nextId, key);
+    foreach (var iosr in resources.Values)
+      addedUris[getResourceUriKey(iosr.Resource)] = false;
   }
 
   public int GetApproximatelyByteCount()
@@ -262,24 +272,23 @@ public sealed class ResourceCollectionData
     // The hash only chooses a bucket; equality is still checked against each entry in the bucket,
     // so hash collisions do not merge different references.
     var hash = accountReferenceComparer.GetHashCode(accountReference);
-    if (!hashAccountReferenceIds.TryGetValue(hash, out var ids))
+    var ids = hashAccountReferenceIds.GetOrAdd(hash, h => []);
+
+    lock (ids)
     {
-      ids = [];
-      hashAccountReferenceIds[hash] = ids;
+      foreach (var id in ids)
+        if (accountReferenceComparer.Equals(accountReferences[id], accountReference))
+          return id;
+
+      var accountReferenceId = Interlocked.Increment(ref nextId);
+      accountReferences[accountReferenceId] = accountReference;
+      ids.Add(accountReferenceId);
+
+      // Example: an Id of 10 characters adds 10 * 2 + 4 + 4 + 50 = 78.
+      Interlocked.Add(ref byteCount, accountReference.Id.Length * 2 + 4 + 4 + 50);
+
+      return accountReferenceId;
     }
-
-    foreach (var id in ids)
-      if (accountReferenceComparer.Equals(accountReferences[id], accountReference))
-        return id;
-
-    var accountReferenceId = Interlocked.Increment(ref nextId);
-    ids.Add(accountReferenceId);
-    accountReferences[accountReferenceId] = accountReference;
-
-    // Example: an Id of 10 characters adds 10 * 2 + 4 + 4 + 50 = 78.
-    Interlocked.Add(ref byteCount, accountReference.Id.Length * 2 + 4 + 4 + 50);
-
-    return accountReferenceId;
   }
 
   private int addAce(AccessControlListEntryData ace)
@@ -427,13 +436,9 @@ public sealed class ResourceCollectionData
     if (resource.ParentResourceId <= 0)
       return true;
 
-    if (!resourceChildrenIds.TryGetValue(resource.ParentResourceId, out var ids))
-    {
-      ids = [];
-      resourceChildrenIds[resource.ParentResourceId] = ids;
-    }
+    var ids = resourceChildrenIds.GetOrAdd(resource.ParentResourceId, id => []);
 
-    lock (resourceChildrenIds)
+    lock (ids)
       ids.Add(resource.ResourceId);
 
     return true;
@@ -651,6 +656,7 @@ public sealed class ResourceCollectionData
 
       // Adopt the indexed resource object.
       newCollection.resources[iosr.Resource.ResourceId] = iosr;
+      newCollection.addedUris[getResourceUriKey(iosr.Resource)] = false;
 
       // Add the resource children if applicable.
       if (iosr.Resource.ParentResourceId <= 0)
@@ -730,6 +736,10 @@ public sealed class ResourceCollectionData
     foreach (var id in neededAccountReferenceIds)
     {
       newCollection.nextId = Math.Max(newCollection.nextId, id + 1);
+
+      // The ID 0 placeholder is already present and is never bucketed.
+      if (id == 0)
+        continue;
 
       var ar = accountReferences[id];
       if (!readOnly)
