@@ -312,9 +312,9 @@ public sealed class AccountCacheService : Service, IAccountCache
 					this.accounts[ad.Id] = ad; 
 				} 
 				
-				// An id that storage did not return has no entry, so the indexer throws
-				// KeyNotFoundException.
-				return accountIds.Select(id => this.accounts[id]).ToArray(); 
+				// An id that storage did not return has no entry and is left out, as in
+				// GetAccountsByReference.
+				return accountIds.Select(id => this.accounts.TryGetValue(id, out var account) ? account : null).Where(account => account != null).ToArray(); 
 			} 
 		} 
 		finally 
