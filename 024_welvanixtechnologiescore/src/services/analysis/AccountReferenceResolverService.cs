@@ -76,7 +76,7 @@ namespace welvanix.technologies.core.services.analysis
 						var domainSid = accountReference.Id.Substring(0, accountReference.Id.LastIndexOf('-'));
 						// claimCache may be null here since the feature is fetched without
 						// throwing.
-						var domainClaimId = this.claimCache.GetClaimId(AccountReferenceExtension.ToAccountReference(domainSid, SidAccountReferenceType));
+						var domainClaimId = this.claimCache?.GetClaimId(AccountReferenceExtension.ToAccountReference(domainSid, SidAccountReferenceType)) ?? 0;
 						if (domainClaimId > 0)
 						{
 							var claim = this.claimCache.GetClaim(domainClaimId);
