@@ -116,6 +116,10 @@ namespace welvanix.technologies.core.services.analysis
 			{
 				checkAnalyzerRiskCategory(information);
 			}
+			foreach (var configuration in configurations.Values)
+			{
+				checkAnalyzerRiskCategory(configuration.Information);
+			}
 
 			// Machine files are read after installation files, so an analyzer with the same id in
 			// both keeps the machine version.
