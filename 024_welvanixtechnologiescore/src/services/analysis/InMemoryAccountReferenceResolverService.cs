@@ -59,7 +59,7 @@ namespace welvanix.technologies.core.services.analysis
 							{
 								// An existing entry at least as long as the incoming list is left
 								// as it is.
-								if (existingTypedAccountReference.Length <= accountReferences.Length)
+								if (existingTypedAccountReference.Length >= accountReferences.Length)
 									continue;
 								var somethingFound = false;
 								foreach (var existingReferenceData in existingTypedAccountReference)
