@@ -351,6 +351,7 @@ namespace welvanix.technologies.core.services.analysis
 			}
 			catch
 			{
+				throw;
 			}
 			return null;
 		}
