@@ -532,8 +532,9 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         unresolvedRequirementModifyActions.Clear();
         if (requiredModifyActionIds.Count > 0)
         {
-            unresolvedRequirementModifyActions.AddRange(allModifyActions.Where(ma => requiredModifyActionIds.Contains(ma.ModifyActionId)));
-            allModifyActions.RemoveAll(ma => requiredModifyActionIds.Contains(ma.ModifyActionId));
+            var requiringModifyActionIds = calculateRequiredModifyActionIds(allModifyActions).Values.SelectMany(ids => ids).ToHashSet();
+            unresolvedRequirementModifyActions.AddRange(allModifyActions.Where(ma => requiringModifyActionIds.Contains(ma.ModifyActionId)));
+            allModifyActions.RemoveAll(ma => requiringModifyActionIds.Contains(ma.ModifyActionId));
         }
 
         // Only pages that are not the last defer their trailing URI group; on the last page every
@@ -650,8 +651,9 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
         out List<Action<List<TaskPipelineTaskItemConfigurationData>, int, HashSet<int>>> addTaskActions)
     {
         addTaskActions = new List<Action<List<TaskPipelineTaskItemConfigurationData>, int, HashSet<int>>>();
-        // Sequences are walked in plan order, so a requirement is registered before the sequence
-        // that produces the required action is handled.
+        // Sequences are walked in plan order; expressions of a producing sequence are filled when
+        // its task is added, after every requirement has been registered.
+        var registeredDependencies = modifyActionDependencies;
         foreach (var modifyActionSequenceId in executionPlan.ModifyActionSequenceIds)
         {
             var modifyActionSequence = modifyActionSequences[modifyActionSequenceId];
@@ -676,18 +678,6 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
             }
 
             var variableCalculationExpressions = new Dictionary<string, string>();
-            foreach (var modifyActionId in modifyActionSequence.ModifyActionIds)
-            {
-                if (modifyActionDependencies.TryGetValue(modifyActionId, out var dependencies))
-                {
-                    foreach (var depencency in dependencies)
-                    {
-                        // The producing sequence writes the result variables of the required
-                        // action into every variable registered for it.
-                        variableCalculationExpressions[depencency] = $"get(taskResult.PreviousResult.ModifyActionResults, '{modifyActionId}').ResultVariables";
-                    }
-                }
-            }
 
             var modifyActionVariables = new Dictionary<Guid, Dictionary<string, string>>();
             foreach (var modifyAction in modifyActions.Values)
@@ -717,6 +707,19 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
             // save task action
             addTaskActions.Add((tasks, tac, aids) =>
             {
+                foreach (var modifyActionId in modifyActionSequence.ModifyActionIds)
+                {
+                    if (registeredDependencies.TryGetValue(modifyActionId, out var dependencies))
+                    {
+                        foreach (var depencency in dependencies)
+                        {
+                            // The producing sequence writes the result variables of the required
+                            // action into every variable registered for it.
+                            variableCalculationExpressions[depencency] = $"get(taskResult.PreviousResult.ModifyActionResults, '{modifyActionId}').ResultVariables";
+                        }
+                    }
+                }
+
                 var parameter = new
                 {
                     PipelineId = executionContextId,
