@@ -176,6 +176,8 @@ namespace welvanix.technologies.core.services.query
       {
         case "AccountReferenceObject":
         case "AccountReferenceValue":
+        case "AccountReferenceType":
+        case "AccountReferenceClaimId":
           if (this.account.AccountReferences?.Length > this.accountReferenceIndex + 1)
           {
             this.accountReferenceIndex++;
