@@ -256,10 +256,9 @@ namespace welvanix.technologies.core.services.query
         case QueryData.ValueNumberLessOperation:
           if (value is IComparable valueComparable)
           {
-              // The operands are reversed: the query value is compared to the field value, so
-              // LessThan is true when query value < field value, e.g. query "5" vs field "7" is
-              // true.
-              return new InMemoryQueryResult() { Result = ((IComparable)valueConverter(query.Value)).CompareTo(valueComparable) < 0 };
+              // The field value is compared to the query value, so LessThan is true when field
+              // value < query value, e.g. query "5" vs field "7" is false.
+              return new InMemoryQueryResult() { Result = valueComparable.CompareTo(valueConverter(query.Value)) < 0 };
           }
 
           // Field values that are not IComparable, including null, throw here instead of yielding
@@ -269,7 +268,7 @@ namespace welvanix.technologies.core.services.query
         case QueryData.ValueNumberLessOrEqualOperation:
           if (value is IComparable valueComparable2)
           {
-            return new InMemoryQueryResult() { Result = ((IComparable)valueConverter(query.Value)).CompareTo(valueComparable2) <= 0 };
+            return new InMemoryQueryResult() { Result = valueComparable2.CompareTo(valueConverter(query.Value)) <= 0 };
           }
 
           throw new NotImplementedException();
@@ -277,7 +276,7 @@ namespace welvanix.technologies.core.services.query
         case QueryData.ValueNumberGreaterOperation:
           if (value is IComparable valueComparable3)
           {
-            return new InMemoryQueryResult() { Result = ((IComparable)valueConverter(query.Value)).CompareTo(valueComparable3) > 0 };
+            return new InMemoryQueryResult() { Result = valueComparable3.CompareTo(valueConverter(query.Value)) > 0 };
           }
 
           throw new NotImplementedException();
@@ -285,7 +284,7 @@ namespace welvanix.technologies.core.services.query
         case QueryData.ValueNumberGreaterOrEqualOperation:
           if (value is IComparable valueComparable4)
           {
-            return new InMemoryQueryResult() { Result = ((IComparable)valueConverter(query.Value)).CompareTo(valueComparable4) >= 0 };
+            return new InMemoryQueryResult() { Result = valueComparable4.CompareTo(valueConverter(query.Value)) >= 0 };
           }
 
           throw new NotImplementedException();
