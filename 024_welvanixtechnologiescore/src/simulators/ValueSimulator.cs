@@ -29,7 +29,7 @@ namespace welvanix.technologies.core.simulators
             {
                 var chars = new char[count];
                 for (var i = 0; i < count; i++)
-                    chars[i] = (char) ('0' + random.Next(10));
+                    chars[i] = (char) ('0' + random.Next(i == 0 && count == 10 ? 4 : 10));
                 return new string(chars);
             }
 
