@@ -159,7 +159,8 @@ namespace welvanix.technologies.core.tasks.analyzer
             // created, so in that case start and finish run back to back in one call.
             if(previousValue != null) {
                 resultValue.IsCreated = true;
-                resultValue.AnalysisId = previousValue.AnalysisId;
+                if(previousValue.IsCreated)
+                    resultValue.AnalysisId = previousValue.AnalysisId;
 
                 this.finishAnalysis(parameter, parameter.AnalyzerConfiguration, (parameter.SystemAnalyzerIds ?? Array.Empty<string>()).Union(parameter.TopDownAnalyzerIds ?? Array.Empty<string>()).Union(parameter.BottomUpAnalyzerIds ?? Array.Empty<string>()).Union(parameter.AclAnalyzerIds ?? Array.Empty<string>()).Distinct().ToArray(), resultValue, () => {
                     if(stopwatch.Elapsed.TotalSeconds > 2) {
