@@ -123,7 +123,7 @@ namespace welvanix.technologies.core.tasks.modification
 
                 // A positive comment id in the parameter overrides the one carried over from the
                 // previous run.
-                resultValue.UserCommentId = parameter.UserCommentId > 0 ? parameter.UserCommentId : previousValue.UserCommentId;
+                resultValue.UserCommentId = parameter.UserCommentId > 0 ? parameter.UserCommentId : (previousValue != null ? previousValue.UserCommentId : resultValue.UserCommentId);
                 resultValue.ModifyActionResults = previousValue?.ModifyActionResults ?? new Dictionary<Guid, ModifyResultData[]>();
 
                 try
