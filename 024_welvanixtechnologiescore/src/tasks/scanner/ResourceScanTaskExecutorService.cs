@@ -456,22 +456,24 @@ namespace welvanix.technologies.core.tasks.scanner
                             }
                         }
                     }
-
-                    // The decrement is taken under threadsAccess, the same lock startScanThreads
-                    // holds while counting. Only the worker that brings the count to 0 sets
-                    // scanFinished.
-                    lock (resourceScanContext.threadsAccess)
-                    {
-                        if (Interlocked.Decrement(ref resourceScanContext.activeThreadCount) == 0)
-                        {
-                            resourceScanContext.scanFinished.Set();
-                        }
-                    }
                 }
             }
             catch (Exception ex)
             {
                 LogError($"Failure during scan: {ex}");
+            }
+            finally
+            {
+                // The decrement is taken under threadsAccess, the same lock startScanThreads
+                // holds while counting. Only the worker that brings the count to 0 sets
+                // scanFinished.
+                lock (resourceScanContext.threadsAccess)
+                {
+                    if (Interlocked.Decrement(ref resourceScanContext.activeThreadCount) == 0)
+                    {
+                        resourceScanContext.scanFinished.Set();
+                    }
+                }
             }
         }
 
