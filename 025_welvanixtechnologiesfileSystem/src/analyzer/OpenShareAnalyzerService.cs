@@ -213,7 +213,7 @@ namespace welvanix.technologies.fileSystem.analyzer
             if (ace.Purpose != acePurpose)
                 return false;
 
-            if (Int32.TryParse(ace.Rights, out var rights) == false || (rights | minimumRights) == 0)
+            if (Int32.TryParse(ace.Rights, out var rights) == false || (rights & minimumRights) == 0)
                 return false;
 
             if (wellKnown.Regex.IsMatch(ace.AccountReference.Id))
