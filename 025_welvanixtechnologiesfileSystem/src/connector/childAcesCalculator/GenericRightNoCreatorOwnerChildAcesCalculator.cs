@@ -70,8 +70,9 @@ namespace welvanix.technologies.fileSystem.connector.childAcesCalculator
 					break;
 				case 2:
 				case 6:
-					// Flags 2 and 6 give two ACEs: an inheritable copy that keeps the parent's
-					// flags, plus the standard right applied to this object only.
+				case 7:
+					// Flags 2, 6 and 7 give two ACEs: an inheritable copy that keeps the parent's
+					// container and object flags, plus the standard right applied to this object only.
 					result.ChildAces.AddRange(new []
 					{
 						// CI version
@@ -80,7 +81,7 @@ namespace welvanix.technologies.fileSystem.connector.childAcesCalculator
 							AccessMask = parentAce.AccessMask, AccessType = parentAce.AccessType,
 							AccountReference = parentAce.AccountReference,
 							ExtendedProperties = parentAce.ExtendedProperties,
-							HierarchyFlags = HierarchyFlagsExtension.ToHierarchyFlags(hFlags), Purpose = parentAce.Purpose,
+							HierarchyFlags = HierarchyFlagsExtension.ToHierarchyFlags((byte) (hFlags & 6)), Purpose = parentAce.Purpose,
 							IsInherited = true, Rights = parentAce.Rights
 						},
 						// Standard read version
