@@ -324,7 +324,7 @@ namespace welvanix.technologies.fileSystem.services
                 ClaimId = 0,                 // Best "fit" for the server scope
                 ScanId = -1,                // Ambiguous identifier
                 ParentResourceId = -1,       // Fits to a start point of depth
-                ResourceId = nextResourceId,            // Used for communication
+                ResourceId = Interlocked.Increment(ref nextResourceId),            // Used for communication
                 Uri = "\\\\" + fileServerName,
                 ObjectType = 0x40000001,
                 Name = fileServerName,
@@ -444,14 +444,13 @@ namespace welvanix.technologies.fileSystem.services
                 // Impersonate user with $credentialId
                 using (var ctBackupContext = threadCredentialImpersonation.Impersonate(credentialId, loginType, true, true))
                 {
-                    // The copy is taken before FillResource rewrites resource through ref. The
-                    // value returned is therefore the state before the fill, not the refreshed
-                    // one.
-                    var resourceCopy = clone.CloneObject(resource);
-
                     resourceConnector.InitializeScanResource(ServiceManager, ctBackupContext, scanResource);
                     resourceConnector.FillResource(ServiceManager, ctBackupContext, resourceScanTaskParameter,
                         scanResource, ref resource);
+
+                    // The copy is taken after FillResource rewrites resource through ref. The
+                    // value returned is therefore the refreshed state.
+                    var resourceCopy = clone.CloneObject(resource);
 
                     if (scanResource.NativeObject is IDisposable)
                         ((IDisposable) scanResource.NativeObject).Dispose();
