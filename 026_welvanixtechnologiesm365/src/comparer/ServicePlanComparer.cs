@@ -15,10 +15,21 @@ namespace welvanix.technologies.m365.comparer
             if (ReferenceEquals(x, null)) return false;
             if (ReferenceEquals(y, null)) return false;
             if (x.GetType() != y.GetType()) return false;
-            // AdditionalData and BackingStore are compared with their own Equals, so equality
-            // depends on how those types define it. A null AdditionalData or BackingStore on x
-            // throws.
-            return x.AdditionalData.Equals(y.AdditionalData) && x.AppliesTo == y.AppliesTo && x.BackingStore.Equals(y.BackingStore) && x.OdataType == y.OdataType && x.ProvisioningStatus == y.ProvisioningStatus && x.ServicePlanId.Equals(y.ServicePlanId) && x.ServicePlanName == y.ServicePlanName;
+            // AdditionalData is compared entry by entry. BackingStore is not compared, since the
+            // properties it holds are compared directly below.
+            return AdditionalDataEquals(x.AdditionalData, y.AdditionalData) && x.AppliesTo == y.AppliesTo && x.OdataType == y.OdataType && x.ProvisioningStatus == y.ProvisioningStatus && x.ServicePlanId.Equals(y.ServicePlanId) && x.ServicePlanName == y.ServicePlanName;
+        }
+
+        private static bool AdditionalDataEquals(IDictionary<string, object> a, IDictionary<string, object> b)
+        {
+            if (ReferenceEquals(a, b)) return true;
+            if (a == null || b == null) return false;
+            if (a.Count != b.Count) return false;
+            foreach (var pair in a)
+            {
+                if (!b.TryGetValue(pair.Key, out var value) || !object.Equals(pair.Value, value)) return false;
+            }
+            return true;
         }
 
         public int GetHashCode(ServicePlanInfo obj)
@@ -26,11 +37,10 @@ namespace welvanix.technologies.m365.comparer
             // The unchecked block lets the multiply and xor wrap on overflow instead of throwing.
             unchecked
             {
-                // AdditionalData, BackingStore and ServicePlanId are hashed without null checks,
-                // unlike the string fields below, so a null AdditionalData or BackingStore throws.
-                var hashCode = obj.AdditionalData.GetHashCode();
+                // The AdditionalData entry count and ServicePlanId are hashed without null checks,
+                // unlike the string fields below, so a null AdditionalData throws.
+                var hashCode = obj.AdditionalData.Count;
                 hashCode = (hashCode * 397) ^ (obj.AppliesTo != null ? obj.AppliesTo.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ obj.BackingStore.GetHashCode();
                 hashCode = (hashCode * 397) ^ (obj.OdataType != null ? obj.OdataType.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (obj.ProvisioningStatus != null ? obj.ProvisioningStatus.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ obj.ServicePlanId.GetHashCode();
