@@ -1515,13 +1515,13 @@ namespace welvanix.technologies.m365.services.entraId
                 var memberPrincipalName = memberGroupReferenceData.FirstOrDefault(reference => reference.Type == AccountReferenceTypes.NameType)?.Id;
                 // Without a system id, the member is looked up among all users by an exact mail or
                 // user principal name match.
-                if (memberObjectId == null)
+                if (memberObjectId == null && memberPrincipalName != null)
                 {
                     memberObjectId = GraphService
                         .GetUsers(configuration => configuration.QueryParameters.Select = new[] { "id", "UserPrincipalName", "mail" })
                        .FirstOrDefault(user => user.Mail == memberPrincipalName || user.UserPrincipalName.Equals(memberPrincipalName))?.Id;
                 }
-                if (memberObjectId == null && memberPrincipalName == null)
+                if (memberObjectId == null)
                 {
                     return results.AddUnspecificError($"unable to retrieve object id (guid or principal) of member to be removed.\r\naccount references:\r\n{memberGroupReferenceData.ToJsonString(Newtonsoft.Json.Formatting.Indented)}");
                 }
