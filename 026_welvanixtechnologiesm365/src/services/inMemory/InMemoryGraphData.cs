@@ -77,7 +77,7 @@ public sealed class InMemoryGraphData : IDisposable
                 OrgContacts.ToDictionary(entity => entity.Key, entity => (Entity) entity.Value),
                 Teams?.ToDictionary(entity => entity.Key, entity => (Entity) entity.Value)
             }.Aggregate((entities, dictionary) => 
-                entities == null ? dictionary : dictionary.Merge(entities));
+                dictionary == null ? entities : dictionary.Merge(entities));
     }
 
     private static MicrosoftGraphService GraphService { get; set; }
