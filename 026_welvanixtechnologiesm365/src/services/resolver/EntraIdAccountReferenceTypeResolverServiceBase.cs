@@ -76,7 +76,7 @@ namespace welvanix.technologies.m365.services.resolver
 				}, queryId)
 			);
 
-			graphServiceCache = [];
+			Dictionary<int, IMicrosoftGraph> cache = [];
 
 			foreach(var entryPoint in entryPoints)
 			{
@@ -94,8 +94,10 @@ namespace welvanix.technologies.m365.services.resolver
 
 				// Add throws on a duplicate key, so two entry points sharing one claim break the
 				// cache build.
-				graphServiceCache.Add(claim.Id, microsoft365Service);
+				cache.Add(claim.Id, microsoft365Service);
 			}
+
+			graphServiceCache = cache;
 		}
 	}
 }
