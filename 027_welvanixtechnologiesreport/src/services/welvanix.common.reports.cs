@@ -540,9 +540,9 @@ namespace welvanix.technologies.report.services
             int g = ( sourceColor & 0x00FF00 ) >> 8;
             int b = ( sourceColor & 0x0000FF );
 
-            r = Math.Min( 255, r + ( ( 255 - r ) * percentage / 100 ) );
-            g = Math.Min( 255, g + ( ( 255 - g ) * percentage / 100 ) );
-            b = Math.Min( 255, b + ( ( 255 - b ) * percentage / 100 ) );
+            r = Math.Max( 0, Math.Min( 255, r + ( ( 255 - r ) * percentage / 100 ) ) );
+            g = Math.Max( 0, Math.Min( 255, g + ( ( 255 - g ) * percentage / 100 ) ) );
+            b = Math.Max( 0, Math.Min( 255, b + ( ( 255 - b ) * percentage / 100 ) ) );
 
             return ( r << 16 ) + ( g << 8 ) + b;
         }
