@@ -102,10 +102,10 @@ public sealed class MsSqlAccessControlListQueryProcessor : MsSqlTechnologyBaseQu
         // Only the slot of the resulting mode is combined; a constant operand contributes the text
         // it holds in that slot.
         return new MsSqlAccessControlListQueryResult(mode,
-            (mode == ModeQueryAccountReferences) ? "(" + firstAclResult.WhereAccountReferences + ") AND (" + secondAclResult.WhereAccountReferences + ")" : "1 = 0",
-            (mode == ModeQueryAccessControlList) ? "(" + firstAclResult.WhereAccessControlLists + ") AND (" + secondAclResult.WhereAccessControlLists + ")" : "1 = 0",
-            (mode == ModeQueryAccessControlListEntry) ? "(" + firstAclResult.WhereAccessControlListEntries + ") AND (" + secondAclResult.WhereAccessControlListEntries + ")" : "1 = 0",
-            (mode == ModeQueryAccessRight) ? "(" + firstAclResult.WhereAccessRights + ") AND (" + secondAclResult.WhereAccessRights + ")" : "1 = 0");
+            (mode == ModeQueryAccountReferences || mode == 0) ? "(" + firstAclResult.WhereAccountReferences + ") AND (" + secondAclResult.WhereAccountReferences + ")" : "1 = 0",
+            (mode == ModeQueryAccessControlList || mode == 0) ? "(" + firstAclResult.WhereAccessControlLists + ") AND (" + secondAclResult.WhereAccessControlLists + ")" : "1 = 0",
+            (mode == ModeQueryAccessControlListEntry || mode == 0) ? "(" + firstAclResult.WhereAccessControlListEntries + ") AND (" + secondAclResult.WhereAccessControlListEntries + ")" : "1 = 0",
+            (mode == ModeQueryAccessRight || mode == 0) ? "(" + firstAclResult.WhereAccessRights + ") AND (" + secondAclResult.WhereAccessRights + ")" : "1 = 0");
     }
 
     protected override IQueryResult CreateOrQueryResult(IQueryResult firstOperandResult, IQueryResult secondOperandResult)
@@ -148,7 +148,7 @@ public sealed class MsSqlAccessControlListQueryProcessor : MsSqlTechnologyBaseQu
         }
         else
         {
-            return "1 = 0";
+            return first.Mode == 0 && second.Mode == 0 ? "(" + first.WhereAccessRights + ") OR (" + second.WhereAccessRights + ")" : "1 = 0";
         }
     }
 
@@ -177,10 +177,10 @@ public sealed class MsSqlAccessControlListQueryProcessor : MsSqlTechnologyBaseQu
             throw new InvalidOperationException("Can not build NOT expression on combination-expressions");
         }
         return new MsSqlAccessControlListQueryResult(queryResult.Mode,
-            queryResult.Mode == ModeQueryAccountReferences ? "NOT (" + queryResult.WhereAccountReferences + ")" : "1 = 0",
-            queryResult.Mode == ModeQueryAccessControlList ? "NOT (" + queryResult.WhereAccessControlLists + ")" : "1 = 0",
-            queryResult.Mode == ModeQueryAccessControlListEntry ? "NOT (" + queryResult.WhereAccessControlListEntries + ")" : "1 = 0",
-            queryResult.Mode == ModeQueryAccessRight ? "NOT (" + queryResult.WhereAccessRights + ")" : "1 = 0");
+            queryResult.Mode == ModeQueryAccountReferences || queryResult.Mode == 0 ? "NOT (" + queryResult.WhereAccountReferences + ")" : "1 = 0",
+            queryResult.Mode == ModeQueryAccessControlList || queryResult.Mode == 0 ? "NOT (" + queryResult.WhereAccessControlLists + ")" : "1 = 0",
+            queryResult.Mode == ModeQueryAccessControlListEntry || queryResult.Mode == 0 ? "NOT (" + queryResult.WhereAccessControlListEntries + ")" : "1 = 0",
+            queryResult.Mode == ModeQueryAccessRight || queryResult.Mode == 0 ? "NOT (" + queryResult.WhereAccessRights + ")" : "1 = 0");
     }
 
     protected override IQueryResult CreateValueQueryResult(QueryData query)
