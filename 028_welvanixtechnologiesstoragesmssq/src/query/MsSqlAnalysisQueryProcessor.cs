@@ -291,7 +291,7 @@ public sealed class MsSqlAnalysisQueryProcessor : MsSqlTechnologyBaseQueryProces
         }
         foreach (string columnName in columnNames)
         {
-            string whereClause = columnName + " IN (" + output + ")";
+            string whereClause = output.Length == 0 ? "1 = 0" : columnName + " IN (" + output + ")";
             if (!this.columnsWhereScopes.TryGetValue(columnName, out WhereScope[] scopes))
             {
                 throw new Exception("Field " + columnName + " not supported for scopes!");
