@@ -36,13 +36,13 @@ namespace welvanix.technologies.storages.mssql.query
         #region QueryProcessor implementation
 
         /// <summary>
-        /// Every constant yields "1 = 0", whatever its value.
+        /// A true constant yields "1 = 1", a false one "1 = 0".
         /// </summary>
         protected override IQueryResult CreateConstantQueryResult(QueryData query)
         {
             return new MsSqlUserCommentQueryResult()
             {
-                Where = "1 = 0",
+                Where = query.ConstantValue ? "1 = 1" : "1 = 0",
             };
         }
 
