@@ -238,7 +238,7 @@ namespace welvanix.technologies.storages.mssql.services {
                     SystemEntryPointId = (int)actionDataRow["_system_entry_point_id"],
                     SourceAnalyzer = GetAnalyzerId((int)actionDataRow["_analyzer_id"]),
                     ChangedObjectUri = (string)actionDataRow["_uri"],
-                    ParametersHash = (byte[])actionDataRow["_parameters_hash"],
+                    ParametersHash = actionDataRow["_parameters_hash"] as byte[],
                     ActionParameters = CalculateAccessRightCategories(technologyId, DeserializeFromJson<ModifyActionParameterData[]>(modificationParametersString ?? actionParametersString)),
                     RequiredModifyActions = requiredModifyActionsDictionary.TryGetValue(modifyActionId, out Dictionary<Guid, Guid> md) ? md : new Dictionary<Guid, Guid>(),
                     SourceModifyActionIds = sourceModifyActionsDictionary.TryGetValue(modifyActionId, out Guid[] mai) ? mai : Array.Empty<Guid>(),
