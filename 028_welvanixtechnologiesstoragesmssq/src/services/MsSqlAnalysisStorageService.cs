@@ -988,7 +988,8 @@ namespace welvanix.technologies.storages.mssql.services
                                               ["@AnalysisId"]=analysisId,
                                           }))
                                 {
-                                    AddAnalysisStatistics(statisticData,analysisQueryCounters);
+                                    if(statisticData.Tables[0].Rows.Count>0)
+                                        AddAnalysisStatistics(statisticData,analysisQueryCounters);
                                 }
                             }
                         }
