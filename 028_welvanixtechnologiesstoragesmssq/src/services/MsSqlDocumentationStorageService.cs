@@ -347,9 +347,9 @@ namespace welvanix.technologies.storages.mssql.services
 					}
 				}
 
-				// The last entry point is added only if it has analyzer counts, unlike earlier
-				// ones, which are added even when they have none.
-				if ((systemEntryPointStat != null) && (analyzerResultCodeStat.Count > 0))
+				// The last entry point is added like earlier ones, even when it has no analyzer
+				// counts.
+				if (systemEntryPointStat != null)
 				{
 					systemEntryPointStat.AnalyzerResultCodeStatistics = analyzerResultCodeStat.ToDictionary(
 						kvp => kvp.Key,
