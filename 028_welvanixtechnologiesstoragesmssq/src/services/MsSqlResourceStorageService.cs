@@ -896,11 +896,11 @@ public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechno
 
         if (query.Paging != null)
         {
-            // StartIndex must not exceed the number of matching roots, because RemoveRange needs a
-            // range that exists.
+            // The removed range is limited to the number of matching roots, because RemoveRange
+            // needs a range that exists.
             if (query.Paging.StartIndex > 0)
             {
-                rootResources.RemoveRange(0, query.Paging.StartIndex);
+                rootResources.RemoveRange(0, Math.Min(query.Paging.StartIndex, rootResources.Count));
             }
 
             // Truncates to Paging.Count. For example, 250 roots with StartIndex 100 and Count 50
@@ -1123,7 +1123,7 @@ public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechno
                     var indexedAces = result.GetAllIndexedAces(false);
                     foreach (var aceId in indexedAcl.AceIds ?? Array.Empty<int>())
                     {
-                        if (indexedAces.TryGetValue(aceId, out var indexedAce) &&
+                        if (connector != null && indexedAces.TryGetValue(aceId, out var indexedAce) &&
                             indexedAce.Ace.AccessRightCategoryId == UndeterminedAccessRightCategoryId)
                         {
                             indexedAce.Ace.AccessRightCategoryId =
@@ -2398,7 +2398,7 @@ public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechno
                                 queryMode <= QueryModeUriProperties ? msSqlQueryResult.Where.ToSqlValueString() : "1 = 0",
                                 "1 = 0", "1 = 0", "1 = 0",
                                 queryMode <= QueryModeUriPropertiesMessagesHierarchies ? msSqlQueryResult.WhereHierarchyParents.ToSqlValueString() : "1 = 0",
-                                queryMode <= QueryModeUriPropertiesMessagesHierarchies ? msSqlQueryResult.WhereHierarchyChildren.ToSqlValueString() : "1 = 0", "RU.[_uri] ASC");
+                                queryMode <= QueryModeUriPropertiesMessagesHierarchies ? msSqlQueryResult.WhereHierarchyChildren.ToSqlValueString() : "1 = 0", orderByClause);
                         }
 
                         LogDebug($"No more query results ({totalCount} resources found)");
@@ -2735,7 +2735,8 @@ public sealed class MsSqlResourceStorageService : MsSqlAccessCategoryBasedTechno
                                 if (lastResource != null)
                                 {
                                     // Sort account aces according to technology type
-                                    aceBuffer.Sort((ace1, ace2) => accessRightConnector.CompareAccessRights(ace2.Ace, ace1.Ace));
+                                    var lastAccessRightConnector = technologyConnectorRegistry.GetTechnologyConnector(lastResource.ResourceTechnologyId).AccessRightConnector;
+                                    aceBuffer.Sort((ace1, ace2) => lastAccessRightConnector.CompareAccessRights(ace2.Ace, ace1.Ace));
                                     lastResource.AccountAces = aceBuffer.ToArray();
                                     aceBuffer.Clear();
 
