@@ -445,9 +445,9 @@ namespace welvanix.technologies.storages.mssql.services
             // The mapping holds a key for every id seen in the rows, plus one extra key when there
             // are none.
             var systemEntryPointClaimMapping = GetSystemEntryPointClaimMapping(new int[] { systemEntryPointId});
-            // If the entry point has no claims, the mapping holds only key -1, so this lookup
-            // throws KeyNotFoundException.
-            return systemEntryPointClaimMapping[systemEntryPointId];
+            // If the entry point has no claims, the mapping holds only key -1, so an empty
+            // array is returned.
+            return systemEntryPointClaimMapping.TryGetValue(systemEntryPointId, out var claimIds) ? claimIds : new int[0];
         }
 
         public int[] GetSystemConnectedClaimIds(int systemId)
