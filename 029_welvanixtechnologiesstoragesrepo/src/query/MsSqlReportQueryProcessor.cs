@@ -104,7 +104,7 @@ namespace welvanix.technologies.storages.report.mssql.query
                         where = name + " <= " + value;
                         break;
                     case QueryData.ValueNumberAnyBitPresentOperation:
-                        where = "(" + name + " | " + value + ") <> 0";
+                        where = "(" + name + " & " + value + ") <> 0";
                         break;
                     // Matches only when every bit of the value is set in the field. For value 6, a
                     // field of 7 matches and a field of 4 does not.
