@@ -62,7 +62,7 @@ public sealed class MsSqlModifyResultQueryProcessor : MsSqlTechnologyBaseQueryPr
     protected override IQueryResult CreateConstantQueryResult(QueryData query)
         => new MsSqlModifyResultQueryResult()
         {
-            Where = "1 = 0",
+            Where = query.ConstantValue ? "1 = 1" : "1 = 0",
         };
 
     protected override IQueryResult CreateAndQueryResult(IQueryResult firstOperandResult, IQueryResult secondOperandResult)
