@@ -42,8 +42,7 @@ namespace welvanix.technologies.storages.report.mssql.query
 
         protected override IQueryResult CreateConstantQueryResult(QueryData query)
         {
-            // A constant node always becomes a condition that matches nothing.
-            return new MsSqlReportQueryResult { Where = "1 = 0" };
+            return new MsSqlReportQueryResult { Where = query.ConstantValue ? "1 = 1" : "1 = 0" };
         }
 
         protected override IQueryResult CreateAndQueryResult(IQueryResult firstOperandResult, IQueryResult secondOperandResult)
