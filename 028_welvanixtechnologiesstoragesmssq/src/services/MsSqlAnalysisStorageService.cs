@@ -212,7 +212,7 @@ namespace welvanix.technologies.storages.mssql.services
                         SystemEntryPointId=(Int32)daraRow["_system_entry_point_id"],
                         SourceAnalyzer=GetAnalyzerId((Int32)daraRow["_analyzer_id"]),
                         ChangedObjectUri=(String)daraRow["_uri"],
-                        ParametersHash=(Byte[])daraRow["_parameters_hash"],
+                        ParametersHash=CastValue<Byte[]>(daraRow["_parameters_hash"]),
                         ActionParameters=CalculateAccessRightCategories(technologyId,DeserializeFromJson<ModifyActionParameterData[]>(modificationParameters??analysisParameters)),
                         RequiredModifyActions=modifyActionDependencies.TryGetValue(modifyActionId,out Dictionary<Guid,Guid> value1)?value1:[],
                         SourceModifyActionIds=modifyActionSources.TryGetValue(modifyActionId,out Guid[] value2)?value2:[],
