@@ -14,8 +14,8 @@ namespace welvanix.technologies.m365.converter
             IsSingleValue = true;
             DataType = 3; // string
             ConvertToPropertyDataValues = value => (value as EmployeeOrgData)?.CostCenter.GetArray();
-            // Setting returns a bare string, not an EmployeeOrgData.
-            ConvertToPropertyObjectValue = values => values?.FirstOrDefault();
+            // Setting wraps the string in an EmployeeOrgData.
+            ConvertToPropertyObjectValue = values => values == null ? null : new EmployeeOrgData { CostCenter = values.FirstOrDefault() };
         }
     }
 }
