@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Backend.Tests.p023;
 using welvanix.core.framework.data.io;
+using welvanix.core.framework.data.security;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.io;
@@ -14,6 +15,7 @@ using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.connector;
 using welvanix.technologies.core.services;
 using welvanix.technologies.fileSystem.analyzer;
+using welvanix.technologies.fileSystem.connector.childAcesCalculator;
 using welvanix.technologies.fileSystem.data.analyzer;
 using welvanix.technologies.fileSystem.plugins;
 using welvanix.technologies.fileSystem.services;
@@ -53,6 +55,16 @@ namespace Backend.Tests.p025
             Assert.Equal(FileSystemAnalyzerHintIds.InheritedSharePermissions, finding.Hints.Single().HintId);
             Assert.True(analyzer.IsResultApplicableToResource(configuration, finding, share));
             Assert.Null(analyzer.AnalyzeAccessControlLists(DateTime.UtcNow, configuration, 0, null, resources[@"\\srv\data\projects"].Acl, new List<AnalyzerResultData>()));
+        }
+
+        [Fact]
+        public void AGenericAllEntryForThisFolderSubfoldersAndFilesIsInheritedByAChildFolder()
+        {
+            var parentAce = new AccessControlListEntryData { AccessMask = "268435456", Rights = "268435456", HierarchyFlags = 3, AccountReference = new AccountReferenceData { Id = "S-1-5-32-544", Type = 1 } };
+
+            var childAces = new GenericRightNoCreatorOwnerChildAcesCalculator(268435456, 2032127).CalculateChildAces(null, null, parentAce, 268435456, 0).ChildAces;
+            // An inherit-only copy of the generic entry for subfolders and files, and full control on the folder itself.
+            Assert.Equal(new object[] { "268435456", (byte)11, "983551", (byte)0 }, childAces.SelectMany(ace => new object[] { ace.Rights, ace.HierarchyFlags }));
         }
 
         [Fact]
