@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Backend.Tests.p023;
+using Microsoft.Graph.Models;
 using welvanix.core.framework.interfaces.plugins;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.services;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.services;
+using welvanix.technologies.m365.comparer;
 using welvanix.technologies.m365.plugins.entraId;
+using welvanix.technologies.m365.services.entraId;
 using welvanix.technologies.m365.services.inMemory;
 using Xunit;
 
@@ -47,6 +50,23 @@ namespace Backend.Tests.p026
 
             var unknown = ConnectorScan.Walk(start(), 4, Tenant + "/Users/no-such-user").Single();
             Assert.NotEmpty(unknown.Errors);
+        }
+
+        [Fact]
+        public void DivisionAndCostCenterAreSetInTheEmployeeOrgData()
+        {
+            var user = new User();
+            EntraIdResourceService.Division.SetProperty(user, new[] { "Retail" });
+            Assert.Equal("Retail", user.EmployeeOrgData.Division);
+            EntraIdResourceService.CostCenter.SetProperty(user, new[] { "4711" });
+            Assert.Equal("4711", user.EmployeeOrgData.CostCenter);
+        }
+
+        [Fact]
+        public void AServicePlanOfTwoSkusIsListedOnce()
+        {
+            ServicePlanInfo plan() => new ServicePlanInfo { ServicePlanId = Guid.Parse("11111111-2222-3333-4444-555555555555"), ServicePlanName = "EXCHANGE_S_STANDARD", AppliesTo = "User", ProvisioningStatus = "Success" };
+            Assert.Single(new[] { plan(), plan() }.Distinct(new ServicePlanComparer()));
         }
 
         [Fact]
