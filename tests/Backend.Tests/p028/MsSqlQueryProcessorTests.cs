@@ -2,6 +2,7 @@ using System;
 using welvanix.core.framework.data.query;
 using welvanix.core.framework.services.serialization;
 using welvanix.technologies.storages.mssql.query;
+using welvanix.technologies.storages.report.mssql.query;
 using Xunit;
 
 namespace Backend.Tests.p028
@@ -42,6 +43,18 @@ namespace Backend.Tests.p028
             var result = (MsSqlResourceQueryResult)new MsSqlResourceQueryProcessor().ProcessQuery(new QueryData { Operation = QueryData.ValueInListOperation, Name = "Owner", Values = new[] { "a" } });
 
             Assert.Equal(new object[] { 0, "1 = 0" }, new object[] { result.Mode, result.Where });
+        }
+
+        [Fact]
+        public void AnAlwaysTrueFilterMatchesEveryRow()
+        {
+            var always = new QueryData { Operation = QueryData.ConstantOperation, ConstantValue = true };
+            var acl = (MsSqlAccessControlListQueryResult)new MsSqlAccessControlListQueryProcessor().ProcessQuery(join(QueryData.AndOperation, always, always));
+
+            Assert.Equal("(1 = 1) AND (1 = 1)", acl.WhereAccessControlLists);
+            Assert.Equal("1 = 1", ((MsSqlUserCommentQueryResult)new MsSqlUserCommentQueryProcessor().ProcessQuery(always)).Where);
+            Assert.Equal("1 = 1", ((MsSqlModifyResultQueryResult)new MsSqlModifyResultQueryProcessor().ProcessQuery(always)).Where);
+            Assert.Equal("1 = 1", ((MsSqlReportQueryResult)new MsSqlReportQueryProcessor().ProcessQuery(always)).Where);
         }
 
         [Fact]
