@@ -31,10 +31,10 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// </summary>
         public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition1)
         {
-            return new BaksToolConfigurationData
+            return new RapaToolConfigurationData
                    {
                        Uri = this.commandLine.GetParameterValue ("uri", null),
-                       AllowedOwnerAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", String.Empty)
+                       IgnoredDirectAccountAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", String.Empty)
                                                            .Split ([',', ';'], StringSplitOptions.RemoveEmptyEntries)
                    };
         }
