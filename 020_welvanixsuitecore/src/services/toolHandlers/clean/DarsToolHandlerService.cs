@@ -35,7 +35,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
             return new DarsToolConfigurationData
                    {
                        Uri = this.commandLine.GetParameterValue ("uri", null),
-                       IgnoredDirectUserAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", null)
+                       IgnoredDirectUserAccountReferences = this.commandLine.GetParameterValue ("allowedOwner", String.Empty)
                                                            .Split ([',', ';'], StringSplitOptions.RemoveEmptyEntries)
                    };
         }

@@ -30,7 +30,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
             new DukeToolConfigurationData
             {
                 Uri = commandLine.GetParameterValue("uri", null),
-                UnwantedAccountReferences = commandLine.GetParameterValue("unwantedAccounts", null).Split([',', ';'], StringSplitOptions.RemoveEmptyEntries),
+                UnwantedAccountReferences = commandLine.GetParameterValue("unwantedAccounts", string.Empty).Split([',', ';'], StringSplitOptions.RemoveEmptyEntries),
             };
 
         protected override ToolConfigurationValidationResultData ValidateToolConfiguration(data.ToolDefinitionData toolDefinition, DukeToolConfigurationData toolConfiguration)
