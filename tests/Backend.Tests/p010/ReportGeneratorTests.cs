@@ -138,6 +138,19 @@ namespace Backend.Tests.p010
         }
 
         [Fact]
+        public void ExcelGeneratorReadsRichTextStringsAndKeepsTheSharedStringPart()
+        {
+            var sheet = $"<worksheet xmlns=\"{S}\"><sheetData>{string.Concat(Enumerable.Range(0, 3).Select(i => $"<row r=\"{i + 1}\"><c r=\"A{i + 1}\" t=\"s\"><v>{i}</v></c></row>"))}</sheetData></worksheet>";
+            var sharedStrings = $"<sst xmlns=\"{S}\"><si><r><t>Items</t></r><r><t>{{#loop x, items}}</t></r></si><si><t>{Body}</t></si><si><t>{{#val twice(21)}}</t></si></sst>";
+
+            var report = render(ReportDocumentFormats.Excel, Zip("xl/worksheets/sheet1.xml", sheet, "xl/sharedStrings.xml", sharedStrings));
+
+            Assert.Equal(Expected, texts(part(report, "xl/worksheets/sheet1.xml"), XName.Get("row", S), XName.Get("t", S)));
+            // The workbook's relationships still name the shared-string part, so it stays, emptied.
+            Assert.Empty(XDocument.Parse(part(report, "xl/sharedStrings.xml")).Root.Elements());
+        }
+
+        [Fact]
         public void PowerPointGeneratorRunsTheScript()
         {
             var slide = $"<p:sld xmlns:a=\"{A}\" xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\"><p:txBody>" +
@@ -146,6 +159,25 @@ namespace Backend.Tests.p010
             var report = render(ReportDocumentFormats.PowerPoint, Zip("ppt/slides/slide1.xml", slide));
 
             Assert.Equal(Expected, texts(part(report, "ppt/slides/slide1.xml"), XName.Get("p", A), XName.Get("t", A)));
+        }
+
+        [Fact]
+        public void ProcedureWithOneLetterParameterIsFound()
+        {
+            var report = render(ReportDocumentFormats.Text, Call, "{#proc twice(v)}{#result v * 2}{#endproc}");
+
+            Assert.Equal("42", Encoding.UTF8.GetString(report).TrimStart('\uFEFF'));
+        }
+
+        [Fact]
+        public void XmlGeneratorRemovesMarkedElementsAndEscapesReplacements()
+        {
+            var reportStream = new MemoryStream();
+            generator(ReportDocumentFormats.Xml).GenerateReport("test", new MemoryStream(Encoding.UTF8.GetBytes("<list><i>[firm]</i><i>{#remove}</i></list>")), reportStream,
+                new Dictionary<string, string> { { "[firm]", "Smith & Sons" } }, new Stream[0], new ReportVariableData[0], new ReportFunctionData[0],
+                new Dictionary<string, object>(), new Dictionary<string, Func<IExpressionEvaluationEnvironment, object[], object>>());
+
+            Assert.Equal(new[] { "Smith & Sons" }, XDocument.Parse(Encoding.UTF8.GetString(reportStream.ToArray()).TrimStart('\uFEFF')).Root.Elements("i").Select(i => i.Value));
         }
 
         [Fact]
