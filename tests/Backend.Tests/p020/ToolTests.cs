@@ -3,10 +3,13 @@ using System.IO;
 using welvanix.core.framework;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.communication;
+using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.tasks;
 using welvanix.core.framework.services.licenses;
 using welvanix.core.framework.services.security.systemFingerPrint;
 using welvanix.core.framework.services;
+using welvanix.core.framework.services.environment;
+using welvanix.suite.core.data.tools.clean;
 using welvanix.suite.core.interfaces;
 using welvanix.suite.core.services;
 using welvanix.suite.core.services.toolHandlers.clean;
@@ -58,6 +61,18 @@ namespace Backend.Tests.p020
             Assert.Equal("TEUS", toolManager.GetToolConfiguration("welvanix.teus").Acronym);
             Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => toolManager.GetToolConfiguration("welvanix.clean.arca"));
             Assert.Empty(toolManager.GetToolIds());
+        }
+
+        [Fact]
+        public void DarsCommandLineConfigurationCarriesTheIgnoredAccounts()
+        {
+            var toolManager = serviceManager.GetFeature<IToolManager>();
+            var commandLine = (CommandLineService)serviceManager.GetFeature<ICommandLine>();
+
+            commandLine.Arguments = new string[0];
+            Assert.Empty(Assert.IsType<DarsToolConfigurationData>(toolManager.GetToolConfigurationFromCommandLineParameters("welvanix.clean.dars")).IgnoredDirectUserAccountReferences);
+            commandLine.Arguments = new[] { "--allowedOwner", "alice;;bob" };
+            Assert.Equal(new[] { "alice", "bob" }, ((DarsToolConfigurationData)toolManager.GetToolConfigurationFromCommandLineParameters("welvanix.clean.dars")).IgnoredDirectUserAccountReferences);
         }
 
         [Fact]
