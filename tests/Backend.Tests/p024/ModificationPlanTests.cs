@@ -101,7 +101,11 @@ namespace Backend.Tests.p024
 
             // The dependent action's sequence task runs its actions on the connector, with the variables the manager wrote for it;
             // the pipeline puts the start task's comment id in place of its expression.
-            var modify = manager.CalculateModificationPipelineTasks(9, 0, Guid.NewGuid(), false).Single(task => task.TaskId == $"Modify ({sequences[1].Id})").Configuration;
+            var tasks = manager.CalculateModificationPipelineTasks(9, 0, Guid.NewGuid(), false);
+            // The sequence of the required action fills the dependent action's variable from its result.
+            Assert.Equal($"get(taskResult.PreviousResult.ModifyActionResults, '{first.ModifyActionId}').ResultVariables",
+                Assert.Single(tasks.Single(task => task.TaskId == $"Modify ({sequences[0].Id})").VariableCalculationExpressions).Value);
+            var modify = tasks.Single(task => task.TaskId == $"Modify ({sequences[1].Id})").Configuration;
             var parameter = JObject.FromObject(modify.Parameter);
             parameter["UserCommentId"] = 1;
             var result = new TaskResultData();

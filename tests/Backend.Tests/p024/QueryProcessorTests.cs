@@ -46,6 +46,8 @@ namespace Backend.Tests.p024
             });
 
             Assert.True(matches(accounts, new QueryData { Operation = QueryData.ValueInListOperation, Name = "AccountReferenceValue", Values = new[] { "S-1-5-32-544", "S-1-5-21-1-2-3-1105" } }));
+            // The reference type is looked up on every reference, not only on the first.
+            Assert.True(matches(accounts, value(QueryData.ValueEqualOperation, "AccountReferenceType", "3")));
             // The account cache asks for a reference object serialized with type information, any of the account's.
             Assert.True(matches(accounts, new QueryData { Operation = QueryData.ValueInListOperation, Name = "AccountReferenceObject", Values = new[] { serializer.Serialize(new AccountReferenceData { Id = "alice@dom1.local", Type = 3 }) } }));
             Assert.False(matches(accounts, new QueryData
@@ -54,6 +56,9 @@ namespace Backend.Tests.p024
                 FirstOperand = value(QueryData.ValueEqualOperation, "AccountName", "bob"),
                 SecondOperand = value(QueryData.ValueEqualOperation, "AccountIsActive", "False")
             }));
+            // The field value is the left operand: id 4 is less than 5 and not greater.
+            Assert.True(matches(accounts, value(QueryData.ValueNumberLessOperation, "AccountId", "5")));
+            Assert.False(matches(accounts, value(QueryData.ValueNumberGreaterOperation, "AccountId", "5")));
         }
     }
 }
