@@ -23,35 +23,35 @@ namespace welvanix.suite.powerShell.commands.toolsCommands {
         /// <summary>
         ///     get/set task id
         /// </summary>
-        [Parameter(Mandatory = true, Position = 1, ValueFromPipeline = true,
+        [Parameter(Mandatory = true, Position = 2, ValueFromPipeline = true,
             ValueFromPipelineByPropertyName = true)]
         public string TaskId { get; set; }
 
         /// <summary>
         ///     Technology id
         /// </summary>
-        [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true,
+        [Parameter(Mandatory = false, Position = 3, ValueFromPipeline = true,
             ValueFromPipelineByPropertyName = true)]
         public int TechnologyId { get; set; }
 
         /// <summary>
         ///     Native code
         /// </summary>
-        [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true,
+        [Parameter(Mandatory = false, Position = 4, ValueFromPipeline = true,
             ValueFromPipelineByPropertyName = true)]
         public int NativeCode { get; set; }
 
         /// <summary>
         ///     start index
         /// </summary>
-        [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true,
+        [Parameter(Mandatory = false, Position = 5, ValueFromPipeline = true,
             ValueFromPipelineByPropertyName = true)]
         public int StartIndex { get; set; }
 
         /// <summary>
         ///     count
         /// </summary>
-        [Parameter(Mandatory = false, Position = 1, ValueFromPipeline = true,
+        [Parameter(Mandatory = false, Position = 6, ValueFromPipeline = true,
             ValueFromPipelineByPropertyName = true)]
         public int Count { get; set; } = int.MaxValue;
 
