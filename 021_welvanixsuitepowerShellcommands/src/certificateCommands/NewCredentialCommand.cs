@@ -41,7 +41,7 @@ namespace welvanix.suite.powerShell.commands.certificateCommands
             // leaving bare base64 for the certificate bytes.
             var base64publicCert = string.Join(string.Empty,
                 CreateWebApiMethodCall().InvokeResult<string>("certificate", WebApiMethodCall.Get,
-                        new {}, true, null, CaroSession.SkipCertificateCheck).Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                        new {}, true, null, CaroSession.SkipCertificateCheck).Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(line => !line.StartsWith("--"))
                     .Select(line => line.Replace(" ", string.Empty)).ToArray());
 
