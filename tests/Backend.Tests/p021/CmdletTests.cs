@@ -71,6 +71,21 @@ Remove-CaroScript -CaroSession $s -ScriptId cleanup
             File.Delete(file);
         }
 
+        // A relative path is read from the session's location, and the ids bind by position after the session.
+        [Fact]
+        public void ScriptIsAddedFromTheLocationAndIdsBindByPosition()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "Write-Output 2");
+            Assert.Equal("Write-Output 2\n0\n0", pwsh($@"Set-Location '{Path.GetDirectoryName(file)}'
+Add-CaroScript $s nightly 1 '{Path.GetFileName(file)}'
+(Get-CaroScript $s nightly).ScriptText
+(Get-CaroScriptExecutionResults $s nightly 5).Count
+(Get-CaroResource $s 99 1).Count
+Remove-CaroScript $s nightly"));
+            File.Delete(file);
+        }
+
         // The refusal is the API's error answer, which New-CaroExecution turns into no execution id.
         [Fact]
         public void NoToolIsOfferedOrStartedWithoutALicence() =>
