@@ -9,6 +9,7 @@ using System.Threading;
 using welvanix.core.framework.data.security;
 using welvanix.core.framework.interfaces.services;
 using welvanix.core.framework.services.serialization;
+using welvanix.technologies.activeDirectory.connector;
 using welvanix.technologies.activeDirectory.constants;
 using welvanix.technologies.activeDirectory.plugins;
 using welvanix.technologies.activeDirectory.services;
@@ -71,6 +72,14 @@ namespace Backend.Tests.p023
             Assert.Equal("CN=bob," + Staff, activeDirectory.GetProperties(new ScanResourceData { Uri = team }, null)["member"].Single());
             // An object that is not there is refused (Mono cannot build ActiveDirectoryObjectNotFoundException: it throws NotImplementedException instead).
             Assert.ThrowsAny<Exception>(() => connector.ChangeObjectProperties(serviceManager, null, 1, new ModifyActionData(), "LDAP://test.local/CN=nobody," + Staff, new[] { new ModifyObjectPropertyData { PropertyName = "description", NewValue = new[] { "x" } } }));
+        }
+
+        [Fact]
+        public void ChildUriLiesUnderItsParent()
+        {
+            var configuration = new ActiveDirectoryTechnologyConfigurationConnector();
+            Assert.True(configuration.IsChildUri("LDAP://test.local/DC=test,DC=local", "LDAP://test.local/CN=bob," + Staff));
+            Assert.False(configuration.IsChildUri("LDAP://test.local/CN=bob," + Staff, "LDAP://test.local/DC=test,DC=local"));
         }
 
         [Fact]
