@@ -67,7 +67,7 @@ namespace welvanix.core.configuration.services
                     HideInputValue = false,
                     DataType = typeof(bool),
                     Validator = (value, configuration) => null,
-                    ConvertFromString = value => value == "1" || value == "y" || value.Equals(bool.TrueString, StringComparison.OrdinalIgnoreCase) || value.Equals("yes", StringComparison.OrdinalIgnoreCase),
+                    ConvertFromString = value => value == "1" || value == "y" || string.Equals(value, bool.TrueString, StringComparison.OrdinalIgnoreCase) || string.Equals(value, "yes", StringComparison.OrdinalIgnoreCase),
                     ConvertToString = value => value.ToString()
                 }}
             };

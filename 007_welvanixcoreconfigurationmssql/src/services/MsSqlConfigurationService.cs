@@ -183,7 +183,7 @@ namespace welvanix.core.configuration.mssql.services
                                                           {
                                                               return null;
                                                           },
-                                          ConvertFromString = (String value) => value == "1" || value == "y" || value.Equals(Boolean.TrueString, StringComparison.OrdinalIgnoreCase) || value.Equals("yes", StringComparison.OrdinalIgnoreCase),
+                                          ConvertFromString = (String value) => value == "1" || value == "y" || String.Equals(value, Boolean.TrueString, StringComparison.OrdinalIgnoreCase) || String.Equals(value, "yes", StringComparison.OrdinalIgnoreCase),
                                           ConvertToString = (Object value) => value.ToString()
                                       }
                                   },
