@@ -638,9 +638,8 @@ public sealed class IisConfigurationViewModel : UnitConfigurationViewModel
     private void removeIisConfigurationComplete(Task<bool> task)
     {
         IsLoading = false;
-        // If removal threw, task.Result rethrows here, so the refresh below is skipped while
-        // IsLoading is already false.
-        if (!task.Result)
+        // A removal that threw is logged like a failed one, and the refresh below still runs.
+        if (task.IsFaulted || !task.Result)
         {
             LogError("Unable to remove iis configuration.");
         }
