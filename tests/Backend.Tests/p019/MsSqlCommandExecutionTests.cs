@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using welvanix.core.storages.mssql.extensions;
 using welvanix.core.storages.mssql.services;
 using Xunit;
 
@@ -66,6 +67,12 @@ namespace Backend.Tests.p019
             Assert.Contains("IF 7 > @__version BEGIN", text);
             Assert.Contains("        PRINT ''a''", text);
             Assert.EndsWith("END" + Environment.NewLine + Environment.NewLine + "GO" + Environment.NewLine, text);
+        }
+
+        [Fact]
+        public void LikePatternsKeepAQuoteDoubledInItsBrackets()
+        {
+            Assert.Equal("O['']Brien [%][_][[]", "O'Brien %_[".ToSqlLikeString());
         }
 
         [Theory]
