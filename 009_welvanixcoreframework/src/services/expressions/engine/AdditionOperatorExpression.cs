@@ -47,8 +47,13 @@ namespace welvanix.core.framework.services.expressions.engine
             }
             if (firstValue is int || secondValue is int)
             {
-                // Int addition is unchecked by default, so it can overflow silently.
-                return expressionEvaluationEnvironment.ReturnEvaluationResult(this, ConvertToInt(firstValue) + ConvertToInt(secondValue));
+                // A sum outside the int range stays long.
+                var sum = (long)ConvertToInt(firstValue) + ConvertToInt(secondValue);
+                if (sum >= int.MinValue && sum <= int.MaxValue)
+                {
+                    return expressionEvaluationEnvironment.ReturnEvaluationResult(this, (int)sum);
+                }
+                return expressionEvaluationEnvironment.ReturnEvaluationResult(this, sum);
             }
 
             // Anything left over, including two nulls, becomes string concatenation with null

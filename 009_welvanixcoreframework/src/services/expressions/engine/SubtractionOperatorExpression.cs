@@ -54,8 +54,14 @@ namespace welvanix.core.framework.services.expressions.engine
                 }
                 else
                 {
-                    // A byte or short pair lands here and yields an int result.
-                    return expressionEvaluationEnvironment.ReturnEvaluationResult(this, ConvertToInt(firstOperandValue) - ConvertToInt(secondOperandValue));
+                    // A byte or short pair lands here and yields an int result; a difference
+                    // outside the int range stays long.
+                    var difference = (long)ConvertToInt(firstOperandValue) - ConvertToInt(secondOperandValue);
+                    if (difference >= int.MinValue && difference <= int.MaxValue)
+                    {
+                        return expressionEvaluationEnvironment.ReturnEvaluationResult(this, (int)difference);
+                    }
+                    return expressionEvaluationEnvironment.ReturnEvaluationResult(this, difference);
                 }
             }
             catch (ExpressionEvaluationException)
