@@ -31,5 +31,19 @@ namespace Backend.Tests.p009
             Assert.Equal(4, exception.ErrorStartPosition);
             serviceManager.RunServices(RunLevel.Terminate);
         }
+
+        [Fact]
+        public void IntProductsWidenAndBrokenOrQuotedExpressionsAreHandled()
+        {
+            var serviceManager = new ServiceManager(new CommandLineService(), new ExpressionEvaluator());
+            serviceManager.RunServices(RunLevel.Run);
+            var evaluator = serviceManager.GetFeature<IExpressionEvaluator>();
+            var values = new Dictionary<string, string> { { "answer", "@@1 = 1 ? \"yes\" : \"no\"@@" } };
+
+            Assert.Equal(10000000000L, evaluator.Evaluate<object>("100000 * 100000"));
+            Assert.Equal(5, Assert.Throws<ExpressionCompilerException>(() => evaluator.Evaluate<object>("1 + -")).ErrorStartPosition);
+            Assert.Equal("yes", evaluator.EvaluatePropertyValues(values, new ExpressionEvaluationEnvironment(serviceManager))["answer"]);
+            serviceManager.RunServices(RunLevel.Terminate);
+        }
     }
 }

@@ -42,5 +42,16 @@ namespace Backend.Tests.p009
             Assert.Equal(new long[] { 2, 3 }, graphs.GetRelationLoops(graphId).OrderBy(id => id));
             Assert.Equal(-1, graphs.GetRelations(graphId, 2).Single(r => r.ToId == 3).Level);
         }
+
+        [Fact]
+        public void RelationsAddedAfterCalculationAreKept()
+        {
+            var graphId = Guid.NewGuid();
+            var graphs = createGraph(graphId, (1, 2));
+            graphs.AddDirectRelation(graphId, 1, 3);
+            graphs.CalculateIndirectRelations(graphId);
+
+            Assert.Equal(new long[] { 2, 3 }, graphs.GetRelations(graphId, 1).Select(r => r.ToId).OrderBy(id => id));
+        }
     }
 }

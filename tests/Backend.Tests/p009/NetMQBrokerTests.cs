@@ -20,17 +20,17 @@ namespace Backend.Tests.p009
         private static NetMQConnectionConfigurationData login(string password = NetMQDefaults.DefaultUserPassword) => new NetMQConnectionConfigurationData
             { Tenant = NetMQDefaults.DefaultTenantName, UserName = NetMQDefaults.DefaultUserName, Password = password, ClientName = "test" };
 
-        private static void publishAndReceive(INetMQ netMQ)
+        private static void publishAndReceive(INetMQ netMQ, string routingKey = "k")
         {
             netMQ.Connect(login());
             netMQ.CreateExchange("x", false);
             netMQ.CreateQueue("q", 60000);
-            netMQ.Bind("x", "q", new[] { "k" });
+            netMQ.Bind("x", "q", new[] { routingKey });
             var received = new BlockingCollection<string>();
             netMQ.Subscribe("q", (key, data) => received.Add(key + ":" + Encoding.UTF8.GetString(data)), false);
-            netMQ.Publish("x", "k", Encoding.UTF8.GetBytes("hello"));
+            netMQ.Publish("x", routingKey, Encoding.UTF8.GetBytes("hello"));
             Assert.True(received.TryTake(out var message, 10000));
-            Assert.Equal("k:hello", message);
+            Assert.Equal(routingKey + ":hello", message);
         }
 
         [Fact]
@@ -41,8 +41,10 @@ namespace Backend.Tests.p009
             publishAndReceive(netMQ);
         }
 
-        [Fact]
-        public void NetworkClientReceivesPublishedMessage()
+        [Theory]
+        [InlineData("k")]
+        [InlineData("schl\u00fcssel")]
+        public void NetworkClientReceivesPublishedMessage(string key)
         {
             using var broker = new NetMQBroker(false);
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -56,7 +58,7 @@ namespace Backend.Tests.p009
                 new NetworkStreamNetMQBrokerClient(broker, factory, serverReaderWriter, serverReaderWriter);
                 var clientReaderWriter = new ProcedureCallBinaryStreamReaderWriter<int>(clientStream, clientStream, "client");
                 using var netMQ = new NetworkStreamNetMQ(factory, clientReaderWriter, clientReaderWriter);
-                publishAndReceive(netMQ);
+                publishAndReceive(netMQ, key);
             }
             finally
             {
@@ -95,6 +97,18 @@ namespace Backend.Tests.p009
             netMQ.CreateQueue("q", 60000);
             netMQ.Subscribe("q", (key, data) => { }, false);
             var exception = Assert.Throws<NetMQException>(() => netMQ.Subscribe("q", (key, data) => { }, true));
+            Assert.Equal(BrokerErrorCodes.QueueAlreadySubscribed, exception.BrokerErrorCode);
+        }
+
+        [Fact]
+        public void SubscribeOfExclusivelySubscribedQueueIsRefused()
+        {
+            using var broker = new NetMQBroker(false);
+            using var netMQ = new InProcessNetMQ(broker);
+            netMQ.Connect(login());
+            netMQ.CreateQueue("q", 60000);
+            netMQ.Subscribe("q", (key, data) => { }, true);
+            var exception = Assert.Throws<NetMQException>(() => netMQ.Subscribe("q", (key, data) => { }, false));
             Assert.Equal(BrokerErrorCodes.QueueAlreadySubscribed, exception.BrokerErrorCode);
         }
 
