@@ -89,6 +89,20 @@ namespace Backend.Tests.p009
         }
 
         [Fact]
+        public void ACertificateFileUnderABuiltinIdNeitherStopsLoadNorReplacesTheBuiltinCertificate()
+        {
+            var otherFolder = Directory.CreateDirectory(Path.Combine(folder, "other", "certificates")).Parent!.FullName;
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "009_welvanixcoreframework", "certificates", "welvanix.password.cer"),
+                Path.Combine(otherFolder, "certificates", CertificatesService.BuiltinFileVerificationPublicCertificateId + ".cer"));
+            var other = new ServiceManager(new CurrentTimeService(), new FileSystemService(), new FolderApplicationPath(otherFolder), new CertificatesService());
+
+            Assert.True(other.RunServices(RunLevel.Run));
+            Assert.Equal(serviceManager.GetFeature<ICertificates>().GetCertificate(CertificatesService.BuiltinFileVerificationPublicCertificateId).Thumbprint,
+                other.GetFeature<ICertificates>().GetCertificate(CertificatesService.BuiltinFileVerificationPublicCertificateId).Thumbprint);
+            other.RunServices(RunLevel.Terminate);
+        }
+
+        [Fact]
         public void WithoutALicenceCertificateNoLicenceIsAccepted()
         {
             var licenseStorage = serviceManager.GetFeature<ILicenseStorage>();
