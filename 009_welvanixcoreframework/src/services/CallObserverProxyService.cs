@@ -35,7 +35,7 @@ namespace welvanix.core.framework.services
         /// </summary>
         protected override ObservedCall OnEnter(IMethodCallMessage methodCallMessage, MethodInfo methodInfo)
         {
-            return new ObservedCall(ServiceManager, methodCallMessage, methodInfo, maxCallDuration, () => methodInfo.Invoke(ServiceInstance, methodCallMessage.InArgs));
+            return new ObservedCall(ServiceManager, methodCallMessage, methodInfo, maxCallDuration, () => methodInfo.Invoke(ServiceInstance, methodCallMessage.Args));
         }
 
         protected override object OnInvoke(IMethodCallMessage methodCallMessage, MethodInfo methodInfo, ObservedCall callContext, Service service)
