@@ -30,7 +30,6 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
         }
         protected override void Subscribe(bool receiveExclusive)
         {
-            // Kept in a field because Unbind passes the same arguments to QueueUnbind.
             args = new Dictionary<string, object>
             {
                 //  Automatically delete all messages after a minute; this is a safety precaution for preventing
@@ -138,7 +137,7 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
                     //  it here either.
 
                     keyConsumer.TryRemove(key, out consumers);
-                    model.QueueUnbind(queueName, exchangeName, key, args);
+                    model.QueueUnbind(queueName, exchangeName, key, null);
                 }
             }
 
