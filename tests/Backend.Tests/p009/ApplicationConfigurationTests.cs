@@ -5,6 +5,7 @@ using System.Threading;
 using welvanix.core.framework.constants.configuration;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.interfaces.configuration;
+using welvanix.core.framework.services.configuration;
 using Xunit;
 
 namespace Backend.Tests.p009
@@ -38,6 +39,18 @@ namespace Backend.Tests.p009
 
             Assert.Equal(5555, serviceManager.GetFeature<IApplicationConfiguration>().GetValue<int>(CoreFrameworkApplicationConfigurationValues.NetMqPort));
             serviceManager.RunServices(RunLevel.Terminate);
+        }
+
+        [Fact]
+        public void MissingValueGivesEachCallerItsOwnDefault()
+        {
+            var handler = new ConfigurationHandler();
+            handler.LoadConfiguration("{\"netMq\":{\"port\":5555}}");
+
+            Assert.Equal(1, handler.GetValue("netMq.timeout", 1));
+            Assert.Equal(2, handler.GetValue("netMq.timeout", 2));
+            Assert.Equal(new[] { "a" }, handler.GetValues("netMq.hosts", new[] { "a" }));
+            Assert.Equal(new[] { "b" }, handler.GetValues("netMq.hosts", new[] { "b" }));
         }
     }
 }

@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using welvanix.core.framework.constants.services;
 using welvanix.core.framework.data.expressions;
+using welvanix.core.framework.extensions;
+using welvanix.core.framework.interfaces.clone;
 using welvanix.core.framework.interfaces.expressions;
 using welvanix.core.framework.services;
+using welvanix.core.framework.services.clone;
 using welvanix.core.framework.services.environment;
 using welvanix.core.framework.services.expressions;
 using welvanix.core.framework.services.expressions.engine;
+using welvanix.core.framework.services.serialization;
 using Xunit;
 
 namespace Backend.Tests.p009
@@ -43,6 +49,21 @@ namespace Backend.Tests.p009
             Assert.Equal(10000000000L, evaluator.Evaluate<object>("100000 * 100000"));
             Assert.Equal(5, Assert.Throws<ExpressionCompilerException>(() => evaluator.Evaluate<object>("1 + -")).ErrorStartPosition);
             Assert.Equal("yes", evaluator.EvaluatePropertyValues(values, new ExpressionEvaluationEnvironment(serviceManager))["answer"]);
+            serviceManager.RunServices(RunLevel.Terminate);
+        }
+
+        [Fact]
+        public void ForeachTakesTheWholeExpressionAndRenamesOnlyInsideExpressions()
+        {
+            var serviceManager = new ServiceManager(new CommandLineService(), new ExpressionEvaluator(), new JsonObjectSerializerService(), new CloneService());
+            serviceManager.RunServices(RunLevel.Run);
+            var variables = new List<ExpressionVariableData>();
+            var functions = new Dictionary<string, Func<IExpressionEvaluationEnvironment, object[], object>> { { "pair", (environment, values) => new List<object>(values) } };
+            var template = JObject.Parse("{\"tasks\":[{\"$foreach\":\"item, pair(1, 2)\",\"args\":[\"@@item@@\",\"item\",\"@@item@@\"]}]}");
+
+            var result = template.ExecutePropertyScripts(serviceManager.GetFeature<IClone>(), serviceManager.GetFeature<IExpressionEvaluator>(), ref variables, functions);
+
+            Assert.Equal("[{\"args\":[\"@@___item__0__@@\",\"item\",\"@@___item__0__@@\"]},{\"args\":[\"@@___item__1__@@\",\"item\",\"@@___item__1__@@\"]}]", result["tasks"].ToString(Formatting.None));
             serviceManager.RunServices(RunLevel.Terminate);
         }
     }
