@@ -37,10 +37,10 @@ namespace Backend.Tests.p021
 
         [Fact]
         public void ConnectOpensASessionThatDisconnectEnds() =>
-            Assert.Equal("admin\nTrue\nTrue\nTrue\nWebException", pwsh(@"$s.UserToken.UserInformation.Name
+            Assert.Equal("admin\nTrue\nTrue\nWebException\nWebException", pwsh(@"$s.UserToken.UserInformation.Name
 $null -ne (Get-CaroAllCredentials -CaroSession $s)
 Disconnect-CARO -CaroSession $s
-$null -eq (Get-CaroAllCredentials -CaroSession $s)
+try { Get-CaroAllCredentials -CaroSession $s } catch { $_.Exception.GetType().Name }
 try { login guess } catch { $_.Exception.GetType().Name }"));
 
         [Fact]
@@ -86,12 +86,12 @@ Remove-CaroScript $s nightly"));
             File.Delete(file);
         }
 
-        // The refusal is the API's error answer, which New-CaroExecution turns into no execution id.
+        // The refusal is the API's error answer, which New-CaroExecution raises.
         [Fact]
         public void NoToolIsOfferedOrStartedWithoutALicence() =>
-            Assert.Equal("True\n0\n00000000-0000-0000-0000-000000000000\n0", pwsh($@"(Get-CaroVersion -HostName 127.0.0.1 -Port {backEnd.Port} -NoSsl).StartsWith('CARO-Suite ')
+            Assert.Equal("True\n0\nWebException\n0", pwsh($@"(Get-CaroVersion -HostName 127.0.0.1 -Port {backEnd.Port} -NoSsl).StartsWith('CARO-Suite ')
 @(Get-CaroTools -CaroSession $s).Count
-""$(New-CaroExecution -CaroSession $s -ToolIds welvanix.clean.dars -ToolConfiguration ([pscustomobject]@{{}}) -Name scan)""
+try {{ New-CaroExecution -CaroSession $s -ToolIds welvanix.clean.dars -ToolConfiguration ([pscustomobject]@{{}}) -Name scan }} catch {{ $_.Exception.GetType().Name }}
 @(Get-CaroAllExecution -CaroSession $s).Count"));
 
         [Fact]
