@@ -3,6 +3,7 @@ using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.services;
+using welvanix.technologies.core.constants;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.configuration;
@@ -16,10 +17,6 @@ namespace welvanix.technologies.fileSystem.connector
     public class FileSystemTechnologyConfigurationConnector : ITechnologyConfigurationConnector
     {
         private const int AnalysisScanMode = 4;
-
-        private const int EdirStructureTechnologyId = 2;
-
-        private const int FileSystemTechnologyId = 3;
 
         public bool ValidateUri(string uri)
         {
@@ -163,71 +160,71 @@ namespace welvanix.technologies.fileSystem.connector
             {
                 var systemStorage = serviceManager.GetFeature<ISystemStorage>();
 
-                //CALCULATE THE MISSING FS SEP's FROM THE UPCOMING EDIR SCANS
+                //CALCULATE THE MISSING LOCAL ACCOUNT ENTRY POINTS FROM THE UPCOMING FILE SYSTEM SCANS
 
                 var activeSystemEntryPoints = systemStorage.GetSystemEntryPoints(parameter.RelativeSystemEntryPoints.Select(rsep => rsep.SystemEntryPointId).Distinct().ToArray());
 
-                // Only directory entry points that read accounts are considered, since those are
-                // the ones needing a file-system counterpart.
-                var edirSystemEntryPoints = activeSystemEntryPoints.Where(ep => ep.TechnologyId == EdirStructureTechnologyId && ep.ScanConfiguration.ReadAccounts).ToArray();  //READ ACCOUNTS TO GET DPLD
+                // Only file-system entry points that read accounts are considered, since those are
+                // the ones needing a local-account counterpart.
+                var fileSystemEntryPoints = activeSystemEntryPoints.Where(ep => ep.TechnologyId == TechnologyIds.FileSystem && ep.ScanConfiguration.ReadAccounts).ToArray();
 
-                var fileSystemSystemEntryPoints = activeSystemEntryPoints.Where(ep => ep.TechnologyId == FileSystemTechnologyId).ToArray();
+                var localAccountEntryPoints = activeSystemEntryPoints.Where(ep => ep.TechnologyId == TechnologyIds.WindowsLocalUserManager).ToArray();
 
-                var edirSystemIds = edirSystemEntryPoints.Select(ep => ep.SystemId).Distinct().ToArray();
+                var fileSystemSystemIds = fileSystemEntryPoints.Select(ep => ep.SystemId).Distinct().ToArray();
 
-                var fileSystemSystemIds = fileSystemSystemEntryPoints.Select(ep => ep.SystemId).Distinct().ToArray();
+                var localAccountSystemIds = localAccountEntryPoints.Select(ep => ep.SystemId).Distinct().ToArray();
 
-                List<int> systemIdsWithEdirButWithoutFileSystem = new List<int>();
+                List<int> systemIdsWithFileSystemButWithoutLocalAccounts = new List<int>();
 
-                foreach (var edirSystemId in edirSystemIds)
+                foreach (var fileSystemSystemId in fileSystemSystemIds)
                 {
-                    if (!fileSystemSystemIds.Contains(edirSystemId))
+                    if (!localAccountSystemIds.Contains(fileSystemSystemId))
                     {
-                        systemIdsWithEdirButWithoutFileSystem.Add(edirSystemId);
+                        systemIdsWithFileSystemButWithoutLocalAccounts.Add(fileSystemSystemId);
                     }
                 }
 
-                if (systemIdsWithEdirButWithoutFileSystem.Count == 0)
+                if (systemIdsWithFileSystemButWithoutLocalAccounts.Count == 0)
                 {
-                    //EVERY EDIR SYSTEM HAS A FS SYSTEM, SO NO NEED TO COMPLEMENT THE PARAMETER
+                    //EVERY SYSTEM WITH A FILE SYSTEM SCAN HAS A LOCAL ACCOUNT ENTRY POINT, SO NO NEED TO COMPLEMENT THE PARAMETER
                     return parameter; 
                 }
 
                 var relativeSystemEntryPoints = new List<RelativeSystemEntryPointData>(parameter.RelativeSystemEntryPoints);
 
-                foreach (var missingSystemId in systemIdsWithEdirButWithoutFileSystem)
+                foreach (var missingSystemId in systemIdsWithFileSystemButWithoutLocalAccounts)
                 {
-                    // An existing file-system entry point of the system is reused before a new one
+                    // An existing local-account entry point of the system is reused before a new one
                     // is created.
-                    var missingSystemFSEP = systemStorage.GetSystemSystemEntryPoints(missingSystemId).FirstOrDefault(ep => ep.TechnologyId == FileSystemTechnologyId);
+                    var localAccountEntryPoint = systemStorage.GetSystemSystemEntryPoints(missingSystemId).FirstOrDefault(ep => ep.TechnologyId == TechnologyIds.WindowsLocalUserManager);
 
-                    if(missingSystemFSEP == null)
+                    if(localAccountEntryPoint == null)
                     {
-                        // Takes credentials and site from the directory entry point so the new
-                        // file-system scan runs under the same settings.
-                        var edirEp = edirSystemEntryPoints.First(ep => ep.SystemId == missingSystemId);
+                        // Takes credentials and site from the file-system entry point so the new
+                        // local-account scan runs under the same settings.
+                        var fileSystemEntryPoint = fileSystemEntryPoints.First(ep => ep.SystemId == missingSystemId);
 
                         var system = systemStorage.GetSystemById(missingSystemId);
 
-                        missingSystemFSEP = systemStorage.AddSystemEntryPoint(new SystemEntryPointData()
+                        localAccountEntryPoint = systemStorage.AddSystemEntryPoint(new SystemEntryPointData()
                         {
                             SystemId = missingSystemId,
-                            TechnologyId = FileSystemTechnologyId,
+                            TechnologyId = TechnologyIds.WindowsLocalUserManager,
                             ScanConfiguration = new ScanConfigurationData()
                             {
                                 MaxFullStoringDepth = int.MaxValue,
                                 SkipUriRegexPattern = string.Empty,
                                 ReadDocumentPermissions = true
                             },
-                            CredentialId = edirEp.CredentialId,
-                            SiteId = edirEp.SiteId,
+                            CredentialId = fileSystemEntryPoint.CredentialId,
+                            SiteId = fileSystemEntryPoint.SiteId,
                             Uri = "/" + system.Uri
                         });
                     }
 
                     relativeSystemEntryPoints.Add(new RelativeSystemEntryPointData()
                     {
-                        SystemEntryPointId = missingSystemFSEP.Id,
+                        SystemEntryPointId = localAccountEntryPoint.Id,
                         RelativeUri = string.Empty
                     });
                 }
