@@ -15,7 +15,7 @@ namespace welvanix.technologies.m365.converter
             DataType = 3; // string
             ConvertToPropertyDataValues = value => (value as EmployeeOrgData)?.Division.GetArray();
             // Setting wraps the string in an EmployeeOrgData.
-            ConvertToPropertyObjectValue = values => values == null ? null : new EmployeeOrgData { Division = values.FirstOrDefault() as string };
+            ConvertToPropertyObjectValue = values => values == null ? null : new EmployeeOrgData { Division = values.FirstOrDefault() };
         }
     }
 }
