@@ -185,34 +185,34 @@ namespace welvanix.technologies.storages.mssql.services
             // Actions are bucketed by analyzer result id. Their dependencies, sources and
             // explanations come from the dictionaries built above, and an empty array is used when
             // an action has none.
-            foreach(DataRow daraRow in dataSet.Tables[3].Rows)
+            foreach(DataRow dataRow in dataSet.Tables[3].Rows)
             {
-                Int64 analyzerResultId=(Int64)daraRow["_analyzer_result_id"];
+                Int64 analyzerResultId=(Int64)dataRow["_analyzer_result_id"];
                 if(!analyzerResultModifyActions.TryGetValue(analyzerResultId,out List<ModifyActionData> modifyActions))
                 {
                     modifyActions=[];
                     analyzerResultModifyActions[analyzerResultId]=modifyActions;
                 }
 
-                Guid modifyActionId=(Guid)daraRow["_modify_action_id"];
-                Int32 technologyId=(Int32)daraRow["_technology_id"];
-                String analysisParameters=CastValue<String>(daraRow["_analysis_parameters"]);
-                String modificationParameters=CastValue<String>(daraRow["_modification_parameters"]);
+                Guid modifyActionId=(Guid)dataRow["_modify_action_id"];
+                Int32 technologyId=(Int32)dataRow["_technology_id"];
+                String analysisParameters=CastValue<String>(dataRow["_analysis_parameters"]);
+                String modificationParameters=CastValue<String>(dataRow["_modification_parameters"]);
                 // change access rights to include supplied access right categories
 
                 modifyActions.Add
                 (
                     new()
                     {
-                        AnalysisId=(Int32)daraRow["_analysis_id"],
+                        AnalysisId=(Int32)dataRow["_analysis_id"],
                         ModifyActionId=modifyActionId,
-                        ClaimId=(Int32)daraRow["_claim_id"],
+                        ClaimId=(Int32)dataRow["_claim_id"],
                         TechnologyId=technologyId,
-                        ActionId=(Int32)daraRow["_action_id"],
-                        SystemEntryPointId=(Int32)daraRow["_system_entry_point_id"],
-                        SourceAnalyzer=GetAnalyzerId((Int32)daraRow["_analyzer_id"]),
-                        ChangedObjectUri=(String)daraRow["_uri"],
-                        ParametersHash=CastValue<Byte[]>(daraRow["_parameters_hash"]),
+                        ActionId=(Int32)dataRow["_action_id"],
+                        SystemEntryPointId=(Int32)dataRow["_system_entry_point_id"],
+                        SourceAnalyzer=GetAnalyzerId((Int32)dataRow["_analyzer_id"]),
+                        ChangedObjectUri=(String)dataRow["_uri"],
+                        ParametersHash=CastValue<Byte[]>(dataRow["_parameters_hash"]),
                         ActionParameters=CalculateAccessRightCategories(technologyId,DeserializeFromJson<ModifyActionParameterData[]>(modificationParameters??analysisParameters)),
                         RequiredModifyActions=modifyActionDependencies.TryGetValue(modifyActionId,out Dictionary<Guid,Guid> value1)?value1:[],
                         SourceModifyActionIds=modifyActionSources.TryGetValue(modifyActionId,out Guid[] value2)?value2:[],
