@@ -477,29 +477,29 @@ namespace welvanix.technologies.storages.mssql.services
             {
                 Dictionary<int, int[]> systemEntryPointClaimMapping = new Dictionary<int, int[]>();
 
-                List<int> _ClaimIds = new List<int>();
-                int _SystemEntryPointId = -1;
+                List<int> claimIds = new List<int>();
+                int previousSystemEntryPointId = -1;
 
                 foreach(DataRow dataRow in dataSet.Tables[0].Rows)
                 {
                     int systemEntryPointId = CastValue<int>(dataRow["_system_entry_point_id"]);
                     // Ids of 0 or below are treated as "no group yet", so a group is only flushed
                     // once a positive id has been seen.
-                    if(_SystemEntryPointId > 0)
+                    if(previousSystemEntryPointId > 0)
                     {
-                        if(_SystemEntryPointId != systemEntryPointId)
+                        if(previousSystemEntryPointId != systemEntryPointId)
                         {
-                            systemEntryPointClaimMapping.Add(_SystemEntryPointId, _ClaimIds.ToArray());
-                            _ClaimIds.Clear();
+                            systemEntryPointClaimMapping.Add(previousSystemEntryPointId, claimIds.ToArray());
+                            claimIds.Clear();
                         }
                     }
 
-                    _SystemEntryPointId = systemEntryPointId;
-                    _ClaimIds.Add(CastValue<int>(dataRow["_claim_id"]));
+                    previousSystemEntryPointId = systemEntryPointId;
+                    claimIds.Add(CastValue<int>(dataRow["_claim_id"]));
                 }
 
                 // Flushes the last group; with no rows this adds key -1 with an empty array.
-                systemEntryPointClaimMapping.Add(_SystemEntryPointId, _ClaimIds.ToArray());
+                systemEntryPointClaimMapping.Add(previousSystemEntryPointId, claimIds.ToArray());
 
                 return systemEntryPointClaimMapping;
             }
