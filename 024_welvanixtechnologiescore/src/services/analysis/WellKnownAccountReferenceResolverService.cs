@@ -157,7 +157,7 @@ namespace welvanix.technologies.core.services.analysis
 
 			// The factory ignores its key and uses claimName; the result is keyed by ClaimId, so
 			// one claim id always maps to the system found for the first name seen.
-			SystemIdsData systemIdsData = claimSystemIds.GetOrAdd(accountReference.ClaimId, claimName2 => getClaimSystemIds(claimName));
+			SystemIdsData systemIdsData = claimSystemIds.GetOrAdd(accountReference.ClaimId, key => getClaimSystemIds(claimName));
 			if (systemIdsData == null)
 			{
 				// A null result would otherwise stay cached and block later attempts for this
@@ -172,13 +172,13 @@ namespace welvanix.technologies.core.services.analysis
 			System.IDisposable impersonation = getClaimImpersonation(accountReference.ClaimId, systemIdsData);
 			try
 			{
-				string claimName2 = welvanix.core.framework.extensions.AccountReferenceExtension.GetClaim(accountReference, base.ServiceManager);
+				string domain = welvanix.core.framework.extensions.AccountReferenceExtension.GetClaim(accountReference, base.ServiceManager);
 
 				System.Security.Principal.NTAccount account;
-				if (string.IsNullOrEmpty(claimName2))
+				if (string.IsNullOrEmpty(domain))
 					account = new System.Security.Principal.NTAccount(accountReference.Id);
 				else
-					account = new System.Security.Principal.NTAccount(claimName2, accountReference.Id);
+					account = new System.Security.Principal.NTAccount(domain, accountReference.Id);
 
 				if (null == account)
 					return null;
@@ -208,7 +208,7 @@ namespace welvanix.technologies.core.services.analysis
 							{
 								// Cached by claim name, so the directory lookup in getClaimSid
 								// runs at most once per name unless it throws.
-								string accountDomainSid = this.claimSids.GetOrAdd(claimName, claimName3 => getClaimSid(accountReference.ClaimId, claimName3));
+								string accountDomainSid = this.claimSids.GetOrAdd(claimName, key => getClaimSid(accountReference.ClaimId, key));
 								if (!string.IsNullOrEmpty(accountDomainSid))
 								{
 									string accountSid = sid.ToString();
@@ -249,8 +249,8 @@ namespace welvanix.technologies.core.services.analysis
 		private WellKnownAccountReferenceResolverService.SystemIdsData getClaimSystemIds(string claimName)
 		{
 			var systemIds = systemStorage.GetSystemIds();
-			var systems = default(SystemData);
-			for (var i = 0; i < systemIds.Length && systems == null; i += 500)
+			var matchingSystem = default(SystemData);
+			for (var i = 0; i < systemIds.Length && matchingSystem == null; i += 500)
 			{
 				var currentSystemIds = new int[System.Math.Min(500, systemIds.Length - i)];
 				System.Array.Copy(systemIds, i, currentSystemIds, 0, currentSystemIds.Length);
@@ -262,18 +262,18 @@ namespace welvanix.technologies.core.services.analysis
 						system.Uri.Equals(claimName, System.StringComparison.OrdinalIgnoreCase) ||
 						system.Uri.StartsWith(claimName + ".", System.StringComparison.OrdinalIgnoreCase))
 					{
-						systems = system;
+						matchingSystem = system;
 						break;
 					}
 				}
 			}
-			if (systems == null)
+			if (matchingSystem == null)
 				return null;
 
-			var systemEntryPoint = this.getClaimSystemEntryPoint(systems.Id);
+			var systemEntryPoint = this.getClaimSystemEntryPoint(matchingSystem.Id);
 			if (systemEntryPoint == null)
 				return null;
-			return new SystemIdsData { SystemId = systems.Id, SystemEntryPointId = systemEntryPoint.Id };
+			return new SystemIdsData { SystemId = matchingSystem.Id, SystemEntryPointId = systemEntryPoint.Id };
 		}
 
 		/// <summary>
