@@ -337,21 +337,14 @@ namespace welvanix.technologies.core.services.analysis
 			var account = claimData?.AccountReferences?.FirstOrDefault(ar => ar.Type == 1);
 			if (account != null)
 				return account.Id;
-			try
+			using (var target = new System.DirectoryServices.DirectoryEntry(string.Concat("WinNT://", claimName, ",Computer")))
 			{
-				using (var target = new System.DirectoryServices.DirectoryEntry(string.Concat("WinNT://", claimName, ",Computer")))
+				foreach (DirectoryEntry entry in target.Children)
 				{
-					foreach (DirectoryEntry entry in target.Children)
-					{
-						var domainSid = new System.Security.Principal.SecurityIdentifier((byte[])entry.InvokeGet("objectSID"), 0).AccountDomainSid.ToString();
-						jc.AddClaimAccountReference(claimId, domainSid.ToAccountReference(1));
-						return domainSid;
-					}
+					var domainSid = new System.Security.Principal.SecurityIdentifier((byte[])entry.InvokeGet("objectSID"), 0).AccountDomainSid.ToString();
+					jc.AddClaimAccountReference(claimId, domainSid.ToAccountReference(1));
+					return domainSid;
 				}
-			}
-			catch
-			{
-				throw;
 			}
 			return null;
 		}
