@@ -140,8 +140,8 @@ namespace welvanix.technologies.core.tasks.modification
                         }
 
                         // Actions that already have a result from a previous run of this task are
-                        // skipped, so a resumed task goes on where it stopped. Only actions that
-                        // reach line 293 count as done.
+                        // skipped, so a resumed task goes on where it stopped. Only actions whose
+                        // results were stored below count as done.
                         if (resultValue.ModifyActionResults.ContainsKey(modifyAction.ModifyActionId) == false)
                         {
                             var technologyConnector = this.technologyConnectorRegistry.GetTechnologyConnector(modifyAction.TechnologyId);
