@@ -268,9 +268,9 @@ namespace welvanix.technologies.core.tasks.modification
                                 {
                                     if (ModifyResultCodes.WarningCodes.Contains(modifyResult.ResultCode))
                                     {
-                                        if (changedObjectWarningMessages.TryGetValue(modifyAction.ChangedObjectUri, out var lssa) == false)
+                                        if (changedObjectWarningMessages.TryGetValue(modifyAction.ChangedObjectUri, out var objectMessages) == false)
                                         {
-                                            lssa = Array.Empty<LanguageStringData>();
+                                            objectMessages = Array.Empty<LanguageStringData>();
                                         }
 
                                         var message = TechnologyLanguageStringResourceService.TechnologyAllModifyWarningFailed.ToLanguageString(
@@ -279,14 +279,14 @@ namespace welvanix.technologies.core.tasks.modification
                                                 modifyResult.NativeErrorMessage,
                                                 modifyResult.NativeErrorCode);
 
-                                        lssa = lssa.Add(message);
-                                        changedObjectWarningMessages[modifyAction.ChangedObjectUri] = lssa;
+                                        objectMessages = objectMessages.Add(message);
+                                        changedObjectWarningMessages[modifyAction.ChangedObjectUri] = objectMessages;
                                     }
                                     else
                                     {
-                                        if (changedObjectErrorMessages.TryGetValue(modifyAction.ChangedObjectUri, out var lssa) == false)
+                                        if (changedObjectErrorMessages.TryGetValue(modifyAction.ChangedObjectUri, out var objectMessages) == false)
                                         {
-                                            lssa = Array.Empty<LanguageStringData>();
+                                            objectMessages = Array.Empty<LanguageStringData>();
                                         }
 
                                         var message = TechnologyLanguageStringResourceService.TechnologyAllModifyErrorFailed.ToLanguageString(
@@ -304,8 +304,8 @@ namespace welvanix.technologies.core.tasks.modification
                                             result.Errors = (result.Errors ?? Array.Empty<LanguageStringData>()).Add(message);
                                         }
 
-                                        lssa = lssa.Add(message);
-                                        changedObjectErrorMessages[modifyAction.ChangedObjectUri] = lssa;
+                                        objectMessages = objectMessages.Add(message);
+                                        changedObjectErrorMessages[modifyAction.ChangedObjectUri] = objectMessages;
 
                                         // A fatal code sets the task state to Failed. The loop
                                         // then stops after this action's results have been stored
