@@ -711,11 +711,11 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
                 {
                     if (registeredDependencies.TryGetValue(modifyActionId, out var dependencies))
                     {
-                        foreach (var depencency in dependencies)
+                        foreach (var dependency in dependencies)
                         {
                             // The producing sequence writes the result variables of the required
                             // action into every variable registered for it.
-                            variableCalculationExpressions[depencency] = $"get(taskResult.PreviousResult.ModifyActionResults, '{modifyActionId}').ResultVariables";
+                            variableCalculationExpressions[dependency] = $"get(taskResult.PreviousResult.ModifyActionResults, '{modifyActionId}').ResultVariables";
                         }
                     }
                 }
