@@ -705,7 +705,7 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
             totalProblemCount += modifyActions.Values.Sum(ma => Math.Max(1, ma.SourceModifyActionIds?.Length ?? 1));
 
             // save task action
-            addTaskActions.Add((tasks, tac, aids) =>
+            addTaskActions.Add((tasks, problemTotal, finalAnalysisIds) =>
             {
                 foreach (var modifyActionId in modifyActionSequence.ModifyActionIds)
                 {
@@ -726,9 +726,9 @@ public sealed class ModificationManagerService : Service, IModificationManager, 
                     PipelineTaskId = modifyPipelineTaskId,
                     ModificationProgressVariableName = $"var_modify_{executionContextId.ToString().Replace("-", string.Empty)}",
                     TotalModifyActionCount = totalActionCount,
-                    TotalProblemCount = tac,
+                    TotalProblemCount = problemTotal,
                     ModificationId = modificationId,
-                    AnalysisIds = aids.ToArray(),
+                    AnalysisIds = finalAnalysisIds.ToArray(),
                     UserCommentId = "@@startResult.PreviousResult.Value.UserCommentId@@",
                     ModifyActionSequenceId = modifyActionSequence.Id,
                     ModifyActionsVariables = modifyActionVariables,
