@@ -33,7 +33,7 @@ namespace welvanix.technologies.core.services.analysis
 				foreach (var accountReference in accountReferences)
 				{
 					// Kept outside the try so the catch can report which key failed.
-					var key = null as string;
+					string key = null;
 					Dictionary<string, AccountReferenceData[]> typedAccountReferences = null;
 					try
 					{
