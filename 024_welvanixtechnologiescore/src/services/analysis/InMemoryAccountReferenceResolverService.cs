@@ -54,7 +54,7 @@ namespace welvanix.technologies.core.services.analysis
 						try
 						{
 							key = $"{accountReference.ClaimId}\\{accountReference.Id}";
-							var typedaccountReferenceList = new List<AccountReferenceData>(accountReferences);
+							var typedAccountReferenceList = new List<AccountReferenceData>(accountReferences);
 							if (typedAccountReferences.TryGetValue(key, out var existingTypedAccountReference))
 							{
 								// An existing entry at least as long as the incoming list is left
@@ -68,13 +68,13 @@ namespace welvanix.technologies.core.services.analysis
 									// list are appended, merging both lists.
 									if (!accountReferences.Any(ar => ar.Id == existingReferenceData.Id && ar.ClaimId == existingReferenceData.ClaimId && ar.Type == existingReferenceData.Type))
 									{
-										typedaccountReferenceList.Add(existingReferenceData);
+										typedAccountReferenceList.Add(existingReferenceData);
 										somethingFound = true;
 									}
 								}
 
 								if (somethingFound)
-									typedAccountReferences[key] = typedaccountReferenceList.ToArray();
+									typedAccountReferences[key] = typedAccountReferenceList.ToArray();
 							}
 							else
 								typedAccountReferences.Add(key, accountReferences);
