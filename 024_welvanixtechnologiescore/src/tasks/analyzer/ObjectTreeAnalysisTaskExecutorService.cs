@@ -37,12 +37,12 @@ namespace welvanix.technologies.core.tasks.analyzer
                 // configuration entry or the indexer throws.
                 var analyzerDepth = analyzerContext.Analyzers.Values.Max(analyzer => analyzer.GetMaxFolderLevel(ServiceManager, parameter.AnalyzerConfiguration[analyzer.AnalyzerId]));
                 // This flag is true only when no analyzer is applicable to the resource, and in
-                // that case the task completes without analysis despite the name.
-                var isApplicable = !analyzerContext.Analyzers.Values.Any(analyzer => analyzer.IsApplicable(ServiceManager, parameter.AnalyzerConfiguration[analyzer.AnalyzerId], parameter.AnalysisResource));
+                // that case the task completes without analysis.
+                var noAnalyzerApplicable = !analyzerContext.Analyzers.Values.Any(analyzer => analyzer.IsApplicable(ServiceManager, parameter.AnalyzerConfiguration[analyzer.AnalyzerId], parameter.AnalysisResource));
                 // The depth is taken relative to the analysis resource; e.g. resource depth 3,
                 // current depth 2, analyzer max 4 gives min(5,4)-3 = 1 level.
                 var maxTreeDepth = Math.Min(resourceDepth, analyzerDepth) - parameter.AnalysisResource.Depth;
-                if (maxTreeDepth <= 0 || isApplicable)
+                if (maxTreeDepth <= 0 || noAnalyzerApplicable)
                 {
                     result.TaskState = TaskStates.Succeeded;
                     return;
