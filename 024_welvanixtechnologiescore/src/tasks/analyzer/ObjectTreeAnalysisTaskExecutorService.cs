@@ -259,10 +259,10 @@ namespace welvanix.technologies.core.tasks.analyzer
             }
         }
 
-        private void analyzeBottomUp(ObjectTreeAnalyzerContext context, IDictionary<string, object> analyzerConfiguration, string[] bottomDownAnalyzerIds, ResourceData resource, ResourceData[] childrenResources, ResourceAnalysisResultData resourceAnalysisResult)
+        private void analyzeBottomUp(ObjectTreeAnalyzerContext context, IDictionary<string, object> analyzerConfiguration, string[] bottomUpAnalyzerIds, ResourceData resource, ResourceData[] childrenResources, ResourceAnalysisResultData resourceAnalysisResult)
         {
-            var analyzers = bottomDownAnalyzerIds?.Length > 0
-                ? bottomDownAnalyzerIds.Select(analyzerId => context.Analyzers[analyzerId]).Cast<IBottomUpObjectTreeAnalyzer>().ToArray()
+            var analyzers = bottomUpAnalyzerIds?.Length > 0
+                ? bottomUpAnalyzerIds.Select(analyzerId => context.Analyzers[analyzerId]).Cast<IBottomUpObjectTreeAnalyzer>().ToArray()
                 : Array.Empty<IBottomUpObjectTreeAnalyzer>();
             if (analyzers.Length != 0)
             {
