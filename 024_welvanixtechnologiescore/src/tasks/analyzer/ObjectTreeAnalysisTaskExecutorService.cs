@@ -157,12 +157,11 @@ namespace welvanix.technologies.core.tasks.analyzer
         }
 
         /// <summary>
-        /// This returns the number of nodes visited, counting this node as 1, in either direction
-        /// despite the variable's name.
+        /// This returns the number of nodes visited, counting this node as 1, in either direction.
         /// </summary>
         private int traverseObjectTree(ObjectTreeAnalyzerContext objectTreeAnalyzerContext, ObjectTreeAnalysisTaskParameter parameter, ObjectTreeAnalysisTaskResult? previousValue, ObjectTreeAnalysisTaskResult resultValue, bool topDownDirection, ObjectTreeData<ResourceData> objectTree)
         {
-            var analyzedTopDownCount = 1;
+            var analyzedCount = 1;
             if (topDownDirection)
             {
                 // Analyze object tree from top (parent) to bottom (children)
@@ -177,7 +176,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     {
                         // Top-down runs the parent before its children so that children can see
                         // the parent's result.
-                        analyzedTopDownCount += traverseObjectTree(objectTreeAnalyzerContext, parameter, null, resultValue, true, childTreeObject);
+                        analyzedCount += traverseObjectTree(objectTreeAnalyzerContext, parameter, null, resultValue, true, childTreeObject);
                     }
                 }
             }
@@ -190,7 +189,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     {
                         // Bottom-up runs children first so that their results are stored before
                         // the parent reads them.
-                        analyzedTopDownCount += traverseObjectTree(objectTreeAnalyzerContext, parameter, null, resultValue, false, childTreeObject);
+                        analyzedCount += traverseObjectTree(objectTreeAnalyzerContext, parameter, null, resultValue, false, childTreeObject);
                     }
                 }
                 var resourceAnalysisResult = analyzeObject(objectTreeAnalyzerContext, parameter, false, objectTree.Parent, objectTree.Object, objectTree.Children?.Select(ot => ot.Object).ToArray() ?? Array.Empty<ResourceData>());
@@ -199,7 +198,7 @@ namespace welvanix.technologies.core.tasks.analyzer
                     objectTreeAnalyzerContext.AddResourceAnalysisResult(resourceAnalysisResult);
                 }
             }
-            return analyzedTopDownCount;
+            return analyzedCount;
         }
 
         private ResourceAnalysisResultData analyzeObject(ObjectTreeAnalyzerContext context, ObjectTreeAnalysisTaskParameter parameter, bool topDownDirection, ResourceData parent, ResourceData resource, ResourceData[] childrenResources)
