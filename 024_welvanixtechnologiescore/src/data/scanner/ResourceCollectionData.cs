@@ -85,8 +85,8 @@ public sealed class ResourceCollectionData
   {
     foreach (var key in accountReferences.Keys.Concat(aces.Keys).Concat(acls.Keys))
       nextId = Math.Max(nextId, key);
-    foreach (var iosr in resources.Values)
-      addedUris[getResourceUriKey(iosr.Resource)] = false;
+    foreach (var indexedResource in resources.Values)
+      addedUris[getResourceUriKey(indexedResource.Resource)] = false;
   }
 
   public int GetApproximatelyByteCount()
@@ -172,12 +172,12 @@ public sealed class ResourceCollectionData
 
   public ResourceData[] GetRootResources()
   {
-    return getResources(resources.Values.Where(iosr => iosr.Resource.ParentResourceId == 0));
+    return getResources(resources.Values.Where(indexedResource => indexedResource.Resource.ParentResourceId == 0));
   }
 
   public ResourceCollectionData GetRootResourceCollection()
   {
-    return getResourceCollection(resources.Values.Where(iosr => iosr.Resource.ParentResourceId == 0));
+    return getResourceCollection(resources.Values.Where(indexedResource => indexedResource.Resource.ParentResourceId == 0));
   }
 
   public ResourceData[] GetResources()
@@ -187,12 +187,12 @@ public sealed class ResourceCollectionData
 
   public ResourceData[] GetResources(int[] resourceIds)
   {
-    return getResources(resources.Values.Where(iosr => resourceIds.Contains(iosr.Resource.ResourceId)));
+    return getResources(resources.Values.Where(indexedResource => resourceIds.Contains(indexedResource.Resource.ResourceId)));
   }
 
   public ResourceCollectionData GetResourceCollection(int[] resourceIds)
   {
-    return getResourceCollection(resources.Values.Where(iosr => resourceIds.Contains(iosr.Resource.ResourceId)));
+    return getResourceCollection(resources.Values.Where(indexedResource => resourceIds.Contains(indexedResource.Resource.ResourceId)));
   }
 
   public ResourceData[] GetDirectChildrenResources(int parentResourceId, bool includeDocuments)
@@ -594,12 +594,12 @@ public sealed class ResourceCollectionData
   {
     // Add all resources and ACL to this collection.
     HashSet<int> existingResourceIds = [];
-    foreach (var iosr in other.resources.Values)
+    foreach (var indexedResource in other.resources.Values)
     {
       var added = false;
       // Resources whose entry point and URI are already present are skipped, and their IDs are
       // left out of existingResourceIds.
-      addedUris.GetOrAdd(getResourceUriKey(iosr.Resource), uri =>
+      addedUris.GetOrAdd(getResourceUriKey(indexedResource.Resource), uri =>
       {
         added = true;
         return false;
@@ -607,15 +607,15 @@ public sealed class ResourceCollectionData
 
       if (added)
       {
-        existingResourceIds.Add(iosr.Resource.ResourceId);
+        existingResourceIds.Add(indexedResource.Resource.ResourceId);
         // Resources keep their ResourceId, since parent and child links refer to it; only the ACL
         // ID is remapped. The entry is reused when that ID does not change.
-        resources[iosr.Resource.ResourceId] = iosr.AclId == idMapping[iosr.AclId]
-          ? iosr
+        resources[indexedResource.Resource.ResourceId] = indexedResource.AclId == idMapping[indexedResource.AclId]
+          ? indexedResource
           : new IndexedResourceData
           {
-            AclId = idMapping[iosr.AclId],
-            Resource = iosr.Resource
+            AclId = idMapping[indexedResource.AclId],
+            Resource = indexedResource.Resource
           };
       }
     }
@@ -650,21 +650,21 @@ public sealed class ResourceCollectionData
     // The new collection shares the indexed objects of this one instead of copying them, and keeps
     // their IDs.
     var newCollection = new ResourceCollectionData(false);
-    foreach (var iosr in indexedResources)
+    foreach (var indexedResource in indexedResources)
     {
-      neededAclIds.Add(iosr.AclId);
+      neededAclIds.Add(indexedResource.AclId);
 
       // Adopt the indexed resource object.
-      newCollection.resources[iosr.Resource.ResourceId] = iosr;
-      newCollection.addedUris[getResourceUriKey(iosr.Resource)] = false;
+      newCollection.resources[indexedResource.Resource.ResourceId] = indexedResource;
+      newCollection.addedUris[getResourceUriKey(indexedResource.Resource)] = false;
 
       // Add the resource children if applicable.
-      if (iosr.Resource.ParentResourceId <= 0)
+      if (indexedResource.Resource.ParentResourceId <= 0)
         continue;
 
       var children = newCollection.resourceChildrenIds.GetOrAdd(
-        iosr.Resource.ParentResourceId, id => []);
-      children.Add(iosr.Resource.ResourceId);
+        indexedResource.Resource.ParentResourceId, id => []);
+      children.Add(indexedResource.Resource.ResourceId);
     }
 
     foreach (var id in neededAclIds)
@@ -853,20 +853,20 @@ public sealed class ResourceCollectionData
     if (!resourceChildrenIds.TryGetValue(parentResourceId, out var childrenIds))
       return childrenResources;
 
-    foreach (var iosr in childrenIds.Select(childId => resources[childId]))
+    foreach (var indexedResource in childrenIds.Select(childId => resources[childId]))
     {
       // Check if it's a folder or a document.
-      if (includeFolder && ObjectTypes.IsTypeOf(iosr.Resource.ObjectType, 0x40000000))
+      if (includeFolder && ObjectTypes.IsTypeOf(indexedResource.Resource.ObjectType, 0x40000000))
       {
-        childrenResources.Add(iosr);
+        childrenResources.Add(indexedResource);
         // A depth of 0 or 1 returns direct children only; each level lowers depth by one. Example:
         // depth 3 goes down to great-grandchildren.
         if (depth > 1)
-          childrenResources.AddRange(getChildrenResources(iosr.Resource.ResourceId, depth - 1, true,
+          childrenResources.AddRange(getChildrenResources(indexedResource.Resource.ResourceId, depth - 1, true,
             includeDocuments));
       }
-      else if (includeDocuments && ObjectTypes.IsTypeOf(iosr.Resource.ObjectType, 0x20000000))
-        childrenResources.Add(iosr);
+      else if (includeDocuments && ObjectTypes.IsTypeOf(indexedResource.Resource.ObjectType, 0x20000000))
+        childrenResources.Add(indexedResource);
     }
 
     return childrenResources;
