@@ -712,24 +712,24 @@ public sealed class ResourceCollectionData
 
       // ACE and account reference IDs are gathered from the chosen ACLs, so only entries those
       // resources use are copied.
-      var iae = aces[id];
+      var indexedAce = aces[id];
       if (!readOnly)
       {
-        if (!newCollection.hashAceIds.TryGetValue(iae.Hash, out var existingIds))
+        if (!newCollection.hashAceIds.TryGetValue(indexedAce.Hash, out var existingIds))
         {
           existingIds = [];
-          newCollection.hashAceIds[iae.Hash] = existingIds;
+          newCollection.hashAceIds[indexedAce.Hash] = existingIds;
         }
 
         existingIds.Add(id);
       }
 
       // Add the ACE to the collection.
-      newCollection.aces[id] = iae;
+      newCollection.aces[id] = indexedAce;
 
       // Add the account reference that is owned by the ACE to the
       // necessary account reference IDs.
-      neededAccountReferenceIds.Add(iae.AccountReferenceId);
+      neededAccountReferenceIds.Add(indexedAce.AccountReferenceId);
     }
 
     // Search for all account references.
@@ -828,18 +828,18 @@ public sealed class ResourceCollectionData
 
   private AccessControlListEntryData getAccessControlListEntry(int aceId)
   {
-    var iad = aces[aceId];
+    var indexedAce = aces[aceId];
     return new AccessControlListEntryData
     {
-      AccountReference = accountReferences[iad.AccountReferenceId],
-      AccessRightCategoryId = iad.Ace.AccessRightCategoryId,
-      Rights = iad.Ace.Rights,
-      AccessMask = iad.Ace.AccessMask,
-      AccessType = iad.Ace.AccessType,
-      Purpose = iad.Ace.Purpose,
-      IsInherited = iad.Ace.IsInherited,
-      HierarchyFlags = iad.Ace.HierarchyFlags,
-      ExtendedProperties = iad.Ace.ExtendedProperties
+      AccountReference = accountReferences[indexedAce.AccountReferenceId],
+      AccessRightCategoryId = indexedAce.Ace.AccessRightCategoryId,
+      Rights = indexedAce.Ace.Rights,
+      AccessMask = indexedAce.Ace.AccessMask,
+      AccessType = indexedAce.Ace.AccessType,
+      Purpose = indexedAce.Ace.Purpose,
+      IsInherited = indexedAce.Ace.IsInherited,
+      HierarchyFlags = indexedAce.Ace.HierarchyFlags,
+      ExtendedProperties = indexedAce.Ace.ExtendedProperties
     };
   }
 
