@@ -678,14 +678,14 @@ public sealed class ResourceCollectionData
         continue;
 
       // Get the indexed ACL data object.
-      var iad = acls[id];
+      var indexedAcl = acls[id];
 
       // When this collection is read-only, the new collection gets no hash buckets for copied
       // items, so later additions to it are not matched against them.
       if (!readOnly)
       {
         // Add the current ACL ID to the hash IDs map.
-        var hash = iad.AclJson.GetHashCode();
+        var hash = indexedAcl.AclJson.GetHashCode();
         if (!newCollection.hashAclIds.TryGetValue(hash, out var existingIds))
         {
           existingIds = [];
@@ -696,12 +696,12 @@ public sealed class ResourceCollectionData
       }
 
       // Register the ACL data for the current ID.
-      newCollection.acls[id] = iad;
+      newCollection.acls[id] = indexedAcl;
 
       // Add the account reference [owner] and all ACE IDs if available.
-      neededAccountReferenceIds.Add(iad.OwnerId);
-      if (iad.AceIds != null)
-        foreach (var aceId in iad.AceIds)
+      neededAccountReferenceIds.Add(indexedAcl.OwnerId);
+      if (indexedAcl.AceIds != null)
+        foreach (var aceId in indexedAcl.AceIds)
           neededAceIds.Add(aceId);
     }
 
@@ -813,16 +813,16 @@ public sealed class ResourceCollectionData
     if (aclId == 0)
       return null;
 
-    acls.TryGetValue(aclId, out var iad);
+    acls.TryGetValue(aclId, out var indexedAcl);
     // An unknown ID still yields an object: IsProtected defaults to true, TechnologyId to 0, with
     // no owner and no ACEs.
     return new AccessControlListData
     {
-      TechnologyId = iad?.Acl?.TechnologyId ?? 0,
-      IsProtected = iad?.Acl?.IsProtected ?? true,
-      ExtendedProperties = iad?.Acl?.ExtendedProperties,
-      OwnerAccountReference = iad != null ? accountReferences[iad.OwnerId] : null,
-      Aces = iad?.AceIds?.Select(getAccessControlListEntry).ToArray()
+      TechnologyId = indexedAcl?.Acl?.TechnologyId ?? 0,
+      IsProtected = indexedAcl?.Acl?.IsProtected ?? true,
+      ExtendedProperties = indexedAcl?.Acl?.ExtendedProperties,
+      OwnerAccountReference = indexedAcl != null ? accountReferences[indexedAcl.OwnerId] : null,
+      Aces = indexedAcl?.AceIds?.Select(getAccessControlListEntry).ToArray()
     };
   }
 
