@@ -71,16 +71,16 @@ namespace welvanix.technologies.core.services.claims
         /// </summary>
         private void collectAllRoutingParameterSets()
         {
-            var rps = new List<object[]>();
-            foreach (var trc in technologyResourceConfigs.Values)
+            var routingParameterSets = new List<object[]>();
+            foreach (var technologyResourceConfig in technologyResourceConfigs.Values)
             {
-                var trcrps = trc.RoutingParameterSets;
-                if (trcrps != null && trcrps.Length > 0)
+                var configRoutingParameterSets = technologyResourceConfig.RoutingParameterSets;
+                if (configRoutingParameterSets != null && configRoutingParameterSets.Length > 0)
                 {
-                    rps.AddRange(trcrps);
+                    routingParameterSets.AddRange(configRoutingParameterSets);
                 }
             }
-            RoutingParameterSets = rps.ToArray();
+            RoutingParameterSets = routingParameterSets.ToArray();
         }
     }
 }
