@@ -208,11 +208,11 @@ namespace welvanix.core.configuration.ui.viewModels
 
             // Only the first non-null value is shown, in dictionary enumeration order; further
             // failures are not displayed.
-            var clsd = ConfigurationTestResults?.Select(kvp => kvp.Value).FirstOrDefault(v => v != null);
+            var firstFailure = ConfigurationTestResults?.Select(kvp => kvp.Value).FirstOrDefault(v => v != null);
 
-            if (clsd != null)
+            if (firstFailure != null)
             {
-                return new StatusMessage(Convert.ToInt32(LogLevel.Error), clsd);
+                return new StatusMessage(Convert.ToInt32(LogLevel.Error), firstFailure);
             }
 
             return null;
