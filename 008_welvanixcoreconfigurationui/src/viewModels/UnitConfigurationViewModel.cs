@@ -270,11 +270,11 @@ namespace welvanix.core.configuration.ui.viewModels
 
             // The scheduler is captured here, on the calling thread, so the completion runs back
             // on the UI thread where the dependency properties may be set.
-            var thnt = TaskScheduler.FromCurrentSynchronizationContext();
+            var uiScheduler = TaskScheduler.FromCurrentSynchronizationContext();
 
             System.Threading.Tasks.Task.Factory
                 .StartNew(CheckConfigurationStateAsync)
-                .ContinueWith(CheckConfigurationStateComplete, thnt);
+                .ContinueWith(CheckConfigurationStateComplete, uiScheduler);
         }
 
         /// <summary>
