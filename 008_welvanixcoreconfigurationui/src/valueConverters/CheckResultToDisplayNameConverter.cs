@@ -20,12 +20,12 @@ namespace welvanix.core.configuration.ui.valueConverters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Without the first converter the second still runs, but receives null.
-            var lsd = DictionaryValueConverter != null
+            var languageStringData = DictionaryValueConverter != null
                 ? DictionaryValueConverter.Convert(value, targetType, parameter, culture)
                 : null;
 
             // Without the second converter the result is null, not the raw value.
-            return LanguageStringDataToDisplayNameConverter?.Convert(lsd, targetType, parameter, culture);
+            return LanguageStringDataToDisplayNameConverter?.Convert(languageStringData, targetType, parameter, culture);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
