@@ -455,7 +455,7 @@ public sealed class IisConfigurationService
         // Update certificates parameter description since it contains available certificates in a readable format.
         //
 
-        if (Parameters[CertificateParameterName] != null!)
+        if (Parameters[CertificateParameterName] != null)
         {
             Parameters[CertificateParameterName].Description = "Certificate withs which the IIS CARO AppPool and Suite is bound.\n\n{0}".ToLanguageString(
                 getCertificateOptionsString());
