@@ -68,10 +68,10 @@ namespace welvanix.core.framework.services.logging
       // Property access also comes through as a method call; any other message kind is rejected.
       if (methodInfo == (MethodInfo) null)
         throw new InvalidOperationException("Only method calls accepted");
-      bool flag = this.interfaceMethods.Contains(methodInfo);
-      string str = (string) null;
+      bool isFeatureMethod = this.interfaceMethods.Contains(methodInfo);
+      string callText = (string) null;
       Stopwatch stopwatch = (Stopwatch) null;
-      if (flag)
+      if (isFeatureMethod)
       {
         StringBuilder stringBuilder = new StringBuilder();
         for (int index = 0; index < methodCallMessage.InArgCount; ++index)
@@ -82,8 +82,8 @@ namespace welvanix.core.framework.services.logging
           // costly or throw before the target is invoked.
           stringBuilder.Append(methodInfo.GetParameters()[index].Name + " = " + JsonConvert.SerializeObject(methodCallMessage.InArgs[index]));
         }
-        str = string.Format("{0}({1})", (object) methodCallMessage.MethodName, (object) stringBuilder);
-        this.Logging?.Debug(this.sourceName, "CALL-BEGIN " + str);
+        callText = string.Format("{0}({1})", (object) methodCallMessage.MethodName, (object) stringBuilder);
+        this.Logging?.Debug(this.sourceName, "CALL-BEGIN " + callText);
         stopwatch = new Stopwatch();
         stopwatch.Start();
       }
@@ -91,25 +91,25 @@ namespace welvanix.core.framework.services.logging
       {
         // Invoked via reflection, so an exception from the target arrives wrapped in
         // TargetInvocationException; the inner exception is logged and returned instead.
-        object obj = methodInfo.Invoke((object) this.instance, methodCallMessage.InArgs);
-        if (flag)
+        object result = methodInfo.Invoke((object) this.instance, methodCallMessage.InArgs);
+        if (isFeatureMethod)
         {
           stopwatch.Stop();
           if (methodInfo.ReturnType != typeof (void))
-            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> {1} ({2})", (object) str, (object) JsonConvert.SerializeObject(obj), (object) stopwatch.Elapsed));
+            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> {1} ({2})", (object) callText, (object) JsonConvert.SerializeObject(result), (object) stopwatch.Elapsed));
           else
-            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} ({1})", (object) str, (object) stopwatch.Elapsed));
+            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} ({1})", (object) callText, (object) stopwatch.Elapsed));
         }
         // Out and ref values are not copied back; only the return value reaches the caller.
-        return (IMessage) new ReturnMessage(obj, (object[]) null, 0, methodCallMessage.LogicalCallContext, methodCallMessage);
+        return (IMessage) new ReturnMessage(result, (object[]) null, 0, methodCallMessage.LogicalCallContext, methodCallMessage);
       }
       catch (Exception ex)
       {
         Exception actual = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-        if (flag)
+        if (isFeatureMethod)
         {
           stopwatch.Stop();
-          this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> Exception: {1} ({2})", (object) str, (object) actual.Message, (object) stopwatch.Elapsed));
+          this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> Exception: {1} ({2})", (object) callText, (object) actual.Message, (object) stopwatch.Elapsed));
         }
         // The exception is handed back through the proxy and rethrown to the caller rather than
         // swallowed.
