@@ -66,11 +66,11 @@ namespace welvanix.core.framework.services.logging
       IMethodCallMessage methodCallMessage = msg as IMethodCallMessage;
       MethodInfo methodInfo = methodCallMessage?.MethodBase as MethodInfo;
       // Property access also comes through as a method call; any other message kind is rejected.
-      if (methodInfo == (MethodInfo) null)
+      if (methodInfo == null)
         throw new InvalidOperationException("Only method calls accepted");
       bool isFeatureMethod = this.interfaceMethods.Contains(methodInfo);
-      string callText = (string) null;
-      Stopwatch stopwatch = (Stopwatch) null;
+      string callText = null;
+      Stopwatch stopwatch = null;
       if (isFeatureMethod)
       {
         StringBuilder stringBuilder = new StringBuilder();
@@ -82,7 +82,7 @@ namespace welvanix.core.framework.services.logging
           // costly or throw before the target is invoked.
           stringBuilder.Append(methodInfo.GetParameters()[index].Name + " = " + JsonConvert.SerializeObject(methodCallMessage.InArgs[index]));
         }
-        callText = string.Format("{0}({1})", (object) methodCallMessage.MethodName, (object) stringBuilder);
+        callText = string.Format("{0}({1})", methodCallMessage.MethodName, stringBuilder);
         this.Logging?.Debug(this.sourceName, "CALL-BEGIN " + callText);
         stopwatch = new Stopwatch();
         stopwatch.Start();
@@ -91,17 +91,17 @@ namespace welvanix.core.framework.services.logging
       {
         // Invoked via reflection, so an exception from the target arrives wrapped in
         // TargetInvocationException; the inner exception is logged and returned instead.
-        object result = methodInfo.Invoke((object) this.instance, methodCallMessage.InArgs);
+        object result = methodInfo.Invoke(this.instance, methodCallMessage.InArgs);
         if (isFeatureMethod)
         {
           stopwatch.Stop();
           if (methodInfo.ReturnType != typeof (void))
-            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> {1} ({2})", (object) callText, (object) JsonConvert.SerializeObject(result), (object) stopwatch.Elapsed));
+            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> {1} ({2})", callText, JsonConvert.SerializeObject(result), stopwatch.Elapsed));
           else
-            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} ({1})", (object) callText, (object) stopwatch.Elapsed));
+            this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} ({1})", callText, stopwatch.Elapsed));
         }
         // Out and ref values are not copied back; only the return value reaches the caller.
-        return (IMessage) new ReturnMessage(result, (object[]) null, 0, methodCallMessage.LogicalCallContext, methodCallMessage);
+        return new ReturnMessage(result, null, 0, methodCallMessage.LogicalCallContext, methodCallMessage);
       }
       catch (Exception ex)
       {
@@ -109,11 +109,11 @@ namespace welvanix.core.framework.services.logging
         if (isFeatureMethod)
         {
           stopwatch.Stop();
-          this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> Exception: {1} ({2})", (object) callText, (object) actual.Message, (object) stopwatch.Elapsed));
+          this.Logging?.Debug(this.sourceName, string.Format("CALL-END {0} -> Exception: {1} ({2})", callText, actual.Message, stopwatch.Elapsed));
         }
         // The exception is handed back through the proxy and rethrown to the caller rather than
         // swallowed.
-        return (IMessage) new ReturnMessage(actual, methodCallMessage);
+        return new ReturnMessage(actual, methodCallMessage);
       }
     }
   }
