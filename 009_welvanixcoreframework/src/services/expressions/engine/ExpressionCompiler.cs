@@ -272,7 +272,7 @@ namespace welvanix.core.framework.services.expressions.engine
             Expression expression = null;
 
             var token = popNextToken();
-            var opsepToken = token;
+            var openingToken = token;
 
             switch (token.TokenType)
             {
@@ -286,7 +286,7 @@ namespace welvanix.core.framework.services.expressions.engine
                         throw new ExpressionCompilerException("closing bracket expected: " + token, expressionText, token.TokenPosition);
                     }
 
-                    expression = new BracketExpression(opsepToken.TokenPosition, closingBracketToken.TokenPosition, expression);
+                    expression = new BracketExpression(openingToken.TokenPosition, closingBracketToken.TokenPosition, expression);
                     endExpressionContext();
                     break;
 
@@ -312,7 +312,7 @@ namespace welvanix.core.framework.services.expressions.engine
                     }
 
                     // The end is one past ']'.
-                    expression = new ValueListExpression(opsepToken.TokenPosition, token.TokenPosition + 1, items.ToArray());
+                    expression = new ValueListExpression(openingToken.TokenPosition, token.TokenPosition + 1, items.ToArray());
                     endExpressionContext();
                     break;
 
@@ -325,7 +325,7 @@ namespace welvanix.core.framework.services.expressions.engine
                         throw new ExpressionCompilerException("closing expression expected: " + token, expressionText, token.TokenPosition);
                     }
 
-                    expression = new ExpressionExpression(opsepToken.TokenPosition, token.TokenPosition, innerExpression);
+                    expression = new ExpressionExpression(openingToken.TokenPosition, token.TokenPosition, innerExpression);
                     endExpressionContext();
                     break;
 
