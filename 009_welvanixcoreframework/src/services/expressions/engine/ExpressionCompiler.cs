@@ -237,9 +237,9 @@ namespace welvanix.core.framework.services.expressions.engine
             // * c" the + stays pending.
             while (CurrentBinaryOperatorConfiguration != null && CurrentBinaryOperatorConfiguration.Priority >= currentBinaryOperatorConfiguration.Priority)
             {
-                var tmpExpression = firstOperandExpression;
+                var secondOperandExpression = firstOperandExpression;
                 firstOperandExpression = operands.Peek().Pop();
-                firstOperandExpression = CurrentBinaryOperatorConfiguration.Create(expressionText, firstOperandExpression.StartPosition, tmpExpression.EndPosition, firstOperandExpression, tmpExpression);
+                firstOperandExpression = CurrentBinaryOperatorConfiguration.Create(expressionText, firstOperandExpression.StartPosition, secondOperandExpression.EndPosition, firstOperandExpression, secondOperandExpression);
                 operators.Peek().Pop();
             }
 
@@ -254,9 +254,9 @@ namespace welvanix.core.framework.services.expressions.engine
             // may already be empty if a weaker operator further right folded it.
             if (CurrentBinaryOperatorConfiguration != null)
             {
-                var tmpExpression = expression;
+                var secondOperandExpression = expression;
                 firstOperandExpression = operands.Peek().Pop();
-                expression = CurrentBinaryOperatorConfiguration.Create(expressionText, firstOperandExpression.StartPosition, tmpExpression.EndPosition, firstOperandExpression, tmpExpression);
+                expression = CurrentBinaryOperatorConfiguration.Create(expressionText, firstOperandExpression.StartPosition, secondOperandExpression.EndPosition, firstOperandExpression, secondOperandExpression);
                 operators.Peek().Pop();
             }
 
