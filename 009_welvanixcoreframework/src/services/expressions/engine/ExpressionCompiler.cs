@@ -383,79 +383,79 @@ namespace welvanix.core.framework.services.expressions.engine
         /// </summary>
         private Expression compileValueExpression(ExpressionToken nextExpressionToken)
         {
-            var stringRepresentaion = nextExpressionToken.TokenText;
+            var stringRepresentation = nextExpressionToken.TokenText;
 
             // check for string
-            if (stringRepresentaion.Length > 1 && stringRepresentaion.StartsWith("\"", StringComparison.Ordinal) && stringRepresentaion.EndsWith("\"", StringComparison.Ordinal))
+            if (stringRepresentation.Length > 1 && stringRepresentation.StartsWith("\"", StringComparison.Ordinal) && stringRepresentation.EndsWith("\"", StringComparison.Ordinal))
             {
                 // Quotes are stripped without unescaping. A lone '"' is not a string, since the
                 // length must exceed 1.
-                return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, stringRepresentaion.Substring(1, stringRepresentaion.Length - 2));
+                return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, stringRepresentation.Substring(1, stringRepresentation.Length - 2));
             }
 
             // check for boolean
-            if (bool.TryParse(stringRepresentaion, out var boolValue))
+            if (bool.TryParse(stringRepresentation, out var boolValue))
             {
                 // bool.TryParse ignores case, so "TRUE" is a bool.
                 return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, boolValue);
             }
 
             // Check whether the string representation is of a non decimal base as defined by: https://en.wikipedia.org/wiki/Numeral_system#Positional_systems_in_detail
-            if (stringRepresentaion.Length > 2 && stringRepresentaion[0] == '0' && ExpressionCharSets.NumberFormatCharacterSet.Contains(stringRepresentaion[1]))
+            if (stringRepresentation.Length > 2 && stringRepresentation[0] == '0' && ExpressionCharSets.NumberFormatCharacterSet.Contains(stringRepresentation[1]))
             {
                 // "0x1F" becomes "31" and then goes through the checks below. Convert.ToInt64
                 // throws FormatException or OverflowException for bad digits, and these are not
                 // wrapped. Sixteen hex digits read as two's complement: "0xFFFFFFFFFFFFFFFF" gives
                 // "-1", which ends up a long.
-                switch (stringRepresentaion[1])
+                switch (stringRepresentation[1])
                 {
                     case 'x':
-                        stringRepresentaion = Convert.ToInt64(stringRepresentaion.Substring(2), 16).ToString("0");
+                        stringRepresentation = Convert.ToInt64(stringRepresentation.Substring(2), 16).ToString("0");
                         break;
 
                     case 'b':
-                        stringRepresentaion = Convert.ToInt64(stringRepresentaion.Substring(2), 2).ToString("0");
+                        stringRepresentation = Convert.ToInt64(stringRepresentation.Substring(2), 2).ToString("0");
                         break;
 
                     case 'o':
-                        stringRepresentaion = Convert.ToInt64(stringRepresentaion.Substring(2), 8).ToString("0");
+                        stringRepresentation = Convert.ToInt64(stringRepresentation.Substring(2), 8).ToString("0");
                         break;
 
                     case 'd':
-                        stringRepresentaion = Convert.ToInt64(stringRepresentaion.Substring(2), 10).ToString("0");
+                        stringRepresentation = Convert.ToInt64(stringRepresentation.Substring(2), 10).ToString("0");
                         break;
                 }
             }
 
             // Eighteen or more plain digits become BigInteger even when they fit a long, e.g.
             // "123456789012345678". A sign keeps text out of this branch.
-            if (stringRepresentaion.Length >= 18 && stringRepresentaion.All(char.IsDigit))
+            if (stringRepresentation.Length >= 18 && stringRepresentation.All(char.IsDigit))
             {
-                if (BigInteger.TryParse(stringRepresentaion, out var bigIntegerValue))
+                if (BigInteger.TryParse(stringRepresentation, out var bigIntegerValue))
                 {
                     return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, bigIntegerValue);
                 }
             }
 
             // check for integer
-            if (int.TryParse(stringRepresentaion, out var intValue))
+            if (int.TryParse(stringRepresentation, out var intValue))
             {
                 // An int is produced only for 0 to int.MaxValue. A negative value falls through to
                 // long, so "42" is an int, while "-42" and "3000000000" are longs.
-                if (long.TryParse(stringRepresentaion, out var longValue) && (longValue & unchecked((long)0xffffffff00000000L)) == 0)
+                if (long.TryParse(stringRepresentation, out var longValue) && (longValue & unchecked((long)0xffffffff00000000L)) == 0)
                 {
                     return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, intValue);
                 }
             }
 
             // check for long
-            if (long.TryParse(stringRepresentaion, out var longValue2))
+            if (long.TryParse(stringRepresentation, out var longValue2))
             {
                 return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, longValue2);
             }
 
             // check for double 
-            if (double.TryParse(stringRepresentaion, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var doubleValue))
+            if (double.TryParse(stringRepresentation, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var doubleValue))
             {
                 // Invariant culture and AllowDecimalPoint only: "1.5" parses, while a sign,
                 // exponent or thousands separator ends in the illegal value error.
