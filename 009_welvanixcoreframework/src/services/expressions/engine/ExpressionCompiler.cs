@@ -442,16 +442,16 @@ namespace welvanix.core.framework.services.expressions.engine
             {
                 // An int is produced only for 0 to int.MaxValue. A negative value falls through to
                 // long, so "42" is an int, while "-42" and "3000000000" are longs.
-                if (long.TryParse(stringRepresentation, out var longValue) && (longValue & unchecked((long)0xffffffff00000000L)) == 0)
+                if (long.TryParse(stringRepresentation, out var widenedValue) && (widenedValue & unchecked((long)0xffffffff00000000L)) == 0)
                 {
                     return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, intValue);
                 }
             }
 
             // check for long
-            if (long.TryParse(stringRepresentation, out var longValue2))
+            if (long.TryParse(stringRepresentation, out var longValue))
             {
-                return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, longValue2);
+                return new ValueExpression(nextExpressionToken.TokenPosition, nextExpressionToken.TokenPosition + nextExpressionToken.TokenText.Length, longValue);
             }
 
             // check for double 
