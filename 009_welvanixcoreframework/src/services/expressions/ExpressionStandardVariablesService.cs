@@ -143,9 +143,9 @@ namespace welvanix.core.framework.services.expressions
             bool hasExistingValue,
             Newtonsoft.Json.JsonSerializer serializer)
         {
-            var expando = new DynamicExpressionObject();
+            var dynamicObject = new DynamicExpressionObject();
 
-            expando.MemberValues.Clear();
+            dynamicObject.MemberValues.Clear();
 
             var startDepth = reader.Depth;
             while (reader.Read())
@@ -155,10 +155,10 @@ namespace welvanix.core.framework.services.expressions
 
                 // Every token is stored under its full JSON path with its raw value, so nested
                 // content is flattened rather than rebuilt as child objects.
-                expando.MemberValues[reader.Path] = reader.Value;
+                dynamicObject.MemberValues[reader.Path] = reader.Value;
             }
 
-            return expando;
+            return dynamicObject;
         }
     }
 }
