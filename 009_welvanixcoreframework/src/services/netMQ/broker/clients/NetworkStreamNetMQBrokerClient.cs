@@ -221,15 +221,13 @@ namespace welvanix.core.framework.services.netMQ.broker.clients
                     broker.QueueUnbind(this, (long)parameters[0], (string)parameters[1], (string)parameters[2], ((JArray)parameters[3])?.ToObject<string[]>());
                 },
                 // CALL 22: SUBSCRIBE TO QUEUE
-                // parameters: Method call count, Queue name, Consumer parameters
+                // parameters: Method call count, Queue name, Client subscriber ID, Exclusive flag
                 [22] = (parameters) =>
                 {
-                    // Reads four parameters although the comment above lists fewer; the client
-                    // must send them in this order.
                     broker.QueueSubscribe(this, (long)parameters[0], (string)parameters[1], Convert.ToInt32(parameters[2]), (bool)parameters[3]);
                 },
                 // CALL 23: UNSUBSCRIBE FROM QUEUE
-                // parameters: Method call count, Queue name
+                // parameters: Method call count, Queue name, Client subscriber ID
                 [23] = (parameters) =>
                 {
                     broker.QueueUnsubscribe(this, (long)parameters[0], (string)parameters[1], Convert.ToInt32(parameters[2]));
