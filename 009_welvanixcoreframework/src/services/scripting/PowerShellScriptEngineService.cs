@@ -19,11 +19,11 @@ namespace welvanix.core.framework.services.scripting
 
         private readonly HashSet<string> trustedAddresses = new(StringComparer.OrdinalIgnoreCase);
 
-        private ServiceManager? serviceManagerIntern = null;
+        private ServiceManager? sessionServiceManager = null;
 
         public override IScriptExecutionSession CreateSession(ServiceManager serviceManager, string userName, System.Security.SecureString password, string host)
         {
-            this.serviceManagerIntern = serviceManager;
+            this.sessionServiceManager = serviceManager;
             serviceManager.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession for User: " + userName + " on " + host);
             host = host ?? "localhost";
 
@@ -56,32 +56,32 @@ namespace welvanix.core.framework.services.scripting
         {
             lock (enabledHosts)
             {
-                serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 1 " + string.Join(";", hostNames));
+                sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 1 " + string.Join(";", hostNames));
                 hostNames = hostNames.Where(hostName => enabledHosts.Add(hostName)).ToArray();
-                serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 2 " + string.Join(";", hostNames));
+                sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 2 " + string.Join(";", hostNames));
                 if (hostNames.Length > 0)
                 {
-                    serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 3 " + string.Join(";", hostNames));
+                    sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 3 " + string.Join(";", hostNames));
                     var ipAddresses = hostNames.Aggregate(new List<IPAddress>(), (list, hostName) =>
                     {
                         list.AddRange(Dns.GetHostAddresses(hostName));
                         return list;
                     }).ToHashSet();
-                    serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 4 " + string.Join(";", hostNames));
+                    sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 4 " + string.Join(";", hostNames));
                     using (PowerShell powerShell = PowerShell.Create())
                     {
-                        serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 5 " + string.Join(";", hostNames));
+                        sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 5 " + string.Join(";", hostNames));
                         powerShell.Runspace = runspace;
-                        serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 6 " + string.Join(";", hostNames));
+                        sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 6 " + string.Join(";", hostNames));
                         trustedAddresses.UnionWith(ipAddresses.Select(ipAddress => ipAddress.ToString()));
                         powerShell.AddScript(string.Format("WinRM set winrm/config/client '@{{TrustedHosts=\"{0}\"}}'", string.Join(",", trustedAddresses)));
-                        serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 7 " + string.Join(";", hostNames));
+                        sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 7 " + string.Join(";", hostNames));
                         powerShell.Invoke();
-                        serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 8 " + string.Join(";", hostNames));
+                        sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost 8 " + string.Join(";", hostNames));
 
                     }
                 }
-                serviceManagerIntern?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost last " + string.Join(";", hostNames));
+                sessionServiceManager?.GetFeature<ILogger>()?.Info("ScriptExecutionSession", "CreateSession enableHost last " + string.Join(";", hostNames));
             }
         }
     }
