@@ -374,7 +374,7 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 
 			if (checkForMarkTasksAsAlive)
 			{
-				var idsToCancel = this.taskConfigurationStorage.MarkTasksAsAlive(currentTaskConfigurationIds)
+				var aliveIds = this.taskConfigurationStorage.MarkTasksAsAlive(currentTaskConfigurationIds)
 					.ToHashSet();
 				lock (this.access)
 				{
@@ -389,7 +389,7 @@ namespace welvanix.core.framework.services.tasks.taskEngine
 						{
 							// Any id the storage did not return is treated as no longer alive and
 							// is canceled.
-							if (!idsToCancel.Contains(this.taskConfigurations?[index].Id ?? -1L))
+							if (!aliveIds.Contains(this.taskConfigurations?[index].Id ?? -1L))
 							{
 								this.canceledTaskConfigurationIndexes.Add(index);
 								if (index == this.currentTaskConfigurationIndex)
