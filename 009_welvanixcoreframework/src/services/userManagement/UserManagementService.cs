@@ -238,8 +238,8 @@ namespace welvanix.core.framework.services.userManagement
             }
 
             var welvanixRoleIds = new List<int>();
-            WelvanixAccountData anAccount;
-            welvanixRoleIds.AddRange(getAccountRoleIds(userName, out anAccount));
+            WelvanixAccountData userAccount;
+            welvanixRoleIds.AddRange(getAccountRoleIds(userName, out userAccount));
             foreach (var groupAccountReference in groupAccountReferences)
             {
                 WelvanixAccountData anAccount1;
@@ -260,8 +260,8 @@ namespace welvanix.core.framework.services.userManagement
             welvanixRoleIds = new List<int>(welvanixRoleIds.Distinct());
             if (welvanixRoleIds.Count == 0)
                 throw new UnauthorizedAccessException("User not configured");
-            if (anAccount == null)
-                anAccount = this.userManagementStorage.AddAccount(userName,
+            if (userAccount == null)
+                userAccount = this.userManagementStorage.AddAccount(userName,
                     string.Empty,
                     welvanixRoleIds.ToArray(), this.currentTime.GetCurrentUtcTime(), true,
                     AccountType.ImplicitExternalUser,
@@ -269,15 +269,15 @@ namespace welvanix.core.framework.services.userManagement
                         this.certificates));
             else
             {
-                anAccount.AccountInformation.IsActive = true;
-                if (anAccount.AccountInformation.Type == AccountType.ImplicitExternalUser)
-                    anAccount.AccountInformation.Roles = this.userManagementStorage.GetAccountRoles(welvanixRoleIds.ToArray());
-                this.userManagementStorage.UpdateAccount(anAccount, string.Empty);
+                userAccount.AccountInformation.IsActive = true;
+                if (userAccount.AccountInformation.Type == AccountType.ImplicitExternalUser)
+                    userAccount.AccountInformation.Roles = this.userManagementStorage.GetAccountRoles(welvanixRoleIds.ToArray());
+                this.userManagementStorage.UpdateAccount(userAccount, string.Empty);
             }
             return new UserTokenData
             {
-                UserInformation = anAccount.AccountInformation,
-                Session = this.userSessionStorage.AddSession(anAccount.AccountInformation.Id, hostName,
+                UserInformation = userAccount.AccountInformation,
+                Session = this.userSessionStorage.AddSession(userAccount.AccountInformation.Id, hostName,
                     this.getValidTime())
             };
         }
