@@ -242,14 +242,13 @@ namespace welvanix.core.framework.services.userManagement
             welvanixRoleIds.AddRange(getAccountRoleIds(userName, out userAccount));
             foreach (var groupAccountReference in groupAccountReferences)
             {
-                WelvanixAccountData anAccount1;
-                welvanixRoleIds.AddRange(getAccountRoleIds(groupAccountReference.Id, out anAccount1));
+                welvanixRoleIds.AddRange(getAccountRoleIds(groupAccountReference.Id, out _));
                 if (groupAccountReference.Type != AccountReferenceTypes.SidType) continue;
                 try
                 {
                     var ntAccount =
                         (NTAccount)new SecurityIdentifier(groupAccountReference.Id).Translate(typeof(NTAccount));
-                    welvanixRoleIds.AddRange(getAccountRoleIds(ntAccount.ToString(), out anAccount1));
+                    welvanixRoleIds.AddRange(getAccountRoleIds(ntAccount.ToString(), out _));
                 }
                 catch (Exception e)
                 {
