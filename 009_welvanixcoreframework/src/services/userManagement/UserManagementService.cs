@@ -344,7 +344,6 @@ namespace welvanix.core.framework.services.userManagement
                 !u.AccountInformation.IsDeleted && u.AccountInformation.IsActive &&
                 (u.AccountInformation.Type == AccountType.ImplicitExternalUser ||
                  u.AccountInformation.Type == AccountType.ExplicitExternalUser ||
-                 u.AccountInformation.Type == AccountType.ExplicitExternalUser ||
                  u.AccountInformation.Type == AccountType.ExternalServerGroup ||
                  u.AccountInformation.Type == AccountType.ExternalGroup ||
                  u.AccountInformation.Type == AccountType.ExternalDomainGroup));
