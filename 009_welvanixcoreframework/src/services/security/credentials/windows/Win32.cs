@@ -37,13 +37,13 @@ namespace welvanix.core.framework.services.security.credentials.windows
     /// CREDUI_INFO struct.
     /// </summary>
     [DllImport("credui.dll", EntryPoint = "CredUIPromptForCredentialsW", CharSet = CharSet.Unicode)]
-    internal static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO creditUR, string targetName, IntPtr reserved1, int iError, StringBuilder userName, int maxUserName, StringBuilder password, int maxPassword, [MarshalAs(UnmanagedType.Bool)] ref bool pfSave, int flags);
+    internal static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO uiInfo, string targetName, IntPtr reserved1, int iError, StringBuilder userName, int maxUserName, StringBuilder password, int maxPassword, [MarshalAs(UnmanagedType.Bool)] ref bool pfSave, int flags);
 
     /// <summary>
     /// The output buffer is allocated by the system and must be released with CoTaskMemFree.
     /// </summary>
     [DllImport("credui.dll", CharSet = CharSet.Unicode)]
-    internal static extern CredUIReturnCodes CredUIPromptForWindowsCredentials(ref CREDUI_INFO notUsedHere, int authError, ref uint authPackage, IntPtr InAuthBuffer, UInt32 InAuthBufferSize, out IntPtr refOutAuthBuffer, out UInt32 refOutAuthBufferSize, ref bool fSave, int flags);
+    internal static extern CredUIReturnCodes CredUIPromptForWindowsCredentials(ref CREDUI_INFO uiInfo, int authError, ref uint authPackage, IntPtr InAuthBuffer, UInt32 InAuthBufferSize, out IntPtr refOutAuthBuffer, out UInt32 refOutAuthBufferSize, ref bool fSave, int flags);
 
     [DllImport("ole32.dll")]
     internal static extern void CoTaskMemFree(IntPtr ptr);
