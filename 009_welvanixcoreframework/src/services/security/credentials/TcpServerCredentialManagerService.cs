@@ -130,7 +130,7 @@ namespace welvanix.core.framework.services.security.credentials
         protected override IDisposable CreateServer()
         {
             var serverPort = this.applicationConfiguration.GetValue("credentialManager.server.tcp.port", DefaultServerPort);
-            var thatPort = serverPort;
+            var configuredPort = serverPort;
             TcpServerCredentialManagerService.Server server;
             while (true)
             {
@@ -150,7 +150,7 @@ namespace welvanix.core.framework.services.security.credentials
                     {
                         serverPort = DefaultServerPort;
                     }
-                    if(serverPort == thatPort)
+                    if(serverPort == configuredPort)
                     {
                         throw;
                     }
