@@ -101,14 +101,14 @@ namespace welvanix.core.framework.extensions
                             if (jObject.Parent == null)
                                 throw new System.NullReferenceException(@"$foreach can only be used within parent objects.");
 
-                            if (!(jObject.Parent is JArray iJArraySkip))
+                            if (!(jObject.Parent is JArray skipParentArray))
                                 throw new System.InvalidOperationException(@"$foreach can only be used within arrays");
 
                             // When the condition is true the object is removed from its array and
                             // processing of its remaining properties stops.
                             if (expressionEvaluator.Evaluate<bool>(jProperty.Value.ToString(), variables.ToArray(), functions))
                             {
-                                iJArraySkip.Remove(jObject);
+                                skipParentArray.Remove(jObject);
                                 jObject = null;
                                 break;
                             }
@@ -118,7 +118,7 @@ namespace welvanix.core.framework.extensions
                             if (jObject.Parent == null)
                                 throw new System.NullReferenceException(@"$foreach can only be used within parent objects.");
 
-                            if (!(jObject.Parent is JArray iJArrayIterate))
+                            if (!(jObject.Parent is JArray foreachParentArray))
                                 throw new System.InvalidOperationException(@"$foreach can only be used within arrays");
 
                             var forEachInfo = jProperty.Value.ToString();
@@ -137,7 +137,7 @@ namespace welvanix.core.framework.extensions
 
                             // The template is detached and its $foreach removed before cloning, so
                             // clones do not iterate again.
-                            iJArrayIterate.Remove(jObject);
+                            foreachParentArray.Remove(jObject);
 
                             jObject.Remove(jProperty.Name);
                             var iterationObjects = expressionEvaluator.Evaluate<IList>(parts[1], variables.ToArray(), functions);
@@ -149,7 +149,7 @@ namespace welvanix.core.framework.extensions
                                 // Clones are inserted at positions 0..n-1 of the parent array, so
                                 // they lead the array regardless of where the template stood.
                                 var cloneJObject = clone.CloneObject(jObject);
-                                iJArrayIterate.Insert(i, cloneJObject);
+                                foreachParentArray.Insert(i, cloneJObject);
 
                                 // Each iteration gets a unique variable such as "___item__0__",
                                 // added to the shared variables list passed by ref so later
