@@ -38,12 +38,6 @@ namespace welvanix.core.framework.data.security
 			// The hash uses the same fields Equals always compares. Ids that differ only in case
 			// hash the same.
 			int result = (accountReference.Id == null ? 1799999977 : StringComparer.OrdinalIgnoreCase.GetHashCode(accountReference.Id) ^ 199999957) ^ accountReference.Type ^ 400000043;
-			if (accountReference.Type == (int)AccountReferenceTypes.GuidType)
-				return result;
-
-			if (accountReference.Type == (int)AccountReferenceTypes.SidType && (accountReference.Id?.Length > 20))
-				return result;
-
 			// The claim id never enters the hash, since a claim id of 0 matches any claim.
 			return result;
 		}
