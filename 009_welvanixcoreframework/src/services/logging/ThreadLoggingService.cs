@@ -49,8 +49,8 @@ namespace welvanix.core.framework.services.logging
     {
       ThreadData[] threads = this.threadCreator.Threads;
       StringBuilder stringBuilder = new StringBuilder();
-      int result1 = -1;
-      int result2 = -1;
+      int lastThreadState = -1;
+      int lastPriority = -1;
       // Composite key sorts by state, then priority, then thread id so equal states and priorities
       // form contiguous groups; this assumes priority and thread ids stay below 1000 (e.g. state
       // 2, priority 3, id 17 -> 2003017).
@@ -59,17 +59,17 @@ namespace welvanix.core.framework.services.logging
       foreach (ThreadData threadData in threads)
       {
         stringBuilder.AppendLine();
-        if (result1 != (int) threadData.ThreadState)
+        if (lastThreadState != (int) threadData.ThreadState)
         {
-          result1 = (int) threadData.ThreadState;
+          lastThreadState = (int) threadData.ThreadState;
           // A new state group starts a new priority group too, so the priority header is repeated
           // even when it matches the previous group's priority.
-          result2 = -1;
+          lastPriority = -1;
           stringBuilder.AppendLine(string.Format("  - State: {0}", (object) threadData.ThreadState));
         }
-        if (result2 != (int) threadData.Priority)
+        if (lastPriority != (int) threadData.Priority)
         {
-          result2 = (int) threadData.Priority;
+          lastPriority = (int) threadData.Priority;
           stringBuilder.AppendLine(string.Format("    - Priority: {0}", (object) threadData.Priority));
         }
         // Thread id is left-aligned in a 3-character column; longer ids widen the line instead of
