@@ -67,17 +67,7 @@ namespace welvanix.core.framework.services.logging.remote
     {
       lock (this.logEntries)
       {
-        SortedList<string, LogEntryData> logEntries = this.logEntries;
-        string str1 = "{0}_{1}_{2}";
-        DateTime time = logEntry.Time;
-        object obj1 = (object) time.Ticks;
-        object obj2 = (object) logEntry.MessageId;
-        BusReceivingLoggingService receivingLoggingService = this;
-        long num = receivingLoggingService.nextMessageId;
-        receivingLoggingService.nextMessageId = num + 1L;
-        string str2 = string.Format(str1, obj1, obj2, (object) num);
-        LogEntryData logEntryData = logEntry;
-        logEntries.Add(str2, logEntryData);
+        this.logEntries.Add(string.Format("{0}_{1}_{2}", logEntry.Time.Ticks, logEntry.MessageId, this.nextMessageId++), logEntry);
         DateTime now = this.currentTime.GetCurrentUtcTime();
         // Flushes on every arrival too, so entries older than the window do not wait for the next
         // timer tick.
