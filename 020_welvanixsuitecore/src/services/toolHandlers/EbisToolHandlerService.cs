@@ -20,7 +20,7 @@ namespace welvanix.suite.core.services.toolHandlers
         /// Only the URI is read from the command line; entry point ids are left null, so the URI
         /// path is used.
         /// </summary>
-        public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition1)
+        public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition)
         {
             return new EbisToolConfigurationData
             {

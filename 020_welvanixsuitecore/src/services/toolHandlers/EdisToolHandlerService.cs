@@ -22,7 +22,7 @@ namespace welvanix.suite.core.services.toolHandlers
 
         public override string ToolId => "welvanix.edis";
 
-        public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition1)
+        public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition)
         {
             // The domain defaults to the current user's domain when no "domainName" parameter is
             // given.

@@ -24,7 +24,7 @@ namespace welvanix.suite.core.services.toolHandlers
         /// Entry point ids and account settings are not read from the command line, so they are
         /// null by default.
         /// </summary>
-        public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition1)
+        public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition)
         {
             return new EfisToolConfigurationData
                    {

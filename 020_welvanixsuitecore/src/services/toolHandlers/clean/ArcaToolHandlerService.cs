@@ -25,7 +25,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
             get => "welvanix.clean.arca";
         }
 
-        public override object GetToolConfigurationFromCommandLineParameters(data.ToolDefinitionData toolDefinition1) =>
+        public override object GetToolConfigurationFromCommandLineParameters(data.ToolDefinitionData toolDefinition) =>
             new ArcaToolConfigurationData
             {
                 Uri = commandLine.GetParameterValue("uri", null),

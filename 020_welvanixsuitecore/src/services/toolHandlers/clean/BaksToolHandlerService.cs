@@ -30,9 +30,9 @@ namespace welvanix.suite.core.services.toolHandlers.clean
 		/// <summary>
 		/// Builds a tool configuration based on the command line parameters.
 		/// </summary>
-		/// <param name="toolDefinition1">Tool definition</param>
+		/// <param name="toolDefinition">Tool definition</param>
 		/// <returns>Tool configuration or NULL</returns>
-		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition1)
+		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition)
 		{
 			// Unlike the other tools, this tool also reads a list of allowed owners from the
 			// command line.

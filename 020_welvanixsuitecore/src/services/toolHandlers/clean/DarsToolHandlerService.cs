@@ -30,7 +30,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// Reads "uri" and "allowedOwner" from the command line. Owners are split on ',' or ';' and
         /// empty items are dropped, so "a;;b" gives two.
         /// </summary>
-        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition1)
+        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition)
         {
             return new DarsToolConfigurationData
                    {

@@ -26,7 +26,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// </summary>
         private readonly List<AccountReferenceData> lastValidatedSids = [];
 
-        public override object GetToolConfigurationFromCommandLineParameters(data.ToolDefinitionData toolDefinition1) =>
+        public override object GetToolConfigurationFromCommandLineParameters(data.ToolDefinitionData toolDefinition) =>
             new DukeToolConfigurationData
             {
                 Uri = commandLine.GetParameterValue("uri", null),

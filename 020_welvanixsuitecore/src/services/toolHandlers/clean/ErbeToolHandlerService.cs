@@ -27,9 +27,9 @@ namespace welvanix.suite.core.services.toolHandlers.clean
 		/// <summary>
 		/// Builds a tool configuration based on the command line parameters. 
 		/// </summary>
-		/// <param name="toolDefinition1">Tool definition</param>
+		/// <param name="toolDefinition">Tool definition</param>
 		/// <returns>Tool configuration or null</returns>
-		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition1)
+		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition)
 		{
 			// Only the uri is read from the command line; entry point ids and account credentials
 			// are left unset, so the run scans the single location the uri names.

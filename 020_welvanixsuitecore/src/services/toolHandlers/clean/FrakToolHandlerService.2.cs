@@ -28,9 +28,9 @@ namespace welvanix.suite.core.services.toolHandlers.clean
 		/// <summary>
 		/// Builds a tool configuration based on the command line parameters.
 		/// </summary>
-		/// <param name="toolDefinition1">Tool definition</param>
+		/// <param name="toolDefinition">Tool definition</param>
 		/// <returns>Tool configuration or NULL</returns>
-		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition1)
+		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition)
 		{
 			// Only the uri is read; credentials and entry point ids stay unset.
 			FrakToolConfigurationData toolConfiguration = new FrakToolConfigurationData();

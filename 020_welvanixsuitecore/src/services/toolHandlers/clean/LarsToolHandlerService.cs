@@ -24,7 +24,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// "maxAdminFolderLevel" defaults to 6 and also falls back to 6 when the value is not an
         /// integer, so "abc" gives 6.
         /// </summary>
-        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition1)
+        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition)
         {
             return new LarsToolConfigurationData
                    {

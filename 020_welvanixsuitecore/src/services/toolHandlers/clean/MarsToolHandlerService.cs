@@ -31,7 +31,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// <summary>
         /// This tool has no command-line form, so it always returns null.
         /// </summary>
-        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition1)
+        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition)
         {
             return null;
         }

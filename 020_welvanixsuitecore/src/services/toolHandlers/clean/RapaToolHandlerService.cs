@@ -29,7 +29,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// <summary>
         /// Reads "uri" and "allowedOwner". Owners are split on ',' or ';' with empty items dropped.
         /// </summary>
-        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition1)
+        public override object GetToolConfigurationFromCommandLineParameters (ToolDefinitionData toolDefinition)
         {
             return new RapaToolConfigurationData
                    {

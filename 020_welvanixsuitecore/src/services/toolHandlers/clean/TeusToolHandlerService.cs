@@ -33,9 +33,9 @@ namespace welvanix.suite.core.services.toolHandlers.clean
 		/// <summary>
 		/// Builds a tool configuration based on the command line parameters.
 		/// </summary>
-		/// <param name="toolDefinition1">Tool definition</param>
+		/// <param name="toolDefinition">Tool definition</param>
 		/// <returns>Tool configuration or NULL</returns>
-		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition1)
+		public override object GetToolConfigurationFromCommandLineParameters(ToolDefinitionData toolDefinition)
 		{
 			// removeAces defaults to "true" and is true only when the value equals "true",
 			// ignoring case; owner replacement is turned on simply by giving a non-empty newOwner.

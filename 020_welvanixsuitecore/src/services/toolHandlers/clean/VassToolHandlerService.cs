@@ -22,7 +22,7 @@ namespace welvanix.suite.core.services.toolHandlers.clean
         /// Parameters that are missing or do not parse fall back to defaults: folder level 6,
         /// identical-only off, moved-folder search on.
         /// </summary>
-        public override object GetToolConfigurationFromCommandLineParameters(data.ToolDefinitionData toolDefinition1) =>
+        public override object GetToolConfigurationFromCommandLineParameters(data.ToolDefinitionData toolDefinition) =>
             new VassToolConfigurationData
             {
                 Uri = commandLine.GetParameterValue("uri", null),
