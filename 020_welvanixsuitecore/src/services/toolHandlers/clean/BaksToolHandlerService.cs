@@ -65,11 +65,10 @@ namespace welvanix.suite.core.services.toolHandlers.clean
 				new ToolConfigurationParameterValidationResultData("welvanix.defaultOwner", toolConfiguration.DefaultOwner, 2018.ToLanguageString()) :
                 ValidateAccountReferenceList("welvanix.defaultOwner", toolConfiguration.DefaultOwner, "welvanix.allowedOwner", toolConfiguration.AllowedOwnerAccountReferences, new int[] { 1, 2 }, true, 213, 220, lastValidatedSids)));
 
-			List<ToolConfigurationParameterValidationResultData> list2 = list;
 			return new ToolConfigurationValidationResultData
 			{
-				HasErrors = list2.Any((ToolConfigurationParameterValidationResultData tcpvr) => tcpvr.HasError),
-				ParameterValidationsResults = list2.ToArray()
+				HasErrors = list.Any((ToolConfigurationParameterValidationResultData tcpvr) => tcpvr.HasError),
+				ParameterValidationsResults = list.ToArray()
 			};
 		}
 
