@@ -214,14 +214,14 @@ namespace welvanix.suite.core.services
                     // holds into a SystemAnalysisTaskParameter; a direct cast is not relied on.
                     SystemAnalysisTaskParameter parameters = objectSerializer.Deserialize<SystemAnalysisTaskParameter>(
                         objectSerializer.Serialize<object>(analysisTask.Parameter, false), true);
-                    var objT = analysisTask.PreviousResult.Value;
+                    var previousResultValue = analysisTask.PreviousResult.Value;
                     SystemAnalysisTaskResult result;
                     // PreviousResult.Value arrives either as a live SystemAnalysisTaskResult or as
                     // a Newtonsoft JObject, so the JObject form is converted before use instead of
                     // cast.
-                    if (objT.GetType().Name == "JObject")
+                    if (previousResultValue.GetType().Name == "JObject")
                     {
-                        result = ((Newtonsoft.Json.Linq.JObject)objT).ToObject<SystemAnalysisTaskResult>();
+                        result = ((Newtonsoft.Json.Linq.JObject)previousResultValue).ToObject<SystemAnalysisTaskResult>();
                     } else
                     {
                         result = (SystemAnalysisTaskResult)analysisTask.PreviousResult.Value;
