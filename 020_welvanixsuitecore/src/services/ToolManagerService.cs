@@ -212,18 +212,18 @@ namespace welvanix.suite.core.services
                 {
                     // Parameters are merged by Id across tools and analyzers. The first definition
                     // seen is cloned and kept, and later duplicates contribute only to ToolIds.
-                    if (!result.TryGetValue(toolConfigurationParameterDefinition.Id, out var result2))
+                    if (!result.TryGetValue(toolConfigurationParameterDefinition.Id, out var mergedParameterDefinition))
                     {
-                        result2 = clone.CloneObject(toolConfigurationParameterDefinition);
+                        mergedParameterDefinition = clone.CloneObject(toolConfigurationParameterDefinition);
 
-                        result[toolConfigurationParameterDefinition.Id] = result2;
+                        result[toolConfigurationParameterDefinition.Id] = mergedParameterDefinition;
                     }
 
                     // Tool ids are unioned with any already recorded for this parameter id, so a
                     // parameter shared by several tools ends up as one entry that lists all of
                     // them. The first tool's definition wins, because later tools add only their
                     // id.
-                    result2.ToolIds = (result2.ToolIds ?? []).Union([toolHandler.ToolId]).ToArray();
+                    mergedParameterDefinition.ToolIds = (mergedParameterDefinition.ToolIds ?? []).Union([toolHandler.ToolId]).ToArray();
                 }
             }
 
@@ -245,13 +245,13 @@ namespace welvanix.suite.core.services
 
                     ToolDefinitionData toolDefinition = getToolConfig(toolId);
 
-                    var result1 = new List<ToolConfigurationParameterGroupDefinitionData>();
+                    var toolParameterGroupDefinitions = new List<ToolConfigurationParameterGroupDefinitionData>();
 
                     var analyzerConfigurations = analyzerInformationRegistry.GetAnalyzerConfigurations();
 
                     var toolAnalyzerIds = toolDefinition.AnalyzerIds ?? [];
 
-                    result1.AddRange(toolHandler.GetConfigurationParameterGroupDefinitions(GetToolConfiguration(toolId)));
+                    toolParameterGroupDefinitions.AddRange(toolHandler.GetConfigurationParameterGroupDefinitions(GetToolConfiguration(toolId)));
 
                     foreach (var analyzerConfiguration in analyzerConfigurations.Where(analyzer => toolAnalyzerIds.Any(toolAnalyzerId => new Regex(toolAnalyzerId).IsMatch(analyzer.Information.AnalyzerId))))
                     {
@@ -265,7 +265,7 @@ namespace welvanix.suite.core.services
 
                         clonedAnalyzerConfiguration.ConfigurationParameterGroupDefinitions = expressionEvaluator.EvaluatePropertyValues(clonedAnalyzerConfiguration.ConfigurationParameterGroupDefinitions, expressionEvaluationEnvironment)!;
 
-                        result1.AddRange(clonedAnalyzerConfiguration.ConfigurationParameterGroupDefinitions.Select(parameterGroup => JsonConvert.DeserializeObject<ToolConfigurationParameterGroupDefinitionData>(JsonConvert.SerializeObject(parameterGroup))).Where(parameterGroup => parameterGroup != null).Select(parameterGroup =>
+                        toolParameterGroupDefinitions.AddRange(clonedAnalyzerConfiguration.ConfigurationParameterGroupDefinitions.Select(parameterGroup => JsonConvert.DeserializeObject<ToolConfigurationParameterGroupDefinitionData>(JsonConvert.SerializeObject(parameterGroup))).Where(parameterGroup => parameterGroup != null).Select(parameterGroup =>
                         {
                             // ToolIds is set to the requested id as given, while the merge below
                             // adds toolHandler.ToolId. These can differ, for example when the tool
@@ -280,27 +280,27 @@ namespace welvanix.suite.core.services
                     // This calls the full parameter merge again for the single tool.
                     var usedGroupIds = GetConfigurationParameterDefinitions([toolId]).Where(paramDef => paramDef.GroupId != null).Select(paramDef => paramDef.GroupId).Distinct().ToHashSet();
 
-                    foreach (var toolConfigurationParameterGroupDefinition in result1.Where(groupDef => usedGroupIds.Contains(groupDef.Id)))
+                    foreach (var toolConfigurationParameterGroupDefinition in toolParameterGroupDefinitions.Where(groupDef => usedGroupIds.Contains(groupDef.Id)))
                     {
-                        if (!result.TryGetValue(toolConfigurationParameterGroupDefinition.Id, out var result2))
+                        if (!result.TryGetValue(toolConfigurationParameterGroupDefinition.Id, out var mergedParameterGroupDefinition))
                         {
-                            result2 = clone.CloneObject(toolConfigurationParameterGroupDefinition);
+                            mergedParameterGroupDefinition = clone.CloneObject(toolConfigurationParameterGroupDefinition);
 
-                            result[toolConfigurationParameterGroupDefinition.Id] = result2;
+                            result[toolConfigurationParameterGroupDefinition.Id] = mergedParameterGroupDefinition;
                         }
 
-                        result2.ToolIds = (result2.ToolIds ?? []).Union(new[] { toolHandler.ToolId }).ToArray();
+                        mergedParameterGroupDefinition.ToolIds = (mergedParameterGroupDefinition.ToolIds ?? []).Union(new[] { toolHandler.ToolId }).ToArray();
                     }
                 }
             }
 
-            var result3 = result.Values.ToList();
+            var parameterGroupDefinitions = result.Values.ToList();
 
             // Groups are returned ordered by DisplayOrder. List.Sort is not stable, so groups with
             // equal DisplayOrder may come back in any order.
-            result3.Sort((g1, g2) => g1.DisplayOrder.CompareTo(g2.DisplayOrder));
+            parameterGroupDefinitions.Sort((g1, g2) => g1.DisplayOrder.CompareTo(g2.DisplayOrder));
 
-            return result3.ToArray();
+            return parameterGroupDefinitions.ToArray();
         }
 
         public ToolConfigurationValidationResultData ValidateToolConfiguration(string[] toolIds, dynamic toolConfiguration)
