@@ -212,10 +212,10 @@ internal abstract class OfficeReportGenerator: XmlReportGenerator
                 continue;
             }
             
-            ZipArchiveEntry officeFileOuputEntry = reportArchive.CreateEntry(officeFileEntry.FullName);
+            ZipArchiveEntry officeFileOutputEntry = reportArchive.CreateEntry(officeFileEntry.FullName);
 
             using Stream officeFileInputEntryStream = officeFileEntry.Open();
-            using Stream officeFileOutputEntryStream = officeFileOuputEntry.Open();
+            using Stream officeFileOutputEntryStream = officeFileOutputEntry.Open();
             switch (Path.GetExtension(officeFileEntry.FullName).ToLower())
             {
                 // An embedded workbook is processed recursively as its own package with its own
