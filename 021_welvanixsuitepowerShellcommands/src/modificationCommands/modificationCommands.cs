@@ -198,7 +198,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
                 var stopwatch = new Stopwatch();
                 stopwatch.Start();
 
-                var executionStarus =  call.InvokeResult<TaskPipelineExecutionStatusData>(
+                var executionStatus =  call.InvokeResult<TaskPipelineExecutionStatusData>(
                     $"modifications/{ModificationId}/execution/{result}", "GET",
                     new { SessionId = CaroSession.UserToken.Session.SessionId },
                     true, 
@@ -210,10 +210,10 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
                 // WaitSeconds is compared with elapsed seconds, so the default of 2000 allows more
                 // than half an hour. A null status makes the lifted comparison false and ends the
                 // loop at once.
-                while (stopwatch.Elapsed.TotalSeconds < WaitSeconds && executionStarus?.ExecutionState < ExecutionStates.Succeeded)
+                while (stopwatch.Elapsed.TotalSeconds < WaitSeconds && executionStatus?.ExecutionState < ExecutionStates.Succeeded)
                 {
                     Thread.Sleep(1000);
-                    executionStarus = call.InvokeResult<TaskPipelineExecutionStatusData>(
+                    executionStatus = call.InvokeResult<TaskPipelineExecutionStatusData>(
                                    $"modifications/{ModificationId}/execution/{result}", "GET",
                                    new { SessionId = CaroSession.UserToken.Session.SessionId },
                                  true, null,
@@ -227,7 +227,7 @@ namespace welvanix.suite.powerShell.commands.modificationCommands {
                 // A run still at or below Executing after the wait is reported as Guid.Empty, so
                 // callers can tell a timeout from a started execution. A null status leaves the
                 // returned id unchanged.
-                if (executionStarus?.ExecutionState <= ExecutionStates.Executing)
+                if (executionStatus?.ExecutionState <= ExecutionStates.Executing)
                     result = Guid.Empty;
             }
 
