@@ -452,9 +452,9 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
                 // MoveTo.
                 newParent.RefreshCache();
             }
-            catch (COMException adonfe) when (adonfe.HResult == unchecked((int)0x80072030))
+            catch (COMException comEx) when (comEx.HResult == unchecked((int)0x80072030))
             {
-                throw new ContainerNotFoundException(newParentLdapPath, adonfe.HResult, adonfe.Message);
+                throw new ContainerNotFoundException(newParentLdapPath, comEx.HResult, comEx.Message);
             }
 
             try
@@ -462,7 +462,7 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
                 objectToMoveDirectoryEntry = new DirectoryEntry(objectLdapPath);
                 objectToMoveDirectoryEntry.RefreshCache();
             }
-            catch (COMException adonfe) when (adonfe.HResult == unchecked((int)0x80072030))
+            catch (COMException comEx) when (comEx.HResult == unchecked((int)0x80072030))
             {
                 // If the source is missing but an object of the same name already sits under the
                 // new parent, the move counts as done and the method returns without error.
@@ -474,7 +474,7 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
                 }
                 catch
                 {
-                    throw new DocumentNotFoundException(objectLdapPath, adonfe.HResult, adonfe.Message);
+                    throw new DocumentNotFoundException(objectLdapPath, comEx.HResult, comEx.Message);
                 }
             }
 
@@ -482,9 +482,9 @@ public sealed class ActiveDirectoryService : Service, IActiveDirectory
             // parent causes the exists exception below.
             objectToMoveDirectoryEntry.MoveTo(newParent);
         }
-        catch (COMException adoee) when (adoee.HResult == unchecked((int)0x80071392))
+        catch (COMException comEx) when (comEx.HResult == unchecked((int)0x80071392))
         {
-            throw new ResourceAlreadyExistException(fullNewParentObjectLdapPath, adoee.HResult, adoee.Message);
+            throw new ResourceAlreadyExistException(fullNewParentObjectLdapPath, comEx.HResult, comEx.Message);
         }
         finally
         {
