@@ -537,7 +537,7 @@ namespace welvanix.technologies.activeDirectory.connector
             LoginCredentialData? credData = null;
             // Starts as a failure. It is overwritten only when the worker thread reaches a known
             // outcome, so a timeout or a thread that never finishes reports failure.
-            var result2 = new ModifyResultData { IsFinished = true, NativeErrorCode = int.MaxValue, NativeErrorMessage = "PowerShell Preparation Phase", ResultCode = int.MaxValue };
+            var processResult = new ModifyResultData { IsFinished = true, NativeErrorCode = int.MaxValue, NativeErrorMessage = "PowerShell Preparation Phase", ResultCode = int.MaxValue };
 
             if (!string.IsNullOrEmpty(runAs))
             {
@@ -559,7 +559,7 @@ namespace welvanix.technologies.activeDirectory.connector
                 log?.Info("MoveObject", "No credential id for PowerShell runAs.");
             }
 
-            SecureString? password2 = getSecurePasswordFromUser(serviceManager, credData);
+            SecureString? password = getSecurePasswordFromUser(serviceManager, credData);
 
             try
             {
@@ -579,7 +579,7 @@ namespace welvanix.technologies.activeDirectory.connector
                                            RedirectStandardError = true,
                                            RedirectStandardOutput = true,
                                            UserName = splitRunAs[1],
-                                           Password = password2,
+                                           Password = password,
                                            Domain = splitRunAs[0],
                                            UseShellExecute = false,
                                            WorkingDirectory = AppDomain.CurrentDomain.SetupInformation
@@ -625,18 +625,18 @@ namespace welvanix.technologies.activeDirectory.connector
                             }
                             log?.Info("MoveObject", "Warte für 30 Sekunden");
                             // WaitForExit takes milliseconds, so 300000 is five minutes, not the
-                            // 30 seconds in the log text. If the wait times out, result2 keeps its
+                            // 30 seconds in the log text. If the wait times out, processResult keeps its
                             // preparation-phase failure values.
                             if (powerShellProcess.WaitForExit(300000))
                             {
                                 log?.Info("MoveObject", $"Stop Power Shell with {powerShellProcess.ExitCode} ");
                                 if (powerShellProcess.ExitCode != 0)
                                 {
-                                    result2 = createResultForTaskExecution(true, powerShellProcess.ExitCode, "Error during run PowerShell, see external Log when the script provide a log file.", int.MaxValue);
+                                    processResult = createResultForTaskExecution(true, powerShellProcess.ExitCode, "Error during run PowerShell, see external Log when the script provide a log file.", int.MaxValue);
                                 }
                                 else
                                 {
-                                    result2 = createResultForTaskExecution(true, powerShellProcess.ExitCode, "", 0);
+                                    processResult = createResultForTaskExecution(true, powerShellProcess.ExitCode, "", 0);
                                 }
                             }
 
@@ -645,7 +645,7 @@ namespace welvanix.technologies.activeDirectory.connector
                         else
                         {
                             log?.Info("MoveObject", "Prozess nicht gestartet");
-                            result2 = createResultForTaskExecution(true, int.MaxValue, "PowerShell does not exist within 5 Minutes.", int.MaxValue);
+                            processResult = createResultForTaskExecution(true, int.MaxValue, "PowerShell does not exist within 5 Minutes.", int.MaxValue);
                         }
                     }
                     catch (Exception e)
@@ -663,27 +663,27 @@ namespace welvanix.technologies.activeDirectory.connector
                             if (ApplicationLoader.Start(timeOut, processStartInfo.FileName, processStartInfo.Arguments, processStartInfo.Domain, processStartInfo.UserName, processStartInfo.Password, log, ProcessPriorityClass.Normal))
                             {
                                 log?.Info("MoveObject", "PowerShell run successfully in nativ mode");
-                                result2 = createResultForTaskExecution(true, 0, "", 0);
+                                processResult = createResultForTaskExecution(true, 0, "", 0);
                             }
                             else
                             {
                                 log?.Info("MoveObject", "No user for starting unmanaged");
-                                result2 = createResultForTaskExecution(true, int.MaxValue, "Can't Start PowerShell with unmanaged code.", int.MaxValue);
+                                processResult = createResultForTaskExecution(true, int.MaxValue, "Can't Start PowerShell with unmanaged code.", int.MaxValue);
                             }
                         }
                         else
                         {
                             log?.Info("MoveObject", "No user for starting unmanaged");
-                            result2 = createResultForTaskExecution(true, int.MaxValue, "PowerShell does not exist within 5 Minutes.", int.MaxValue);
+                            processResult = createResultForTaskExecution(true, int.MaxValue, "PowerShell does not exist within 5 Minutes.", int.MaxValue);
                         }
                     }
                 }), true, ThreadPriority.Normal);
-                // Join waits until the thread ends, so the finally block copies the final result2,
+                // Join waits until the thread ends, so the finally block copies the final processResult,
                 // after the process wait or the fallback start has finished.
                 handle.Join();
                 // 12345 only marks in the log that the process is missing or still running; it is
                 // not a result code.
-                log?.Info("MoveObject", $"After Join - Process Start Success {(powerShellProcess != null && powerShellProcess.HasExited ? powerShellProcess.ExitCode : 12345)} --> ResultCode {result2.ResultCode}");
+                log?.Info("MoveObject", $"After Join - Process Start Success {(powerShellProcess != null && powerShellProcess.HasExited ? powerShellProcess.ExitCode : 12345)} --> ResultCode {processResult.ResultCode}");
             }
             catch (Exception e2)
             {
@@ -693,11 +693,11 @@ namespace welvanix.technologies.activeDirectory.connector
             finally
             {
                 // The caller's result is filled in the finally block, so it always receives
-                // result2's values, even when an exception is rethrown.
-                result.ResultCode = result2.ResultCode;
-                result.IsFinished = result2.IsFinished;
-                result.NativeErrorCode = result2.NativeErrorCode;
-                result.NativeErrorMessage = result2.NativeErrorMessage;
+                // processResult's values, even when an exception is rethrown.
+                result.ResultCode = processResult.ResultCode;
+                result.IsFinished = processResult.IsFinished;
+                result.NativeErrorCode = processResult.NativeErrorCode;
+                result.NativeErrorMessage = processResult.NativeErrorMessage;
             }
         }
 
@@ -708,7 +708,7 @@ namespace welvanix.technologies.activeDirectory.connector
         /// </summary>
         private SecureString? getSecurePasswordFromUser(ServiceManager serviceManager, LoginCredentialData? credData)
         {
-            SecureString? password2 = null;
+            SecureString? password = null;
             IThreadCreator threadCreator = serviceManager.GetFeature<IThreadCreator>();
             var handle = threadCreator.StartThread(new Action(() =>
             {
@@ -723,7 +723,7 @@ namespace welvanix.technologies.activeDirectory.connector
                         {
                             log?.Info("MoveObject", "Hole Password mit Certificate Interface");
                             string passwd = credData.Password.GetPassword(certificates);
-                            password2 = passwd.ToSecureString();
+                            password = passwd.ToSecureString();
                         }
                         else
                         {
@@ -744,7 +744,7 @@ namespace welvanix.technologies.activeDirectory.connector
                 }
             }), true, ThreadPriority.Normal);
             handle.Join();
-            return password2;
+            return password;
         }
 
         /// <summary>
