@@ -575,8 +575,8 @@ namespace welvanix.technologies.activeDirectory.services
             bool isOu = this.isOu(objectClass);
             // buildObjectLdapPath returns null on failure, and then Item1 throws
             // NullReferenceException.
-            Tuple<string, string> bld = this.buildObjectLdapPath(parentLdapPath, name, isOu);
-            string objectLdapPath = bld.Item1;
+            Tuple<string, string> ldapPathAndDistinguishedName = this.buildObjectLdapPath(parentLdapPath, name, isOu);
+            string objectLdapPath = ldapPathAndDistinguishedName.Item1;
             
             if (activeDirectoryNodes.TryGetValue(objectLdapPath, out ActiveDirectoryEntryData existingADEntryData))
             {
@@ -660,7 +660,7 @@ namespace welvanix.technologies.activeDirectory.services
                 {
                     Id = 0,
                     Name = "distinguishedName",
-                    Values = new[] { bld.Item2 }
+                    Values = new[] { ldapPathAndDistinguishedName.Item2 }
                 });
             }
 
