@@ -36,8 +36,7 @@ namespace welvanix.suite.webApi.handlers
             {
                 // Exceptions thrown anywhere in the pipeline land here; the exception text
                 // becomes the body of a 500 response.
-                var errorTask = new HttpResponseMessage { StatusCode = HttpStatusCode.InternalServerError, Content = new StringContent(ex.ToString()) };
-                return errorTask;
+                return new HttpResponseMessage { StatusCode = HttpStatusCode.InternalServerError, Content = new StringContent(ex.ToString()) };
             }
         }
     }
