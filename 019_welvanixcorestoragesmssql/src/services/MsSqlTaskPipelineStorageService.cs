@@ -373,8 +373,8 @@ namespace welvanix.core.storages.mssql.services
             lastTaskPipelineStatusChangedTimes.Clear();
             var expressionVariables = state.Variables?.Select(kvp => new ExpressionVariableData(kvp.Key, kvp.Value)).ToArray() ?? Array.Empty<ExpressionVariableData>();
             // Tasks whose RemoveFromPipelineExpression evaluates to true are dropped before
-            // storage. An empty expression keeps the task. An evaluation error also keeps it (the
-            // lambda returns !false), after logging.
+            // storage. An empty expression keeps the task. An evaluation error also keeps it, after
+            // logging.
             taskPipelineDefinition.Tasks = taskPipelineDefinition.Tasks
                 .Where(t =>
                 {
@@ -388,7 +388,7 @@ namespace welvanix.core.storages.mssql.services
                     catch (Exception e)
                     {
                         LogError($"Error while evaluating task expression 'RemoveFromPipelineExpression': {e.Message}");
-                        return !false;
+                        return true;
                     }
                 })
                 .ToArray();
