@@ -77,7 +77,7 @@ namespace Backend.Tests.p009
         [Fact]
         public void FileVerificationAcceptsOnlyTextSignedWithItsKey()
         {
-            var keyFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "009_welvanixcoreframework", "certificates", "signing", "welvanix.fileVerification.key.pem");
+            var keyFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "welvanix.core.framework", "certificates", "signing", "welvanix.fileVerification.key.pem");
             var key = (RsaPrivateCrtKeyParameters)new PemReader(new StringReader(File.ReadAllText(keyFile))).ReadObject();
             var rsa = RSA.Create();
             rsa.ImportParameters(DotNetUtilities.ToRSAParameters(key));
@@ -92,7 +92,7 @@ namespace Backend.Tests.p009
         public void ACertificateFileUnderABuiltinIdNeitherStopsLoadNorReplacesTheBuiltinCertificate()
         {
             var otherFolder = Directory.CreateDirectory(Path.Combine(folder, "other", "certificates")).Parent!.FullName;
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "009_welvanixcoreframework", "certificates", "welvanix.password.cer"),
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "welvanix.core.framework", "certificates", "welvanix.password.cer"),
                 Path.Combine(otherFolder, "certificates", CertificatesService.BuiltinFileVerificationPublicCertificateId + ".cer"));
             var other = new ServiceManager(new CurrentTimeService(), new FileSystemService(), new FolderApplicationPath(otherFolder), new CertificatesService());
 
