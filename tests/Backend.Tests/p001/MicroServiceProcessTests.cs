@@ -91,6 +91,7 @@ namespace Backend.Tests.p001
             taskAgent.RunServices(RunLevel.Terminate);
             server.RunServices(RunLevel.Terminate);
             broker.RunServices(RunLevel.Terminate);
+            Assert.True(waitFor(() => running("welvanix.core.services.netMQBroker.exe").Length == 0, 30));
         }
     }
 }
