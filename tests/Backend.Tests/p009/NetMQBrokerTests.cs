@@ -112,6 +112,35 @@ namespace Backend.Tests.p009
             Assert.Equal(BrokerErrorCodes.QueueAlreadySubscribed, exception.BrokerErrorCode);
         }
 
+        [Fact]
+        public void SameMessageIdOfTwoSendersKeepsBothSubscribers()
+        {
+            using var broker = new NetMQBroker(false);
+            using var consumer = new InProcessNetMQ(broker);
+            using var sender1 = new InProcessNetMQ(broker);
+            using var sender2 = new InProcessNetMQ(broker);
+            consumer.Connect(login());
+            sender1.Connect(login());
+            sender2.Connect(login());
+            consumer.CreateQueue("q", 60000);
+            var received = new BlockingCollection<string>();
+            var gate = new System.Threading.SemaphoreSlim(0);
+            Action<string, byte[]> processor = (key, data) => { received.Add(key); gate.Wait(); };
+            consumer.Subscribe("q", processor, false);
+            consumer.Subscribe("q", processor, false);
+
+            // Both senders' first message carries the same client message id.
+            Assert.Equal(sender1.Publish("q", "a", new byte[0]), sender2.Publish("q", "b", new byte[0]));
+            Assert.True(received.TryTake(out _, 10000) && received.TryTake(out _, 10000));
+            gate.Release(2);
+
+            // Both subscribers are free again, so two further messages are taken at once.
+            sender1.Publish("q", "c", new byte[0]);
+            sender1.Publish("q", "d", new byte[0]);
+            Assert.True(received.TryTake(out _, 10000) && received.TryTake(out _, 10000));
+            gate.Release(2);
+        }
+
         private sealed class CallManagerFactory : IProcedureCallManagerFactory<int>
         {
             public ProcedureCallManager<int> CreateProcedureCallManager(IProcedureCallStreamReader<int> reader, IProcedureCallStreamWriter<int> writer,

@@ -335,8 +335,8 @@ namespace welvanix.core.framework.services.netMQ.broker
         public void MessageFinished(INetMQBrokerClient client, string queueName, long clientMessageId)
         {
             worker.AddWorkItem(
-                parameters => { messageFinished((string) parameters[0], (long) parameters[1]); },
-                new object[] {queueName, clientMessageId},
+                parameters => { messageFinished((INetMQBrokerClient) parameters[0], (string) parameters[1], (long) parameters[2]); },
+                new object[] {client, queueName, clientMessageId},
                 true);
         }
 
@@ -887,11 +887,11 @@ namespace welvanix.core.framework.services.netMQ.broker
                     BrokerErrorCodes.ExchangeOrQueueDoesNotExist);
         }
 
-        private void messageFinished(string queueName, long clientMessageId)
+        private void messageFinished(INetMQBrokerClient client, string queueName, long clientMessageId)
         {
             if (queues.TryGetValue(queueName, out Queue queue))
             {
-                queue.EndProcessing(clientMessageId);
+                queue.EndProcessing(client, clientMessageId);
                 performanceCounter.AddProcessedMessage();
             }
         }

@@ -20,8 +20,8 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 		}
 
 		private readonly Guid instanceId = Guid.NewGuid();
-		private readonly Dictionary<long, Subscriber> processingSubscribers = new Dictionary<long, Subscriber>();
-		private readonly Dictionary<long, MessageData> processingMessages = new Dictionary<long, MessageData>();
+		private readonly Dictionary<(long, Subscriber), Subscriber> processingSubscribers = new Dictionary<(long, Subscriber), Subscriber>();
+		private readonly Dictionary<(long, Subscriber), MessageData> processingMessages = new Dictionary<(long, Subscriber), MessageData>();
 		private readonly Queue<MessageData> waitingMessages = new Queue<MessageData>();
 		private readonly Queue<Subscriber> waitingSubscribers = new Queue<Subscriber>();
 		private readonly string statisticScope;
@@ -293,23 +293,25 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 		/// <summary>
 		///     Ends processing a message.
 		/// </summary>
+		/// <param name="client">Client of the subscriber that processed the message.</param>
 		/// <param name="clientMessageId">Message client id.</param>
-		public void EndProcessing(long clientMessageId)
+		public void EndProcessing(INetMQBrokerClient client, long clientMessageId)
 		{
 			worker.AddWorkItem(parameters =>
 			{
-				endProcessing((long)parameters[0]);
-			}, new object[] { clientMessageId });
+				endProcessing((INetMQBrokerClient)parameters[0], (long)parameters[1]);
+			}, new object[] { client, clientMessageId });
 		}
 
-		private void endProcessing(long clientMessageId)
+		private void endProcessing(INetMQBrokerClient client, long clientMessageId)
 		{
 			Subscriber subscriber;
+			var key = processingSubscribers.Keys.FirstOrDefault(k => k.Item1 == clientMessageId && k.Item2.Client == client);
 			// An unknown id is only counted, not treated as an error, so a late or duplicate end
 			// for a message that was already requeued or removed changes nothing else.
-			if (processingSubscribers.TryGetValue(clientMessageId, out subscriber) && processingSubscribers.Remove(clientMessageId))
+			if (processingSubscribers.TryGetValue(key, out subscriber) && processingSubscribers.Remove(key))
 			{
-				processingMessages.Remove(clientMessageId);
+				processingMessages.Remove(key);
 
 				++totalProcessedMessageCount;
 				// The subscriber becomes free again only here, so each subscriber holds at most
@@ -367,10 +369,10 @@ namespace welvanix.core.framework.services.netMQ.broker.messaging
 					subscriber.Client.MessageProcess(Name, message);
 
 					// Both dictionaries are keyed by the sending client's message id, which
-					// EndProcessing later supplies; a second message with an id already in
-					// processing makes Add throw.
-					processingSubscribers.Add(message.SendingClientMessageId, subscriber);
-					processingMessages.Add(message.SendingClientMessageId, message);
+					// EndProcessing later supplies with the subscriber's client, and by the
+					// subscriber, as other senders may use the same id.
+					processingSubscribers.Add((message.SendingClientMessageId, subscriber), subscriber);
+					processingMessages.Add((message.SendingClientMessageId, subscriber), message);
 
 					// Process next pending message in the queue.
 					worker.AddWorkItem(processMessage, null, false);
