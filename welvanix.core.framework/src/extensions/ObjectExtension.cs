@@ -137,6 +137,7 @@ namespace welvanix.core.framework.extensions
 
                             // The template is detached and its $foreach removed before cloning, so
                             // clones do not iterate again.
+                            var templateIndex = foreachParentArray.IndexOf(jObject);
                             foreachParentArray.Remove(jObject);
 
                             jObject.Remove(jProperty.Name);
@@ -146,10 +147,9 @@ namespace welvanix.core.framework.extensions
                             var iteratingRegex = new Regex(@"\b" + parts[0] + @"\b");
                             for (var i = 0; i < iterationObjects.Count; i++)
                             {
-                                // Clones are inserted at positions 0..n-1 of the parent array, so
-                                // they lead the array regardless of where the template stood.
+                                // Clones are inserted in order where the template stood.
                                 var cloneJObject = clone.CloneObject(jObject);
-                                foreachParentArray.Insert(i, cloneJObject);
+                                foreachParentArray.Insert(templateIndex + i, cloneJObject);
 
                                 // Each iteration gets a unique variable such as "___item__0__",
                                 // added to the shared variables list passed by ref so later
