@@ -155,9 +155,9 @@ namespace welvanix.core.framework.services.communication.messageBus.rabbitMQ
                     request.Method = "DELETE";
                     request.ContentType = "application/json";
                     request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(configuration.UserName + ":" + configuration.Password.ToUnsecureString())));
-                    // The response is not read or disposed, and a failed delete throws and stops
-                    // processing of the remaining queues.
-                    request.GetResponse();
+                    // The response is disposed at once so its connection is released; a failed
+                    // delete throws and stops processing of the remaining queues.
+                    request.GetResponse().Dispose();
                 }
             }
         }
