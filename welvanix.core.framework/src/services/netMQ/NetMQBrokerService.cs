@@ -504,6 +504,8 @@ public sealed class NetMQBrokerService
     /// </summary>
     private void connectNewClient()
     {
+        SocketAsyncEventArgs acceptedArgs = null;
+
         lock (socketAccess)
         {
             if (serverSocket == null)
@@ -517,12 +519,10 @@ public sealed class NetMQBrokerService
                 socketArgs.Completed += onSocketClientConnected;
 
                 // False means the accept completed synchronously and Completed will not fire, so
-                // the handler is called directly.
+                // the handler is called directly, after the lock is left.
                 if (serverSocket.AcceptAsync(socketArgs) == false)
                 {
-                    onSocketClientConnected(
-                        serverSocket,
-                        socketArgs);
+                    acceptedArgs = socketArgs;
                 }
             }
             catch (SocketException)
@@ -538,6 +538,14 @@ public sealed class NetMQBrokerService
             {
                 LogError(exception.Message);
             }
+        }
+
+        // Outside the lock, so a client's SSL handshake holds up neither Exit nor other accepts.
+        if (acceptedArgs != null)
+        {
+            onSocketClientConnected(
+                this,
+                acceptedArgs);
         }
     }
         
@@ -590,9 +598,13 @@ public sealed class NetMQBrokerService
                         .AppendLine()
                         .Append("  + SSL stream created");
 
+                    // A client silent for 60 seconds fails the handshake, as the broker counts a
+                    // connection without keep-alive for 60 seconds as dead.
+                    socket.ReceiveTimeout = 60000;
                     sslStream.AuthenticateAsServer(
                         certificates.GetCertificate(
                             CertificatesService.NetMqSslPrivateCertificateId));
+                    socket.ReceiveTimeout = 0;
 
                     infoBuilder
                         .AppendLine()
