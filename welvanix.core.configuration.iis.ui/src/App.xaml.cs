@@ -10,8 +10,5 @@ public sealed partial class App : System.Windows.Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-
-        // No window is opened here, so the application exits as soon as startup completes.
-        Shutdown();
     }
 }
