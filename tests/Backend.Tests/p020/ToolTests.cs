@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using welvanix.core.framework;
 using welvanix.core.framework.constants.services;
+using welvanix.core.framework.data.query;
+using welvanix.core.framework.data.tasks;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.environment;
 using welvanix.core.framework.interfaces.tasks;
@@ -13,7 +15,10 @@ using welvanix.suite.core.data.tools.clean;
 using welvanix.suite.core.interfaces;
 using welvanix.suite.core.services;
 using welvanix.suite.core.services.toolHandlers.clean;
+using welvanix.technologies.core.interfaces;
 using welvanix.technologies.core.interfaces.connector;
+using welvanix.technologies.core.interfaces.modification;
+using welvanix.technologies.core.interfaces.review;
 using welvanix.technologies.core.interfaces.accounts;
 using welvanix.technologies.core.interfaces.analysis;
 using welvanix.technologies.core.interfaces.configuration;
@@ -31,6 +36,7 @@ namespace Backend.Tests.p020
     {
         private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly ServiceManager serviceManager;
+        private readonly FakeService backEnd;
 
         public ToolTests()
         {
@@ -38,11 +44,12 @@ namespace Backend.Tests.p020
             Directory.CreateDirectory(Path.Combine(folder, "tools", "clean"));
             foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools", "clean")))
                 File.Copy(file, Path.Combine(folder, "tools", "clean", Path.GetFileName(file)));
-            var backEnd = FakeService.Create((method, args) => null, typeof(IRpcFeatureRegistration), typeof(INotification), typeof(ITaskConfigurationStorage), typeof(IAnalyzerStorage),
+            backEnd = FakeService.Create((method, args) => null, typeof(IRpcFeatureRegistration), typeof(INotification), typeof(ITaskConfigurationStorage), typeof(IAnalyzerStorage),
                 typeof(IAnalyzerInformationRegistry), typeof(ICredentialStorage), typeof(IAccountReferenceResolver), typeof(IWellKnownAccountDetector), typeof(IAccountCache),
-                typeof(IAccountStorage), typeof(IResourceStorage), typeof(IAccountReferenceUtility), typeof(ISystemStorage), typeof(IClaimCache), typeof(ITechnologyConnectorRegistry));
+                typeof(IAccountStorage), typeof(IResourceStorage), typeof(IAccountReferenceUtility), typeof(ISystemStorage), typeof(IClaimCache), typeof(ITechnologyConnectorRegistry),
+                typeof(ITaskPipelineStorage), typeof(IToolAnalysisResults), typeof(IModificationStorage), typeof(IReviewSystemStorage), typeof(IAccessRightCategoryStorage));
             serviceManager = new ServiceManager(new IFeature[] { new FolderApplicationPath(folder), backEnd }, FrameworkServiceClusters.CommonApplicationServices,
-                new IFeature[] { new SystemFingerPrintService(), new LicenseStorageService(), new ToolManagerService(), new ToolControllerService(), new DarsToolHandlerService(), new TeusToolHandlerService() });
+                new IFeature[] { new SystemFingerPrintService(), new LicenseStorageService(), new ToolManagerService(), new ToolControllerService(), new DarsToolHandlerService(), new TeusToolHandlerService(), new SuiteApiService() });
             Assert.True(serviceManager.RunServices(RunLevel.Run));
         }
 
@@ -82,6 +89,20 @@ namespace Backend.Tests.p020
 
             var refusal = Assert.Throws<InvalidOperationException>(() => toolController.StartToolCollection(1, Guid.NewGuid(), new[] { "welvanix.clean.dars" }, "name", "description", null, null, true));
             Assert.Equal("At least one tool id is not licensed!", refusal.Message);
+        }
+
+        [Fact]
+        public void StatusListPagesAreSlicesOfTheListSortedByStartTime()
+        {
+            var statuses = Array.ConvertAll(new[] { 1, 3, 2 }, day => new TaskPipelineExecutionStatusData { TaskPipelineId = Guid.NewGuid(), StartTime = new DateTime(2024, 1, day) });
+            backEnd.Handler = (method, args) => method.Name == "GetTaskPipelineExecutionStatusList" ? statuses
+                : method.Name == "GetSystemEntryPointClaimMapping" ? new System.Collections.Generic.Dictionary<int, int[]>() : null;
+            var query = new StorageQueryData { Query = new QueryData { Operation = QueryData.ConstantOperation, ConstantValue = true }, Paging = new QueryResultPagingData { StartIndex = 0, Count = 2 } };
+
+            var page = serviceManager.GetFeature<ISuiteApi>().GetToolStatusList(query);
+            Assert.Equal(new[] { 3, 2 }, Array.ConvertAll(page, status => status.StartTime.Day));
+            query.Paging.StartIndex = 2;
+            Assert.Equal(new[] { 1 }, Array.ConvertAll(serviceManager.GetFeature<ISuiteApi>().GetToolStatusList(query), status => status.StartTime.Day));
         }
     }
 }

@@ -576,14 +576,14 @@ namespace welvanix.suite.core.services
             // Scheduled entries come first in the union, so a pipeline that is both scheduled and
             // executed would appear twice if line 507 did not drop it. Each status is filtered
             // through an in-memory query processor that receives the entry-point claim and
-            // technology maps built above. Paging is applied to the filtered sequence before it is
-            // sorted by start time, so the sort orders only the page that was taken. A null query
+            // technology maps built above. The filtered sequence is sorted by start time before
+            // paging, so each page is a slice of the whole sorted list. A null query
             // returns every status, and with no paging every filtered status is kept.
             return scheduledPipelines.Union(executed)
                                      .Where(status => query == null || ((InMemoryQueryResult)new InMemoryTaskPipelineQueryProcessor(status, systemEntryPointClaimMapping, systemEntryPointTechnologyMapping).ProcessQuery(query.Query)).Result)
+                                     .OrderByDescending(status => status.StartTime)
                                      .Skip(query?.Paging?.StartIndex ?? 0)
                                      .Take(query?.Paging?.Count ?? Int32.MaxValue)
-                                     .OrderByDescending(status => status.StartTime)
                                      .ToArray();
         }
 
