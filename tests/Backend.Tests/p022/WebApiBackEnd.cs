@@ -48,6 +48,7 @@ namespace Backend.Tests.p022
         private readonly ServiceManager storage, controller;
         private readonly HttpListener server;
         public readonly ServiceManager WebApi;
+        public ServiceManager Storage => storage;
         public readonly HttpClient Client;
         public readonly int Port;
 

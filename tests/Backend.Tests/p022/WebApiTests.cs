@@ -6,6 +6,10 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using welvanix.core.framework.interfaces.security;
+using welvanix.technologies.core.data.configuration;
+using welvanix.technologies.core.data.modification;
+using welvanix.technologies.core.interfaces.configuration;
+using welvanix.technologies.core.interfaces.documentation;
 using welvanix.technologies.core.data.scanner;
 using welvanix.technologies.core.interfaces.analysis;
 using Xunit;
@@ -103,6 +107,30 @@ namespace Backend.Tests.p022
             Assert.Equal(analysisId, (int)call(HttpMethod.Get, "analysis?sessionId={session}").Single()["AnalysisId"]);
             Assert.True((bool)call(HttpMethod.Delete, $"analysis/{analysisId}?sessionId={{session}}"));
             Assert.Empty(call(HttpMethod.Get, "analysis?sessionId={session}"));
+        }
+
+        [Fact]
+        public void ObjectDocumentationIsThatOfTheSystemAndTechnologyAsked()
+        {
+            var systems = backEnd.Storage.GetFeature<ISystemStorage>(true);
+            var documentation = backEnd.Storage.GetFeature<IDocumentationWriteStorage>(true);
+            var uri = @"\\srv\share\docs";
+            var commentId = documentation.WriteUserComment((int)call(HttpMethod.Get, "users/admin?sessionId={session}").Single()["Id"], 0, "tidy", DateTime.UtcNow);
+            // The same URI documented on a file system (technology 2) of two systems.
+            int documented(string name, int resultCode)
+            {
+                var system = systems.AddSystem(name, name);
+                var entryPoint = systems.AddSystemEntryPoint(new SystemEntryPointData { SystemId = system.Id, TechnologyId = 2, Uri = name });
+                documentation.WriteModifyDocumentation(commentId, "agent", DateTime.UtcNow, new[] { new ModifyResultData { ModifyActionId = Guid.NewGuid(), ModificationId = 1,
+                    SystemEntryPointId = entryPoint.Id, TechnologyId = 2, ObjectUri = uri, ResultCode = resultCode, IsFinished = true } });
+                return system.Id;
+            }
+            var asked = documented("doc1", 7);
+            documented("doc2", 8);
+
+            var objectDocumentation = call(HttpMethod.Get, $"documentation/object/2/{asked}?sessionId={{session}}&objectUri=" + Uri.EscapeDataString(uri));
+            Assert.Equal(7, (int)objectDocumentation["ModifyDocumentations"].Single()["ModifyResult"]["ResultCode"]);
+            Assert.Empty(call(HttpMethod.Get, $"documentation/object/1/{asked}?sessionId={{session}}&objectUri=" + Uri.EscapeDataString(uri))["ModifyDocumentations"]);
         }
 
         [Fact]

@@ -103,6 +103,10 @@ namespace welvanix.suite.webApi.controllers.v1
             {
                 var documentationFeature = serviceManager.GetFeature<IDocumentationReadStorage>(true);
                 var userFeature = serviceManager.GetFeature<welvanix.core.framework.interfaces.userManagement.IUserManagementStorage>(true);
+                // The URI alone may name objects of other systems and technologies, so only documentations made through an entry
+                // point of the requested system and technology are kept.
+                var systemEntryPointIds = serviceManager.GetFeature<welvanix.technologies.core.interfaces.configuration.ISystemStorage>(true)
+                    .GetSystemSystemEntryPoints(systemId).Where(sep => sep.TechnologyId == technologyId).Select(sep => sep.Id).ToArray();
 
                 var userComments = new System.Collections.Generic.List<CommentData>();
                 var modifyDocumentations = new System.Collections.Generic.List<ModifyDocumentationData>();
@@ -131,7 +135,8 @@ namespace welvanix.suite.webApi.controllers.v1
                     // Otherwise the list stays empty and the flow continues without error.
                     if (isQueried)
                         while (qrs.Read(out var readData))                        
-                            modifyDocumentations.Add(readData);
+                            if (systemEntryPointIds.Contains(readData.ModifyResult.SystemEntryPointId))
+                                modifyDocumentations.Add(readData);
                 }
 
                 var currentQuery = new QueryData()
