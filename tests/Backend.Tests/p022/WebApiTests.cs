@@ -5,6 +5,8 @@ using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using welvanix.core.framework.data.scripting;
+using welvanix.core.framework.interfaces.scripting;
 using welvanix.core.framework.interfaces.security;
 using welvanix.technologies.core.data.configuration;
 using welvanix.technologies.core.data.modification;
@@ -107,6 +109,17 @@ namespace Backend.Tests.p022
             Assert.Equal(analysisId, (int)call(HttpMethod.Get, "analysis?sessionId={session}").Single()["AnalysisId"]);
             Assert.True((bool)call(HttpMethod.Delete, $"analysis/{analysisId}?sessionId={{session}}"));
             Assert.Empty(call(HttpMethod.Get, "analysis?sessionId={session}"));
+        }
+
+        [Fact]
+        public void ScriptIsReadItsResultsListedAndDeletedByTheIdInThePath()
+        {
+            Assert.Equal(HttpStatusCode.OK, send(HttpMethod.Put, "scripts/script?sessionId={session}", new { Id = "weekly", Type = 1, ScriptText = "Write-Output 1" }).StatusCode);
+            backEnd.WebApi.GetFeature<IScriptStorage>(true).AddScriptExecutionResult(new ScriptExecutionResultData { Id = Guid.NewGuid(), ScriptId = "weekly", ExitCode = 3 });
+            Assert.Equal("Write-Output 1", (string)call(HttpMethod.Get, "scripts/script/weekly?sessionId={session}")["ScriptText"]);
+            Assert.Equal(3, (int)call(HttpMethod.Get, "scripts/script/weekly/results?sessionId={session}&firstIndex=0&count=10").Single()["ExitCode"]);
+            Assert.Equal(HttpStatusCode.OK, send(HttpMethod.Delete, "scripts/script/weekly?sessionId={session}").StatusCode);
+            Assert.DoesNotContain("weekly", call(HttpMethod.Get, "scripts/script-ids?sessionId={session}").Values<string>());
         }
 
         [Fact]
