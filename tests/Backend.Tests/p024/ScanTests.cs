@@ -171,6 +171,17 @@ namespace Backend.Tests.p024
             serviceManager.RunServices(RunLevel.Terminate);
         }
 
+        /// <summary>ACL analyzers take a resource without an ACL.</summary>
+        [Fact]
+        public void AclAnalyzersTakeAMissingAcl()
+        {
+            var serviceManager = start(new CreatorOwnerAnalyzerService());
+            var analyzers = serviceManager.GetFeature<IAnalyzerRegistry>().GetAnalyzers<IAccessControlListAnalyzer>(new[] { CreatorOwnerAnalyzerService.Id }).ToDictionary(a => a.AnalyzerId);
+
+            Assert.Null(analyzers[CreatorOwnerAnalyzerService.Id].AnalyzeAccessControlLists(DateTime.UtcNow, new CreatorOwnerAnalyzerConfigurationData(), 0, null, null, new List<AnalyzerResultData>()));
+            serviceManager.RunServices(RunLevel.Terminate);
+        }
+
         /// <summary>The account analysis, with the settings the task engine ships, gives an AD user the account references of its properties.</summary>
         [Fact]
         public void AccountAnalysisGivesADirectoryUserTheReferencesOfItsProperties()

@@ -36,7 +36,7 @@ namespace welvanix.technologies.core.analyzers.acl
 
 			// Only share permission lists are checked; file-system ACLs never produce actions
 			// here.
-			if (acl.TechnologyId == TechnologyIds.FileSystem)
+			if (acl?.TechnologyId == TechnologyIds.FileSystem)
 			{
 				foreach (var ace in acl?.Aces ?? Array.Empty<AccessControlListEntryData>())
 				{
