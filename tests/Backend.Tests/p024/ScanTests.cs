@@ -171,14 +171,16 @@ namespace Backend.Tests.p024
             serviceManager.RunServices(RunLevel.Terminate);
         }
 
-        /// <summary>ACL analyzers take a resource without an ACL.</summary>
+        /// <summary>ACL analyzers take a resource without an ACL, and a configuration that names no unwanted accounts.</summary>
         [Fact]
-        public void AclAnalyzersTakeAMissingAcl()
+        public void AclAnalyzersTakeAMissingAclAndNoUnwantedAccounts()
         {
-            var serviceManager = start(new CreatorOwnerAnalyzerService());
-            var analyzers = serviceManager.GetFeature<IAnalyzerRegistry>().GetAnalyzers<IAccessControlListAnalyzer>(new[] { CreatorOwnerAnalyzerService.Id }).ToDictionary(a => a.AnalyzerId);
+            var serviceManager = start(new CreatorOwnerAnalyzerService(), new UnwantedAccountsAnalyzerService(), FakeService.Create(host, typeof(IAccountCache)));
+            var analyzers = serviceManager.GetFeature<IAnalyzerRegistry>().GetAnalyzers<IAccessControlListAnalyzer>(new[] { CreatorOwnerAnalyzerService.Id, UnwantedAccountsAnalyzerService.Id }).ToDictionary(a => a.AnalyzerId);
+            var acl = new AccessControlListData { TechnologyId = 2, Aces = new[] { new AccessControlListEntryData { AccountReference = new AccountReferenceData { Id = "S-1-5-21-1-2-3-1105", Type = 1 }, Rights = "278" } } };
 
             Assert.Null(analyzers[CreatorOwnerAnalyzerService.Id].AnalyzeAccessControlLists(DateTime.UtcNow, new CreatorOwnerAnalyzerConfigurationData(), 0, null, null, new List<AnalyzerResultData>()));
+            Assert.Null(analyzers[UnwantedAccountsAnalyzerService.Id].AnalyzeAccessControlLists(DateTime.UtcNow, new UnwantedAccountsAnalyzerConfigurationData(), 0, null, acl, new List<AnalyzerResultData>()));
             serviceManager.RunServices(RunLevel.Terminate);
         }
 

@@ -21,8 +21,8 @@ namespace welvanix.technologies.core.analyzers.acl
         {
             analyzerConfiguration = base.PrepareAnalyzerConfiguration(analyzerConfiguration);
             
-            // Keeps an already built list; with nothing configured the list stays null, which the
-            // analyzer does not check before use.
+            // Keeps an already built list; with nothing configured the list stays null, and the
+            // analyzer then finds no unwanted account.
             if ((analyzerConfiguration.UnwantedAccountReferences == null) && (analyzerConfiguration.ConfiguredUnwantedAccountReferences != null))
             {
                 analyzerConfiguration.UnwantedAccountReferences = BuildAccountReferences(analyzerConfiguration.ConfiguredUnwantedAccountReferences, AccountReferenceScope.AnyKind);

@@ -44,7 +44,7 @@ namespace welvanix.technologies.core.analyzers.acl
             foreach (AccessControlListEntryData ace in acl.Aces)
             {
                 // Inherited ACEs are skipped because they must be removed where they are defined.
-                if (!ace.IsInherited && analyzerConfiguration.UnwantedAccountReferences.Any(ar => comparer.Equals(ar, ace.AccountReference)))
+                if (!ace.IsInherited && analyzerConfiguration.UnwantedAccountReferences?.Any(ar => comparer.Equals(ar, ace.AccountReference)) == true)
                 {
                     actions.Add(new ModifyActionData()
                     {
