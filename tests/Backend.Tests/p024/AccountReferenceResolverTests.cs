@@ -26,6 +26,9 @@ namespace Backend.Tests.p024
 
             Assert.Equal("alice", resolver.ResolveToName(reference("S-1-5-21-100-200-300-1105", 1)).Name);
             Assert.Equal("S-1-5-21-100-200-300-1106", resolver.Translate(reference("BOB", 0), 1).Id);
+            // Each caller gets its own claim id; the table keeps claim id 0 for the next caller.
+            Assert.Equal(5, resolver.Translate(new AccountReferenceData { Id = "alice", ClaimId = 5 }, 1).ClaimId);
+            Assert.Equal(7, resolver.Translate(new AccountReferenceData { Id = "alice", ClaimId = 7 }, 1).ClaimId);
             // Everyone is named from the well-known SID table, not from the accounts.
             Assert.Equal(11000, resolver.ResolveToName(reference("S-1-1-0", 1)).PredefinedName.Id);
             // A SID that is neither in the table nor well known stays unresolved.

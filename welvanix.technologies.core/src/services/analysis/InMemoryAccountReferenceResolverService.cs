@@ -155,10 +155,9 @@ namespace welvanix.technologies.core.services.analysis
 						result = accountReferences.FirstOrDefault(ar => ar.Type == accountReferenceType);
 			}
 
-			// The found entry is modified in place, so the table itself inherits the caller's
-			// claim id.
+			// A copy of the found entry carries the caller's claim id; the table keeps claim id 0.
 			if (accountReference.ClaimId > 0 && result?.ClaimId == 0)
-				result.ClaimId = accountReference.ClaimId;
+				result = new AccountReferenceData { Id = result.Id, Type = result.Type, ClaimId = accountReference.ClaimId };
 
 			return result;
 		}
