@@ -33,6 +33,8 @@ namespace Backend.Tests.p024
         private readonly List<ModifyActionSequenceData> sequences = new List<ModifyActionSequenceData>();
         private readonly List<Guid> executed = new List<Guid>();
         private readonly ExecuteModificationTaskExecutorService executor = new ExecuteModificationTaskExecutorService();
+        private readonly FinishModificationTaskExecutorService finish = new FinishModificationTaskExecutorService();
+        private int resultExecutionState;
         private ModificationExecutionPlanData plan;
         private int clearedPlans;
         private bool storageFails;
@@ -53,6 +55,9 @@ namespace Backend.Tests.p024
                 case "AddModifyActionSequence": sequences.Add((ModifyActionSequenceData)args[1]); return null;
                 case "SetExecutionPlan": plan = (ModificationExecutionPlanData)args[1]; return null;
                 case "ClearExecutionPlan": clearedPlans++; return null;
+                case "GetTaskPipelineExecutionStatus": return new TaskPipelineExecutionStatusData();
+                case "GetModificationExecutionStatistic": return new ModificationStatisticData();
+                case "SetResultExecutionState": resultExecutionState = (int)args[1]; return null;
                 case "get_ModificationConnector": return FakeService.Create(modification, typeof(ITechnologyModificationConnector));
                 case "GetTechnologyConnector": return FakeService.Create(host, typeof(ITechnologyConnector));
                 case "get_ResourceConnector": return FakeService.Create(host, typeof(ITechnologyResourceConnector));
@@ -77,11 +82,11 @@ namespace Backend.Tests.p024
 
         private IModificationManager start()
         {
-            var serviceManager = new ServiceManager(new welvanix.technologies.core.services.modification.ModificationManagerService(), executor,
+            var serviceManager = new ServiceManager(new welvanix.technologies.core.services.modification.ModificationManagerService(), executor, finish,
                 FakeService.Create(host, typeof(IApplicationConfiguration), typeof(IRpcFeatureRegistration), typeof(IModificationStorage), typeof(ISystemStorage),
                     typeof(ITaskConfigurationStorage), typeof(ICurrentTime), typeof(ITechnologyConnectorRegistry), typeof(ITaskExecutorRegistry), typeof(IThreadCredentialImpersonation),
                     typeof(IDocumentationWriteStorage), typeof(IDocumentationReadStorage), typeof(ITaskPipelineStorage), typeof(IEnvironment), typeof(ICredentialStorage),
-                    typeof(IScriptStorage), typeof(IScriptExecution)));
+                    typeof(IScriptStorage), typeof(IScriptExecution), typeof(welvanix.technologies.core.interfaces.analysis.IAnalysisResultWriteStorage)));
             Assert.True(serviceManager.RunServices(RunLevel.Run));
             return serviceManager.GetFeature<IModificationManager>();
         }
@@ -112,6 +117,17 @@ namespace Backend.Tests.p024
             executor.ExecuteTask(new TaskConfigurationData { TaskTypeId = modify.TaskTypeId, Parameter = parameter }, result, null, null, null);
             Assert.Equal(TaskStates.Succeeded, result.TaskState);
             Assert.Equal(new[] { second.ModifyActionId, dependent.ModifyActionId }, executed);
+        }
+
+        [Fact]
+        public void AModificationWithNoActionsFinishesAsSucceeded()
+        {
+            start();
+            var result = new TaskResultData();
+            finish.ExecuteTask(new TaskConfigurationData { TaskTypeId = finish.TaskTypeId, Parameter = new ModifyTaskParameter { ModificationId = 9, PipelineId = Guid.NewGuid(), AnalysisIds = new int[0] } }, result, null, null, null);
+
+            Assert.Equal(TaskStates.Succeeded, result.TaskState);
+            Assert.Equal(ResultExecutionStates.Succeeded, resultExecutionState);
         }
 
         [Fact]

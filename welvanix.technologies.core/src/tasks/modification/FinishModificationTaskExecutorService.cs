@@ -66,11 +66,11 @@ namespace welvanix.technologies.core.tasks.modification
             /* update results to document errors / warnings */
             {
                 var taskPipelineExecutionStatus = taskPipelineStorage.GetTaskPipelineExecutionStatus(parameter.PipelineId);
-                // The state is ERROR when the error count is at least the total action count,
-                // which includes a total of zero with no errors. Otherwise any error gives ERRORS,
-                // then any warning gives WARNINGS, and only a clean run gives SUCCESS. For
-                // example, 2 errors in 10 actions gives ERRORS.
-                taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, taskPipelineExecutionStatus.TotalErrorCount >= parameter.TotalModifyActionCount ? ResultExecutionStates.SucceededWithFatalErrors : taskPipelineExecutionStatus.TotalErrorCount > 0 ? ResultExecutionStates.SucceededWithErrors : taskPipelineExecutionStatus.TotalWarningCount > 0 ? ResultExecutionStates.SucceededWithWarnings : ResultExecutionStates.Succeeded);
+                // The state is ERROR when there are errors and their count is at least the total
+                // action count. Otherwise any error gives ERRORS, then any warning gives WARNINGS,
+                // and only a clean run, also one with no actions, gives SUCCESS. For example, 2
+                // errors in 10 actions gives ERRORS.
+                taskPipelineStorage.SetResultExecutionState(parameter.PipelineId, taskPipelineExecutionStatus.TotalErrorCount > 0 && taskPipelineExecutionStatus.TotalErrorCount >= parameter.TotalModifyActionCount ? ResultExecutionStates.SucceededWithFatalErrors : taskPipelineExecutionStatus.TotalErrorCount > 0 ? ResultExecutionStates.SucceededWithErrors : taskPipelineExecutionStatus.TotalWarningCount > 0 ? ResultExecutionStates.SucceededWithWarnings : ResultExecutionStates.Succeeded);
             }
 
             /* update results to document errors / warnings */
