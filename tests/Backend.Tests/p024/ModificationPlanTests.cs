@@ -30,8 +30,11 @@ namespace Backend.Tests.p024
         private static readonly ModifyActionData second = new ModifyActionData { ModifyActionId = Guid.NewGuid(), ActionId = ModifyActionIds.ChangeObjectAclInheritance, TechnologyId = 2, SystemEntryPointId = 1, ChangedObjectUri = "fs://srv/b" };
         private static readonly ModifyActionData dependent = new ModifyActionData { ModifyActionId = Guid.NewGuid(), ActionId = ModifyActionIds.ChangeObjectAclInheritance, TechnologyId = 2, SystemEntryPointId = 2, ChangedObjectUri = "fs://srv/c", RequiredModifyActions = new Dictionary<Guid, Guid> { [first.ModifyActionId] = Guid.NewGuid() } };
 
+        private static readonly ModifyActionData otherTechnology = new ModifyActionData { ModifyActionId = Guid.NewGuid(), ActionId = ModifyActionIds.ChangeObjectAclInheritance, TechnologyId = 3, SystemEntryPointId = 3, ChangedObjectUri = "ad://dc/d" };
+
         private readonly List<ModifyActionSequenceData> sequences = new List<ModifyActionSequenceData>();
         private readonly List<Guid> executed = new List<Guid>();
+        private readonly List<IDisposable> connections = new List<IDisposable>();
         private readonly ExecuteModificationTaskExecutorService executor = new ExecuteModificationTaskExecutorService();
         private readonly FinishModificationTaskExecutorService finish = new FinishModificationTaskExecutorService();
         private int resultExecutionState;
@@ -46,7 +49,7 @@ namespace Backend.Tests.p024
                 case "GetValue": return (string)args[0] == "modification.preparation.minActionsPerSequence" ? 1 : args[1];
                 case "GetModifyActionCount": return 3;
                 case "GetModifyActionsPage": return storageFails ? throw new InvalidOperationException("storage down") : new[] { dependent, second, first };
-                case "GetModifyActionsList": return ((Guid[])args[1]).Select(id => new[] { dependent, second, first }.Single(action => action.ModifyActionId == id)).ToArray();
+                case "GetModifyActionsList": return ((Guid[])args[1]).Select(id => new[] { dependent, second, first, otherTechnology }.Single(action => action.ModifyActionId == id)).ToArray();
                 case "GetModifyActionSequences": return sequences.ToArray();
                 case "GetModifyActionSequence": return sequences.Single(sequence => sequence.Id == (Guid)args[1]);
                 case "GetExecutionPlan": return plan;
@@ -55,6 +58,7 @@ namespace Backend.Tests.p024
                 case "AddModifyActionSequence": sequences.Add((ModifyActionSequenceData)args[1]); return null;
                 case "SetExecutionPlan": plan = (ModificationExecutionPlanData)args[1]; return null;
                 case "ClearExecutionPlan": clearedPlans++; return null;
+                case "OpenResourceConnection": return new System.IO.MemoryStream();
                 case "GetTaskPipelineExecutionStatus": return new TaskPipelineExecutionStatusData();
                 case "GetModificationExecutionStatistic": return new ModificationStatisticData();
                 case "SetResultExecutionState": resultExecutionState = (int)args[1]; return null;
@@ -72,6 +76,7 @@ namespace Backend.Tests.p024
             if (method.Name == "ChangeAclInheritance")
             {
                 executed.Add(((ModifyActionData)args[3]).ModifyActionId);
+                connections.Add((IDisposable)args[1]);
                 return new[] { new ModifyResultData { IsFinished = true } };
             }
             var x = (ModifyActionData)args[0];
@@ -117,6 +122,19 @@ namespace Backend.Tests.p024
             executor.ExecuteTask(new TaskConfigurationData { TaskTypeId = modify.TaskTypeId, Parameter = parameter }, result, null, null, null);
             Assert.Equal(TaskStates.Succeeded, result.TaskState);
             Assert.Equal(new[] { second.ModifyActionId, dependent.ModifyActionId }, executed);
+        }
+
+        [Fact]
+        public void ActionsOfAnotherTechnologyRunOnAConnectionOfTheirOwn()
+        {
+            start();
+            sequences.Add(new ModifyActionSequenceData { Id = Guid.NewGuid(), ModifyActionIds = new[] { first.ModifyActionId, otherTechnology.ModifyActionId } });
+            var result = new TaskResultData();
+            executor.ExecuteTask(new TaskConfigurationData { TaskTypeId = executor.TaskTypeId, Parameter = new ModifyTaskParameter { ModificationId = 9, ModifyActionSequenceId = sequences[0].Id, UserCommentId = 1 } }, result, null, null, null);
+
+            // Both entry points have credential 0; the second technology's connector opens its own connection.
+            Assert.Equal(new[] { first.ModifyActionId, otherTechnology.ModifyActionId }, executed);
+            Assert.Equal(2, connections.Distinct().Count());
         }
 
         [Fact]

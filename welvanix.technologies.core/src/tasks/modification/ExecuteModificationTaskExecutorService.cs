@@ -119,6 +119,7 @@ namespace welvanix.technologies.core.tasks.modification
                 var documentationResults = new List<ModifyResultData>();
                 var documentationStopwatch = Stopwatch.StartNew();
                 Int32 lastCredentialId = -1;
+                Int32 lastTechnologyId = -1;
                 IDisposable resourceConnection = null;
 
                 // A positive comment id in the parameter overrides the one carried over from the
@@ -175,14 +176,16 @@ namespace welvanix.technologies.core.tasks.modification
                                 try
                                 {
                                     // One resource connection is kept open across consecutive
-                                    // actions that use the same credential. It is closed and
-                                    // reopened only when the credential id changes, so sorting
-                                    // actions by credential saves reconnects.
-                                    if (lastCredentialId != systemEntryPoint.CredentialId)
+                                    // actions that use the same credential and technology. It is
+                                    // closed and reopened only when the credential id or the
+                                    // technology changes, so sorting actions by credential saves
+                                    // reconnects.
+                                    if (lastCredentialId != systemEntryPoint.CredentialId || lastTechnologyId != modifyAction.TechnologyId)
                                     {
                                         resourceConnection?.Dispose();
 
                                         lastCredentialId = systemEntryPoint.CredentialId;
+                                        lastTechnologyId = modifyAction.TechnologyId;
                                         // The ?? keeps the connection non-null, so executors and
                                         // the error mappers always get an object to work with.
                                         resourceConnection = (
