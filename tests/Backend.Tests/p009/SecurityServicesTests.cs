@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -11,6 +12,7 @@ using welvanix.core.framework.data.security;
 using welvanix.core.framework.extensions;
 using welvanix.core.framework.interfaces.communication;
 using welvanix.core.framework.interfaces.licenses;
+using welvanix.core.framework.interfaces.serialization;
 using welvanix.core.framework.interfaces.security;
 using welvanix.core.framework.services;
 using welvanix.core.framework.services.configuration;
@@ -136,6 +138,19 @@ namespace Backend.Tests.p009
                 Assert.Equal(Environment.UserName, System.Security.Principal.WindowsIdentity.GetCurrent().Name.Split('\\', '/')[^1]);
             Assert.Throws<UnauthorizedAccessException>(() => threadImpersonation.Impersonate("alice", "secret", 3));
             Assert.Throws<UnauthorizedAccessException>(() => threadImpersonation.Impersonate("root", "secret", 3));
+        }
+
+        [Fact]
+        public void TypedTextBindsOnlyTheTypesThatMessagesCarry()
+        {
+            var serializer = serviceManager.GetFeature<IObjectSerializer>();
+            var values = (Dictionary<string, object>)serializer.Deserialize<object>(serializer.Serialize<object>(
+                new Dictionary<string, object> { ["error"] = new InvalidOperationException("failed"), ["ids"] = new List<int> { 1 }, ["data"] = new AccountReferenceData() }));
+
+            Assert.Equal("failed", ((InvalidOperationException)values["error"]).Message);
+            Assert.Equal(new[] { 1 }, (List<int>)values["ids"]);
+            Assert.IsType<AccountReferenceData>(values["data"]);
+            Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => serializer.Deserialize<object>("{\"$type\":\"System.Text.StringBuilder, mscorlib\"}"));
         }
     }
 }
