@@ -21,7 +21,7 @@ namespace welvanix.core.framework.services.expressions
         /// Keyed by the LINQ expression object itself, so only the same instance hits the cache; an
         /// equal but separately built lambda compiles again.
         /// </summary>
-        private readonly ConcurrentDictionary<object, object> linqExpressions = new ConcurrentDictionary<object, object>();
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, object> linqExpressions = new System.Runtime.CompilerServices.ConditionalWeakTable<object, object>();
         private readonly ConcurrentDictionary<string, Expression> stringExpressions = new ConcurrentDictionary<string, Expression>();
         private bool debuggerEnabled;
 
@@ -95,8 +95,8 @@ namespace welvanix.core.framework.services.expressions
         public TResult Evaluate<TParameter, TResult>(TParameter parameter, System.Linq.Expressions.Expression<Func<TParameter, TResult>> expression)
         {
             // The cached delegate is stored as object and cast back; the key ties it to the same
-            // lambda, so the cast matches.
-            Func<TParameter, TResult> func = (Func<TParameter, TResult>)linqExpressions.GetOrAdd(expression, ex => ((System.Linq.Expressions.Expression<Func<TParameter, TResult>>)ex).Compile());
+            // lambda, so the cast matches. The entry goes when its lambda is no longer referenced.
+            Func<TParameter, TResult> func = (Func<TParameter, TResult>)linqExpressions.GetValue(expression, ex => ((System.Linq.Expressions.Expression<Func<TParameter, TResult>>)ex).Compile());
             return func(parameter);
         }
 
