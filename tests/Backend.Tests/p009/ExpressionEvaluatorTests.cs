@@ -53,7 +53,7 @@ namespace Backend.Tests.p009
         }
 
         [Fact]
-        public void ForeachTakesTheWholeExpressionAndRenamesOnlyInsideExpressions()
+        public void ForeachTakesTheWholeExpressionRenamesOnlyInsideExpressionsAndClonesStandWhereTheirTemplateStood()
         {
             var serviceManager = new ServiceManager(new CommandLineService(), new ExpressionEvaluator(), new JsonObjectSerializerService(), new CloneService());
             serviceManager.RunServices(RunLevel.Run);
@@ -64,20 +64,9 @@ namespace Backend.Tests.p009
             var result = template.ExecutePropertyScripts(serviceManager.GetFeature<IClone>(), serviceManager.GetFeature<IExpressionEvaluator>(), ref variables, functions);
 
             Assert.Equal("[{\"args\":[\"@@___item__0__@@\",\"item\",\"@@___item__0__@@\"]},{\"args\":[\"@@___item__1__@@\",\"item\",\"@@___item__1__@@\"]}]", result["tasks"].ToString(Formatting.None));
-            serviceManager.RunServices(RunLevel.Terminate);
-        }
 
-        [Fact]
-        public void ForeachClonesStandWhereTheirTemplateStood()
-        {
-            var serviceManager = new ServiceManager(new CommandLineService(), new ExpressionEvaluator(), new JsonObjectSerializerService(), new CloneService());
-            serviceManager.RunServices(RunLevel.Run);
-            var variables = new List<ExpressionVariableData>();
-            var functions = new Dictionary<string, Func<IExpressionEvaluationEnvironment, object[], object>> { { "pair", (environment, values) => new List<object>(values) } };
-            var template = JObject.Parse("{\"tasks\":[{\"n\":\"first\"},{\"$foreach\":\"a, pair(1, 2)\",\"x\":\"@@a@@\"},{\"$foreach\":\"b, pair(3, 4)\",\"y\":\"@@b@@\"}]}");
-
-            var result = template.ExecutePropertyScripts(serviceManager.GetFeature<IClone>(), serviceManager.GetFeature<IExpressionEvaluator>(), ref variables, functions);
-
+            template = JObject.Parse("{\"tasks\":[{\"n\":\"first\"},{\"$foreach\":\"a, pair(1, 2)\",\"x\":\"@@a@@\"},{\"$foreach\":\"b, pair(3, 4)\",\"y\":\"@@b@@\"}]}");
+            result = template.ExecutePropertyScripts(serviceManager.GetFeature<IClone>(), serviceManager.GetFeature<IExpressionEvaluator>(), ref variables, functions);
             Assert.Equal("[{\"n\":\"first\"},{\"x\":\"@@___a__0__@@\"},{\"x\":\"@@___a__1__@@\"},{\"y\":\"@@___b__0__@@\"},{\"y\":\"@@___b__1__@@\"}]", result["tasks"].ToString(Formatting.None));
             serviceManager.RunServices(RunLevel.Terminate);
         }
