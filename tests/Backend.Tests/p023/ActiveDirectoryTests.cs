@@ -75,6 +75,23 @@ namespace Backend.Tests.p023
         }
 
         [Fact]
+        public void MoveThroughAScriptThatCannotRunFails()
+        {
+            var script = Path.GetTempFileName();
+            var settings = new Dictionary<string, object> { ["moveObject.activeDirectory.usePowerShellScript"] = true, ["moveObject.activeDirectory.PowerShellRunAs"] = "alice" };
+            var serviceManager = ConnectorScan.Start(new ActiveDirectoryScanTaskEnginePlugin().GetPluginServices(new List<IFeature>()).Where(s => !(s is IActiveDirectory)).Append(inMemory()),
+                key => settings.TryGetValue(key, out var value) ? value : null);
+            ModifyResultData move() => modification(serviceManager).MoveObject(serviceManager, null, 1, new ModifyActionData(), "LDAP://test.local/CN=bob," + Staff, "LDAP://test.local/DC=test,DC=local").Single();
+
+            // No script file is configured.
+            Assert.Equal((true, int.MaxValue), (move().IsFinished, move().ResultCode));
+            // The script engine needs runAs as domain\user.
+            settings["moveObject.activeDirectory.PowerShellScriptFile"] = script;
+            Assert.Equal((true, int.MaxValue), (move().IsFinished, move().ResultCode));
+            File.Delete(script);
+        }
+
+        [Fact]
         public void ChildUriLiesUnderItsParent()
         {
             var configuration = new ActiveDirectoryTechnologyConfigurationConnector();

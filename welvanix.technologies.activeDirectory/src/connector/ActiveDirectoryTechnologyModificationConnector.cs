@@ -339,8 +339,7 @@ namespace welvanix.technologies.activeDirectory.connector
 
 
                     var scriptId = Guid.NewGuid().ToString();
-                    // When no script file is configured, nothing runs and the result keeps
-                    // ResultCode 0 with IsFinished left unset.
+                    // When no script file is configured, nothing runs and the move fails.
                     if (!string.IsNullOrEmpty(fileName))
                     {
                         try
@@ -357,9 +356,8 @@ namespace welvanix.technologies.activeDirectory.connector
                                     {
                                         log?.Info("MoveObject", "----------- PowerShell Start with User " + runAs + " with CARO PowerShell ---------");
                                         var split = runAs.Split('\\');
-                                        // When these checks fail, only an error is logged. No
-                                        // fallback process runs, and the result stays at
-                                        // ResultCode 0.
+                                        // When these checks fail, an error is logged and the
+                                        // move fails. No fallback process runs.
                                         if (credentialStorage != null && split.Length == 2 && scriptStorage != null && scriptExecution != null)
                                         {
                                             log?.Info("MoveObject", "Can start PowerShell with credentials");
@@ -387,12 +385,15 @@ namespace welvanix.technologies.activeDirectory.connector
                                                                           new Dictionary<string, object>()
                                                                   };
                                             log?.Info("MoveObject", "Start Script");
-                                            this.scriptExecution.ExecuteScript(scriptExecution);
+                                            var scriptResult = this.scriptExecution.ExecuteScript(scriptExecution);
                                             log?.Info("MoveObject", "Run Script finished");
+                                            result = createResultForTaskExecution(true, scriptResult.NativeErrorCode, string.Join(Environment.NewLine, scriptResult.ErrorOutput ?? Array.Empty<string>()),
+                                                                                  scriptResult.ExitCode > 0 || scriptResult.NativeErrorCode > 0 ? int.MaxValue : 0);
                                         }
                                         else
                                         {
                                             log?.Error("MoveObject", "Credentials Store is null");
+                                            result = createResultForTaskExecution(true, int.MaxValue, "Can't start the script engine for runAs " + runAs, int.MaxValue);
                                         }
                                     }
                                     else
@@ -418,6 +419,10 @@ namespace welvanix.technologies.activeDirectory.connector
                             // with random ids do not pile up.
                             scriptStorage?.DeleteScript(scriptId);
                         }
+                    }
+                    else
+                    {
+                        result = createResultForTaskExecution(true, int.MaxValue, "No PowerShell script file is configured.", int.MaxValue);
                     }
                 }
                 else
