@@ -44,5 +44,17 @@ namespace Backend.Tests.p009
             client.RunServices(RunLevel.Terminate);
             server.RunServices(RunLevel.Terminate);
         }
+
+        [Fact]
+        public void AnExclusiveConsumerKeepsItsKeyFromLaterConsumers()
+        {
+            var serviceManager = FolderApplicationPath.Run(folder, "{\"messageBusType\":\"inMemory\"}", FrameworkServiceClusters.CommunicationServices);
+            var messageBus = serviceManager.GetFeature<IMessageBus>();
+            messageBus.Subscribe<int>("stream.data", _ => { }, true, false, ["stream"]);
+
+            Assert.Throws<AccessViolationException>(() => messageBus.Subscribe<int>("stream.data", _ => { }, false, false, ["stream"]));
+            messageBus.Subscribe<int>("stream.data", _ => { }, false, false, ["other"]);
+            serviceManager.RunServices(RunLevel.Terminate);
+        }
     }
 }

@@ -18,6 +18,7 @@ namespace welvanix.core.framework.services.communication.inMemory
         {
             public string[] Keys { get; set; }
             public Action<object> MessageConsumer { get; set; }
+            public bool ReceiveExclusive { get; set; }
         }
 
         private readonly int messageTtl;
@@ -165,21 +166,19 @@ namespace welvanix.core.framework.services.communication.inMemory
         {
             lock (access)
             {
-                if (receiveExclusive)
-                {
-                    // Exclusivity applies per key: any existing consumer that shares a key blocks
-                    // the new one.
-                    if (waitingConsumers.Any(c => c.Keys.Intersect(keys).Any()) ||
-                        processingConsumers.Any(c => c.Keys.Intersect(keys).Any()))
-                        throw new AccessViolationException($"The exchange {exchangeName} is exclusive");
-                }
+                // Exclusivity applies per key: a new exclusive consumer is blocked by any existing
+                // consumer that shares a key, and an existing exclusive one blocks any new one.
+                if (waitingConsumers.Any(c => (receiveExclusive || c.ReceiveExclusive) && c.Keys.Intersect(keys).Any()) ||
+                    processingConsumers.Any(c => (receiveExclusive || c.ReceiveExclusive) && c.Keys.Intersect(keys).Any()))
+                    throw new AccessViolationException($"The exchange {exchangeName} is exclusive");
 
                 waitingConsumers
                     .Add(
                         new Consumer
                         {
                             Keys = keys,
-                            MessageConsumer = msg => consumer((TMessage) msg)
+                            MessageConsumer = msg => consumer((TMessage) msg),
+                            ReceiveExclusive = receiveExclusive
                         });
 
                 waitingConsumerAvailable.Set();
