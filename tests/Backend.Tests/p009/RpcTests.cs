@@ -46,14 +46,22 @@ namespace Backend.Tests.p009
         }
 
         [Fact]
-        public void AnExclusiveConsumerKeepsItsKeyFromLaterConsumers()
+        public void ConsumersOfTheInMemoryBusGetTheMessagesOfTheirKeys()
         {
             var serviceManager = FolderApplicationPath.Run(folder, "{\"messageBusType\":\"inMemory\"}", FrameworkServiceClusters.CommunicationServices);
             var messageBus = serviceManager.GetFeature<IMessageBus>();
+            // An exclusive consumer keeps its key from later consumers.
             messageBus.Subscribe<int>("stream.data", _ => { }, true, false, ["stream"]);
-
             Assert.Throws<AccessViolationException>(() => messageBus.Subscribe<int>("stream.data", _ => { }, false, false, ["stream"]));
             messageBus.Subscribe<int>("stream.data", _ => { }, false, false, ["other"]);
+
+            // Every consumer of the message's key gets it, and only those.
+            var received = new System.Collections.Concurrent.BlockingCollection<string>();
+            messageBus.Subscribe<string>("system", message => received.Add("control " + message), false, true, ["control"]);
+            messageBus.Subscribe<int>("system", message => received.Add("health " + message), false, true, ["health"]);
+            messageBus.Publish("system", 5, "health");
+            Assert.True(received.TryTake(out var first, 5000));
+            Assert.Equal("health 5", first);
             serviceManager.RunServices(RunLevel.Terminate);
         }
     }

@@ -10,7 +10,7 @@ namespace welvanix.core.framework.services.communication.inMemory
 {
     /// <summary>
     /// In-process exchange. Without receive-all, each message goes to one idle consumer whose keys
-    /// match; with receive-all, every consumer gets it.
+    /// match; with receive-all, every consumer whose keys match gets it.
     /// </summary>
     internal sealed class Exchange
     {
@@ -152,10 +152,10 @@ namespace welvanix.core.framework.services.communication.inMemory
             else
             {
                 // Works on a snapshot, so consumers run outside the lock and may subscribe or
-                // unsubscribe during the call.
+                // unsubscribe during the call. Keys match as they do without receive-all.
                 List<Consumer> consumers;
                 lock (access)
-                    consumers = waitingConsumers.Union(processingConsumers).ToList();
+                    consumers = waitingConsumers.Union(processingConsumers).Where(c => key == null || (c.Keys != null && c.Keys.Contains(key))).ToList();
                 
                 foreach (var consumer in consumers)
                     consumer.MessageConsumer(message);
