@@ -251,11 +251,14 @@ namespace welvanix.storages.inMemory.services.technologies
                 return modification(modificationId).Sequences.Select(Copy).ToArray();
         }
 
-        /// <summary>Back to created, with no plan, from created, prepared or scheduled.</summary>
+        /// <summary>Back to created, with no plan and no sequences, from created, prepared or scheduled.</summary>
         public void ClearExecutionPlan(int modificationId)
         {
             lock (access)
+            {
                 modification(modificationId).FirstSequenceIds = null;
+                modification(modificationId).Sequences.Clear();
+            }
             setState(modificationId, new[] { ModificationState.Created, ModificationState.Prepared, ModificationState.Scheduled }, ModificationState.Created);
         }
 
